@@ -1,0 +1,3463 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.DirectoryServices;
+using System.DirectoryServices.ActiveDirectory;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+
+namespace DortaLia
+{
+    internal class TokenSerialManager
+    {
+        private const string ATTRIBUTE_NAME = "altSecurityIdentities";
+        private const string PREFIX = "mitetia_";
+        private const string encPREFIX = "selravio_";
+        private const string totpPREFIX = "worker_";
+
+        private const int DcReachableCacheSeconds = 300;
+        private const int DcUnreachableCacheSeconds = 30;
+        private const int DcCheckWaitMilliseconds = 3000;
+        private const int DcConnectTimeoutMilliseconds = 1500;
+
+        private const int DS_FORCE_REDISCOVERY = 1;
+        private const int DS_DIRECTORY_SERVICE_REQUIRED = 16;
+        private const int DS_RETURN_DNS_NAME = 1073741824;
+
+        [DllImport("Netapi32.dll", EntryPoint = "NetGetJoinInformation", CharSet = CharSet.Unicode)]
+        private static extern int NetGetJoinInformation(string lpServer, ref IntPtr lpNameBuffer, ref int bufferType);
+
+        [DllImport("Netapi32.dll", EntryPoint = "NetApiBufferFree")]
+        private static extern int NetApiBufferFree(IntPtr buffer);
+
+        [DllImport("Netapi32.dll", EntryPoint = "DsGetDcNameW", ExactSpelling = true, CharSet = CharSet.Unicode)]
+        private static extern int DsGetDcName(string computerName, string domainName, IntPtr domainGuid, string siteName, int flags, ref IntPtr domainControllerInfo);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct DOMAIN_CONTROLLER_INFO
+        {
+            public string DomainControllerName;
+            public string DomainControllerAddress;
+            public int DomainControllerAddressType;
+            public Guid DomainGuid;
+            public string DomainName;
+            public string DnsForestName;
+            public int Flags;
+            public string DcSiteName;
+            public string ClientSiteName;
+        }
+
+        private static readonly object dcCheckLock = new object();
+        private static bool dcReachable = false;
+        private static DateTime dcCheckedUtc = DateTime.MinValue;
+        private static Task<bool> dcCheckTask = null;
+
+        public static string DomainName()
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            string result;
+            try
+            {
+                result = TokenSerialManager.DomainName_Core();
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DomainName");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.DomainName");
+            }
+            return result;
+        }
+
+        private static string DomainName_Core()
+        {
+            string DomainName = "";
+            if (TokenSerialManager.IsDomainMemberOnline())
+            {
+                try
+                {
+                    Domain computerDomain = Domain.GetComputerDomain();
+                    if (computerDomain != null)
+                    {
+                        DomainName = computerDomain.Name.Trim().ToLower();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DomainName");
+                    DomainName = "";
+                    ProjectData.ClearProjectError();
+                }
+            }
+            if (DomainName == null)
+            {
+                DomainName = "";
+            }
+            return DomainName.ToLower();
+        }
+
+        public static void StartEnsureDomainComputersCanReadAltSecurityIdentities(string samAccountName)
+        {
+            if (samAccountName == null)
+            {
+                samAccountName = "";
+            }
+            if (string.Compare(samAccountName.Trim(), "", false) != 0 & TokenSerialManager.IsDomainMemberOnline())
+            {
+                try
+                {
+                    string cacheKey = "StartEnsureDomainComputersCanReadAltSecurityIdentitiessamAccountName";
+                    string cached = "";
+                    try
+                    {
+                        cached = Conversions.ToString(cacher.get_Second_Cacher(cacheKey, 60L));
+                        if (cached == null)
+                        {
+                            cached = "";
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ProjectData.SetProjectError(ex);
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StartEnsureDomainComputersCanReadAltSecurityIdentities");
+                        cached = "";
+                        ProjectData.ClearProjectError();
+                    }
+                    if (string.Compare(cached.Trim(), "1", false) != 0)
+                    {
+                        Task.Run(delegate ()
+                        {
+                            try
+                            {
+                                cacher.set_Second_Cacher(cacheKey, 60L, "1");
+                                AdPermissionHelper.EnsureDomainComputersCanReadAltSecurityIdentitiesBySamAccountName(samAccountName);
+                            }
+                            catch (Exception ex)
+                            {
+                                ProjectData.SetProjectError(ex);
+                                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StartEnsureDomainComputersCanReadAltSecurityIdentities");
+                                ProjectData.ClearProjectError();
+                            }
+                        });
+                    }
+                }
+                catch (Exception ex2)
+                {
+                    ProjectData.SetProjectError(ex2);
+                    ProjectData.ClearProjectError();
+                }
+            }
+        }
+
+        public static bool IsDomainMember()
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            bool result;
+            try
+            {
+                result = TokenSerialManager.IsDomainMember_Core();
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.IsDomainMember");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.IsDomainMember");
+            }
+            return result;
+        }
+
+        private static bool IsDomainMember_Core()
+        {
+            bool flag = false;
+            string cached = "";
+            bool TT = false;
+            try
+            {
+                cached = Conversions.ToString(cacher.get_Second_Cacher("IsDomainMember", 60L));
+                if (cached == null)
+                {
+                    cached = "";
+                }
+                if (string.Compare(cached, "1", false) == 0)
+                {
+                    flag = true;
+                    TT = true;
+                }
+                else if (string.Compare(cached, "0", false) == 0)
+                {
+                    flag = false;
+                    TT = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.IsDomainMember");
+                TT = false;
+                ProjectData.ClearProjectError();
+            }
+            if (!TT)
+            {
+                flag = TokenSerialManager.IsDomainMemberorg();
+                try
+                {
+                    if (flag)
+                    {
+                        cacher.set_Second_Cacher("IsDomainMember", 60L, "1");
+                    }
+                    else
+                    {
+                        cacher.set_Second_Cacher("IsDomainMember", 60L, "0");
+                    }
+                }
+                catch (Exception ex2)
+                {
+                    ProjectData.SetProjectError(ex2);
+                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.IsDomainMember");
+                    ProjectData.ClearProjectError();
+                }
+            }
+            return flag;
+        }
+
+        private static bool IsDomainMemberorg()
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            bool result;
+            try
+            {
+                result = TokenSerialManager.IsDomainMemberorg_Core();
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.IsDomainMemberorg");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.IsDomainMemberorg");
+            }
+            return result;
+        }
+
+        private static bool IsDomainJoinedLocal(ref bool joined)
+        {
+            IntPtr nameBuffer = IntPtr.Zero;
+            int joinStatus = 0;
+            try
+            {
+                if (TokenSerialManager.NetGetJoinInformation(null, ref nameBuffer, ref joinStatus) == 0)
+                {
+                    joined = (joinStatus == 3);
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.IsDomainJoinedLocal");
+                ProjectData.ClearProjectError();
+            }
+            finally
+            {
+                try
+                {
+                    if (nameBuffer != IntPtr.Zero)
+                    {
+                        TokenSerialManager.NetApiBufferFree(nameBuffer);
+                    }
+                }
+                catch (Exception ex2)
+                {
+                    ProjectData.SetProjectError(ex2);
+                    ProjectData.ClearProjectError();
+                }
+            }
+            return false;
+        }
+
+        private static bool IsDomainMemberorg_Core()
+        {
+            bool joined = false;
+            bool result;
+            if (TokenSerialManager.IsDomainJoinedLocal(ref joined))
+            {
+                result = joined;
+            }
+            else
+            {
+                try
+                {
+                    if (Domain.GetComputerDomain() == null)
+                    {
+                        result = false;
+                    }
+                    else
+                    {
+                        result = true;
+                    }
+                }
+                catch (ActiveDirectoryObjectNotFoundException ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    ActiveDirectoryObjectNotFoundException exception = ex;
+                    PelveVik.TOTPHelper.LogAdError(exception, "TokenSerialManager.IsDomainMemberorg");
+                    result = false;
+                    ProjectData.ClearProjectError();
+                }
+                catch (Exception ex2)
+                {
+                    ProjectData.SetProjectError(ex2);
+                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.IsDomainMemberorg");
+                    result = false;
+                    ProjectData.ClearProjectError();
+                }
+            }
+            return result;
+        }
+
+        public static bool IsDomainMemberOnline()
+        {
+            bool result;
+            if (!TokenSerialManager.IsDomainMember())
+            {
+                result = false;
+            }
+            else
+            {
+                result = TokenSerialManager.IsDomainControllerReachable();
+            }
+            return result;
+        }
+
+        public static bool IsDomainControllerReachable()
+        {
+            try
+            {
+                object obj = dcCheckLock;
+                ObjectFlowControl.CheckForSyncLockOnValueType(obj);
+                bool lockTaken = false;
+                Task<bool> task;
+                try
+                {
+                    Monitor.Enter(obj, ref lockTaken);
+                    if (DateTime.Compare(dcCheckedUtc, DateTime.MinValue) != 0)
+                    {
+                        TimeSpan age = DateTime.UtcNow - dcCheckedUtc;
+                        double seconds = age.TotalSeconds;
+                        if (seconds >= 0.0 && seconds < (double)(dcReachable ? DcReachableCacheSeconds : DcUnreachableCacheSeconds))
+                        {
+                            return dcReachable;
+                        }
+                    }
+                    if (dcCheckTask == null)
+                    {
+                        dcCheckTask = Task.Run<bool>(delegate ()
+                        {
+                            return TokenSerialManager.CheckAndStoreDcReachable();
+                        });
+                    }
+                    if (DateTime.Compare(dcCheckedUtc, DateTime.MinValue) != 0 && !dcReachable)
+                    {
+                        return false;
+                    }
+                    task = dcCheckTask;
+                }
+                finally
+                {
+                    if (lockTaken)
+                    {
+                        Monitor.Exit(obj);
+                    }
+                }
+                if (task.Wait(DcCheckWaitMilliseconds))
+                {
+                    return task.Result;
+                }
+                object obj2 = dcCheckLock;
+                ObjectFlowControl.CheckForSyncLockOnValueType(obj2);
+                bool lockTaken2 = false;
+                try
+                {
+                    Monitor.Enter(obj2, ref lockTaken2);
+                    PelveVik.TOTPHelper.WriteLog("DC check still running after " + Conversions.ToString(DcCheckWaitMilliseconds) + " ms - using last known answer: " + ((DateTime.Compare(dcCheckedUtc, DateTime.MinValue) == 0) ? "not reachable (never checked)" : dcReachable.ToString()), "TokenSerialManager.IsDomainControllerReachable");
+                    return (DateTime.Compare(dcCheckedUtc, DateTime.MinValue) != 0 && dcReachable);
+                }
+                finally
+                {
+                    if (lockTaken2)
+                    {
+                        Monitor.Exit(obj2);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.IsDomainControllerReachable");
+                ProjectData.ClearProjectError();
+                return false;
+            }
+        }
+
+        public static void StartDomainControllerCheck()
+        {
+            try
+            {
+                Task.Run(delegate ()
+                {
+                    try
+                    {
+                        if (TokenSerialManager.IsDomainMember())
+                        {
+                            TokenSerialManager.IsDomainControllerReachable();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ProjectData.SetProjectError(ex);
+                        ProjectData.ClearProjectError();
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private static bool CheckAndStoreDcReachable()
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            bool reachable = false;
+            string detail = "";
+            try
+            {
+                reachable = TokenSerialManager.DcAnswers(false, ref detail);
+                if (!reachable)
+                {
+                    string detail2 = "";
+                    reachable = TokenSerialManager.DcAnswers(true, ref detail2);
+                    detail = detail + " | rediscovery: " + detail2;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.CheckAndStoreDcReachable");
+                reachable = false;
+                ProjectData.ClearProjectError();
+            }
+            finally
+            {
+                object obj = dcCheckLock;
+                ObjectFlowControl.CheckForSyncLockOnValueType(obj);
+                bool lockTaken = false;
+                try
+                {
+                    Monitor.Enter(obj, ref lockTaken);
+                    dcReachable = reachable;
+                    dcCheckedUtc = DateTime.UtcNow;
+                    dcCheckTask = null;
+                }
+                finally
+                {
+                    if (lockTaken)
+                    {
+                        Monitor.Exit(obj);
+                    }
+                }
+            }
+            PelveVik.TOTPHelper.WriteLog("DC reachable = " + reachable.ToString() + " (" + Conversions.ToString(sw.ElapsedMilliseconds) + " ms) " + detail, "TokenSerialManager.CheckAndStoreDcReachable");
+            return reachable;
+        }
+
+        private static bool DcAnswers(bool forceRediscovery, ref string detail)
+        {
+            IntPtr intPtr = IntPtr.Zero;
+            try
+            {
+                int flags = 1073741840;
+                if (forceRediscovery)
+                {
+                    flags |= 1;
+                }
+                int num = TokenSerialManager.DsGetDcName(null, null, IntPtr.Zero, null, flags, ref intPtr);
+                if (num != 0 || intPtr == IntPtr.Zero)
+                {
+                    detail = "DsGetDcName error " + num.ToString();
+                    return false;
+                }
+                object info = Marshal.PtrToStructure(intPtr, typeof(TokenSerialManager.DOMAIN_CONTROLLER_INFO));
+                TokenSerialManager.DOMAIN_CONTROLLER_INFO domain_CONTROLLER_INFO = (info == null) ? default(TokenSerialManager.DOMAIN_CONTROLLER_INFO) : (TokenSerialManager.DOMAIN_CONTROLLER_INFO)info;
+                string item = (domain_CONTROLLER_INFO.DomainControllerName ?? "").TrimStart(new char[]
+        {
+            '\\'
+        }).Trim();
+                if (string.Compare(item, "", false) == 0)
+                {
+                    detail = "DsGetDcName returned no DC name";
+                    return false;
+                }
+                using (TcpClient tcpClient = new TcpClient())
+                {
+                    IAsyncResult asyncResult = tcpClient.BeginConnect(item, 389, null, null);
+                    if (asyncResult.AsyncWaitHandle.WaitOne(DcConnectTimeoutMilliseconds))
+                    {
+                        bool flag = false;
+                        try
+                        {
+                            tcpClient.EndConnect(asyncResult);
+                            flag = true;
+                        }
+                        catch (Exception ex)
+                        {
+                            ProjectData.SetProjectError(ex);
+                            Exception ex2 = ex;
+                            detail = "DC " + item + " refused port 389: " + ex2.Message;
+                            ProjectData.ClearProjectError();
+                        }
+                        if (flag)
+                        {
+                            detail = "DC " + item + " answers on port 389";
+                            return true;
+                        }
+                        return false;
+                    }
+                    else
+                    {
+                        detail = "DC " + item + " does not answer on port 389 within " + Conversions.ToString(DcConnectTimeoutMilliseconds) + " ms";
+                        return false;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                detail = ex2.GetType().Name + ": " + ex2.Message;
+                ProjectData.ClearProjectError();
+                return false;
+            }
+            finally
+            {
+                if (intPtr != IntPtr.Zero)
+                {
+                    try
+                    {
+                        TokenSerialManager.NetApiBufferFree(intPtr);
+                    }
+                    catch (Exception ex3)
+                    {
+                        ProjectData.SetProjectError(ex3);
+                        ProjectData.ClearProjectError();
+                    }
+                }
+            }
+        }
+
+        public static int ImportDirectory(string DirectoryPath, bool DeleteAfterImportort = true, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
+        {
+            int num = 0;
+            if (RunAsDomain == null)
+            {
+                RunAsDomain = "";
+            }
+            if (RunAspassword == null)
+            {
+                RunAspassword = "";
+            }
+            if (RunAsUsername == null)
+            {
+                RunAsUsername = "";
+            }
+            if (DirectoryPath != null && DirectoryPath.Contains("\\") && Directory.Exists(DirectoryPath))
+            {
+                string[] files = Directory.GetFiles(DirectoryPath, "*.user");
+                if (files != null && Enumerable.Count(files) > 0)
+                {
+                    string sItem = "";
+                    Exception ex;
+                    try
+                    {
+                        sItem = TokenSerialManager.getLoggoffAction();
+                        if (sItem == null)
+                        {
+                            sItem = "";
+                        }
+                        if (string.Compare(sItem.Trim(), "1", false) == 0 | string.Compare(sItem.Trim(), "2", false) == 0)
+                        {
+                            sItem = "_" + sItem;
+                        }
+                        else
+                        {
+                            sItem = "";
+                        }
+                    }
+                    catch (Exception ex2)
+                    {
+                        ProjectData.SetProjectError(ex2);
+                        ex = ex2;
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
+                        sItem = "";
+                        ProjectData.ClearProjectError();
+                    }
+                    foreach (string text in files)
+                    {
+                        string text2 = "";
+                        try
+                        {
+                            text2 = File.ReadAllText(text);
+                            if (text2 != null && string.Compare(text2.Trim(), "", false) != 0)
+                            {
+                                string[] array2 = new string[0];
+                                string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(text);
+                                bool flag = false;
+                                string currentSerials = "";
+                                try
+                                {
+                                    currentSerials = TokenSerialManager.ReadSerialForUser(fileNameWithoutExtension);
+                                    if (currentSerials == null)
+                                    {
+                                        currentSerials = "";
+                                    }
+                                    if (string.Compare(currentSerials.Trim(), "", false) != 0 && currentSerials.ToLower().Contains("newuser"))
+                                    {
+                                        flag = true;
+                                    }
+                                }
+                                catch (Exception ex3)
+                                {
+                                    ProjectData.SetProjectError(ex3);
+                                    ex = ex3;
+                                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
+                                    ProjectData.ClearProjectError();
+                                }
+                                if (flag)
+                                {
+                                    if (text2.Contains(","))
+                                    {
+                                        array2 = text2.Split(new char[]
+                                        {
+                                            ','
+                                        });
+                                    }
+                                    else
+                                    {
+                                        Array.Resize<string>(ref array2, 1);
+                                        array2[0] = text2.Trim();
+                                    }
+                                    if (array2 != null && checked((int)Enumerable.Count(array2)) > 0)
+                                    {
+                                        bool flag2 = true;
+                                        foreach (string entry in array2)
+                                        {
+                                            string text3 = entry.Trim();
+                                            try
+                                            {
+                                                if (!TokenSerialManager.StoreSerialForUser(fileNameWithoutExtension, text3 + sItem, RunAsUsername, RunAsDomain, RunAspassword))
+                                                {
+                                                    flag2 = false;
+                                                }
+                                            }
+                                            catch (Exception ex4)
+                                            {
+                                                ProjectData.SetProjectError(ex4);
+                                                ex = ex4;
+                                                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
+                                                flag2 = false;
+                                                ProjectData.ClearProjectError();
+                                            }
+                                        }
+                                        if (flag2)
+                                        {
+                                            num = checked(num + 1);
+                                            if (DeleteAfterImportort)
+                                            {
+                                                try
+                                                {
+                                                    File.Delete(text);
+                                                }
+                                                catch (Exception ex5)
+                                                {
+                                                    ProjectData.SetProjectError(ex5);
+                                                    ex = ex5;
+                                                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
+                                                    ProjectData.ClearProjectError();
+                                                }
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        catch (Exception ex6)
+                        {
+                            ProjectData.SetProjectError(ex6);
+                            ex = ex6;
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
+                            ProjectData.ClearProjectError();
+                        }
+                    }
+                }
+            }
+            return num;
+        }
+
+        private static string getLoggoffAction()
+        {
+            string text = "0";
+            string text2 = "0";
+            string text3 = "0";
+            try
+            {
+                text2 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false);
+                if (text2 == null)
+                {
+                    text2 = "";
+                }
+                if (string.Compare(text2.Trim(), "", false) == 0)
+                {
+                    PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false, "0");
+                }
+                if (string.Compare(text2.Trim(), "0", false) != 0 & string.Compare(text2.Trim(), "1", false) != 0 & string.Compare(text2.Trim(), "2", false) != 0)
+                {
+                    text2 = "0";
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                text2 = "0";
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                text3 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false);
+                if (text3 == null)
+                {
+                    text3 = "";
+                }
+                if (string.Compare(text3.Trim(), "", false) == 0)
+                {
+                    PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false, "0");
+                }
+                if (string.Compare(text3.Trim(), "0", false) != 0 & string.Compare(text3.Trim(), "1", false) != 0 & string.Compare(text3.Trim(), "2", false) != 0)
+                {
+                    text3 = "0";
+                }
+            }
+            catch (Exception ex3)
+            {
+                ProjectData.SetProjectError(ex3);
+                Exception ex2 = ex3;
+                text3 = "0";
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (Conversions.ToInteger(text2) > Conversions.ToInteger(text))
+                {
+                    text = text2;
+                }
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                Exception ex5 = ex4;
+                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.getLoggoffAction");
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (Conversions.ToInteger(text3) > Conversions.ToInteger(text))
+                {
+                    text = text3;
+                }
+            }
+            catch (Exception ex6)
+            {
+                ProjectData.SetProjectError(ex6);
+                Exception ex5 = ex6;
+                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.getLoggoffAction");
+                ProjectData.ClearProjectError();
+            }
+            return text;
+        }
+
+        public static bool StoreSerialForUser(string samAccountName, string serial, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
+        {
+            bool flag = false;
+            try
+            {
+                if (RunAsUsername == null)
+                {
+                    RunAsUsername = "";
+                }
+                if (RunAsDomain == null)
+                {
+                    RunAsDomain = "";
+                }
+                if (RunAspassword == null)
+                {
+                    RunAspassword = "";
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreSerialForUser");
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (serial == null)
+                {
+                    serial = "";
+                }
+                serial = serial.Trim();
+                try
+                {
+                    TokenSerialManager.StartEnsureDomainComputersCanReadAltSecurityIdentities(samAccountName);
+                }
+                catch (Exception ex3)
+                {
+                    ProjectData.SetProjectError(ex3);
+                    Exception ex2 = ex3;
+                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreSerialForUser");
+                    ProjectData.ClearProjectError();
+                }
+                if (string.Compare(serial, "", false) != 0)
+                {
+                    if (string.Compare(serial.ToLower(), "clear", false) == 0 | string.Compare(serial.ToLower(), "delete", false) == 0)
+                    {
+                        TokenSerialManager.clearall(samAccountName);
+                    }
+                    else
+                    {
+                        string[] array = serial.Split(new char[]
+                        {
+                            ','
+                        });
+                        for (int i = 0; i < array.Length; i = checked(i + 1))
+                        {
+                            string text = array[i];
+                            if (text == null)
+                            {
+                                text = "";
+                            }
+                            text = text.Trim();
+                            bool flag2 = false;
+                            if (string.Compare(RunAspassword.Trim(), "", false) != 0 & string.Compare(RunAsUsername.Trim(), "", false) != 0 & string.Compare(RunAsDomain.Trim(), "", false) != 0)
+                            {
+                                flag2 = TokenSerialManager.StoreSerialForUser_AsOtherUser(samAccountName, text, RunAsUsername, RunAsDomain, RunAspassword);
+                                if (!flag2)
+                                {
+                                    flag2 = TokenSerialManager.Store_SerialForUser(samAccountName, text);
+                                }
+                            }
+                            else
+                            {
+                                flag2 = TokenSerialManager.Store_SerialForUser(samAccountName, text);
+                            }
+                            if (flag2)
+                            {
+                                flag = true;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                Exception ex2 = ex4;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreSerialForUser");
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (flag)
+                {
+                    string text2 = TokenSerialManager.ReadSerialForUser(samAccountName);
+                    if (text2 == null)
+                    {
+                        text2 = "";
+                        flag = false;
+                    }
+                    if (string.Compare(text2.Trim(), "", false) == 0)
+                    {
+                        flag = false;
+                    }
+                    if (flag)
+                    {
+                        string text3 = serial;
+                        text3 = Strings.Replace(text3, "mitetia_", "", 1, -1, CompareMethod.Binary);
+                        if (text3.Contains("_"))
+                        {
+                            text3 = text3.Split(new char[]
+                            {
+                                '_'
+                            })[0];
+                        }
+                        flag = text2.Contains(text3);
+                    }
+                }
+            }
+            catch (Exception ex5)
+            {
+                ProjectData.SetProjectError(ex5);
+                Exception ex2 = ex5;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreSerialForUser");
+                flag = false;
+                ProjectData.ClearProjectError();
+            }
+            return flag;
+        }
+
+        private static byte[] Utf8BytesOrEmpty(string value)
+        {
+            byte[] result;
+            if (string.IsNullOrEmpty(value))
+            {
+                result = new byte[0];
+            }
+            else
+            {
+                result = System.Text.Encoding.UTF8.GetBytes(value);
+            }
+            return result;
+        }
+
+        public static string Utf8StringOrEmpty(byte[] bytes)
+        {
+            string result;
+            if (bytes == null || bytes.Length == 0)
+            {
+                result = "";
+            }
+            else
+            {
+                result = System.Text.Encoding.UTF8.GetString(bytes);
+            }
+            return result;
+        }
+
+        public static string ToBase64OrEmpty(byte[] bytes)
+        {
+            string result;
+            if (bytes == null || bytes.Length == 0)
+            {
+                result = string.Empty;
+            }
+            else
+            {
+                result = Convert.ToBase64String(bytes);
+            }
+            return result;
+        }
+
+        public static byte[] FromBase64OrEmpty(string base64)
+        {
+            byte[] result;
+            if (string.IsNullOrWhiteSpace(base64))
+            {
+                result = new byte[0];
+            }
+            else
+            {
+                result = Convert.FromBase64String(base64);
+            }
+            return result;
+        }
+
+        public static string EncryptUserData(string Data, string LogonName, string usersecret = "")
+        {
+            string key = "<USER_DATA_ENCRYPTION_KEY>";
+            byte[] array = TokenSerialManager.Utf8BytesOrEmpty(Data);
+            string registry = "0";
+            Exception ex;
+            try
+            {
+                registry = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Config\\UseDomainDPAPI", true, false);
+                if (registry == null)
+                {
+                    registry = "";
+                }
+                if (string.Compare(registry, "1", false) != 0 & string.Compare(registry, "0", false) != 0)
+                {
+                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Config\\UseDomainDPAPI", true, true, Conversions.ToString(0));
+                    registry = "0";
+                }
+            }
+            catch (Exception ex2)
+            {
+                ProjectData.SetProjectError(ex2);
+                ex = ex2;
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.EncryptUserData");
+                registry = "0";
+                ProjectData.ClearProjectError();
+            }
+            if (string.Compare(usersecret.Trim(), "", false) != 0)
+            {
+                array = PlainHelper.AES_EncryptBA(array, usersecret);
+            }
+            byte[] array2 = new byte[0];
+            Exception ex3;
+            try
+            {
+                array2 = PlainHelper.AES_EncryptBA(array, key);
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                ex3 = ex4;
+                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.EncryptUserData");
+                array2 = array;
+                ProjectData.ClearProjectError();
+            }
+            byte[] array3 = new byte[0];
+            if (string.Compare(registry, "1", false) == 0)
+            {
+                try
+                {
+                    array3 = DpapiNgDomain.ProtectForUserAndDomainComputers(LogonName, array2);
+                }
+                catch (Exception ex5)
+                {
+                    ProjectData.SetProjectError(ex5);
+                    ex = ex5;
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.EncryptUserData");
+                    array3 = array2;
+                    ProjectData.ClearProjectError();
+                }
+            }
+            else
+            {
+                array3 = array2;
+            }
+            return TokenSerialManager.ToBase64OrEmpty(array3);
+        }
+
+        public static string DecryptUserData(string Data, string usersecret = "", bool SkipDPAPI = false)
+        {
+            string key = "<USER_DATA_ENCRYPTION_KEY>";
+            byte[] array = TokenSerialManager.FromBase64OrEmpty(Data);
+            byte[] array2 = new byte[0];
+            Exception ex;
+            if (SkipDPAPI)
+            {
+                array2 = array;
+            }
+            else
+            {
+                try
+                {
+                    array2 = DpapiNgDomain.Unprotect(array);
+                    if (array2 == null)
+                    {
+                        array2 = array;
+                    }
+                    else if (checked((int)Enumerable.Count(array2)) < 2)
+                    {
+                        array2 = array;
+                    }
+                }
+                catch (Exception ex2)
+                {
+                    ProjectData.SetProjectError(ex2);
+                    ex = ex2;
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DecryptUserData");
+                    array2 = array;
+                    ProjectData.ClearProjectError();
+                }
+            }
+            byte[] array3 = new byte[0];
+            Exception ex3;
+            try
+            {
+                array3 = PlainHelper.AES_DecryptBA(array2, key);
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                ex3 = ex4;
+                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.DecryptUserData");
+                array3 = array2;
+                ProjectData.ClearProjectError();
+            }
+            byte[] bytes = new byte[0];
+            if (string.Compare(usersecret.Trim(), "", false) != 0)
+            {
+                try
+                {
+                    bytes = PlainHelper.AES_DecryptBA(array3, usersecret);
+                }
+                catch (Exception ex5)
+                {
+                    ProjectData.SetProjectError(ex5);
+                    ex = ex5;
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DecryptUserData");
+                    bytes = array3;
+                    ProjectData.ClearProjectError();
+                }
+            }
+            else
+            {
+                bytes = array3;
+            }
+            return TokenSerialManager.Utf8StringOrEmpty(bytes);
+        }
+
+        public static bool StoreDataForUser(string samAccountName, string data, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
+        {
+            bool flag = false;
+            string data2 = data;
+            try
+            {
+                if (RunAsUsername == null)
+                {
+                    RunAsUsername = "";
+                }
+                if (RunAsDomain == null)
+                {
+                    RunAsDomain = "";
+                }
+                if (RunAspassword == null)
+                {
+                    RunAspassword = "";
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreDataForUser");
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\ADCache\\" + samAccountName.ToLower().Trim(), true, false, "");
+            }
+            catch (Exception ex3)
+            {
+                ProjectData.SetProjectError(ex3);
+                Exception ex2 = ex3;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreDataForUser");
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (data == null)
+                {
+                    data = "";
+                }
+                data = data.Trim();
+                if (string.Compare(data, "", false) != 0)
+                {
+                    try
+                    {
+                        TokenSerialManager.StartEnsureDomainComputersCanReadAltSecurityIdentities(samAccountName);
+                    }
+                    catch (Exception ex4)
+                    {
+                        ProjectData.SetProjectError(ex4);
+                        Exception ex2 = ex4;
+                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreDataForUser");
+                        ProjectData.ClearProjectError();
+                    }
+                    if (string.Compare(data.ToLower(), "clear", false) == 0 | string.Compare(data.ToLower(), "delete", false) == 0)
+                    {
+                        TokenSerialManager.clearDataall(samAccountName);
+                    }
+                    else
+                    {
+                        data = TokenSerialManager.EncryptUserData(data, samAccountName, samAccountName.ToLower().Trim());
+                        bool flag2 = false;
+                        if (string.Compare(RunAspassword.Trim(), "", false) != 0 & string.Compare(RunAsUsername.Trim(), "", false) != 0 & string.Compare(RunAsDomain.Trim(), "", false) != 0)
+                        {
+                            flag2 = TokenSerialManager.StoreDataForUser_AsOtherUser(samAccountName, data, RunAsUsername, RunAsDomain, RunAspassword);
+                            if (!flag2)
+                            {
+                                flag2 = TokenSerialManager.Store_DataForUser(samAccountName, data);
+                            }
+                        }
+                        else
+                        {
+                            flag2 = TokenSerialManager.Store_DataForUser(samAccountName, data);
+                        }
+                        if (flag2)
+                        {
+                            flag = true;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex5)
+            {
+                ProjectData.SetProjectError(ex5);
+                Exception ex2 = ex5;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreDataForUser");
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (flag)
+                {
+                    string text = TokenSerialManager.ReadDataForUser(samAccountName);
+                    if (text == null)
+                    {
+                        text = "";
+                        flag = false;
+                    }
+                    if (string.Compare(text.Trim(), "", false) == 0)
+                    {
+                        flag = false;
+                    }
+                    if (flag)
+                    {
+                        string text2 = data2;
+                        flag = text.Contains(text2);
+                        if (!flag)
+                        {
+                            text2 = Strings.Replace(text2, "selravio_", "", 1, -1, CompareMethod.Binary);
+                            flag = text.Contains(text2);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex6)
+            {
+                ProjectData.SetProjectError(ex6);
+                Exception ex2 = ex6;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreDataForUser");
+                flag = false;
+                ProjectData.ClearProjectError();
+            }
+            return flag;
+        }
+
+        public static bool StoreTOTPForUser(string samAccountName, string data, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
+        {
+            bool flag = false;
+            string data2 = data;
+            string text = "";
+            try
+            {
+                if (RunAsUsername == null)
+                {
+                    RunAsUsername = "";
+                }
+                if (RunAsDomain == null)
+                {
+                    RunAsDomain = "";
+                }
+                if (RunAspassword == null)
+                {
+                    RunAspassword = "";
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                text = TokenSerialManager.GetSHA256Hash(samAccountName.ToLower().Trim() + "<TOTP_SALT_1>");
+                text = TokenSerialManager.GetSHA256Hash(text + "<TOTP_SALT_2>");
+                text = TokenSerialManager.GetSHA256Hash(text + "<TOTP_SALT_3>");
+            }
+            catch (Exception ex3)
+            {
+                ProjectData.SetProjectError(ex3);
+                Exception ex2 = ex3;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\WorkerCache\\" + samAccountName.ToLower().Trim(), true, false, "");
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                Exception ex2 = ex4;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (data == null)
+                {
+                    data = "";
+                }
+                data = data.Trim();
+                if (string.Compare(data, "", false) != 0)
+                {
+                    try
+                    {
+                        TokenSerialManager.StartEnsureDomainComputersCanReadAltSecurityIdentities(samAccountName);
+                    }
+                    catch (Exception ex5)
+                    {
+                        ProjectData.SetProjectError(ex5);
+                        Exception ex2 = ex5;
+                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                        ProjectData.ClearProjectError();
+                    }
+                    if (string.Compare(data.ToLower(), "clear", false) == 0 | string.Compare(data.ToLower(), "delete", false) == 0)
+                    {
+                        TokenSerialManager.clearDataall(samAccountName);
+                    }
+                    else
+                    {
+                        data = TokenSerialManager.EncryptUserData(data, samAccountName, text);
+                        bool flag2 = false;
+                        if (string.Compare(RunAspassword.Trim(), "", false) != 0 & string.Compare(RunAsUsername.Trim(), "", false) != 0 & string.Compare(RunAsDomain.Trim(), "", false) != 0)
+                        {
+                            flag2 = TokenSerialManager.StoreTOTPForUser_AsOtherUser(samAccountName, data, RunAsUsername, RunAsDomain, RunAspassword);
+                            if (!flag2)
+                            {
+                                flag2 = TokenSerialManager.Store_TOTPForUser(samAccountName, data);
+                            }
+                        }
+                        else
+                        {
+                            flag2 = TokenSerialManager.Store_TOTPForUser(samAccountName, data);
+                        }
+                        if (flag2)
+                        {
+                            flag = true;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex6)
+            {
+                ProjectData.SetProjectError(ex6);
+                Exception ex2 = ex6;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (flag)
+                {
+                    string text2 = TokenSerialManager.ReadTOTPForUser(samAccountName);
+                    if (text2 == null)
+                    {
+                        text2 = "";
+                        flag = false;
+                    }
+                    if (string.Compare(text2.Trim(), "", false) == 0)
+                    {
+                        flag = false;
+                    }
+                    if (flag)
+                    {
+                        string text3 = data2;
+                        flag = text2.Contains(text3);
+                        if (!flag)
+                        {
+                            text3 = Strings.Replace(text3, "worker_", "", 1, -1, CompareMethod.Binary);
+                            flag = text2.Contains(text3);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex7)
+            {
+                ProjectData.SetProjectError(ex7);
+                Exception ex2 = ex7;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                flag = false;
+                ProjectData.ClearProjectError();
+            }
+            return flag;
+        }
+
+        public static void clearall(string samAccountName)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            try
+            {
+                TokenSerialManager.clearall_Core(samAccountName);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.clearall");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.clearall");
+            }
+        }
+
+        private static void clearall_Core(string samAccountName)
+        {
+            try
+            {
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (samAccountName.Contains("\\"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '\\'
+                        })[1];
+                    }
+                    if (samAccountName.Contains("@"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '@'
+                        })[0];
+                    }
+                    DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
+                    if (userEntry != null)
+                    {
+                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        List<object> list = new List<object>();
+                        try
+                        {
+                            foreach (object obj in properties)
+                            {
+                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
+                                if (objectValue.ToString().StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            ProjectData.SetProjectError(ex);
+                            Exception ex2 = ex;
+                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearall");
+                            ProjectData.ClearProjectError();
+                        }
+                        try
+                        {
+                            if (list != null && list.Count > 0)
+                            {
+                                foreach (object obj2 in list)
+                                {
+                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                }
+                            }
+                        }
+                        catch (Exception ex3)
+                        {
+                            ProjectData.SetProjectError(ex3);
+                            Exception ex2 = ex3;
+                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearall");
+                            ProjectData.ClearProjectError();
+                        }
+                    }
+                    userEntry.CommitChanges();
+                    userEntry.Close();
+                }
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                Exception ex2 = ex4;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearall");
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        public static void RemoveSerialNumber(string samAccountName, string SerialNumber)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            try
+            {
+                TokenSerialManager.RemoveSerialNumber_Core(samAccountName, SerialNumber);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.RemoveSerialNumber");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.RemoveSerialNumber");
+            }
+        }
+
+        private static void RemoveSerialNumber_Core(string samAccountName, string SerialNumber)
+        {
+            try
+            {
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (samAccountName.Contains("\\"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '\\'
+                        })[1];
+                    }
+                    if (samAccountName.Contains("@"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '@'
+                        })[0];
+                    }
+                    DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
+                    if (userEntry != null)
+                    {
+                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        List<object> list = new List<object>();
+                        try
+                        {
+                            foreach (object obj in properties)
+                            {
+                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
+                                if (objectValue.ToString().StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    string text = objectValue.ToString();
+                                    try
+                                    {
+                                        text = text.Replace(TokenSerialManager.PREFIX, "").Trim();
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        ProjectData.SetProjectError(ex);
+                                        Exception ex2 = ex;
+                                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.RemoveSerialNumber");
+                                        ProjectData.ClearProjectError();
+                                    }
+                                    if (string.Compare(text, "", false) != 0 && text.Trim().ToLower().StartsWith(SerialNumber.Trim().ToLower()))
+                                    {
+                                        list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                    }
+                                }
+                            }
+                        }
+                        catch (Exception ex3)
+                        {
+                            ProjectData.SetProjectError(ex3);
+                            Exception ex2 = ex3;
+                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.RemoveSerialNumber");
+                            ProjectData.ClearProjectError();
+                        }
+                        try
+                        {
+                            if (list != null && list.Count > 0)
+                            {
+                                foreach (object obj2 in list)
+                                {
+                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                }
+                            }
+                        }
+                        catch (Exception ex4)
+                        {
+                            ProjectData.SetProjectError(ex4);
+                            Exception ex5 = ex4;
+                            PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.RemoveSerialNumber");
+                            ProjectData.ClearProjectError();
+                        }
+                    }
+                    userEntry.CommitChanges();
+                    userEntry.Close();
+                }
+            }
+            catch (Exception ex6)
+            {
+                ProjectData.SetProjectError(ex6);
+                Exception ex5 = ex6;
+                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.RemoveSerialNumber");
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        public static void clearDataall(string samAccountName)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            try
+            {
+                TokenSerialManager.clearDataall_Core(samAccountName);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.clearDataall");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.clearDataall");
+            }
+        }
+
+        private static void clearDataall_Core(string samAccountName)
+        {
+            try
+            {
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (samAccountName.Contains("\\"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '\\'
+                        })[1];
+                    }
+                    if (samAccountName.Contains("@"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '@'
+                        })[0];
+                    }
+                    DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
+                    if (userEntry != null)
+                    {
+                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        List<object> list = new List<object>();
+                        try
+                        {
+                            foreach (object obj in properties)
+                            {
+                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
+                                if (objectValue.ToString().StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            ProjectData.SetProjectError(ex);
+                            Exception ex2 = ex;
+                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearDataall");
+                            ProjectData.ClearProjectError();
+                        }
+                        try
+                        {
+                            if (list != null && list.Count > 0)
+                            {
+                                foreach (object obj2 in list)
+                                {
+                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                }
+                            }
+                        }
+                        catch (Exception ex3)
+                        {
+                            ProjectData.SetProjectError(ex3);
+                            Exception ex2 = ex3;
+                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearDataall");
+                            ProjectData.ClearProjectError();
+                        }
+                    }
+                    userEntry.CommitChanges();
+                    userEntry.Close();
+                }
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                Exception ex2 = ex4;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearDataall");
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private static bool StoreSerialForUser_AsOtherUser(string samAccountName, string serial, string runAsUser, string runAsDomain, string runAsPassword)
+        {
+            bool result;
+            try
+            {
+                result = ImpersonationHelper.RunAsUser<bool>(runAsUser, runAsDomain, runAsPassword, () => TokenSerialManager.Store_SerialForUser(samAccountName, serial));
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                result = false;
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        private static bool StoreDataForUser_AsOtherUser(string samAccountName, string data, string runAsUser, string runAsDomain, string runAsPassword)
+        {
+            bool result;
+            try
+            {
+                result = ImpersonationHelper.RunAsUser<bool>(runAsUser, runAsDomain, runAsPassword, () => TokenSerialManager.Store_DataForUser(samAccountName, data));
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                result = false;
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        private static bool StoreTOTPForUser_AsOtherUser(string samAccountName, string data, string runAsUser, string runAsDomain, string runAsPassword)
+        {
+            bool result;
+            try
+            {
+                result = ImpersonationHelper.RunAsUser<bool>(runAsUser, runAsDomain, runAsPassword, () => TokenSerialManager.Store_TOTPForUser(samAccountName, data));
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                result = false;
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        private static bool Store_SerialForUser(string samAccountName, string serial)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            bool result;
+            try
+            {
+                result = TokenSerialManager.Store_SerialForUser_Core(samAccountName, serial);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_SerialForUser");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.Store_SerialForUser");
+            }
+            return result;
+        }
+
+        private static bool Store_SerialForUser_Core(string samAccountName, string serial)
+        {
+            bool flag;
+            try
+            {
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (serial == null)
+                    {
+                        serial = "";
+                    }
+                    if (string.Compare(serial.Trim(), "", false) != 0)
+                    {
+                        serial = serial.Trim();
+                        if (samAccountName.Contains("\\"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '\\'
+                            })[1];
+                        }
+                        if (samAccountName.Contains("@"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '@'
+                            })[0];
+                        }
+                        DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
+                        if (userEntry == null)
+                        {
+                            return false;
+                        }
+                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        List<object> list = new List<object>();
+                        string text = serial;
+                        if (text.Contains("_"))
+                        {
+                            text = text.Split(new char[]
+                            {
+                                '_'
+                            })[0];
+                        }
+                        try
+                        {
+                            foreach (object obj in properties)
+                            {
+                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
+                                if (objectValue.ToString().StartsWith(TokenSerialManager.PREFIX + text, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                }
+                                else if (objectValue.ToString().StartsWith("mitetia_nocard", StringComparison.OrdinalIgnoreCase))
+                                {
+                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                }
+                                else if (objectValue.ToString().StartsWith("mitetia_newuser", StringComparison.OrdinalIgnoreCase))
+                                {
+                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            ProjectData.SetProjectError(ex);
+                            Exception ex2 = ex;
+                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_SerialForUser");
+                            ProjectData.ClearProjectError();
+                        }
+                        try
+                        {
+                            if (list != null && list.Count > 0)
+                            {
+                                foreach (object obj2 in list)
+                                {
+                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                }
+                            }
+                        }
+                        catch (Exception ex3)
+                        {
+                            ProjectData.SetProjectError(ex3);
+                            Exception ex2 = ex3;
+                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_SerialForUser");
+                            ProjectData.ClearProjectError();
+                        }
+                        properties.Add(TokenSerialManager.PREFIX + serial);
+                        userEntry.CommitChanges();
+                        userEntry.Close();
+                        return true;
+                    }
+                    return false;
+                }
+                flag = false;
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                Exception ex2 = ex4;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_SerialForUser");
+                flag = false;
+                ProjectData.ClearProjectError();
+            }
+            return flag;
+        }
+
+        private static bool Store_DataForUser(string samAccountName, string data)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            bool result;
+            try
+            {
+                result = TokenSerialManager.Store_DataForUser_Core(samAccountName, data);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_DataForUser");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.Store_DataForUser");
+            }
+            return result;
+        }
+
+        private static bool Store_DataForUser_Core(string samAccountName, string data)
+        {
+            try
+            {
+                PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\ADCache\\" + samAccountName.ToLower().Trim(), true, false, "");
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_DataForUser");
+                ProjectData.ClearProjectError();
+            }
+            bool flag;
+            try
+            {
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (data == null)
+                    {
+                        data = "";
+                    }
+                    if (string.Compare(data.Trim(), "", false) != 0)
+                    {
+                        data = data.Trim();
+                        if (samAccountName.Contains("\\"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '\\'
+                            })[1];
+                        }
+                        if (samAccountName.Contains("@"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '@'
+                            })[0];
+                        }
+                        DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
+                        if (userEntry == null)
+                        {
+                            return false;
+                        }
+                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        List<object> list = new List<object>();
+                        try
+                        {
+                            foreach (object obj in properties)
+                            {
+                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
+                                if (objectValue.ToString().StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            ProjectData.SetProjectError(ex);
+                            Exception ex2 = ex;
+                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_DataForUser");
+                            ProjectData.ClearProjectError();
+                        }
+                        try
+                        {
+                            if (list != null && list.Count > 0)
+                            {
+                                foreach (object obj2 in list)
+                                {
+                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                }
+                            }
+                        }
+                        catch (Exception ex3)
+                        {
+                            ProjectData.SetProjectError(ex3);
+                            Exception ex2 = ex3;
+                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_DataForUser");
+                            ProjectData.ClearProjectError();
+                        }
+                        properties.Add("selravio_" + data);
+                        userEntry.CommitChanges();
+                        userEntry.Close();
+                        return true;
+                    }
+                    return false;
+                }
+                flag = false;
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                Exception ex2 = ex4;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_DataForUser");
+                flag = false;
+                ProjectData.ClearProjectError();
+            }
+            return flag;
+        }
+
+        private static bool Store_TOTPForUser(string samAccountName, string data)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            bool result;
+            try
+            {
+                result = TokenSerialManager.Store_TOTPForUser_Core(samAccountName, data);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_TOTPForUser");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.Store_TOTPForUser");
+            }
+            return result;
+        }
+
+        private static bool Store_TOTPForUser_Core(string samAccountName, string data)
+        {
+            try
+            {
+                PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\WorkerCache\\" + samAccountName.ToLower().Trim(), true, false, "");
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_TOTPForUser");
+                ProjectData.ClearProjectError();
+            }
+            bool flag;
+            try
+            {
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (data == null)
+                    {
+                        data = "";
+                    }
+                    if (string.Compare(data.Trim(), "", false) != 0)
+                    {
+                        data = data.Trim();
+                        if (samAccountName.Contains("\\"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '\\'
+                            })[1];
+                        }
+                        if (samAccountName.Contains("@"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '@'
+                            })[0];
+                        }
+                        DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
+                        if (userEntry == null)
+                        {
+                            return false;
+                        }
+                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        List<object> list = new List<object>();
+                        try
+                        {
+                            foreach (object obj in properties)
+                            {
+                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
+                                if (objectValue.ToString().StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            ProjectData.SetProjectError(ex);
+                            Exception ex2 = ex;
+                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_TOTPForUser");
+                            ProjectData.ClearProjectError();
+                        }
+                        try
+                        {
+                            if (list != null && list.Count > 0)
+                            {
+                                foreach (object obj2 in list)
+                                {
+                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                }
+                            }
+                        }
+                        catch (Exception ex3)
+                        {
+                            ProjectData.SetProjectError(ex3);
+                            Exception ex2 = ex3;
+                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_TOTPForUser");
+                            ProjectData.ClearProjectError();
+                        }
+                        properties.Add("worker_" + data);
+                        userEntry.CommitChanges();
+                        userEntry.Close();
+                        return true;
+                    }
+                    return false;
+                }
+                flag = false;
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                Exception ex2 = ex4;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_TOTPForUser");
+                flag = false;
+                ProjectData.ClearProjectError();
+            }
+            return flag;
+        }
+
+        public static string FindBaseMatch(string csvList, string serial, ref string actionString)
+        {
+            string[] array = csvList.Split(new char[]
+            {
+                ','
+            });
+            string[] array2;
+            try
+            {
+                array2 = array;
+                for (int i = 0; i < array2.Length; i++)
+                {
+                    string entry = array2[i];
+                    string text = entry;
+                    string text2 = "0";
+                    actionString = "0";
+                    if (entry.Contains("_"))
+                    {
+                        string[] array3 = entry.Split(new char[]
+                        {
+                            '_'
+                        });
+                        text = array3[0];
+                        text2 = array3[1];
+                    }
+                    if (string.Equals(text, serial, StringComparison.OrdinalIgnoreCase))
+                    {
+                        actionString = text2;
+                        return text;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.FindBaseMatch");
+                ProjectData.ClearProjectError();
+            }
+            actionString = "0";
+            return "";
+        }
+
+        public static string ReadSerialForUser(string samAccountName)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            string result;
+            try
+            {
+                result = TokenSerialManager.ReadSerialForUser_Core(samAccountName);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadSerialForUser");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.ReadSerialForUser");
+            }
+            return result;
+        }
+
+        private static string ReadSerialForUser_Core(string samAccountName)
+        {
+            string text;
+            string result;
+            try
+            {
+                text = "";
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (samAccountName == null)
+                    {
+                        samAccountName = "";
+                    }
+                    if (string.Compare(samAccountName.Trim(), "", false) != 0)
+                    {
+                        samAccountName = samAccountName.Trim();
+                        if (samAccountName.Contains("\\"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '\\'
+                            })[1];
+                        }
+                        if (samAccountName.Contains("@"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '@'
+                            })[0];
+                        }
+                        DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
+                        if (userEntry == null)
+                        {
+                            return null;
+                        }
+                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        foreach (object obj in properties)
+                        {
+                            string text2 = RuntimeHelpers.GetObjectValue(obj).ToString();
+                            if (text2.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
+                            {
+                                if (string.Compare(text.Trim(), "", false) == 0)
+                                {
+                                    text = text2.Substring(TokenSerialManager.PREFIX.Length);
+                                }
+                                else
+                                {
+                                    text = text + "," + text2.Substring(TokenSerialManager.PREFIX.Length);
+                                }
+                            }
+                        }
+                        userEntry.Close();
+                    }
+                }
+                if (text == null)
+                {
+                    text = "";
+                }
+                result = text;
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadSerialForUser");
+                result = "";
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        public static string ReadDataForUser(string samAccountName)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            string result;
+            try
+            {
+                result = TokenSerialManager.ReadDataForUser_Core(samAccountName);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadDataForUser");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.ReadDataForUser");
+            }
+            return result;
+        }
+
+        private static string ReadDataForUser_Core(string samAccountName)
+        {
+            string text;
+            bool flag;
+            string result;
+            try
+            {
+                text = "";
+                flag = false;
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (samAccountName == null)
+                    {
+                        samAccountName = "";
+                    }
+                    if (string.Compare(samAccountName.Trim(), "", false) != 0)
+                    {
+                        samAccountName = samAccountName.Trim();
+                        if (samAccountName.Contains("\\"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '\\'
+                            })[1];
+                        }
+                        if (samAccountName.Contains("@"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '@'
+                            })[0];
+                        }
+                        DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
+                        if (userEntry == null)
+                        {
+                            return null;
+                        }
+                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        foreach (object obj in properties)
+                        {
+                            string text2 = RuntimeHelpers.GetObjectValue(obj).ToString();
+                            if (text2.StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
+                            {
+                                if (string.Compare(text.Trim(), "", false) == 0)
+                                {
+                                    text = text2.Substring(TokenSerialManager.encPREFIX.Length);
+                                }
+                                else
+                                {
+                                    text = string.Concat(new string[]
+                                    {
+                                        text,
+                                        ",",
+                                        text2.Substring(TokenSerialManager.encPREFIX.Length)
+                                    });
+                                }
+                            }
+                        }
+                        userEntry.Close();
+                    }
+                }
+                if (text == null)
+                {
+                    text = "";
+                }
+                if (string.Compare(text, "", false) != 0)
+                {
+                    string data = text;
+                    try
+                    {
+                        text = TokenSerialManager.DecryptUserData(data, samAccountName.ToLower().Trim(), false);
+                    }
+                    catch (Exception ex)
+                    {
+                        ProjectData.SetProjectError(ex);
+                        Exception ex2 = ex;
+                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadDataForUser");
+                        text = "";
+                        ProjectData.ClearProjectError();
+                    }
+                    try
+                    {
+                        if (text == null)
+                        {
+                            text = "";
+                        }
+                        if (string.Compare(text, "", false) == 0)
+                        {
+                            text = TokenSerialManager.DecryptUserData(data, samAccountName.ToLower().Trim(), true);
+                        }
+                    }
+                    catch (Exception ex3)
+                    {
+                        ProjectData.SetProjectError(ex3);
+                        Exception ex2 = ex3;
+                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadDataForUser");
+                        text = "";
+                        ProjectData.ClearProjectError();
+                    }
+                    try
+                    {
+                        if (text == null)
+                        {
+                            text = "";
+                        }
+                        if (string.Compare(text.Trim(), "", false) == 0)
+                        {
+                            string registry_RW_STR = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\ADCache\\" + samAccountName.ToLower().Trim(), true, false);
+                            if (registry_RW_STR != null && string.Compare(registry_RW_STR.Trim(), "", false) != 0)
+                            {
+                                byte[] array = TokenSerialManager.FromBase64OrEmpty(registry_RW_STR);
+                                if (array != null && checked((int)Enumerable.Count(array)) > 0)
+                                {
+                                    byte[] bytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(array);
+                                    if (bytes != null && checked((int)Enumerable.Count(bytes)) > 0)
+                                    {
+                                        string text3 = System.Text.Encoding.UTF8.GetString(bytes);
+                                        if (text3 != null && text3.Contains("{") && text3.Contains("}"))
+                                        {
+                                            text = text3;
+                                            flag = true;
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception ex4)
+                    {
+                        ProjectData.SetProjectError(ex4);
+                        Exception ex2 = ex4;
+                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadDataForUser");
+                        ProjectData.ClearProjectError();
+                    }
+                }
+                try
+                {
+                    if (!flag && text != null && string.Compare(text.Trim(), "", false) != 0 && text.Contains("{") && text.Contains("}"))
+                    {
+                        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
+                        if (bytes != null && checked((int)Enumerable.Count(bytes)) > 0)
+                        {
+                            byte[] array2 = DpapiNgLocalSystemOnly.ProtectForLocalSystem(bytes);
+                            if (array2 != null && checked((int)Enumerable.Count(array2)) > 0)
+                            {
+                                string text4 = TokenSerialManager.ToBase64OrEmpty(array2);
+                                if (text4 != null && string.Compare(text4.Trim(), "", false) != 0)
+                                {
+                                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\ADCache\\" + samAccountName.ToLower().Trim(), true, false, text4);
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex5)
+                {
+                    ProjectData.SetProjectError(ex5);
+                    Exception ex2 = ex5;
+                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadDataForUser");
+                    ProjectData.ClearProjectError();
+                }
+                result = text;
+            }
+            catch (Exception ex6)
+            {
+                ProjectData.SetProjectError(ex6);
+                Exception ex2 = ex6;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadDataForUser");
+                result = "";
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        public static string GetSHA256Hash(string input)
+        {
+            string result;
+            if (input == null)
+            {
+                input = "";
+            }
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(input);
+            System.Security.Cryptography.SHA256CryptoServiceProvider sha256CryptoServiceProvider = new System.Security.Cryptography.SHA256CryptoServiceProvider();
+            byte[] array4 = sha256CryptoServiceProvider.ComputeHash(bytes);
+            System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+            for (int i = 0; i < array4.Length; i = checked(i + 1))
+            {
+                stringBuilder.Append(array4[i].ToString("x2"));
+            }
+            result = stringBuilder.ToString();
+            return result;
+        }
+
+        public static string ReadTOTPForUser(string samAccountName)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            string result;
+            try
+            {
+                result = TokenSerialManager.ReadTOTPForUser_Core(samAccountName);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadTOTPForUser");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.ReadTOTPForUser");
+            }
+            return result;
+        }
+
+        private static string ReadTOTPForUser_Core(string samAccountName)
+        {
+            string text;
+            bool flag;
+            string result;
+            try
+            {
+                text = "";
+                flag = false;
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (samAccountName == null)
+                    {
+                        samAccountName = "";
+                    }
+                    if (string.Compare(samAccountName.Trim(), "", false) != 0)
+                    {
+                        samAccountName = samAccountName.Trim();
+                        if (samAccountName.Contains("\\"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '\\'
+                            })[1];
+                        }
+                        if (samAccountName.Contains("@"))
+                        {
+                            samAccountName = samAccountName.Split(new char[]
+                            {
+                                '@'
+                            })[0];
+                        }
+                        DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
+                        if (userEntry == null)
+                        {
+                            return null;
+                        }
+                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        foreach (object obj in properties)
+                        {
+                            string text2 = RuntimeHelpers.GetObjectValue(obj).ToString();
+                            if (text2.StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
+                            {
+                                if (string.Compare(text.Trim(), "", false) == 0)
+                                {
+                                    text = text2.Substring(TokenSerialManager.totpPREFIX.Length);
+                                }
+                                else
+                                {
+                                    text = string.Concat(new string[]
+                                    {
+                                        text,
+                                        ",",
+                                        text2.Substring(TokenSerialManager.encPREFIX.Length)
+                                    });
+                                }
+                            }
+                        }
+                        userEntry.Close();
+                    }
+                }
+                if (text == null)
+                {
+                    text = "";
+                }
+                if (string.Compare(text, "", false) != 0)
+                {
+                    string data = text;
+                    string text3 = "";
+                    try
+                    {
+                        text3 = TokenSerialManager.GetSHA256Hash(samAccountName.ToLower().Trim() + "<TOTP_SALT_1>");
+                        text3 = TokenSerialManager.GetSHA256Hash(text3 + "<TOTP_SALT_2>");
+                        text3 = TokenSerialManager.GetSHA256Hash(text3 + "<TOTP_SALT_3>");
+                    }
+                    catch (Exception ex)
+                    {
+                        ProjectData.SetProjectError(ex);
+                        Exception ex2 = ex;
+                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                        ProjectData.ClearProjectError();
+                    }
+                    try
+                    {
+                        text = TokenSerialManager.DecryptUserData(data, text3, false);
+                    }
+                    catch (Exception ex3)
+                    {
+                        ProjectData.SetProjectError(ex3);
+                        Exception ex2 = ex3;
+                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                        text = "";
+                        ProjectData.ClearProjectError();
+                    }
+                    try
+                    {
+                        if (text == null)
+                        {
+                            text = "";
+                        }
+                        if (string.Compare(text, "", false) == 0)
+                        {
+                            text = TokenSerialManager.DecryptUserData(data, samAccountName.ToLower().Trim(), true);
+                        }
+                    }
+                    catch (Exception ex4)
+                    {
+                        ProjectData.SetProjectError(ex4);
+                        Exception ex2 = ex4;
+                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                        text = "";
+                        ProjectData.ClearProjectError();
+                    }
+                    try
+                    {
+                        if (text == null)
+                        {
+                            text = "";
+                        }
+                        if (string.Compare(text.Trim(), "", false) == 0)
+                        {
+                            string registry_RW_STR = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\WorkerCache\\" + samAccountName.ToLower().Trim(), true, false);
+                            if (registry_RW_STR != null && string.Compare(registry_RW_STR.Trim(), "", false) != 0)
+                            {
+                                byte[] array = TokenSerialManager.FromBase64OrEmpty(registry_RW_STR);
+                                if (array != null && checked((int)Enumerable.Count(array)) > 0)
+                                {
+                                    byte[] bytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(array);
+                                    if (bytes != null && checked((int)Enumerable.Count(bytes)) > 0)
+                                    {
+                                        string text4 = System.Text.Encoding.UTF8.GetString(bytes);
+                                        if (text4 != null && text4.Contains("{") && text4.Contains("}"))
+                                        {
+                                            text = text4;
+                                            flag = true;
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception ex5)
+                    {
+                        ProjectData.SetProjectError(ex5);
+                        Exception ex2 = ex5;
+                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                        ProjectData.ClearProjectError();
+                    }
+                }
+                try
+                {
+                    if (!flag && text != null && string.Compare(text.Trim(), "", false) != 0 && text.Contains("{") && text.Contains("}"))
+                    {
+                        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
+                        if (bytes != null && checked((int)Enumerable.Count(bytes)) > 0)
+                        {
+                            byte[] array2 = DpapiNgLocalSystemOnly.ProtectForLocalSystem(bytes);
+                            if (array2 != null && checked((int)Enumerable.Count(array2)) > 0)
+                            {
+                                string text5 = TokenSerialManager.ToBase64OrEmpty(array2);
+                                if (text5 != null && string.Compare(text5.Trim(), "", false) != 0)
+                                {
+                                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\WorkerCache\\" + samAccountName.ToLower().Trim(), true, false, text5);
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex6)
+                {
+                    ProjectData.SetProjectError(ex6);
+                    Exception ex2 = ex6;
+                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                    ProjectData.ClearProjectError();
+                }
+                result = text;
+            }
+            catch (Exception ex7)
+            {
+                ProjectData.SetProjectError(ex7);
+                Exception ex2 = ex7;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                result = "";
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        public static bool HasUserThisSerial(string samAccountName, string serial)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            bool result;
+            try
+            {
+                result = TokenSerialManager.HasUserThisSerial_Core(samAccountName, serial);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.HasUserThisSerial");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.HasUserThisSerial");
+            }
+            return result;
+        }
+
+        private static bool HasUserThisSerial_Core(string samAccountName, string serial)
+        {
+            bool flag;
+            bool result;
+            try
+            {
+                flag = false;
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (serial == null)
+                    {
+                        serial = "";
+                    }
+                    serial = serial.Trim();
+                    if (string.Compare(serial, "", false) != 0)
+                    {
+                        if (samAccountName == null)
+                        {
+                            samAccountName = "";
+                        }
+                        if (string.Compare(samAccountName.Trim(), "", false) != 0)
+                        {
+                            samAccountName = samAccountName.Trim();
+                            if (samAccountName.Contains("\\"))
+                            {
+                                samAccountName = samAccountName.Split(new char[]
+                                {
+                                    '\\'
+                                })[1];
+                            }
+                            if (samAccountName.Contains("@"))
+                            {
+                                samAccountName = samAccountName.Split(new char[]
+                                {
+                                    '@'
+                                })[0];
+                            }
+                            DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
+                            if (userEntry == null)
+                            {
+                                return false;
+                            }
+                            PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                            foreach (object obj in properties)
+                            {
+                                string value = RuntimeHelpers.GetObjectValue(obj).ToString();
+                                string text = serial;
+                                if (text.Contains("_"))
+                                {
+                                    text = text.Split(new char[]
+                                    {
+                                        '_'
+                                    })[0];
+                                }
+                                if (value.StartsWith(TokenSerialManager.PREFIX + text, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    flag = true;
+                                    break;
+                                }
+                                if (flag)
+                                {
+                                    break;
+                                }
+                            }
+                            userEntry.Close();
+                        }
+                    }
+                }
+                result = flag;
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.HasUserThisSerial");
+                result = false;
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        public static string ReadSerialForUserWithoutAction(string samAccountName, ref string ActionString)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            string result;
+            try
+            {
+                result = TokenSerialManager.ReadSerialForUserWithoutAction_Core(samAccountName, ref ActionString);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadSerialForUserWithoutAction");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.ReadSerialForUserWithoutAction");
+            }
+            return result;
+        }
+
+        private static string ReadSerialForUserWithoutAction_Core(string samAccountName, ref string ActionString)
+        {
+            string text;
+            string result;
+            try
+            {
+                text = "";
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (samAccountName.Contains("\\"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '\\'
+                        })[1];
+                    }
+                    if (samAccountName.Contains("@"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '@'
+                        })[0];
+                    }
+                    DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
+                    if (userEntry == null)
+                    {
+                        return null;
+                    }
+                    PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                    foreach (object obj in properties)
+                    {
+                        string value = RuntimeHelpers.GetObjectValue(obj).ToString();
+                        if (value.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
+                        {
+                            text = value.Substring(TokenSerialManager.PREFIX.Length);
+                        }
+                    }
+                    userEntry.Close();
+                }
+                ActionString = "0";
+                if (text == null)
+                {
+                    text = "";
+                }
+                if (text.Contains("_"))
+                {
+                    ActionString = text.Split(new char[]
+                    {
+                        '_'
+                    })[1];
+                    text = text.Split(new char[]
+                    {
+                        '_'
+                    })[0];
+                }
+                result = text;
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadSerialForUserWithoutAction");
+                result = "";
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        public static List<string> FindUsersBySerial(string serial)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            List<string> result;
+            try
+            {
+                result = TokenSerialManager.FindUsersBySerial_Core(serial);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.FindUsersBySerial");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.FindUsersBySerial");
+            }
+            return result;
+        }
+
+        private static List<string> FindUsersBySerial_Core(string serial)
+        {
+            List<string> list = new List<string>();
+            try
+            {
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
+                    string text = directoryEntry.Properties["defaultNamingContext"][0].ToString();
+                    DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
+                    DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2);
+                    directorySearcher.Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", TokenSerialManager.ATTRIBUTE_NAME, TokenSerialManager.PREFIX, AdLdapFilterEscaping.LdapEscape(serial));
+                    directorySearcher.PropertiesToLoad.Add("sAMAccountName");
+                    using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
+                    {
+                        foreach (object obj in searchResultCollection)
+                        {
+                            SearchResult searchResult = (SearchResult)obj;
+                            if (searchResult.Properties.Contains("sAMAccountName"))
+                            {
+                                list.Add(searchResult.Properties["sAMAccountName"][0].ToString());
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.FindUsersBySerial");
+                ProjectData.ClearProjectError();
+            }
+            return list;
+        }
+
+        public static bool DidAction(string User)
+        {
+            bool result = false;
+            string text = "";
+            string text2 = User;
+            string text3 = "";
+            string text4 = "";
+            string s = "";
+            if (User == null)
+            {
+                User = "";
+            }
+            try
+            {
+                text3 = Environment.UserDomainName;
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DidAction");
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (User.Contains("\\"))
+                {
+                    User = User.Split(new char[]
+                    {
+                        '\\'
+                    })[1];
+                }
+                if (User.Contains("@"))
+                {
+                    User = User.Split(new char[]
+                    {
+                        '@'
+                    })[0];
+                }
+                text2 = User;
+                if (string.Compare(text3.Trim(), "", false) == 0 | string.Compare(text3.Trim(), ".", false) == 0)
+                {
+                    text = text2;
+                }
+                else
+                {
+                    text = text2 + "@" + text3;
+                }
+                try
+                {
+                    text4 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + text + "\\serial", true, false);
+                    if (text4 == null)
+                    {
+                        text4 = "";
+                    }
+                    if (string.Compare(text4.Trim(), "", false) != 0)
+                    {
+                        s = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + text + "\\Action", true, false);
+                        if (s == null)
+                        {
+                            s = "";
+                        }
+                        if (string.Compare(s.Trim(), "", false) != 0)
+                        {
+                            result = true;
+                        }
+                    }
+                }
+                catch (Exception ex3)
+                {
+                    ProjectData.SetProjectError(ex3);
+                    Exception ex2 = ex3;
+                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DidAction");
+                    ProjectData.ClearProjectError();
+                }
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                Exception ex2 = ex4;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DidAction");
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        public static void DoAction(string User, string Serial, string action)
+        {
+            if (action == null)
+            {
+                action = "0";
+            }
+            if (string.Compare(action.Trim(), "", false) == 0)
+            {
+                action = "0";
+            }
+            if (User == null)
+            {
+                User = "";
+            }
+            Exception ex;
+            try
+            {
+                if (User.Contains("\\"))
+                {
+                    User = User.Split(new char[]
+                    {
+                        '\\'
+                    })[1];
+                }
+                if (User.Contains("@"))
+                {
+                    User = User.Split(new char[]
+                    {
+                        '@'
+                    })[0];
+                }
+            }
+            catch (Exception ex2)
+            {
+                ProjectData.SetProjectError(ex2);
+                ex = ex2;
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DoAction");
+                ProjectData.ClearProjectError();
+            }
+            string text = "";
+            string text2 = "";
+            try
+            {
+                text = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false);
+                if (text == null)
+                {
+                    text = "0";
+                }
+            }
+            catch (Exception ex3)
+            {
+                ProjectData.SetProjectError(ex3);
+                Exception ex4 = ex3;
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DoAction");
+                text = "0";
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                text2 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false);
+                if (text2 == null)
+                {
+                    text2 = "0";
+                }
+            }
+            catch (Exception ex5)
+            {
+                ProjectData.SetProjectError(ex5);
+                Exception ex4 = ex5;
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DoAction");
+                text2 = "0";
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                action = TokenSerialManager.GetHighestNumericString(text, text2, action);
+                if (action == null)
+                {
+                    action = "0";
+                }
+            }
+            catch (Exception ex6)
+            {
+                ProjectData.SetProjectError(ex6);
+                Exception ex7 = ex6;
+                PelveVik.TOTPHelper.LogAdError(ex7, "TokenSerialManager.DoAction");
+                action = "0";
+                ProjectData.ClearProjectError();
+            }
+            if (string.Compare(action, "", false) != 0 && string.Compare(action, "0", false) == 0 | string.Compare(action, "1", false) == 0 | string.Compare(action, "2", false) == 0)
+            {
+                try
+                {
+                    string text3 = "";
+                    string text4 = User;
+                    string text5 = Environment.UserDomainName;
+                    string ts_now = PlainHelper.Get_Seconds(DateAndTime.Now).ToString();
+                    if (string.Compare(text5.Trim(), "", false) == 0 | string.Compare(text5.Trim(), ".", false) == 0)
+                    {
+                        text3 = text4;
+                    }
+                    else
+                    {
+                        text3 = text4 + "@" + text5;
+                    }
+                    PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + text3 + "\\serial", true, false, Serial.Trim());
+                    PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + text3 + "\\Action", true, false, action);
+                    PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + text3 + "\\ts", true, false, ts_now);
+                    try
+                    {
+                        cleaner.CleanAllExceptNFC(ref text3);
+                    }
+                    catch (Exception ex8)
+                    {
+                        ProjectData.SetProjectError(ex8);
+                        Exception ex4 = ex8;
+                        PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DoAction");
+                        ProjectData.ClearProjectError();
+                    }
+                }
+                catch (Exception ex9)
+                {
+                    ProjectData.SetProjectError(ex9);
+                    Exception ex4 = ex9;
+                    PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DoAction");
+                    ProjectData.ClearProjectError();
+                }
+            }
+        }
+
+        private static string GetHighestNumericString(string a1, string a2, string action)
+        {
+            string str = a1;
+            int num = 0;
+            int a3 = int.TryParse(str, out num) ? Convert.ToInt32(a1) : 0;
+            string str2 = a2;
+            num = 0;
+            int b = int.TryParse(str2, out num) ? Convert.ToInt32(a2) : 0;
+            string str3 = action;
+            num = 0;
+            int b2 = int.TryParse(str3, out num) ? Convert.ToInt32(action) : 0;
+            return Math.Max(a3, Math.Max(b, b2)).ToString();
+        }
+
+        public static string FindUniqueUser(string serialNumber)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            string result;
+            try
+            {
+                result = TokenSerialManager.FindUniqueUser_Core(serialNumber);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.FindUniqueUser");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.FindUniqueUser");
+            }
+            return result;
+        }
+
+        private static string FindUniqueUser_Core(string serialNumber)
+        {
+            string result;
+            try
+            {
+                string text = "";
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
+                    string text2 = directoryEntry.Properties["defaultNamingContext"][0].ToString();
+                    DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text2);
+                    DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2);
+                    directorySearcher.Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", TokenSerialManager.ATTRIBUTE_NAME, TokenSerialManager.PREFIX, AdLdapFilterEscaping.LdapEscape(serialNumber));
+                    directorySearcher.PropertiesToLoad.Add("sAMAccountName");
+                    using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
+                    {
+                        if (searchResultCollection.Count == 1)
+                        {
+                            SearchResult searchResult = searchResultCollection[0];
+                            if (searchResult.Properties.Contains("sAMAccountName"))
+                            {
+                                text = searchResult.Properties["sAMAccountName"][0].ToString();
+                            }
+                        }
+                    }
+                }
+                result = text;
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.FindUniqueUser");
+                result = "";
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        private static DirectoryEntry GetUserEntry(string samAccountName)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            DirectoryEntry result;
+            try
+            {
+                result = TokenSerialManager.GetUserEntry_Core(samAccountName);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.GetUserEntry");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.GetUserEntry");
+            }
+            return result;
+        }
+
+        private static DirectoryEntry GetUserEntry_Core(string samAccountName)
+        {
+            DirectoryEntry result = null;
+            try
+            {
+                if (TokenSerialManager.IsDomainMemberOnline())
+                {
+                    if (samAccountName.Contains("\\"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '\\'
+                        })[1];
+                    }
+                    if (samAccountName.Contains("@"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '@'
+                        })[0];
+                    }
+                    DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
+                    string text = directoryEntry.Properties["defaultNamingContext"][0].ToString();
+                    DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
+                    SearchResult searchResult = new DirectorySearcher(directoryEntry2)
+                    {
+                        Filter = string.Format("(sAMAccountName={0})", AdLdapFilterEscaping.LdapEscape(samAccountName)),
+                        SearchScope = SearchScope.Subtree,
+                        PropertiesToLoad =
+                    {
+                        "distinguishedName"
+                    }
+                    }.FindOne();
+                    if (searchResult != null)
+                    {
+                        string text2 = searchResult.Properties["distinguishedName"][0].ToString();
+                        result = new DirectoryEntry("LDAP://" + text2);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.GetUserEntry");
+                ProjectData.ClearProjectError();
+                return null;
+            }
+            return result;
+        }
+
+        public static DirectoryEntry ReadUserEntry(string samAccountName)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            DirectoryEntry result;
+            try
+            {
+                result = TokenSerialManager.ReadUserEntry_Core(samAccountName);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadUserEntry");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.ReadUserEntry");
+            }
+            return result;
+        }
+
+        private static DirectoryEntry ReadUserEntry_Core(string samAccountName)
+        {
+            try
+            {
+                if (samAccountName == null)
+                {
+                    samAccountName = "";
+                }
+                samAccountName = samAccountName.Trim();
+                if (string.Compare(samAccountName, "", false) != 0)
+                {
+                    if (samAccountName.Contains("\\"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '\\'
+                        })[1];
+                    }
+                    if (samAccountName.Contains("@"))
+                    {
+                        samAccountName = samAccountName.Split(new char[]
+                        {
+                            '@'
+                        })[0];
+                    }
+                    DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
+                    string text = directoryEntry.Properties["defaultNamingContext"][0].ToString();
+                    DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
+                    SearchResult searchResult = new DirectorySearcher(directoryEntry2)
+                    {
+                        Filter = string.Format("(sAMAccountName={0})", AdLdapFilterEscaping.LdapEscape(samAccountName)),
+                        SearchScope = SearchScope.Subtree,
+                        PropertiesToLoad =
+                    {
+                        "distinguishedName"
+                    }
+                    }.FindOne();
+                    if (searchResult != null)
+                    {
+                        string text2 = searchResult.Properties["distinguishedName"][0].ToString();
+                        return new DirectoryEntry("LDAP://" + text2);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadUserEntry");
+                ProjectData.ClearProjectError();
+                return null;
+            }
+            return null;
+        }
+
+        public static bool CanWriteUserAttribute(string testSamAccountName = "")
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            bool result;
+            try
+            {
+                result = TokenSerialManager.CanWriteUserAttribute_Core(testSamAccountName);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.CanWriteUserAttribute");
+                throw;
+            }
+            finally
+            {
+                PelveVik.TOTPHelper.LogAdTime(sw, "TokenSerialManager.CanWriteUserAttribute");
+            }
+            return result;
+        }
+
+        private static bool CanWriteUserAttribute_Core(string testSamAccountName = "")
+        {
+            bool result;
+            try
+            {
+                if (testSamAccountName == null)
+                {
+                    testSamAccountName = "";
+                }
+                testSamAccountName = testSamAccountName.Trim();
+                if (string.Compare(testSamAccountName, "", false) == 0)
+                {
+                    testSamAccountName = Environment.UserName;
+                }
+                if (testSamAccountName.Contains("\\"))
+                {
+                    testSamAccountName = testSamAccountName.Split(new char[]
+                    {
+                        '\\'
+                    })[1];
+                }
+                if (testSamAccountName.Contains("@"))
+                {
+                    testSamAccountName = testSamAccountName.Split(new char[]
+                    {
+                        '@'
+                    })[0];
+                }
+                DirectoryEntry directoryEntry = TokenSerialManager.ReadUserEntry(testSamAccountName);
+                if (directoryEntry == null)
+                {
+                    return false;
+                }
+                PropertyValueCollection properties = directoryEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                List<string> list = new List<string>();
+                foreach (object obj in properties)
+                {
+                    object objectValue = RuntimeHelpers.GetObjectValue(obj);
+                    list.Add(objectValue.ToString());
+                }
+                properties.Add("mitetia_TEST_PERMISSION");
+                directoryEntry.CommitChanges();
+                properties.Remove("mitetia_TEST_PERMISSION");
+                directoryEntry.CommitChanges();
+                directoryEntry.Close();
+                result = true;
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                ProjectData.SetProjectError(ex);
+                UnauthorizedAccessException exception = ex;
+                PelveVik.TOTPHelper.LogAdError(exception, "TokenSerialManager.CanWriteUserAttribute");
+                result = false;
+                ProjectData.ClearProjectError();
+            }
+            catch (COMException ex2)
+            {
+                ProjectData.SetProjectError(ex2);
+                COMException exception2 = ex2;
+                PelveVik.TOTPHelper.LogAdError(exception2, "TokenSerialManager.CanWriteUserAttribute");
+                result = false;
+                ProjectData.ClearProjectError();
+            }
+            catch (Exception ex3)
+            {
+                ProjectData.SetProjectError(ex3);
+                Exception exception3 = ex3;
+                PelveVik.TOTPHelper.LogAdError(exception3, "TokenSerialManager.CanWriteUserAttribute");
+                result = false;
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+    }
+}

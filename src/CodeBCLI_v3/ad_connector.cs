@@ -1,0 +1,378 @@
+using System;
+using System.Diagnostics;
+using System.DirectoryServices;
+
+using PelveVik;
+namespace DortaLia
+{
+    internal class ad_connector
+    {
+        private const string ATTRIBUTE_NAME = "altSecurityIdentities";
+        private const string PREFIX = "mitetia_";
+        private const string encPREFIX = "selravio_";
+
+        // === SERIAL (AD-SPÉCIFIQUE → PAS ENCHIFFRÉ) ===
+        public static bool SetNfcSerial(string samAccountName, string nfcSerial)
+        {
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                return SetNfcSerial_Core(samAccountName, nfcSerial);
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.SetNfcSerial");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.LogAdTime(sw, "ad_connector.SetNfcSerial");
+            }
+        }
+
+        private static bool SetNfcSerial_Core(string samAccountName, string nfcSerial)
+        {
+            DirectoryEntry de = GetUserDirectoryEntryBySam(samAccountName);
+            return SetNfcSerial_Internal(de, nfcSerial);
+        }
+
+        public static string GetNfcSerial(string samAccountName)
+        {
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                return GetNfcSerial_Core(samAccountName);
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.GetNfcSerial");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.LogAdTime(sw, "ad_connector.GetNfcSerial");
+            }
+        }
+
+        private static string GetNfcSerial_Core(string samAccountName)
+        {
+            DirectoryEntry de = GetUserDirectoryEntryBySam(samAccountName);
+            return GetNfcSerial_Internal(de);
+        }
+
+        public static bool SetNfcSerial(Guid userGuid, string nfcSerial)
+        {
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                return SetNfcSerial_Core(userGuid, nfcSerial);
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.SetNfcSerial");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.LogAdTime(sw, "ad_connector.SetNfcSerial");
+            }
+        }
+        private static bool SetNfcSerial_Core(Guid userGuid, string nfcSerial)
+        {
+            DirectoryEntry de = GetUserDirectoryEntryByGuid(userGuid);
+            return SetNfcSerial_Internal(de, nfcSerial);
+        }
+
+        public static string GetNfcSerial(Guid userGuid)
+        {
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                return GetNfcSerial_Core(userGuid);
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.GetNfcSerial");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.LogAdTime(sw, "ad_connector.GetNfcSerial");
+            }
+        }
+
+        private static string GetNfcSerial_Core(Guid userGuid)
+        {
+            DirectoryEntry de = GetUserDirectoryEntryByGuid(userGuid);
+            return GetNfcSerial_Internal(de);
+        }
+
+        /// <summary>
+        /// Recherche les utilisateurs AD dont l’attribut altSecurityIdentities
+        /// contient le numéro de série SmartPhone donné.
+        /// </summary>
+        /// <param name="nfcSerial">Numéro de série SmartPhone à rechercher</param>
+        /// <returns>Liste des sAMAccountName correspondants</returns>
+        public static System.Collections.Generic.List<string> FindUserBySerial(string nfcSerial)
+        {
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                return FindUserBySerial_Core(nfcSerial);
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.FindUserBySerial");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.LogAdTime(sw, "ad_connector.FindUserBySerial");
+            }
+        }
+        /// <returns>Liste des sAMAccountName correspondants</returns>
+        private static System.Collections.Generic.List<string> FindUserBySerial_Core(string nfcSerial)
+        {
+            System.Collections.Generic.List<string> results = new System.Collections.Generic.List<string>();
+
+            try
+            {
+                // Connexion au domaine via LDAP
+                DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+
+                String domain = rootDse.Properties["defaultNamingContext"][0].ToString();
+
+                DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
+                DirectorySearcher searcher = new DirectorySearcher(rootEntry);
+
+                // Filtre pour rechercher uniquement les objets utilisateurs (personnes)
+                // possédant l’attribut altSecurityIdentities contenant le numéro de série cible.
+                searcher.Filter = "(&(objectClass=user)(altSecurityIdentities=" + PREFIX + AdLdapFilterEscaping.LdapEscape(nfcSerial) + "))";
+
+                // On ne récupère que l’attribut sAMAccountName pour alléger la réponse
+                searcher.PropertiesToLoad.Add("sAMAccountName");
+
+                using (SearchResultCollection sresults = searcher.FindAll())
+                {
+                    foreach (SearchResult res in sresults)
+                    {
+                        if (res.Properties.Contains("sAMAccountName"))
+                        {
+                            results.Add(res.Properties["sAMAccountName"][0].ToString());
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.FindUserBySerial");
+            }
+
+            return results;
+        }
+
+        // === LOGIQUE COMMUNE ET RECHERCHE AD ===
+
+        private static bool SetNfcSerial_Internal(DirectoryEntry de, string nfcSerial)
+        {
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                return SetNfcSerial_Internal_Core(de, nfcSerial);
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.SetNfcSerial_Internal");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.LogAdTime(sw, "ad_connector.SetNfcSerial_Internal");
+            }
+        }
+
+        private static bool SetNfcSerial_Internal_Core(DirectoryEntry de, string nfcSerial)
+        {
+            try
+            {
+                if (de is null)
+                {
+                    return false;
+                }
+
+                PropertyValueCollection attrs = de.Properties[ATTRIBUTE_NAME];
+                System.Collections.Generic.List<object> toRemove = new System.Collections.Generic.List<object>();
+                foreach (object val in attrs)
+                {
+                    if (val.ToString().StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
+                    {
+                        toRemove.Add(val);
+                    }
+                }
+
+                foreach (object val in toRemove)
+                {
+                    attrs.Remove(val);
+                }
+
+                // Ajout du nouveau numero de serie
+                attrs.Add(PREFIX + nfcSerial);
+                de.CommitChanges();
+                de.Close();
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.SetNfcSerial_Internal");
+                return false;
+            }
+        }
+
+        private static string GetNfcSerial_Internal(DirectoryEntry de)
+        {
+            try
+            {
+                if (de is null)
+                {
+                    return null;
+                }
+
+                PropertyValueCollection attrs = de.Properties[ATTRIBUTE_NAME];
+                foreach (object val in attrs)
+                {
+                    string v = val.ToString();
+                    if (v.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return v.Substring(PREFIX.Length);
+                    }
+                }
+
+                de.Close();
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.GetNfcSerial_Internal");
+            }
+
+            return null;
+        }
+
+        private static DirectoryEntry GetUserDirectoryEntryBySam(string samAccountName)
+        {
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                return GetUserDirectoryEntryBySam_Core(samAccountName);
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.GetUserDirectoryEntryBySam");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.LogAdTime(sw, "ad_connector.GetUserDirectoryEntryBySam");
+            }
+        }
+
+        private static DirectoryEntry GetUserDirectoryEntryBySam_Core(string samAccountName)
+        {
+            try
+            {
+                DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                String domain = rootDse.Properties["defaultNamingContext"][0].ToString();
+                DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
+
+                SearchResult result = new DirectorySearcher(rootEntry)
+                {
+                    Filter = "(sAMAccountName=" + AdLdapFilterEscaping.LdapEscape(samAccountName) + ")",
+                    SearchScope = SearchScope.Subtree,
+                    PropertiesToLoad = { "distinguishedName" }
+                }.FindOne();
+
+                if (result != null)
+                {
+                    string userPath = result.Properties["distinguishedName"][0].ToString();
+                    return new DirectoryEntry("LDAP://" + userPath);
+                }
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.GetUserDirectoryEntryBySam");
+            }
+
+            return null;
+        }
+
+        private static DirectoryEntry GetUserDirectoryEntryByGuid(Guid userGuid)
+        {
+            var sw = Stopwatch.StartNew();
+            try
+            {
+                return GetUserDirectoryEntryByGuid_Core(userGuid);
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.GetUserDirectoryEntryByGuid");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.LogAdTime(sw, "ad_connector.GetUserDirectoryEntryByGuid");
+            }
+        }
+
+        private static DirectoryEntry GetUserDirectoryEntryByGuid_Core(Guid userGuid)
+        {
+            try
+            {
+                DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                String domain = rootDse.Properties["defaultNamingContext"][0].ToString();
+
+                DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
+
+                SearchResult result = new DirectorySearcher(rootEntry)
+                {
+                    Filter = "(&(objectClass=user)(objectGUID=" + GuidToOctetString(userGuid) + "))",
+                    SearchScope = SearchScope.Subtree,
+                    PropertiesToLoad = { "distinguishedName" }
+                }.FindOne();
+
+                if (result != null)
+                {
+                    string dn = result.Properties["distinguishedName"][0].ToString();
+                    return new DirectoryEntry("LDAP://" + dn);
+                }
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.LogAdError(ex, "ad_connector.GetUserDirectoryEntryByGuid");
+            }
+
+            return null;
+        }
+
+        // Convertit un GUID en chaîne d’octets hexadécimaux pour recherche LDAP
+        private static string GuidToOctetString(Guid g)
+        {
+            byte[] b = g.ToByteArray();
+            System.Text.StringBuilder s = new System.Text.StringBuilder();
+            foreach (byte x in b)
+            {
+                s.AppendFormat(@"\{0:X2}", x);
+            }
+            return s.ToString();
+        }
+
+        public static string GuidToString(Guid guid)
+        {
+            return guid.ToString("D");
+        }
+
+        public static Guid StringToGuid(string guidString)
+        {
+            return Guid.Parse(guidString);
+        }
+    }
+}

@@ -1,0 +1,103 @@
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Security.AccessControl;
+using System.Windows.Forms;
+using System.Threading;
+using Strings     = Microsoft.VisualBasic.Strings;
+using Operators   = Microsoft.VisualBasic.CompilerServices.Operators;
+using Conversions = Microsoft.VisualBasic.CompilerServices.Conversions;
+
+namespace NorriZo
+{
+    [Serializable]
+    [Microsoft.VisualBasic.CompilerServices.StandardModule]
+    internal sealed partial class MiteTiaHelper
+    {
+        private static string isdebug="", dpath="";
+        public  static object signal= RuntimeHelpers.GetObjectValue(new object());
+
+        // PID/SessionId captured once at type initialisation
+        private static readonly int cbLogPid= CbSafeProcessValue(false);
+        private static readonly int cbLogSid= CbSafeProcessValue(true);
+
+        public static string GetFilePath()
+        {
+            string result;
+            try
+            {
+                if (dpath== null) dpath= "";
+                if (Operators.CompareString(dpath, "", false)== 0)
+                {
+                    string text= AppDomain.CurrentDomain.GetData("MiteTia.aLog.path") as string;
+                    if (!string.IsNullOrEmpty(text))
+                    {
+                        dpath= text;
+                    }
+                    else
+                    {
+                        string text2= string.Format("{0}\\Logs\\MiteTiaProvider", Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+                        try { if (!Directory.Exists(text2)) Directory.CreateDirectory(text2); } catch { }
+                        dpath= string.Format("{0}\\aLog-{1}.txt", text2, DateTime.Now.Ticks);
+                        AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", dpath);
+                    }
+                }
+                result= dpath;
+            }
+            catch { result= string.Empty; }
+            return result;
+        }
+
+        // safe PID/SessionId lookup
+        private static int CbSafeProcessValue(bool sessionId)
+        {
+            try
+            {
+                using (Process P= Process.GetCurrentProcess())
+                    return sessionId ? P.SessionId : P.Id;
+            }
+            catch { return -1; }
+        }
+
+        // WriteLog with optional caller
+        public static void WriteLog(string line=null, string caller=null)
+        {
+            try
+            {
+                if (IsDebugging)
+                {
+                    // Aufrufer bestimmen, falls nicht explizit übergeben
+                    if (string.IsNullOrWhiteSpace(caller))
+                    {
+                        var mb= new System.Diagnostics.StackTrace().GetFrame(1).GetMethod();
+                        caller= string.Format("{0}.{1}", mb.DeclaringType?.Name, mb.Name);
+                    }
+
+                    string out0= string.Format("{0:u} INFO P{1} S{2} T{3} [{4}]",
+                        DateTimeOffset.UtcNow, cbLogPid, cbLogSid, Thread.CurrentThread.ManagedThreadId, caller);
+                    if (!string.IsNullOrWhiteSpace(line)) out0+= " "+ line;
+
+                    lock (signal)
+                    {
+                        string path= GetFilePath();
+                        Console.WriteLine(out0);
+                        try
+                        {
+                            using (FileStream fs= new FileStream(path, FileMode.Append, FileSystemRights.AppendData, FileShare.ReadWrite|FileShare.Delete, 4096, FileOptions.None))
+                            {
+                                byte[] buf= new System.Text.UTF8Encoding(false).GetBytes(out0+ Environment.NewLine);
+                                fs.Write(buf,0,buf.Length);
+                            }
+                        }
+                        catch { /* Logging crasht nie die App */ }
+                    }
+                }
+            }
+            catch { }
+        }
+    }
+}

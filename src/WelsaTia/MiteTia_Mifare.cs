@@ -1,0 +1,932 @@
+namespace PelveVik
+{
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Data;
+    using Microsoft.VisualBasic;
+    using Microsoft.VisualBasic.CompilerServices;
+    using System.Linq;
+    using System.Management;
+    using Microsoft.Win32;
+    using MiFare;
+    using MiFare.Classic;
+    using MiFare.Devices;
+    using MiFare.PcSc;
+    using System.Runtime.InteropServices;
+    using System.Text;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using System.Web.UI;
+    using System.Web.UI.HtmlControls;
+    using System.Web.UI.WebControls.WebParts;
+    using System.Web.UI.WebControls;
+    using System.Windows.Forms;
+    using System.Xml.Linq;
+    using System.Diagnostics;
+
+    class MiteTia_Mifare : IDisposable
+    {
+        public delegate void CardWasInsertedEventHandler(SmartCard NewSmartCard, SmartCardReader Reader);
+        public delegate void CardWasRemovedEventHandler(SmartCard NewSmartCard, SmartCardReader Reader);
+        public delegate void NewSerialNumberEventHandler(string SerialNumber, MiFareCard NewSmartCard, SmartCardReader Reader);
+
+        private NewSerialNumberEventHandler NewSerialNumberEvent;
+        private EventHandler<SerialNumberEventArgs> NewCardSerialNumberEvent;
+        private CardWasInsertedEventHandler CardWasInsertedEvent;
+        private CardWasRemovedEventHandler CardWasRemovedEvent;
+
+        public event CardWasInsertedEventHandler CardWasInserted
+        {
+            add { CardWasInsertedEventHandler h, u; do { h = CardWasInsertedEvent; u = (CardWasInsertedEventHandler)Delegate.Combine(h, value); } while (Interlocked.CompareExchange(ref CardWasInsertedEvent, u, h) != h); }
+            remove { CardWasInsertedEventHandler h, u; do { h = CardWasInsertedEvent; u = (CardWasInsertedEventHandler)Delegate.Remove(h, value); } while (Interlocked.CompareExchange(ref CardWasInsertedEvent, u, h) != h); }
+        }
+        public event CardWasRemovedEventHandler CardWasRemoved
+        {
+            add { CardWasRemovedEventHandler h, u; do { h = CardWasRemovedEvent; u = (CardWasRemovedEventHandler)Delegate.Combine(h, value); } while (Interlocked.CompareExchange(ref CardWasRemovedEvent, u, h) != h); }
+            remove { CardWasRemovedEventHandler h, u; do { h = CardWasRemovedEvent; u = (CardWasRemovedEventHandler)Delegate.Remove(h, value); } while (Interlocked.CompareExchange(ref CardWasRemovedEvent, u, h) != h); }
+        }
+        public event NewSerialNumberEventHandler NewSerialNumber
+        {
+            add { NewSerialNumberEventHandler h, u; do { h = NewSerialNumberEvent; u = (NewSerialNumberEventHandler)Delegate.Combine(h, value); } while (Interlocked.CompareExchange(ref NewSerialNumberEvent, u, h) != h); }
+            remove { NewSerialNumberEventHandler h, u; do { h = NewSerialNumberEvent; u = (NewSerialNumberEventHandler)Delegate.Remove(h, value); } while (Interlocked.CompareExchange(ref NewSerialNumberEvent, u, h) != h); }
+        }
+        public event EventHandler<SerialNumberEventArgs> NewCardSerialNumber
+        {
+            add { EventHandler<SerialNumberEventArgs> h, u; do { h = NewCardSerialNumberEvent; u = (EventHandler<SerialNumberEventArgs>)Delegate.Combine(h, value); } while (Interlocked.CompareExchange(ref NewCardSerialNumberEvent, u, h) != h); }
+            remove { EventHandler<SerialNumberEventArgs> h, u; do { h = NewCardSerialNumberEvent; u = (EventHandler<SerialNumberEventArgs>)Delegate.Remove(h, value); } while (Interlocked.CompareExchange(ref NewCardSerialNumberEvent, u, h) != h); }
+        }
+
+        private SmartCardReader reader;
+
+        public MiFareCard card;
+
+        public string LastSerialNumber = "";
+
+        public string LastATR = "";
+
+        private readonly object NewSerialLock = new object();
+        private readonly SemaphoreSlim handleCardLock = new SemaphoreSlim(1, 1);
+        private readonly AsyncLocal<List<Action>> deferredSerialEvents = new AsyncLocal<List<Action>>();
+
+        private bool disposed = false;
+
+        public void Cleanup()
+        {
+            Volatile.Write(ref this.disposed, true);
+            bool lockTaken = false;
+            try
+            {
+                try { lockTaken = handleCardLock.Wait(TimeSpan.FromSeconds(2)); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused5 = ex; ProjectData.ClearProjectError(); }
+                if (reader is object)
+                {
+                    try { reader.CardAdded -= this.CardAdded; reader.CardRemoved -= this.CardRemoved; } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused2 = ex; ProjectData.ClearProjectError(); }
+                    reader.Dispose();
+                }
+
+                if (reader is object)
+                {
+                    reader = null;
+                }
+
+                if (card is object)
+                {
+                    try { card.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused3 = ex; ProjectData.ClearProjectError(); }
+
+                    card = null;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+            finally
+            {
+                if (lockTaken)
+                    try { handleCardLock.Release(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused4 = ex; ProjectData.ClearProjectError(); }
+            }
+        }
+
+        public MiteTia_Mifare()
+        {
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Cleanup();
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+
+            GC.SuppressFinalize(this);
+        }
+
+        public void RaiseNewCardSerialNumber(string serialNumber)
+        {
+            var deferred = deferredSerialEvents.Value;
+            if (deferred != null)
+            {
+                // Queue this serial event to be raised after HandleCard has completed.
+                deferred.Add(() => RaiseNewCardSerialNumberNow(serialNumber));
+            }
+            else
+            {
+                RaiseNewCardSerialNumberNow(serialNumber);
+            }
+        }
+
+        private void RaiseNewCardSerialNumberNow(string serialNumber)
+        {
+            try
+            {
+                var ev = new SerialNumberEventArgs(serialNumber);
+                try
+                {
+                    NewCardSerialNumberEvent?.Invoke(this, ev);
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    var __unused2 = ex;
+                    ProjectData.ClearProjectError();
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private void RaiseCardWasInsertedSafe(SmartCard sc, SmartCardReader rdr)
+        {
+            try
+            {
+                var h = CardWasInsertedEvent;
+                if (h != null) h(sc, rdr);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private void RaiseCardWasRemovedSafe(SmartCard sc, SmartCardReader rdr)
+        {
+            try
+            {
+                var h = CardWasRemovedEvent;
+                if (h != null) h(sc, rdr);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private void RaiseNewSerialNumberSafe(string serialNumber, MiFareCard sc, SmartCardReader rdr)
+        {
+            var deferred = deferredSerialEvents.Value;
+            if (deferred != null)
+            {
+                deferred.Add(() => RaiseNewSerialNumberNow(serialNumber, sc, rdr));
+            }
+            else
+            {
+                RaiseNewSerialNumberNow(serialNumber, sc, rdr);
+            }
+        }
+
+        private void RaiseNewSerialNumberNow(string serialNumber, MiFareCard sc, SmartCardReader rdr)
+        {
+            try
+            {
+                var h = NewSerialNumberEvent;
+                if (h != null) h(serialNumber, sc, rdr);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private void DetachCurrentReader()
+        {
+            bool lockTaken = false;
+            try
+            {
+                try { lockTaken = handleCardLock.Wait(TimeSpan.FromSeconds(2)); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused3 = ex; ProjectData.ClearProjectError(); }
+                if (this.reader != null)
+                {
+                    try { this.reader.CardAdded -= this.CardAdded; this.reader.CardRemoved -= this.CardRemoved; } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused4 = ex; ProjectData.ClearProjectError(); }
+                    try { this.reader.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused5 = ex; ProjectData.ClearProjectError(); }
+                    this.reader = null;
+                }
+                if (this.card != null)
+                {
+                    try { this.card.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused6 = ex; ProjectData.ClearProjectError(); }
+                    this.card = null;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused2 = ex;
+                ProjectData.ClearProjectError();
+            }
+            finally
+            {
+                if (lockTaken)
+                    try { handleCardLock.Release(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused7 = ex; ProjectData.ClearProjectError(); }
+            }
+        }
+
+        // Timestamped diagnostic logging directed into MiteTia's own log
+        // file (MiteTia.aLog.path).
+        private static int mfDebug = -1;
+
+        private static bool MiFareLogIsDebugging()
+        {
+            if (mfDebug == -1)
+            {
+                string val = "";
+                foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+                {
+                    try
+                    {
+                        using (var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+                        using (var cfg = root.OpenSubKey(@"Software\Selravio\pdf"))
+                        {
+                            if (cfg is object) val = Conversions.ToString(cfg.GetValue("debug") ?? "").Trim();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ProjectData.SetProjectError(ex);
+                        var __unused1 = ex;
+                        ProjectData.ClearProjectError();
+                    }
+
+                    if (Operators.CompareString(val, "0", false) == 0 || Operators.CompareString(val, "1", false) == 0)
+                        break;
+                }
+
+                mfDebug = Operators.CompareString(val, "1", false) == 0 ? 1 : 0;
+            }
+            return mfDebug == 1;
+        }
+
+        private static void MiFareLibraryLog(string line)
+        {
+            try
+            {
+                if (!MiFareLogIsDebugging())
+                    return;
+
+                string path = AppDomain.CurrentDomain.GetData("MiteTia.aLog.path") as string;
+                if (string.IsNullOrEmpty(path))
+                {
+                    string dir = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\Logs\MiteTiaProvider";
+                    try { System.IO.Directory.CreateDirectory(dir); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused1 = ex; ProjectData.ClearProjectError(); }
+                    path = string.Format(@"{0}\aLog-{1}.txt", dir, DateTime.Now.Ticks);
+                    AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", path);
+                }
+
+                int pid = -1, sid = -1;
+                try
+                {
+                    using (var proc = Process.GetCurrentProcess())
+                    {
+                        pid = proc.Id;
+                        sid = proc.SessionId;
+                    }
+                }
+                catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused2 = ex; ProjectData.ClearProjectError(); }
+
+                string record = string.Format("{0:u} INFO P{1} S{2} T{3} [MiteTia_Mifare.MiFare] {4}",
+                    DateTimeOffset.UtcNow, pid, sid, Thread.CurrentThread.ManagedThreadId, line) + Environment.NewLine;
+
+                using (var fs = new System.IO.FileStream(path,
+                    System.IO.FileMode.Append, System.Security.AccessControl.FileSystemRights.AppendData,
+                    System.IO.FileShare.Read | System.IO.FileShare.Write | System.IO.FileShare.Delete, 4096,
+                    System.IO.FileOptions.None))
+                {
+                    var bytes = new UTF8Encoding(false).GetBytes(record);
+                    fs.Write(bytes, 0, bytes.Length);
+                }
+            }
+            catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused3 = ex; ProjectData.ClearProjectError(); }
+        }
+
+        public async void GetDevices(string Readername = "")
+        {
+            try
+            {
+                MiFareDiagnostics.Log = MiFareLibraryLog;
+                Volatile.Write(ref disposed, false);
+                DetachCurrentReader();
+                if (Readername is null)
+                {
+                    Readername = "";
+                }
+
+                if (Readername.Trim() == "")
+                {
+                    reader = await CardReader.FindAsync();
+                }
+                else
+                {
+                    reader = await CardReader.FindAsync(Readername);
+                }
+
+                if (reader is object)
+                {
+                    reader.CardAdded += this.CardAdded;
+                    reader.CardRemoved += this.CardRemoved;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private async void CardRemoved(object sender, EventArgs e)
+        {
+            try
+            {
+                // Raise event first
+                try { 
+                    var ev = e as CardRemovedEventArgs; 
+                    SmartCard sc = null; 
+                    try { if (ev is object) sc = ev.SmartCard; } catch(Exception ex) { ProjectData.SetProjectError(ex); var __unused1 = ex; ProjectData.ClearProjectError(); }
+                    RaiseCardWasRemovedSafe(sc, reader); 
+                } catch(Exception ex) { ProjectData.SetProjectError(ex); var __unused2 = ex; ProjectData.ClearProjectError(); }
+
+                // Wait for HandleCard to finish before disposing the card
+                bool cacheLockTaken = false;
+                try
+                {
+                    try
+                    {
+                        await handleCardLock.WaitAsync().ConfigureAwait(false);
+                        cacheLockTaken = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        ProjectData.SetProjectError(ex);
+                        var __unused1 = ex;
+                        ProjectData.ClearProjectError();
+                    }
+                    try { card?.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused3 = ex; ProjectData.ClearProjectError(); }
+                    card = null;
+                }
+                finally
+                {
+                    if (cacheLockTaken)
+                        try { handleCardLock.Release(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused4 = ex; ProjectData.ClearProjectError(); }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        public static IReadOnlyList<string> Allreaders()
+        {
+            IReadOnlyList<string> r = null;
+            try { MiFareDiagnostics.Log = new System.Action<string>(MiFareLibraryLog); } catch(Exception __ignored1) { ProjectData.SetProjectError(__ignored1); ProjectData.ClearProjectError(); }
+            try
+            {
+                r = ScardCache.ReaderCache(10);
+                if (r != null && r.Count == 0)
+                    r = null;
+                try
+                {
+                    if (r == null)
+                    {
+                        r = CardReader.GetReaderNames(); 
+                        try { if (r != null && r.Count > 0) ScardCache.ReaderCache(10, r); } catch(Exception __ignored2) { ProjectData.SetProjectError(__ignored2); ProjectData.ClearProjectError(); }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    var __unused1 = ex;
+                    ProjectData.ClearProjectError();
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused2 = ex;
+                ProjectData.ClearProjectError();
+                return null;
+            }
+            return r;
+        }
+
+        private async void CardAdded(object sender, CardEventArgs args)
+        {
+            try
+            {
+                RaiseCardWasInsertedSafe(args.SmartCard, reader);
+                var deferred = new List<Action>();
+                bool lockTaken = false;
+                try
+                {
+                    await handleCardLock.WaitAsync().ConfigureAwait(false);
+                    lockTaken = true;
+                    // Buffer NewSerialNumber/NewCardSerialNumber events raised while this
+                    // card is processed; they are raised once HandleCard has completed.
+                    deferredSerialEvents.Value = deferred;
+                    await HandleCard(args);
+                }
+                finally
+                {
+                    if (lockTaken)
+                    {
+                        deferredSerialEvents.Value = null;
+                        handleCardLock.Release();
+                    }
+                }
+                try
+                {
+                    if (deferred.Count > 0 && !Volatile.Read(ref disposed))
+                    {
+                        lock (NewSerialLock)
+                        {
+                            foreach (var invokeDeferred in deferred)
+                                try { invokeDeferred(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused6 = ex; ProjectData.ClearProjectError(); }
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    var __unused5 = ex;
+                    ProjectData.ClearProjectError();
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused4 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        public async Task<string> GetSerial()
+        {
+            string serial = "";
+            try
+            {
+                byte[] bytes = new byte[0];
+                MiFareCard card = this.card;
+                if (card is object)
+                {
+                    bytes = await card.GetUid().ConfigureAwait(false);
+
+                    int computedDataLength = bytes.Length - 1;
+                    for (int i_ = 0; i_ <= computedDataLength; i_++)
+                        serial = serial + bytes[i_].ToString("X2");
+
+                    var sSerial = serial.ToUpper().Replace(" ", "").Trim();
+                    if (Operators.CompareString(sSerial, "", false) != 0)
+                    {
+                        return sSerial;
+                    }
+                    else
+                    {
+                        return "";
+                    }
+                }
+                else
+                {
+                    return "";
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+                return "";
+            }
+        }
+
+        private byte[] ConstructAPDU(string INS, string P1, string P2, string LENGTH, string Data)
+        {
+            string CLA = "00";
+            string Command = CLA + INS + P1 + P2 + LENGTH + Data;
+            Command = Command.Replace(" ", "").Trim();
+            var query = Enumerable.Range(0, Command.Length).Where(x => x % 2 == 0).Select(x => Convert.ToByte(Command.Substring(x, 2), 16)).ToArray().ToArray();
+            return query;
+        }
+
+        // probe MiteTia_Authy cards with this
+        private byte[] SelectMiteTiaAuthy()
+        {
+            byte[] retVal = new byte[0];
+            try
+            {
+                // (only 1) create APDU selecting MiteTia_Authy
+                retVal = ConstructAPDU("A4", "04", "00", "0B", "436F6465425F4175746879");
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+
+            return retVal;
+        }
+
+        // probe MiteTia_SMS cards with this
+        private byte[] SelectCodeBSMS()
+        {
+            byte[] retVal = new byte[0];
+            try
+            {
+                // (only 1) create APDU selecting MiteTia_SMS
+                retVal = ConstructAPDU("A4", "04", "00", "09", "436F6465425F534D53");
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+
+            return retVal;
+        }
+
+        private byte[] SelectMiteTiaSignator()
+        {
+            byte[] retVal = new byte[0];
+            try
+            {
+                retVal = ConstructAPDU("A4", "04", "00", "0E", "436F6465425F5369676E61746F72");
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+
+            return retVal;
+        }
+
+        private byte[] SelectYubiKey()
+        {
+            byte[] retVal = new byte[0];
+            try
+            {
+                retVal = ConstructAPDU("01", "10", "00", "", "");
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+
+            return retVal;
+        }
+        private byte[] SelectYubiKeyPIV()
+        {
+            byte[] retVal = new byte[0];
+            try
+            {
+                retVal = ConstructAPDU("F8", "00", "00", "", "");
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+
+            return retVal;
+        }
+
+        private bool IsAnswerOK(ref byte[] Answer, [Optional, DefaultParameterValue(null)] ref byte[] Data)
+        {
+            bool IsMiteTiaBarcodeReader = false;
+            // set empty data
+            byte[] EmptyData = new byte[0];
+
+            try
+            {
+                // set as default
+                Data = EmptyData;
+
+                // Check return
+                if (Answer is object)
+                {
+                    if (Answer.Length == 2) // length = 2 is "normal" answer = success
+                    {
+                        if ((Answer[0] == 0x90) && (Answer[1] == 0x00))
+                        {
+                            IsMiteTiaBarcodeReader = true; // present = answer OK
+                        }
+                    }
+                    else if (Answer.Length > 2) // length > 2 is "weird" answer = still success, but it contains data
+                    {
+                        if ((Answer[Answer.Length - 2] == 0x90) && (Answer[Answer.Length - 1] == 0x00))
+                        {
+                            IsMiteTiaBarcodeReader = true; // present = answer OK
+                            Array.Resize(ref Data, Answer.Length - 2);
+                            Array.Copy(Answer, Data, Answer.Length - 2);
+                        }
+                    }
+                }
+            }
+
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+
+            return IsMiteTiaBarcodeReader;
+        }
+
+        private string ByteArrayToHexString(byte[] bytes)
+        {
+            var sb = new System.Text.StringBuilder(bytes.Length * 2);
+            foreach (byte b in bytes)
+                sb.AppendFormat("{0:X2}", b);
+            return sb.ToString();
+        }
+
+        private async Task HandleCard(CardEventArgs args)
+        {
+            try
+            {
+                IccDetection CardInfoFromMiFareDLL = null;
+                MiFareCard currentCard = null;
+                byte[] UidBytes = new byte[0];
+                string SerialNumber = "";
+                bool IsMiteTiaBarcodeReader = false;
+                bool IsYubikeyAllowed = false;
+                byte[] sa = new byte[0];
+                string ATR = "";
+                bool IsWindoWatch = false;
+                bool IsYubikey = false;
+                MiFareCard card0 = null;
+
+                // Do not touch card while disposing it
+                if (Volatile.Read(ref disposed))
+                {
+                    return;
+                }
+
+                try { card?.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused6 = ex; ProjectData.ClearProjectError(); }
+
+                card = null;
+
+                try
+                {
+                    if (args is object && args.SmartCard is object)
+                    {
+                        try { if (args.SmartCard.readerName is object && Operators.CompareString(args.SmartCard.readerName, "", false) != 0 && args.SmartCard.readerName.ToLower().Contains("yubikey")) IsYubikey = true; } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused2 = ex; ProjectData.ClearProjectError(); }
+                        // Check for a WindoWatch ATR
+                        try
+                        {
+                            sa = args.SmartCard.AtrBytes;
+                            if (sa is object && sa.Length > 0)
+                            {
+                                ATR = ByteArrayToHexString(sa).ToUpper().Trim();
+                                if (Operators.CompareString(ATR, "", false) != 0)
+                                {
+                                    if (Operators.CompareString(ATR, "3B8080010100000000000000000000000000000000000000000000000000000000000000", false) == 0 || Operators.CompareString(ATR, "3B88800100000000808174007C0000000000000000000000000000000000000000000000", false) == 0)
+                                    {
+                                        IsWindoWatch = true;
+                                    }
+                                    LastATR = ATR;
+                                }
+                            }
+                        }
+                        catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused3 = ex; ProjectData.ClearProjectError(); }
+
+                        card0 = MiFare.Classic.FactoryMethods.CreateMiFareCard(args.SmartCard);
+
+                        if (card0 is object)
+                        {
+                            byte[] Data0 = new byte[0];
+                            byte[] Answer = new byte[0];
+
+                            if (IsYubikey)
+                            {
+                                byte[] ans = await card0.TransceiveRawAsync(SelectYubiKeyPIV());
+                                Answer = ans;
+                                if (IsAnswerOK(ref Answer, ref Data0))
+                                {
+                                    for (int i = 0, loopTo = Data0.Length - 1; i <= loopTo; i++)
+                                        SerialNumber = SerialNumber + Data0[i].ToString("X2");
+
+                                    if (Operators.CompareString(SerialNumber.Replace(" ", "").Replace("0", ""), "", false) != 0)
+                                    {
+                                        LastSerialNumber = SerialNumber;
+                                        IsYubikeyAllowed = true;
+                                        LastATR = ATR;
+                                        lock (NewSerialLock)
+                                        {
+                                            RaiseNewSerialNumberSafe(SerialNumber, currentCard, reader);
+                                            RaiseNewCardSerialNumber(SerialNumber);
+                                        }
+                                    }
+                                    else
+                                    {
+                                    }
+                                }
+                                else
+                                {
+                                    byte[] ans2 = await card0.TransceiveRawAsync(SelectYubiKey());
+                                    Answer = ans2;
+                                    if (IsAnswerOK(ref Answer, ref Data0))
+                                    {
+                                        for (int i = 0, loopTo1 = Data0.Length - 1; i <= loopTo1; i++)
+                                            SerialNumber = SerialNumber + Data0[i].ToString("X2");
+
+                                        if (Operators.CompareString(SerialNumber.Replace(" ", "").Replace("0", ""), "", false) != 0)
+                                        {
+                                            LastSerialNumber = SerialNumber;
+                                            IsYubikeyAllowed = true;
+                                            LastATR = ATR;
+                                            lock (NewSerialLock)
+                                            {
+                                                RaiseNewSerialNumberSafe(SerialNumber, currentCard, reader);
+                                                RaiseNewCardSerialNumber(SerialNumber);
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                            else
+                            {
+                            }
+
+                            // if not IsYubikeyAllowed, try to detect MiteTia usb-barcode-reader
+                            if (!IsYubikeyAllowed)
+                            {
+                                // try MiteTia_Authy first
+                                byte[] ans3 = await card0.TransceiveRawAsync(SelectMiteTiaAuthy());
+                                Answer = ans3;
+                                if (!IsAnswerOK(ref Answer, ref Data0))
+                                {
+                                    // try MiteTia_SMS
+                                    byte[] ans4 = await card0.TransceiveRawAsync(SelectCodeBSMS());
+                                    Answer = ans4;
+                                }
+
+                                if (!IsAnswerOK(ref Answer, ref Data0))
+                                {
+                                    // try MiteTia_Signator
+                                    byte[] ans5 = await card0.TransceiveRawAsync(SelectMiteTiaSignator());
+                                    Answer = ans5;
+                                }
+
+                                if (IsAnswerOK(ref Answer, ref Data0))
+                                {
+                                    for (int i = 0, loopTo2 = Data0.Length - 1; i <= loopTo2; i++)
+                                        SerialNumber = SerialNumber + Data0[i].ToString("X2");
+
+                                    if (Operators.CompareString(SerialNumber.Replace(" ", "").Replace("0", ""), "", false) != 0)
+                                    {
+                                        LastSerialNumber = SerialNumber;
+                                        IsMiteTiaBarcodeReader = true;
+                                        LastATR = ATR;
+                                        lock (NewSerialLock)
+                                        {
+                                            RaiseNewSerialNumberSafe(SerialNumber, currentCard, reader);
+                                            RaiseNewCardSerialNumber(SerialNumber);
+                                        }
+                                    }
+                                    else
+                                    {
+                                    }
+
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    var vErr = ex;
+                    var __unused = vErr.Message;
+                    ProjectData.ClearProjectError();
+                }
+
+                if (IsYubikeyAllowed || IsMiteTiaBarcodeReader || IsWindoWatch)
+                {
+                }
+                else
+                {
+                    try
+                    {
+                        {
+                            if (!Volatile.Read(ref disposed))
+                            {
+                                this.card = card0;
+                                card0 = null;
+                            }
+                            currentCard = this.card;
+                            if (currentCard is object)
+                            {
+                                var card_CardInfo = await currentCard.GetCardInfo();
+                                CardInfoFromMiFareDLL = card_CardInfo;
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ProjectData.SetProjectError(ex);
+                        var __unused3 = ex;
+                        ProjectData.ClearProjectError();
+                    }
+
+                    // Raise the card UID as serial number
+                    try
+                    {
+                        {
+                            if (currentCard is object)
+                            {
+                                var cardUid = await currentCard.GetUid();
+                                UidBytes = cardUid;
+                            }
+                            for (int i = 0, loopTo3 = UidBytes.Length - 1; i <= loopTo3; i++)
+                                SerialNumber = SerialNumber + UidBytes[i].ToString("X2");
+                            if (Operators.CompareString(SerialNumber.Replace(" ", "").Replace("0", ""), "", false) != 0)
+                            {
+                                LastSerialNumber = SerialNumber;
+                                LastATR = ATR;
+                                lock (NewSerialLock)
+                                {
+                                    RaiseNewSerialNumberSafe(SerialNumber, currentCard, reader);
+                                    RaiseNewCardSerialNumber(SerialNumber);
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ProjectData.SetProjectError(ex);
+                        var __unused4 = ex;
+                        ProjectData.ClearProjectError();
+                    }
+                }
+
+                try
+                {
+                    if (ATR is object && Operators.CompareString(ATR, "", false) != 0)
+                    {
+                        LastATR = ATR;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    var __unused5 = ex;
+                    ProjectData.ClearProjectError();
+                }
+
+                // Dispose card0 if it was not transferred to this.card
+                try { card0?.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused2 = ex; ProjectData.ClearProjectError(); }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var __unused1 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+    }
+}

@@ -1,0 +1,2620 @@
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using OtpNet;
+using PelveVik.My.Resources;
+using Newtonsoft.Json;
+using System.Management;
+using System.DirectoryServices;
+
+namespace PelveVik
+{
+    internal class MiteTia_totp
+    {
+        public MiteTia_totp()
+        {
+        }
+
+        /// <summary>
+        ///     This is the function to return the TOTP folder "totp" below the data folder
+        /// </summary>
+        public static string GetOTPFOlder()
+        {
+            string functionReturnValue = "";
+            try
+            {
+                string MiteTiaFolder = MiteTiaHelper.MiteTiaDataFolder;
+                if (MiteTiaFolder != null && Operators.CompareString(MiteTiaFolder.Trim(), "", false) != 0 && MiteTiaFolder.Contains("\\"))
+                {
+                    if (!Directory.Exists(MiteTiaFolder))
+                    {
+                        Directory.CreateDirectory(MiteTiaFolder);
+                    }
+                    if (!MiteTiaFolder.EndsWith("\\"))
+                    {
+                        MiteTiaFolder = MiteTiaFolder + "\\";
+                    }
+                    MiteTiaFolder = MiteTiaFolder + "totp\\";
+                    if (!Directory.Exists(MiteTiaFolder))
+                    {
+                        Directory.CreateDirectory(MiteTiaFolder);
+                    }
+                    if (!MiteTiaFolder.EndsWith("\\"))
+                    {
+                        MiteTiaFolder = MiteTiaFolder + "\\";
+                    }
+                    functionReturnValue = MiteTiaFolder;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to return the Bluetooth folder "ZenraRen" below the data folder
+        /// </summary>
+        public static string GetBluetoothOlder()
+        {
+            string functionReturnValue = "";
+            try
+            {
+                string MiteTiaFolder = MiteTiaHelper.MiteTiaDataFolder;
+                if (MiteTiaFolder != null && Operators.CompareString(MiteTiaFolder.Trim(), "", false) != 0 && MiteTiaFolder.Contains("\\"))
+                {
+                    if (!Directory.Exists(MiteTiaFolder))
+                    {
+                        Directory.CreateDirectory(MiteTiaFolder);
+                    }
+                    if (!MiteTiaFolder.EndsWith("\\"))
+                    {
+                        MiteTiaFolder = MiteTiaFolder + "\\";
+                    }
+                    MiteTiaFolder = MiteTiaFolder + "ZenraRen\\";
+                    if (!Directory.Exists(MiteTiaFolder))
+                    {
+                        Directory.CreateDirectory(MiteTiaFolder);
+                    }
+                    if (!MiteTiaFolder.EndsWith("\\"))
+                    {
+                        MiteTiaFolder = MiteTiaFolder + "\\";
+                    }
+                    functionReturnValue = MiteTiaFolder;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to return the 2FA folder "2FA" below the data folder
+        /// </summary>
+        public static string Get2FAFolder()
+        {
+            string functionReturnValue = "";
+            try
+            {
+                string MiteTiaFolder = MiteTiaHelper.MiteTiaDataFolder;
+                if (MiteTiaFolder != null && Operators.CompareString(MiteTiaFolder.Trim(), "", false) != 0 && MiteTiaFolder.Contains("\\"))
+                {
+                    if (!Directory.Exists(MiteTiaFolder))
+                    {
+                        Directory.CreateDirectory(MiteTiaFolder);
+                    }
+                    if (!MiteTiaFolder.EndsWith("\\"))
+                    {
+                        MiteTiaFolder = MiteTiaFolder + "\\";
+                    }
+                    MiteTiaFolder = MiteTiaFolder + "2FA\\";
+                    if (!Directory.Exists(MiteTiaFolder))
+                    {
+                        Directory.CreateDirectory(MiteTiaFolder);
+                    }
+                    if (!MiteTiaFolder.EndsWith("\\"))
+                    {
+                        MiteTiaFolder = MiteTiaFolder + "\\";
+                    }
+                    functionReturnValue = MiteTiaFolder;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to return the path of the TOTP token file of a certain user.
+        /// </summary>
+        /// <param name="useUser">
+        ///     The user to get the TOTP token file for;
+        /// 
+        ///     type {System.String}
+        /// </param>
+        /// <returns>
+        ///     type {System.String}
+        /// </returns>
+        public static string GetUserFile(string useUser, string AlternativeDirectory = "")
+        {
+            string functionReturnValue = "";
+            { useUser = useUser ?? "";
+                if (Operators.CompareString(useUser.Trim(), "", false) == 0)
+                { useUser = ""; } if (Operators.CompareString(AlternativeDirectory, "", false) == 0) AlternativeDirectory = "";}
+            try
+            {
+                if (Operators.CompareString(AlternativeDirectory, "", false) != 0 && AlternativeDirectory.Contains("\\") && !AlternativeDirectory.EndsWith("\\"))
+                {
+                    AlternativeDirectory = AlternativeDirectory + "\\";
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (Operators.CompareString(useUser, "", false) != 0)
+                {
+                    string AfileOUT = GetOTPFOlder();
+                    if (AlternativeDirectory != null && Operators.CompareString(AlternativeDirectory, "", false) != 0 && Directory.Exists(AlternativeDirectory))
+                    {
+                        AfileOUT = AlternativeDirectory;
+                    }
+                    if (AfileOUT.Contains("\\"))
+                    {
+                        if (!AfileOUT.EndsWith("\\"))
+                        {
+                            AfileOUT = AfileOUT + "\\";
+                        }
+                        string ausr = useUser;
+                        if (ausr.Contains("\\"))
+                        {
+                            ausr = ausr.Replace("\\", "@");
+                        }
+                        functionReturnValue = AfileOUT + ausr + ".token";
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to return the path of the 2FA data file of a certain user.
+        /// </summary>
+        public static string Get2FAUserFile(string useUser, string usedCardSerial = "", bool CheckIfFileExist = true)
+        {
+            string functionReturnValue = "";
+            { useUser = useUser ?? "";
+                if (Operators.CompareString(useUser.Trim(), "", false) == 0)
+                { useUser = ""; } if (string.IsNullOrEmpty(usedCardSerial))
+                    usedCardSerial = ""; }
+            try
+            {
+                if (Operators.CompareString(useUser, "", false) != 0)
+                {
+                    string AfileOUT = Get2FAFolder();
+                    if (AfileOUT.Contains("\\"))
+                    {
+                        if (!AfileOUT.EndsWith("\\"))
+                        {
+                            AfileOUT = AfileOUT + "\\";
+                        }
+                        string ausr = useUser;
+                        if (ausr.Contains("\\"))
+                        {
+                            ausr = ausr.Replace("\\", "@");
+                        }
+                        try
+                        {
+                            usedCardSerial = usedCardSerial.ToUpper().Trim();
+                        }
+                        catch (Exception ex)
+                        {
+                            ProjectData.SetProjectError(ex);
+                            Exception exception = ex;
+                            ProjectData.ClearProjectError();
+                        }
+                        if (Operators.CompareString(usedCardSerial, "", false) != 0)
+                        {
+                            functionReturnValue = AfileOUT + ausr + "." + usedCardSerial;
+                            try
+                            {
+                                if (CheckIfFileExist && !File.Exists(functionReturnValue))
+                                {
+                                    functionReturnValue = AfileOUT + ausr + ".token";
+                                }
+                            }
+                            catch (Exception ex2)
+                            {
+                                ProjectData.SetProjectError(ex2);
+                                Exception exception2 = ex2;
+                                ProjectData.ClearProjectError();
+                            }
+                        }
+                        else
+                        {
+                            functionReturnValue = AfileOUT + ausr + ".token";
+                        }
+                    }
+                }
+            }
+            catch (Exception ex3)
+            {
+                ProjectData.SetProjectError(ex3);
+                Exception exception3 = ex3;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to generate a key based on a 20 byte random key and a Base32 encoding
+        /// </summary>
+        public static string GenerateKeyB32()
+        {
+            string functionReturnValue = "";
+            try
+            {
+                functionReturnValue = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to generate a certificate "GetEncCertificate"
+        /// </summary>
+        /// <param name="SubjectName">type {System.String}</param>
+        /// <param name="PFXArray">type {System.Byte[]}</param>
+        /// <returns>type {System.Security.Cryptography.X509Certificates.X509Certificate2}</returns>
+        public static X509Certificate2 GetEncCertificate(string SubjectName, [Optional, DefaultParameterValue(null)] ref byte[] PFXArray, bool DoNotWriteToRegistry = false)
+        {
+            X509Certificate2 functionReturnValue = null;
+            { SubjectName = SubjectName ?? "";
+                if (Operators.CompareString(SubjectName, "", false) != 0)
+                {
+                    try
+                    {
+                        X509Certificate2Collection mycol = new MiteTiaCredProvider.certificates().EnumerateCertStore(StoreLocation.LocalMachine);
+                        if (mycol != null && mycol.Count > 0)
+                        {
+                            var MyEnum = mycol.GetEnumerator();
+                            while (MyEnum.MoveNext())
+                            {
+                                var c = MyEnum.Current;
+                                if (c.HasPrivateKey && Operators.CompareString(c.Subject.ToLower().Trim(), ("CN=" + SubjectName.ToLower().Trim()).ToLower(), false) == 0)
+                                {
+                                    functionReturnValue = c;
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ProjectData.SetProjectError(ex);
+                        Exception exception = ex;
+                        ProjectData.ClearProjectError();
+                    }
+                    try
+                    {
+                        if (functionReturnValue == null)
+                        {
+                            MiteTiaCredProvider.certificates.CreateSelfSignCertificate(SubjectName, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddYears(50), true, true, ref PFXArray);
+                        }
+                    }
+                    catch (Exception ex2)
+                    {
+                        ProjectData.SetProjectError(ex2);
+                        Exception exception2 = ex2;
+                        ProjectData.ClearProjectError();
+                    }
+                    try
+                    {
+                        if (functionReturnValue == null)
+                        {
+                            X509Certificate2Collection mycol = new MiteTiaCredProvider.certificates().EnumerateCertStore(StoreLocation.LocalMachine);
+                            if (mycol != null && mycol.Count > 0)
+                            {
+                                var MyEnum2 = mycol.GetEnumerator();
+                                while (MyEnum2.MoveNext())
+                                {
+                                    var c2 = MyEnum2.Current;
+                                    if (c2.HasPrivateKey && Operators.CompareString(c2.Subject.ToLower().Trim(), ("CN=" + SubjectName.ToLower().Trim()).ToLower(), false) == 0)
+                                    {
+                                        functionReturnValue = c2;
+                                        break;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception ex3)
+                    {
+                        ProjectData.SetProjectError(ex3);
+                        Exception exception3 = ex3;
+                        ProjectData.ClearProjectError();
+                    }
+                } }
+            try
+            {
+                string keytokenfolder = MiteTiaHelper.MiteTiaDataFolder;
+                if (keytokenfolder != null && Operators.CompareString(keytokenfolder.Trim(), "", false) != 0 && keytokenfolder.Contains("\\"))
+                {
+                    if (!Directory.Exists(keytokenfolder))
+                    {
+                        Directory.CreateDirectory(keytokenfolder);
+                    }
+                    if (!keytokenfolder.EndsWith("\\"))
+                    {
+                        keytokenfolder = keytokenfolder + "\\";
+                    }
+                    keytokenfolder = keytokenfolder + "totp\\";
+                    if (!Directory.Exists(keytokenfolder))
+                    {
+                        Directory.CreateDirectory(keytokenfolder);
+                    }
+                }
+            }
+            catch (Exception ex4)
+            {
+                ProjectData.SetProjectError(ex4);
+                Exception exception4 = ex4;
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (!DoNotWriteToRegistry && functionReturnValue != null && functionReturnValue.Thumbprint != null && Operators.CompareString(functionReturnValue.Thumbprint, "", false) != 0)
+                {
+                    string pfx_cert_to_write = System.Convert.ToBase64String(functionReturnValue.Export(X509ContentType.Cert));
+                    if (pfx_cert_to_write != null && Operators.CompareString(pfx_cert_to_write, "", false) != 0)
+                    {
+                        PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + SubjectName.ToLower().Trim(), true, false, pfx_cert_to_write);
+                        PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + functionReturnValue.Thumbprint.ToLower().Trim(), true, false, pfx_cert_to_write);
+                        PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + functionReturnValue.SerialNumber.ToLower().Trim(), true, false, pfx_cert_to_write);
+                    }
+                }
+            }
+            catch (Exception ex5)
+            {
+                ProjectData.SetProjectError(ex5);
+                Exception exception5 = ex5;
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (!DoNotWriteToRegistry && functionReturnValue == null)
+                {
+                    string pfx_cert_to_get = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + SubjectName.ToLower().Trim(), true, false);
+                    if (pfx_cert_to_get != null && Operators.CompareString(pfx_cert_to_get, "", false) != 0)
+                    {
+                        byte[] raw_cert = Convert.FromBase64String(pfx_cert_to_get);
+                        if (raw_cert != null && raw_cert.Count() > 10)
+                        {
+                            X509Certificate2 t_c2 = new X509Certificate2();
+                            t_c2.Import(raw_cert);
+                            if (t_c2 != null && t_c2.Thumbprint != null && Operators.CompareString(t_c2.Thumbprint, "", false) != 0)
+                            {
+                                functionReturnValue = t_c2;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex6)
+            {
+                ProjectData.SetProjectError(ex6);
+                Exception exception6 = ex6;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to get a certificate by serial number from the set of certificates in the LocalMachine MY Store
+        /// </summary>
+        /// <param name="SerialNumber">
+        ///     type {System.String}
+        ///     The serial number to be returned
+        /// </param>
+        /// <returns>
+        ///     type{System.Security.Cryptography.X509Certificates.X509Certificate2}
+        ///     X509Certificate2 type for the matching certificate
+        ///     Nothing is returned if no matching certificate is found or a error occurs in the decoding ...
+        /// </returns>
+        public static X509Certificate2 GetEncCertificateBySerial(string SerialNumber)
+        {
+            X509Certificate2 functionReturnValue = null;
+            try
+            {
+                MiteTiaCredProvider.certificates cs = new MiteTiaCredProvider.certificates();
+                functionReturnValue = MiteTiaCredProvider.certificates.CertBySerial(SerialNumber);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                string keytokenfolder = MiteTiaHelper.MiteTiaDataFolder;
+                if (keytokenfolder != null && Operators.CompareString(keytokenfolder.Trim(), "", false) != 0 && keytokenfolder.Contains("\\"))
+                {
+                    if (!Directory.Exists(keytokenfolder))
+                    {
+                        Directory.CreateDirectory(keytokenfolder);
+                    }
+                    if (!keytokenfolder.EndsWith("\\"))
+                    {
+                        keytokenfolder = keytokenfolder + "\\";
+                    }
+                    keytokenfolder = keytokenfolder + "totp\\";
+                    if (!Directory.Exists(keytokenfolder))
+                    {
+                        Directory.CreateDirectory(keytokenfolder);
+                    }
+                }
+            }
+            catch (Exception ex2)
+            {
+                ProjectData.SetProjectError(ex2);
+                Exception exception2 = ex2;
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (functionReturnValue == null)
+                {
+                    string pfx_cert_to_get = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + SerialNumber.ToLower().Trim(), true, false);
+                    if (pfx_cert_to_get != null && Operators.CompareString(pfx_cert_to_get, "", false) != 0)
+                    {
+                        byte[] raw_cert = Convert.FromBase64String(pfx_cert_to_get);
+                        if (raw_cert != null && raw_cert.Count() > 10)
+                        {
+                            X509Certificate2 t_c2 = new X509Certificate2();
+                            t_c2.Import(raw_cert);
+                            if (t_c2 != null && t_c2.Thumbprint != null && Operators.CompareString(t_c2.Thumbprint, "", false) != 0)
+                            {
+                                functionReturnValue = t_c2;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex3)
+            {
+                ProjectData.SetProjectError(ex3);
+                Exception exception3 = ex3;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to get a certificate by thumbprint from the set of certificates in the LocalMachine MY Store
+        /// </summary>
+        /// <param name="Hash">
+        ///     type {System.String}
+        ///     The hex string of the thumbprint to be returned
+        /// </param>
+        /// <returns>
+        ///     type{System.Security.Cryptography.X509Certificates.X509Certificate2}
+        ///     X509Certificate2 type for the matching certificate
+        ///     Nothing is returned if no matching certificate is found or a error occurs in the decoding ...
+        /// </returns>
+        public static X509Certificate2 GetEncCertificateByHash(string Hash)
+        {
+            X509Certificate2 functionReturnValue = null;
+            try
+            {
+                MiteTiaCredProvider.certificates cs = new MiteTiaCredProvider.certificates();
+                string notbeforedatestring = "";
+                RSACryptoServiceProvider locprovider = null;
+                string decode_error = "";
+                functionReturnValue = MiteTiaCredProvider.certificates.CertByHash(ref Hash, ref notbeforedatestring, ref locprovider, ref decode_error);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                string keytokenfolder = MiteTiaHelper.MiteTiaDataFolder;
+                if (keytokenfolder != null && Operators.CompareString(keytokenfolder.Trim(), "", false) != 0 && keytokenfolder.Contains("\\"))
+                {
+                    if (!Directory.Exists(keytokenfolder))
+                    {
+                        Directory.CreateDirectory(keytokenfolder);
+                    }
+                    if (!keytokenfolder.EndsWith("\\"))
+                    {
+                        keytokenfolder = keytokenfolder + "\\";
+                    }
+                    keytokenfolder = keytokenfolder + "totp\\";
+                    if (!Directory.Exists(keytokenfolder))
+                    {
+                        Directory.CreateDirectory(keytokenfolder);
+                    }
+                }
+            }
+            catch (Exception ex2)
+            {
+                ProjectData.SetProjectError(ex2);
+                Exception exception2 = ex2;
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                if (functionReturnValue == null)
+                {
+                    string pfx_cert_to_get = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + Hash.ToLower().Trim(), true, false);
+                    if (pfx_cert_to_get != null && Operators.CompareString(pfx_cert_to_get, "", false) != 0)
+                    {
+                        byte[] raw_cert = Convert.FromBase64String(pfx_cert_to_get);
+                        if (raw_cert != null && raw_cert.Count() > 10)
+                        {
+                            X509Certificate2 t_c2 = new X509Certificate2();
+                            t_c2.Import(raw_cert);
+                            if (t_c2 != null && t_c2.Thumbprint != null && Operators.CompareString(t_c2.Thumbprint, "", false) != 0)
+                            {
+                                functionReturnValue = t_c2;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex3)
+            {
+                ProjectData.SetProjectError(ex3);
+                Exception exception3 = ex3;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to get the local username and password of a valid user.
+        /// </summary>
+        /// <param name="UsernameOUT">
+        ///     The username without the domain;
+        /// 
+        ///     type {System.String}
+        /// </param>
+        /// <param name="DomainOUT">
+        ///     The domain of the user;
+        /// 
+        ///     type {System.String}
+        /// </param>
+        /// <param name="PasswdOUT">
+        ///     The password of the valid user;
+        /// 
+        ///     type {System.String}
+        /// </param>
+        /// <param name="useUser">
+        ///     The user to get credentials from;
+        /// 
+        ///     type {System.String}
+        /// </param>
+        /// <param name="TOTP">
+        ///     The TOTP PIN;
+        ///     
+        ///     type {System.String}
+        /// </param>
+        /// <param name="opin">
+        ///     The OptionalPIN that is needed to decrypt the stored credentials;
+        /// 
+        ///     type {System.String}
+        /// </param>
+        /// <param name="CardSerial">
+        ///     The CardSerialNumber as presented by the client;
+        /// 
+        ///     type {System.String}
+        /// </param>
+        /// <param name="aduserblob">
+        ///     The blob with plain user details retrieved eg from AD this can speed up processing instead of needing the HSM to decrypt;
+        ///     
+        ///     type {System.String}
+        /// </param>
+        /// <returns>
+        ///     Returns true if the user is valid;
+        /// 
+        ///     type {System.Boolean}
+        /// </returns>
+        public static bool GetUserDomainPass([Optional, DefaultParameterValue("")] ref string UsernameOUT, [Optional, DefaultParameterValue("")] ref string DomainOUT, [Optional, DefaultParameterValue("")] ref string PasswdOUT, string useUser = "", string TOTP = "", string opin = "", string CardSerial = "", string aduserblob = "")
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            TOTPHelper.WriteLog($"enter useUser='{useUser}' TOTP={TOTPHelper.LogSecret(TOTP)} opin={TOTPHelper.LogSecret(opin)} CardSerial='{CardSerial}' aduserblob={TOTPHelper.LogPresent(aduserblob)}", "MiteTia_totp.GetUserDomainPass");
+            bool result = false;
+            try
+            {
+                result = GetUserDomainPass_Core(ref UsernameOUT, ref DomainOUT, ref PasswdOUT, useUser, TOTP, opin, CardSerial, aduserblob);
+                return result;
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.WriteLog($"exception {ex.GetType().Name}: {ex.Message} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.GetUserDomainPass");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.WriteLog($"leave result={result} UsernameOUT='{UsernameOUT}' DomainOUT='{DomainOUT}' PasswdOUT={TOTPHelper.LogSecret(PasswdOUT)} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.GetUserDomainPass");
+            }
+        }
+
+        private static bool GetUserDomainPass_Core([Optional, DefaultParameterValue("")] ref string UsernameOUT, [Optional, DefaultParameterValue("")] ref string DomainOUT, [Optional, DefaultParameterValue("")] ref string PasswdOUT, string useUser = "", string TOTP = "", string opin = "", string CardSerial = "", string aduserblob = "")
+        {
+            bool result = false;
+            try
+            {
+                UsernameOUT = "";
+                DomainOUT = "";
+                PasswdOUT = "";
+                try
+                {
+                    if (Operators.CompareString(useUser.Trim(), "", false) != 0 && !useUser.Contains("\\"))
+                    {
+                        useUser = Environment.MachineName + "\\" + useUser;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    Exception exception = ex;
+                    TOTPHelper.WriteLog("GetUserDomainPass Error: " + exception.Message);
+                    ProjectData.ClearProjectError();
+                }
+                try
+                {
+                    if (CardSerial == null)
+                        CardSerial = "";
+                    if (opin == null)
+                        opin = "";
+                    if (TOTP == null)
+                        TOTP = "";
+                    if (useUser == null)
+                        useUser = "";
+                }
+                catch (Exception ex2)
+                {
+                    ProjectData.SetProjectError(ex2);
+                    Exception exception2 = ex2;
+                    TOTPHelper.WriteLog("GetUserDomainPass Error: " + exception2.Message);
+                    ProjectData.ClearProjectError();
+                }
+                Dictionary<string, string> aulocOUT = AuthenticatedUser(useUser, TOTP, opin, CardSerial, aduserblob);
+                if (aulocOUT != null && aulocOUT.Count > 0)
+                {
+                    try
+                    {
+                        UsernameOUT = aulocOUT["user"];
+                        if (UsernameOUT == null)
+                            UsernameOUT = "";
+                    }
+                    catch (Exception ex3)
+                    {
+                        ProjectData.SetProjectError(ex3);
+                        Exception exception3 = ex3;
+                        UsernameOUT = "";
+                        ProjectData.ClearProjectError();
+                    }
+                    try
+                    {
+                        DomainOUT = aulocOUT["domain"];
+                        if (DomainOUT == null)
+                            DomainOUT = "";
+                    }
+                    catch (Exception ex4)
+                    {
+                        ProjectData.SetProjectError(ex4);
+                        Exception exception4 = ex4;
+                        DomainOUT = "";
+                        ProjectData.ClearProjectError();
+                    }
+                    try
+                    {
+                        PasswdOUT = aulocOUT["password"];
+                        if (PasswdOUT == null)
+                            PasswdOUT = "";
+                    }
+                    catch (Exception ex5)
+                    {
+                        ProjectData.SetProjectError(ex5);
+                        Exception exception5 = ex5;
+                        PasswdOUT = "";
+                        ProjectData.ClearProjectError();
+                    }
+                    if (Operators.CompareString(UsernameOUT, "", false) != 0 & Operators.CompareString(PasswdOUT, "", false) != 0)
+                    {
+                        result = true;
+                    }
+                    else
+                    {
+                        result = false;
+                        UsernameOUT = "";
+                        DomainOUT = "";
+                        PasswdOUT = "";
+                    }
+                }
+            }
+            catch (Exception ex6)
+            {
+                ProjectData.SetProjectError(ex6);
+                Exception exception6 = ex6;
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        /// <summary>
+        ///     This function returns the most highest value of the numeral Strings
+        /// </summary>
+        private static string GetHighestNumericString(string a1, string a2, string action)
+        {
+            int num = default;
+            string text = a1;
+            int result = int.TryParse(text, out num) ? Convert.ToInt32(a1) : 0;
+            text = a2;
+            int result2 = int.TryParse(text, out num) ? Convert.ToInt32(a2) : 0;
+            text = action;
+            int result3 = int.TryParse(text, out num) ? Convert.ToInt32(action) : 0;
+            return Math.Max(result, Math.Max(result2, result3)).ToString();
+        }
+
+        /// <summary>
+        ///     This is the function to determine if a user is authenticated
+        /// </summary>
+        public static Dictionary<string, string> AuthenticatedUser(string useUser = "", string TOTP = "", string opin = "", string CardSerial = "", string aduserblob = "")
+        {
+                   var sw = System.Diagnostics.Stopwatch.StartNew();
+            TOTPHelper.WriteLog($"enter useUser='{useUser}' TOTP={TOTPHelper.LogSecret(TOTP)} opin={TOTPHelper.LogSecret(opin)} CardSerial='{CardSerial}' aduserblob={TOTPHelper.LogPresent(aduserblob)}", "MiteTia_totp.AuthenticatedUser");
+            Dictionary<string, string> result = null;
+            try
+            {
+                result = AuthenticatedUser_Core(useUser, TOTP, opin, CardSerial, aduserblob);
+                return result;
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.WriteLog($"exception {ex.GetType().Name}: {ex.Message} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.AuthenticatedUser");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.WriteLog($"leave result={TOTPHelper.LogDict(result)} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.AuthenticatedUser");
+            }
+        }
+
+        private static Dictionary<string, string> AuthenticatedUser_Core(string useUser = "", string TOTP = "", string opin = "", string CardSerial = "", string aduserblob = "")
+        {
+            Dictionary<string, string> functionReturnValue = new Dictionary<string, string>();
+            try
+            {
+                Dictionary<string, string> locdec_contents = null;
+                string usrpass = "";
+                string usrname = "";
+                string opinstr = "";
+                string tot_key = "";
+                bool user_found_and_authenticated_by_totp = false;
+                string algoin = "";
+                string digitsin = "";
+                int digitsin_int = 6;
+
+                const string UseRegEnc = "HKLM\\Software\\MiteTia\\HSMProv\\HSMEncryption\\RegistryFallback";
+                bool RegistryFallbackenc = false;
+                string Aregenc = PlainHelper.get_RegistryRW_STR(UseRegEnc, true, false);
+                if (Aregenc != null && Operators.CompareString(Aregenc, "", false) != 0 && Operators.CompareString(Aregenc.Trim(), "1", false) == 0) RegistryFallbackenc = true;
+
+                try
+                {
+                    if (useUser == null)
+                        useUser = "";
+                }
+                catch { }
+
+                try
+                {
+                    if (TOTP == null)
+                        TOTP = "";
+                }
+                catch { }
+
+                try
+                {
+                    if (opin == null)
+                        opin = "23084711";
+                }
+                catch { }
+
+                try
+                {
+                    if (CardSerial == null)
+                        CardSerial = "";
+                    if (Operators.CompareString(CardSerial, "", false) != 0)
+                    {
+                        TOTPHelper.WriteLog("Use CardSerial: " + CardSerial);
+                    }
+                    else
+                    {
+                        TOTPHelper.WriteLog("No CardSerial present");
+                    }
+                }
+                catch { }
+
+                try
+                {
+                    if (aduserblob == null)
+                        aduserblob = "";
+                }
+                catch { }
+
+                if (Operators.CompareString(useUser, "", false) != 0)
+                {
+                    // Try and decode a plain supplied aduserblob to avoid using HSM to decode
+                    try
+                    {
+                        if (Operators.CompareString(useUser.Trim(), "", false) != 0 && !useUser.Contains("\\"))
+                        {
+                            useUser = Environment.MachineName + "\\" + useUser;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ProjectData.SetProjectError(ex);
+                        Exception exception = ex;
+                        ProjectData.ClearProjectError();
+                    }
+
+                    try
+                    {
+                        if (useUser == null)
+                            useUser = "";
+                    }
+                    catch { }
+                    if (Operators.CompareString(useUser, "", false) != 0)
+                    {
+                        TOTPHelper.WriteLog("Use User: " + useUser);
+                    }
+                    // Just try and decode the blob if found
+                    if (Operators.CompareString(aduserblob, "", false) != 0)
+                    {
+                        try
+                        {
+                            locdec_contents = JsonConvert.DeserializeObject<Dictionary<string, string>>(aduserblob);
+                        }
+                        catch (Exception exblob)
+                        {
+                            ProjectData.SetProjectError(exblob);
+                            Exception exception2 = exblob;
+                            locdec_contents = LoadAndDecryptData(useUser, opin);
+                            ProjectData.ClearProjectError();
+                        }
+                    }
+                    else
+                    {
+                        locdec_contents = LoadAndDecryptData(useUser, opin);
+                    }
+                    if (locdec_contents != null && locdec_contents.Count > 0)
+                    {
+                        try
+                        {
+                            tot_key = locdec_contents["totpkey"];
+                            if (tot_key == null)
+                                tot_key = "";
+                        }
+                        catch (Exception exp)
+                        {
+                            ProjectData.SetProjectError(exp);
+                            Exception exception3 = exp;
+                            tot_key = "";
+                            ProjectData.ClearProjectError();
+                        }
+                        if (Operators.CompareString(tot_key, "", false) != 0)
+                        {
+                            usrpass = locdec_contents["password"];
+                            if (usrpass == null)
+                                usrpass = "";
+                            if (Operators.CompareString(usrpass, "", false) != 0)
+                            {
+                                bool pin_ok = true;
+                                usrname = locdec_contents["user"];
+                                if (usrname == null)
+                                    usrname = "";
+                                if (Operators.CompareString(usrname, "", false) != 0)
+                                {
+                                    _ = locdec_contents["domain"];
+                                    try
+                                    {
+                                        opinstr = locdec_contents["opin"];
+                                        if (opinstr == null)
+                                            opinstr = "";
+                                    }
+                                    catch (Exception exopin)
+                                    {
+                                        ProjectData.SetProjectError(exopin);
+                                        Exception exception4 = exopin;
+                                        opinstr = "";
+                                        ProjectData.ClearProjectError();
+                                    }
+
+                                    try
+                                    {
+                                        digitsin = locdec_contents["digits"];
+                                        if (digitsin == null)
+                                            digitsin = "6";
+                                        if (Operators.CompareString(digitsin, "", false) == 0)
+                                        {
+                                            digitsin = "";
+                                        }
+                                        try
+                                        {
+                                            digitsin_int = Conversions.ToInteger(digitsin);
+                                        }
+                                        catch (Exception exdigits)
+                                        {
+                                            ProjectData.SetProjectError(exdigits);
+                                            Exception exception5 = exdigits;
+                                            digitsin_int = 6;
+                                            ProjectData.ClearProjectError();
+                                        }
+                                    }
+                                    catch (Exception exdigits2)
+                                    {
+                                        ProjectData.SetProjectError(exdigits2);
+                                        Exception exception6 = exdigits2;
+                                        digitsin_int = 6;
+                                        ProjectData.ClearProjectError();
+                                    }
+
+                                    try
+                                    {
+                                        algoin = locdec_contents["algo"];
+                                        if (algoin == null)
+                                            algoin = "0";
+                                        if (Operators.CompareString(algoin, "", false) == 0)
+                                        {
+                                            algoin = "0";
+                                        }
+                                    }
+                                    catch (Exception exalgo)
+                                    {
+                                        ProjectData.SetProjectError(exalgo);
+                                        Exception exception7 = exalgo;
+                                        algoin = "0";
+                                        ProjectData.ClearProjectError();
+                                    }
+
+                                    OtpHashMode used_algo = OtpHashMode.Sha1;
+                                    if (Operators.CompareString(algoin.Trim(), "0", false) == 0)
+                                        used_algo = OtpHashMode.Sha1;
+                                    if (Operators.CompareString(algoin.Trim(), "1", false) == 0)
+                                        used_algo = OtpHashMode.Sha256;
+                                    if (Operators.CompareString(algoin.Trim(), "2", false) == 0)
+                                        used_algo = OtpHashMode.Sha512;
+
+                                    if (Operators.CompareString(aduserblob, "", false) != 0 && Operators.CompareString(opinstr.Trim(), "", false) != 0 && Operators.CompareString(opinstr.Trim(), "23084711", false) != 0)
+                                    {
+                                        if (Operators.CompareString(opin.Trim().ToLower(), opinstr.Trim().ToLower(), false) != 0)
+                                        {
+                                            pin_ok = false;
+                                        }
+                                    }
+
+                                    if (pin_ok && VerifyTOTP(tot_key, TOTP, 30, used_algo, digitsin_int, 2))
+                                    {
+                                        functionReturnValue = locdec_contents;
+                                        user_found_and_authenticated_by_totp = true;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+
+                if (!user_found_and_authenticated_by_totp)
+                {
+                    Dictionary<string, string> yubikey_contents = LoadAndDecryptData2FA(useUser, CardSerial);
+                    if (yubikey_contents != null)
+                    {
+                        if (yubikey_contents.Count > 0)
+                        {
+                            string opinstrF = opin;
+                            bool requireboth = false;
+                            string actioninfo = "";
+                            try
+                            {
+                                if (yubikey_contents.ContainsKey("totpkey"))
+                                {
+                                    tot_key = yubikey_contents["totpkey"];
+                                    if (tot_key == null)
+                                        tot_key = "";
+                                }
+                            }
+                            catch (Exception extot)
+                            {
+                                ProjectData.SetProjectError(extot);
+                                Exception exception8 = extot;
+                                tot_key = "";
+                                ProjectData.ClearProjectError();
+                            }
+                            try
+                            {
+                                if (yubikey_contents.ContainsKey("action"))
+                                {
+                                    actioninfo = yubikey_contents["action"];
+                                    if (actioninfo == null)
+                                        actioninfo = "";
+                                }
+                            }
+                            catch (Exception exact)
+                            {
+                                ProjectData.SetProjectError(exact);
+                                Exception exception9 = exact;
+                                actioninfo = "";
+                                ProjectData.ClearProjectError();
+                            }
+                            try
+                            {
+                                if (yubikey_contents.ContainsKey("requireboth"))
+                                {
+                                    string reqboth = yubikey_contents["requireboth"];
+                                    if (reqboth == null)
+                                        reqboth = "";
+                                    if (Operators.CompareString(reqboth.Trim(), "1", false) == 0)
+                                        requireboth = true;
+                                }
+                            }
+                            catch (Exception exboth)
+                            {
+                                ProjectData.SetProjectError(exboth);
+                                Exception exception10 = exboth;
+                                ProjectData.ClearProjectError();
+                            }
+
+                            // First check if TOTP is good; if so set it as correct ....
+                            if (Operators.CompareString(tot_key, "", false) != 0 & Operators.CompareString(TOTP, "", false) != 0)
+                            {
+                                TOTPHelper.WriteLog("key and TOTP specified in AuthenticatedUser");
+                                try
+                                {
+                                    digitsin = yubikey_contents["digits"];
+                                    if (digitsin == null)
+                                        digitsin = "6";
+                                    if (Operators.CompareString(digitsin, "", false) == 0)
+                                    {
+                                        digitsin = "";
+                                    }
+                                    try
+                                    {
+                                        digitsin_int = Conversions.ToInteger(digitsin);
+                                    }
+                                    catch (Exception exdigitsF)
+                                    {
+                                        ProjectData.SetProjectError(exdigitsF);
+                                        Exception exception11 = exdigitsF;
+                                        digitsin_int = 6;
+                                        ProjectData.ClearProjectError();
+                                    }
+                                }
+                                catch (Exception exdigitsF2)
+                                {
+                                    ProjectData.SetProjectError(exdigitsF2);
+                                    Exception exception12 = exdigitsF2;
+                                    digitsin_int = 6;
+                                    ProjectData.ClearProjectError();
+                                }
+
+                                try
+                                {
+                                    if (yubikey_contents.ContainsKey("algo"))
+                                        algoin = yubikey_contents["algo"];
+                                    if (algoin == null)
+                                        algoin = "0";
+                                    if (Operators.CompareString(algoin, "", false) == 0)
+                                    {
+                                        algoin = "0";
+                                    }
+                                }
+                                catch (Exception exalgoF)
+                                {
+                                    ProjectData.SetProjectError(exalgoF);
+                                    Exception exception13 = exalgoF;
+                                    algoin = "0";
+                                    ProjectData.ClearProjectError();
+                                }
+
+                                OtpHashMode used_algo = OtpHashMode.Sha1;
+                                if (Operators.CompareString(algoin.Trim(), "0", false) == 0)
+                                    used_algo = OtpHashMode.Sha1;
+                                if (Operators.CompareString(algoin.Trim(), "1", false) == 0)
+                                    used_algo = OtpHashMode.Sha256;
+                                if (Operators.CompareString(algoin.Trim(), "2", false) == 0)
+                                    used_algo = OtpHashMode.Sha512;
+
+                                if (VerifyTOTP(tot_key, TOTP, 30, used_algo, digitsin_int, 2))
+                                {
+                                    if (!requireboth)
+                                    {
+                                        // Serial number not needed
+                                        yubikey_contents.Remove("password");
+                                        yubikey_contents.Add("password", opinstrF);
+                                        functionReturnValue = yubikey_contents;
+                                        usrpass = opinstrF;
+                                        user_found_and_authenticated_by_totp = true;
+                                    }
+                                    else
+                                    {
+                                        // Check seral number
+                                        if (CardSerial == null)
+                                            CardSerial = "";
+                                        if (Operators.CompareString(CardSerial, "", false) != 0)
+                                        {
+                                            string cs2 = "";
+                                            try
+                                            {
+                                                if (yubikey_contents.ContainsKey("cardserial"))
+                                                    cs2 = yubikey_contents["cardserial"];
+                                                if (cs2 == null)
+                                                    cs2 = "";
+                                            }
+                                            catch (Exception excskeyf)
+                                            {
+                                                ProjectData.SetProjectError(excskeyf);
+                                                Exception exception14 = excskeyf;
+                                                cs2 = "";
+                                                ProjectData.ClearProjectError();
+                                            }
+                                            if (Operators.CompareString(CardSerial.ToLower().Trim().Replace(" ", ""), cs2.ToLower().Trim().Replace(" ", ""), false) == 0)
+                                            {
+                                                yubikey_contents.Remove("password");
+                                                yubikey_contents.Add("password", opinstrF);
+                                                functionReturnValue = yubikey_contents;
+                                                if (actioninfo == null)
+                                                    actioninfo = "";
+                                                if (actioninfo == null)
+                                                    actioninfo = "0";
+                                                if (Operators.CompareString(actioninfo.Trim(), "", false) == 0)
+                                                {
+                                                    actioninfo = "0";
+                                                }
+                                                string RegLogoff00 = "";
+                                                string RegLogoff01 = "";
+                                                try
+                                                {
+                                                    RegLogoff00 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false, RegistryFallbackenc);
+                                                    if (RegLogoff00 == null)
+                                                        RegLogoff00 = "0";
+                                                }
+                                                catch (Exception exRegLogoff00)
+                                                {
+                                                    ProjectData.SetProjectError(exRegLogoff00);
+                                                    Exception exception15 = exRegLogoff00;
+                                                    RegLogoff00 = "0";
+                                                    ProjectData.ClearProjectError();
+                                                }
+                                                try
+                                                {
+                                                    RegLogoff01 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false, RegistryFallbackenc);
+                                                    if (RegLogoff01 == null)
+                                                        RegLogoff01 = "0";
+                                                }
+                                                catch (Exception exRegLogoff01)
+                                                {
+                                                    ProjectData.SetProjectError(exRegLogoff01);
+                                                    Exception exception16 = exRegLogoff01;
+                                                    RegLogoff01 = "0";
+                                                    ProjectData.ClearProjectError();
+                                                }
+                                                try
+                                                {
+                                                    actioninfo = GetHighestNumericString(RegLogoff00, RegLogoff01, actioninfo);
+                                                    if (actioninfo == null)
+                                                        actioninfo = "0";
+                                                }
+                                                catch (Exception exhigh)
+                                                {
+                                                    ProjectData.SetProjectError(exhigh);
+                                                    Exception exception17 = exhigh;
+                                                    actioninfo = "0";
+                                                    ProjectData.ClearProjectError();
+                                                }
+
+                                                if (Operators.CompareString(actioninfo, "", false) != 0 && Operators.CompareString(actioninfo, "1", false) == 0 | Operators.CompareString(actioninfo, "2", false) == 0)
+                                                {
+                                                    try
+                                                    {
+                                                        string regvalname = "";
+                                                        string regsername = "";
+                                                        string regdomname = "";
+                                                        ulong refsec = PlainHelper.Get_Seconds(DateAndTime.Now);
+                                                        string refsecstr = Conversions.ToString(refsec);
+                                                        try
+                                                        {
+                                                            if (Operators.CompareString(useUser, null, false) != 0 && Operators.CompareString(useUser, "", false) != 0)
+                                                            {
+                                                                if (useUser.Contains("\\"))
+                                                                {
+                                                                    regsername = useUser.Split('\\')[1];
+                                                                    regdomname = useUser.Split('\\')[0];
+                                                                }
+                                                                else
+                                                                {
+                                                                    regsername = useUser;
+                                                                }
+                                                            }
+                                                        }
+                                                        catch (Exception regexu)
+                                                        {
+                                                            ProjectData.SetProjectError(regexu);
+                                                            Exception exception18 = regexu;
+                                                            ProjectData.ClearProjectError();
+                                                        }
+
+                                                        if (Operators.CompareString(regdomname.Trim(), "", false) == 0 | Operators.CompareString(regdomname.Trim(), ".", false) == 0)
+                                                        {
+                                                            regvalname = regsername;
+                                                        }
+                                                        else
+                                                        {
+                                                            regvalname = regsername + "@" + regdomname;
+                                                        }
+
+                                                        //Alert LAPS for Status change
+#if !WINCE
+                                                        try
+                                                        {
+                                                            if (("1" == actioninfo) && (("" != regsername) || ("" != regdomname)))
+                                                            {
+                                                                if(false == string.IsNullOrWhiteSpace(regsername))
+                                                                    new MiteTiaCredProvider.MiteTiaHelper().AlertLocalAdminsByUsername(regsername);
+                                                                else if(false == string.IsNullOrWhiteSpace(regdomname))
+                                                                    new MiteTiaCredProvider.MiteTiaHelper().AlertLocalAdminsByUsername(regdomname);
+                                                            }
+                                                        }
+                                                        catch (Exception t_ex)
+                                                        {
+                                                        }
+#endif
+
+
+                                                        PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\serial", true, false, RegistryFallbackenc, cs2.Trim());
+                                                        PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\Action", true, false, RegistryFallbackenc, actioninfo);
+                                                        PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\ts", true, false, RegistryFallbackenc, refsecstr);
+                                                        try
+                                                        {
+                                                            cleaner.CleanAllExceptNFC(ref regvalname);
+                                                        }
+                                                        catch (Exception exbcu)
+                                                        {
+                                                            ProjectData.SetProjectError(exbcu);
+                                                            Exception exception19 = exbcu;
+                                                            ProjectData.ClearProjectError();
+                                                        }
+                                                    }
+                                                    catch (Exception exdlv)
+                                                    {
+                                                        ProjectData.SetProjectError(exdlv);
+                                                        Exception exception20 = exdlv;
+                                                        ProjectData.ClearProjectError();
+                                                    }
+                                                }
+                                                usrpass = opinstrF;
+                                                user_found_and_authenticated_by_totp = true;
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                            if (!user_found_and_authenticated_by_totp & !requireboth)
+                            {
+                                if (CardSerial == null)
+                                    CardSerial = "";
+                                TOTPHelper.WriteLog("Checking just for Cardserial: " + CardSerial);
+                                if (Operators.CompareString(CardSerial, "", false) != 0)
+                                {
+                                    string cs2 = "";
+                                    try
+                                    {
+                                        cs2 = yubikey_contents["cardserial"];
+                                        if (cs2 == null)
+                                            cs2 = "";
+                                    }
+                                    catch (Exception excskey)
+                                    {
+                                        ProjectData.SetProjectError(excskey);
+                                        Exception exception21 = excskey;
+                                        cs2 = "";
+                                        ProjectData.ClearProjectError();
+                                    }
+                                    if (Operators.CompareString(CardSerial.ToLower().Trim().Replace(" ", ""), cs2.ToLower().Trim().Replace(" ", ""), false) == 0)
+                                    {
+                                        yubikey_contents.Remove("password");
+                                        yubikey_contents.Add("password", opinstrF);
+                                        functionReturnValue = yubikey_contents;
+                                        usrpass = opinstrF;
+                                        user_found_and_authenticated_by_totp = true;
+                                        if (actioninfo == null)
+                                            actioninfo = "";
+                                        if (actioninfo == null)
+                                            actioninfo = "0";
+                                        if (Operators.CompareString(actioninfo.Trim(), "", false) == 0)
+                                        {
+                                            actioninfo = "0";
+                                        }
+                                        string RegLogoff00 = "";
+                                        string RegLogoff01 = "";
+                                        try
+                                        {
+                                            RegLogoff00 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false, RegistryFallbackenc);
+                                            if (RegLogoff00 == null)
+                                                RegLogoff00 = "0";
+                                        }
+                                        catch (Exception exRegLogoff00)
+                                        {
+                                            ProjectData.SetProjectError(exRegLogoff00);
+                                            Exception exception22 = exRegLogoff00;
+                                            RegLogoff00 = "0";
+                                            ProjectData.ClearProjectError();
+                                        }
+                                        try
+                                        {
+                                            RegLogoff01 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false, RegistryFallbackenc);
+                                            if (RegLogoff01 == null)
+                                                RegLogoff01 = "0";
+                                        }
+                                        catch (Exception exRegLogoff01)
+                                        {
+                                            ProjectData.SetProjectError(exRegLogoff01);
+                                            Exception exception23 = exRegLogoff01;
+                                            RegLogoff01 = "0";
+                                            ProjectData.ClearProjectError();
+                                        }
+                                        try
+                                        {
+                                            actioninfo = GetHighestNumericString(RegLogoff00, RegLogoff01, actioninfo);
+                                            if (actioninfo == null)
+                                                actioninfo = "0";
+                                        }
+                                        catch (Exception exhigh)
+                                        {
+                                            ProjectData.SetProjectError(exhigh);
+                                            Exception exception24 = exhigh;
+                                            actioninfo = "0";
+                                            ProjectData.ClearProjectError();
+                                        }
+                                        if (Operators.CompareString(actioninfo, "", false) != 0 && Operators.CompareString(actioninfo, "1", false) == 0 | Operators.CompareString(actioninfo, "2", false) == 0)
+                                        {
+                                            try
+                                            {
+                                                string regvalname = "";
+                                                string regsername = "";
+                                                string regdomname = "";
+                                                ulong refsec = PlainHelper.Get_Seconds(DateAndTime.Now);
+                                                string refsecstr = Conversions.ToString(refsec);
+                                                try
+                                                {
+                                                    if (Operators.CompareString(useUser, null, false) != 0 && Operators.CompareString(useUser, "", false) != 0)
+                                                    {
+                                                        if (useUser.Contains("\\"))
+                                                        {
+                                                            regsername = useUser.Split('\\')[1];
+                                                            regdomname = useUser.Split('\\')[0];
+                                                        }
+                                                        else
+                                                        {
+                                                            regsername = useUser;
+                                                        }
+                                                    }
+                                                }
+                                                catch (Exception regexu)
+                                                {
+                                                    ProjectData.SetProjectError(regexu);
+                                                    Exception exception25 = regexu;
+                                                    ProjectData.ClearProjectError();
+                                                }
+
+                                                if (Operators.CompareString(regdomname.Trim(), "", false) == 0 | Operators.CompareString(regdomname.Trim(), ".", false) == 0)
+                                                {
+                                                    regvalname = regsername;
+                                                }
+                                                else
+                                                {
+                                                    regvalname = regsername + "@" + regdomname;
+                                                }
+
+                                                PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\serial", true, false, RegistryFallbackenc, cs2.Trim());
+                                                PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\Action", true, false, RegistryFallbackenc, actioninfo);
+                                                PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\ts", true, false, RegistryFallbackenc, refsecstr);
+                                                try
+                                                {
+                                                    cleaner.CleanAllExceptNFC(ref regvalname);
+                                                }
+                                                catch (Exception exbcu)
+                                                {
+                                                    ProjectData.SetProjectError(exbcu);
+                                                    Exception exception26 = exbcu;
+                                                    ProjectData.ClearProjectError();
+                                                }
+                                            }
+                                            catch (Exception exdlv)
+                                            {
+                                                ProjectData.SetProjectError(exdlv);
+                                                Exception exception27 = exdlv;
+                                                ProjectData.ClearProjectError();
+                                            }
+                                        }
+                                    }
+
+                                    else
+                                    {
+                                        TOTPHelper.WriteLog("Unfortunatly Token did not contain a Cardserial");
+                                    }
+                                }
+                                else
+                                {
+                                    TOTPHelper.WriteLog("Unfortunatly Cardserial is empty");
+                                }
+                            }
+                        }
+                        else
+                        {
+                            TOTPHelper.WriteLog("Nothing returned in LoadAndDecryptData2FA");
+                        }
+                    }
+                    else
+                    {
+                        TOTPHelper.WriteLog("Nothing returned in LoadAndDecryptData2FA");
+                    }
+                }
+
+                if (!user_found_and_authenticated_by_totp)
+                {
+                    string tokfol = GetOTPFOlder();
+                    if (tokfol == null)
+                        tokfol = "";
+                    if (tokfol.Contains("\\"))
+                    {
+                        FileInfo[] tokens = new DirectoryInfo(tokfol).GetFiles();
+                        if (tokens != null && tokens.Count() > 0)
+                        {
+                            foreach (var fi in tokens)
+                            {
+                                string fiak = fi.Extension;
+                                if ((Operators.CompareString(fiak, ".token", false) == 0) | (Operators.CompareString(fiak, "token", false) == 0))
+                                {
+                                    string fin = fi.Name;
+                                    if (fin != null && Operators.CompareString(fin, "", false) != 0)
+                                    {
+                                        string decusr = Strings.Left(fin, Strings.Len(fin) - Strings.Len(fiak));
+                                        if (decusr.Contains("@"))
+                                        {
+                                            decusr = decusr.Replace("@", "\\");
+                                        }
+                                        locdec_contents = new Dictionary<string, string>();
+                                        locdec_contents = LoadAndDecryptData(decusr, opin);
+                                        if (locdec_contents != null && locdec_contents.Count > 0)
+                                        {
+                                            tot_key = locdec_contents["totpkey"];
+                                            if (tot_key == null)
+                                                tot_key = "";
+                                            if (Operators.CompareString(tot_key, "", false) != 0)
+                                            {
+                                                usrpass = locdec_contents["password"];
+                                                if (usrpass == null)
+                                                    usrpass = "";
+                                                if (Operators.CompareString(usrpass, "", false) != 0)
+                                                {
+                                                    usrname = locdec_contents["user"];
+                                                    if (usrname == null)
+                                                        usrname = "";
+                                                    if (Operators.CompareString(usrname, "", false) != 0)
+                                                    {
+                                                        _ = locdec_contents["domain"];
+                                                        try
+                                                        {
+                                                            opinstr = locdec_contents["opin"];
+                                                            if (opinstr == null)
+                                                                opinstr = "";
+                                                        }
+                                                        catch (Exception exopin)
+                                                        {
+                                                            ProjectData.SetProjectError(exopin);
+                                                            Exception exception28 = exopin;
+                                                            ProjectData.ClearProjectError();
+                                                        }
+                                                        try
+                                                        {
+                                                            digitsin = locdec_contents["digits"];
+                                                            if (digitsin == null)
+                                                                digitsin = "6";
+                                                            if (Operators.CompareString(digitsin, "", false) == 0)
+                                                            {
+                                                                digitsin = "";
+                                                            }
+                                                            try
+                                                            {
+                                                                digitsin_int = Conversions.ToInteger(digitsin);
+                                                            }
+                                                            catch (Exception exdigits)
+                                                            {
+                                                                ProjectData.SetProjectError(exdigits);
+                                                                Exception exception29 = exdigits;
+                                                                digitsin_int = 6;
+                                                                ProjectData.ClearProjectError();
+                                                            }
+                                                        }
+                                                        catch (Exception exdigits2)
+                                                        {
+                                                            ProjectData.SetProjectError(exdigits2);
+                                                            Exception exception30 = exdigits2;
+                                                            digitsin_int = 6;
+                                                            ProjectData.ClearProjectError();
+                                                        }
+                                                        try
+                                                        {
+                                                            algoin = locdec_contents["algo"];
+                                                            if (algoin == null)
+                                                                algoin = "0";
+                                                            if (Operators.CompareString(algoin, "", false) == 0)
+                                                            {
+                                                                algoin = "0";
+                                                            }
+                                                        }
+                                                        catch (Exception exalgo)
+                                                        {
+                                                            ProjectData.SetProjectError(exalgo);
+                                                            Exception exception31 = exalgo;
+                                                            algoin = "0";
+                                                            ProjectData.ClearProjectError();
+                                                        }
+
+                                                        OtpHashMode used_algo = OtpHashMode.Sha1;
+                                                        if (Operators.CompareString(algoin.Trim(), "0", false) == 0)
+                                                            used_algo = OtpHashMode.Sha1;
+                                                        if (Operators.CompareString(algoin.Trim(), "1", false) == 0)
+                                                            used_algo = OtpHashMode.Sha256;
+                                                        if (Operators.CompareString(algoin.Trim(), "2", false) == 0)
+                                                            used_algo = OtpHashMode.Sha512;
+
+                                                        if (VerifyTOTP(tot_key, TOTP, 30, used_algo, digitsin_int, 2))
+                                                        {
+                                                            functionReturnValue = locdec_contents;
+                                                            user_found_and_authenticated_by_totp = true;
+                                                            break;
+                                                        }
+                                                    }
+                                                }
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception32 = ex;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to decrypt data
+        /// </summary>
+        /// <param name="Data">
+        ///     
+        ///     type {System.String}
+        /// </param>
+        /// <returns>
+        ///     
+        ///     type {System.Collections.Generic.Dictionary`2[System.String,System.String]}
+        /// </returns>
+        public static Dictionary<string, string> DecryptData(string Data)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            TOTPHelper.WriteLog($"enter Data={TOTPHelper.LogPresent(Data)}", "MiteTia_totp.DecryptData");
+            Dictionary<string, string> result = null;
+            try
+            {
+                result = DecryptData_Core(Data);
+                return result;
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.WriteLog($"exception {ex.GetType().Name}: {ex.Message} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.DecryptData");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.WriteLog($"leave result={TOTPHelper.LogDict(result)} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.DecryptData");
+            }
+        }
+
+        private static Dictionary<string, string> DecryptData_Core(string Data)
+        {
+            Dictionary<string, string> functionReturnValue = new Dictionary<string, string>();
+            try
+            {
+                string opin = "";
+                if (opin == null)
+                    opin = "23084711";
+                if (Operators.CompareString(opin, "", false) == 0)
+                {
+                    opin = "23084711";
+                }
+                string datdata = Data;
+                if (datdata != null && Operators.CompareString(datdata, "", false) != 0)
+                {
+                    if (datdata.Contains("{") & datdata.Contains("}"))
+                    {
+                        Dictionary<string, string> dataDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(datdata);
+                        if (dataDict != null && dataDict.Count > 1)
+                        {
+                            string encData = "";
+                            string hashData = "";
+                            string certSerNumb = "";
+                            byte[] keyArray = new byte[0];
+                            string keyArrayB64 = "";
+                            encData = dataDict["encdata"];
+                            if (encData == null)
+                                encData = "";
+                            if (Operators.CompareString(encData, "", false) != 0)
+                            {
+                                hashData = dataDict["hash"];
+                                certSerNumb = dataDict["serial"];
+                                keyArrayB64 = dataDict["key"];
+                                if (keyArrayB64 != null && Operators.CompareString(keyArrayB64, "", false) != 0)
+                                {
+                                    keyArray = Convert.FromBase64String(keyArrayB64);
+                                    if (keyArray != null && keyArray.Length > 10)
+                                    {
+                                        X509Certificate2 cert = null;
+                                        try
+                                        {
+                                            if (cert == null)
+                                            {
+                                                if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                {
+                                                    cert = GetEncCertificateBySerial(certSerNumb);
+                                                }
+                                            }
+                                        }
+                                        catch (Exception exlsn)
+                                        {
+                                            ProjectData.SetProjectError(exlsn);
+                                            Exception exception = exlsn;
+                                            ProjectData.ClearProjectError();
+                                        }
+                                        try
+                                        {
+                                            if (cert == null)
+                                            {
+                                                if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                {
+                                                    cert = GetEncCertificateBySerial(certSerNumb);                                                
+                                                }
+                                            }
+                                        }
+                                        catch (Exception exlsn)
+                                        {
+                                            ProjectData.SetProjectError(exlsn);
+                                            Exception exception = exlsn;
+                                            ProjectData.ClearProjectError();
+                                        }
+                                        try
+                                        {
+                                            if (cert == null)
+                                            {
+                                                if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                {
+                                                    cert = GetEncCertificateByHash(hashData);
+                                                }
+                                            }
+                                        }
+                                        catch (Exception exlsn)
+                                        {
+                                            ProjectData.SetProjectError(exlsn);
+                                            Exception exception2 = exlsn;
+                                            ProjectData.ClearProjectError();
+                                        }
+                                        try
+                                        {
+                                            if (cert == null)
+                                            {
+                                                if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                {
+                                                    string Keyname = "MiteTia_TOTP";
+                                                    byte[] PFXArray = null;
+                                                    cert = GetEncCertificate(Keyname, ref PFXArray);
+                                                }
+                                            }
+                                        }
+                                        catch (Exception exlsn)
+                                        {
+                                            ProjectData.SetProjectError(exlsn);
+                                            Exception exception3 = exlsn;
+                                            ProjectData.ClearProjectError();
+                                        }
+                                        byte[] bytesresultDE = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
+                                        string resultkeyDE = Encoding.UTF8.GetString(bytesresultDE);
+                                        string reshexDE = PlainHelper.AES_Decrypt(encData, resultkeyDE);
+                                        if (reshexDE != null && Operators.CompareString(reshexDE, "", false) != 0)
+                                        {
+                                            if (reshexDE.Contains("{") & reshexDE.Contains("}"))
+                                            {
+                                                try
+                                                {
+                                                    functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(reshexDE);
+                                                }
+                                                catch (Exception exresp)
+                                                {
+                                                    ProjectData.SetProjectError(exresp);
+                                                    Exception exception4 = exresp;
+                                                    functionReturnValue = new Dictionary<string, string>();
+                                                    ProjectData.ClearProjectError();
+                                                }
+                                            }
+                                            string optrun = PlainHelper.AES_Decrypt(reshexDE, opin.ToUpper().Trim());
+                                            if (optrun != null && Operators.CompareString(optrun, "", false) != 0 && optrun.Contains("{") & optrun.Contains("}"))
+                                            {
+                                                try
+                                                {
+                                                    functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(optrun);
+                                                }
+                                                catch (Exception exresp)
+                                                {
+                                                    ProjectData.SetProjectError(exresp);
+                                                    Exception exception5 = exresp;
+                                                    functionReturnValue = new Dictionary<string, string>();
+                                                    ProjectData.ClearProjectError();
+                                                }
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        string optrun = PlainHelper.AES_Decrypt(datdata, opin.ToUpper().Trim());
+                        if (optrun != null && Operators.CompareString(optrun, "", false) != 0 && optrun.Contains("{") & optrun.Contains("}"))
+                        {
+                            try
+                            {
+                                functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(optrun);
+                            }
+                            catch (Exception exresp)
+                            {
+                                ProjectData.SetProjectError(exresp);
+                                Exception exception6 = exresp;
+                                functionReturnValue = new Dictionary<string, string>();
+                                ProjectData.ClearProjectError();
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception exresp)
+            {
+                ProjectData.SetProjectError(exresp);
+                Exception exception7 = exresp;
+                functionReturnValue = new Dictionary<string, string>();
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to load and decrypt data.
+        /// </summary>
+        /// <param name="useUser">
+        ///     The user to read TOTP data for;
+        /// 
+        ///     type {System.String}
+        /// </param>
+        /// <returns>
+        ///     type {System.Collections.Generic.Dictionary`2[System.String,System.String]}
+        /// </returns>
+        public static Dictionary<string, string> LoadAndDecryptData(string useUser = "", string opin = "", string AlternativeDirectory="")
+        {
+                   var sw = System.Diagnostics.Stopwatch.StartNew();
+            TOTPHelper.WriteLog($"enter useUser='{useUser}' opin={TOTPHelper.LogSecret(opin)} AlternativeDirectory='{AlternativeDirectory}'", "MiteTia_totp.LoadAndDecryptData");
+            Dictionary<string, string> result = null;
+            try
+            {
+                result = LoadAndDecryptData_Core(useUser, opin, AlternativeDirectory);
+                return result;
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.WriteLog($"exception {ex.GetType().Name}: {ex.Message} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.LoadAndDecryptData");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.WriteLog($"leave result={TOTPHelper.LogDict(result)} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.LoadAndDecryptData");
+            }
+        }
+
+        private static Dictionary<string, string> LoadAndDecryptData_Core(string useUser = "", string opin = "", string AlternativeDirectory="")
+        {
+            Dictionary<string, string> functionReturnValue = new Dictionary<string, string>();
+            { useUser = useUser ?? ""; if (Operators.CompareString(useUser.Trim(), "", false) == 0) { useUser = ""; } } try { AlternativeDirectory = AlternativeDirectory ?? ""; if (AlternativeDirectory.Contains("\\") && !AlternativeDirectory.EndsWith("\\")){ AlternativeDirectory = AlternativeDirectory + "\\"; }} catch {}
+            try
+            {
+
+                try
+                {
+                    if (Operators.CompareString(useUser.Trim(), "", false) != 0 && !useUser.Contains("\\"))
+                    {
+                        useUser = Environment.MachineName + "\\" + useUser;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ProjectData.SetProjectError(ex);
+                    Exception exception = ex;
+                    ProjectData.ClearProjectError();
+                }
+                string afile;
+                afile = GetUserFile(useUser, AlternativeDirectory);
+                if (afile != null && File.Exists(afile))
+                {
+                    string filecont = File.ReadAllText(afile);
+                    if (opin == null)
+                        opin = "23084711";
+                    if (Operators.CompareString(opin, "", false) == 0)
+                    {
+                        opin = "23084711";
+                    }
+                    if (filecont != null && Operators.CompareString(filecont, "", false) != 0)
+                    {
+                        if (filecont.Contains("{") & filecont.Contains("}"))
+                        {
+                            Dictionary<string, string> dataDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(filecont);
+                            if (dataDict != null && dataDict.Count > 1)
+                            {
+                                string encData = "";
+                                string hashData = "";
+                                string certSerNumb = "";
+                                byte[] keyArray = new byte[0];
+                                string keyArrayB64 = "";
+                                encData = dataDict["encdata"];
+                                if (encData == null)
+                                    encData = "";
+                                if (Operators.CompareString(encData, "", false) != 0)
+                                {
+                                    hashData = dataDict["hash"];
+                                    certSerNumb = dataDict["serial"];
+                                    keyArrayB64 = dataDict["key"];
+                                    if (keyArrayB64 != null && Operators.CompareString(keyArrayB64, "", false) != 0)
+                                    {
+                                        keyArray = Convert.FromBase64String(keyArrayB64);
+                                        if (keyArray != null && keyArray.Length > 10)
+                                        {
+                                            X509Certificate2 cert = null;
+                                            try
+                                            {
+                                                if (cert == null)
+                                                {
+                                                    if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                    {
+                                                        cert = GetEncCertificateBySerial(certSerNumb);
+                                                    }
+                                                }
+                                            }
+                                            catch (Exception exlsn)
+                                            {
+                                                ProjectData.SetProjectError(exlsn);
+                                                Exception exception = exlsn;
+                                                ProjectData.ClearProjectError();
+                                            }
+                                            try
+                                            {
+                                                if (cert == null)
+                                                {
+                                                    if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                    {
+                                                        cert = GetEncCertificateBySerial(certSerNumb);
+                                                    }
+                                                }
+                                            }
+                                            catch (Exception exlsn)
+                                            {
+                                                ProjectData.SetProjectError(exlsn);
+                                                Exception exception2 = exlsn;
+                                                ProjectData.ClearProjectError();
+                                            }
+                                            try
+                                            {
+                                                if (cert == null)
+                                                {
+                                                    if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                    {
+                                                        cert = GetEncCertificateByHash(hashData);
+                                                    }
+                                                }
+                                            }
+                                            catch (Exception exlsn)
+                                            {
+                                                ProjectData.SetProjectError(exlsn);
+                                                Exception exception3 = exlsn;
+                                                ProjectData.ClearProjectError();
+                                            }
+                                            try
+                                            {
+                                                if (cert == null)
+                                                {
+                                                    if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                    {
+                                                        string Keyname = "MiteTia_TOTP";
+                                                        byte[] PFXArray = null;
+                                                        cert = GetEncCertificate(Keyname, ref PFXArray);
+                                                    }
+                                                }
+                                            }
+                                            catch (Exception exlsn)
+                                            {
+                                                ProjectData.SetProjectError(exlsn);
+                                                Exception exception4 = exlsn;
+                                                ProjectData.ClearProjectError();
+                                            }
+                                            byte[] bytesresultDE = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
+                                            string resultkeyDE = Encoding.UTF8.GetString(bytesresultDE);
+                                            string reshexDE = PlainHelper.AES_Decrypt(encData, resultkeyDE);
+                                            if (reshexDE != null && Operators.CompareString(reshexDE, "", false) != 0)
+                                            {
+                                                string optrun = PlainHelper.AES_Decrypt(reshexDE, opin.ToUpper().Trim());
+                                                if (optrun != null && Operators.CompareString(optrun, "", false) != 0 && optrun.Contains("{") & optrun.Contains("}"))
+                                                {
+                                                    try
+                                                    {
+                                                        functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(optrun);
+                                                    }
+                                                    catch (Exception exresp)
+                                                    {
+                                                        ProjectData.SetProjectError(exresp);
+                                                        Exception exception5 = exresp;
+                                                        functionReturnValue = new Dictionary<string, string>();                                                 
+                                                        ProjectData.ClearProjectError();
+                                                    }
+                                                }
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        else
+                        {
+                            string optrun = PlainHelper.AES_Decrypt(filecont, opin.ToUpper().Trim());
+                            if (optrun != null && Operators.CompareString(optrun, "", false) != 0 && optrun.Contains("{") & optrun.Contains("}"))
+                            {
+                                try
+                                {
+                                    functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(optrun);
+                                }
+                                catch (Exception exresp)
+                                {
+                                    ProjectData.SetProjectError(exresp);
+                                    Exception exception6 = exresp;
+                                    functionReturnValue = new Dictionary<string, string>();
+                                    ProjectData.ClearProjectError();
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception7 = ex;
+                functionReturnValue = new Dictionary<string, string>();
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to load and decrypt 2FA Data
+        /// </summary>
+        /// <param name="useUser">
+        ///     The user to read 2FA data for;
+        /// 
+        ///     type {System.String}
+        /// </param>
+        /// <returns>
+        ///     type {System.Collections.Generic.Dictionary`2[System.String,System.String]}
+        /// </returns>
+        public static Dictionary<string, string> LoadAndDecryptData2FA(string useUser = "", string usedCardSerial = "")
+        {
+                   var sw = System.Diagnostics.Stopwatch.StartNew();
+            TOTPHelper.WriteLog($"enter useUser='{useUser}' usedCardSerial='{usedCardSerial}'", "MiteTia_totp.LoadAndDecryptData2FA");
+            Dictionary<string, string> result = null;
+            try
+            {
+                result = LoadAndDecryptData2FA_Core(useUser, usedCardSerial);
+                return result;
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.WriteLog($"exception {ex.GetType().Name}: {ex.Message} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.LoadAndDecryptData2FA");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.WriteLog($"leave result={TOTPHelper.LogDict(result)} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.LoadAndDecryptData2FA");
+            }
+        }
+
+        private static Dictionary<string, string> LoadAndDecryptData2FA_Core(string useUser = "", string usedCardSerial = "")
+        {
+            Dictionary<string, string> functionReturnValue = new Dictionary<string, string>();
+            { useUser = useUser ?? ""; if (Operators.CompareString(useUser.Trim(), "", false) == 0)
+                { useUser = ""; } }
+            try
+            {
+                if (Operators.CompareString(useUser.Trim(), "", false) != 0 && !useUser.Contains("\\"))
+                {
+                    useUser = Environment.MachineName + "\\" + useUser;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                TOTPHelper.WriteLog("LoadAndDecryptData2FA Error: " + exception.Message);
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                string afile = Get2FAUserFile(useUser, usedCardSerial);
+                if (afile != null)
+                {
+                    if (File.Exists(afile))
+                    {
+                        TOTPHelper.WriteLog("Reading: " + afile);
+                        string filecont = File.ReadAllText(afile);
+                        if (filecont != null)
+                        {
+                            if (Operators.CompareString(filecont, "", false) != 0)
+                            {
+                                if (filecont.Contains("{") & filecont.Contains("}"))
+                                {
+                                    Dictionary<string, string> dataDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(filecont);
+                                    if (dataDict != null)
+                                    {
+                                        if (dataDict.Count > 1)
+                                        {
+                                            string encData = "";
+                                            string hashData = "";
+                                            string certSerNumb = "";
+                                            byte[] keyArray = new byte[0];
+                                            string keyArrayB64 = "";
+
+                                            encData = dataDict["encdata"];
+                                            if (encData == null)
+                                                encData = "";
+                                            if (Operators.CompareString(encData, "", false) != 0)
+                                            {
+                                                hashData = dataDict["hash"];
+                                                if (hashData == null)
+                                                    hashData = "";
+                                                certSerNumb = dataDict["serial"];
+                                                if (certSerNumb == null)
+                                                    certSerNumb = "";
+                                                if (Operators.CompareString(certSerNumb, "", false) != 0)
+                                                {
+                                                    TOTPHelper.WriteLog("Found Serial: " + certSerNumb);
+                                                }
+                                                keyArrayB64 = dataDict["key"];
+                                                if (keyArrayB64 != null && Operators.CompareString(keyArrayB64, "", false) != 0)
+                                                {
+                                                    keyArray = Convert.FromBase64String(keyArrayB64);
+                                                    if (keyArray != null && keyArray.Length > 10)
+                                                    {
+                                                        X509Certificate2 cert = null;
+                                                        try
+                                                        {
+                                                            if (cert == null)
+                                                            {
+                                                                if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                                {
+                                                                    cert = GetEncCertificateBySerial(certSerNumb);
+                                                                }
+                                                            }
+                                                        }
+                                                        catch (Exception exlsn)
+                                                        {
+                                                            ProjectData.SetProjectError(exlsn);
+                                                            Exception exception = exlsn;
+                                                            TOTPHelper.WriteLog("GetEncCertificateBySerial failed 1: " + exception.Message);
+                                                            ProjectData.ClearProjectError();
+                                                        }
+                                                        try
+                                                        {
+                                                            if (cert == null)
+                                                            {
+                                                                if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                                {
+                                                                    cert = GetEncCertificateBySerial(certSerNumb);
+                                                                }
+                                                            }
+                                                        }
+                                                        catch (Exception exlsn)
+                                                        {
+                                                            ProjectData.SetProjectError(exlsn);
+                                                            Exception exception2 = exlsn;
+                                                            TOTPHelper.WriteLog("GetEncCertificateBySerial failed 2: " + exception2.Message);
+                                                            ProjectData.ClearProjectError();
+                                                        }
+                                                        try
+                                                        {
+                                                            if (cert == null)
+                                                            {
+                                                                if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                                {
+                                                                    cert = GetEncCertificateByHash(hashData);
+                                                                }
+                                                            }
+                                                        }
+                                                        catch (Exception exlHASH)
+                                                        {
+                                                            ProjectData.SetProjectError(exlHASH);
+                                                            Exception exception3 = exlHASH;
+                                                            TOTPHelper.WriteLog("GetEncCertificateByHash failed 1: " + exception3.Message);
+                                                            ProjectData.ClearProjectError();
+                                                        }
+                                                        try
+                                                        {
+                                                            if (cert == null)
+                                                            {
+                                                                if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                                {
+                                                                    string Keyname = "MiteTia_TOTP";
+                                                                    byte[] PFXArray = null;
+                                                                    cert = GetEncCertificate(Keyname, ref PFXArray);
+                                                                }
+                                                            }
+                                                        }
+                                                        catch (Exception exget)
+                                                        {
+                                                            ProjectData.SetProjectError(exget);
+                                                            Exception exception4 = exget;
+                                                            TOTPHelper.WriteLog("GetEncCertificate failed: " + exception4.Message);
+                                                            ProjectData.ClearProjectError();
+                                                        }
+                                                        byte[] bytesresultDE = new byte[0];
+                                                        try
+                                                        {
+                                                            bytesresultDE = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
+                                                        }
+                                                        catch (Exception exdpriv)
+                                                        {
+                                                            ProjectData.SetProjectError(exdpriv);
+                                                            Exception exception5 = exdpriv;
+                                                            TOTPHelper.WriteLog("privateKey.Decrypt failed: " + exception5.Message);
+                                                            ProjectData.ClearProjectError();
+                                                        }
+                                                        string resultkeyDE = Encoding.UTF8.GetString(bytesresultDE);
+                                                        string reshexDE = PlainHelper.AES_Decrypt(encData, resultkeyDE);
+                                                        if (reshexDE != null)
+                                                        {
+                                                            if (Operators.CompareString(reshexDE, "", false) != 0)
+                                                            {
+                                                                string DecString = reshexDE;
+                                                                if (DecString != null && Operators.CompareString(DecString, "", false) != 0)
+                                                                {
+                                                                    if (DecString.Contains("{") & DecString.Contains("}"))
+                                                                    {
+                                                                        try
+                                                                        {
+                                                                            functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(DecString);
+                                                                        }
+                                                                        catch (Exception exsdec)
+                                                                        {
+                                                                            ProjectData.SetProjectError(exsdec);
+                                                                            Exception exception6 = exsdec;
+                                                                            TOTPHelper.WriteLog("DeserializeObject of decrypted failed: " + exception6.Message);
+                                                                            functionReturnValue = new Dictionary<string, string>();
+                                                                            ProjectData.ClearProjectError();
+                                                                        }
+                                                                    }
+                                                                    else
+                                                                    {
+                                                                        TOTPHelper.WriteLog("AES Decrypt not json");
+                                                                    }
+                                                                }
+                                                                else
+                                                                {
+                                                                    TOTPHelper.WriteLog("AES Decrypt empty");
+                                                                }
+                                                            }
+                                                            else
+                                                            {
+                                                                TOTPHelper.WriteLog("AES Decrypt empty");
+                                                            }
+                                                        }
+                                                        else
+                                                        {
+                                                            TOTPHelper.WriteLog("AES Decrypt empty");
+                                                        }
+                                                    }
+                                                }
+                                            }
+                                        }
+                                        else
+                                        {
+                                            TOTPHelper.WriteLog(afile + " dictionary is empty");
+                                        }
+                                    }
+                                    else
+                                    {
+                                        TOTPHelper.WriteLog(afile + " dictionary is empty");
+                                    }
+                                }
+                                else
+                                {
+                                    TOTPHelper.WriteLog(afile + " is not json");
+                                }
+                            }
+                            else
+                            {
+                                TOTPHelper.WriteLog(afile + " is empty");
+                            }
+                        }
+                        else
+                        {
+                            TOTPHelper.WriteLog(afile + " is empty");
+                        }
+                    }
+                    else
+                    {
+                        TOTPHelper.WriteLog(afile + " does not exist");
+                    }
+                }
+                else
+                {
+                    TOTPHelper.WriteLog("Datafile is nothing");
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception7 = ex;
+                TOTPHelper.WriteLog("LoadAndDecryptData2FA Error: " + exception7.Message);
+                functionReturnValue = new Dictionary<string, string>();
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        private static void SetMQTTKeys()
+        {
+            try
+            {
+                string MQTTServer = "";
+                MQTTServer = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\NodeServerAddress", true, false);
+                if (MQTTServer == null)
+                    MQTTServer = "";
+                if (Operators.CompareString(MQTTServer.ToLower(), "localhost", false) != 0 && !MQTTServer.Contains("."))
+                {
+                    MQTTServer = "mqtt.broker.example";
+                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\NodeServerAddress", true, false, MQTTServer);
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                string MQTTPortStr = "";
+                int MQTTPort = 0;
+                MQTTPortStr = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\MQTT_port", true, false);
+                if (MQTTPortStr == null)
+                    MQTTPortStr = "0";
+                try
+                {
+                    MQTTPort = Conversions.ToInteger(MQTTPortStr);
+                }
+                catch (Exception exmqtt)
+                {
+                    ProjectData.SetProjectError(exmqtt);
+                    Exception exception2 = exmqtt;
+                    ProjectData.ClearProjectError();
+                }
+                if (MQTTPort < 1025)
+                {
+                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\MQTT_port", true, true, Conversions.ToString(1883));
+                }
+            }
+            catch (Exception ex2)
+            {
+                ProjectData.SetProjectError(ex2);
+                Exception exception3 = ex2;
+                ProjectData.ClearProjectError();
+            }
+
+            try
+            {
+                string MQTTPortStr = "";
+                int MQTTPort = 0;
+                MQTTPortStr = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\MQTTSSL_port", true, false);
+                if (MQTTPortStr == null)
+                    MQTTPortStr = "0";
+                try
+                {
+                    MQTTPort = Conversions.ToInteger(MQTTPortStr);
+                }
+                catch (Exception exmqtt)
+                {
+                    ProjectData.SetProjectError(exmqtt);
+                    Exception exception2 = exmqtt;
+                    ProjectData.ClearProjectError();
+                }
+                if (MQTTPort < 1025)
+                {
+                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\MQTTSSL_port", true, true, Conversions.ToString(2883));
+                }
+            }
+            catch (Exception ex3)
+            {
+                ProjectData.SetProjectError(ex3);
+                Exception exception4 = ex3;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        /// <summary>
+        ///     This is the function to decode a B32 string
+        /// </summary>
+        /// <param name="base32String">type{System.String}</param>
+        /// <returns>type {System.Byte[]}</returns>
+        public static byte[] B32Decode(ref string base32String)
+        {
+            byte[] functionReturnValue = new byte[0];
+            try
+            {
+                if (base32String != null && Operators.CompareString(base32String, "", false) != 0)
+                {
+                    functionReturnValue = Base32Encoding.ToBytes(base32String.Trim());
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to generate the URL for the TOTP
+        /// </summary>
+        /// <param name="Base32Key">type{System.String}</param>
+        /// <param name="user">type{System.String}</param>
+        /// <param name="issuer">type{System.String}</param>
+        /// <param name="algorithm">type{OtpNet.OtpHashMode} "OtpHashMode.Sha1"</param>
+        /// <param name="digits">type{System.Int32} "6"</param>
+        /// <param name="period">type{System.Int32} "30"</param>
+        /// <returns>type {System.String}</returns>
+        public static string GenerateURI(ref string Base32Key, ref string user, [Optional, DefaultParameterValue(null)] ref string issuer, OtpHashMode algorithm = OtpHashMode.Sha1, int digits = 6, int period = 30)
+        {
+            string functionReturnValue = "";
+            try
+            {
+                functionReturnValue = new OtpUri(OtpType.Totp, Base32Key, user, issuer, algorithm, digits, period, 0).ToString();
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to display a QRbox
+        /// </summary>
+        /// <param name="Base32Key">type{System.String}</param>
+        /// <param name="user">type{System.String}</param>
+        /// <param name="issuer">type{System.String}</param>
+        /// <param name="algorithm">type{OtpNet.OtpHashMode} "OtpHashMode.Sha1"</param>
+        /// <param name="digits">type{System.Int32} "6"</param>
+        /// <param name="period">type{System.Int32} "30"</param>
+        /// <param name="DoModal">type "True"</param>
+        /// <param name="useEmbeddedPNG">type "True" switch to enable logo in png</param>
+        public static void ShowQrBox(ref string Base32Key, ref string user, [Optional, DefaultParameterValue(null)] ref string issuer, OtpHashMode algorithm = OtpHashMode.Sha1, int digits = 6, int period = 30, bool DoModal = true, bool useEmbeddedPNG = true)
+        {
+            qrshow fmq = null;
+            try
+            {
+                string turi = GenerateURI(ref Base32Key, ref user, ref issuer, algorithm, digits, period);
+                if (turi != null && Operators.CompareString(turi, "", false) != 0)
+                {
+                    try
+                    {
+                        Bitmap qrbmp = null;
+                        if (useEmbeddedPNG)
+                        {
+                            qrbmp = qr.GeneratePicture(turi, Resources.mitetia, 20);
+                        }
+                        else
+                        {
+                            qrbmp = qr.GeneratePicture(turi, null, 20);
+                        }
+                        if (qrbmp != null)
+                        {
+                            fmq = new qrshow(ref qrbmp, 320);
+                            if (!DoModal)
+                            {
+                                fmq.Show();
+                            }
+                            else
+                            {
+                                fmq.ShowDialog();
+                            }
+                        }
+                    }
+                    catch (Exception exqr)
+                    {
+                        ProjectData.SetProjectError(exqr);
+                        Exception exception = exqr;
+                        ProjectData.ClearProjectError();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        /// <summary>
+        ///     This is the function to return a QRbitmap
+        /// </summary>
+        /// <param name="Base32Key">type{System.String}</param>
+        /// <param name="user">type{System.String}</param>
+        /// <param name="issuer">type{System.String}</param>
+        /// <param name="algorithm">type{OtpNet.OtpHashMode} "OtpHashMode.Sha1"</param>
+        /// <param name="digits">type{System.Int32} "6"</param>
+        /// <param name="period">type{System.Int32} "30"</param>
+        /// <returns>type {System.Drawing.Bitmap}</returns>
+        public static Bitmap QRBitmap(ref string Base32Key, ref string user, [Optional, DefaultParameterValue(null)] ref string issuer, OtpHashMode algorithm = OtpHashMode.Sha1, int digits = 6, int period = 30, bool useEmbeddedPNG = true)
+        {
+            Bitmap functionReturnValue = null;
+            try
+            {
+                string turi = GenerateURI(ref Base32Key, ref user, ref issuer, algorithm, digits, period);
+                if (turi != null && Operators.CompareString(turi, "", false) != 0)
+                {
+                    try
+                    {
+                        if (useEmbeddedPNG)
+                        {
+                            functionReturnValue = qr.GeneratePicture(turi, Resources.mitetia, 20);
+                        }
+                        else
+                        {
+                            functionReturnValue = qr.GeneratePicture(turi, null, 20);
+                        }
+                    }
+                    catch (Exception exqr)
+                    {
+                        ProjectData.SetProjectError(exqr);
+                        Exception exception = exqr;
+                        ProjectData.ClearProjectError();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception2 = ex;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+
+        /// <summary>
+        ///     This is the function to verify if a TOTPToken is against a secret
+        /// </summary>
+        /// <param name="Secret">type{System.String}</param>
+        /// <param name="TOTPToken">type{System.String}</param>
+        /// <param name="step">type{System.Int32} "30"</param>
+        /// <param name="mode">type{OtpNet.OtpHashMode} "OtpHashMode.Sha1"</param>
+        /// <param name="totpSize">type{System.Int32} "6"</param>
+        /// <param name="WindowCount">type{System.Int32} "1"</param>
+        /// <returns>type {System.Boolean}</returns>
+        public static bool VerifyTOTP(string Secret, string TOTPToken, int step = 30, OtpHashMode mode = OtpHashMode.Sha1, int totpSize = 6, int WindowCount = 1)
+        {
+                   var sw = System.Diagnostics.Stopwatch.StartNew();
+            TOTPHelper.WriteLog($"enter Secret={TOTPHelper.LogSecret(Secret)} TOTPToken={TOTPHelper.LogSecret(TOTPToken)} step={step} mode={mode} totpSize={totpSize} WindowCount={WindowCount}", "MiteTia_totp.VerifyTOTP");
+            bool result = false;
+            try
+            {
+                result = VerifyTOTP_Core(Secret, TOTPToken, step, mode, totpSize, WindowCount);
+                return result;
+            }
+            catch (Exception ex)
+            {
+                TOTPHelper.WriteLog($"exception {ex.GetType().Name}: {ex.Message} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.VerifyTOTP");
+                throw;
+            }
+            finally
+            {
+                TOTPHelper.WriteLog($"leave result={result} ({sw.ElapsedMilliseconds} ms)", "MiteTia_totp.VerifyTOTP");
+            }
+        }
+
+        private static bool VerifyTOTP_Core(string Secret, string TOTPToken, int step = 30, OtpHashMode mode = OtpHashMode.Sha1, int totpSize = 6, int WindowCount = 1)
+        {
+            bool functionReturnValue = false;
+            try
+            {
+                long inthere = 0L;
+                byte[] bytes = Base32Encoding.ToBytes(Secret.Trim());
+                Totp totp = new Totp(bytes, step, mode, totpSize);
+                VerificationWindow mywin = new VerificationWindow(WindowCount, WindowCount);
+                functionReturnValue = totp.VerifyTotp(TOTPToken, out inthere, mywin);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+            return functionReturnValue;
+        }
+    }
+}
