@@ -162,7 +162,7 @@ namespace DortaLia
             return false;
         }
 
-        private static string EscapeLdapFilterValue(string value)
+        internal static string EscapeLdapFilterValue(string value)
         {
             if (value is null)
             {

@@ -418,7 +418,7 @@ namespace PelveVik
             try { MiFareDiagnostics.Log = new System.Action<string>(MiFareLibraryLog); } catch(Exception __ignored1) { ProjectData.SetProjectError(__ignored1); ProjectData.ClearProjectError(); }
             try
             {
-                r = ScardCache.ReaderCache(10);
+                r = ScardCache.ReaderCache;
                 if (r != null && r.Count == 0)
                     r = null;
                 try
@@ -426,7 +426,7 @@ namespace PelveVik
                     if (r == null)
                     {
                         r = CardReader.GetReaderNames(); 
-                        try { if (r != null && r.Count > 0) ScardCache.ReaderCache(10, r); } catch(Exception __ignored2) { ProjectData.SetProjectError(__ignored2); ProjectData.ClearProjectError(); }
+                        try { if (r != null && r.Count > 0) ScardCache.ReaderCache = r; } catch(Exception __ignored2) { ProjectData.SetProjectError(__ignored2); ProjectData.ClearProjectError(); }
                     }
                 }
                 catch (Exception ex)

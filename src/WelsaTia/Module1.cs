@@ -775,11 +775,11 @@ namespace WelsaTia
             return flag;
         }
 
-        private static bool CreateSoftToken(string User, string Serial = "", string pin = "0000", string password = "", string domain = ".", string Action = "0", string datafolder = "", [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue("")] ref string note)
+        private static bool CreateSoftToken(string User, string Serial, string pin, string password, string domain, string Action, string datafolder, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue("")] ref string note)
         {
             bool flag = true;
 
-            string keyheader = "<key-header>";
+            string keyheader = TokenEdit.KeyHeader;
             var ExistingSoftTokens = new Dictionary<string, DortaLia.stickcredentials.StickUser>();
             string defaultpinhex = "";
             if (Serial is null)

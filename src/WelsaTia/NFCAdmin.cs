@@ -1,7 +1,7 @@
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using Newtonsoft.Json;
-using stickcredentials;
+using DortaLia.stickcredentials;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
