@@ -8,6 +8,15 @@ namespace DortaLia
     // provider's data folders, rights and licence.
     internal partial class provider
     {
+        // HKLM\Software\MiteTia\Config\UseBluetooth = "1" turns the Bluetooth factor on
+        public bool UseBluetooth { get; }
+
+        // logonSide: the credential provider (true) or an admin tool (false); both read the same settings.
+        public provider(bool logonSide = true)
+        {
+            UseBluetooth = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\Config\UseBluetooth", true, false).Trim() == "1";
+        }
+
         // HKLM\SOFTWARE\MiteTia\DataFolder, else <CommonApplicationData>\MiteTia\; always ends with "\"
         public static string MiteTiaDataFolder
         {

@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+namespace AdminForms
+{
+    internal static class Program
+    {
+        private static readonly Dictionary<string, Func<Form>> forms = new Dictionary<string, Func<Form>>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["NFCAdmin"] = () => new DortaLia.NFCAdmin(),
+        };
+
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            if (args.Length != 1 || !forms.ContainsKey(args[0]))
+            {
+                Console.Error.WriteLine("Usage: AdminForms.exe " + string.Join(" | ", forms.Keys));
+                return 1;
+            }
+            Application.EnableVisualStyles();
+            Application.Run(forms[args[0]]());
+            return 0;
+        }
+    }
+}

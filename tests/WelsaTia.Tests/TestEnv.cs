@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace WelsaTia.Tests
+{
+    // A private data folder (and remote folder) per test, set in the registry of this run (MONO_REGISTRY_PATH).
+    internal sealed class TestFolders : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "mitetia-" + Guid.NewGuid().ToString("N"));
+        public string Local => Root + "/local\\";
+        public string Remote => Root + "/remote\\";
+
+        public TestFolders(bool withRemote = false)
+        {
+            Directory.CreateDirectory(Root + "/local");
+            Directory.CreateDirectory(Root + "/remote");
+            PlainHelper.set_RegistryRW_STR(@"HKLM\SOFTWARE\MiteTia\DataFolder", true, false, Local);
+            PlainHelper.set_RegistryRW_STR(@"HKLM\SOFTWARE\MiteTia\RemoteDataFolder", true, false, withRemote ? Remote : "");
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Root, true); } catch (Exception) { }
+        }
+    }
+
+    internal static class Cli
+    {
+        // Calls one of Module1's private command methods, as Main does behind the licence check.
+        public static object Call(string method, params object[] args)
+        {
+            return typeof(Module1).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        }
+
+        public static string Output(Action action)
+        {
+            var previous = Console.Out;
+            var writer = new StringWriter();
+            Console.SetOut(writer);
+            try { action(); } finally { Console.SetOut(previous); }
+            return writer.ToString();
+        }
+    }
+
+    [CollectionDefinition("registry", DisableParallelization = true)]
+    public class RegistryCollection { }
+}
