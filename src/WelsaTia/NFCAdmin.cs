@@ -1377,8 +1377,6 @@ namespace DortaLia
                     if (userlist is object && userlist.Count > 0)
                         foreach (var user in userlist)
                             provider.AddUserPermission(TokenPath, user.Value.Username, user.Value.Domainname);
-
-                    CopyFile2Remote(TokenPath);
                 }
                 catch (Exception ex)
                 {
@@ -1387,6 +1385,8 @@ namespace DortaLia
 
                     ProjectData.ClearProjectError();
                 }
+
+                CopyFile2Remote(TokenPath);
             }
         }
 
@@ -1510,6 +1510,12 @@ namespace DortaLia
                     blnUsePin = true;
                 }
 
+                if (Operators.CompareString(p1, p2, false) != 0 | Operators.CompareString(s1, s2, false) != 0)
+                {
+                    Interaction.MsgBox(Operators.CompareString(p1, p2, false) != 0 ? "The passwords do not match." : "The PINs do not match.", MsgBoxStyle.Critical, "Problem");
+                    return;
+                }
+
                 if (userlist.ContainsKey(Userselected))
                 {
                     currentuser = userlist[Userselected];
@@ -1624,6 +1630,7 @@ namespace DortaLia
                 if (username is object && Operators.CompareString(username, "", false) != 0 && userlist.ContainsKey(username))
                 {
                     currentuser = userlist[username];
+                    comment.Text = currentuser.Comment ?? "";
                     if (currentuser.Username is object)
                     {
                         deleteuser.Enabled = true;

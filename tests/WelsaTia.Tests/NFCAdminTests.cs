@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using DortaLia;
+using DortaLia.stickcredentials;
+using Xunit;
+
+namespace WelsaTia.Tests
+{
+    // The NFC card token admin form, driven through its own handlers (needs DISPLAY: Xvfb).
+    [Collection("registry")]
+    public class NFCAdminTests
+    {
+        // Two cards made by the CLI's /add2fs code: 04A1B2C3 holds alice and bob, 0455667788 holds carol.
+        private static NFCAdmin OpenWithTwoCards()
+        {
+            Cli.Call("CreateSoftToken", "alice", "04A1B2C3", "1234", "Secret1", "CORP", "1", "", "desk 4");
+            Cli.Call("CreateSoftToken", "bob", "04A1B2C3", "5678", "Secret2", "", "2", "", "desk 7");
+            Cli.Call("CreateSoftToken", "carol", "0455667788", "4321", "Secret3", "CORP", "0", "", "");
+            var form = new NFCAdmin();
+            Handler(form, "NFCAdmin_Load");
+            return form;
+        }
+
+        private static void Handler(NFCAdmin form, string name)
+        {
+            typeof(NFCAdmin).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
+        }
+
+        private static void Choose(ListBox list, string item)
+        {
+            list.SelectedIndex = list.Items.IndexOf(item);
+        }
+
+        // The message box that the action shows, closed by a timer in its modal loop: "caption: text" (Mono's box keeps its text in msgbox_text).
+        private static string MessageShownBy(Action action)
+        {
+            string shown = null;
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is NFCAdmin)).ToList())
+                    {
+                        shown = box.Text + ": " + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box);
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                action();
+            }
+            return shown;
+        }
+
+        private static Dictionary<string, StickUser> Card(string serial)
+        {
+            var tokens = new Dictionary<string, StickUser>();
+            Assert.True(TokenEdit.LoadTokenFile(serial, ref tokens, ""));
+            return tokens;
+        }
+
+        [Fact]
+        public void ListsCardsAndUsersAndFillsTheChosenUser()
+        {
+            using (new TestFolders())
+            using (var form = OpenWithTwoCards())
+            {
+                Assert.Equal(new[] { "0455667788", "04A1B2C3" }, form.tokenlist.Items.Cast<string>().OrderBy(s => s));
+                Choose(form.tokenlist, "04A1B2C3");
+                Assert.Equal(new[] { ".\\bob", "corp\\alice" }, form.userlistbox.Items.Cast<string>().OrderBy(s => s));
+                Choose(form.userlistbox, "corp\\alice");
+                Assert.Equal(("04A1B2C3", "alice", "CORP", 1, "desk 4", false, false),
+                    (form.cardserial.Text, form.uname.Text, form.domain.Text, form.ActionBox.SelectedIndex, form.comment.Text, form.usebt.Checked, form.bttrigger.Checked));
+            }
+        }
+
+        [Fact]
+        public void ChoosingUsersInTurnKeepsTheirStoredCommentAndAction()
+        {
+            using (new TestFolders())
+            using (var form = OpenWithTwoCards())
+            {
+                Choose(form.tokenlist, "04A1B2C3");
+                Choose(form.userlistbox, "corp\\alice");
+                Choose(form.userlistbox, ".\\bob");
+                Assert.Equal((2, "desk 7"), (form.ActionBox.SelectedIndex, form.comment.Text));
+                Choose(form.userlistbox, "corp\\alice");
+                var card = Card("04A1B2C3");
+                Assert.Equal(("1", "desk 4"), (card["corp\\alice"].Action, card["corp\\alice"].Comment));
+                Assert.Equal(("2", "desk 7"), (card[".\\bob"].Action, card[".\\bob"].Comment));
+            }
+        }
+
+        [Fact]
+        public void UpdateTokenSavesActionCommentBluetoothAndANewPassword()
+        {
+            using (new TestFolders())
+            using (var form = OpenWithTwoCards())
+            {
+                Choose(form.tokenlist, "04A1B2C3");
+                Choose(form.userlistbox, "corp\\alice");
+                form.comment.Text = "desk 5";
+                form.usebt.Checked = true;
+                form.spass1.Text = form.spass2.Text = "NewSecret";
+                form.spin1.Text = form.spin2.Text = "2468";
+                Handler(form, "updatetoken_Click");
+                StickUser alice = Card("04A1B2C3")["corp\\alice"];
+                Assert.Equal(("1", "desk 5", "1"), (alice.Action, alice.Comment, alice.BluetoothFactor));
+                Assert.Equal("NewSecret" + TokenEdit.KeyHeader, PlainHelper.AES_Decrypt(alice.Token, "04A1B2C3" + "2468" + TokenEdit.KeyHeader));
+
+                form.ActionBox.SelectedIndex = 2;
+                Assert.Equal("2", Card("04A1B2C3")["corp\\alice"].Action);
+                Choose(form.userlistbox, ".\\bob");
+                Choose(form.userlistbox, "corp\\alice");
+                Assert.True(form.usebt.Checked);
+            }
+        }
+
+        [Fact]
+        public void UpdateTokenRefusesAPasswordEnteredDifferentlyWithItsMessage()
+        {
+            using (new TestFolders())
+            using (var form = OpenWithTwoCards())
+            {
+                Choose(form.tokenlist, "04A1B2C3");
+                Choose(form.userlistbox, "corp\\alice");
+                StickUser before = Card("04A1B2C3")["corp\\alice"];
+                form.comment.Text = "desk 5";
+                form.spass1.Text = "NewSecret";
+                form.spass2.Text = "NewSecrte";
+                form.spin1.Text = form.spin2.Text = "2468";
+                Assert.Equal("Problem: The passwords do not match.", MessageShownBy(() => Handler(form, "updatetoken_Click")));
+                StickUser after = Card("04A1B2C3")["corp\\alice"];
+                Assert.Equal((before.Token, "desk 4"), (after.Token, after.Comment));
+            }
+        }
+
+        [Fact]
+        public void DeleteUserRemovesTheUserAndTheFileGoesWithTheLast()
+        {
+            using (var folders = new TestFolders())
+            using (var form = OpenWithTwoCards())
+            {
+                Choose(form.tokenlist, "04A1B2C3");
+                Choose(form.userlistbox, ".\\bob");
+                Handler(form, "deleteuser_Click");
+                Assert.Equal(new[] { "corp\\alice" }, Card("04A1B2C3").Keys);
+                Assert.Equal(new[] { "corp\\alice" }, form.userlistbox.Items.Cast<string>());
+                Choose(form.userlistbox, "corp\\alice");
+                Handler(form, "deleteuser_Click");
+                Assert.False(File.Exists(folders.Local + "MiteTiaSerialCredentials/04A1B2C3.b64"));
+                Assert.Equal(new[] { "0455667788" }, form.tokenlist.Items.Cast<string>());
+            }
+        }
+
+        [Fact]
+        public void DeleteTokenDeletesTheCardsFile()
+        {
+            using (var folders = new TestFolders())
+            using (var form = OpenWithTwoCards())
+            {
+                Choose(form.tokenlist, "0455667788");
+                Handler(form, "deletetoken_Click");
+                Assert.False(File.Exists(folders.Local + "MiteTiaSerialCredentials/0455667788.b64"));
+                Assert.True(File.Exists(folders.Local + "MiteTiaSerialCredentials/04A1B2C3.b64"));
+                Assert.Equal(new[] { "04A1B2C3" }, form.tokenlist.Items.Cast<string>());
+            }
+        }
+
+        [Fact]
+        public void TheChangedFileIsCopiedToTheRemoteDataFolder()
+        {
+            using (var folders = new TestFolders(withRemote: true))
+            using (var form = OpenWithTwoCards())
+            {
+                Choose(form.tokenlist, "04A1B2C3");
+                Choose(form.userlistbox, "corp\\alice");
+                form.comment.Text = "desk 5";
+                Handler(form, "updatetoken_Click");
+                Assert.Equal(File.ReadAllText(folders.Local + "MiteTiaSerialCredentials/04A1B2C3.b64"), File.ReadAllText(folders.Remote + "MiteTiaSerialCredentials/04A1B2C3.b64"));
+            }
+        }
+    }
+}
