@@ -1129,6 +1129,8 @@ namespace WelsaTia
                     existingCreds = default;
                 }
 
+                if (existingCreds.Username is null) existingCreds = new DortaLia.stickcredentials.ADCredentials { Username = "", Password = "", Domainname = "", Comment = "", Action = "", AllowedSerials = new DortaLia.stickcredentials.CardSerialAndPIN[] { } };
+
                 if (User.Trim() != "" & User.Trim() != existingCreds.Username.Trim())
                 {
                     existingCreds.Username = User.Trim();
