@@ -9,6 +9,7 @@ namespace AdminForms
         private static readonly Dictionary<string, Func<Form>> forms = new Dictionary<string, Func<Form>>(StringComparer.OrdinalIgnoreCase)
         {
             ["NFCAdmin"] = () => new DortaLia.NFCAdmin(),
+            ["EncryptCredentials"] = () => new NorriZo.EncryptCredentials(),
         };
 
         [STAThread]

@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Windows.Forms;
+using MiteTiaCredProvider;
+using Newtonsoft.Json;
+using NorriZo;
+using Xunit;
+
+namespace WelsaTia.Tests
+{
+    // The certificate token form with the machine's encryption certificate CN=MiteTia_Encryption (the form makes it on load
+    // when it is missing), and the certificate rules the TOTP logon rests on. Needs a display (Xvfb), root (Mono's machine
+    // certificate store) and the directory stand-in (users in stubs/ldap/seed.ldif).
+    [Collection("registry")]
+    public class EncryptCredentialsTests : IDisposable
+    {
+        private readonly TestFolders folders = new TestFolders();
+        private readonly List<Form> forms = new List<Form>();
+
+        public void Dispose()
+        {
+            forms.ForEach(f => f.Dispose());
+            folders.Dispose();
+        }
+
+        private static T Field<T>(EncryptCredentials form, string name) =>
+            (T)typeof(EncryptCredentials).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+
+        // Opens the form as the admin start does and chooses the machine's encryption certificate in its list.
+        private EncryptCredentials OpenAndChoose()
+        {
+            var form = new EncryptCredentials();
+            forms.Add(form);
+            form.Show();
+            form.certlist.SelectedIndex = form.certlist.Items.Cast<string>().ToList().FindIndex(s => s.Contains(", MiteTia_Encryption, "));
+            return form;
+        }
+
+        private static void Enter(EncryptCredentials form, string password, string password2)
+        {
+            form.username.Text = "alice";
+            form.domain.Text = "CORP";
+            form.pass1.Text = password;
+            form.pass2.Text = password2;
+        }
+
+        // Clicks a button and returns the texts of the message boxes it showed, closing each (Mono's message box form).
+        private static List<string> Click(Button button)
+        {
+            var seen = new List<string>();
+            EventHandler idle = (s, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
+                {
+                    seen.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+                    box.Close();
+                }
+            };
+            Application.Idle += idle;
+            try { button.PerformClick(); } finally { Application.Idle -= idle; }
+            return seen;
+        }
+
+        private static X509Certificate2 MachineCertificate(string name)
+        {
+            byte[] hash = null;
+            return certificates.Get_EncCertificate(name, ref hash);
+        }
+
+        [Fact]
+        public void ChoosingTheListedCertificateFindsItsContainer()
+        {
+            var form = OpenAndChoose();
+            X509Certificate2 cert = MachineCertificate("MiteTia_Encryption");
+            RSACryptoServiceProvider rsa = null;
+            Assert.Equal(cert.Thumbprint, Field<X509Certificate2>(form, "SelectedCert").Thumbprint);
+            Assert.Equal(certificates.UniqueContainerName(ref cert, ref rsa), Field<string>(form, "SelectedUniqueContainerName"));
+            Assert.True(form.store.Enabled && form.validatecredentials.Enabled);
+        }
+
+        [Fact]
+        public void ValidateAcceptsTheRightPasswordAndRefusesAWrongOne()
+        {
+            var form = OpenAndChoose();
+            Enter(form, "Alice-Pass1", "Alice-Pass1");
+            Assert.Equal(new[] { "Validated credentials OK" }, Click(form.validatecredentials));
+            Enter(form, "Wrong-Pass1", "Wrong-Pass1");
+            Assert.Equal(new[] { "Could not validate credentials" }, Click(form.validatecredentials));
+        }
+
+        [Fact]
+        public void LinkStoresTheTokenThatChoosingTheCertificateAgainLoads()
+        {
+            var form = OpenAndChoose();
+            Enter(form, "Alice-Pass1", "Alice-Pass1");
+            Assert.Equal(new[] { "The certificate was linked." }, Click(form.store));
+            string token = File.ReadAllText(MiteTiaHelper.CertTokenFile(Field<string>(form, "SelectedUniqueContainerName")));
+
+            // the credentials under an AES key that only the certificate's private key opens
+            var stored = JsonConvert.DeserializeObject<Dictionary<string, string>>(token);
+            X509Certificate2 cert = MachineCertificate("MiteTia_Encryption");
+            string key = Encoding.UTF8.GetString(((RSA)cert.PrivateKey).Decrypt(Convert.FromBase64String(stored["key"]), RSAEncryptionPadding.Pkcs1));
+            var credentials = JsonConvert.DeserializeObject<Dictionary<string, string>>(PlainHelper.AES_Decrypt(stored["encdata"], key));
+            Assert.Equal(new[] { "alice", "CORP", "Alice-Pass1" }, new[] { credentials["user"], credentials["domain"], credentials["password"] });
+            Assert.Equal(cert.Thumbprint, stored["hash"]);
+
+            Assert.Equal(token, Field<string>(OpenAndChoose(), "LastToken"));
+        }
+
+        [Fact]
+        public void AnEmptyPasswordOrAMismatchIsRefusedWithItsMessage()
+        {
+            var form = OpenAndChoose();
+            Enter(form, "", "");
+            Assert.Equal(new[] { "You need to specify your password" }, Click(form.store));
+            Enter(form, "Alice-Pass1", "Alice-Pass2");
+            Assert.Equal(new[] { "Passwords do not match" }, Click(form.store));
+            Enter(form, "Alice-Pass1", "Alice-Pass1");
+            form.secret1.Text = "1234";
+            Assert.Equal(new[] { "The secrets do not match." }, Click(form.store));
+            Assert.False(Directory.Exists(folders.Local + "certificates"));
+        }
+
+        // A software key (as here, and with Windows' own CSPs) takes no PIN: the token is stored all the same.
+        [Fact]
+        public void ASecretTheKeyCannotTakeAsPinStillLinks()
+        {
+            var form = OpenAndChoose();
+            Enter(form, "Alice-Pass1", "Alice-Pass1");
+            form.secret1.Text = form.secret2.Text = "1234";
+            Assert.Equal(new[] { "The certificate was linked, but its key did not take the secret as its PIN." }, Click(form.store));
+            Assert.True(File.Exists(MiteTiaHelper.CertTokenFile(Field<string>(form, "SelectedUniqueContainerName"))));
+        }
+
+        // The TOTP token names its certificate by hash and serial; the logon decrypts with the certificate's private key.
+        [Fact]
+        public void TheTotpCertificateIsMadeOnceAndFoundAgainByHashAndSerial()
+        {
+            X509Certificate2 cert = MachineCertificate("MiteTia_TOTP");
+            Assert.Equal(cert.Thumbprint, MachineCertificate("MiteTia_TOTP").Thumbprint);
+            Assert.Single(new certificates().EnumerateCertStore(StoreLocation.LocalMachine).Cast<X509Certificate2>(), c => c.Subject == "CN=MiteTia_TOTP");
+
+            string hash = cert.Thumbprint.ToLower(), role = "", container = "";
+            RSACryptoServiceProvider rsa = null;
+            Assert.Equal(cert.Thumbprint, certificates.CertByHash(ref hash, ref role, ref rsa, ref container).Thumbprint);
+            Assert.Equal(cert.Thumbprint, certificates.CertBySerial(cert.SerialNumber).Thumbprint);
+            byte[] secret = ((RSA)cert.PublicKey.Key).Encrypt(Encoding.UTF8.GetBytes("key"), RSAEncryptionPadding.Pkcs1);
+            Assert.Equal("key", Encoding.UTF8.GetString(rsa.Decrypt(secret, RSAEncryptionPadding.Pkcs1)));
+        }
+    }
+}
