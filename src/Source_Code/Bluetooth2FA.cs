@@ -463,7 +463,7 @@ namespace ZenraRen
             try
             {
                 var service = new Guid();
-                string key = "ENCRYPTION_KEY_PLACEHOLDER";
+                string key = "SelravioMiteTia123";
                 string uname = username.Text.Trim();
                 string udom = domain.Text.Trim();
                 string encPass = "";
@@ -790,7 +790,7 @@ namespace ZenraRen
                     dom = "";
                 if (dom.Trim() == "" || dom.Trim() == ".")
                     dom = Environment.MachineName;
-                return AuthHelper.ValidateUser(uname, password, dom);
+                return DortaLia.AuthHelper.ValidateUser(uname, password, dom);
             }
             catch (Exception ex)
             {

@@ -10,6 +10,7 @@ namespace AdminForms
         {
             ["NFCAdmin"] = () => new DortaLia.NFCAdmin(),
             ["EncryptCredentials"] = () => new NorriZo.EncryptCredentials(),
+            ["Bluetooth2FA"] = () => new ZenraRen.Bluetooth2FA(),
         };
 
         [STAThread]

@@ -10,6 +10,8 @@ namespace LogonExample
         private static readonly Dictionary<string, Func<string[], int>> parts = new Dictionary<string, Func<string[], int>>(StringComparer.OrdinalIgnoreCase)
         {
             ["card"] = Card,
+            ["bluetooth"] = Bluetooth,
+            ["2fa"] = TwoFactor,
         };
 
         [STAThread]

@@ -7,13 +7,11 @@ using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using SelravioProEncryption;
 using Newtonsoft.Json; // for JsonConvert
 using System.Windows.Forms;
 using System.ServiceProcess;
 using System.DirectoryServices.AccountManagement;
 using System.Management;           // <-- For WMI queries
-using TokenUtilities;
 using NorriZo;
 
 namespace DortaLia
