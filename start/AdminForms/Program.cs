@@ -11,6 +11,7 @@ namespace AdminForms
             ["NFCAdmin"] = () => new DortaLia.NFCAdmin(),
             ["EncryptCredentials"] = () => new NorriZo.EncryptCredentials(),
             ["Bluetooth2FA"] = () => new ZenraRen.Bluetooth2FA(),
+            ["sticktoken"] = () => new DortaLia.sticktoken(),
         };
 
         [STAThread]
