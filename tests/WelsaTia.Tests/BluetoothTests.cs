@@ -88,44 +88,21 @@ namespace WelsaTia.Tests
             form.btdevices.SelectedItem = form.btdevices.Items.Cast<BtDevice>().First(d => d.Key == key);
         }
 
-        // Runs the action and lets the form's background work come back until done; returns the message boxes shown
-        // on the way as "caption: text", each closed (Mono's box keeps its text in msgbox_text).
-        private static List<string> Messages(Action action, Func<bool> done = null)
-        {
-            var shown = new List<string>();
-            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
-                    {
-                        shown.Add(box.Text + ": " + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                        box.Close();
-                    }
-                };
-                timer.Start();
-                action();
-                for (DateTime until = DateTime.UtcNow.AddSeconds(30); done != null && !done() && DateTime.UtcNow < until; Thread.Sleep(20))
-                    Application.DoEvents();
-            }
-            return shown;
-        }
-
         // One scan for both (the form's scan lasts at least 10 s).
         [Fact]
         public void ScanListsTheDevicesInReachAndPairTakesTheDevicePinOnly()
         {
             Devices("");
             var form = Open();
-            Assert.Empty(Messages(() => form.DoEnum.PerformClick(), () => form.DoEnum.Enabled));
+            Assert.Empty(Forms.Messages(() => form.DoEnum.PerformClick(), () => form.DoEnum.Enabled));
             Assert.Equal(new[] { Phone, "L:C4:7C:8D:6A:2B:01", "N:Fit band" }, form.btdevices.Items.Cast<BtDevice>().Select(d => d.Key).OrderBy(k => k, StringComparer.Ordinal));
 
             form.presencemode.Checked = false;
             Select(form, Phone);
             form.PairingPin.Text = "1234";
-            Assert.StartsWith("Bluetooth: Pairing did not work.", Assert.Single(Messages(() => form.pair.PerformClick(), () => form.DoEnum.Enabled)));
+            Assert.StartsWith("Bluetooth: Pairing did not work.", Assert.Single(Forms.Messages(() => form.pair.PerformClick(), () => form.DoEnum.Enabled)));
             form.PairingPin.Text = "4711";
-            Assert.Empty(Messages(() => form.pair.PerformClick(), () => form.DoEnum.Enabled));
+            Assert.Empty(Forms.Messages(() => form.pair.PerformClick(), () => form.DoEnum.Enabled));
             Assert.True(form.Connect.Enabled);
         }
 
@@ -134,9 +111,9 @@ namespace WelsaTia.Tests
         {
             var form = Open();
             Enter(form, "Alice-Pass1", "Alice-Pass1");
-            Assert.Equal(new[] { "Success: Validated credentials OK" }, Messages(() => form.validatecredentials.PerformClick()));
+            Assert.Equal(new[] { "Success: Validated credentials OK" }, Forms.Messages(() => form.validatecredentials.PerformClick()));
             Enter(form, "Wrong-Pass1", "Wrong-Pass1");
-            Assert.Equal(new[] { "Problem: Could not validate credentials" }, Messages(() => form.validatecredentials.PerformClick()));
+            Assert.Equal(new[] { "Problem: Could not validate credentials" }, Forms.Messages(() => form.validatecredentials.PerformClick()));
         }
 
         [Fact]
@@ -147,13 +124,13 @@ namespace WelsaTia.Tests
             form.ActionBox.SelectedIndex = 1;
             Select(form, Phone);
             Enter(form, "Alice-Pass1", "Other-Pass1");
-            Assert.Equal(new[] { "Problem: The passwords do not match." }, Messages(() => form.Connect.PerformClick()));
+            Assert.Equal(new[] { "Problem: The passwords do not match." }, Forms.Messages(() => form.Connect.PerformClick()));
             Enter(form, "Alice-Pass1", "Alice-Pass1");
             form.btdevices.ClearSelected();
             var click = typeof(Bluetooth2FA).GetMethod("Connect_Click", BindingFlags.NonPublic | BindingFlags.Instance);
-            Assert.Equal(new[] { "Problem: BT Address not set" }, Messages(() => click.Invoke(form, new object[] { form, EventArgs.Empty })));
+            Assert.Equal(new[] { "Problem: BT Address not set" }, Forms.Messages(() => click.Invoke(form, new object[] { form, EventArgs.Empty })));
             Select(form, Phone);
-            Assert.Equal(new[] { "Success: The Bluetooth token of alice@CORP is stored." }, Messages(() => form.Connect.PerformClick()));
+            Assert.Equal(new[] { "Success: The Bluetooth token of alice@CORP is stored." }, Forms.Messages(() => form.Connect.PerformClick()));
             Assert.Equal((true, "CORP\\alice", "Alice-Pass1", "1"), Logon("CORP\\alice"));
         }
 

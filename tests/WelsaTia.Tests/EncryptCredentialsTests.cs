@@ -50,22 +50,9 @@ namespace WelsaTia.Tests
             form.pass2.Text = password2;
         }
 
-        // Clicks a button and returns the texts of the message boxes it showed, closing each (Mono's message box form).
-        private static List<string> Click(Button button)
-        {
-            var seen = new List<string>();
-            EventHandler idle = (s, e) =>
-            {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
-                {
-                    seen.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                    box.Close();
-                }
-            };
-            Application.Idle += idle;
-            try { button.PerformClick(); } finally { Application.Idle -= idle; }
-            return seen;
-        }
+        // Clicks a button and returns the texts of the message boxes it showed.
+        private static List<string> Click(Button button) =>
+            Forms.Messages(button.PerformClick).Select(m => m.Substring(m.IndexOf(": ") + 2)).ToList();
 
         private static X509Certificate2 MachineCertificate(string name)
         {

@@ -35,25 +35,6 @@ namespace WelsaTia.Tests
             list.SelectedIndex = list.Items.IndexOf(item);
         }
 
-        // The message box that the action shows, closed by a timer in its modal loop: "caption: text" (Mono's box keeps its text in msgbox_text).
-        private static string MessageShownBy(Action action)
-        {
-            string shown = null;
-            using (var timer = new Timer { Interval = 50 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is NFCAdmin)).ToList())
-                    {
-                        shown = box.Text + ": " + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box);
-                        box.Close();
-                    }
-                };
-                timer.Start();
-                action();
-            }
-            return shown;
-        }
 
         private static Dictionary<string, StickUser> Card(string serial)
         {
@@ -132,7 +113,7 @@ namespace WelsaTia.Tests
                 form.spass1.Text = "NewSecret";
                 form.spass2.Text = "NewSecrte";
                 form.spin1.Text = form.spin2.Text = "2468";
-                Assert.Equal("Problem: The passwords do not match.", MessageShownBy(() => Handler(form, "updatetoken_Click")));
+                Assert.Equal("Problem: The passwords do not match.", Assert.Single(Forms.Messages(() => Handler(form, "updatetoken_Click"))));
                 StickUser after = Card("04A1B2C3")["corp\\alice"];
                 Assert.Equal((before.Token, "desk 4"), (after.Token, after.Comment));
             }

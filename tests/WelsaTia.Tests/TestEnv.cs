@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using System.IO;
 using System.Reflection;
 using Xunit;
@@ -41,6 +45,32 @@ namespace WelsaTia.Tests
             Console.SetOut(writer);
             try { action(); } finally { Console.SetOut(previous); }
             return writer.ToString();
+        }
+    }
+
+    internal static class Forms
+    {
+        // Runs the action and lets the form's background work come back until done; returns the message boxes shown
+        // on the way as "caption: text", each closed (Mono's box keeps its text in msgbox_text).
+        public static List<string> Messages(Action action, Func<bool> done = null)
+        {
+            var shown = new List<string>();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                    {
+                        shown.Add(box.Text + ": " + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                action();
+                for (DateTime until = DateTime.UtcNow.AddSeconds(30); done != null && !done() && DateTime.UtcNow < until; Thread.Sleep(20))
+                    Application.DoEvents();
+            }
+            return shown;
         }
     }
 
