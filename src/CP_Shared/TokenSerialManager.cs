@@ -2544,7 +2544,7 @@ namespace DortaLia
                                     {
                                         text,
                                         ",",
-                                        text2.Substring(TokenSerialManager.encPREFIX.Length)
+                                        text2.Substring(TokenSerialManager.totpPREFIX.Length)
                                     });
                                 }
                             }

@@ -12,6 +12,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
+using DortaLia;
 
 
 
@@ -26,10 +27,10 @@ namespace PelveVik
         private const string encPREFIX = "selravio_";
         private const string totpPREFIX = "worker_";
 
-        private const string UserDataKey = "REPLACE_WITH_USER_DATA_KEY";
-        private const string TotpSalt1 = "REPLACE_WITH_TOTP_SALT_1";
-        private const string TotpSalt2 = "REPLACE_WITH_TOTP_SALT_2";
-        private const string TotpSalt3 = "REPLACE_WITH_TOTP_SALT_3";
+        private const string UserDataKey = "<USER_DATA_ENCRYPTION_KEY>";
+        private const string TotpSalt1 = "<TOTP_SALT_1>";
+        private const string TotpSalt2 = "<TOTP_SALT_2>";
+        private const string TotpSalt3 = "<TOTP_SALT_3>";
 
         #region Imports
 

@@ -17,6 +17,7 @@ using Microsoft.VisualBasic.CompilerServices;
 using Newtonsoft.Json;
 using OtpNet;
 using translatorlibrary;
+using DortaLia;
 
 namespace PelveVik
 {

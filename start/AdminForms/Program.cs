@@ -8,10 +8,11 @@ namespace AdminForms
     {
         private static readonly Dictionary<string, Func<Form>> forms = new Dictionary<string, Func<Form>>(StringComparer.OrdinalIgnoreCase)
         {
+            ["linkotpform"] = () => new PelveVik.linkotpform(),
             ["NFCAdmin"] = () => new DortaLia.NFCAdmin(),
             ["EncryptCredentials"] = () => new NorriZo.EncryptCredentials(),
-            ["Bluetooth2FA"] = () => new ZenraRen.Bluetooth2FA(),
             ["sticktoken"] = () => new DortaLia.sticktoken(),
+            ["Bluetooth2FA"] = () => new ZenraRen.Bluetooth2FA(),
         };
 
         [STAThread]

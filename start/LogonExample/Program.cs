@@ -9,6 +9,7 @@ namespace LogonExample
     {
         private static readonly Dictionary<string, Func<string[], int>> parts = new Dictionary<string, Func<string[], int>>(StringComparer.OrdinalIgnoreCase)
         {
+            ["totp"] = Totp,
             ["card"] = Card,
             ["bluetooth"] = Bluetooth,
             ["2fa"] = TwoFactor,

@@ -87,7 +87,7 @@ namespace WelsaTia.Tests
             var form = OpenAndChoose();
             Enter(form, "Alice-Pass1", "Alice-Pass1");
             Assert.Equal(new[] { "The certificate was linked." }, Click(form.store));
-            string token = File.ReadAllText(MiteTiaHelper.CertTokenFile(Field<string>(form, "SelectedUniqueContainerName")));
+            string token = File.ReadAllText(NorriZo.MiteTiaHelper.CertTokenFile(Field<string>(form, "SelectedUniqueContainerName")));
 
             // the credentials under an AES key that only the certificate's private key opens
             var stored = JsonConvert.DeserializeObject<Dictionary<string, string>>(token);
@@ -122,7 +122,7 @@ namespace WelsaTia.Tests
             Enter(form, "Alice-Pass1", "Alice-Pass1");
             form.secret1.Text = form.secret2.Text = "1234";
             Assert.Equal(new[] { "The certificate was linked, but its key did not take the secret as its PIN." }, Click(form.store));
-            Assert.True(File.Exists(MiteTiaHelper.CertTokenFile(Field<string>(form, "SelectedUniqueContainerName"))));
+            Assert.True(File.Exists(NorriZo.MiteTiaHelper.CertTokenFile(Field<string>(form, "SelectedUniqueContainerName"))));
         }
 
         // The TOTP token names its certificate by hash and serial; the logon decrypts with the certificate's private key.

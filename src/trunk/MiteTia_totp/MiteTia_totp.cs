@@ -16,6 +16,7 @@ using PelveVik.My.Resources;
 using Newtonsoft.Json;
 using System.Management;
 using System.DirectoryServices;
+using DortaLia;
 
 namespace PelveVik
 {
@@ -1971,7 +1972,7 @@ namespace PelveVik
                                             {
                                                 if (cert == null)
                                                 {
-                                                    if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                    if (hashData != null && Operators.CompareString(hashData, "", false) != 0)
                                                     {
                                                         cert = GetEncCertificateByHash(hashData);
                                                     }
@@ -2195,7 +2196,7 @@ namespace PelveVik
                                                         {
                                                             if (cert == null)
                                                             {
-                                                                if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                                if (hashData != null && Operators.CompareString(hashData, "", false) != 0)
                                                                 {
                                                                     cert = GetEncCertificateByHash(hashData);
                                                                 }
