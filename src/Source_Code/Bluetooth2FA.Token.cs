@@ -26,21 +26,7 @@ namespace ZenraRen
             {
                 NorriZo.MiteTiaHelper.WriteLog("Bluetooth token rights not set: " + ex.Message);
             }
-
-            string remote = provider.RemoteMiteTiaDataFolder;
-            if (remote != "")
-            {
-                Directory.CreateDirectory(remote + "ZenraRen\\");
-                File.Copy(file, remote + "ZenraRen\\" + fileBaseName + ".b64", true);
-                try
-                {
-                    FileAclHelper.AddReadWriteForDomainComputers(remote + "ZenraRen\\" + fileBaseName + ".b64");
-                }
-                catch (Exception ex)
-                {
-                    NorriZo.MiteTiaHelper.WriteLog("Remote Bluetooth token rights not set: " + ex.Message);
-                }
-            }
+            provider.CopyToRemoteDataFolder(file, "ZenraRen", fileBaseName + ".b64");
             Interaction.MsgBox("The Bluetooth token of " + fileBaseName + " is stored.", MsgBoxStyle.Information, "Success");
         }
     }

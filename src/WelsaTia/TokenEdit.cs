@@ -65,15 +65,7 @@ namespace WelsaTia
                 File.WriteAllText(file, encryptedcredentials);
                 try { DortaLia.provider.HardenFile(file); } catch (Exception) { }
                 Console.WriteLine("\r\nSaved: " + file + "\r\n");
-
-                string remote = DortaLia.provider.RemoteMiteTiaDataFolder;
-                if (remote.Contains("\\") && Directory.Exists(remote))
-                {
-                    string remoteFolder = TokenEdit.TokenFolder(remote);
-                    Directory.CreateDirectory(remoteFolder);
-                    File.Copy(file, remoteFolder + serial + ".b64", true);
-                    try { DortaLia.FileAclHelper.AddReadWriteForDomainComputers(remoteFolder + serial + ".b64"); } catch (Exception) { }
-                }
+                DortaLia.provider.CopyToRemoteDataFolder(file, "MiteTiaSerialCredentials", serial + ".b64");
                 return true;
             }
             catch (Exception ex)

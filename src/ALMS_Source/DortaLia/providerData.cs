@@ -49,6 +49,25 @@ namespace DortaLia
             return MiteTiaLicence.LicenceService.IsLicensed("SmartLogin");
         }
 
+        // Copies a token file to <remote data folder>\<subFolder>\<name> when a remote data folder is set and exists (as NFCAdmin copies card tokens),
+        // and lets Domain Computers read and write the copy.
+        public static void CopyToRemoteDataFolder(string file, string subFolder, string name)
+        {
+            string remote = RemoteMiteTiaDataFolder;
+            if (!remote.Contains("\\") || !Directory.Exists(remote))
+                return;
+            Directory.CreateDirectory(remote + subFolder + "\\");
+            File.Copy(file, remote + subFolder + "\\" + name, true);
+            try
+            {
+                FileAclHelper.AddReadWriteForDomainComputers(remote + subFolder + "\\" + name);
+            }
+            catch (Exception ex)
+            {
+                NorriZo.MiteTiaHelper.WriteLog("Remote token rights not set: " + ex.Message);
+            }
+        }
+
         // Only SYSTEM and the administrators keep access to a token file.
         public static void HardenFile(string path)
         {
