@@ -1510,12 +1510,6 @@ namespace DortaLia
                     blnUsePin = true;
                 }
 
-                if (Operators.CompareString(p1, p2, false) != 0 | Operators.CompareString(s1, s2, false) != 0)
-                {
-                    Interaction.MsgBox(Operators.CompareString(p1, p2, false) != 0 ? "The passwords do not match." : "The PINs do not match.", MsgBoxStyle.Critical, "Problem");
-                    return;
-                }
-
                 if (userlist.ContainsKey(Userselected))
                 {
                     currentuser = userlist[Userselected];

@@ -100,22 +100,26 @@ namespace WelsaTia.Tests
             }
         }
 
-        [Fact]
-        public void UpdateTokenRefusesAPasswordEnteredDifferentlyWithItsMessage()
+        // A password or PIN typed differently keeps the stored password; the rest is saved, with no message.
+        [Theory]
+        [InlineData("NewSecret", "NewSecrte", "2468", "2468")]
+        [InlineData("NewSecret", "NewSecret", "2468", "2486")]
+        public void UpdateTokenWithAMismatchKeepsTheOldPasswordAndSavesTheRest(string pass1, string pass2, string pin1, string pin2)
         {
             using (new TestFolders())
             using (var form = OpenWithTwoCards())
             {
                 Choose(form.tokenlist, "04A1B2C3");
                 Choose(form.userlistbox, "corp\\alice");
-                StickUser before = Card("04A1B2C3")["corp\\alice"];
                 form.comment.Text = "desk 5";
-                form.spass1.Text = "NewSecret";
-                form.spass2.Text = "NewSecrte";
-                form.spin1.Text = form.spin2.Text = "2468";
-                Assert.Equal("Problem: The passwords do not match.", Assert.Single(Forms.Messages(() => Handler(form, "updatetoken_Click"))));
+                form.spass1.Text = pass1;
+                form.spass2.Text = pass2;
+                form.spin1.Text = pin1;
+                form.spin2.Text = pin2;
+                Assert.Empty(Forms.Messages(() => Handler(form, "updatetoken_Click")));
                 StickUser after = Card("04A1B2C3")["corp\\alice"];
-                Assert.Equal((before.Token, "desk 4"), (after.Token, after.Comment));
+                Assert.Equal("desk 5", after.Comment);
+                Assert.Equal("Secret1" + TokenEdit.KeyHeader, PlainHelper.AES_Decrypt(after.Token, "04A1B2C3" + "1234" + TokenEdit.KeyHeader));
             }
         }
 
