@@ -1,8 +1,6 @@
 // Stand-in for System.DirectoryServices.AccountManagement.PrincipalContext and ContextType (.NET Framework):
 // a domain's directory (the domain controller that stubs/standin.env names, for the domain's NetBIOS or
-// DNS name, or for no name on a joined machine; any other name is taken as a server's host name, as
-// Windows does), contacted when the context is made. ValidateCredentials is an LDAP simple bind as that user.
-// ContextType.Machine (the local SAM) has no stand-in: this machine's accounts are not Windows accounts.
+// DNS name), contacted when the context is made. ValidateCredentials is an LDAP simple bind as that user.
 // Members: those that the project's sources call, and what the password changers use.
 using System;
 using System.DirectoryServices;
@@ -13,7 +11,6 @@ namespace System.DirectoryServices.AccountManagement
 {
     public enum ContextType
     {
-        Machine = 0,
         Domain = 1,
     }
 
@@ -22,36 +19,11 @@ namespace System.DirectoryServices.AccountManagement
         private readonly DirectoryServer server;
         private bool disposed;
 
-        public PrincipalContext(ContextType contextType)
-            : this(contextType, null)
-        {
-        }
-
         public PrincipalContext(ContextType contextType, string name)
         {
-            if (contextType == ContextType.Machine)
-            {
-                throw new NotSupportedException("ContextType.Machine: the local account database (SAM) of a Windows machine has no stand-in here; use ContextType.Domain.");
-            }
-            if (contextType != ContextType.Domain)
-            {
-                throw new ArgumentException("Unknown context type " + contextType + ".", nameof(contextType));
-            }
             try
             {
-                if (string.IsNullOrEmpty(name))
-                {
-                    // the machine's own domain: needs membership
-                    server = DirectoryServer.DomainController();
-                }
-                else if (DirectoryServer.IsDomainName(name))
-                {
-                    server = DirectoryServer.DomainControllerOf(name);
-                }
-                else
-                {
-                    server = DirectoryServer.Named(name);
-                }
+                server = DirectoryServer.DomainControllerOf(name);
             }
             catch (COMException e)
             {

@@ -13,7 +13,6 @@ namespace System.DirectoryServices.AccountManagement
     {
         private readonly PrincipalContext context;
         private readonly string distinguishedName;
-        private bool disposed;
 
         private UserPrincipal(PrincipalContext context, string distinguishedName)
         {
@@ -24,14 +23,6 @@ namespace System.DirectoryServices.AccountManagement
         // null when no user (or more than one) has that identity
         public static UserPrincipal FindByIdentity(PrincipalContext context, string identityValue)
         {
-            if (context == null)
-            {
-                throw new ArgumentNullException(nameof(context));
-            }
-            if (identityValue == null)
-            {
-                throw new ArgumentNullException(nameof(identityValue));
-            }
             string dn;
             try
             {
@@ -47,18 +38,6 @@ namespace System.DirectoryServices.AccountManagement
         // PasswordException: the old password is wrong, or the directory refuses the new one.
         public void ChangePassword(string oldPassword, string newPassword)
         {
-            if (disposed)
-            {
-                throw new ObjectDisposedException(GetType().ToString());
-            }
-            if (oldPassword == null)
-            {
-                throw new ArgumentNullException(nameof(oldPassword));
-            }
-            if (newPassword == null)
-            {
-                throw new ArgumentNullException(nameof(newPassword));
-            }
             LdapConnection conn = null;
             try
             {
@@ -92,7 +71,6 @@ namespace System.DirectoryServices.AccountManagement
 
         public void Dispose()
         {
-            disposed = true;
         }
     }
 }

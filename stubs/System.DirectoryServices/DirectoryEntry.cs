@@ -1,8 +1,7 @@
 // Stand-in for System.DirectoryServices.DirectoryEntry (.NET Framework): an object in the directory
 // named by an ADSI path. "LDAP://RootDSE" and "LDAP://<DN>" (no server) go to the domain controller of
-// the machine's domain (stubs/standin.env); "LDAP://host[:port]/<DN>" to that host. Binds as the
-// machine's identity (MITETIA_BIND_DN) unless a user and password are given. As on Windows, nothing is
-// contacted until a property is read, and the property cache is written by CommitChanges.
+// the machine's domain (stubs/standin.env). Binds as the machine's identity (MITETIA_BIND_DN). As on
+// Windows, nothing is contacted until a property is read, and the property cache is written by CommitChanges.
 // Members: those that the project's sources call.
 using System;
 using System.Collections.Generic;
@@ -16,8 +15,6 @@ namespace System.DirectoryServices
         private const string SecurityDescriptorAttribute = "nTSecurityDescriptor";
 
         private readonly string path;
-        private readonly string username;
-        private readonly string password;
 
         // set on first contact
         private DirectoryServer server;
@@ -34,15 +31,6 @@ namespace System.DirectoryServices
         public DirectoryEntry(string path)
         {
             this.path = path;
-        }
-
-        // Binds as that user (a DN, DOMAIN\name, a UPN or a sAMAccountName) instead of the machine's identity.
-        // The project's sources do not call it; it is kept for callers that pass credentials.
-        public DirectoryEntry(string path, string username, string password)
-        {
-            this.path = path;
-            this.username = username;
-            this.password = password;
         }
 
         public PropertyCollection Properties
@@ -171,12 +159,12 @@ namespace System.DirectoryServices
             try
             {
                 string[] attributes = isRootDse ? new[] { "*", "+" } : new[] { "*" };
-                List<LdapEntry> found = DirectoryServer.Search(conn, dn, LdapConnection.SCOPE_BASE, "(objectClass=*)", attributes, 0, 0);
+                List<LdapEntry> found = DirectoryServer.Search(conn, dn, LdapConnection.SCOPE_BASE, "(objectClass=*)", attributes, 0);
                 if (found.Count == 0)
                 {
                     throw new LdapException("No Such Object", LdapException.NO_SUCH_OBJECT, dn);
                 }
-                cache = DirectoryServer.Properties(found[0], server.BinaryAttributes(conn), !isRootDse);
+                cache = DirectoryServer.Properties(found[0], !isRootDse);
             }
             catch (LdapException e)
             {
@@ -193,7 +181,7 @@ namespace System.DirectoryServices
             LdapConnection conn = Bind();
             try
             {
-                List<LdapEntry> found = DirectoryServer.Search(conn, dn, LdapConnection.SCOPE_BASE, "(objectClass=*)", new[] { SecurityDescriptorAttribute }, 0, 0);
+                List<LdapEntry> found = DirectoryServer.Search(conn, dn, LdapConnection.SCOPE_BASE, "(objectClass=*)", new[] { SecurityDescriptorAttribute }, 0);
                 LdapAttribute attribute = found.Count == 0 ? null : found[0].getAttribute(SecurityDescriptorAttribute);
                 if (attribute == null || attribute.size() == 0)
                 {
@@ -211,11 +199,10 @@ namespace System.DirectoryServices
             }
         }
 
-        // For DirectorySearcher: the server, base DN and credentials that this entry stands for
-        internal LdapConnection BindForSearch(out DirectoryServer searchServer, out string baseDn)
+        // For DirectorySearcher: a connection to this entry's server and its base DN
+        internal LdapConnection BindForSearch(out string baseDn)
         {
             LdapConnection conn = Bind();
-            searchServer = server;
             baseDn = dn;
             return conn;
         }
@@ -230,7 +217,7 @@ namespace System.DirectoryServices
             LdapConnection conn;
             try
             {
-                conn = server.BindAs(username, password);
+                conn = server.BindService();
             }
             catch (LdapException e)
             {
@@ -238,7 +225,7 @@ namespace System.DirectoryServices
             }
             if (dn == null && !isRootDse)
             {
-                // "LDAP://host" or "LDAP://": the domain's naming context
+                // "LDAP://": the domain's naming context
                 try
                 {
                     dn = DirectoryServer.DefaultNamingContext(conn);
@@ -252,7 +239,7 @@ namespace System.DirectoryServices
             return conn;
         }
 
-        // LDAP://RootDSE, LDAP://<DN>, LDAP://host[:port]/<DN>, LDAP://host[:port]/RootDSE, LDAP://host[:port]
+        // LDAP://RootDSE, LDAP://<DN>, LDAP:// (no server: the domain controller of the machine's domain)
         private void ParsePath()
         {
             const string prefix = "LDAP://";
@@ -260,21 +247,8 @@ namespace System.DirectoryServices
             {
                 throw DirectoryServer.NewComException(0x80005000, "Unknown error (0x80005000)", "not an LDAP:// path: " + path);
             }
-            string rest = path.Substring(prefix.Length);
-            int slash = UnescapedSlash(rest);
-            string first = slash < 0 ? rest : rest.Substring(0, slash);
-            string objectName;
-            if (first.IndexOf('=') >= 0 || (slash < 0 && (first.Length == 0 || string.Equals(first, "RootDSE", StringComparison.OrdinalIgnoreCase))))
-            {
-                // no server named (a host name has no '='; a DN may hold an unescaped '/')
-                objectName = rest;
-                server = DirectoryServer.DomainController();
-            }
-            else
-            {
-                objectName = slash < 0 ? "" : rest.Substring(slash + 1);
-                server = DirectoryServer.Named(first);
-            }
+            string objectName = path.Substring(prefix.Length);
+            server = DirectoryServer.DomainController();
             isRootDse = string.Equals(objectName, "RootDSE", StringComparison.OrdinalIgnoreCase);
             if (isRootDse)
             {
@@ -285,22 +259,6 @@ namespace System.DirectoryServices
                 // ADSI escapes '/' inside a DN as "\/"
                 dn = objectName.Replace("\\/", "/");
             }
-        }
-
-        private static int UnescapedSlash(string text)
-        {
-            for (int i = 0; i < text.Length; i++)
-            {
-                if (text[i] == '\\')
-                {
-                    i++;
-                }
-                else if (text[i] == '/')
-                {
-                    return i;
-                }
-            }
-            return -1;
         }
     }
 }

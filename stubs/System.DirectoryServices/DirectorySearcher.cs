@@ -1,6 +1,7 @@
 // Stand-in for System.DirectoryServices.DirectorySearcher and SearchScope (.NET Framework): an LDAP
-// search under a DirectoryEntry (its server, DN and credentials), as ADSI runs it: all attributes when
-// PropertiesToLoad is empty, paged when PageSize is set, FindOne with a size limit of one.
+// search under a DirectoryEntry (its server and DN), as ADSI runs it: all attributes when PropertiesToLoad
+// is empty, FindOne with a size limit of one. One plain search whatever PageSize says (the callers'
+// results are small).
 // Members: those that the project's sources call.
 using System;
 using System.Collections.Generic;
@@ -22,7 +23,6 @@ namespace System.DirectoryServices
         private readonly StringCollection propertiesToLoad = new StringCollection();
         private string filter = DefaultFilter;
         private SearchScope scope = SearchScope.Subtree;
-        private int pageSize;
 
         // searchRoot null: the domain's naming context
         public DirectorySearcher(DirectoryEntry searchRoot)
@@ -47,40 +47,28 @@ namespace System.DirectoryServices
             set { scope = value; }
         }
 
-        public int PageSize
-        {
-            get { return pageSize; }
-            set
-            {
-                if (value < 0)
-                {
-                    throw new ArgumentException("The page size must be zero or greater.", nameof(value));
-                }
-                pageSize = value;
-            }
-        }
+        public int PageSize { get; set; }
 
         public SearchResult FindOne()
         {
-            SearchResultCollection results = Find(1, 0);
+            SearchResultCollection results = Find(1);
             return results.Count == 0 ? null : results[0];
         }
 
         public SearchResultCollection FindAll()
         {
-            return Find(0, pageSize);
+            return Find(0);
         }
 
         public void Dispose()
         {
         }
 
-        private SearchResultCollection Find(int sizeLimit, int pages)
+        private SearchResultCollection Find(int sizeLimit)
         {
             DirectoryEntry root = searchRoot ?? new DirectoryEntry("LDAP://");
-            DirectoryServer server;
             string baseDn;
-            LdapConnection conn = root.BindForSearch(out server, out baseDn);
+            LdapConnection conn = root.BindForSearch(out baseDn);
             try
             {
                 // "adspath" is ADSI's own (the result's path), not an LDAP attribute
@@ -99,14 +87,13 @@ namespace System.DirectoryServices
                 }
                 bool withDn = all || attributes.Exists(a => string.Equals(a, "distinguishedName", StringComparison.OrdinalIgnoreCase));
 
-                List<LdapEntry> entries = DirectoryServer.Search(conn, baseDn, (int)scope, filter, all ? null : attributes.ToArray(), sizeLimit, pages);
-                HashSet<string> binary = server.BinaryAttributes(conn);
+                List<LdapEntry> entries = DirectoryServer.Search(conn, baseDn, (int)scope, filter, all ? null : attributes.ToArray(), sizeLimit);
                 List<SearchResult> results = new List<SearchResult>();
                 foreach (LdapEntry entry in entries)
                 {
-                    Dictionary<string, object[]> properties = DirectoryServer.Properties(entry, binary, withDn);
+                    Dictionary<string, object[]> properties = DirectoryServer.Properties(entry, withDn);
                     // ADSI adds each result's path
-                    properties["adspath"] = new object[] { server.PathPrefix + entry.DN.Replace("/", "\\/") };
+                    properties["adspath"] = new object[] { "LDAP://" + entry.DN.Replace("/", "\\/") };
                     results.Add(new SearchResult(properties));
                 }
                 return new SearchResultCollection(results);

@@ -22,10 +22,6 @@ namespace System.DirectoryServices
         {
             get
             {
-                if (propertyName == null)
-                {
-                    throw new ArgumentNullException(nameof(propertyName));
-                }
                 PropertyValueCollection values;
                 if (!valueTable.TryGetValue(propertyName, out values))
                 {
