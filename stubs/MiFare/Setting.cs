@@ -23,7 +23,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 
 namespace MiFare
 {
@@ -59,23 +58,13 @@ namespace MiFare
     {
         internal const string Variable = "MITETIA_MIFARE_FILE";
 
-        // The readers as the file describes them now. A file caught while it is being rewritten is read
-        // again until two reads agree.
+        // The readers as the file describes them now.
         internal static List<ReaderSpec> Read()
         {
             string path = Environment.GetEnvironmentVariable(Variable);
             if (string.IsNullOrWhiteSpace(path))
                 return new List<ReaderSpec>();
-            string text = ReadText(path);
-            for (int i = 0; i < 10; i++)
-            {
-                Thread.Sleep(20);
-                string again = ReadText(path);
-                if (string.Equals(text, again, StringComparison.Ordinal))
-                    break;
-                text = again;
-            }
-            return Parse(text ?? "");
+            return Parse(ReadText(path) ?? "");
         }
 
         private static string ReadText(string path)

@@ -60,8 +60,8 @@ namespace Microsoft.VisualBasic.CompilerServices
         public static bool ConditionalCompareObjectEqual(object Left, object Right, bool TextCompare)
             => CompareObject(Left, Right, TextCompare) == 0;
 
-        // Late-bound comparison by VB's rules: Nothing takes the other side's default value, strings compare as strings,
-        // a string against a Boolean compares as Boolean and against a number as Double, Boolean True is -1 among numbers.
+        // Late-bound comparison by VB's rules for the strings and Booleans the callers compare: Nothing takes the other side's
+        // default value, strings compare as strings, a string against a Boolean compares as Boolean.
         private static int CompareObject(object l, object r, bool text)
         {
             TypeCode tl = Convert.GetTypeCode(l), tr = Convert.GetTypeCode(r);
@@ -70,20 +70,11 @@ namespace Microsoft.VisualBasic.CompilerServices
             if (tr == TypeCode.Empty) { r = DefaultOf(tl, l); tr = tl; }
             bool sl = tl == TypeCode.String || tl == TypeCode.Char, sr = tr == TypeCode.String || tr == TypeCode.Char;
             if (sl && sr) return CompareString(l.ToString(), r.ToString(), text);
-            if (tl == TypeCode.DateTime && (tr == TypeCode.DateTime || tr == TypeCode.String) ||
-                tr == TypeCode.DateTime && tl == TypeCode.String)
-                return DateTime.Compare(Conversions.ToDate(l), Conversions.ToDate(r));
             if (tl == TypeCode.Boolean && (tr == TypeCode.Boolean || tr == TypeCode.String) ||
                 tr == TypeCode.Boolean && tl == TypeCode.String)
             {
                 bool a = Conversions.ToBoolean(l), b = Conversions.ToBoolean(r);
                 return a == b ? 0 : a ? -1 : 1;   // True is -1 in VB, so True < False
-            }
-            if (IsNumeric(tl) && IsNumeric(tr) || IsNumeric(tl) && tr == TypeCode.String || tl == TypeCode.String && IsNumeric(tr))
-            {
-                if (tl == TypeCode.String || tr == TypeCode.String || IsFloat(tl) || IsFloat(tr))
-                    return Conversions.ToDouble(l).CompareTo(Conversions.ToDouble(r));
-                return NumDecimal(l).CompareTo(NumDecimal(r));
             }
             throw new InvalidCastException("Operator '=' is not defined for type '" + l.GetType().Name + "' and type '" + r.GetType().Name + "'.");
         }
@@ -93,8 +84,6 @@ namespace Microsoft.VisualBasic.CompilerServices
              : throw new InvalidCastException("Operator '=' is not defined for type '" + other.GetType().Name + "' and Nothing.");
 
         internal static bool IsNumeric(TypeCode tc) => tc == TypeCode.Boolean || tc >= TypeCode.SByte && tc <= TypeCode.Decimal;
-        private static bool IsFloat(TypeCode tc) => tc == TypeCode.Single || tc == TypeCode.Double;
-        private static decimal NumDecimal(object v) => v is bool b ? (b ? -1m : 0m) : Convert.ToDecimal(v, CultureInfo.InvariantCulture);
     }
 
     public sealed class Conversions
@@ -105,7 +94,7 @@ namespace Microsoft.VisualBasic.CompilerServices
         public static string ToString(long Value) => Value.ToString(null, null);
         public static string ToString(ulong Value) => Value.ToString(null, null);
 
-        // CStr(Object): Nothing stays Nothing, Booleans are "True"/"False", dates in VB's short form, numbers in the current culture.
+        // CStr(Object): Nothing stays Nothing, Booleans are "True"/"False", numbers in the current culture.
         public static string ToString(object Value)
         {
             switch (Value)
@@ -115,9 +104,6 @@ namespace Microsoft.VisualBasic.CompilerServices
                 case bool b: return b ? "True" : "False";
                 case char c: return c.ToString();
                 case char[] a: return new string(a);
-                case DateTime d:
-                    if (d.TimeOfDay.Ticks == d.Ticks || d.Year == 1899 && d.Month == 12 && d.Day == 30) return d.ToString("T", null);
-                    return d.TimeOfDay.Ticks == 0 ? d.ToString("d", null) : d.ToString("G", null);
                 case IConvertible ic when Operators.IsNumeric(ic.GetTypeCode()): return ((IFormattable)Value).ToString(null, null);
             }
             throw CastError(Value, "String");
@@ -126,7 +112,6 @@ namespace Microsoft.VisualBasic.CompilerServices
         public static int ToInteger(string Value)
         {
             if (Value == null) return 0;
-            if (HexOrOct(Value, out long l)) return checked((int)l);
             return checked((int)Math.Round(ParseDouble(Value, "Integer")));   // CInt rounds half to even
         }
 
@@ -152,30 +137,10 @@ namespace Microsoft.VisualBasic.CompilerServices
                 case string s:
                     if (string.Compare(s, bool.FalseString, true, CultureInfo.CurrentCulture) == 0) return false;
                     if (string.Compare(s, bool.TrueString, true, CultureInfo.CurrentCulture) == 0) return true;
-                    if (HexOrOct(s, out long l)) return l != 0;
                     return ParseDouble(s, "Boolean") != 0;
                 case IConvertible ic when Operators.IsNumeric(ic.GetTypeCode()): return Convert.ToDouble(Value) != 0;
             }
             throw CastError(Value, "Boolean");
-        }
-
-        internal static double ToDouble(object Value)
-        {
-            switch (Value)
-            {
-                case null: return 0;
-                case string s: return HexOrOct(s, out long l) ? l : ParseDouble(s, "Double");
-                case bool b: return b ? -1 : 0;
-                case IConvertible ic when Operators.IsNumeric(ic.GetTypeCode()): return Convert.ToDouble(Value);
-            }
-            throw CastError(Value, "Double");
-        }
-
-        internal static DateTime ToDate(object Value)
-        {
-            if (Value is DateTime d) return d;
-            if (Value is string s && DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.NoCurrentDateDefault, out d)) return d;
-            throw CastError(Value, "Date");
         }
 
         private const NumberStyles VbNumber = NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent | NumberStyles.AllowLeadingSign |
@@ -186,18 +151,6 @@ namespace Microsoft.VisualBasic.CompilerServices
         {
             if (double.TryParse(s, VbNumber, CultureInfo.CurrentCulture, out double d)) return d;
             throw new InvalidCastException("Conversion from string \"" + (s.Length > 32 ? s.Substring(0, 32) : s) + "\" to type '" + target + "' is not valid.");
-        }
-
-        // VB literals &H1F and &O17 are accepted wherever a number is parsed from a string.
-        private static bool HexOrOct(string s, out long value)
-        {
-            value = 0;
-            s = s.Trim();
-            if (s.Length < 3 || s[0] != '&') return false;
-            char k = char.ToUpperInvariant(s[1]);
-            if (k != 'H' && k != 'O') return false;
-            try { value = Convert.ToInt64(s.Substring(2), k == 'H' ? 16 : 8); return true; }
-            catch (FormatException) { throw new InvalidCastException("Conversion from string \"" + s + "\" is not valid."); }
         }
 
         private static InvalidCastException CastError(object v, string target)

@@ -6,11 +6,9 @@ using System.Windows.Forms;
 namespace DortaLia
 {
     // The credential provider's note to the user: a small window on a thread of its own that does not hold up
-    // the logon and closes itself after a while.
+    // the logon.
     internal sealed class showmessageform : Form
     {
-        private const int ShownSeconds = 15;
-
         private showmessageform(string title, string message)
         {
             Text = title;
@@ -23,9 +21,6 @@ namespace DortaLia
             Controls.Add(new Label { Text = message, Location = new Point(12, 12), Size = new Size(396, 65) });
             Controls.Add(ok);
             AcceptButton = ok;
-            var timer = new System.Windows.Forms.Timer { Interval = ShownSeconds * 1000 };
-            timer.Tick += (s, e) => Close();
-            timer.Start();
         }
 
         public static void Showme(string title, string message)
