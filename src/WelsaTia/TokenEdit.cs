@@ -30,7 +30,7 @@ namespace WelsaTia
             return true;
         }
 
-        private static ADCredentials ReadADCredentials(string user)
+        internal static ADCredentials ReadADCredentials(string user)
         {
             string data = DortaLia.TokenSerialManager.ReadDataForUser(user);
             return string.IsNullOrWhiteSpace(data) ? default : JsonConvert.DeserializeObject<ADCredentials>(data);

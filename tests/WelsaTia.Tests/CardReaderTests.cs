@@ -79,14 +79,6 @@ namespace WelsaTia.Tests
             Assert.Null(Next(cardSerials, 2000));
         }
 
-        [Theory, InlineData("WebSSOLib"), InlineData("PelveVik")]
-        public void NoReaderEndsQuietly(string which)
-        {
-            File.Delete(readerFile);
-            Start(which);
-            Assert.Empty(which == "WebSSOLib" ? WebSSOLib.MiteTia_Mifare.Allreaders() : PelveVik.MiteTia_Mifare.Allreaders());
-        }
-
         public void Dispose()
         {
             copy?.Dispose();

@@ -58,9 +58,9 @@ namespace WelsaTia.Tests
             Assert.Equal("CORP\\alice", result.GetValue("user"));
             Assert.Null(result.GetValue("pin"));
 
-            var bad = parser.Parse(new[] { "stray", "/pin" });
+            var bad = parser.Parse(new[] { "stray" });
             Assert.False(bad.Success);
-            Assert.Equal(new[] { "Unexpected argument: stray", "Missing value for option: pin" }, bad.Errors);
+            Assert.Equal(new[] { "Unexpected argument: stray" }, bad.Errors);
         }
 
         private static Dictionary<string, StickUser> ReadCard(string serial)

@@ -9,7 +9,6 @@ using System.Runtime.CompilerServices;
 using System.Reflection;
 using DortaLia;
 using DortaLia.stickcredentials;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace WelsaTia.Tests
@@ -21,7 +20,7 @@ namespace WelsaTia.Tests
         public DirectoryTests()
         {
             SetField("ErrorCode", typeof(Module1), 0);
-            ForgetDomainController();
+            Domain.ForgetController();
         }
 
         private static void SetField(string name, Type type, object value) =>
@@ -29,24 +28,10 @@ namespace WelsaTia.Tests
 
         private static int ErrorCode => (int)typeof(Module1).GetField("ErrorCode", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
-        // TokenSerialManager keeps the controller's answer for minutes; each test asks again.
-        private static void ForgetDomainController()
-        {
-            SetField("dcCheckedUtc", typeof(TokenSerialManager), DateTime.MinValue);
-            SetField("dcCheckTask", typeof(TokenSerialManager), null);
-            cacher.set_Second_Cacher("IsDomainMember", 60, "");
-        }
-
         private static string StandIn(string script, [CallerFilePath] string here = "") =>
             Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "ldap", script);
 
         private static string Run(string method, params object[] args) => Cli.Output(() => Cli.Call(method, args));
-
-        private static ADCredentials SoftToken(string user)
-        {
-            string data = TokenSerialManager.ReadDataForUser(user);
-            return string.IsNullOrEmpty(data) ? default : JsonConvert.DeserializeObject<ADCredentials>(data);
-        }
 
         [Fact]
         public void Add2faStoresTheSerialAndListsFindIt()
@@ -97,11 +82,11 @@ namespace WelsaTia.Tests
             try
             {
                 Assert.Contains("Updated Softtoken in AD for carol", Run("AddSoftToken2AD", "carol", "0455667788", "1234", "Carol-Pass1", "CORP", "1", "desk 7"));
-                ADCredentials token = SoftToken("carol");
+                ADCredentials token = TokenEdit.ReadADCredentials("carol");
                 Assert.Equal(("carol", "Carol-Pass1", "CORP", "1", "desk 7"), (token.Username, token.Password, token.Domainname, token.Action, token.Comment));
                 Assert.Contains("Updated Softtoken in AD for carol", Run("AddSoftToken2AD", "carol", "0499001122", "4321", "", "", "", ""));
                 Assert.Equal("0455667788, 0499001122", TokenEdit.List2adSerialsByUser("carol"));
-                Assert.Equal("4321", SoftToken("carol").AllowedSerials[1].PIN);
+                Assert.Equal("4321", TokenEdit.ReadADCredentials("carol").AllowedSerials[1].PIN);
                 Assert.Contains("No need to update Softtoken in AD for carol", Run("AddSoftToken2AD", "carol", "0499001122", "4321", "", "", "", ""));
             }
             finally { TokenSerialManager.clearDataall("carol"); }
@@ -120,7 +105,7 @@ namespace WelsaTia.Tests
                 Assert.Contains("Updated in AD new password for alice", output);
                 Assert.True(AuthHelper.ValidateUser("alice", "Alice-Pass2", "CORP"));
                 Assert.False(AuthHelper.ValidateUser("alice", "Alice-Pass1", "CORP"));
-                Assert.Equal("Alice-Pass2", SoftToken("alice").Password);
+                Assert.Equal("Alice-Pass2", TokenEdit.ReadADCredentials("alice").Password);
             }
             finally
             {
@@ -140,7 +125,7 @@ namespace WelsaTia.Tests
                 Run("DeleteCardFromAD", "0477665544", "", "", "");
                 Assert.False(TokenSerialManager.HasUserThisSerial("carol", "0477665544"));
                 Assert.False(TokenSerialManager.HasUserThisSerial("alice", "0477665544"));
-                Assert.Empty(SoftToken("carol").AllowedSerials);
+                Assert.Empty(TokenEdit.ReadADCredentials("carol").AllowedSerials);
             }
             finally { TokenSerialManager.clearDataall("carol"); }
         }
@@ -169,7 +154,7 @@ namespace WelsaTia.Tests
             finally
             {
                 Process.Start("bash", StandIn("start.sh") + " --keep").WaitForExit();
-                ForgetDomainController();
+                Domain.ForgetController();
             }
         }
     }

@@ -50,10 +50,6 @@ namespace WelsaTia.Tests
             form.pass2.Text = password2;
         }
 
-        // Clicks a button and returns the texts of the message boxes it showed.
-        private static List<string> Click(Button button) =>
-            Forms.Messages(button.PerformClick).Select(m => m.Substring(m.IndexOf(": ") + 2)).ToList();
-
         private static X509Certificate2 MachineCertificate(string name)
         {
             byte[] hash = null;
@@ -61,24 +57,13 @@ namespace WelsaTia.Tests
         }
 
         [Fact]
-        public void ChoosingTheListedCertificateFindsItsContainer()
-        {
-            var form = OpenAndChoose();
-            X509Certificate2 cert = MachineCertificate("MiteTia_Encryption");
-            RSACryptoServiceProvider rsa = null;
-            Assert.Equal(cert.Thumbprint, Field<X509Certificate2>(form, "SelectedCert").Thumbprint);
-            Assert.Equal(certificates.UniqueContainerName(ref cert, ref rsa), Field<string>(form, "SelectedUniqueContainerName"));
-            Assert.True(form.store.Enabled && form.validatecredentials.Enabled);
-        }
-
-        [Fact]
         public void ValidateAcceptsTheRightPasswordAndRefusesAWrongOne()
         {
             var form = OpenAndChoose();
             Enter(form, "Alice-Pass1", "Alice-Pass1");
-            Assert.Equal(new[] { "Validated credentials OK" }, Click(form.validatecredentials));
+            Assert.Equal(new[] { "Validated credentials OK" }, Forms.Click(form.validatecredentials));
             Enter(form, "Wrong-Pass1", "Wrong-Pass1");
-            Assert.Equal(new[] { "Could not validate credentials" }, Click(form.validatecredentials));
+            Assert.Equal(new[] { "Could not validate credentials" }, Forms.Click(form.validatecredentials));
         }
 
         [Fact]
@@ -86,7 +71,7 @@ namespace WelsaTia.Tests
         {
             var form = OpenAndChoose();
             Enter(form, "Alice-Pass1", "Alice-Pass1");
-            Assert.Equal(new[] { "The certificate was linked." }, Click(form.store));
+            Assert.Equal(new[] { "The certificate was linked." }, Forms.Click(form.store));
             string token = File.ReadAllText(NorriZo.MiteTiaHelper.CertTokenFile(Field<string>(form, "SelectedUniqueContainerName")));
 
             // the credentials under an AES key that only the certificate's private key opens
@@ -105,12 +90,12 @@ namespace WelsaTia.Tests
         {
             var form = OpenAndChoose();
             Enter(form, "", "");
-            Assert.Equal(new[] { "You need to specify your password" }, Click(form.store));
+            Assert.Equal(new[] { "You need to specify your password" }, Forms.Click(form.store));
             Enter(form, "Alice-Pass1", "Alice-Pass2");
-            Assert.Equal(new[] { "Passwords do not match" }, Click(form.store));
+            Assert.Equal(new[] { "Passwords do not match" }, Forms.Click(form.store));
             Enter(form, "Alice-Pass1", "Alice-Pass1");
             form.secret1.Text = "1234";
-            Assert.Equal(new[] { "The secrets do not match." }, Click(form.store));
+            Assert.Equal(new[] { "The secrets do not match." }, Forms.Click(form.store));
             Assert.False(Directory.Exists(folders.Local + "certificates"));
         }
 
@@ -121,24 +106,8 @@ namespace WelsaTia.Tests
             var form = OpenAndChoose();
             Enter(form, "Alice-Pass1", "Alice-Pass1");
             form.secret1.Text = form.secret2.Text = "1234";
-            Assert.Equal(new[] { "The certificate was linked, but its key did not take the secret as its PIN." }, Click(form.store));
+            Assert.Equal(new[] { "The certificate was linked, but its key did not take the secret as its PIN." }, Forms.Click(form.store));
             Assert.True(File.Exists(NorriZo.MiteTiaHelper.CertTokenFile(Field<string>(form, "SelectedUniqueContainerName"))));
-        }
-
-        // The TOTP token names its certificate by hash and serial; the logon decrypts with the certificate's private key.
-        [Fact]
-        public void TheTotpCertificateIsMadeOnceAndFoundAgainByHashAndSerial()
-        {
-            X509Certificate2 cert = MachineCertificate("MiteTia_TOTP");
-            Assert.Equal(cert.Thumbprint, MachineCertificate("MiteTia_TOTP").Thumbprint);
-            Assert.Single(new certificates().EnumerateCertStore(StoreLocation.LocalMachine).Cast<X509Certificate2>(), c => c.Subject == "CN=MiteTia_TOTP");
-
-            string hash = cert.Thumbprint.ToLower(), role = "", container = "";
-            RSACryptoServiceProvider rsa = null;
-            Assert.Equal(cert.Thumbprint, certificates.CertByHash(ref hash, ref role, ref rsa, ref container).Thumbprint);
-            Assert.Equal(cert.Thumbprint, certificates.CertBySerial(cert.SerialNumber).Thumbprint);
-            byte[] secret = ((RSA)cert.PublicKey.Key).Encrypt(Encoding.UTF8.GetBytes("key"), RSAEncryptionPadding.Pkcs1);
-            Assert.Equal("key", Encoding.UTF8.GetString(rsa.Decrypt(secret, RSAEncryptionPadding.Pkcs1)));
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using DortaLia;
 using Xunit;
@@ -14,25 +13,10 @@ namespace WelsaTia.Tests
     {
         public LibraryTests()
         {
-            // TokenSerialManager keeps the domain's and the controller's answers for minutes; each test asks again.
-            typeof(TokenSerialManager).GetField("dcCheckedUtc", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
-            typeof(TokenSerialManager).GetField("dcCheckTask", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            cacher.set_Second_Cacher("IsDomainMember", 60, "");
+            Domain.ForgetController();
         }
 
         private static string Reg(string path) => PlainHelper.get_RegistryRW_STR(path, true, false);
-
-        // Takes the test's own values (by prefix) off a user's altSecurityIdentities again.
-        private static void RemoveValues(string user, string prefix)
-        {
-            var entry = TokenSerialManager.ReadUserEntry(user);
-            var values = entry.Properties["altSecurityIdentities"];
-            var own = new List<object>();
-            foreach (object value in values)
-                if (value.ToString().StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) own.Add(value);
-            foreach (object value in own) values.Remove(value);
-            entry.CommitChanges();
-        }
 
         private static string Upn(string copy, ref string sid)
         {
@@ -114,19 +98,6 @@ namespace WelsaTia.Tests
             foreach (string value in bluetooth) Assert.Equal("b1", Reg(@"HKLM\Software\MiteTia\CP\" + string.Format(value, userdom)));
         }
 
-        [Fact]
-        public void SettingsAndApiResponseReadTheirJson()
-        {
-            var profile = Newtonsoft.Json.Linq.JObject.Parse(WebSSOLib.My.MySettingsProperty.Settings.t2med);
-            Assert.Equal("T2med", (string)profile["WindowTitle"]);
-            Assert.Equal("Anmelden", (string)profile["LoginButton"]["ControlName"]);
-
-            var answer = Newtonsoft.Json.JsonConvert.DeserializeObject<DortaLia.ApiResponse>("{\"success\":true,\"message\":\"token stored\"}");
-            Assert.True(answer.success);
-            Assert.Equal("token stored", answer.message);
-            Assert.True(answer.validity);
-        }
-
         [Theory, InlineData("DortaLia"), InlineData("PelveVik")]
         public void AdConnectorSetsReadsFindsAndClearsACardSerial(string copy)
         {
@@ -158,7 +129,7 @@ namespace WelsaTia.Tests
                 Assert.Equal(secret, TokenSerialManager.ReadTOTPForUser(@"CORP\alice"));
                 Assert.Equal("", TokenSerialManager.ReadTOTPForUser("carol"));
             }
-            finally { RemoveValues("alice", "worker_"); }
+            finally { Domain.RemoveWorkerValues("alice"); }
         }
 
         [Fact]

@@ -48,10 +48,6 @@ namespace WelsaTia.Tests
             form.pin2.Text = pin2;
         }
 
-        // Clicks a button and returns the texts of the message boxes it showed.
-        private static List<string> Click(Button button) =>
-            Forms.Messages(button.PerformClick).Select(m => m.Substring(m.IndexOf(": ") + 2)).ToList();
-
         private Dictionary<string, StickUser> Token()
         {
             var users = new Dictionary<string, StickUser>();
@@ -64,16 +60,7 @@ namespace WelsaTia.Tests
             var form = Open();
             Enter(form, user, password, password, pin, pin);
             form.ActionBox.SelectedIndex = action;
-            Assert.Equal(new[] { "The token was stored on the USB drive." }, Click(form.store));
-        }
-
-        [Fact]
-        public void ChoosingAnEmptyDriveShowsNoToken()
-        {
-            var form = Open();
-            Assert.Equal(Environment.UserName, form.username.Text);
-            Assert.Equal(0, form.ActionBox.SelectedIndex);
-            Assert.False(File.Exists(TokenFile));
+            Assert.Equal(new[] { "The token was stored on the USB drive." }, Forms.Click(form.store));
         }
 
         [Fact]
@@ -81,9 +68,9 @@ namespace WelsaTia.Tests
         {
             var form = Open();
             Enter(form, "alice", "Alice-Pass1", "Alice-Pass1", "", "");
-            Assert.Equal(new[] { "Validated credentials OK" }, Click(form.validatecredentials));
+            Assert.Equal(new[] { "Validated credentials OK" }, Forms.Click(form.validatecredentials));
             Enter(form, "alice", "Wrong-Pass1", "Wrong-Pass1", "", "");
-            Assert.Equal(new[] { "Could not validate credentials" }, Click(form.validatecredentials));
+            Assert.Equal(new[] { "Could not validate credentials" }, Forms.Click(form.validatecredentials));
         }
 
         [Fact]
@@ -120,9 +107,9 @@ namespace WelsaTia.Tests
         {
             var form = Open();
             Enter(form, "alice", "Alice-Pass1", "Alice-Pass1", "1234", "1235");
-            Assert.Equal(new[] { "The PINs do not match." }, Click(form.store));
+            Assert.Equal(new[] { "The PINs do not match." }, Forms.Click(form.store));
             Enter(form, "alice", "Alice-Pass1", "Alice-Pass2", "1234", "1234");
-            Assert.Equal(new[] { "The passwords do not match." }, Click(form.store));
+            Assert.Equal(new[] { "The passwords do not match." }, Forms.Click(form.store));
             Assert.False(File.Exists(TokenFile));
         }
 

@@ -72,6 +72,34 @@ namespace WelsaTia.Tests
             }
             return shown;
         }
+
+        // Clicks a button and returns the texts of the message boxes it showed, each closed.
+        public static List<string> Click(Button button) =>
+            Messages(button.PerformClick).Select(m => m.Substring(m.IndexOf(": ") + 2)).ToList();
+    }
+
+    internal static class Domain
+    {
+        // Both TokenSerialManager copies keep the domain's and the controller's answers for minutes; a test asks again.
+        public static void ForgetController()
+        {
+            foreach (Type manager in new[] { typeof(PelveVik.TokenSerialManager), typeof(DortaLia.TokenSerialManager) })
+            {
+                manager.GetField("dcCheckedUtc", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
+                manager.GetField("dcCheckTask", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            }
+            cacher.set_Second_Cacher("IsDomainMember", 60, "");
+        }
+
+        // Takes the TOTP data a test stored (the worker_ values) off a user's altSecurityIdentities again.
+        public static void RemoveWorkerValues(string user)
+        {
+            var entry = DortaLia.TokenSerialManager.ReadUserEntry(user);
+            var values = entry.Properties["altSecurityIdentities"];
+            foreach (object value in values.Cast<object>().Where(v => v.ToString().StartsWith("worker_", StringComparison.OrdinalIgnoreCase)).ToList())
+                values.Remove(value);
+            entry.CommitChanges();
+        }
     }
 
     [CollectionDefinition("registry", DisableParallelization = true)]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using OtpNet;
@@ -51,29 +50,12 @@ namespace WelsaTia.Tests
             form.pin2.Text = pin;
         }
 
-        // Clicks a button and returns the texts of the message boxes it showed, closing each (Mono's message box form).
-        private static List<string> Click(Button button)
-        {
-            var seen = new List<string>();
-            EventHandler idle = (s, e) =>
-            {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
-                {
-                    seen.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                    box.Close();
-                }
-            };
-            Application.Idle += idle;
-            try { button.PerformClick(); } finally { Application.Idle -= idle; }
-            return seen;
-        }
-
         // Links TOTP for CORP\user through the form into the local token file; returns the key it shows.
         private string Link(string user, string password, string pin)
         {
             var form = Open(user);
             Enter(form, password, password, pin);
-            Assert.Empty(Click(form.store));
+            Assert.Empty(Forms.Click(form.store));
             return form.totp_key.Text;
         }
 
@@ -90,7 +72,7 @@ namespace WelsaTia.Tests
         {
             var form = Open("alice");
             Enter(form, "Alice-Pass1", "Alice-Pass1", "4711");
-            Assert.Empty(Click(form.store));
+            Assert.Empty(Forms.Click(form.store));
             string key = form.totp_key.Text;
             Assert.Equal(20, Base32Encoding.ToBytes(key).Length);
             Assert.NotNull(form.qrpic.Image);
@@ -111,7 +93,7 @@ namespace WelsaTia.Tests
             Assert.NotNull(form.qrpic.Image);
             Assert.NotSame(before, form.qrpic.Image);
             Enter(form, "Alice-Pass1", "Alice-Pass1", "4711");
-            Assert.Empty(Click(form.store));
+            Assert.Empty(Forms.Click(form.store));
             Assert.Equal(key, form.totp_key.Text);
             Assert.Equal(key, MiteTia_totp.LoadAndDecryptData("corp\\alice", "4711")["totpkey"]);
         }
@@ -121,43 +103,30 @@ namespace WelsaTia.Tests
         {
             var form = Open("alice");
             Enter(form, "Alice-Pass1", "Alice-Pass2", "");
-            Assert.Equal(new[] { "Passwords do not match" }, Click(form.store));
+            Assert.Equal(new[] { "Passwords do not match" }, Forms.Click(form.store));
             Enter(form, "Wrong-Pass1", "Wrong-Pass1", "");
-            Assert.Equal(new[] { "Password wrong" }, Click(form.store));
+            Assert.Equal(new[] { "Password wrong" }, Forms.Click(form.store));
             Enter(form, "", "", "");
-            Assert.Equal(new[] { "You need to specify your password" }, Click(form.store));
+            Assert.Equal(new[] { "You need to specify your password" }, Forms.Click(form.store));
             Assert.False(File.Exists(TokenFile("alice")));
         }
 
         [Fact]
         public void StoreDataInADPutsTheDataIntoAltSecurityIdentitiesForTheLogonSide()
         {
-            // both TokenSerialManager copies keep the domain's and the controller's answers for minutes; ask again
-            foreach (Type manager in new[] { typeof(PelveVik.TokenSerialManager), typeof(DortaLia.TokenSerialManager) })
-            {
-                manager.GetField("dcCheckedUtc", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
-                manager.GetField("dcCheckTask", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            }
-            cacher.set_Second_Cacher("IsDomainMember", 60, "");
+            Domain.ForgetController();
             try
             {
                 var form = Open("bob");
                 Assert.True(form.storeinAD.Enabled);
                 form.storeinAD.Checked = true;
                 Enter(form, "Bob-Pass1", "Bob-Pass1", "1234");
-                Assert.Empty(Click(form.store));
+                Assert.Empty(Forms.Click(form.store));
                 var data = JsonConvert.DeserializeObject<Dictionary<string, string>>(DortaLia.TokenSerialManager.ReadTOTPForUser("bob"));
                 Assert.Equal((form.totp_key.Text, "bob", "CORP", "Bob-Pass1", "1234"), (data["totpkey"], data["user"], data["domain"], data["password"], data["opin"]));
                 Assert.False(File.Exists(TokenFile("bob")));
             }
-            finally
-            {
-                var bob = DortaLia.TokenSerialManager.ReadUserEntry("bob");
-                var values = bob.Properties["altSecurityIdentities"];
-                foreach (object value in values.Cast<object>().Where(v => v.ToString().StartsWith("worker_")).ToList())
-                    values.Remove(value);
-                bob.CommitChanges();
-            }
+            finally { Domain.RemoveWorkerValues("bob"); }
         }
 
         [Fact]
