@@ -878,7 +878,8 @@ namespace PelveVik
                                 }
                                 else
                                 {
-                                    opin = "23084711";
+                                    Interaction.MsgBox("Secrets do not match", MsgBoxStyle.Information, "Information");
+                                    return;
                                 }
                                 if ((Operators.ConditionalCompareObjectEqual(domain.Text.Trim(), "", false) | Operators.ConditionalCompareObjectEqual(domain.Text.Trim(), ".", false)))
                                 {
@@ -951,7 +952,10 @@ namespace PelveVik
                                 }
                                 else
                                 {
-                                    EncryptAndStoreData(CurrentUser);
+                                    if (EncryptAndStoreData(CurrentUser) == false)
+                                    {
+                                        Interaction.MsgBox("Could not store locally", MsgBoxStyle.Critical, "Problem");
+                                    }
                                     return;
                                 }
                             }

@@ -108,7 +108,19 @@ namespace WelsaTia.Tests
             Assert.Equal(new[] { "Password wrong" }, Forms.Click(form.store));
             Enter(form, "", "", "");
             Assert.Equal(new[] { "You need to specify your password" }, Forms.Click(form.store));
+            Enter(form, "Alice-Pass1", "Alice-Pass1", "4711");
+            form.pin2.Text = "4712";
+            Assert.Equal(new[] { "Secrets do not match" }, Forms.Click(form.store));
             Assert.False(File.Exists(TokenFile("alice")));
+        }
+
+        [Fact]
+        public void ATokenFolderThatCannotBeMadeIsReportedAsNotStored()
+        {
+            File.WriteAllText(folders.Local + "totp", ""); // a file where the data folder's totp folder belongs
+            var form = Open("alice");
+            Enter(form, "Alice-Pass1", "Alice-Pass1", "4711");
+            Assert.Equal(new[] { "Could not store locally" }, Forms.Click(form.store));
         }
 
         [Fact]
