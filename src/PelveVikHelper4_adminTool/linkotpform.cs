@@ -830,6 +830,8 @@ namespace PelveVik
                                 ProjectData.SetProjectError(ex);
                                 Exception tex = ex;
                                 ProjectData.ClearProjectError();
+                                Interaction.MsgBox("Could not validate credentials", MsgBoxStyle.Critical, "Problem");
+                                return;
                             }
                             if (tmpu)
                             {
@@ -855,7 +857,7 @@ namespace PelveVik
                                 {
                                     if (digits.SelectedText != null)
                                     {
-                                        digs = Conversions.ToInteger(NewLateBinding.LateGet(digits.SelectedItem, null, "Trim", new Object[]{}, null, null, null));
+                                        digs = Conversions.ToInteger(NewLateBinding.LateGet(digits.Text, null, "Trim", new Object[]{}, null, null, null));
                                     }
                                 }
                                 catch (Exception ex)
@@ -1415,7 +1417,7 @@ namespace PelveVik
                     {
                         if (digits.SelectedText != null)
                         {
-                            digs = Conversions.ToInteger(NewLateBinding.LateGet(digits.SelectedItem, null, "Trim", new object[0], null, null, null));
+                            digs = Conversions.ToInteger(NewLateBinding.LateGet(digits.Text, null, "Trim", new object[0], null, null, null));
                         }
                     }
                     catch (Exception ex)

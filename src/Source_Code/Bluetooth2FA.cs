@@ -177,13 +177,13 @@ namespace ZenraRen
             {
                 string action = "";
                 action = "Nothing";
-                trans.Translate(ref action);
+                translate(ref action);
                 ActionBox.Items.Add(action);
                 action = "Disconnect Session";
-                trans.Translate(ref action);
+                translate(ref action);
                 ActionBox.Items.Add(action);
                 action = "Logoff Session";
-                trans.Translate(ref action);
+                translate(ref action);
                 ActionBox.Items.Add(action);
                 ActionBox.SelectedIndex = 0;
             }

@@ -382,7 +382,7 @@ namespace ZenraRen
 
                         if (bleStarted)
                         {
-                            int remainingMs = Math.Max(checked(10000 - (int)Math.Round((DateTime.UtcNow - startedAt).TotalMilliseconds)), 5000);
+                            int remainingMs = Math.Max(checked(10000 - (int)Math.Round((DateTime.UtcNow - startedAt).TotalMilliseconds)), 0);
                             if (remainingMs > 0)
                             {
                                 Thread.Sleep(remainingMs);
