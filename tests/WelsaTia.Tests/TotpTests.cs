@@ -152,6 +152,15 @@ namespace WelsaTia.Tests
         }
 
         [Fact]
+        public void ACodeLogsOnOnlyTheUserNamedWithOrWithoutDomainNotAnotherOrNoName()
+        {
+            string key = Link("alice", "Alice-Pass1", "4711");
+            Assert.Equal((true, "alice", "CORP", "Alice-Pass1"), Logon("alice", Code(key), "4711"));
+            Assert.Equal((false, "", "", ""), Logon("CORP\\bob", Code(key), "4711"));
+            Assert.Equal((false, "", "", ""), Logon("", Code(key), "4711"));
+        }
+
+        [Fact]
         public void CodesUpToTwoStepsAwayAreAcceptedAThirdIsNot()
         {
             string key = MiteTia_totp.GenerateKeyB32();

@@ -250,7 +250,7 @@ namespace PelveVik
                             functionReturnValue = AfileOUT + ausr + "." + usedCardSerial;
                             try
                             {
-                                if (CheckIfFileExist && !File.Exists(functionReturnValue))
+                                if (usedCardSerial.IndexOfAny(new[] { '\\', '/' }) >= 0 || CheckIfFileExist && !File.Exists(functionReturnValue))
                                 {
                                     functionReturnValue = AfileOUT + ausr + ".token";
                                 }
@@ -1529,7 +1529,8 @@ namespace PelveVik
                                             decusr = decusr.Replace("@", "\\");
                                         }
                                         locdec_contents = new Dictionary<string, string>();
-                                        locdec_contents = LoadAndDecryptData(decusr, opin);
+                                        if (Operators.CompareString(decusr.Split('\\').Last().ToLower(), useUser.Split('\\').Last().ToLower(), false) == 0)
+                                            locdec_contents = LoadAndDecryptData(decusr, opin);
                                         if (locdec_contents != null && locdec_contents.Count > 0)
                                         {
                                             tot_key = locdec_contents["totpkey"];
@@ -1747,7 +1748,7 @@ namespace PelveVik
                                         {
                                             if (cert == null)
                                             {
-                                                if (certSerNumb != null && Operators.CompareString(certSerNumb, "", false) != 0)
+                                                if (hashData != null && Operators.CompareString(hashData, "", false) != 0)
                                                 {
                                                     cert = GetEncCertificateByHash(hashData);
                                                 }
