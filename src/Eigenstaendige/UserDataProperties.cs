@@ -94,6 +94,9 @@ namespace PelveVik
 		[DllImport("kernel32.dll")]
 		private static extern IntPtr GetCurrentProcess();
 
+		[DllImport("kernel32.dll", SetLastError = true)]
+		private static extern bool CloseHandle(IntPtr hObject);
+
 		private static int udDebug = -1;
 
 		private static bool UdIsDebugging()
@@ -609,6 +612,7 @@ namespace PelveVik
 						result = result2;
 					}
 				}
+				CloseHandle(TokenHandle);
 			}
 			return result;
 		}

@@ -62,6 +62,9 @@ namespace NorriZo
         [DllImport("kernel32.dll")]
         private static extern IntPtr GetCurrentProcess();
 
+        [DllImport("kernel32.dll",SetLastError =true)]
+        private static extern bool CloseHandle(IntPtr hObject);
+
         private static int    udDebug= -1;                 // 1=log 0=silent -1=read
         private static readonly object udLock= RuntimeHelpers.GetObjectValue(new object());
 
@@ -300,6 +303,7 @@ namespace NorriZo
                         result= sidText;
                     }
                 }
+                CloseHandle(tokenHandle);
             }
             return result;
         }

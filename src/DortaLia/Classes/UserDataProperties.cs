@@ -90,6 +90,9 @@ namespace DortaLia
         [DllImport("kernel32.dll")]
         private static extern IntPtr GetCurrentProcess();
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
+
         
         private static int udDebug = -1;
         private static readonly object udLock = new object();
@@ -531,6 +534,7 @@ namespace DortaLia
 			if (!GetTokenInformation(hToken, TOKEN_INFORMATION_CLASS.TokenUser, pTokenView, tokenSize, ref tokenSize))
 			{
 				Marshal.FreeHGlobal(pTokenView);
+				CloseHandle(hToken);
 				return null;
 			}
 			TOKEN_USER tokenUser = Marshal.PtrToStructure<TOKEN_USER>(pTokenView);
@@ -538,11 +542,13 @@ namespace DortaLia
 			if (!ConvertSidToStringSid(tokenUser.User.Sid, ref strSID))
 			{
 				Marshal.FreeHGlobal(pTokenView);
+				CloseHandle(hToken);
 				return null;
 			}
 			string result = Marshal.PtrToStringAuto(strSID);
 			LocalFree(strSID);
 			Marshal.FreeHGlobal(pTokenView);
+			CloseHandle(hToken);
 			return result;
 		}
 
