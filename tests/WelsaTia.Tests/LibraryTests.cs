@@ -217,8 +217,8 @@ namespace WelsaTia.Tests
             cacher.set_Second_Cacher("OnlyOneLocalUser", 300, "");
             try
             {
-                // Off the domain the local accounts are counted through WMI, which Mono cannot query: none counted, so one user.
-                Assert.True(provider.OnlyOneLocalUser());
+                // Off the domain the local accounts are counted through WMI, which Mono cannot query: no count, so not one user.
+                Assert.False(provider.OnlyOneLocalUser());
             }
             finally
             {

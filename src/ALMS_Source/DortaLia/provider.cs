@@ -171,7 +171,7 @@ namespace DortaLia
             }
 
             // Only cache if the query actually worked
-            hasOnlyOneUser = (localUserCount < 2);
+            hasOnlyOneUser = queryWorked && (localUserCount < 2);
             if (!queryWorked)
             {
                 return hasOnlyOneUser;
@@ -726,6 +726,7 @@ namespace DortaLia
                         {
                         }
                         myForm.ShowDialog();
+                        myForm.Dispose();
                     }
                 }
             }
