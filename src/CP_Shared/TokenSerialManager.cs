@@ -118,7 +118,7 @@ namespace DortaLia
             {
                 try
                 {
-                    string cacheKey = "StartEnsureDomainComputersCanReadAltSecurityIdentitiessamAccountName";
+                    string cacheKey = "StartEnsureDomainComputersCanReadAltSecurityIdentities" + samAccountName;
                     string cached = "";
                     try
                     {
@@ -1118,7 +1118,7 @@ namespace DortaLia
                     ProjectData.SetProjectError(ex5);
                     ex = ex5;
                     PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DecryptUserData");
-                    bytes = array3;
+                    bytes = new byte[0];
                     ProjectData.ClearProjectError();
                 }
             }
@@ -1330,7 +1330,7 @@ namespace DortaLia
                     }
                     if (string.Compare(data.ToLower(), "clear", false) == 0 | string.Compare(data.ToLower(), "delete", false) == 0)
                     {
-                        TokenSerialManager.clearDataall(samAccountName);
+                        TokenSerialManager.clearDataall(samAccountName, TokenSerialManager.totpPREFIX);
                     }
                     else
                     {
@@ -1602,12 +1602,12 @@ namespace DortaLia
             }
         }
 
-        public static void clearDataall(string samAccountName)
+        public static void clearDataall(string samAccountName, string prefix = TokenSerialManager.encPREFIX)
         {
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
-                TokenSerialManager.clearDataall_Core(samAccountName);
+                TokenSerialManager.clearDataall_Core(samAccountName, prefix);
             }
             catch (Exception ex)
             {
@@ -1621,7 +1621,7 @@ namespace DortaLia
             }
         }
 
-        private static void clearDataall_Core(string samAccountName)
+        private static void clearDataall_Core(string samAccountName, string prefix)
         {
             try
             {
@@ -1651,7 +1651,7 @@ namespace DortaLia
                             foreach (object obj in properties)
                             {
                                 object objectValue = RuntimeHelpers.GetObjectValue(obj);
-                                if (objectValue.ToString().StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
+                                if (objectValue.ToString().StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                                 {
                                     list.Add(RuntimeHelpers.GetObjectValue(objectValue));
                                 }

@@ -132,7 +132,7 @@ namespace PelveVik
             {
                 try
                 {
-                    string cacheKey = "StartEnsureDomainComputersCanReadAltSecurityIdentitiessamAccountName";
+                    string cacheKey = "StartEnsureDomainComputersCanReadAltSecurityIdentities" + samAccountName;
                     string cached = "";
                     try
                     {
@@ -928,7 +928,7 @@ namespace PelveVik
                 catch (Exception ex)
                 {
                     TOTPHelper.LogAdError(ex, "TokenSerialManager.DecryptUserData");
-                    result = decrypted;
+                    result = new byte[0];
                 }
             }
             else
@@ -1118,7 +1118,7 @@ namespace PelveVik
                     }
                     if (data.ToLower() == "clear" | data.ToLower() == "delete")
                     {
-                        clearDataall(samAccountName);
+                        clearDataall(samAccountName, totpPREFIX);
                     }
                     else
                     {
@@ -1344,12 +1344,12 @@ namespace PelveVik
             }
         }
 
-        public static void clearDataall(string samAccountName)
+        public static void clearDataall(string samAccountName, string prefix = encPREFIX)
         {
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
-                clearDataall_Core(samAccountName);
+                clearDataall_Core(samAccountName, prefix);
             }
             catch (Exception ex)
             {
@@ -1362,7 +1362,7 @@ namespace PelveVik
             }
         }
 
-        private static void clearDataall_Core(string samAccountName)
+        private static void clearDataall_Core(string samAccountName, string prefix)
         {
             try
             {
@@ -1378,7 +1378,7 @@ namespace PelveVik
                         {
                             foreach (object value in values)
                             {
-                                if (value.ToString().StartsWith(encPREFIX, StringComparison.OrdinalIgnoreCase))
+                                if (value.ToString().StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                                 {
                                     toRemove.Add(value);
                                 }

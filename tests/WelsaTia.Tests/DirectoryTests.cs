@@ -48,23 +48,32 @@ namespace WelsaTia.Tests
         }
 
         [Fact]
-        public void StoringLetsDomainComputersReadAltSecurityIdentities()
+        public void StoringLetsDomainComputersReadAltSecurityIdentitiesOfEachUser()
         {
-            cacher.set_Second_Cacher("StartEnsureDomainComputersCanReadAltSecurityIdentitiessamAccountName", 60, "");
+            foreach (string user in new[] { "bob", "carol" })
+                cacher.set_Second_Cacher("StartEnsureDomainComputersCanReadAltSecurityIdentities" + user, 60, "");
             Run("AddSoftToken2AD", "bob", "0466554433", "1234", "Bob-Pass1", "CORP", "0", "");
+            Run("AddSecondFactor", "carol", "0466554434");
             try
             {
-                bool granted = false;
-                for (int i = 0; i < 50 && !granted; i++)
+                foreach (string user in new[] { "bob", "carol" })
                 {
-                    Thread.Sleep(100);
-                    using (var entry = TokenSerialManager.ReadUserEntry("bob"))
-                        granted = entry.ObjectSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier)).Cast<ActiveDirectoryAccessRule>()
-                            .Any(r => r.IdentityReference.Value.EndsWith("-515") && r.ObjectType == new Guid("00fbf30c-91fe-11d1-aebc-0000f80367c1"));
+                    bool granted = false;
+                    for (int i = 0; i < 50 && !granted; i++)
+                    {
+                        Thread.Sleep(100);
+                        using (var entry = TokenSerialManager.ReadUserEntry(user))
+                            granted = entry.ObjectSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier)).Cast<ActiveDirectoryAccessRule>()
+                                .Any(r => r.IdentityReference.Value.EndsWith("-515") && r.ObjectType == new Guid("00fbf30c-91fe-11d1-aebc-0000f80367c1"));
+                    }
+                    Assert.True(granted, user);
                 }
-                Assert.True(granted);
             }
-            finally { TokenSerialManager.clearDataall("bob"); }
+            finally
+            {
+                TokenSerialManager.clearDataall("bob");
+                TokenSerialManager.RemoveSerialNumber("carol", "0466554434");
+            }
         }
 
         [Fact]

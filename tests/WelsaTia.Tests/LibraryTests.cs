@@ -120,7 +120,7 @@ namespace WelsaTia.Tests
         }
 
         [Fact]
-        public void TotpSecretStoredForAUserIsReadBack()
+        public void TotpSecretStoredForAUserIsReadBackAndClearedAlone()
         {
             string secret = "{\"secret\":\"JBSWY3DPEHPK3PXP\",\"user\":\"alice\"}";
             try
@@ -128,8 +128,26 @@ namespace WelsaTia.Tests
                 Assert.True(TokenSerialManager.StoreTOTPForUser("alice", secret));
                 Assert.Equal(secret, TokenSerialManager.ReadTOTPForUser(@"CORP\alice"));
                 Assert.Equal("", TokenSerialManager.ReadTOTPForUser("carol"));
+
+                Assert.True(TokenSerialManager.StoreDataForUser("alice", "{\"user\":\"alice\"}"));
+                TokenSerialManager.StoreTOTPForUser("alice", "clear");
+                Assert.Equal("", TokenSerialManager.ReadTOTPForUser("alice"));
+                Assert.Equal("{\"user\":\"alice\"}", TokenSerialManager.ReadDataForUser("alice"));
+
+                // The secret as StoreDataForUser encrypts it for alice (EncryptUserData(secret, "alice", "alice")): the TOTP key
+                // does not decrypt it, so the read falls back to the user-data key.
+                using (var entry = TokenSerialManager.ReadUserEntry("alice"))
+                {
+                    entry.Properties["altSecurityIdentities"].Add("worker_58LaLjkrhmN2nWFCmEhrRGkoX/abDax7KklvCegs6zZDcun6ZbC6ZsokB7RgTzcDEryzuQiUu2GeqEkkLRTb8PQW1oVzSIX4ecNMouXy+ThQYkPlISID/qfIWgZB6EgZ");
+                    entry.CommitChanges();
+                }
+                Assert.Equal(secret, TokenSerialManager.ReadTOTPForUser("alice"));
             }
-            finally { Domain.RemoveWorkerValues("alice"); }
+            finally
+            {
+                Domain.RemoveWorkerValues("alice");
+                TokenSerialManager.clearDataall("alice");
+            }
         }
 
         [Fact]
