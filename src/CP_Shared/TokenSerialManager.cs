@@ -1479,9 +1479,9 @@ namespace DortaLia
                             PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearall");
                             ProjectData.ClearProjectError();
                         }
+                        userEntry.CommitChanges();
+                        userEntry.Close();
                     }
-                    userEntry.CommitChanges();
-                    userEntry.Close();
                 }
             }
             catch (Exception ex4)
@@ -1588,9 +1588,9 @@ namespace DortaLia
                             PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.RemoveSerialNumber");
                             ProjectData.ClearProjectError();
                         }
+                        userEntry.CommitChanges();
+                        userEntry.Close();
                     }
-                    userEntry.CommitChanges();
-                    userEntry.Close();
                 }
             }
             catch (Exception ex6)
@@ -1682,9 +1682,9 @@ namespace DortaLia
                             PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearDataall");
                             ProjectData.ClearProjectError();
                         }
+                        userEntry.CommitChanges();
+                        userEntry.Close();
                     }
-                    userEntry.CommitChanges();
-                    userEntry.Close();
                 }
             }
             catch (Exception ex4)
@@ -2898,10 +2898,10 @@ namespace DortaLia
             {
                 if (TokenSerialManager.IsDomainMemberOnline())
                 {
-                    DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
+                    using DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
                     string text = directoryEntry.Properties["defaultNamingContext"][0].ToString();
-                    DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
-                    DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2);
+                    using DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
+                    using DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2);
                     directorySearcher.Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", TokenSerialManager.ATTRIBUTE_NAME, TokenSerialManager.PREFIX, AdLdapFilterEscaping.LdapEscape(serial));
                     directorySearcher.PropertiesToLoad.Add("sAMAccountName");
                     using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
@@ -3186,10 +3186,10 @@ namespace DortaLia
                 string text = "";
                 if (TokenSerialManager.IsDomainMemberOnline())
                 {
-                    DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
+                    using DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
                     string text2 = directoryEntry.Properties["defaultNamingContext"][0].ToString();
-                    DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text2);
-                    DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2);
+                    using DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text2);
+                    using DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2);
                     directorySearcher.Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", TokenSerialManager.ATTRIBUTE_NAME, TokenSerialManager.PREFIX, AdLdapFilterEscaping.LdapEscape(serialNumber));
                     directorySearcher.PropertiesToLoad.Add("sAMAccountName");
                     using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
@@ -3259,10 +3259,10 @@ namespace DortaLia
                             '@'
                         })[0];
                     }
-                    DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
+                    using DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
                     string text = directoryEntry.Properties["defaultNamingContext"][0].ToString();
-                    DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
-                    SearchResult searchResult = new DirectorySearcher(directoryEntry2)
+                    using DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
+                    using DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2)
                     {
                         Filter = string.Format("(sAMAccountName={0})", AdLdapFilterEscaping.LdapEscape(samAccountName)),
                         SearchScope = SearchScope.Subtree,
@@ -3270,7 +3270,8 @@ namespace DortaLia
                     {
                         "distinguishedName"
                     }
-                    }.FindOne();
+                    };
+                    SearchResult searchResult = directorySearcher.FindOne();
                     if (searchResult != null)
                     {
                         string text2 = searchResult.Properties["distinguishedName"][0].ToString();
@@ -3335,10 +3336,10 @@ namespace DortaLia
                             '@'
                         })[0];
                     }
-                    DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
+                    using DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
                     string text = directoryEntry.Properties["defaultNamingContext"][0].ToString();
-                    DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
-                    SearchResult searchResult = new DirectorySearcher(directoryEntry2)
+                    using DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
+                    using DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2)
                     {
                         Filter = string.Format("(sAMAccountName={0})", AdLdapFilterEscaping.LdapEscape(samAccountName)),
                         SearchScope = SearchScope.Subtree,
@@ -3346,7 +3347,8 @@ namespace DortaLia
                     {
                         "distinguishedName"
                     }
-                    }.FindOne();
+                    };
+                    SearchResult searchResult = directorySearcher.FindOne();
                     if (searchResult != null)
                     {
                         string text2 = searchResult.Properties["distinguishedName"][0].ToString();

@@ -138,12 +138,12 @@ namespace DortaLia
             try
             {
                 // Connexion au domaine via LDAP
-                DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
 
                 String domain = rootDse.Properties["defaultNamingContext"][0].ToString();
 
-                DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
-                DirectorySearcher searcher = new DirectorySearcher(rootEntry);
+                using DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
+                using DirectorySearcher searcher = new DirectorySearcher(rootEntry);
 
                 // Filtre pour rechercher uniquement les objets utilisateurs (personnes)
                 // possédant l’attribut altSecurityIdentities contenant le numéro de série cible.
@@ -166,6 +166,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.FindUserBySerial");
+                throw;
             }
 
             return results;
@@ -225,6 +226,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.SetNfcSerial_Internal");
+                de.Close();
                 return false;
             }
         }
@@ -244,6 +246,7 @@ namespace DortaLia
                     string v = val.ToString();
                     if (v.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
                     {
+                        de.Close();
                         return v.Substring(PREFIX.Length);
                     }
                 }
@@ -253,6 +256,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.GetNfcSerial_Internal");
+                throw;
             }
 
             return null;
@@ -280,16 +284,17 @@ namespace DortaLia
         {
             try
             {
-                DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
                 String domain = rootDse.Properties["defaultNamingContext"][0].ToString();
-                DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
+                using DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
 
-                SearchResult result = new DirectorySearcher(rootEntry)
+                using DirectorySearcher searcher = new DirectorySearcher(rootEntry)
                 {
                     Filter = "(sAMAccountName=" + AdLdapFilterEscaping.LdapEscape(samAccountName) + ")",
                     SearchScope = SearchScope.Subtree,
                     PropertiesToLoad = { "distinguishedName" }
-                }.FindOne();
+                };
+                SearchResult result = searcher.FindOne();
 
                 if (result != null)
                 {
@@ -300,6 +305,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.GetUserDirectoryEntryBySam");
+                throw;
             }
 
             return null;
@@ -327,17 +333,18 @@ namespace DortaLia
         {
             try
             {
-                DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
                 String domain = rootDse.Properties["defaultNamingContext"][0].ToString();
 
-                DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
+                using DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
 
-                SearchResult result = new DirectorySearcher(rootEntry)
+                using DirectorySearcher searcher = new DirectorySearcher(rootEntry)
                 {
                     Filter = "(&(objectClass=user)(objectGUID=" + GuidToOctetString(userGuid) + "))",
                     SearchScope = SearchScope.Subtree,
                     PropertiesToLoad = { "distinguishedName" }
-                }.FindOne();
+                };
+                SearchResult result = searcher.FindOne();
 
                 if (result != null)
                 {
@@ -348,6 +355,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.GetUserDirectoryEntryByGuid");
+                throw;
             }
 
             return null;

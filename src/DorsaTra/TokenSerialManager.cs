@@ -2319,10 +2319,10 @@ namespace PelveVik
             {
                 if (IsDomainMemberOnline())
                 {
-                    DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                    using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
                     string namingContext = rootDse.Properties["defaultNamingContext"][0].ToString();
-                    DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
-                    DirectorySearcher searcher = new DirectorySearcher(root);
+                    using DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
+                    using DirectorySearcher searcher = new DirectorySearcher(root);
                     searcher.Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", ATTRIBUTE_NAME, PREFIX, AdLdapFilterEscaping.LdapEscape(serial));
                     searcher.PropertiesToLoad.Add("sAMAccountName");
                     using (SearchResultCollection results = searcher.FindAll())
@@ -2543,10 +2543,10 @@ namespace PelveVik
                 string user = "";
                 if (IsDomainMemberOnline())
                 {
-                    DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                    using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
                     string namingContext = rootDse.Properties["defaultNamingContext"][0].ToString();
-                    DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
-                    DirectorySearcher searcher = new DirectorySearcher(root);
+                    using DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
+                    using DirectorySearcher searcher = new DirectorySearcher(root);
                     searcher.Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", ATTRIBUTE_NAME, PREFIX, AdLdapFilterEscaping.LdapEscape(serialNumber));
                     searcher.PropertiesToLoad.Add("sAMAccountName");
                     using (SearchResultCollection results = searcher.FindAll())
@@ -2596,15 +2596,16 @@ namespace PelveVik
                 if (IsDomainMemberOnline())
                 {
                     samAccountName = StripDomain(samAccountName);
-                    DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                    using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
                     string namingContext = rootDse.Properties["defaultNamingContext"][0].ToString();
-                    DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
-                    SearchResult result = new DirectorySearcher(root)
+                    using DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
+                    using DirectorySearcher searcher = new DirectorySearcher(root)
                     {
                         Filter = string.Format("(sAMAccountName={0})", AdLdapFilterEscaping.LdapEscape(samAccountName)),
                         SearchScope = SearchScope.Subtree,
                         PropertiesToLoad = { "distinguishedName" }
-                    }.FindOne();
+                    };
+                    SearchResult result = searcher.FindOne();
                     if (result != null)
                     {
                         string dn = result.Properties["distinguishedName"][0].ToString();
@@ -2650,15 +2651,16 @@ namespace PelveVik
                 if (samAccountName != "")
                 {
                     samAccountName = StripDomain(samAccountName);
-                    DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                    using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
                     string namingContext = rootDse.Properties["defaultNamingContext"][0].ToString();
-                    DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
-                    SearchResult result = new DirectorySearcher(root)
+                    using DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
+                    using DirectorySearcher searcher = new DirectorySearcher(root)
                     {
                         Filter = string.Format("(sAMAccountName={0})", AdLdapFilterEscaping.LdapEscape(samAccountName)),
                         SearchScope = SearchScope.Subtree,
                         PropertiesToLoad = { "distinguishedName" }
-                    }.FindOne();
+                    };
+                    SearchResult result = searcher.FindOne();
                     if (result != null)
                     {
                         string dn = result.Properties["distinguishedName"][0].ToString();

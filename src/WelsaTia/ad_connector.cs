@@ -136,12 +136,12 @@ namespace PelveVik
             List<string> users = new List<string>();
             try
             {
-                DirectoryEntry rootDSE = new DirectoryEntry("LDAP://RootDSE");
+                using DirectoryEntry rootDSE = new DirectoryEntry("LDAP://RootDSE");
                 string defaultNamingContext = rootDSE.Properties["defaultNamingContext"][0].ToString();
 
-                DirectoryEntry searchRoot = new DirectoryEntry("LDAP://" + defaultNamingContext);
+                using DirectoryEntry searchRoot = new DirectoryEntry("LDAP://" + defaultNamingContext);
 
-                DirectorySearcher searcher = new DirectorySearcher(searchRoot)
+                using DirectorySearcher searcher = new DirectorySearcher(searchRoot)
                 {
                     Filter = "(&(objectClass=user)(altSecurityIdentities=mitetia_" + AdLdapFilterEscaping.LdapEscape(nfcSerial) + "))"
                 };
@@ -159,6 +159,7 @@ namespace PelveVik
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.FindUserBySerial");
+                throw;
             }
             return users;
         }
@@ -210,6 +211,7 @@ namespace PelveVik
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.SetNfcSerial_Internal");
+                de.Close();
                 return false;
             }
         }
@@ -227,6 +229,7 @@ namespace PelveVik
                     string str = v.ToString();
                     if (str.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
                     {
+                        de.Close();
                         return str.Substring(PREFIX.Length);
                     }
                 }
@@ -235,6 +238,7 @@ namespace PelveVik
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.GetNfcSerial_Internal");
+                throw;
             }
             return null;
         }
@@ -262,12 +266,12 @@ namespace PelveVik
         {
             try
             {
-                DirectoryEntry rootDSE = new DirectoryEntry("LDAP://RootDSE");
+                using DirectoryEntry rootDSE = new DirectoryEntry("LDAP://RootDSE");
                 string defaultNamingContext = rootDSE.Properties["defaultNamingContext"][0].ToString();
 
-                DirectoryEntry searchRoot = new DirectoryEntry("LDAP://" + defaultNamingContext);
+                using DirectoryEntry searchRoot = new DirectoryEntry("LDAP://" + defaultNamingContext);
 
-                DirectorySearcher searcher = new DirectorySearcher(searchRoot)
+                using DirectorySearcher searcher = new DirectorySearcher(searchRoot)
                 {
                     Filter = "(sAMAccountName=" + AdLdapFilterEscaping.LdapEscape(samAccountName) + ")",
                     SearchScope = SearchScope.Subtree,
@@ -284,6 +288,7 @@ namespace PelveVik
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.GetUserDirectoryEntryBySam");
+                throw;
             }
             return null;
         }
@@ -311,12 +316,12 @@ namespace PelveVik
         {
             try
             {
-                DirectoryEntry rootDSE = new DirectoryEntry("LDAP://RootDSE");
+                using DirectoryEntry rootDSE = new DirectoryEntry("LDAP://RootDSE");
                 string defaultNamingContext = rootDSE.Properties["defaultNamingContext"][0].ToString();
 
-                DirectoryEntry searchRoot = new DirectoryEntry("LDAP://" + defaultNamingContext);
+                using DirectoryEntry searchRoot = new DirectoryEntry("LDAP://" + defaultNamingContext);
 
-                DirectorySearcher searcher = new DirectorySearcher(searchRoot)
+                using DirectorySearcher searcher = new DirectorySearcher(searchRoot)
                 {
                     Filter = "(&(objectClass=user)(objectGUID=" + GuidToOctetString(userGuid) + "))",
                     SearchScope = SearchScope.Subtree,
@@ -333,6 +338,7 @@ namespace PelveVik
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.GetUserDirectoryEntryByGuid");
+                throw;
             }
             return null;
         }
