@@ -80,7 +80,8 @@ namespace WelsaTia
                     "newpass",
                     "npwd" });
                 var parseResult = parser.Parse(args);
-                if (parseResult.Has("help") | !parseResult.Success | parseResult.Valuecount < 1)
+                bool usageShown = parseResult.Has("help") | !parseResult.Success | parseResult.Valuecount < 1;
+                if (usageShown)
                 {
                     foreach (string e in parseResult.Errors)
                     {
@@ -132,6 +133,9 @@ namespace WelsaTia
 
                 if (DortaLia.provider.SmartLoginIsLicensed())
                 {
+                    // No command runs on arguments that printed the usage.
+                    if (usageShown) return ErrorCode;
+
                     // Commands that touch AD are only run when a domain controller responds.
                     bool domainReady = true;
                     if (sclearad.ToLower().Trim() == "true" || sadd2fa.ToLower().Trim() == "true" || schgpw.ToLower().Trim() == "true" || sadd2ad.ToLower().Trim() == "true" || sdeletecard.ToLower().Trim() == "true" || slist2fa.ToLower().Trim() == "true" || slist2facards.ToLower().Trim() == "true" || slist2adcards.ToLower().Trim() == "true")
@@ -281,6 +285,7 @@ namespace WelsaTia
             }
             catch (Exception ex2)
             {
+                ErrorCode = 1;
             }
 
             return ErrorCode;
@@ -316,7 +321,7 @@ namespace WelsaTia
                         assignedserial = string.Join(", ", serialParts);
                     }
 
-                    if (assignedserial.Trim() != "")
+                    if (assignedserial is object && assignedserial.Trim() != "")
                     {
                         Console.WriteLine("\r\nFound following serials: " + assignedserial + " for user: " + user + "\r\n");
                     }
@@ -754,6 +759,14 @@ namespace WelsaTia
                         }
                         catch (Exception ex)
                         {
+                            // Stored data that cannot be read: the serial still goes from the 2FA record.
+                            try
+                            {
+                                DortaLia.TokenSerialManager.RemoveSerialNumber(user.Trim(), Serial.Trim());
+                            }
+                            catch (Exception ex2)
+                            {
+                            }
                         }
                     }
                     else
@@ -1130,6 +1143,8 @@ namespace WelsaTia
                 }
 
                 if (existingCreds.Username is null) existingCreds = new DortaLia.stickcredentials.ADCredentials { Username = "", Password = "", Domainname = "", Comment = "", Action = "", AllowedSerials = new DortaLia.stickcredentials.CardSerialAndPIN[] { } };
+                if (existingCreds.Password is null) existingCreds.Password = "";
+                if (existingCreds.Domainname is null) existingCreds.Domainname = "";
 
                 if (User.Trim() != "" & User.Trim() != existingCreds.Username.Trim())
                 {
@@ -1228,6 +1243,8 @@ namespace WelsaTia
             }
             catch (Exception ex)
             {
+                System.Console.WriteLine("\r\nCould not update Softtoken in AD for " + User + "\r\n");
+                ErrorCode = 1006;
             }
 
             return flag;
