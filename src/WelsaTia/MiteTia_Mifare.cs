@@ -354,6 +354,13 @@ namespace PelveVik
                     reader = await CardReader.FindAsync(Readername);
                 }
 
+                // Disposed while the reader was looked up: release it and attach nothing
+                if (Volatile.Read(ref disposed) && reader is object)
+                {
+                    reader.Dispose();
+                    reader = null;
+                }
+
                 if (reader is object)
                 {
                     reader.CardAdded += this.CardAdded;
@@ -756,7 +763,7 @@ namespace PelveVik
                                         LastATR = ATR;
                                         lock (NewSerialLock)
                                         {
-                                            RaiseNewSerialNumberSafe(SerialNumber, currentCard, reader);
+                                            RaiseNewSerialNumberSafe(SerialNumber, card0, reader);
                                             RaiseNewCardSerialNumber(SerialNumber);
                                         }
                                     }
@@ -780,7 +787,7 @@ namespace PelveVik
                                             LastATR = ATR;
                                             lock (NewSerialLock)
                                             {
-                                                RaiseNewSerialNumberSafe(SerialNumber, currentCard, reader);
+                                                RaiseNewSerialNumberSafe(SerialNumber, card0, reader);
                                                 RaiseNewCardSerialNumber(SerialNumber);
                                             }
                                         }
@@ -813,6 +820,7 @@ namespace PelveVik
 
                                 if (IsAnswerOK(ref Answer, ref Data0))
                                 {
+                                    SerialNumber = "";
                                     for (int i = 0, loopTo2 = Data0.Length - 1; i <= loopTo2; i++)
                                         SerialNumber = SerialNumber + Data0[i].ToString("X2");
 
@@ -823,7 +831,7 @@ namespace PelveVik
                                         LastATR = ATR;
                                         lock (NewSerialLock)
                                         {
-                                            RaiseNewSerialNumberSafe(SerialNumber, currentCard, reader);
+                                            RaiseNewSerialNumberSafe(SerialNumber, card0, reader);
                                             RaiseNewCardSerialNumber(SerialNumber);
                                         }
                                     }
@@ -881,6 +889,7 @@ namespace PelveVik
                                 var cardUid = await currentCard.GetUid();
                                 UidBytes = cardUid;
                             }
+                            SerialNumber = "";
                             for (int i = 0, loopTo3 = UidBytes.Length - 1; i <= loopTo3; i++)
                                 SerialNumber = SerialNumber + UidBytes[i].ToString("X2");
                             if (Operators.CompareString(SerialNumber.Replace(" ", "").Replace("0", ""), "", false) != 0)
@@ -915,6 +924,13 @@ namespace PelveVik
                     ProjectData.SetProjectError(ex);
                     var __unused5 = ex;
                     ProjectData.ClearProjectError();
+                }
+
+                // A card that gave its serial on the YubiKey or applet path is kept, as on the generic path
+                if ((IsYubikeyAllowed || IsMiteTiaBarcodeReader) && !Volatile.Read(ref disposed))
+                {
+                    this.card = card0;
+                    card0 = null;
                 }
 
                 // Dispose card0 if it was not transferred to this.card

@@ -535,6 +535,13 @@ namespace WebSSOLib
                     reader = await CardReader.FindAsync(Readername);
                 }
 
+                // Disposed while the reader was looked up: release it and attach nothing
+                if (Volatile.Read(ref disposed) && (object)reader != null)
+                {
+                    reader.Dispose();
+                    reader = null;
+                }
+
                 if ((object)reader != null)
                 {
                     reader.CardAdded += new EventHandler<CardAddedEventArgs>(CardAdded);
@@ -906,7 +913,7 @@ namespace WebSSOLib
                                         LastATR = strATR;
                                         lock (NewSerialLock)
                                         {
-                                            RaiseNewSerialNumberSafe(serial, cardRef, reader);
+                                            RaiseNewSerialNumberSafe(serial, l_card, reader);
                                             RaiseNewCardSerialNumber(serial);
                                         }
                                     }
@@ -925,7 +932,7 @@ namespace WebSSOLib
                                             LastATR = strATR;
                                             lock (NewSerialLock)
                                             {
-                                                RaiseNewSerialNumberSafe(serial, cardRef, reader);
+                                                RaiseNewSerialNumberSafe(serial, l_card, reader);
                                                 RaiseNewCardSerialNumber(serial);
                                             }
                                         }
@@ -948,6 +955,7 @@ namespace WebSSOLib
 
                                 if (IsAnswerOK(ref response, ref ba))
                                 {
+                                    serial = "";
                                     for (int i = 0, loopTo2 = ba.Length - 1; i <= loopTo2; i++)
                                         serial = serial + ba[i].ToString("X2");
                                     if (Operators.CompareString(serial.Replace(" ", "").Replace("0", ""), "", false) != 0)
@@ -957,7 +965,7 @@ namespace WebSSOLib
                                         LastATR = strATR;
                                         lock (NewSerialLock)
                                         {
-                                            RaiseNewSerialNumberSafe(serial, cardRef, reader);
+                                            RaiseNewSerialNumberSafe(serial, l_card, reader);
                                             RaiseNewCardSerialNumber(serial);
                                         }
                                     }
@@ -1001,6 +1009,7 @@ namespace WebSSOLib
                         {
                             ba = await cardRef.GetUid();
                         }
+                        serial = "";
                         for (int i = 0, loopTo3 = ba.Length - 1; i <= loopTo3; i++)
                             serial = serial + ba[i].ToString("X2");
                         if (Operators.CompareString(serial.Replace(" ", "").Replace("0", ""), "", false) != 0)
@@ -1036,6 +1045,12 @@ namespace WebSSOLib
 
                 try
                 {
+                    // A card that gave its serial on the YubiKey or applet path is kept, as on the generic path
+                    if (stop && !Volatile.Read(ref disposed))
+                    {
+                        card = l_card;
+                        l_card = null;
+                    }
                     if (l_card is object)
                     {
                         l_card.Dispose();
