@@ -1296,9 +1296,9 @@ namespace DortaLia
                                 userlistbox.Items.Add(item.Key);
                         }
 
-                        if (userlistbox.SelectedIndex > 0)
+                        if (intUsers > 0)
                         {
-                            userlistbox.SelectedIndex -= 1;
+                            userlistbox.SelectedIndex = intUsers - 1;
                         }
                         else
                         {
@@ -1875,7 +1875,7 @@ namespace DortaLia
         {
             try
             {
-                if (updatetoken.Enabled && Operators.CompareString(cardserial.Text.Trim(), "", false) != 0 && Operators.CompareString(uname.Text.Trim(), "", false) != 0)
+                if (updatetoken.Enabled && Operators.CompareString(cardserial.Text.Trim(), "", false) != 0 && Operators.CompareString(uname.Text.Trim(), "", false) != 0 && Operators.CompareString(ActionBox.SelectedIndex.ToString(), currentuser.Action, false) != 0)
                 {
                     string strAction = "";
                     try
