@@ -60,7 +60,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -100,7 +99,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -140,7 +138,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -173,7 +170,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -203,7 +199,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -242,7 +237,6 @@ namespace PelveVik
                         catch (Exception ex)
                         {
                             ProjectData.SetProjectError(ex);
-                            Exception exception = ex;
                             ProjectData.ClearProjectError();
                         }
                         if (Operators.CompareString(usedCardSerial, "", false) != 0)
@@ -258,7 +252,6 @@ namespace PelveVik
                             catch (Exception ex2)
                             {
                                 ProjectData.SetProjectError(ex2);
-                                Exception exception2 = ex2;
                                 ProjectData.ClearProjectError();
                             }
                         }
@@ -272,7 +265,6 @@ namespace PelveVik
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception exception3 = ex3;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -291,7 +283,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -329,7 +320,6 @@ namespace PelveVik
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception exception = ex;
                         ProjectData.ClearProjectError();
                     }
                     try
@@ -342,7 +332,6 @@ namespace PelveVik
                     catch (Exception ex2)
                     {
                         ProjectData.SetProjectError(ex2);
-                        Exception exception2 = ex2;
                         ProjectData.ClearProjectError();
                     }
                     try
@@ -368,7 +357,6 @@ namespace PelveVik
                     catch (Exception ex3)
                     {
                         ProjectData.SetProjectError(ex3);
-                        Exception exception3 = ex3;
                         ProjectData.ClearProjectError();
                     }
                 } }
@@ -395,7 +383,6 @@ namespace PelveVik
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                Exception exception4 = ex4;
                 ProjectData.ClearProjectError();
             }
             try
@@ -414,7 +401,6 @@ namespace PelveVik
             catch (Exception ex5)
             {
                 ProjectData.SetProjectError(ex5);
-                Exception exception5 = ex5;
                 ProjectData.ClearProjectError();
             }
             try
@@ -440,7 +426,6 @@ namespace PelveVik
             catch (Exception ex6)
             {
                 ProjectData.SetProjectError(ex6);
-                Exception exception6 = ex6;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -469,7 +454,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -495,7 +479,6 @@ namespace PelveVik
             catch (Exception ex2)
             {
                 ProjectData.SetProjectError(ex2);
-                Exception exception2 = ex2;
                 ProjectData.ClearProjectError();
             }
             try
@@ -521,7 +504,6 @@ namespace PelveVik
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception exception3 = ex3;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -553,7 +535,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -579,7 +560,6 @@ namespace PelveVik
             catch (Exception ex2)
             {
                 ProjectData.SetProjectError(ex2);
-                Exception exception2 = ex2;
                 ProjectData.ClearProjectError();
             }
             try
@@ -605,7 +585,6 @@ namespace PelveVik
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception exception3 = ex3;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -698,8 +677,7 @@ namespace PelveVik
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception exception = ex;
-                    TOTPHelper.WriteLog("GetUserDomainPass Error: " + exception.Message);
+                    TOTPHelper.WriteLog("GetUserDomainPass Error: " + ex.Message);
                     ProjectData.ClearProjectError();
                 }
                 try
@@ -716,8 +694,7 @@ namespace PelveVik
                 catch (Exception ex2)
                 {
                     ProjectData.SetProjectError(ex2);
-                    Exception exception2 = ex2;
-                    TOTPHelper.WriteLog("GetUserDomainPass Error: " + exception2.Message);
+                    TOTPHelper.WriteLog("GetUserDomainPass Error: " + ex2.Message);
                     ProjectData.ClearProjectError();
                 }
                 Dictionary<string, string> aulocOUT = AuthenticatedUser(useUser, TOTP, opin, CardSerial, aduserblob);
@@ -732,7 +709,6 @@ namespace PelveVik
                     catch (Exception ex3)
                     {
                         ProjectData.SetProjectError(ex3);
-                        Exception exception3 = ex3;
                         UsernameOUT = "";
                         ProjectData.ClearProjectError();
                     }
@@ -745,7 +721,6 @@ namespace PelveVik
                     catch (Exception ex4)
                     {
                         ProjectData.SetProjectError(ex4);
-                        Exception exception4 = ex4;
                         DomainOUT = "";
                         ProjectData.ClearProjectError();
                     }
@@ -758,7 +733,6 @@ namespace PelveVik
                     catch (Exception ex5)
                     {
                         ProjectData.SetProjectError(ex5);
-                        Exception exception5 = ex5;
                         PasswdOUT = "";
                         ProjectData.ClearProjectError();
                     }
@@ -778,7 +752,6 @@ namespace PelveVik
             catch (Exception ex6)
             {
                 ProjectData.SetProjectError(ex6);
-                Exception exception6 = ex6;
                 ProjectData.ClearProjectError();
             }
             return result;
@@ -899,7 +872,6 @@ namespace PelveVik
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception exception = ex;
                         ProjectData.ClearProjectError();
                     }
 
@@ -923,7 +895,6 @@ namespace PelveVik
                         catch (Exception exblob)
                         {
                             ProjectData.SetProjectError(exblob);
-                            Exception exception2 = exblob;
                             locdec_contents = LoadAndDecryptData(useUser, opin);
                             ProjectData.ClearProjectError();
                         }
@@ -943,7 +914,6 @@ namespace PelveVik
                         catch (Exception exp)
                         {
                             ProjectData.SetProjectError(exp);
-                            Exception exception3 = exp;
                             tot_key = "";
                             ProjectData.ClearProjectError();
                         }
@@ -970,7 +940,6 @@ namespace PelveVik
                                     catch (Exception exopin)
                                     {
                                         ProjectData.SetProjectError(exopin);
-                                        Exception exception4 = exopin;
                                         opinstr = "";
                                         ProjectData.ClearProjectError();
                                     }
@@ -991,7 +960,6 @@ namespace PelveVik
                                         catch (Exception exdigits)
                                         {
                                             ProjectData.SetProjectError(exdigits);
-                                            Exception exception5 = exdigits;
                                             digitsin_int = 6;
                                             ProjectData.ClearProjectError();
                                         }
@@ -999,7 +967,6 @@ namespace PelveVik
                                     catch (Exception exdigits2)
                                     {
                                         ProjectData.SetProjectError(exdigits2);
-                                        Exception exception6 = exdigits2;
                                         digitsin_int = 6;
                                         ProjectData.ClearProjectError();
                                     }
@@ -1017,7 +984,6 @@ namespace PelveVik
                                     catch (Exception exalgo)
                                     {
                                         ProjectData.SetProjectError(exalgo);
-                                        Exception exception7 = exalgo;
                                         algoin = "0";
                                         ProjectData.ClearProjectError();
                                     }
@@ -1071,7 +1037,6 @@ namespace PelveVik
                             catch (Exception extot)
                             {
                                 ProjectData.SetProjectError(extot);
-                                Exception exception8 = extot;
                                 tot_key = "";
                                 ProjectData.ClearProjectError();
                             }
@@ -1087,7 +1052,6 @@ namespace PelveVik
                             catch (Exception exact)
                             {
                                 ProjectData.SetProjectError(exact);
-                                Exception exception9 = exact;
                                 actioninfo = "";
                                 ProjectData.ClearProjectError();
                             }
@@ -1105,7 +1069,6 @@ namespace PelveVik
                             catch (Exception exboth)
                             {
                                 ProjectData.SetProjectError(exboth);
-                                Exception exception10 = exboth;
                                 ProjectData.ClearProjectError();
                             }
 
@@ -1129,7 +1092,6 @@ namespace PelveVik
                                     catch (Exception exdigitsF)
                                     {
                                         ProjectData.SetProjectError(exdigitsF);
-                                        Exception exception11 = exdigitsF;
                                         digitsin_int = 6;
                                         ProjectData.ClearProjectError();
                                     }
@@ -1137,7 +1099,6 @@ namespace PelveVik
                                 catch (Exception exdigitsF2)
                                 {
                                     ProjectData.SetProjectError(exdigitsF2);
-                                    Exception exception12 = exdigitsF2;
                                     digitsin_int = 6;
                                     ProjectData.ClearProjectError();
                                 }
@@ -1156,7 +1117,6 @@ namespace PelveVik
                                 catch (Exception exalgoF)
                                 {
                                     ProjectData.SetProjectError(exalgoF);
-                                    Exception exception13 = exalgoF;
                                     algoin = "0";
                                     ProjectData.ClearProjectError();
                                 }
@@ -1198,7 +1158,6 @@ namespace PelveVik
                                             catch (Exception excskeyf)
                                             {
                                                 ProjectData.SetProjectError(excskeyf);
-                                                Exception exception14 = excskeyf;
                                                 cs2 = "";
                                                 ProjectData.ClearProjectError();
                                             }
@@ -1226,7 +1185,6 @@ namespace PelveVik
                                                 catch (Exception exRegLogoff00)
                                                 {
                                                     ProjectData.SetProjectError(exRegLogoff00);
-                                                    Exception exception15 = exRegLogoff00;
                                                     RegLogoff00 = "0";
                                                     ProjectData.ClearProjectError();
                                                 }
@@ -1239,7 +1197,6 @@ namespace PelveVik
                                                 catch (Exception exRegLogoff01)
                                                 {
                                                     ProjectData.SetProjectError(exRegLogoff01);
-                                                    Exception exception16 = exRegLogoff01;
                                                     RegLogoff01 = "0";
                                                     ProjectData.ClearProjectError();
                                                 }
@@ -1252,7 +1209,6 @@ namespace PelveVik
                                                 catch (Exception exhigh)
                                                 {
                                                     ProjectData.SetProjectError(exhigh);
-                                                    Exception exception17 = exhigh;
                                                     actioninfo = "0";
                                                     ProjectData.ClearProjectError();
                                                 }
@@ -1284,7 +1240,6 @@ namespace PelveVik
                                                         catch (Exception regexu)
                                                         {
                                                             ProjectData.SetProjectError(regexu);
-                                                            Exception exception18 = regexu;
                                                             ProjectData.ClearProjectError();
                                                         }
 
@@ -1325,14 +1280,12 @@ namespace PelveVik
                                                         catch (Exception exbcu)
                                                         {
                                                             ProjectData.SetProjectError(exbcu);
-                                                            Exception exception19 = exbcu;
                                                             ProjectData.ClearProjectError();
                                                         }
                                                     }
                                                     catch (Exception exdlv)
                                                     {
                                                         ProjectData.SetProjectError(exdlv);
-                                                        Exception exception20 = exdlv;
                                                         ProjectData.ClearProjectError();
                                                     }
                                                 }
@@ -1360,7 +1313,6 @@ namespace PelveVik
                                     catch (Exception excskey)
                                     {
                                         ProjectData.SetProjectError(excskey);
-                                        Exception exception21 = excskey;
                                         cs2 = "";
                                         ProjectData.ClearProjectError();
                                     }
@@ -1390,7 +1342,6 @@ namespace PelveVik
                                         catch (Exception exRegLogoff00)
                                         {
                                             ProjectData.SetProjectError(exRegLogoff00);
-                                            Exception exception22 = exRegLogoff00;
                                             RegLogoff00 = "0";
                                             ProjectData.ClearProjectError();
                                         }
@@ -1403,7 +1354,6 @@ namespace PelveVik
                                         catch (Exception exRegLogoff01)
                                         {
                                             ProjectData.SetProjectError(exRegLogoff01);
-                                            Exception exception23 = exRegLogoff01;
                                             RegLogoff01 = "0";
                                             ProjectData.ClearProjectError();
                                         }
@@ -1416,7 +1366,6 @@ namespace PelveVik
                                         catch (Exception exhigh)
                                         {
                                             ProjectData.SetProjectError(exhigh);
-                                            Exception exception24 = exhigh;
                                             actioninfo = "0";
                                             ProjectData.ClearProjectError();
                                         }
@@ -1447,7 +1396,6 @@ namespace PelveVik
                                                 catch (Exception regexu)
                                                 {
                                                     ProjectData.SetProjectError(regexu);
-                                                    Exception exception25 = regexu;
                                                     ProjectData.ClearProjectError();
                                                 }
 
@@ -1470,14 +1418,12 @@ namespace PelveVik
                                                 catch (Exception exbcu)
                                                 {
                                                     ProjectData.SetProjectError(exbcu);
-                                                    Exception exception26 = exbcu;
                                                     ProjectData.ClearProjectError();
                                                 }
                                             }
                                             catch (Exception exdlv)
                                             {
                                                 ProjectData.SetProjectError(exdlv);
-                                                Exception exception27 = exdlv;
                                                 ProjectData.ClearProjectError();
                                             }
                                         }
@@ -1558,7 +1504,6 @@ namespace PelveVik
                                                         catch (Exception exopin)
                                                         {
                                                             ProjectData.SetProjectError(exopin);
-                                                            Exception exception28 = exopin;
                                                             ProjectData.ClearProjectError();
                                                         }
                                                         try
@@ -1577,7 +1522,6 @@ namespace PelveVik
                                                             catch (Exception exdigits)
                                                             {
                                                                 ProjectData.SetProjectError(exdigits);
-                                                                Exception exception29 = exdigits;
                                                                 digitsin_int = 6;
                                                                 ProjectData.ClearProjectError();
                                                             }
@@ -1585,7 +1529,6 @@ namespace PelveVik
                                                         catch (Exception exdigits2)
                                                         {
                                                             ProjectData.SetProjectError(exdigits2);
-                                                            Exception exception30 = exdigits2;
                                                             digitsin_int = 6;
                                                             ProjectData.ClearProjectError();
                                                         }
@@ -1602,7 +1545,6 @@ namespace PelveVik
                                                         catch (Exception exalgo)
                                                         {
                                                             ProjectData.SetProjectError(exalgo);
-                                                            Exception exception31 = exalgo;
                                                             algoin = "0";
                                                             ProjectData.ClearProjectError();
                                                         }
@@ -1635,7 +1577,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception32 = ex;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -1725,7 +1666,6 @@ namespace PelveVik
                                         catch (Exception exlsn)
                                         {
                                             ProjectData.SetProjectError(exlsn);
-                                            Exception exception = exlsn;
                                             ProjectData.ClearProjectError();
                                         }
                                         try
@@ -1741,7 +1681,6 @@ namespace PelveVik
                                         catch (Exception exlsn)
                                         {
                                             ProjectData.SetProjectError(exlsn);
-                                            Exception exception = exlsn;
                                             ProjectData.ClearProjectError();
                                         }
                                         try
@@ -1757,7 +1696,6 @@ namespace PelveVik
                                         catch (Exception exlsn)
                                         {
                                             ProjectData.SetProjectError(exlsn);
-                                            Exception exception2 = exlsn;
                                             ProjectData.ClearProjectError();
                                         }
                                         try
@@ -1775,7 +1713,6 @@ namespace PelveVik
                                         catch (Exception exlsn)
                                         {
                                             ProjectData.SetProjectError(exlsn);
-                                            Exception exception3 = exlsn;
                                             ProjectData.ClearProjectError();
                                         }
                                         byte[] bytesresultDE = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
@@ -1792,7 +1729,6 @@ namespace PelveVik
                                                 catch (Exception exresp)
                                                 {
                                                     ProjectData.SetProjectError(exresp);
-                                                    Exception exception4 = exresp;
                                                     functionReturnValue = new Dictionary<string, string>();
                                                     ProjectData.ClearProjectError();
                                                 }
@@ -1807,7 +1743,6 @@ namespace PelveVik
                                                 catch (Exception exresp)
                                                 {
                                                     ProjectData.SetProjectError(exresp);
-                                                    Exception exception5 = exresp;
                                                     functionReturnValue = new Dictionary<string, string>();
                                                     ProjectData.ClearProjectError();
                                                 }
@@ -1830,7 +1765,6 @@ namespace PelveVik
                             catch (Exception exresp)
                             {
                                 ProjectData.SetProjectError(exresp);
-                                Exception exception6 = exresp;
                                 functionReturnValue = new Dictionary<string, string>();
                                 ProjectData.ClearProjectError();
                             }
@@ -1841,7 +1775,6 @@ namespace PelveVik
             catch (Exception exresp)
             {
                 ProjectData.SetProjectError(exresp);
-                Exception exception7 = exresp;
                 functionReturnValue = new Dictionary<string, string>();
                 ProjectData.ClearProjectError();
             }
@@ -1897,7 +1830,6 @@ namespace PelveVik
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception exception = ex;
                     ProjectData.ClearProjectError();
                 }
                 string afile;
@@ -1950,7 +1882,6 @@ namespace PelveVik
                                             catch (Exception exlsn)
                                             {
                                                 ProjectData.SetProjectError(exlsn);
-                                                Exception exception = exlsn;
                                                 ProjectData.ClearProjectError();
                                             }
                                             try
@@ -1966,7 +1897,6 @@ namespace PelveVik
                                             catch (Exception exlsn)
                                             {
                                                 ProjectData.SetProjectError(exlsn);
-                                                Exception exception2 = exlsn;
                                                 ProjectData.ClearProjectError();
                                             }
                                             try
@@ -1982,7 +1912,6 @@ namespace PelveVik
                                             catch (Exception exlsn)
                                             {
                                                 ProjectData.SetProjectError(exlsn);
-                                                Exception exception3 = exlsn;
                                                 ProjectData.ClearProjectError();
                                             }
                                             try
@@ -2000,7 +1929,6 @@ namespace PelveVik
                                             catch (Exception exlsn)
                                             {
                                                 ProjectData.SetProjectError(exlsn);
-                                                Exception exception4 = exlsn;
                                                 ProjectData.ClearProjectError();
                                             }
                                             byte[] bytesresultDE = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
@@ -2018,7 +1946,6 @@ namespace PelveVik
                                                     catch (Exception exresp)
                                                     {
                                                         ProjectData.SetProjectError(exresp);
-                                                        Exception exception5 = exresp;
                                                         functionReturnValue = new Dictionary<string, string>();                                                 
                                                         ProjectData.ClearProjectError();
                                                     }
@@ -2041,7 +1968,6 @@ namespace PelveVik
                                 catch (Exception exresp)
                                 {
                                     ProjectData.SetProjectError(exresp);
-                                    Exception exception6 = exresp;
                                     functionReturnValue = new Dictionary<string, string>();
                                     ProjectData.ClearProjectError();
                                 }
@@ -2053,7 +1979,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception7 = ex;
                 functionReturnValue = new Dictionary<string, string>();
                 ProjectData.ClearProjectError();
             }
@@ -2107,8 +2032,7 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                TOTPHelper.WriteLog("LoadAndDecryptData2FA Error: " + exception.Message);
+                TOTPHelper.WriteLog("LoadAndDecryptData2FA Error: " + ex.Message);
                 ProjectData.ClearProjectError();
             }
             try
@@ -2172,8 +2096,7 @@ namespace PelveVik
                                                         catch (Exception exlsn)
                                                         {
                                                             ProjectData.SetProjectError(exlsn);
-                                                            Exception exception = exlsn;
-                                                            TOTPHelper.WriteLog("GetEncCertificateBySerial failed 1: " + exception.Message);
+                                                            TOTPHelper.WriteLog("GetEncCertificateBySerial failed 1: " + exlsn.Message);
                                                             ProjectData.ClearProjectError();
                                                         }
                                                         try
@@ -2189,8 +2112,7 @@ namespace PelveVik
                                                         catch (Exception exlsn)
                                                         {
                                                             ProjectData.SetProjectError(exlsn);
-                                                            Exception exception2 = exlsn;
-                                                            TOTPHelper.WriteLog("GetEncCertificateBySerial failed 2: " + exception2.Message);
+                                                            TOTPHelper.WriteLog("GetEncCertificateBySerial failed 2: " + exlsn.Message);
                                                             ProjectData.ClearProjectError();
                                                         }
                                                         try
@@ -2206,8 +2128,7 @@ namespace PelveVik
                                                         catch (Exception exlHASH)
                                                         {
                                                             ProjectData.SetProjectError(exlHASH);
-                                                            Exception exception3 = exlHASH;
-                                                            TOTPHelper.WriteLog("GetEncCertificateByHash failed 1: " + exception3.Message);
+                                                            TOTPHelper.WriteLog("GetEncCertificateByHash failed 1: " + exlHASH.Message);
                                                             ProjectData.ClearProjectError();
                                                         }
                                                         try
@@ -2225,8 +2146,7 @@ namespace PelveVik
                                                         catch (Exception exget)
                                                         {
                                                             ProjectData.SetProjectError(exget);
-                                                            Exception exception4 = exget;
-                                                            TOTPHelper.WriteLog("GetEncCertificate failed: " + exception4.Message);
+                                                            TOTPHelper.WriteLog("GetEncCertificate failed: " + exget.Message);
                                                             ProjectData.ClearProjectError();
                                                         }
                                                         byte[] bytesresultDE = new byte[0];
@@ -2237,8 +2157,7 @@ namespace PelveVik
                                                         catch (Exception exdpriv)
                                                         {
                                                             ProjectData.SetProjectError(exdpriv);
-                                                            Exception exception5 = exdpriv;
-                                                            TOTPHelper.WriteLog("privateKey.Decrypt failed: " + exception5.Message);
+                                                            TOTPHelper.WriteLog("privateKey.Decrypt failed: " + exdpriv.Message);
                                                             ProjectData.ClearProjectError();
                                                         }
                                                         string resultkeyDE = Encoding.UTF8.GetString(bytesresultDE);
@@ -2259,8 +2178,7 @@ namespace PelveVik
                                                                         catch (Exception exsdec)
                                                                         {
                                                                             ProjectData.SetProjectError(exsdec);
-                                                                            Exception exception6 = exsdec;
-                                                                            TOTPHelper.WriteLog("DeserializeObject of decrypted failed: " + exception6.Message);
+                                                                            TOTPHelper.WriteLog("DeserializeObject of decrypted failed: " + exsdec.Message);
                                                                             functionReturnValue = new Dictionary<string, string>();
                                                                             ProjectData.ClearProjectError();
                                                                         }
@@ -2326,8 +2244,7 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception7 = ex;
-                TOTPHelper.WriteLog("LoadAndDecryptData2FA Error: " + exception7.Message);
+                TOTPHelper.WriteLog("LoadAndDecryptData2FA Error: " + ex.Message);
                 functionReturnValue = new Dictionary<string, string>();
                 ProjectData.ClearProjectError();
             }
@@ -2351,7 +2268,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -2368,7 +2284,6 @@ namespace PelveVik
                 catch (Exception exmqtt)
                 {
                     ProjectData.SetProjectError(exmqtt);
-                    Exception exception2 = exmqtt;
                     ProjectData.ClearProjectError();
                 }
                 if (MQTTPort < 1025)
@@ -2379,7 +2294,6 @@ namespace PelveVik
             catch (Exception ex2)
             {
                 ProjectData.SetProjectError(ex2);
-                Exception exception3 = ex2;
                 ProjectData.ClearProjectError();
             }
 
@@ -2397,7 +2311,6 @@ namespace PelveVik
                 catch (Exception exmqtt)
                 {
                     ProjectData.SetProjectError(exmqtt);
-                    Exception exception2 = exmqtt;
                     ProjectData.ClearProjectError();
                 }
                 if (MQTTPort < 1025)
@@ -2408,7 +2321,6 @@ namespace PelveVik
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception exception4 = ex3;
                 ProjectData.ClearProjectError();
             }
         }
@@ -2431,7 +2343,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -2457,7 +2368,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -2509,7 +2419,6 @@ namespace PelveVik
                     catch (Exception exqr)
                     {
                         ProjectData.SetProjectError(exqr);
-                        Exception exception = exqr;
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -2517,7 +2426,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception2 = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -2554,7 +2462,6 @@ namespace PelveVik
                     catch (Exception exqr)
                     {
                         ProjectData.SetProjectError(exqr);
-                        Exception exception = exqr;
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -2562,7 +2469,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception2 = ex;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -2613,7 +2519,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
