@@ -68,7 +68,7 @@ namespace PelveVik
         /// <summary>
         ///     This is the function to return the Bluetooth folder "ZenraRen" below the data folder
         /// </summary>
-        public static string GetBluetoothOlder()
+        public static string GetBluetoothFolder()
         {
             string functionReturnValue = "";
             try
@@ -762,14 +762,11 @@ namespace PelveVik
         /// </summary>
         private static string GetHighestNumericString(string a1, string a2, string action)
         {
-            int num = default;
-            string text = a1;
-            int result = int.TryParse(text, out num) ? Convert.ToInt32(a1) : 0;
-            text = a2;
-            int result2 = int.TryParse(text, out num) ? Convert.ToInt32(a2) : 0;
-            text = action;
-            int result3 = int.TryParse(text, out num) ? Convert.ToInt32(action) : 0;
-            return Math.Max(result, Math.Max(result2, result3)).ToString();
+            int parsed = default;
+            int value1 = int.TryParse(a1, out parsed) ? Convert.ToInt32(a1) : 0;
+            int value2 = int.TryParse(a2, out parsed) ? Convert.ToInt32(a2) : 0;
+            int actionValue = int.TryParse(action, out parsed) ? Convert.ToInt32(action) : 0;
+            return Math.Max(value1, Math.Max(value2, actionValue)).ToString();
         }
 
         /// <summary>
