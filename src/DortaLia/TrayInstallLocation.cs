@@ -3,8 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.VisualBasic.CompilerServices;
-using
-System.Runtime.InteropServices;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
@@ -36,46 +35,45 @@ namespace DortaLia
 
 		public static string TrustedFolder()
 		{
-			string text = "";
+			string programFiles = "";
 			try
 			{
-				text = Environment.GetEnvironmentVariable("ProgramW6432");
+				programFiles = Environment.GetEnvironmentVariable("ProgramW6432");
 			}
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
-				text = "";
+				programFiles = "";
 				ProjectData.ClearProjectError();
 			}
-			if (string.IsNullOrEmpty(text))
+			if (string.IsNullOrEmpty(programFiles))
 			{
-				text = Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
+				programFiles = Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
 			}
 
 			string result;
-			if (string.IsNullOrEmpty(text))
+			if (string.IsNullOrEmpty(programFiles))
 			{
 				result = "";
 			}
 			else
 			{
-				result = Path.Combine(text, "MiteTia") + "\\";
+				result = Path.Combine(programFiles, "MiteTia") + "\\";
 			}
 			return result;
 		}
 
 		public static string TrustedTrayPath()
 		{
-			string text = TrustedFolder();
+			string folder = TrustedFolder();
 			string result;
-			if (Operators.CompareString(text, "", false) == 0)
+			if (Operators.CompareString(folder, "", false) == 0)
 			{
 				result = "";
 			}
 			else
 			{
-				result = text + "mitetia_tray.exe";
+				result = folder + TrayFileName;
 			}
 			return result;
 		}
@@ -95,28 +93,28 @@ namespace DortaLia
 				}
 				else
 				{
-					string text = Path.GetFullPath(path.Trim());
-					if (!File.Exists(text))
+					string fullPath = Path.GetFullPath(path.Trim());
+					if (!File.Exists(fullPath))
 					{
 						result = false;
 					}
-					else if (!IsUnderProgramFiles(text))
+					else if (!IsUnderProgramFiles(fullPath))
 					{
 						result = false;
 					}
-					else if (!OnlyAdminsCanWrite(File.GetAccessControl(text)))
+					else if (!OnlyAdminsCanWrite(File.GetAccessControl(fullPath)))
 					{
 						result = false;
 					}
-					else if (!OnlyAdminsCanWrite(System.IO.Directory.GetAccessControl(Path.GetDirectoryName(text))))
+					else if (!OnlyAdminsCanWrite(System.IO.Directory.GetAccessControl(Path.GetDirectoryName(fullPath))))
 					{
 						result = false;
 					}
-					else if (!IsTrustedOwner(File.GetAccessControl(text)))
+					else if (!IsTrustedOwner(File.GetAccessControl(fullPath)))
 					{
 						result = false;
 					}
-					else if (!IsTrustedOwner(System.IO.Directory.GetAccessControl(Path.GetDirectoryName(text))))
+					else if (!IsTrustedOwner(System.IO.Directory.GetAccessControl(Path.GetDirectoryName(fullPath))))
 					{
 						result = false;
 					}
@@ -129,7 +127,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				result = false;
 				ProjectData.ClearProjectError();
 			}
@@ -147,88 +144,86 @@ namespace DortaLia
 				}
 				else
 				{
-					string text = Path.GetFullPath(sourceExe.Trim());
-					if (!File.Exists(text))
+					string sourcePath = Path.GetFullPath(sourceExe.Trim());
+					if (!File.Exists(sourcePath))
 					{
 						result = "";
 					}
 					else
 					{
-						string text2 = TrustedFolder();
-						if (Operators.CompareString(text2, "", false) == 0)
+						string folder = TrustedFolder();
+						if (Operators.CompareString(folder, "", false) == 0)
 						{
 							result = "";
 						}
 						else
 						{
-							string text3 = text2 + "mitetia_tray.exe";
-							if (!string.Equals(text, text3, System.StringComparison.OrdinalIgnoreCase))
+							string targetPath = folder + TrayFileName;
+							if (!string.Equals(sourcePath, targetPath, System.StringComparison.OrdinalIgnoreCase))
 							{
-								if (!Directory.Exists(text2))
+								if (!Directory.Exists(folder))
 								{
-									Directory.CreateDirectory(text2);
+									Directory.CreateDirectory(folder);
 								}
 
-								bool flag = IsTrustedTrayExecutable(text3);
+								bool targetWasTrusted = IsTrustedTrayExecutable(targetPath);
 
-								ApplyAdminOnlyAcl(text2, true);
+								ApplyAdminOnlyAcl(folder, true);
 
-								bool flag2 = false;
-								if (File.Exists(text3))
+								bool upToDate = false;
+								if (File.Exists(targetPath))
 								{
-									FileInfo fileInfo = new FileInfo(text);
-									FileInfo fileInfo2 = new FileInfo(text3);
-									flag2 = (fileInfo.Length == fileInfo2.Length && DateTime.Compare(fileInfo2.LastWriteTimeUtc, fileInfo.LastWriteTimeUtc) >= 0);
-									if (flag2)
+									FileInfo sourceInfo = new FileInfo(sourcePath);
+									FileInfo targetInfo = new FileInfo(targetPath);
+									upToDate = (sourceInfo.Length == targetInfo.Length && DateTime.Compare(targetInfo.LastWriteTimeUtc, sourceInfo.LastWriteTimeUtc) >= 0);
+									if (upToDate)
 									{
-										flag2 = flag;
+										upToDate = targetWasTrusted;
 									}
 								}
 
-								if (!flag2)
+								if (!upToDate)
 								{
-									string text4 = text3 + ".new";
-									if (File.Exists(text4))
+									string newPath = targetPath + ".new";
+									if (File.Exists(newPath))
 									{
-										File.Delete(text4);
+										File.Delete(newPath);
 									}
-									File.Copy(text, text4, true);
-									if (File.Exists(text3))
+									File.Copy(sourcePath, newPath, true);
+									if (File.Exists(targetPath))
 									{
 										try
 										{
-											File.Delete(text3);
+											File.Delete(targetPath);
 										}
 										catch (Exception ex)
 										{
 											ProjectData.SetProjectError(ex);
-											Exception ex2 = ex;
-											File.Move(text3, text3 + ".old-" + DateTime.UtcNow.Ticks);
+											File.Move(targetPath, targetPath + ".old-" + DateTime.UtcNow.Ticks);
 											ProjectData.ClearProjectError();
 										}
 									}
-									File.Move(text4, text3);
+									File.Move(newPath, targetPath);
 
-									if (new FileInfo(text3).Length != new FileInfo(text).Length)
+									if (new FileInfo(targetPath).Length != new FileInfo(sourcePath).Length)
 									{
-										result = "";
-										return result;
+										return "";
 									}
 
-									ApplyAdminOnlyAcl(text3, false);
+									ApplyAdminOnlyAcl(targetPath, false);
 								}
 
-								CleanupOldCopies(text2);
+								CleanupOldCopies(folder);
 							}
-							if (!IsTrustedTrayExecutable(text3))
+							if (!IsTrustedTrayExecutable(targetPath))
 							{
 								result = "";
 							}
 							else
 							{
-								SetSystrayPath(text3);
-								RemoveProgramDataCopy(text3);
-								result = text3;
+								SetSystrayPath(targetPath);
+								RemoveProgramDataCopy(targetPath);
+								result = targetPath;
 							}
 						}
 					}
@@ -237,7 +232,6 @@ namespace DortaLia
 			catch (Exception ex3)
 			{
 				ProjectData.SetProjectError(ex3);
-				Exception ex4 = ex3;
 				result = "";
 				ProjectData.ClearProjectError();
 			}
@@ -252,63 +246,61 @@ namespace DortaLia
 			{
 				if (System.Threading.Interlocked.Exchange(ref migrateDone, 1) == 1) return;
 				if (!provider.HasAdminRights()) return;
-				string text = "";
+				string systrayPath = "";
 				try
 				{
-					text = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\SystrayPath", true, false);
+					systrayPath = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\SystrayPath", true, false);
 				}
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
-					text = "";
+					systrayPath = "";
 					ProjectData.ClearProjectError();
 				}
-				if (text == null)
+				if (systrayPath == null)
 				{
-					text = "";
+					systrayPath = "";
 				}
-				if (IsTrustedTrayExecutable(text))
+				if (IsTrustedTrayExecutable(systrayPath))
 				{
-					RemoveProgramDataCopy(text);
+					RemoveProgramDataCopy(systrayPath);
 					return;
 				}
-				string text2 = TrustedTrayPath();
-				if (IsTrustedTrayExecutable(text2))
+				string trustedPath = TrustedTrayPath();
+				if (IsTrustedTrayExecutable(trustedPath))
 				{
-					SetSystrayPath(text2);
-					RemoveProgramDataCopy(text2);
+					SetSystrayPath(trustedPath);
+					RemoveProgramDataCopy(trustedPath);
 					return;
 				}
-				if (Operators.CompareString(text.Trim(), "", false) != 0 && File.Exists(text.Trim()))
+				if (Operators.CompareString(systrayPath.Trim(), "", false) != 0 && File.Exists(systrayPath.Trim()))
 				{
-					MigrateFromLockedCopy(Path.GetFullPath(text.Trim()));
+					MigrateFromLockedCopy(Path.GetFullPath(systrayPath.Trim()));
 				}
 			}
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 		}
 
 		private static void MigrateFromLockedCopy(string full)
 		{
-			string text = "";
+			string migratePath = "";
 			try
 			{
-				string text2 = TrustedFolder();
-				if (Operators.CompareString(text2, "", false) == 0)
+				string folder = TrustedFolder();
+				if (Operators.CompareString(folder, "", false) == 0)
 				{
 					return;
 				}
-				if (!Directory.Exists(text2))
+				if (!Directory.Exists(folder))
 				{
-					Directory.CreateDirectory(text2);
+					Directory.CreateDirectory(folder);
 				}
-				ApplyAdminOnlyAcl(text2, true);
-				text = text2 + "mitetia_tray.exe.migrate";
+				ApplyAdminOnlyAcl(folder, true);
+				migratePath = folder + "mitetia_tray.exe.migrate";
 
 				using(var fs = new System.IO.FileStream(full, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
 				{    
@@ -316,34 +308,32 @@ namespace DortaLia
 				    var ts = fs.GetAccessControl();
 				    if(!IsTrustedOwner(ts)) return;
 				    if(!OnlyAdminsCanWrite(ts))  return;
-				    if(File.Exists(text)) File.Delete(text);
-				    using(var dst = new System.IO.FileStream(text, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None))
+				    if(File.Exists(migratePath)) File.Delete(migratePath);
+				    using(var dst = new System.IO.FileStream(migratePath, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None))
 				    {    
 				        fs.CopyTo(dst);
 				    }
 				}
 
-				InstallFrom(text);
+				InstallFrom(migratePath);
 			}
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			finally
 			{
 				try
 				{
-					if (Operators.CompareString(text, "", false) != 0 && File.Exists(text))
+					if (Operators.CompareString(migratePath, "", false) != 0 && File.Exists(migratePath))
 					{
-						File.Delete(text);
+						File.Delete(migratePath);
 					}
 				}
 				catch (Exception ex3)
 				{
 					ProjectData.SetProjectError(ex3);
-					Exception ex4 = ex3;
 					ProjectData.ClearProjectError();
 				}
 			}
@@ -353,12 +343,12 @@ namespace DortaLia
 		{
 			try
 			{
-				string text = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\SystrayPath", true, false);
-				if (text == null)
+				string current = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\SystrayPath", true, false);
+				if (current == null)
 				{
-					text = "";
+					current = "";
 				}
-				if (!string.Equals(text.Trim(), path, System.StringComparison.OrdinalIgnoreCase))
+				if (!string.Equals(current.Trim(), path, System.StringComparison.OrdinalIgnoreCase))
 				{
 					PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\SystrayPath", true, false, path);
 				}
@@ -366,7 +356,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 		}
@@ -375,9 +364,9 @@ namespace DortaLia
 		{
 			try
 			{
-				SecurityIdentifier securityIdentifier = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-				SecurityIdentifier securityIdentifier2 = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-				SecurityIdentifier securityIdentifier3 = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+				SecurityIdentifier systemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+				SecurityIdentifier adminsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+				SecurityIdentifier usersSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
 				InheritanceFlags inheritanceFlags = InheritanceFlags.None;
 				if (isFolder)
 				{
@@ -385,8 +374,8 @@ namespace DortaLia
 				}
 				PropagationFlags propagationFlags = PropagationFlags.None;
 				AccessControlType type = AccessControlType.Allow;
-				FileSystemRights rights = FileSystemRights.FullControl;
-				FileSystemRights rights2 = FileSystemRights.ReadAndExecute;
+				FileSystemRights fullControl = FileSystemRights.FullControl;
+				FileSystemRights readAndExecute = FileSystemRights.ReadAndExecute;
 
 				if (isFolder)
 				{
@@ -396,21 +385,20 @@ namespace DortaLia
 					}
 					DirectorySecurity directorySecurity = new DirectorySecurity();
 					directorySecurity.SetAccessRuleProtection(true, false);
-					directorySecurity.AddAccessRule(new FileSystemAccessRule(securityIdentifier, rights, inheritanceFlags, propagationFlags, type));
-					directorySecurity.AddAccessRule(new FileSystemAccessRule(securityIdentifier2, rights, inheritanceFlags, propagationFlags, type));
-					directorySecurity.AddAccessRule(new FileSystemAccessRule(securityIdentifier3, rights2, inheritanceFlags, propagationFlags, type));
+					directorySecurity.AddAccessRule(new FileSystemAccessRule(systemSid, fullControl, inheritanceFlags, propagationFlags, type));
+					directorySecurity.AddAccessRule(new FileSystemAccessRule(adminsSid, fullControl, inheritanceFlags, propagationFlags, type));
+					directorySecurity.AddAccessRule(new FileSystemAccessRule(usersSid, readAndExecute, inheritanceFlags, propagationFlags, type));
 					Directory.SetAccessControl(path, directorySecurity);
 
 					try
 					{
-						DirectorySecurity directorySecurity2 = new DirectorySecurity();
-						directorySecurity2.SetOwner(securityIdentifier2);
-						Directory.SetAccessControl(path, directorySecurity2);
+						DirectorySecurity directoryOwner = new DirectorySecurity();
+						directoryOwner.SetOwner(adminsSid);
+						Directory.SetAccessControl(path, directoryOwner);
 					}
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex2 = ex;
 						ProjectData.ClearProjectError();
 					}
 
@@ -424,28 +412,26 @@ namespace DortaLia
 
 				FileSecurity fileSecurity = new FileSecurity();
 				fileSecurity.SetAccessRuleProtection(true, false);
-				fileSecurity.AddAccessRule(new FileSystemAccessRule(securityIdentifier, rights, type));
-				fileSecurity.AddAccessRule(new FileSystemAccessRule(securityIdentifier2, rights, type));
-				fileSecurity.AddAccessRule(new FileSystemAccessRule(securityIdentifier3, rights2, type));
+				fileSecurity.AddAccessRule(new FileSystemAccessRule(systemSid, fullControl, type));
+				fileSecurity.AddAccessRule(new FileSystemAccessRule(adminsSid, fullControl, type));
+				fileSecurity.AddAccessRule(new FileSystemAccessRule(usersSid, readAndExecute, type));
 				File.SetAccessControl(path, fileSecurity);
 
 				try
 				{
-					FileSecurity fileSecurity2 = new FileSecurity();
-					fileSecurity2.SetOwner(securityIdentifier2);
-					File.SetAccessControl(path, fileSecurity2);
+					FileSecurity fileOwner = new FileSecurity();
+					fileOwner.SetOwner(adminsSid);
+					File.SetAccessControl(path, fileOwner);
 				}
 				catch (Exception ex3)
 				{
 					ProjectData.SetProjectError(ex3);
-					Exception ex4 = ex3;
 					ProjectData.ClearProjectError();
 				}
 			}
 			catch (Exception ex5)
 			{
 				ProjectData.SetProjectError(ex5);
-				Exception ex6 = ex5;
 				ProjectData.ClearProjectError();
 			}
 		}
@@ -459,12 +445,12 @@ namespace DortaLia
 				{
 					return;
 				}
-				string text = Path.Combine(folderPath, "MiteTia");
-				if (!Directory.Exists(text))
+				string dataFolder = Path.Combine(folderPath, "MiteTia");
+				if (!Directory.Exists(dataFolder))
 				{
 					return;
 				}
-				string path = Path.Combine(text, TrayFileName);
+				string path = Path.Combine(dataFolder, TrayFileName);
 				if (string.Equals(Path.GetFullPath(path), Path.GetFullPath(installedPath), System.StringComparison.OrdinalIgnoreCase))
 				{
 					return;
@@ -473,7 +459,7 @@ namespace DortaLia
 				{
 					SafeDeleteFile(path);
 				}
-				string[] files = System.IO.Directory.GetFiles(text, "mitetia_tray.exe.old-*");
+				string[] files = System.IO.Directory.GetFiles(dataFolder, "mitetia_tray.exe.old-*");
 				for (int i = 0; i < files.Length; i = checked(i + 1))
 				{
 					SafeDeleteFile(files[i]);
@@ -482,7 +468,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 		}
@@ -513,7 +498,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				result = false;
 				ProjectData.ClearProjectError();
 			}
@@ -546,7 +530,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				result = false;
 				ProjectData.ClearProjectError();
 			}
@@ -560,15 +543,14 @@ namespace DortaLia
 				string[] files = System.IO.Directory.GetFiles(folder, "mitetia_tray.exe.old-*");
 				for (int i = 0; i < files.Length; i = checked(i + 1))
 				{
-					string text = files[i];
+					string oldCopy = files[i];
 					try
 					{
-						File.Delete(text);
+						File.Delete(oldCopy);
 					}
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex2 = ex;
 						ProjectData.ClearProjectError();
 					}
 				}
@@ -576,42 +558,39 @@ namespace DortaLia
 			catch (Exception ex3)
 			{
 				ProjectData.SetProjectError(ex3);
-				Exception ex4 = ex3;
 				ProjectData.ClearProjectError();
 			}
 		}
 
 		private static bool IsUnderProgramFiles(string full)
 		{
-			List<string> list = new List<string>();
+			List<string> roots = new List<string>();
 			try
 			{
-				list.Add(Environment.GetEnvironmentVariable("ProgramW6432"));
+				roots.Add(Environment.GetEnvironmentVariable("ProgramW6432"));
 			}
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
-			list.Add(Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles));
-			list.Add(Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86));
-			List<string>.Enumerator enumerator = list.GetEnumerator();
+			roots.Add(Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles));
+			roots.Add(Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86));
+			List<string>.Enumerator enumerator = roots.GetEnumerator();
 			try
 			{
 				while (enumerator.MoveNext())
 				{
-					string current = enumerator.Current;
-					if (!string.IsNullOrEmpty(current))
+					string root = enumerator.Current;
+					if (!string.IsNullOrEmpty(root))
 					{
-						string text = current.TrimEnd(new char[]
+						string prefix = root.TrimEnd(new char[]
 						{
 							'\\'
 						}) + "\\";
-						if (full.StartsWith(text, System.StringComparison.OrdinalIgnoreCase))
+						if (full.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase))
 						{
-							bool result = true;
-							return result;
+							return true;
 						}
 					}
 				}
@@ -626,7 +605,7 @@ namespace DortaLia
 		private static bool IsTrustedSid(string sid)
 		{
 			bool result;
-			if (Operators.CompareString(sid, "S-1-5-18", false) == 0 || Operators.CompareString(sid, "S-1-5-32-544", false) == 0 || Operators.CompareString(sid, "S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464", false) == 0)
+			if (Operators.CompareString(sid, "S-1-5-18", false) == 0 || Operators.CompareString(sid, "S-1-5-32-544", false) == 0 || Operators.CompareString(sid, TrustedInstallerSid, false) == 0)
 			{
 				result = true;
 			}
@@ -647,24 +626,22 @@ namespace DortaLia
 
 		private static bool OnlyAdminsCanWrite(System.Security.AccessControl.FileSystemSecurity sec)
 		{
-			int num = (int)(FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.WriteExtendedAttributes | FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership);
-			num |= 268435456;
-			num |= 1073741824;
-			bool flag;
+			int writeRights = (int)(FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.WriteExtendedAttributes | FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership);
+			writeRights |= 268435456;
+			writeRights |= 1073741824;
 			IEnumerator enumerator = sec.GetAccessRules(true, true, typeof(SecurityIdentifier)).GetEnumerator();
 			try
 			{
 				while (enumerator.MoveNext())
 				{
-					FileSystemAccessRule fileSystemAccessRule = (FileSystemAccessRule)enumerator.Current;
-					if (fileSystemAccessRule.AccessControlType == System.Security.AccessControl.AccessControlType.Allow && (fileSystemAccessRule.PropagationFlags & PropagationFlags.InheritOnly) != PropagationFlags.InheritOnly)
+					FileSystemAccessRule rule = (FileSystemAccessRule)enumerator.Current;
+					if (rule.AccessControlType == System.Security.AccessControl.AccessControlType.Allow && (rule.PropagationFlags & PropagationFlags.InheritOnly) != PropagationFlags.InheritOnly)
 					{
-						if ((fileSystemAccessRule.FileSystemRights & (FileSystemRights)num) != (FileSystemRights)0)
+						if ((rule.FileSystemRights & (FileSystemRights)writeRights) != (FileSystemRights)0)
 						{
-							if (!IsTrustedSid(fileSystemAccessRule.IdentityReference.Value))
+							if (!IsTrustedSid(rule.IdentityReference.Value))
 							{
-								flag = false;
-								return flag;
+								return false;
 							}
 						}
 					}
@@ -677,8 +654,7 @@ namespace DortaLia
 					(enumerator as IDisposable).Dispose();
 				}
 			}
-			flag = true;
-			return flag;
+			return true;
 		}
 
 		private static bool IsTrustedOwner(System.Security.AccessControl.FileSystemSecurity sec)
@@ -692,7 +668,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				result = false;
 				ProjectData.ClearProjectError();
 			}
@@ -711,7 +686,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				result = false;
 				ProjectData.ClearProjectError();
 			}
