@@ -104,40 +104,40 @@ namespace PelveVik
 			if (udDebug == -1)
 			{
 				string value = "";
-				RegistryView[] array = new RegistryView[2]
+				RegistryView[] views = new RegistryView[2]
 				{
 					RegistryView.Registry64,
 					RegistryView.Registry32
 				};
-				for (int i = 0; i < array.Length; i = checked(i + 1))
+				for (int i = 0; i < views.Length; i = checked(i + 1))
 				{
-					RegistryView view = array[i];
+					RegistryView view = views[i];
 					try
 					{
-						RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
+						RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
 						try
 						{
-							RegistryKey key2 = key.OpenSubKey("Software\\Selravio\\pdf");
+							RegistryKey subKey = baseKey.OpenSubKey("Software\\Selravio\\pdf");
 							try
 							{
-								if (key2 != null)
+								if (subKey != null)
 								{
-									value = Conversions.ToString(key2.GetValue("debug") ?? "").Trim();
+									value = Conversions.ToString(subKey.GetValue("debug") ?? "").Trim();
 								}
 							}
 							finally
 							{
-								if (key2 != null)
+								if (subKey != null)
 								{
-									((IDisposable)key2).Dispose();
+									subKey.Dispose();
 								}
 							}
 						}
 						finally
 						{
-							if (key != null)
+							if (baseKey != null)
 							{
-								((IDisposable)key).Dispose();
+								baseKey.Dispose();
 							}
 						}
 					}
@@ -151,42 +151,42 @@ namespace PelveVik
 						break;
 					}
 				}
-				int num;
+				int debug;
 				if (Operators.CompareString(value, "1", TextCompare: false) != 0)
 				{
-					num = 0;
+					debug = 0;
 				}
 				else
 				{
-					num = 1;
+					debug = 1;
 				}
-				udDebug = num;
+				udDebug = debug;
 			}
 			return udDebug == 1;
 		}
 
 		private static string UdLogPath()
 		{
-			string text = AppDomain.CurrentDomain.GetData("MiteTia.aLog.path") as string;
-			if (string.IsNullOrEmpty(text))
+			string path = AppDomain.CurrentDomain.GetData("MiteTia.aLog.path") as string;
+			if (string.IsNullOrEmpty(path))
 			{
-				string text2 = $"{Environment.GetFolderPath(Environment.SpecialFolder.Windows)}\\Logs\\MiteTiaProvider";
+				string dir = $"{Environment.GetFolderPath(Environment.SpecialFolder.Windows)}\\Logs\\MiteTiaProvider";
 				try
 				{
-					Directory.CreateDirectory(text2);
+					Directory.CreateDirectory(dir);
 				}
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
 					ProjectData.ClearProjectError();
 				}
-				text = $"{text2}\\aLog-{DateTime.Now.Ticks}.txt";
-				AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", text);
+				path = $"{dir}\\aLog-{DateTime.Now.Ticks}.txt";
+				AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", path);
 			}
-			return text;
+			return path;
 		}
 
-		private static readonly object udLock = RuntimeHelpers.GetObjectValue(new object());
+		private static readonly object udLock = new object();
 
 		private static void UdLogError(Exception ex, string where = null)
 		{
@@ -210,7 +210,7 @@ namespace PelveVik
 					{
 						if (process != null)
 						{
-							((IDisposable)process).Dispose();
+							process.Dispose();
 						}
 					}
 				}
@@ -219,10 +219,10 @@ namespace PelveVik
 					ProjectData.SetProjectError(ex2);
 					ProjectData.ClearProjectError();
 				}
-				string text = $"{DateTimeOffset.UtcNow:u} INFO P{pid} S{session} T{Thread.CurrentThread.ManagedThreadId} [{where}] AD error {ex.GetType().FullName} (HResult=0x{ex.HResult:X8}): {ex.Message}";
+				string msg = $"{DateTimeOffset.UtcNow:u} INFO P{pid} S{session} T{Thread.CurrentThread.ManagedThreadId} [{where}] AD error {ex.GetType().FullName} (HResult=0x{ex.HResult:X8}): {ex.Message}";
 				if (ex.InnerException != null)
 				{
-					text += $" | Inner: {ex.InnerException.GetType().Name} (0x{ex.InnerException.HResult:X8}) {ex.InnerException.Message}";
+					msg += $" | Inner: {ex.InnerException.GetType().Name} (0x{ex.InnerException.HResult:X8}) {ex.InnerException.Message}";
 				}
 				object obj = udLock;
 				ObjectFlowControl.CheckForSyncLockOnValueType(obj);
@@ -232,7 +232,7 @@ namespace PelveVik
 					Monitor.Enter(obj, ref lockTaken);
 					using (FileStream fileStream = new FileStream(UdLogPath(), FileMode.Append, FileSystemRights.AppendData, FileShare.Read | FileShare.Write | FileShare.Delete, 4096, FileOptions.None))
 					{
-						byte[] bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(text + Environment.NewLine);
+						byte[] bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(msg + Environment.NewLine);
 						fileStream.Write(bytes, 0, bytes.Length);
 					}
 				}
@@ -253,7 +253,7 @@ namespace PelveVik
 
 		public static string GetUPNFromSID([Optional] [DefaultParameterValue("")] ref string SID)
 		{
-			string text = "";
+			string upn = "";
 			try
 			{
 				if (SID == null)
@@ -268,8 +268,7 @@ namespace PelveVik
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
-				UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+				UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 				SID = "";
 				ProjectData.ClearProjectError();
 			}
@@ -277,111 +276,105 @@ namespace PelveVik
 			{
 				if (SID != null && Operators.CompareString(SID, "", TextCompare: false) != 0)
 				{
-					string text2 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\Microsoft\\IdentityStore\\Cache\\" + SID + "\\IdentityCache\\" + SID + "\\UserName", false, false);
-					if (text2 == null)
+					string cachedName = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\Microsoft\\IdentityStore\\Cache\\" + SID + "\\IdentityCache\\" + SID + "\\UserName", false, false);
+					if (cachedName == null)
 					{
-						text2 = "";
+						cachedName = "";
 					}
-					if (text2.Contains("@"))
+					if (cachedName.Contains("@"))
 					{
-						text = text2;
+						upn = cachedName;
 						try
 						{
-							PlainHelper.set_RegistryRW_STR("HKU\\" + SID + "\\Software\\MiteTia\\User\\" + SID, true, false, text);
+							PlainHelper.set_RegistryRW_STR("HKU\\" + SID + "\\Software\\MiteTia\\User\\" + SID, true, false, upn);
 						}
 						catch (Exception ex2)
 						{
 							ProjectData.SetProjectError(ex2);
-							Exception ex3 = ex2;
-							UdLogError(ex3, "UserDataProperties.GetUPNFromSID");
+							UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
 							ProjectData.ClearProjectError();
 						}
 						try
 						{
-							PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + SID, true, false, text);
+							PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + SID, true, false, upn);
 						}
 						catch (Exception ex2)
 						{
 							ProjectData.SetProjectError(ex2);
-							Exception ex3 = ex2;
-							UdLogError(ex3, "UserDataProperties.GetUPNFromSID");
+							UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
 							ProjectData.ClearProjectError();
 						}
-						string text3 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\Microsoft\\IdentityStore\\Cache\\" + SID + "\\IdentityCache\\" + SID + "\\SAMName", false, false);
-						if (text3 != null && Operators.CompareString(text3.Trim(), "", TextCompare: false) != 0)
+						string samName = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\Microsoft\\IdentityStore\\Cache\\" + SID + "\\IdentityCache\\" + SID + "\\SAMName", false, false);
+						if (samName != null && Operators.CompareString(samName.Trim(), "", TextCompare: false) != 0)
 						{
-							string text4 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\Microsoft\\IdentityStore\\Cache\\" + SID + "\\IdentityCache\\" + SID + "\\ProviderName", false, false);
-							if (text4 != null && Operators.CompareString(text4.Trim(), "", TextCompare: false) != 0)
+							string providerName = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\Microsoft\\IdentityStore\\Cache\\" + SID + "\\IdentityCache\\" + SID + "\\ProviderName", false, false);
+							if (providerName != null && Operators.CompareString(providerName.Trim(), "", TextCompare: false) != 0)
 							{
 								try
 								{
-									PlainHelper.set_RegistryRW_STR("HKU\\" + SID + "\\Software\\MiteTia\\User\\" + text4 + "\\" + text3, true, false, text);
+									PlainHelper.set_RegistryRW_STR("HKU\\" + SID + "\\Software\\MiteTia\\User\\" + providerName + "\\" + samName, true, false, upn);
 								}
 								catch (Exception ex2)
 								{
 									ProjectData.SetProjectError(ex2);
-									Exception ex3 = ex2;
-									UdLogError(ex3, "UserDataProperties.GetUPNFromSID");
+									UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 								try
 								{
-									PlainHelper.set_RegistryRW_STR("HKU\\" + SID + "\\Software\\MiteTia\\User\\" + text, true, false, text4 + "\\" + text3);
+									PlainHelper.set_RegistryRW_STR("HKU\\" + SID + "\\Software\\MiteTia\\User\\" + upn, true, false, providerName + "\\" + samName);
 								}
 								catch (Exception ex2)
 								{
 									ProjectData.SetProjectError(ex2);
-									Exception ex3 = ex2;
-									UdLogError(ex3, "UserDataProperties.GetUPNFromSID");
+									UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 								try
 								{
-									PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + text4 + "\\" + text3, true, false, text);
+									PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + providerName + "\\" + samName, true, false, upn);
 								}
 								catch (Exception ex2)
 								{
 									ProjectData.SetProjectError(ex2);
-									Exception ex3 = ex2;
-									UdLogError(ex3, "UserDataProperties.GetUPNFromSID");
+									UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 								try
 								{
-									PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + text, true, false, text4 + "\\" + text3);
+									PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + upn, true, false, providerName + "\\" + samName);
 								}
 								catch (Exception ex2)
 								{
 									ProjectData.SetProjectError(ex2);
-									Exception ex3 = ex2;
-									UdLogError(ex3, "UserDataProperties.GetUPNFromSID");
+									UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 							}
 						}
 					}
-					if (text2 == null)
+					if (cachedName == null)
 					{
-						text2 = "";
+						cachedName = "";
 					}
-					if (!text2.Contains("@"))
+					if (!cachedName.Contains("@"))
 					{
-						text2 = PlainHelper.get_RegistryRW_STR("HKU\\" + SID + "\\Software\\MiteTia\\User\\" + SID, true, false);
-						if (text2 == null)
+						cachedName = PlainHelper.get_RegistryRW_STR("HKU\\" + SID + "\\Software\\MiteTia\\User\\" + SID, true, false);
+						if (cachedName == null)
 						{
-							text2 = "";
+							cachedName = "";
 						}
-						if (!text2.Contains("@"))
+						if (!cachedName.Contains("@"))
 						{
-							text2 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + SID, true, false);
-							if (text2 == null)
+							cachedName = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + SID, true, false);
+							if (cachedName == null)
 							{
-								text2 = "";
+								cachedName = "";
 							}
 						}
-						if (text2.Contains("@"))
+						if (cachedName.Contains("@"))
 						{
-							text = text2;
+							upn = cachedName;
 						}
 					}
 				}
@@ -389,15 +382,14 @@ namespace PelveVik
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
-				UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+				UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 				ProjectData.ClearProjectError();
 			}
-			if (text == null)
+			if (upn == null)
 			{
-				text = "";
+				upn = "";
 			}
-			return text;
+			return upn;
 		}
 
 		public static void EvalUserData()
@@ -415,8 +407,7 @@ namespace PelveVik
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
-					UdLogError(ex2, "UserDataProperties.EvalUserData");
+					UdLogError(ex, "UserDataProperties.EvalUserData");
 					ProjectData.ClearProjectError();
 				}
 				if (UPN != null && Username != null && DomainName != null && Operators.CompareString(UPN, "", TextCompare: false) != 0 && UPN.Contains("@") && Operators.CompareString(DomainName, "", TextCompare: false) != 0 & Operators.CompareString(Username, "", TextCompare: false) != 0)
@@ -428,8 +419,7 @@ namespace PelveVik
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex3 = ex;
-						UdLogError(ex3, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 					try
@@ -439,8 +429,7 @@ namespace PelveVik
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex3 = ex;
-						UdLogError(ex3, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 					try
@@ -453,8 +442,7 @@ namespace PelveVik
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex4 = ex;
-						UdLogError(ex4, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 					try
@@ -464,8 +452,7 @@ namespace PelveVik
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex5 = ex;
-						UdLogError(ex5, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 					try
@@ -475,8 +462,7 @@ namespace PelveVik
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex6 = ex;
-						UdLogError(ex6, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 					try
@@ -489,8 +475,7 @@ namespace PelveVik
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex7 = ex;
-						UdLogError(ex7, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 				}
@@ -498,16 +483,15 @@ namespace PelveVik
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex8 = ex;
-				UdLogError(ex8, "UserDataProperties.EvalUserData");
+				UdLogError(ex, "UserDataProperties.EvalUserData");
 				ProjectData.ClearProjectError();
 			}
 		}
 
 		public static void GetUserData(ref string Username, ref string DomainName, ref string UPN, [Optional] [DefaultParameterValue("")] ref string SID)
 		{
-			StringBuilder stringBuilder = new StringBuilder(1024);
-			int capacity = stringBuilder.Capacity;
+			StringBuilder nameBuffer = new StringBuilder(1024);
+			int bufferSize = nameBuffer.Capacity;
 			try
 			{
 				Username = Environment.UserName;
@@ -519,8 +503,7 @@ namespace PelveVik
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
-				UdLogError(ex2, "UserDataProperties.GetUserData");
+				UdLogError(ex, "UserDataProperties.GetUserData");
 				Username = "";
 				ProjectData.ClearProjectError();
 			}
@@ -535,8 +518,7 @@ namespace PelveVik
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex3 = ex;
-				UdLogError(ex3, "UserDataProperties.GetUserData");
+				UdLogError(ex, "UserDataProperties.GetUserData");
 				DomainName = "";
 				ProjectData.ClearProjectError();
 			}
@@ -551,16 +533,15 @@ namespace PelveVik
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex4 = ex;
-				UdLogError(ex4, "UserDataProperties.GetUserData");
+				UdLogError(ex, "UserDataProperties.GetUserData");
 				SID = "";
 				ProjectData.ClearProjectError();
 			}
 			try
 			{
-				if (GetUserNameEx(8, stringBuilder, ref capacity) != 0)
+				if (GetUserNameEx((int)EXTENDED_NAME_FORMAT.NameUserPrincipal, nameBuffer, ref bufferSize) != 0)
 				{
-					UPN = stringBuilder.ToString();
+					UPN = nameBuffer.ToString();
 				}
 				else
 				{
@@ -570,8 +551,7 @@ namespace PelveVik
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex5 = ex;
-				UdLogError(ex5, "UserDataProperties.GetUserData");
+				UdLogError(ex, "UserDataProperties.GetUserData");
 				UPN = "";
 				ProjectData.ClearProjectError();
 			}
@@ -579,106 +559,102 @@ namespace PelveVik
 
 		private static string GetCurrentUserSID()
 		{
-			IntPtr TokenHandle = IntPtr.Zero;
+			IntPtr tokenHandle = IntPtr.Zero;
 			string result;
-			if (!OpenProcessToken(GetCurrentProcess(), 8u, ref TokenHandle))
+			if (!OpenProcessToken(GetCurrentProcess(), TOKEN_QUERY, ref tokenHandle))
 			{
 				result = null;
 			}
 			else
 			{
-				uint ReturnLength = 0u;
-				GetTokenInformation(TokenHandle, TOKEN_INFORMATION_CLASS.TokenUser, IntPtr.Zero, ReturnLength, ref ReturnLength);
-				IntPtr intPtr = Marshal.AllocHGlobal(checked((int)ReturnLength));
-				if (!GetTokenInformation(TokenHandle, TOKEN_INFORMATION_CLASS.TokenUser, intPtr, ReturnLength, ref ReturnLength))
+				uint length = 0u;
+				GetTokenInformation(tokenHandle, TOKEN_INFORMATION_CLASS.TokenUser, IntPtr.Zero, length, ref length);
+				IntPtr tokenInfo = Marshal.AllocHGlobal(checked((int)length));
+				if (!GetTokenInformation(tokenHandle, TOKEN_INFORMATION_CLASS.TokenUser, tokenInfo, length, ref length))
 				{
-					Marshal.FreeHGlobal(intPtr);
+					Marshal.FreeHGlobal(tokenInfo);
 					result = null;
 				}
 				else
 				{
-					TOKEN_USER structure = (TOKEN_USER)Marshal.PtrToStructure(intPtr, typeof(TOKEN_USER));
+					TOKEN_USER tokenUser = (TOKEN_USER)Marshal.PtrToStructure(tokenInfo, typeof(TOKEN_USER));
 					IntPtr strSID = IntPtr.Zero;
-					if (!ConvertSidToStringSid(structure.User.Sid, ref strSID))
+					if (!ConvertSidToStringSid(tokenUser.User.Sid, ref strSID))
 					{
-						Marshal.FreeHGlobal(intPtr);
+						Marshal.FreeHGlobal(tokenInfo);
 						result = null;
 					}
 					else
 					{
-						string result2 = Marshal.PtrToStringAuto(strSID);
+						string sidText = Marshal.PtrToStringAuto(strSID);
 						LocalFree(strSID);
-						Marshal.FreeHGlobal(intPtr);
-						result = result2;
+						Marshal.FreeHGlobal(tokenInfo);
+						result = sidText;
 					}
 				}
-				CloseHandle(TokenHandle);
+				CloseHandle(tokenHandle);
 			}
 			return result;
 		}
 
 		public static void checkLocaluserdom(ref TextBox userbox, [Optional] [DefaultParameterValue(null)] ref TextBox userdomain)
 		{
-			string text = "";
-			string text2 = "";
+			string userName = "";
+			string domainName = "";
 			try
 			{
-				text = Environment.UserName;
-				if (text == null)
+				userName = Environment.UserName;
+				if (userName == null)
 				{
-					text = "";
+					userName = "";
 				}
 			}
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
-				UdLogError(ex2, "UserDataProperties.checkLocaluserdom");
-				text = "";
+				UdLogError(ex, "UserDataProperties.checkLocaluserdom");
+				userName = "";
 				ProjectData.ClearProjectError();
 			}
 			try
 			{
-				text2 = Environment.UserDomainName;
-				if (text2 == null)
+				domainName = Environment.UserDomainName;
+				if (domainName == null)
 				{
-					text2 = "";
+					domainName = "";
 				}
 			}
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex3 = ex;
-				UdLogError(ex3, "UserDataProperties.checkLocaluserdom");
-				text2 = "";
+				UdLogError(ex, "UserDataProperties.checkLocaluserdom");
+				domainName = "";
 				ProjectData.ClearProjectError();
 			}
 			try
 			{
-				if (Operators.CompareString(text, "", TextCompare: false) != 0 && userbox != null)
+				if (Operators.CompareString(userName, "", TextCompare: false) != 0 && userbox != null)
 				{
-					userbox.Text = text;
+					userbox.Text = userName;
 				}
 			}
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex4 = ex;
-				UdLogError(ex4, "UserDataProperties.checkLocaluserdom");
+				UdLogError(ex, "UserDataProperties.checkLocaluserdom");
 				ProjectData.ClearProjectError();
 			}
 			try
 			{
-				if (Operators.CompareString(text2, "", TextCompare: false) != 0 && userdomain != null)
+				if (Operators.CompareString(domainName, "", TextCompare: false) != 0 && userdomain != null)
 				{
-					userdomain.Text = text2;
+					userdomain.Text = domainName;
 				}
 			}
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex5 = ex;
-				UdLogError(ex5, "UserDataProperties.checkLocaluserdom");
+				UdLogError(ex, "UserDataProperties.checkLocaluserdom");
 				ProjectData.ClearProjectError();
 			}
 		}

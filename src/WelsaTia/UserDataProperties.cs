@@ -66,7 +66,7 @@ namespace NorriZo
         private static extern bool CloseHandle(IntPtr hObject);
 
         private static int    udDebug= -1;                 // 1=log 0=silent -1=read
-        private static readonly object udLock= RuntimeHelpers.GetObjectValue(new object());
+        private static readonly object udLock= new object();
 
         private static bool UdIsDebugging()
         {
@@ -143,8 +143,8 @@ namespace NorriZo
             try { if (SID== null) SID= ""; if (Operators.CompareString(SID.Trim(), "", false)== 0) SID= GetCurrentUserSID(); }
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex); Exception ex2= ex;
-                UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+                ProjectData.SetProjectError(ex);
+                UdLogError(ex, "UserDataProperties.GetUPNFromSID");
                 SID= ""; ProjectData.ClearProjectError();
             }
             try
@@ -159,10 +159,10 @@ namespace NorriZo
                         result= cachedName;
 
                         try   { PlainHelper.set_RegistryRW_STR("HKU\\"  + SID + "\\Software\\MiteTia\\User\\" + SID, true, false, result); }
-                        catch (Exception ex3) { ProjectData.SetProjectError(ex3); Exception e3= ex3; UdLogError(e3, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                        catch (Exception ex3) { ProjectData.SetProjectError(ex3); UdLogError(ex3, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
 
                         try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + SID, true, false, result); }
-                        catch (Exception ex4) { ProjectData.SetProjectError(ex4); Exception e4= ex4; UdLogError(e4, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                        catch (Exception ex4) { ProjectData.SetProjectError(ex4); UdLogError(ex4, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
 
                         string samName= PlainHelper.get_RegistryRW_STR(
                             "HKLM\\SOFTWARE\\Microsoft\\IdentityStore\\Cache\\" + SID + "\\IdentityCache\\" + SID + "\\SAMName", false, false);
@@ -173,16 +173,16 @@ namespace NorriZo
                             if (providerName!= null && Operators.CompareString(providerName.Trim(), "", false)!= 0)
                             {
                                 try   { PlainHelper.set_RegistryRW_STR("HKU\\"  + SID + "\\Software\\MiteTia\\User\\" + providerName + "\\" + samName, true, false, result); }
-                                catch (Exception ex5) { ProjectData.SetProjectError(ex5); Exception e5= ex5; UdLogError(e5, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                                catch (Exception ex5) { ProjectData.SetProjectError(ex5); UdLogError(ex5, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
 
                                 try   { PlainHelper.set_RegistryRW_STR("HKU\\"  + SID + "\\Software\\MiteTia\\User\\" + result, true, false, providerName + "\\" + samName); }
-                                catch (Exception ex6) { ProjectData.SetProjectError(ex6); Exception e6= ex6; UdLogError(e6, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                                catch (Exception ex6) { ProjectData.SetProjectError(ex6); UdLogError(ex6, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
 
                                 try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + providerName + "\\" + samName, true, false, result); }
-                                catch (Exception ex7) { ProjectData.SetProjectError(ex7); Exception e7= ex7; UdLogError(e7, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                                catch (Exception ex7) { ProjectData.SetProjectError(ex7); UdLogError(ex7, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
 
                                 try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + result, true, false, providerName + "\\" + samName); }
-                                catch (Exception ex8) { ProjectData.SetProjectError(ex8); Exception e8= ex8; UdLogError(e8, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                                catch (Exception ex8) { ProjectData.SetProjectError(ex8); UdLogError(ex8, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
                             }
                         }
                     }
@@ -203,8 +203,8 @@ namespace NorriZo
             }
             catch (Exception ex9)
             {
-                ProjectData.SetProjectError(ex9); Exception ex10= ex9;
-                UdLogError(ex10, "UserDataProperties.GetUPNFromSID");
+                ProjectData.SetProjectError(ex9);
+                UdLogError(ex9, "UserDataProperties.GetUPNFromSID");
                 ProjectData.ClearProjectError();
             }
             if (result== null) result= "";
@@ -220,7 +220,7 @@ namespace NorriZo
                 string upn= "";
                 string sid= "";
                 try { GetUserData(ref userName, ref domainName, ref upn, ref sid); }
-                catch (Exception ex) { ProjectData.SetProjectError(ex); Exception e= ex; UdLogError(e, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
 
                 if (upn != null && userName != null && domainName != null &&
                     Operators.CompareString(upn, "", false)!= 0 && upn.Contains("@") &&
@@ -228,28 +228,28 @@ namespace NorriZo
                     Operators.CompareString(userName, "", false)!= 0)
                 {
                     try   { PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + domainName + "\\" + userName, true, false, upn); }
-                    catch (Exception ex2) { ProjectData.SetProjectError(ex2); Exception e2= ex2; UdLogError(e2, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex2) { ProjectData.SetProjectError(ex2); UdLogError(ex2, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
 
                     try   { PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + upn, true, false, domainName + "\\" + userName); }
-                    catch (Exception ex3) { ProjectData.SetProjectError(ex3); Exception e3= ex3; UdLogError(e3, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex3) { ProjectData.SetProjectError(ex3); UdLogError(ex3, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
 
                     try   { if (sid != null && Operators.CompareString(sid, "", false)!= 0) PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + sid, true, false, upn); }
-                    catch (Exception ex4) { ProjectData.SetProjectError(ex4); Exception e4= ex4; UdLogError(e4, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex4) { ProjectData.SetProjectError(ex4); UdLogError(ex4, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
 
                     try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + domainName + "\\" + userName, true, false, upn); }
-                    catch (Exception ex5) { ProjectData.SetProjectError(ex5); Exception e5= ex5; UdLogError(e5, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex5) { ProjectData.SetProjectError(ex5); UdLogError(ex5, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
 
                     try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + upn, true, false, domainName + "\\" + userName); }
-                    catch (Exception ex6) { ProjectData.SetProjectError(ex6); Exception e6= ex6; UdLogError(e6, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex6) { ProjectData.SetProjectError(ex6); UdLogError(ex6, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
 
                     try   { if (sid != null && Operators.CompareString(sid, "", false)!= 0) PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + sid, true, false, upn); }
-                    catch (Exception ex7) { ProjectData.SetProjectError(ex7); Exception e7= ex7; UdLogError(e7, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex7) { ProjectData.SetProjectError(ex7); UdLogError(ex7, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
                 }
             }
             catch (Exception ex8)
             {
-                ProjectData.SetProjectError(ex8); Exception ex9= ex8;
-                UdLogError(ex9, "UserDataProperties.EvalUserData");
+                ProjectData.SetProjectError(ex8);
+                UdLogError(ex8, "UserDataProperties.EvalUserData");
                 ProjectData.ClearProjectError();
             }
         }
@@ -260,23 +260,23 @@ namespace NorriZo
             int bufferSize= nameBuffer.Capacity;
 
             try { Username= Environment.UserName; if (Username== null) Username= ""; }
-            catch (Exception ex1) { ProjectData.SetProjectError(ex1); Exception e1= ex1; UdLogError(e1, "UserDataProperties.GetUserData"); Username= ""; ProjectData.ClearProjectError(); }
+            catch (Exception ex1) { ProjectData.SetProjectError(ex1); UdLogError(ex1, "UserDataProperties.GetUserData"); Username= ""; ProjectData.ClearProjectError(); }
 
             try { DomainName= Environment.UserDomainName; if (DomainName== null) DomainName= ""; }
-            catch (Exception ex2) { ProjectData.SetProjectError(ex2); Exception e2= ex2; UdLogError(e2, "UserDataProperties.GetUserData"); DomainName= ""; ProjectData.ClearProjectError(); }
+            catch (Exception ex2) { ProjectData.SetProjectError(ex2); UdLogError(ex2, "UserDataProperties.GetUserData"); DomainName= ""; ProjectData.ClearProjectError(); }
 
             try { SID= GetCurrentUserSID(); if (SID== null) SID= ""; }
-            catch (Exception ex3) { ProjectData.SetProjectError(ex3); Exception e3= ex3; UdLogError(e3, "UserDataProperties.GetUserData"); SID= ""; ProjectData.ClearProjectError(); }
+            catch (Exception ex3) { ProjectData.SetProjectError(ex3); UdLogError(ex3, "UserDataProperties.GetUserData"); SID= ""; ProjectData.ClearProjectError(); }
 
-            try   { if (GetUserNameEx(8, nameBuffer, ref bufferSize)!= 0) UPN= nameBuffer.ToString(); else UPN= ""; }
-            catch (Exception ex4) { ProjectData.SetProjectError(ex4); Exception e4= ex4; UdLogError(e4, "UserDataProperties.GetUserData"); UPN= ""; ProjectData.ClearProjectError(); }
+            try   { if (GetUserNameEx((int)EXTENDED_NAME_FORMAT.NameUserPrincipal, nameBuffer, ref bufferSize)!= 0) UPN= nameBuffer.ToString(); else UPN= ""; }
+            catch (Exception ex4) { ProjectData.SetProjectError(ex4); UdLogError(ex4, "UserDataProperties.GetUserData"); UPN= ""; ProjectData.ClearProjectError(); }
         }
 
         private static string GetCurrentUserSID()
         {
             IntPtr tokenHandle= IntPtr.Zero; string result;
 
-            if (!OpenProcessToken(GetCurrentProcess(), 8U, ref tokenHandle)) { result= null; }
+            if (!OpenProcessToken(GetCurrentProcess(), TOKEN_QUERY, ref tokenHandle)) { result= null; }
             else
             {
                 uint length= 0U;
@@ -314,16 +314,16 @@ namespace NorriZo
             string domainName="";
 
             try { userName= Environment.UserName; if (userName== null) userName= ""; }
-            catch(Exception ex) { ProjectData.SetProjectError(ex); Exception e= ex; UdLogError(e, "UserDataProperties.checkLocaluserdom"); userName= ""; ProjectData.ClearProjectError(); }
+            catch(Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.checkLocaluserdom"); userName= ""; ProjectData.ClearProjectError(); }
 
             try { domainName= Environment.UserDomainName; if (domainName== null) domainName= ""; }
-            catch(Exception ex2) { ProjectData.SetProjectError(ex2); Exception e2= ex2; UdLogError(e2, "UserDataProperties.checkLocaluserdom"); domainName= ""; ProjectData.ClearProjectError(); }
+            catch(Exception ex2) { ProjectData.SetProjectError(ex2); UdLogError(ex2, "UserDataProperties.checkLocaluserdom"); domainName= ""; ProjectData.ClearProjectError(); }
 
             try { if (Operators.CompareString(userName, "", false)!= 0 && userbox!= null) userbox.Text= userName; }
-            catch(Exception ex3) { ProjectData.SetProjectError(ex3); Exception e3= ex3; UdLogError(e3, "UserDataProperties.checkLocaluserdom"); ProjectData.ClearProjectError(); }
+            catch(Exception ex3) { ProjectData.SetProjectError(ex3); UdLogError(ex3, "UserDataProperties.checkLocaluserdom"); ProjectData.ClearProjectError(); }
 
             try { if (Operators.CompareString(domainName, "", false)!= 0 && userdomain!= null) userdomain.Text= domainName; }
-            catch(Exception ex4) { ProjectData.SetProjectError(ex4); Exception e4= ex4; UdLogError(e4, "UserDataProperties.checkLocaluserdom"); ProjectData.ClearProjectError(); }
+            catch(Exception ex4) { ProjectData.SetProjectError(ex4); UdLogError(ex4, "UserDataProperties.checkLocaluserdom"); ProjectData.ClearProjectError(); }
         }
     }
 }

@@ -207,8 +207,7 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-                 var ex2 = ex;
-                UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+                UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 
                 SID = "";
 				ProjectData.ClearProjectError();
@@ -218,12 +217,12 @@ namespace DortaLia
 			{
 				if (SID != null && SID != "")
 				{
-					string strCheckS1 = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\Microsoft\IdentityStore\Cache\" + SID + @"\IdentityCache\" + SID + @"\UserName", false, false);
-                    if (strCheckS1 == null)
-                        strCheckS1 = "";
-					if (strCheckS1.Contains("@"))
+					string cachedName = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\Microsoft\IdentityStore\Cache\" + SID + @"\IdentityCache\" + SID + @"\UserName", false, false);
+                    if (cachedName == null)
+                        cachedName = "";
+					if (cachedName.Contains("@"))
 					{
-						strUPN = strCheckS1;
+						strUPN = cachedName;
 						try
 						{
 							PlainHelper.set_RegistryRW_STR(@"HKU\" + SID + @"\Software\MiteTia\User\" + SID, true, false, strUPN);
@@ -231,8 +230,7 @@ namespace DortaLia
 						catch (Exception ex)
 						{
 							ProjectData.SetProjectError(ex);
-                            var ex2 = ex;
-                            UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+                            UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 							ProjectData.ClearProjectError();
 						}
 						try
@@ -242,8 +240,7 @@ namespace DortaLia
 						catch (Exception ex)
 						{
 							ProjectData.SetProjectError(ex);
-                            var ex2 = ex;
-                            UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+                            UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 							ProjectData.ClearProjectError();
 						}
 						string strSAMName = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\Microsoft\IdentityStore\Cache\" + SID + @"\IdentityCache\" + SID + @"\SAMName", false, false);
@@ -259,9 +256,7 @@ namespace DortaLia
 								catch (Exception ex)
 								{
 									ProjectData.SetProjectError(ex);
-                                    Exception ex2 = ex;
-
-                                    UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+                                    UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 								try
@@ -271,9 +266,7 @@ namespace DortaLia
 								catch (Exception ex)
 								{
 									ProjectData.SetProjectError(ex);
-                                    Exception ex2 = ex;
-
-                                    UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+                                    UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 								try
@@ -283,9 +276,7 @@ namespace DortaLia
 								catch (Exception ex)
 								{
 									ProjectData.SetProjectError(ex);
-                                    Exception ex2 = ex;
-
-                                    UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+                                    UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 								try
@@ -295,30 +286,28 @@ namespace DortaLia
 								catch (Exception ex)
 								{
 									ProjectData.SetProjectError(ex);
-                                    Exception ex2 = ex;
-
-                                    UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+                                    UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 							}
 						}
 					}
-                    if (strCheckS1 == null)
-                        strCheckS1 = "";
-					if (!strCheckS1.Contains("@"))
+                    if (cachedName == null)
+                        cachedName = "";
+					if (!cachedName.Contains("@"))
 					{
-						strCheckS1 = PlainHelper.get_RegistryRW_STR(@"HKU\" + SID + @"\Software\MiteTia\User\" + SID, true, false);
-                        if (strCheckS1 == null)
-                            strCheckS1 = "";
-						if (!strCheckS1.Contains("@"))
+						cachedName = PlainHelper.get_RegistryRW_STR(@"HKU\" + SID + @"\Software\MiteTia\User\" + SID, true, false);
+                        if (cachedName == null)
+                            cachedName = "";
+						if (!cachedName.Contains("@"))
 						{
-							strCheckS1 = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + SID, true, false);
-                            if (strCheckS1 == null)
-                                strCheckS1 = "";
+							cachedName = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + SID, true, false);
+                            if (cachedName == null)
+                                cachedName = "";
 						}
-						if (strCheckS1.Contains("@"))
+						if (cachedName.Contains("@"))
 						{
-							strUPN = strCheckS1;
+							strUPN = cachedName;
 						}
 					}
 				}
@@ -326,8 +315,7 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-                var ex2 = ex;
-                UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+                UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 				ProjectData.ClearProjectError();
 			}
             if (strUPN == null)
@@ -351,9 +339,7 @@ namespace DortaLia
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
-
-					UdLogError(ex2, "UserDataProperties.EvalUserData");
+					UdLogError(ex, "UserDataProperties.EvalUserData");
 					ProjectData.ClearProjectError();
 				}
 				if (strUPN != null && strUsername != null && strDomainname != null && strUPN != "" && strUPN.Contains("@") && strDomainname != "" && strUsername != "")
@@ -365,9 +351,7 @@ namespace DortaLia
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex2 = ex;
-
-						UdLogError(ex2, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 					try
@@ -377,9 +361,7 @@ namespace DortaLia
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex2 = ex;
-
-						UdLogError(ex2, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 					try
@@ -392,9 +374,7 @@ namespace DortaLia
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex2 = ex;
-
-						UdLogError(ex2, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 					try
@@ -404,9 +384,7 @@ namespace DortaLia
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex2 = ex;
-
-						UdLogError(ex2, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 					try
@@ -416,9 +394,7 @@ namespace DortaLia
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex2 = ex;
-
-						UdLogError(ex2, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 					try
@@ -431,9 +407,7 @@ namespace DortaLia
 					catch (Exception ex)
 					{
 						ProjectData.SetProjectError(ex);
-						Exception ex2 = ex;
-
-						UdLogError(ex2, "UserDataProperties.EvalUserData");
+						UdLogError(ex, "UserDataProperties.EvalUserData");
 						ProjectData.ClearProjectError();
 					}
 				}
@@ -441,17 +415,15 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
-
-				UdLogError(ex2, "UserDataProperties.EvalUserData");
+				UdLogError(ex, "UserDataProperties.EvalUserData");
 				ProjectData.ClearProjectError();
 			}
 		}
 
 		public static void GetUserData(ref string Username, ref string DomainName, ref string UPN, [Optional, DefaultParameterValue("")] ref string SID)
 		{
-			StringBuilder name128 = new StringBuilder(1024);
-			int size128 = name128.Capacity;
+			StringBuilder nameBuffer = new StringBuilder(1024);
+			int bufferSize = nameBuffer.Capacity;
 
 			try
 			{
@@ -462,8 +434,7 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-                var ex2 = ex;
-                UdLogError(ex2, "UserDataProperties.GetUserData");
+                UdLogError(ex, "UserDataProperties.GetUserData");
                 Username = "";
 				ProjectData.ClearProjectError();
 			}
@@ -477,8 +448,7 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-                var ex2 = ex;
-                UdLogError(ex2, "UserDataProperties.GetUserData");
+                UdLogError(ex, "UserDataProperties.GetUserData");
                 DomainName = "";
 				ProjectData.ClearProjectError();
 			}
@@ -492,8 +462,7 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-                var ex2 = ex;
-                UdLogError(ex2, "UserDataProperties.GetUserData");
+                UdLogError(ex, "UserDataProperties.GetUserData");
                 SID = "";
 				ProjectData.ClearProjectError();
 			}
@@ -501,9 +470,9 @@ namespace DortaLia
 			try
 			{
 				// Get UPN if available:
-				if (GetUserNameEx((int)EXTENDED_NAME_FORMAT.NameUserPrincipal, name128, ref size128) != 0)
+				if (GetUserNameEx((int)EXTENDED_NAME_FORMAT.NameUserPrincipal, nameBuffer, ref bufferSize) != 0)
 				{
-					UPN = name128.ToString();
+					UPN = nameBuffer.ToString();
 				}
 				else
 				{
@@ -513,8 +482,7 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-                var ex2 = ex;
-                UdLogError(ex2, "UserDataProperties.GetUserData");
+                UdLogError(ex, "UserDataProperties.GetUserData");
 
                 UPN = "";
 				ProjectData.ClearProjectError();
@@ -530,24 +498,24 @@ namespace DortaLia
 			}
 			uint tokenSize = 0;
 			GetTokenInformation(hToken, TOKEN_INFORMATION_CLASS.TokenUser, IntPtr.Zero, tokenSize, ref tokenSize);
-			IntPtr pTokenView = Marshal.AllocHGlobal(checked((int)tokenSize));
-			if (!GetTokenInformation(hToken, TOKEN_INFORMATION_CLASS.TokenUser, pTokenView, tokenSize, ref tokenSize))
+			IntPtr tokenInfo = Marshal.AllocHGlobal(checked((int)tokenSize));
+			if (!GetTokenInformation(hToken, TOKEN_INFORMATION_CLASS.TokenUser, tokenInfo, tokenSize, ref tokenSize))
 			{
-				Marshal.FreeHGlobal(pTokenView);
+				Marshal.FreeHGlobal(tokenInfo);
 				CloseHandle(hToken);
 				return null;
 			}
-			TOKEN_USER tokenUser = Marshal.PtrToStructure<TOKEN_USER>(pTokenView);
+			TOKEN_USER tokenUser = Marshal.PtrToStructure<TOKEN_USER>(tokenInfo);
 			IntPtr strSID = IntPtr.Zero;
 			if (!ConvertSidToStringSid(tokenUser.User.Sid, ref strSID))
 			{
-				Marshal.FreeHGlobal(pTokenView);
+				Marshal.FreeHGlobal(tokenInfo);
 				CloseHandle(hToken);
 				return null;
 			}
 			string result = Marshal.PtrToStringAuto(strSID);
 			LocalFree(strSID);
-			Marshal.FreeHGlobal(pTokenView);
+			Marshal.FreeHGlobal(tokenInfo);
 			CloseHandle(hToken);
 			return result;
 		}
@@ -566,8 +534,7 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-                var ex2 = ex;
-                UdLogError(ex2, "UserDataProperties.checkLocaluserdom");
+                UdLogError(ex, "UserDataProperties.checkLocaluserdom");
                 username = "";
 				ProjectData.ClearProjectError();
 			}
@@ -581,8 +548,7 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-                var ex2 = ex;
-                UdLogError(ex2, "UserDataProperties.checkLocaluserdom");
+                UdLogError(ex, "UserDataProperties.checkLocaluserdom");
                 domainname = "";
 				ProjectData.ClearProjectError();
 			}
@@ -597,8 +563,7 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-                var ex2 = ex;
-                UdLogError(ex2, "UserDataProperties.checkLocaluserdom");
+                UdLogError(ex, "UserDataProperties.checkLocaluserdom");
 				ProjectData.ClearProjectError();
 			}
 
@@ -612,8 +577,7 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-                var ex2 = ex;
-                UdLogError(ex2, "UserDataProperties.checkLocaluserdom");
+                UdLogError(ex, "UserDataProperties.checkLocaluserdom");
                 ProjectData.ClearProjectError();
 			}
 		}
