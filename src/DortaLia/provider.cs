@@ -376,9 +376,9 @@ namespace DortaLia
 
                                             if (BTjson != "")
                                             {
-                                                Dictionary<string, string> BTBTtoken = JsonConvert.DeserializeObject<Dictionary<string, string>>(BTjson);
-                                                if (BTBTtoken != null)
-                                                    if (BTBTtoken.Count > 0)
+                                                Dictionary<string, string> btToken = JsonConvert.DeserializeObject<Dictionary<string, string>>(BTjson);
+                                                if (btToken != null)
+                                                    if (btToken.Count > 0)
                                                     {
                                                         string btUserName = "";
                                                         string btDomain = "";
@@ -392,8 +392,8 @@ namespace DortaLia
 
                                                         try
                                                         {
-                                                            if (BTBTtoken.ContainsKey("deviceaddress"))
-                                                                btAdd = BTBTtoken["deviceaddress"];
+                                                            if (btToken.ContainsKey("deviceaddress"))
+                                                                btAdd = btToken["deviceaddress"];
                                                             if (btAdd == null)
                                                                 btAdd = "";
                                                         }
@@ -406,8 +406,8 @@ namespace DortaLia
                                                         {
                                                             try
                                                             {
-                                                                if (BTBTtoken.ContainsKey("user"))
-                                                                    btUserName = BTBTtoken["user"];
+                                                                if (btToken.ContainsKey("user"))
+                                                                    btUserName = btToken["user"];
                                                                 if (btUserName == null)
                                                                     btUserName = "";
                                                             }
@@ -417,8 +417,8 @@ namespace DortaLia
                                                             }
                                                             try
                                                             {
-                                                                if (BTBTtoken.ContainsKey("domain"))
-                                                                    btDomain = BTBTtoken["domain"];
+                                                                if (btToken.ContainsKey("domain"))
+                                                                    btDomain = btToken["domain"];
                                                                 if (btDomain == null)
                                                                     btDomain = "";
                                                             }
@@ -434,9 +434,9 @@ namespace DortaLia
 
                                                             try
                                                             {
-                                                                if (BTBTtoken.ContainsKey("encpass"))
+                                                                if (btToken.ContainsKey("encpass"))
                                                                 {
-                                                                    btEncPass = BTBTtoken["encpass"];
+                                                                    btEncPass = btToken["encpass"];
                                                                     if (btEncPass == null)
                                                                         btEncPass = "";
 
@@ -475,8 +475,8 @@ namespace DortaLia
 
                                                             try
                                                             {
-                                                                if (BTBTtoken.ContainsKey("devicename"))
-                                                                    btDevName = BTBTtoken["devicename"];
+                                                                if (btToken.ContainsKey("devicename"))
+                                                                    btDevName = btToken["devicename"];
                                                                 if (btDevName == null)
                                                                     btDevName = "";
                                                             }
@@ -486,8 +486,8 @@ namespace DortaLia
                                                             }
                                                             try
                                                             {
-                                                                if (BTBTtoken.ContainsKey("service"))
-                                                                    btService = BTBTtoken["service"];
+                                                                if (btToken.ContainsKey("service"))
+                                                                    btService = btToken["service"];
                                                                 if (btService == null)
                                                                     btService = "";
                                                             }
@@ -497,8 +497,8 @@ namespace DortaLia
                                                             }
                                                             try
                                                             {
-                                                                if (BTBTtoken.ContainsKey("action"))
-                                                                    btAction = BTBTtoken["action"];
+                                                                if (btToken.ContainsKey("action"))
+                                                                    btAction = btToken["action"];
                                                                 if (btAction == null)
                                                                     btAction = "0";
                                                             }
@@ -532,7 +532,7 @@ namespace DortaLia
                                                                 {
                                                                     try
                                                                     {
-                                                                        if (BT.TokenDevicesFound(BTBTtoken, "", ref btService, false))
+                                                                        if (BT.TokenDevicesFound(btToken, "", ref btService, false))
                                                                         {
                                                                             Validated = true;
                                                                             BlueAction = btAction;
@@ -548,7 +548,7 @@ namespace DortaLia
                                                                         {
                                                                             try
                                                                             {
-                                                                                if (!ZenraRen.BT.TokenUsesPresence(BTBTtoken) && BT.TokenDevicesFound(BTBTtoken, PIN ?? "", ref btService, true))
+                                                                                if (!ZenraRen.BT.TokenUsesPresence(btToken) && BT.TokenDevicesFound(btToken, PIN ?? "", ref btService, true))
                                                                                 {
                                                                                     Validated = true;
                                                                                     BlueAction = btAction;
@@ -587,8 +587,7 @@ namespace DortaLia
                                                                         if (Validated & NeverDoAction == false)
                                                                         {
                                                                             string profileName = "";
-                                                                            ulong ts1 = PlainHelper.Get_Seconds(DateAndTime.Now);
-                                                                            string ts = ts1.ToString();
+                                                                            string ts = PlainHelper.Get_Seconds(DateAndTime.Now).ToString();
                                                                             if (btDomain.Trim() == "" | btDomain.Trim() == ".")
                                                                             {
                                                                                 profileName = btUserName;
@@ -603,8 +602,8 @@ namespace DortaLia
                                                                             PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\Action", true, false, btAction);
                                                                             PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\service", true, false, btService);
                                                                             PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\ts", true, false, ts);
-                                                                            PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\devices", true, false, string.Join(",", ZenraRen.BT.TokenDeviceKeys(BTBTtoken)));
-                                                                            PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\presence", true, false, ZenraRen.BT.TokenUsesPresence(BTBTtoken) ? "1" : "0");
+                                                                            PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\devices", true, false, string.Join(",", ZenraRen.BT.TokenDeviceKeys(btToken)));
+                                                                            PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\presence", true, false, ZenraRen.BT.TokenUsesPresence(btToken) ? "1" : "0");
 
                                                                             try
                                                                             {
