@@ -69,7 +69,7 @@ namespace ZenraRen
             CurrentPairedDevices = new BtDevice[0];
             PairedDevices = new Dictionary<string, BtDevice>(StringComparer.OrdinalIgnoreCase);
             DeviceNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            namesLock = RuntimeHelpers.GetObjectValue(new object());
+            namesLock = new object();
             LastCheckUnavailable = false;
         }
 
@@ -91,8 +91,8 @@ namespace ZenraRen
                 }
                 else
                 {
-                    IntPtr first = BtNative.OpenFirstRadio();
-                    if (first == IntPtr.Zero)
+                    IntPtr radio = BtNative.OpenFirstRadio();
+                    if (radio == IntPtr.Zero)
                     {
                         result = false;
                     }
@@ -100,11 +100,11 @@ namespace ZenraRen
                     {
                         try
                         {
-                            result = !BtNative.BluetoothIsConnectable(first);
+                            result = !BtNative.BluetoothIsConnectable(radio);
                         }
                         finally
                         {
-                            BtNative.CloseHandle(first);
+                            BtNative.CloseHandle(radio);
                         }
                     }
                 }
@@ -129,7 +129,7 @@ namespace ZenraRen
                 {
                     if (BtRadio.WinRtSwitchOn())
                     {
-                        int second = 1;
+                        int attempt = 1;
                         do
                         {
                             if (BtNative.RadioPresent())
@@ -137,26 +137,26 @@ namespace ZenraRen
                                 break;
                             }
                             Thread.Sleep(250);
-                            second = checked(second + 1);
+                            attempt = checked(attempt + 1);
                         }
-                        while (second <= 20);
+                        while (attempt <= 20);
                         return true;
                     }
                 }
-                IntPtr first = BtNative.OpenFirstRadio();
-                if (first != IntPtr.Zero)
+                IntPtr radio = BtNative.OpenFirstRadio();
+                if (radio != IntPtr.Zero)
                 {
                     try
                     {
-                        if (!BtNative.BluetoothIsConnectable(first))
+                        if (!BtNative.BluetoothIsConnectable(radio))
                         {
-                            BtNative.BluetoothEnableIncomingConnections(first, true);
+                            BtNative.BluetoothEnableIncomingConnections(radio, true);
                         }
-                        return BtNative.BluetoothIsConnectable(first);
+                        return BtNative.BluetoothIsConnectable(radio);
                     }
                     finally
                     {
-                        BtNative.CloseHandle(first);
+                        BtNative.CloseHandle(radio);
                     }
                 }
             }
@@ -309,11 +309,11 @@ namespace ZenraRen
                 {
                     return;
                 }
-                List<BtDevice> list = BtNative.FindDevices(false, true, false, false, false, 0);
-                CurrentPairedDevices = list.ToArray();
-                foreach (BtDevice device2 in list)
+                List<BtDevice> paired = BtNative.FindDevices(false, true, false, false, false, 0);
+                CurrentPairedDevices = paired.ToArray();
+                foreach (BtDevice device in paired)
                 {
-                    RememberDevice(device2);
+                    RememberDevice(device);
                 }
                 if (CurrentPairedDevices.Length > 0)
                 {
@@ -349,27 +349,27 @@ namespace ZenraRen
                 {
                     if (IsRadioOn())
                     {
-                        Dictionary<string, BtDevice> tmp = new Dictionary<string, BtDevice>(StringComparer.OrdinalIgnoreCase);
+                        Dictionary<string, BtDevice> leDevices = new Dictionary<string, BtDevice>(StringComparer.OrdinalIgnoreCase);
                         DateTime startedAt = DateTime.UtcNow;
 
                         BleWatcher watcher = new BleWatcher(delegate (BtDevice d)
                         {
                             if (d != null && d.Usable)
                             {
-                                lock (tmp)
+                                lock (leDevices)
                                 {
-                                    BtDevice btDevice2;
-                                    bool bt = tmp.TryGetValue(d.Key, out btDevice2);
-                                    if (bt)
+                                    BtDevice seen;
+                                    bool known = leDevices.TryGetValue(d.Key, out seen);
+                                    if (known)
                                     {
-                                        if (Operators.CompareString(btDevice2.DeviceName, "", false) == 0 && Operators.CompareString(d.DeviceName, "", false) != 0)
+                                        if (Operators.CompareString(seen.DeviceName, "", false) == 0 && Operators.CompareString(d.DeviceName, "", false) != 0)
                                         {
-                                            tmp[d.Key] = d;
+                                            leDevices[d.Key] = d;
                                         }
                                     }
                                     else
                                     {
-                                        tmp[d.Key] = d;
+                                        leDevices[d.Key] = d;
                                     }
                                 }
                             }
@@ -378,7 +378,7 @@ namespace ZenraRen
 
                         // Classic inquiry: keep the window short (InquiryMultiplier x 1.28 s)
                         // when BLE runs alongside, so the whole scan is ~10 s.
-                        List<BtDevice> found = BtNative.FindDevices(true, true, true, true, true, 8);
+                        List<BtDevice> found = BtNative.FindDevices(true, true, true, true, true, InquiryMultiplier);
 
                         if (bleStarted)
                         {
@@ -391,14 +391,14 @@ namespace ZenraRen
                         watcher.Dispose();
 
                         List<BtDevice> result = new List<BtDevice>(found);
-                        lock (tmp)
+                        lock (leDevices)
                         {
-                            result.AddRange(tmp.Values);
+                            result.AddRange(leDevices.Values);
                         }
                         CurrentDevices = result.ToArray();
-                        foreach (BtDevice device2 in result)
+                        foreach (BtDevice device in result)
                         {
-                            RememberDevice(device2);
+                            RememberDevice(device);
                         }
                         try
                         {
@@ -446,9 +446,8 @@ namespace ZenraRen
             bool result;
             try
             {
-                string BlueToothAddress2 = BlueToothAddress;
                 BtConnection BluetoothClient = null;
-                result = Connect(BlueToothAddress2, ref wanted, ref BluetoothClient);
+                result = Connect(BlueToothAddress, ref wanted, ref BluetoothClient);
             }
             catch (Exception ex2)
             {
@@ -497,8 +496,8 @@ namespace ZenraRen
                 {
                     return false;
                 }
-                ulong values = BtNative.ParseAddress(BlueToothAddress);
-                if (values == 0UL)
+                ulong address = BtNative.ParseAddress(BlueToothAddress);
+                if (address == 0UL)
                 {
                     return false;
                 }
@@ -518,7 +517,7 @@ namespace ZenraRen
                         case 7: ConntectedService = ServiceSerialPort; break;
                         case 8: ConntectedService = ServiceSimAccess; break;
                     }
-                    Socket socket = BtNative.RfcommConnect(values, ConntectedService, ConnectTimeoutMs);
+                    Socket socket = BtNative.RfcommConnect(address, ConntectedService, ConnectTimeoutMs);
                     if (socket != null)
                     {
                         connected = true;
@@ -554,7 +553,7 @@ namespace ZenraRen
         // Pair the device: an empty pin tries the common defaults (0000, 1234).
         public bool PairDevice(string BlueToothAddress, string ParingPin = "")
         {
-            bool result2 = false;
+            bool paired = false;
             try
             {
                 if (!IsRadioOn())
@@ -572,14 +571,14 @@ namespace ZenraRen
                 }
                 if (Operators.CompareString(ParingPin.Trim(), "", false) != 0)
                 {
-                    result2 = BtNative.Pair(addr, ParingPin.Trim());
+                    paired = BtNative.Pair(addr, ParingPin.Trim());
                 }
                 else
                 {
-                    result2 = BtNative.Pair(addr, "0000");
-                    if (!result2)
+                    paired = BtNative.Pair(addr, "0000");
+                    if (!paired)
                     {
-                        result2 = BtNative.Pair(addr, "1234");
+                        paired = BtNative.Pair(addr, "1234");
                     }
                 }
             }
@@ -587,9 +586,9 @@ namespace ZenraRen
             {
                 ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
-                result2 = false;
+                paired = false;
             }
-            return result2;
+            return paired;
         }
 
         // How long the agent waits for a token's known devices to show up
@@ -753,8 +752,8 @@ namespace ZenraRen
                     if (raw != null && Operators.CompareString(raw.Trim(), "", false) != 0)
                     {
                         string key = raw.Trim();
-                        bool flag = key.StartsWith("N:", StringComparison.OrdinalIgnoreCase);
-                        if (flag)
+                        bool byName = key.StartsWith("N:", StringComparison.OrdinalIgnoreCase);
+                        if (byName)
                         {
                             if (key.Length > 2)
                             {
@@ -763,8 +762,8 @@ namespace ZenraRen
                         }
                         else
                         {
-                            bool flag2 = key.StartsWith("L:", StringComparison.OrdinalIgnoreCase);
-                            if (flag2)
+                            bool byLeAddress = key.StartsWith("L:", StringComparison.OrdinalIgnoreCase);
+                            if (byLeAddress)
                             {
                                 ulong bleAddress = BtNative.ParseAddress(key.Substring(2));
                                 if (bleAddress != 0UL)
@@ -801,7 +800,7 @@ namespace ZenraRen
                 string found = null;
                 int pending = classicAddresses.Count;
                 bool watcherStarted = false;
-                object feedback = RuntimeHelpers.GetObjectValue(new object());
+                object foundLock = new object();
                 ManualResetEvent signal = new ManualResetEvent(false);
 
                 BleWatcher watcher = null;
@@ -815,24 +814,24 @@ namespace ZenraRen
                         watcher = new BleWatcher(delegate (BtDevice d)
                         {
                             if (d == null) return;
-                            string PrintName = null;
+                            string matchedKey = null;
 
                             if (advAddresses.Contains(d.AddressValue))
                             {
-                                PrintName = "L:" + d.Address;
+                                matchedKey = "L:" + d.Address;
                             }
                             else if (Operators.CompareString(d.DeviceName, "", false) != 0 && advNames.Contains(d.DeviceName))
                             {
-                                PrintName = "N:" + d.DeviceName;
+                                matchedKey = "N:" + d.DeviceName;
                             }
 
-                            if (PrintName != null)
+                            if (matchedKey != null)
                             {
-                                lock (feedback)
+                                lock (foundLock)
                                 {
                                     if (found == null)
                                     {
-                                        found = PrintName;
+                                        found = matchedKey;
                                     }
                                 }
                                 try
@@ -855,10 +854,10 @@ namespace ZenraRen
                     {
                         PingClassic(address).ContinueWith(delegate (Task<bool> t)
                         {
-                            bool flag3 = t.Status == TaskStatus.RanToCompletion && t.Result;
-                            if (flag3)
+                            bool answered = t.Status == TaskStatus.RanToCompletion && t.Result;
+                            if (answered)
                             {
-                                lock (feedback)
+                                lock (foundLock)
                                 {
                                     if (found == null)
                                     {
@@ -867,8 +866,8 @@ namespace ZenraRen
                                 }
                             }
 
-                            bool flag6 = Interlocked.Decrement(ref pending) == 0;
-                            if (flag3 || (flag6 && !watcherStarted))
+                            bool lastPing = Interlocked.Decrement(ref pending) == 0;
+                            if (answered || (lastPing && !watcherStarted))
                             {
                                 try
                                 {
@@ -894,7 +893,7 @@ namespace ZenraRen
                     catch (Exception ex3) { ProjectData.SetProjectError(ex3); ProjectData.ClearProjectError(); }
                 }
 
-                lock (feedback)
+                lock (foundLock)
                 {
                     if (found != null)
                     {
@@ -964,9 +963,8 @@ namespace ZenraRen
                         {
                             Guid.TryParse(service, out wanted);
                         }
-                        string address = candidate;
                         BtConnection BClient = null;
-                        if (Connect(address, ref wanted, ref BClient))
+                        if (Connect(candidate, ref wanted, ref BClient))
                         {
                             service = wanted.ToString();
                             return true;
