@@ -51,7 +51,7 @@ namespace ZenraRen
             btdevices.SelectedIndexChanged += btdevices_SelectedIndexChanged;
             btdevices.MouseMove += btdevices_MouseMove;
             btdevices.MouseLeave += btdevices_MouseLeave;
-            DoEnum.Click += Button2_Click;
+            DoEnum.Click += DoEnum_Click;
             pair.Click += pair_Click;
             PairingPin.TextChanged += PairingPin_TextChanged;
             Connect.Click += Connect_Click;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using c = System.Convert;
 using PelveVik;
 using ZenraRen;
 using translatorlibrary;
@@ -234,9 +233,9 @@ namespace ZenraRen
                     DetectedDevices = new BtDevice[] { };
                 // Keep whatever was selected, devices that appear or disappear in between do not get selected
                 var previouslySelected = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var o in btdevices.SelectedItems)
+                foreach (var item in btdevices.SelectedItems)
                 {
-                    if (o is BtDevice d)
+                    if (item is BtDevice d)
                         previouslySelected.Add(d.Key);
                 }
 
@@ -283,9 +282,9 @@ namespace ZenraRen
             var result = new List<BtDevice>();
             try
             {
-                foreach (var o in btdevices.SelectedItems)
+                foreach (var item in btdevices.SelectedItems)
                 {
-                    if (o is BtDevice d)
+                    if (item is BtDevice d)
                         result.Add(d);
                 }
             }
@@ -365,8 +364,7 @@ namespace ZenraRen
         }
 
         // Search other Bluetooth devices
-        private void Button2_Click(object sender, EventArgs e)
-        // Handles DoEnum.Click
+        private void DoEnum_Click(object sender, EventArgs e)
         {
             try
             {
@@ -376,7 +374,7 @@ namespace ZenraRen
                     Connect.Enabled = false;
                     UseWaitCursor = true;
                     BTClass.CurrentDevices = new BtDevice[] { };
-                    var search = System.Threading.Tasks.Task.Run(() =>
+                    System.Threading.Tasks.Task.Run(() =>
                     {
                         try
                         {
@@ -586,9 +584,9 @@ namespace ZenraRen
                                                 string devKey = dev.Key;
                                                 checks.Add(System.Threading.Tasks.Task.Run(() =>
                                                 {
-                                                    var b = new BT();
+                                                    var bt = new BT();
                                                     string seen = "";
-                                                    return b.AnyDevicePresent(new string[] { devKey }, wait, ref seen);
+                                                    return bt.AnyDevicePresent(new string[] { devKey }, wait, ref seen);
                                                 }));
                                             }
 
@@ -608,16 +606,16 @@ namespace ZenraRen
                                         // Connect to every selected device; remember the service GUID of the main one
                                         foreach (var dev in deviceList)
                                         {
-                                            var g = new Guid();
+                                            var connectedService = new Guid();
                                             BtConnection connection = null;
-                                            if (BTClass.Connect(dev.Address, ref g, ref connection) == false)
+                                            if (BTClass.Connect(dev.Address, ref connectedService, ref connection) == false)
                                             {
                                                 missing = string.IsNullOrEmpty(dev.DeviceName) == false ? dev.DeviceName + " (" + dev.ToString() + ")" : dev.ToString();
                                                 return;
                                             }
 
                                             if (object.ReferenceEquals(dev, coreDevice))
-                                                foundService = g;
+                                                foundService = connectedService;
                                         }
                                     });
                                     while (!probe.Wait(50))
@@ -662,7 +660,7 @@ namespace ZenraRen
 
                         if (keep)
                         {
-                            string pin = "0000";
+                            string action = "0000";
                             Userdata = new Dictionary<string, object>();
                             Userdata.Add("user", uname);
                             if (udom != "")
@@ -690,16 +688,16 @@ namespace ZenraRen
                                 Userdata.Add("pairingpin", PairingPin.Text.Trim());
                             try
                             {
-                                string spin;
-                                spin = pin1.Text;
-                                if (spin == null)
-                                    spin = "0000";
-                                if (spin == "")
-                                    spin = "0000";
+                                string pin;
+                                pin = pin1.Text;
+                                if (pin == null)
+                                    pin = "0000";
+                                if (pin == "")
+                                    pin = "0000";
                                 // The password is encrypted with the PIN and the device address
-                                if (spin != "" & pass1.Text != "")
+                                if (pin != "" & pass1.Text != "")
                                 {
-                                    encPass = PlainHelper.AES_Encrypt(pass1.Text, spin + address.Trim().ToLower() + key, false);
+                                    encPass = PlainHelper.AES_Encrypt(pass1.Text, pin + address.Trim().ToLower() + key, false);
                                     if (encPass != null && encPass != "")
                                         Userdata.Add("encpass", encPass);
                                 }
@@ -708,11 +706,11 @@ namespace ZenraRen
                             {
                             }
 
-                            pin = "0";
-                            string sel = c.ToString(ActionBox.SelectedIndex);
+                            action = "0";
+                            string sel = Convert.ToString(ActionBox.SelectedIndex);
                             if (sel == "1" | sel == "2")
-                                pin = sel;
-                            Userdata.Add("action", pin);
+                                action = sel;
+                            Userdata.Add("action", action);
                             string name = "";
                             string userdata = "";
                             Information.Err().Clear();
@@ -721,11 +719,11 @@ namespace ZenraRen
                             {
                                 if (userdata != "")
                                 {
-                                    string newdata = "";
-                                    newdata = PlainHelper.AES_Encrypt(userdata, key + key, false);
-                                    if (newdata != null)
+                                    string encrypted = "";
+                                    encrypted = PlainHelper.AES_Encrypt(userdata, key + key, false);
+                                    if (encrypted != null)
                                     {
-                                        if (newdata != "")
+                                        if (encrypted != "")
                                         {
                                             name = uname;
                                             if (udom == null)
@@ -738,7 +736,7 @@ namespace ZenraRen
                                             name = SafeFileName(name);
                                             tokenUser = uname;
                                             tokenDomain = udom;
-                                            SaveToken(newdata, name);
+                                            SaveToken(encrypted, name);
                                         }
                                         else
                                         {
