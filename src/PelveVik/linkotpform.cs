@@ -55,7 +55,7 @@ namespace PelveVik
         private Dictionary<string, string> userdata;
         private string totpkey;
         private string opin;
-        private string GetOTPFOlderCAche;
+        private string otpFolderCache;
         private translator trans;
 
         public linkotpform()
@@ -66,7 +66,7 @@ namespace PelveVik
             CurrentUser = "";
             totpkey = "";
             opin = "";
-            GetOTPFOlderCAche = "";
+            otpFolderCache = "";
             trans = null;
             InitializeComponent();
         }
@@ -811,7 +811,7 @@ namespace PelveVik
 
         private void store_Click(object sender, EventArgs e)
         {
-            bool tmpu;
+            bool valid;
             if (CurrentUser != null)
             {
                 if (!Operators.ConditionalCompareObjectEqual(CurrentUser, "", false))
@@ -820,10 +820,10 @@ namespace PelveVik
                     {
                         if (Operators.ConditionalCompareObjectEqual(pass1.Text, pass2.Text, false))
                         {
-                            tmpu = false;
+                            valid = false;
                             try
                             {
-                                tmpu = AuthHelper.ValidateUser(username.Text.Trim(), pass1.Text.Trim(), domain.Text.Trim());
+                                valid = AuthHelper.ValidateUser(username.Text.Trim(), pass1.Text.Trim(), domain.Text.Trim());
                             }
                             catch (Exception ex)
                             {
@@ -833,25 +833,25 @@ namespace PelveVik
                                 Interaction.MsgBox("Could not validate credentials", MsgBoxStyle.Critical, "Problem");
                                 return;
                             }
-                            if (tmpu)
+                            if (valid)
                             {
                                 userdata = new Dictionary<string, string>();
                                 int digs = 6;
-                                OtpHashMode oalgo = OtpHashMode.Sha1;
-                                string pa = "";
+                                OtpHashMode hashMode = OtpHashMode.Sha1;
+                                string host = "";
                                 Exception digitsEx;
-                                pa = Environment.MachineName;
+                                host = Environment.MachineName;
                                 if (algo.SelectedIndex == 0)
                                 {
-                                    oalgo = OtpHashMode.Sha1;
+                                    hashMode = OtpHashMode.Sha1;
                                 }
                                 if (algo.SelectedIndex == 1)
                                 {
-                                    oalgo = OtpHashMode.Sha256;
+                                    hashMode = OtpHashMode.Sha256;
                                 }
                                 if (algo.SelectedIndex == 2)
                                 {
-                                    oalgo = OtpHashMode.Sha512;
+                                    hashMode = OtpHashMode.Sha512;
                                 }
                                 try
                                 {
@@ -903,8 +903,8 @@ namespace PelveVik
                                 {
                                     digs = 6;
                                 }
-                                string issuer = "Host " + pa;
-                                qrpic.Image = MiteTia_totp.QRBitmap(ref totpkey, ref CurrentUser, ref issuer, oalgo, digs, 30, true);
+                                string issuer = "Host " + host;
+                                qrpic.Image = MiteTia_totp.QRBitmap(ref totpkey, ref CurrentUser, ref issuer, hashMode, digs, 30, true);
                                 if (userdata.ContainsKey("password"))
                                 {
                                     userdata.Remove("password");
@@ -924,7 +924,7 @@ namespace PelveVik
                                 {
                                     userdata.Remove("algo");
                                 }
-                                userdata.Add("algo", Conversions.ToString((int)oalgo));
+                                userdata.Add("algo", Conversions.ToString((int)hashMode));
                                 if (userdata.ContainsKey("user"))
                                 {
                                     userdata.Remove("user");
@@ -1014,17 +1014,15 @@ namespace PelveVik
         }
         public void EnumerateTranslatableComponents(Control control)
         {
-            Control xcontrol;
-            string trntxt = "";
+            string text = "";
 
             try
             {
                 if ((!string.IsNullOrEmpty(control.Text) & (control.Text != null) && !Operators.ConditionalCompareObjectEqual(control.Text, "", false)))
                 {
-                    xcontrol = control;
-                    trntxt = xcontrol.Text;
-                    translate(ref trntxt);
-                    xcontrol.Text = trntxt;
+                    text = control.Text;
+                    translate(ref text);
+                    control.Text = text;
                 }
             }
             catch (Exception ex)
@@ -1094,11 +1092,11 @@ namespace PelveVik
                 EncCert = MiteTia_totp.GetEncCertificate("MiteTia_TOTP", ref certSecret, false);
                 if (EncCert == null)
                 {
-                    string sr = "Problem";
-                    translate(ref sr);
-                    string sa = "Something went wrong. Please call this tool once with elevated rights to create required encryption certificate";
-                    translate(ref sa);
-                    Interaction.MsgBox(sa, MsgBoxStyle.Critical, sr);
+                    string title = "Problem";
+                    translate(ref title);
+                    string message = "Something went wrong. Please call this tool once with elevated rights to create required encryption certificate";
+                    translate(ref message);
+                    Interaction.MsgBox(message, MsgBoxStyle.Critical, title);
                 }
             }
             catch (Exception ex)
@@ -1194,7 +1192,7 @@ namespace PelveVik
 
         private bool EncryptAndStoreData(string useUser = "")
         {
-            bool EncryptAndStoreData = false;
+            bool stored = false;
             try
             {
                 string ourpin = "";
@@ -1206,8 +1204,8 @@ namespace PelveVik
                 {
                     useUser = CurrentUser;
                 }
-                string ufile = GetUserFile(useUser);
-                if (!(ufile == null) && ufile.Contains("\\") && userdata != null && userdata.Count > 0)
+                string userFile = GetUserFile(useUser);
+                if (!(userFile == null) && userFile.Contains("\\") && userdata != null && userdata.Count > 0)
                 {
                     try
                     {
@@ -1232,56 +1230,56 @@ namespace PelveVik
                     {
                         ourpin = "23084711";
                     }
-                    string dupstr = JsonConvert.SerializeObject(userdata, Newtonsoft.Json.Formatting.None);
-                    if (!(dupstr == null) && !Operators.ConditionalCompareObjectEqual(dupstr, "", false))
+                    string json = JsonConvert.SerializeObject(userdata, Newtonsoft.Json.Formatting.None);
+                    if (!(json == null) && !Operators.ConditionalCompareObjectEqual(json, "", false))
                     {
-                        string dupstrenc = PlainHelper.AES_Encrypt(dupstr, ourpin.ToUpper().Trim(), false);
+                        string encryptedJson = PlainHelper.AES_Encrypt(json, ourpin.ToUpper().Trim(), false);
                         if (EncCert != null)
                         {
-                            if (File.Exists(ufile))
+                            if (File.Exists(userFile))
                             {
-                                File.Delete(ufile);
+                                File.Delete(userFile);
                             }
-                            if (!File.Exists(ufile))
+                            if (!File.Exists(userFile))
                             {
-                                File.WriteAllText(ufile, dupstrenc);
+                                File.WriteAllText(userFile, encryptedJson);
                             }
 
                             string newKey = PlainHelper.GUIDstr;
-                            string eusehash = PlainHelper.AES_Encrypt(dupstrenc, newKey, false);
-                            if (eusehash != null)
+                            string encryptedData = PlainHelper.AES_Encrypt(encryptedJson, newKey, false);
+                            if (encryptedData != null)
                             {
-                                RSA rsamngr = (System.Security.Cryptography.RSA)EncCert.PublicKey.Key;
-                                byte[] xbs = Encoding.UTF8.GetBytes(newKey);
-                                byte[] encnewKey = rsamngr.Encrypt(xbs, RSAEncryptionPadding.Pkcs1);
+                                RSA rsa = (System.Security.Cryptography.RSA)EncCert.PublicKey.Key;
+                                byte[] keyBytes = Encoding.UTF8.GetBytes(newKey);
+                                byte[] encryptedKey = rsa.Encrypt(keyBytes, RSAEncryptionPadding.Pkcs1);
                                 
-                                if(encnewKey != null && encnewKey.Length > 10)
+                                if(encryptedKey != null && encryptedKey.Length > 10)
                                 { 
                                 
-                                    Dictionary<string, string> dic = new Dictionary<string, string>();
-                                    dic.Add("encdata", eusehash);
-                                    dic.Add("key", Convert.ToBase64String(encnewKey));
-                                    dic.Add("hash", EncCert.Thumbprint);
-                                    dic.Add("serial", EncCert.SerialNumber);
+                                    Dictionary<string, string> token = new Dictionary<string, string>();
+                                    token.Add("encdata", encryptedData);
+                                    token.Add("key", Convert.ToBase64String(encryptedKey));
+                                    token.Add("hash", EncCert.Thumbprint);
+                                    token.Add("serial", EncCert.SerialNumber);
                                                         
-                                    string issh = JsonConvert.SerializeObject(dic);
-                                    if (issh == null)
+                                    string tokenJson = JsonConvert.SerializeObject(token);
+                                    if (tokenJson == null)
                                     {
-                                        issh = "";
+                                        tokenJson = "";
                                     }
-                                    if (!Operators.ConditionalCompareObjectEqual(issh, "", false))
+                                    if (!Operators.ConditionalCompareObjectEqual(tokenJson, "", false))
                                     {
-                                        if (File.Exists(ufile))
+                                        if (File.Exists(userFile))
                                         {
-                                            File.Delete(ufile);
+                                            File.Delete(userFile);
                                         }
-                                        if (!File.Exists(ufile))
+                                        if (!File.Exists(userFile))
                                         {
-                                            File.WriteAllText(ufile, issh);
+                                            File.WriteAllText(userFile, tokenJson);
                                         }
-                                        if (File.Exists(ufile))
+                                        if (File.Exists(userFile))
                                         {
-                                            EncryptAndStoreData = true;
+                                            stored = true;
                                         }
                                     }
                                     
@@ -1297,11 +1295,11 @@ namespace PelveVik
                 Exception tex = ex;
                 ProjectData.ClearProjectError();
             }
-            return EncryptAndStoreData;
+            return stored;
         }
         private Dictionary<string, string> LoadAndDecryptData(string useUser = "", string opin = "")
         {
-            Dictionary<string, string> LoadAndDecryptData = new Dictionary<string, string>();
+            Dictionary<string, string> data = new Dictionary<string, string>();
             if (useUser == null)
             {
                 useUser = CurrentUser;
@@ -1312,20 +1310,20 @@ namespace PelveVik
             }
             try
             {
-                LoadAndDecryptData = MiteTia_totp.LoadAndDecryptData(useUser, opin, "");
+                data = MiteTia_totp.LoadAndDecryptData(useUser, opin, "");
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
                 Exception tex = ex;
-                LoadAndDecryptData = new Dictionary<string, string>();
+                data = new Dictionary<string, string>();
                 ProjectData.ClearProjectError();
             }
-            return LoadAndDecryptData;
+            return data;
         }
         private string GetUserFile(string useUser = "")
         {
-            string GetUserFile = "";
+            string userFile = "";
             if (useUser == null)
             {
                 useUser = CurrentUser;
@@ -1336,14 +1334,14 @@ namespace PelveVik
             }
             try 
             { 
-                string ufoldet = GetOTPFOlder();
-                if (ufoldet.Contains("\\"))
+                string folder = GetOTPFOlder();
+                if (folder.Contains("\\"))
                 {
-                    if (!ufoldet.EndsWith("\\"))
+                    if (!folder.EndsWith("\\"))
                     {
-                        ufoldet = ufoldet + "\\";
+                        folder = folder + "\\";
                     }
-                    GetUserFile = MiteTia_totp.GetUserFile(useUser, "");
+                    userFile = MiteTia_totp.GetUserFile(useUser, "");
                 }
             }
             catch (Exception ex)
@@ -1352,17 +1350,17 @@ namespace PelveVik
                 Exception tex = ex;
                 ProjectData.ClearProjectError();
             }
-            return GetUserFile;
+            return userFile;
         }
         private string GetOTPFOlder()
         {
-            string GetOTPFOlder = GetOTPFOlderCAche;
-            if (Operators.ConditionalCompareObjectEqual(GetOTPFOlder, "", false))
+            string folder = otpFolderCache;
+            if (Operators.ConditionalCompareObjectEqual(folder, "", false))
             {
                 try
                 {
-                    GetOTPFOlder = MiteTia_totp.GetOTPFOlder();
-                    GetOTPFOlderCAche = GetOTPFOlder;
+                    folder = MiteTia_totp.GetOTPFOlder();
+                    otpFolderCache = folder;
                 }
                 catch (Exception ex)
                 {
@@ -1371,7 +1369,7 @@ namespace PelveVik
                     ProjectData.ClearProjectError();
                 }
             }
-            return GetOTPFOlder;
+            return folder;
         }
 
         private void resetdata()
@@ -1397,20 +1395,20 @@ namespace PelveVik
             {
                 if ((totp_key.Text != null & ((CurrentUser != null) && !Operators.ConditionalCompareObjectEqual(totp_key.Text.Trim(), "", false)) & !Operators.ConditionalCompareObjectEqual(CurrentUser, "", false)))
                 {
-                    Bitmap _qrcode = null;
+                    Bitmap qrCode = null;
                     int digs = 6;
-                    OtpHashMode oalgo = OtpHashMode.Sha1;
+                    OtpHashMode hashMode = OtpHashMode.Sha1;
                     if (algo.SelectedIndex == 0)
                     {
-                        oalgo = OtpHashMode.Sha1;
+                        hashMode = OtpHashMode.Sha1;
                     }
                     if (algo.SelectedIndex == 1)
                     {
-                        oalgo = OtpHashMode.Sha256;
+                        hashMode = OtpHashMode.Sha256;
                     }
                     if (algo.SelectedIndex == 2)
                     {
-                        oalgo = OtpHashMode.Sha512;
+                        hashMode = OtpHashMode.Sha512;
                     }
                     Exception digitsEx;
                     try
@@ -1432,10 +1430,10 @@ namespace PelveVik
                     }
                     string keyText = totp_key.Text.Trim();
                     string issuer = "MiteTia Smartlogin";
-                    _qrcode = MiteTia_totp.QRBitmap(ref keyText, ref CurrentUser, ref issuer, oalgo, digs, 30, true);
-                    if (_qrcode != null)
+                    qrCode = MiteTia_totp.QRBitmap(ref keyText, ref CurrentUser, ref issuer, hashMode, digs, 30, true);
+                    if (qrCode != null)
                     {
-                        qrpic.Image = _qrcode;
+                        qrpic.Image = qrCode;
                         totpkey = totp_key.Text.Trim();
                         if (userdata.ContainsKey("totpkey"))
                         {
