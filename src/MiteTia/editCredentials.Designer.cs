@@ -632,13 +632,13 @@ namespace NorriZo
         {
             get
             {
-                bool CertificateDialogIsOpen = false;
+                bool isOpen = false;
                 try
                 {
                     string helper = PlainHelper.get_RegistryRW_STR(@"HKCU\Software\MiteTia\CertificateDialogIsOpen");
                     if (helper is not null && StringType.StrCmp(helper.Trim(), "1", false) == 0)
                     {
-                        CertificateDialogIsOpen = true;
+                        isOpen = true;
                     }
                 }
                 catch (Exception ex)
@@ -647,7 +647,7 @@ namespace NorriZo
                     Exception yuck = ex;
                     ProjectData.ClearProjectError();
                 }
-                if (CertificateDialogIsOpen == false)
+                if (isOpen == false)
                 {
                     // enforcement setting in machine registry?
                     try
@@ -655,7 +655,7 @@ namespace NorriZo
                         string helper = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\CertificateDialogIsOpen");
                         if (helper is not null && StringType.StrCmp(helper.Trim(), "1", false) == 0)
                         {
-                            CertificateDialogIsOpen = true;
+                            isOpen = true;
                         }
                     }
                     catch (Exception ex)
@@ -665,7 +665,7 @@ namespace NorriZo
                         ProjectData.ClearProjectError();
                     }
                 }
-                return CertificateDialogIsOpen;
+                return isOpen;
             }
 
             set
@@ -864,10 +864,10 @@ namespace NorriZo
             try
             {
                 // check if encryption certificate is existing
-                string XcertName = "MiteTia_Encryption";
+                string certName = "MiteTia_Encryption";
                 byte[] certhash = null;
-                var helper = certificates.Get_EncCertificate(XcertName, ref certhash);
-                if (helper is null)
+                var cert = certificates.Get_EncCertificate(certName, ref certhash);
+                if (cert is null)
                 {
                     string title = "Problem";
                     translate(ref title);
@@ -959,13 +959,13 @@ namespace NorriZo
                             string certstring = "";
                             string email = c.GetNameInfo(X509NameType.SimpleName, false);
                             string upn = c.GetNameInfo(X509NameType.SimpleName, true);
-                            string hashuse = c.Thumbprint;
+                            string thumbprint = c.Thumbprint;
                             string serial = c.SerialNumber;
-                            DateTime pov = c.NotAfter;
-                            string thedate = pov.ToShortDateString();
-                            certstring = Conversions.ToString(i) + ") " + email + ", " + upn + ", " + serial + ", " + thedate;
+                            DateTime notAfter = c.NotAfter;
+                            string expires = notAfter.ToShortDateString();
+                            certstring = Conversions.ToString(i) + ") " + email + ", " + upn + ", " + serial + ", " + expires;
                             certlist.Items.Add(certstring);
-                            CertHashes.Add(certstring, hashuse);
+                            CertHashes.Add(certstring, thumbprint);
                             certstring = "";
                         }
                     }
@@ -1018,31 +1018,31 @@ namespace NorriZo
             }
             try
             {
-                string helper = Conversions.ToString(NewLateBinding.LateGet(sender, null, "selecteditem", new object[0], null, null, null));
-                string seluse = "";
-                if (StringType.StrCmp(helper, "", false) != 0)
+                string selectedItem = Conversions.ToString(NewLateBinding.LateGet(sender, null, "selecteditem", new object[0], null, null, null));
+                string thumbprint = "";
+                if (StringType.StrCmp(selectedItem, "", false) != 0)
                 {
-                    if (CertHashes.ContainsKey(helper))
+                    if (CertHashes.ContainsKey(selectedItem))
                     {
-                        seluse = CertHashes[helper];
-                        if (seluse is not null)
+                        thumbprint = CertHashes[selectedItem];
+                        if (thumbprint is not null)
                         {
-                            if (StringType.StrCmp(seluse, "", false) != 0)
+                            if (StringType.StrCmp(thumbprint, "", false) != 0)
                             {
                                 string role = "";
                                 System.Security.Cryptography.RSACryptoServiceProvider rsaprovider = null;
                                 string containername = "";
-                                SelectedCert = certificates.CertByHash(ref seluse, ref role, ref rsaprovider, ref containername);
+                                SelectedCert = certificates.CertByHash(ref thumbprint, ref role, ref rsaprovider, ref containername);
                                 if (SelectedCert is not null)
                                 {
                                     SelectedRSA_Provider = null;
                                     SelectedUniqueContainerName = UniqeContainerName(ref SelectedCert, ref SelectedRSA_Provider);
                                     if (SelectedUniqueContainerName is not null && StringType.StrCmp(SelectedUniqueContainerName, "", false) != 0)
                                     {
-                                        string tokenhelper = MiteTiaHelper.LoadToken(SelectedUniqueContainerName);
-                                        if (tokenhelper is not null && StringType.StrCmp(tokenhelper, "", false) != 0)
+                                        string token = MiteTiaHelper.LoadToken(SelectedUniqueContainerName);
+                                        if (token is not null && StringType.StrCmp(token, "", false) != 0)
                                         {
-                                            LastToken = tokenhelper;
+                                            LastToken = token;
                                         }
                                         store.Enabled = true;
                                         validatecredentials.Enabled = true;
@@ -1104,12 +1104,12 @@ namespace NorriZo
 
         private string UniqeContainerName(ref X509Certificate2 cert, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] ref System.Security.Cryptography.RSACryptoServiceProvider RSA_Provider)
         {
-            string UniqeContainerName = "";
+            string containerName = "";
             try
             {
                 if (cert is not null)
                 {
-                    UniqeContainerName = certificates.UniqueContainerName(ref cert, ref RSA_Provider);
+                    containerName = certificates.UniqueContainerName(ref cert, ref RSA_Provider);
                 }
             }
             catch (Exception ex)
@@ -1118,17 +1118,17 @@ namespace NorriZo
                 Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
-            return UniqeContainerName;
+            return containerName;
         }
 
         private bool SetPIN(ref X509Certificate2 cert, string PIN)
         {
-            bool SetPIN = false;
+            bool pinSet = false;
             try
             {
-                System.Security.Cryptography.RSACryptoServiceProvider _RSA_Provider = null;
-                string _uniquename = "";
-                SetPIN = NativeCrypto.SetPinForPrivateKey(ref cert, PIN ,ref _RSA_Provider, ref _uniquename);
+                System.Security.Cryptography.RSACryptoServiceProvider rsaProvider = null;
+                string uniqueName = "";
+                pinSet = NativeCrypto.SetPinForPrivateKey(ref cert, PIN ,ref rsaProvider, ref uniqueName);
             }
             catch (Exception ex)
             {
@@ -1136,7 +1136,7 @@ namespace NorriZo
                 Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
-            return SetPIN;
+            return pinSet;
         }
         private void hardwaretoken_CheckedChanged(object sender, EventArgs e)
         {
