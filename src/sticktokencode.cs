@@ -124,10 +124,9 @@ namespace DortaLia
 			{
 				if (!string.IsNullOrEmpty(control.Text) && control.Text != null && Operators.CompareString(control.Text, "", false) != 0)
 				{
-					Control control2 = control;
-					string text = control2.Text;
+					string text = control.Text;
 					this.translate(ref text);
-					control2.Text = text;
+					control.Text = text;
 				}
 			}
 			catch (Exception ex)
@@ -136,11 +135,11 @@ namespace DortaLia
 				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
-			foreach (Control control3 in control.Controls)
+			foreach (Control child in control.Controls)
 			{
 				try
 				{
-					this.EnumerateTranslatableComponents(control3);
+					this.EnumerateTranslatableComponents(child);
 				}
 				catch (Exception ex)
 				{
@@ -153,14 +152,14 @@ namespace DortaLia
 
 		private void sticktoken_Load(object sender, EventArgs e)
 		{
-			string[] array = new string[0];
+			string[] noDrives = new string[0];
 			try
 			{
-				TextBox textBox = this.username;
-				TextBox textBox2 = this.domain;
-				UserDataProperties.checkLocaluserdom(ref textBox, ref textBox2);
-				this.domain = textBox2;
-				this.username = textBox;
+				TextBox userBox = this.username;
+				TextBox domainBox = this.domain;
+				UserDataProperties.checkLocaluserdom(ref userBox, ref domainBox);
+				this.domain = domainBox;
+				this.username = userBox;
 			}
 			catch (Exception ex)
 			{
@@ -206,7 +205,7 @@ namespace DortaLia
 			{
 				if (this.usb_drives == null)
 				{
-					this.usb_drives = array;
+					this.usb_drives = noDrives;
 				}
 			}
 			catch (Exception ex)
@@ -232,7 +231,7 @@ namespace DortaLia
 			{
 				if (this.usb_drives == null)
 				{
-					this.usb_drives = array;
+					this.usb_drives = noDrives;
 				}
 			}
 			catch (Exception ex)
