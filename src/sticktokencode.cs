@@ -22,7 +22,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			try
@@ -32,7 +31,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			try
@@ -42,7 +40,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 		}
@@ -78,7 +75,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				launched = false;
 				ProjectData.ClearProjectError();
 			}
@@ -102,7 +98,6 @@ namespace DortaLia
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
 					ProjectData.ClearProjectError();
 				}
 				try
@@ -112,7 +107,6 @@ namespace DortaLia
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
 					ProjectData.ClearProjectError();
 				}
 			}
@@ -132,7 +126,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			foreach (Control child in control.Controls)
@@ -144,7 +137,6 @@ namespace DortaLia
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex3 = ex;
 					ProjectData.ClearProjectError();
 				}
 			}
@@ -164,7 +156,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			try
@@ -175,7 +166,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			try
@@ -185,7 +175,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			try
@@ -198,7 +187,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			try
@@ -211,7 +199,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			try
@@ -224,7 +211,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			try
@@ -237,7 +223,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			try
@@ -257,7 +242,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 			try
@@ -276,7 +260,6 @@ namespace DortaLia
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 		}

@@ -644,7 +644,6 @@ namespace NorriZo
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception yuck = ex;
                     ProjectData.ClearProjectError();
                 }
                 if (isOpen == false)
@@ -661,7 +660,6 @@ namespace NorriZo
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception yuck = ex;
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -679,7 +677,6 @@ namespace NorriZo
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception yuck = ex;
                         ProjectData.ClearProjectError();
                     }
                     try
@@ -689,7 +686,6 @@ namespace NorriZo
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception yuck = ex;
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -702,7 +698,6 @@ namespace NorriZo
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception yuck = ex;
                         ProjectData.ClearProjectError();
                     }
                     try
@@ -712,7 +707,6 @@ namespace NorriZo
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception yuck = ex;
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -734,7 +728,6 @@ namespace NorriZo
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception yuck = ex;
                     ProjectData.ClearProjectError();
                 }
                 try
@@ -744,7 +737,6 @@ namespace NorriZo
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception yuck = ex;
                     ProjectData.ClearProjectError();
                 }
             }
@@ -764,7 +756,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
 
@@ -777,7 +768,6 @@ namespace NorriZo
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception yuck = ex;
                     ProjectData.ClearProjectError();
                 }
             }
@@ -798,7 +788,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 username = "";
                 ProjectData.ClearProjectError();
             }
@@ -813,7 +802,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 userdom = "";
                 ProjectData.ClearProjectError();
             }
@@ -827,7 +815,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -840,7 +827,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -858,7 +844,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -879,7 +864,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -893,7 +877,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -905,7 +888,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -917,7 +899,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -935,7 +916,6 @@ namespace NorriZo
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception yuck = ex;
                     ProjectData.ClearProjectError();
                 }
                 try
@@ -945,7 +925,6 @@ namespace NorriZo
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception yuck = ex;
                     ProjectData.ClearProjectError();
                 }
                 try
@@ -973,7 +952,6 @@ namespace NorriZo
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception yuck = ex;
                     ProjectData.ClearProjectError();
                 }
                 FillListLock = false;
@@ -992,7 +970,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -1002,7 +979,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -1013,7 +989,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -1076,7 +1051,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 try
                 {
                     SelectedCert = null;
@@ -1085,7 +1059,6 @@ namespace NorriZo
                 catch (Exception ex2)
                 {
                     ProjectData.SetProjectError(ex2);
-                    Exception yuck2 = ex2;
                     ProjectData.ClearProjectError();
                 }
                 ProjectData.ClearProjectError();
@@ -1097,7 +1070,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -1115,7 +1087,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
             return containerName;
@@ -1133,7 +1104,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
             return pinSet;
@@ -1159,7 +1129,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -1173,7 +1142,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -1187,7 +1155,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -1201,7 +1168,6 @@ namespace NorriZo
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception yuck = ex;
                 ProjectData.ClearProjectError();
             }
         }

@@ -828,7 +828,6 @@ namespace PelveVik
                             catch (Exception ex)
                             {
                                 ProjectData.SetProjectError(ex);
-                                Exception tex = ex;
                                 ProjectData.ClearProjectError();
                                 Interaction.MsgBox("Could not validate credentials", MsgBoxStyle.Critical, "Problem");
                                 return;
@@ -839,7 +838,6 @@ namespace PelveVik
                                 int digs = 6;
                                 OtpHashMode hashMode = OtpHashMode.Sha1;
                                 string host = "";
-                                Exception digitsEx;
                                 host = Environment.MachineName;
                                 if (algo.SelectedIndex == 0)
                                 {
@@ -863,7 +861,6 @@ namespace PelveVik
                                 catch (Exception ex)
                                 {
                                     ProjectData.SetProjectError(ex);
-                                    digitsEx = ex;
                                     ProjectData.ClearProjectError();
                                 }
 
@@ -996,7 +993,6 @@ namespace PelveVik
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception tex4e = ex;
                         ProjectData.ClearProjectError();
                     }
                     try
@@ -1006,7 +1002,6 @@ namespace PelveVik
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception tex4e = ex;
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -1028,7 +1023,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex96c = ex;
                 ProjectData.ClearProjectError();
             }
             IEnumerator enumerator = null;
@@ -1045,7 +1039,6 @@ namespace PelveVik
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception tex96c = ex;
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -1069,7 +1062,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex4e = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -1083,7 +1075,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex4e = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -1102,7 +1093,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex4e = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -1113,7 +1103,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex4e = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -1123,7 +1112,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex4e = ex;
                 ProjectData.ClearProjectError();
             }
             try
@@ -1141,7 +1129,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex4e = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -1163,7 +1150,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex4e = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -1185,7 +1171,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex4e = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -1218,7 +1203,6 @@ namespace PelveVik
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception tex = ex;
                         ourpin = "";
                         ProjectData.ClearProjectError();
                     }
@@ -1292,7 +1276,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex = ex;
                 ProjectData.ClearProjectError();
             }
             return stored;
@@ -1315,7 +1298,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex = ex;
                 data = new Dictionary<string, string>();
                 ProjectData.ClearProjectError();
             }
@@ -1347,7 +1329,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex = ex;
                 ProjectData.ClearProjectError();
             }
             return userFile;
@@ -1365,7 +1346,6 @@ namespace PelveVik
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception tex = ex;
                     ProjectData.ClearProjectError();
                 }
             }
@@ -1384,7 +1364,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -1410,7 +1389,6 @@ namespace PelveVik
                     {
                         hashMode = OtpHashMode.Sha512;
                     }
-                    Exception digitsEx;
                     try
                     {
                         if (digits.SelectedText != null)
@@ -1421,7 +1399,6 @@ namespace PelveVik
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        digitsEx = ex;
                         ProjectData.ClearProjectError();
                     }
                     if (digs < 2)
@@ -1446,7 +1423,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -1460,7 +1436,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception tex4e = ex;
                 ProjectData.ClearProjectError();
             }
         }
