@@ -107,11 +107,11 @@ namespace ZenraRen
         {
             try
             {
-                TextBox argusername = username;
-                TextBox argdomain = domain;
-                UserDataProperties.checkLocaluserdom(ref argusername, ref argdomain);
-                domain = argdomain;
-                username = argusername;
+                TextBox userBox = username;
+                TextBox domainBox = domain;
+                UserDataProperties.checkLocaluserdom(ref userBox, ref domainBox);
+                domain = domainBox;
+                username = userBox;
             }
             catch (Exception ex)
             {
