@@ -88,15 +88,15 @@ namespace DortaLia
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				EventHandler value2 = new EventHandler(this.drivebox_SelectedIndexChanged);
+				EventHandler handler = new EventHandler(this.drivebox_SelectedIndexChanged);
 				if (this._drivebox != null)
 				{
-					this._drivebox.SelectedIndexChanged -= value2;
+					this._drivebox.SelectedIndexChanged -= handler;
 				}
 				this._drivebox = value;
 				if (this._drivebox != null)
 				{
-					this._drivebox.SelectedIndexChanged += value2;
+					this._drivebox.SelectedIndexChanged += handler;
 				}
 			}
 		}
@@ -227,15 +227,15 @@ namespace DortaLia
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				EventHandler value2 = new EventHandler(this.validatecredentials_Click);
+				EventHandler handler = new EventHandler(this.validatecredentials_Click);
 				if (this._validatecredentials != null)
 				{
-					this._validatecredentials.Click -= value2;
+					this._validatecredentials.Click -= handler;
 				}
 				this._validatecredentials = value;
 				if (this._validatecredentials != null)
 				{
-					this._validatecredentials.Click += value2;
+					this._validatecredentials.Click += handler;
 				}
 			}
 		}
@@ -249,15 +249,15 @@ namespace DortaLia
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				EventHandler value2 = new EventHandler(this.store_Click);
+				EventHandler handler = new EventHandler(this.store_Click);
 				if (this._store != null)
 				{
-					this._store.Click -= value2;
+					this._store.Click -= handler;
 				}
 				this._store = value;
 				if (this._store != null)
 				{
-					this._store.Click += value2;
+					this._store.Click += handler;
 				}
 			}
 		}
@@ -297,15 +297,15 @@ namespace DortaLia
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				KeyPressEventHandler value2 = new KeyPressEventHandler(this.pin1_KeyPress);
+				KeyPressEventHandler handler = new KeyPressEventHandler(this.pin1_KeyPress);
 				if (this._pin1 != null)
 				{
-					this._pin1.KeyPress -= value2;
+					this._pin1.KeyPress -= handler;
 				}
 				this._pin1 = value;
 				if (this._pin1 != null)
 				{
-					this._pin1.KeyPress += value2;
+					this._pin1.KeyPress += handler;
 				}
 			}
 		}
@@ -319,15 +319,15 @@ namespace DortaLia
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
-				KeyPressEventHandler value2 = new KeyPressEventHandler(this.pin2_KeyPress);
+				KeyPressEventHandler handler = new KeyPressEventHandler(this.pin2_KeyPress);
 				if (this._pin2 != null)
 				{
-					this._pin2.KeyPress -= value2;
+					this._pin2.KeyPress -= handler;
 				}
 				this._pin2 = value;
 				if (this._pin2 != null)
 				{
-					this._pin2.KeyPress += value2;
+					this._pin2.KeyPress += handler;
 				}
 			}
 		}
@@ -388,7 +388,7 @@ namespace DortaLia
 		[DebuggerStepThrough]
 		private void InitializeComponent()
 		{
-			ComponentResourceManager componentResourceManager = new ComponentResourceManager(typeof(sticktoken));
+			ComponentResourceManager resources = new ComponentResourceManager(typeof(sticktoken));
 			this.drivebox = new ComboBox();
 			this.Label1 = new Label();
 			this.username = new TextBox();
@@ -529,7 +529,7 @@ namespace DortaLia
 			base.Controls.Add(this.drivebox);
 			this.Font = new System.Drawing.Font("Microsoft Sans Serif", 12f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
 			base.FormBorderStyle = FormBorderStyle.FixedSingle;
-			base.Icon = (System.Drawing.Icon)componentResourceManager.GetObject("$this.Icon");
+			base.Icon = (System.Drawing.Icon)resources.GetObject("$this.Icon");
 			base.Margin = new Padding(5, 4, 5, 4);
 			base.MaximizeBox = false;
 			base.MinimizeBox = false;

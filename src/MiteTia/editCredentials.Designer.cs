@@ -300,18 +300,18 @@ namespace NorriZo
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value_click = store_Click;
+                EventHandler handler = store_Click;
                 Button value_store = _store;
                 if (value_store is not null)
                 {
-                    value_store.Click -= value_click;
+                    value_store.Click -= handler;
                 }
 
                 _store = value;
                 value_store = _store;
                 if (value_store is not null)
                 {
-                    value_store.Click += value_click;
+                    value_store.Click += handler;
                 }
             }
         }
@@ -326,18 +326,18 @@ namespace NorriZo
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value_click = validatecredentials_Click;
+                EventHandler handler = validatecredentials_Click;
                 Button value_validatecredentials = _validatecredentials;
                 if (value_validatecredentials is not null)
                 {
-                    value_validatecredentials.Click -= value_click;
+                    value_validatecredentials.Click -= handler;
                 }
 
                 _validatecredentials = value;
                 value_validatecredentials = _validatecredentials;
                 if (value_validatecredentials is not null)
                 {
-                    value_validatecredentials.Click += value_click;
+                    value_validatecredentials.Click += handler;
                 }
             }
         }
@@ -464,18 +464,18 @@ namespace NorriZo
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value_selectedvaluechanged = certlist_SelectedValueChanged;
+                EventHandler handler = certlist_SelectedValueChanged;
                 ListBox value_certlist = _certlist;
                 if (value_certlist is not null)
                 {
-                    value_certlist.SelectedValueChanged -= value_selectedvaluechanged;
+                    value_certlist.SelectedValueChanged -= handler;
                 }
 
                 _certlist = value;
                 value_certlist = _certlist;
                 if (value_certlist is not null)
                 {
-                    value_certlist.SelectedValueChanged += value_selectedvaluechanged;
+                    value_certlist.SelectedValueChanged += handler;
                 }
             }
         }
@@ -490,18 +490,18 @@ namespace NorriZo
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value_checkedchanged = hardwaretoken_CheckedChanged;
+                EventHandler handler = hardwaretoken_CheckedChanged;
                 CheckBox value_hardwaretoken = _hardwaretoken;
                 if (value_hardwaretoken is not null)
                 {
-                    value_hardwaretoken.CheckedChanged -= value_checkedchanged;
+                    value_hardwaretoken.CheckedChanged -= handler;
                 }
 
                 _hardwaretoken = value;
                 value_hardwaretoken = _hardwaretoken;
                 if (value_hardwaretoken is not null)
                 {
-                    value_hardwaretoken.CheckedChanged += value_checkedchanged;
+                    value_hardwaretoken.CheckedChanged += handler;
                 }
             }
         }
@@ -516,18 +516,18 @@ namespace NorriZo
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value_checkedchanged = timevalid_CheckedChanged;
+                EventHandler handler = timevalid_CheckedChanged;
                 CheckBox value_timevalid = _timevalid;
                 if (value_timevalid is not null)
                 {
-                    value_timevalid.CheckedChanged -= value_checkedchanged;
+                    value_timevalid.CheckedChanged -= handler;
                 }
 
                 _timevalid = value;
                 value_timevalid = _timevalid;
                 if (value_timevalid is not null)
                 {
-                    value_timevalid.CheckedChanged += value_checkedchanged;
+                    value_timevalid.CheckedChanged += handler;
                 }
             }
         }
@@ -598,18 +598,18 @@ namespace NorriZo
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value_checkedchanged = machinestore_CheckedChanged;
+                EventHandler handler = machinestore_CheckedChanged;
                 CheckBox value_machinestore = _machinestore;
                 if (value_machinestore is not null)
                 {
-                    value_machinestore.CheckedChanged -= value_checkedchanged;
+                    value_machinestore.CheckedChanged -= handler;
                 }
 
                 _machinestore = value;
                 value_machinestore = _machinestore;
                 if (value_machinestore is not null)
                 {
-                    value_machinestore.CheckedChanged += value_checkedchanged;
+                    value_machinestore.CheckedChanged += handler;
                 }
             }
         }

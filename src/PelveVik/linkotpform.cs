@@ -475,16 +475,16 @@ namespace PelveVik
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(this.store_Click);
+                EventHandler handler = new EventHandler(this.store_Click);
                 if (_store != null)
                 {
-                    _store.Click -= value2;
+                    _store.Click -= handler;
                 }
 
                 _store = value;
                 if (_store != null)
                 {
-                    _store.Click += value2;
+                    _store.Click += handler;
                 }
             }
         }
@@ -569,16 +569,16 @@ namespace PelveVik
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(this.domain_TextChanged);
+                EventHandler handler = new EventHandler(this.domain_TextChanged);
                 if (_domain != null)
                 {
-                    _domain.TextChanged -= value2;
+                    _domain.TextChanged -= handler;
                 }
 
                 _domain = value;
                 if (_domain != null)
                 {
-                    _domain.TextChanged += value2;
+                    _domain.TextChanged += handler;
                 }
             }
         }
@@ -607,16 +607,16 @@ namespace PelveVik
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(this.username_TextChanged);
+                EventHandler handler = new EventHandler(this.username_TextChanged);
                 if (_username != null)
                 {
-                    _username.TextChanged -= value2;
+                    _username.TextChanged -= handler;
                 }
 
                 _username = value;
                 if (_username != null)
                 {
-                    _username.TextChanged += value2;
+                    _username.TextChanged += handler;
                 }
             }
         }
@@ -631,16 +631,16 @@ namespace PelveVik
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(this.totp_key_TextChanged);
+                EventHandler handler = new EventHandler(this.totp_key_TextChanged);
                 if (_totp_key != null)
                 {
-                    _totp_key.TextChanged -= value2;
+                    _totp_key.TextChanged -= handler;
                 }
 
                 _totp_key = value;
                 if (_totp_key != null)
                 {
-                    _totp_key.TextChanged += value2;
+                    _totp_key.TextChanged += handler;
                 }
             }
         }
@@ -683,16 +683,16 @@ namespace PelveVik
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(this.PictureBox1_Click);
+                EventHandler handler = new EventHandler(this.PictureBox1_Click);
                 if (_PictureBox1 != null)
                 {
-                    _PictureBox1.Click -= value2;
+                    _PictureBox1.Click -= handler;
                 }
 
                 _PictureBox1 = value;
                 if (_PictureBox1 != null)
                 {
-                    _PictureBox1.Click += value2;
+                    _PictureBox1.Click += handler;
                 }
             }
         }
