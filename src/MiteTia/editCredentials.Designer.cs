@@ -259,24 +259,24 @@ namespace NorriZo
             this.AutoScaleDimensions = new System.Drawing.SizeF(14F, 29F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(920, 520);
-            this.Controls.Add((System.Windows.Forms.Control)this.certlist);
-            this.Controls.Add((System.Windows.Forms.Control)this.machinestore);
-            this.Controls.Add((System.Windows.Forms.Control)this.secret2);
-            this.Controls.Add((System.Windows.Forms.Control)this.Label6);
-            this.Controls.Add((System.Windows.Forms.Control)this.secret1);
-            this.Controls.Add((System.Windows.Forms.Control)this.Label1);
-            this.Controls.Add((System.Windows.Forms.Control)this.timevalid);
-            this.Controls.Add((System.Windows.Forms.Control)this.hardwaretoken);
-            this.Controls.Add((System.Windows.Forms.Control)this.store);
-            this.Controls.Add((System.Windows.Forms.Control)this.validatecredentials);
-            this.Controls.Add((System.Windows.Forms.Control)this.pass2);
-            this.Controls.Add((System.Windows.Forms.Control)this.pass1);
-            this.Controls.Add((System.Windows.Forms.Control)this.Label5);
-            this.Controls.Add((System.Windows.Forms.Control)this.Label4);
-            this.Controls.Add((System.Windows.Forms.Control)this.Label3);
-            this.Controls.Add((System.Windows.Forms.Control)this.domain);
-            this.Controls.Add((System.Windows.Forms.Control)this.Label2);
-            this.Controls.Add((System.Windows.Forms.Control)this.username);
+            this.Controls.Add(this.certlist);
+            this.Controls.Add(this.machinestore);
+            this.Controls.Add(this.secret2);
+            this.Controls.Add(this.Label6);
+            this.Controls.Add(this.secret1);
+            this.Controls.Add(this.Label1);
+            this.Controls.Add(this.timevalid);
+            this.Controls.Add(this.hardwaretoken);
+            this.Controls.Add(this.store);
+            this.Controls.Add(this.validatecredentials);
+            this.Controls.Add(this.pass2);
+            this.Controls.Add(this.pass1);
+            this.Controls.Add(this.Label5);
+            this.Controls.Add(this.Label4);
+            this.Controls.Add(this.Label3);
+            this.Controls.Add(this.domain);
+            this.Controls.Add(this.Label2);
+            this.Controls.Add(this.username);
             this.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
@@ -672,7 +672,7 @@ namespace NorriZo
                 {
                     try
                     {
-                        PlainHelper.set_RegistryRW_STR(@"HKCU\Software\MiteTia\CertificateDialogIsOpen", false, true, Conversions.ToString(1));
+                        PlainHelper.set_RegistryRW_STR(@"HKCU\Software\MiteTia\CertificateDialogIsOpen", false, true, "1");
                     }
                     catch (Exception ex)
                     {
@@ -681,7 +681,7 @@ namespace NorriZo
                     }
                     try
                     {
-                        PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\CertificateDialogIsOpen", false, true, Conversions.ToString(1));
+                        PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\CertificateDialogIsOpen", false, true, "1");
                     }
                     catch (Exception ex)
                     {
@@ -693,7 +693,7 @@ namespace NorriZo
                 {
                     try
                     {
-                        PlainHelper.set_RegistryRW_STR(@"HKCU\Software\MiteTia\CertificateDialogIsOpen", false, true, Conversions.ToString(0));
+                        PlainHelper.set_RegistryRW_STR(@"HKCU\Software\MiteTia\CertificateDialogIsOpen", false, true, "0");
                     }
                     catch (Exception ex)
                     {
@@ -702,7 +702,7 @@ namespace NorriZo
                     }
                     try
                     {
-                        PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\CertificateDialogIsOpen", false, true, Conversions.ToString(0));
+                        PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\CertificateDialogIsOpen", false, true, "0");
                     }
                     catch (Exception ex)
                     {
