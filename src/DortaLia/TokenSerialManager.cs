@@ -82,7 +82,7 @@ namespace DortaLia
 
         private static string DomainName_Core()
         {
-            string DomainName = "";
+            string name = "";
             if (TokenSerialManager.IsDomainMemberOnline())
             {
                 try
@@ -90,22 +90,22 @@ namespace DortaLia
                     Domain computerDomain = Domain.GetComputerDomain();
                     if (computerDomain != null)
                     {
-                        DomainName = computerDomain.Name.Trim().ToLower();
+                        name = computerDomain.Name.Trim().ToLower();
                     }
                 }
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
                     PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DomainName");
-                    DomainName = "";
+                    name = "";
                     ProjectData.ClearProjectError();
                 }
             }
-            if (DomainName == null)
+            if (name == null)
             {
-                DomainName = "";
+                name = "";
             }
-            return DomainName.ToLower();
+            return name.ToLower();
         }
 
         public static void StartEnsureDomainComputersCanReadAltSecurityIdentities(string samAccountName)
@@ -184,9 +184,9 @@ namespace DortaLia
 
         private static bool IsDomainMember_Core()
         {
-            bool flag = false;
+            bool isMember = false;
             string cached = "";
-            bool TT = false;
+            bool fromCache = false;
             try
             {
                 cached = Conversions.ToString(cacher.get_Second_Cacher("IsDomainMember", 60L));
@@ -196,28 +196,28 @@ namespace DortaLia
                 }
                 if (string.Compare(cached, "1", false) == 0)
                 {
-                    flag = true;
-                    TT = true;
+                    isMember = true;
+                    fromCache = true;
                 }
                 else if (string.Compare(cached, "0", false) == 0)
                 {
-                    flag = false;
-                    TT = true;
+                    isMember = false;
+                    fromCache = true;
                 }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
                 PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.IsDomainMember");
-                TT = false;
+                fromCache = false;
                 ProjectData.ClearProjectError();
             }
-            if (!TT)
+            if (!fromCache)
             {
-                flag = TokenSerialManager.IsDomainMemberorg();
+                isMember = TokenSerialManager.IsDomainMemberorg();
                 try
                 {
-                    if (flag)
+                    if (isMember)
                     {
                         cacher.set_Second_Cacher("IsDomainMember", 60L, "1");
                     }
@@ -233,7 +233,7 @@ namespace DortaLia
                     ProjectData.ClearProjectError();
                 }
             }
-            return flag;
+            return isMember;
         }
 
         private static bool IsDomainMemberorg()
@@ -317,8 +317,7 @@ namespace DortaLia
                 catch (ActiveDirectoryObjectNotFoundException ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    ActiveDirectoryObjectNotFoundException exception = ex;
-                    PelveVik.TOTPHelper.LogAdError(exception, "TokenSerialManager.IsDomainMemberorg");
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.IsDomainMemberorg");
                     result = false;
                     ProjectData.ClearProjectError();
                 }
@@ -362,7 +361,7 @@ namespace DortaLia
                     {
                         TimeSpan age = DateTime.UtcNow - dcCheckedUtc;
                         double seconds = age.TotalSeconds;
-                        if (seconds >= 0.0 && seconds < (double)(dcReachable ? DcReachableCacheSeconds : DcUnreachableCacheSeconds))
+                        if (seconds >= 0.0 && seconds < (dcReachable ? DcReachableCacheSeconds : DcUnreachableCacheSeconds))
                         {
                             return dcReachable;
                         }
@@ -454,9 +453,9 @@ namespace DortaLia
                 reachable = TokenSerialManager.DcAnswers(false, ref detail);
                 if (!reachable)
                 {
-                    string detail2 = "";
-                    reachable = TokenSerialManager.DcAnswers(true, ref detail2);
-                    detail = detail + " | rediscovery: " + detail2;
+                    string rediscoveryDetail = "";
+                    reachable = TokenSerialManager.DcAnswers(true, ref rediscoveryDetail);
+                    detail = detail + " | rediscovery: " + rediscoveryDetail;
                 }
             }
             catch (Exception ex)
@@ -492,59 +491,58 @@ namespace DortaLia
 
         private static bool DcAnswers(bool forceRediscovery, ref string detail)
         {
-            IntPtr intPtr = IntPtr.Zero;
+            IntPtr infoPtr = IntPtr.Zero;
             try
             {
-                int flags = 1073741840;
+                int flags = DS_RETURN_DNS_NAME | DS_DIRECTORY_SERVICE_REQUIRED;
                 if (forceRediscovery)
                 {
-                    flags |= 1;
+                    flags |= DS_FORCE_REDISCOVERY;
                 }
-                int num = TokenSerialManager.DsGetDcName(null, null, IntPtr.Zero, null, flags, ref intPtr);
-                if (num != 0 || intPtr == IntPtr.Zero)
+                int result = TokenSerialManager.DsGetDcName(null, null, IntPtr.Zero, null, flags, ref infoPtr);
+                if (result != 0 || infoPtr == IntPtr.Zero)
                 {
-                    detail = "DsGetDcName error " + num.ToString();
+                    detail = "DsGetDcName error " + result.ToString();
                     return false;
                 }
-                object info = Marshal.PtrToStructure(intPtr, typeof(TokenSerialManager.DOMAIN_CONTROLLER_INFO));
-                TokenSerialManager.DOMAIN_CONTROLLER_INFO domain_CONTROLLER_INFO = (info == null) ? default(TokenSerialManager.DOMAIN_CONTROLLER_INFO) : (TokenSerialManager.DOMAIN_CONTROLLER_INFO)info;
-                string item = (domain_CONTROLLER_INFO.DomainControllerName ?? "").TrimStart(new char[]
+                object info = Marshal.PtrToStructure(infoPtr, typeof(TokenSerialManager.DOMAIN_CONTROLLER_INFO));
+                TokenSerialManager.DOMAIN_CONTROLLER_INFO dcInfo = (info == null) ? default(TokenSerialManager.DOMAIN_CONTROLLER_INFO) : (TokenSerialManager.DOMAIN_CONTROLLER_INFO)info;
+                string dcName = (dcInfo.DomainControllerName ?? "").TrimStart(new char[]
         {
             '\\'
         }).Trim();
-                if (string.Compare(item, "", false) == 0)
+                if (string.Compare(dcName, "", false) == 0)
                 {
                     detail = "DsGetDcName returned no DC name";
                     return false;
                 }
                 using (TcpClient tcpClient = new TcpClient())
                 {
-                    IAsyncResult asyncResult = tcpClient.BeginConnect(item, 389, null, null);
+                    IAsyncResult asyncResult = tcpClient.BeginConnect(dcName, 389, null, null);
                     if (asyncResult.AsyncWaitHandle.WaitOne(DcConnectTimeoutMilliseconds))
                     {
-                        bool flag = false;
+                        bool connected = false;
                         try
                         {
                             tcpClient.EndConnect(asyncResult);
-                            flag = true;
+                            connected = true;
                         }
                         catch (Exception ex)
                         {
                             ProjectData.SetProjectError(ex);
-                            Exception ex2 = ex;
-                            detail = "DC " + item + " refused port 389: " + ex2.Message;
+                            detail = "DC " + dcName + " refused port 389: " + ex.Message;
                             ProjectData.ClearProjectError();
                         }
-                        if (flag)
+                        if (connected)
                         {
-                            detail = "DC " + item + " answers on port 389";
+                            detail = "DC " + dcName + " answers on port 389";
                             return true;
                         }
                         return false;
                     }
                     else
                     {
-                        detail = "DC " + item + " does not answer on port 389 within " + Conversions.ToString(DcConnectTimeoutMilliseconds) + " ms";
+                        detail = "DC " + dcName + " does not answer on port 389 within " + Conversions.ToString(DcConnectTimeoutMilliseconds) + " ms";
                         return false;
                     }
                 }
@@ -552,18 +550,17 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                detail = ex2.GetType().Name + ": " + ex2.Message;
+                detail = ex.GetType().Name + ": " + ex.Message;
                 ProjectData.ClearProjectError();
                 return false;
             }
             finally
             {
-                if (intPtr != IntPtr.Zero)
+                if (infoPtr != IntPtr.Zero)
                 {
                     try
                     {
-                        TokenSerialManager.NetApiBufferFree(intPtr);
+                        TokenSerialManager.NetApiBufferFree(infoPtr);
                     }
                     catch (Exception ex3)
                     {
@@ -576,7 +573,7 @@ namespace DortaLia
 
         public static int ImportDirectory(string DirectoryPath, bool DeleteAfterImportort = true, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
         {
-            int num = 0;
+            int imported = 0;
             if (RunAsDomain == null)
             {
                 RunAsDomain = "";
@@ -594,113 +591,108 @@ namespace DortaLia
                 string[] files = Directory.GetFiles(DirectoryPath, "*.user");
                 if (files != null && Enumerable.Count(files) > 0)
                 {
-                    string sItem = "";
-                    Exception ex;
+                    string actionSuffix = "";
                     try
                     {
-                        sItem = TokenSerialManager.getLoggoffAction();
-                        if (sItem == null)
+                        actionSuffix = TokenSerialManager.getLoggoffAction();
+                        if (actionSuffix == null)
                         {
-                            sItem = "";
+                            actionSuffix = "";
                         }
-                        if (string.Compare(sItem.Trim(), "1", false) == 0 | string.Compare(sItem.Trim(), "2", false) == 0)
+                        if (string.Compare(actionSuffix.Trim(), "1", false) == 0 | string.Compare(actionSuffix.Trim(), "2", false) == 0)
                         {
-                            sItem = "_" + sItem;
+                            actionSuffix = "_" + actionSuffix;
                         }
                         else
                         {
-                            sItem = "";
+                            actionSuffix = "";
                         }
                     }
                     catch (Exception ex2)
                     {
                         ProjectData.SetProjectError(ex2);
-                        ex = ex2;
-                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
-                        sItem = "";
+                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ImportDirectory");
+                        actionSuffix = "";
                         ProjectData.ClearProjectError();
                     }
-                    foreach (string text in files)
+                    foreach (string file in files)
                     {
-                        string text2 = "";
+                        string content = "";
                         try
                         {
-                            text2 = File.ReadAllText(text);
-                            if (text2 != null && string.Compare(text2.Trim(), "", false) != 0)
+                            content = File.ReadAllText(file);
+                            if (content != null && string.Compare(content.Trim(), "", false) != 0)
                             {
-                                string[] array2 = new string[0];
-                                string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(text);
-                                bool flag = false;
-                                string currentSerials = "";
+                                string[] serials = new string[0];
+                                string user = Path.GetFileNameWithoutExtension(file);
+                                bool isNewUser = false;
+                                string existing = "";
                                 try
                                 {
-                                    currentSerials = TokenSerialManager.ReadSerialForUser(fileNameWithoutExtension);
-                                    if (currentSerials == null)
+                                    existing = TokenSerialManager.ReadSerialForUser(user);
+                                    if (existing == null)
                                     {
-                                        currentSerials = "";
+                                        existing = "";
                                     }
-                                    if (string.Compare(currentSerials.Trim(), "", false) != 0 && currentSerials.ToLower().Contains("newuser"))
+                                    if (string.Compare(existing.Trim(), "", false) != 0 && existing.ToLower().Contains("newuser"))
                                     {
-                                        flag = true;
+                                        isNewUser = true;
                                     }
                                 }
                                 catch (Exception ex3)
                                 {
                                     ProjectData.SetProjectError(ex3);
-                                    ex = ex3;
-                                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
+                                    PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.ImportDirectory");
                                     ProjectData.ClearProjectError();
                                 }
-                                if (flag)
+                                if (isNewUser)
                                 {
-                                    if (text2.Contains(","))
+                                    if (content.Contains(","))
                                     {
-                                        array2 = text2.Split(new char[]
+                                        serials = content.Split(new char[]
                                         {
                                             ','
                                         });
                                     }
                                     else
                                     {
-                                        Array.Resize<string>(ref array2, 1);
-                                        array2[0] = text2.Trim();
+                                        Array.Resize<string>(ref serials, 1);
+                                        serials[0] = content.Trim();
                                     }
-                                    if (array2 != null && checked((int)Enumerable.Count(array2)) > 0)
+                                    if (serials != null && Enumerable.Count(serials) > 0)
                                     {
-                                        bool flag2 = true;
-                                        foreach (string entry in array2)
+                                        bool allStored = true;
+                                        foreach (string item in serials)
                                         {
-                                            string text3 = entry.Trim();
+                                            string serial = item.Trim();
                                             try
                                             {
-                                                if (!TokenSerialManager.StoreSerialForUser(fileNameWithoutExtension, text3 + sItem, RunAsUsername, RunAsDomain, RunAspassword))
+                                                if (!TokenSerialManager.StoreSerialForUser(user, serial + actionSuffix, RunAsUsername, RunAsDomain, RunAspassword))
                                                 {
-                                                    flag2 = false;
+                                                    allStored = false;
                                                 }
                                             }
                                             catch (Exception ex4)
                                             {
                                                 ProjectData.SetProjectError(ex4);
-                                                ex = ex4;
-                                                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
-                                                flag2 = false;
+                                                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.ImportDirectory");
+                                                allStored = false;
                                                 ProjectData.ClearProjectError();
                                             }
                                         }
-                                        if (flag2)
+                                        if (allStored)
                                         {
-                                            num = checked(num + 1);
+                                            imported = checked(imported + 1);
                                             if (DeleteAfterImportort)
                                             {
                                                 try
                                                 {
-                                                    File.Delete(text);
+                                                    File.Delete(file);
                                                 }
                                                 catch (Exception ex5)
                                                 {
                                                     ProjectData.SetProjectError(ex5);
-                                                    ex = ex5;
-                                                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
+                                                    PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.ImportDirectory");
                                                     ProjectData.ClearProjectError();
                                                 }
                                             }
@@ -712,101 +704,96 @@ namespace DortaLia
                         catch (Exception ex6)
                         {
                             ProjectData.SetProjectError(ex6);
-                            ex = ex6;
-                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
+                            PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.ImportDirectory");
                             ProjectData.ClearProjectError();
                         }
                     }
                 }
             }
-            return num;
+            return imported;
         }
 
         private static string getLoggoffAction()
         {
-            string text = "0";
-            string text2 = "0";
-            string text3 = "0";
+            string highest = "0";
+            string cardTokenAction = "0";
+            string cpAction = "0";
             try
             {
-                text2 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false);
-                if (text2 == null)
+                cardTokenAction = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false);
+                if (cardTokenAction == null)
                 {
-                    text2 = "";
+                    cardTokenAction = "";
                 }
-                if (string.Compare(text2.Trim(), "", false) == 0)
+                if (string.Compare(cardTokenAction.Trim(), "", false) == 0)
                 {
                     PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false, "0");
                 }
-                if (string.Compare(text2.Trim(), "0", false) != 0 & string.Compare(text2.Trim(), "1", false) != 0 & string.Compare(text2.Trim(), "2", false) != 0)
+                if (string.Compare(cardTokenAction.Trim(), "0", false) != 0 & string.Compare(cardTokenAction.Trim(), "1", false) != 0 & string.Compare(cardTokenAction.Trim(), "2", false) != 0)
                 {
-                    text2 = "0";
+                    cardTokenAction = "0";
                 }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                text2 = "0";
+                cardTokenAction = "0";
                 ProjectData.ClearProjectError();
             }
             try
             {
-                text3 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false);
-                if (text3 == null)
+                cpAction = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false);
+                if (cpAction == null)
                 {
-                    text3 = "";
+                    cpAction = "";
                 }
-                if (string.Compare(text3.Trim(), "", false) == 0)
+                if (string.Compare(cpAction.Trim(), "", false) == 0)
                 {
                     PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false, "0");
                 }
-                if (string.Compare(text3.Trim(), "0", false) != 0 & string.Compare(text3.Trim(), "1", false) != 0 & string.Compare(text3.Trim(), "2", false) != 0)
+                if (string.Compare(cpAction.Trim(), "0", false) != 0 & string.Compare(cpAction.Trim(), "1", false) != 0 & string.Compare(cpAction.Trim(), "2", false) != 0)
                 {
-                    text3 = "0";
+                    cpAction = "0";
                 }
             }
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception ex2 = ex3;
-                text3 = "0";
+                cpAction = "0";
                 ProjectData.ClearProjectError();
             }
             try
             {
-                if (Conversions.ToInteger(text2) > Conversions.ToInteger(text))
+                if (Conversions.ToInteger(cardTokenAction) > Conversions.ToInteger(highest))
                 {
-                    text = text2;
+                    highest = cardTokenAction;
                 }
             }
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                Exception ex5 = ex4;
-                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.getLoggoffAction");
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.getLoggoffAction");
                 ProjectData.ClearProjectError();
             }
             try
             {
-                if (Conversions.ToInteger(text3) > Conversions.ToInteger(text))
+                if (Conversions.ToInteger(cpAction) > Conversions.ToInteger(highest))
                 {
-                    text = text3;
+                    highest = cpAction;
                 }
             }
             catch (Exception ex6)
             {
                 ProjectData.SetProjectError(ex6);
-                Exception ex5 = ex6;
-                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.getLoggoffAction");
+                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.getLoggoffAction");
                 ProjectData.ClearProjectError();
             }
-            return text;
+            return highest;
         }
 
         public static bool StoreSerialForUser(string samAccountName, string serial, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
         {
-            bool flag = false;
+            bool stored = false;
             try
             {
                 if (RunAsUsername == null)
@@ -825,8 +812,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreSerialForUser");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreSerialForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -843,8 +829,7 @@ namespace DortaLia
                 catch (Exception ex3)
                 {
                     ProjectData.SetProjectError(ex3);
-                    Exception ex2 = ex3;
-                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreSerialForUser");
+                    PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.StoreSerialForUser");
                     ProjectData.ClearProjectError();
                 }
                 if (string.Compare(serial, "", false) != 0)
@@ -855,34 +840,34 @@ namespace DortaLia
                     }
                     else
                     {
-                        string[] array = serial.Split(new char[]
+                        string[] parts = serial.Split(new char[]
                         {
                             ','
                         });
-                        for (int i = 0; i < array.Length; i = checked(i + 1))
+                        for (int i = 0; i < parts.Length; i = checked(i + 1))
                         {
-                            string text = array[i];
-                            if (text == null)
+                            string item = parts[i];
+                            if (item == null)
                             {
-                                text = "";
+                                item = "";
                             }
-                            text = text.Trim();
-                            bool flag2 = false;
+                            item = item.Trim();
+                            bool ok = false;
                             if (string.Compare(RunAspassword.Trim(), "", false) != 0 & string.Compare(RunAsUsername.Trim(), "", false) != 0 & string.Compare(RunAsDomain.Trim(), "", false) != 0)
                             {
-                                flag2 = TokenSerialManager.StoreSerialForUser_AsOtherUser(samAccountName, text, RunAsUsername, RunAsDomain, RunAspassword);
-                                if (!flag2)
+                                ok = TokenSerialManager.StoreSerialForUser_AsOtherUser(samAccountName, item, RunAsUsername, RunAsDomain, RunAspassword);
+                                if (!ok)
                                 {
-                                    flag2 = TokenSerialManager.Store_SerialForUser(samAccountName, text);
+                                    ok = TokenSerialManager.Store_SerialForUser(samAccountName, item);
                                 }
                             }
                             else
                             {
-                                flag2 = TokenSerialManager.Store_SerialForUser(samAccountName, text);
+                                ok = TokenSerialManager.Store_SerialForUser(samAccountName, item);
                             }
-                            if (flag2)
+                            if (ok)
                             {
-                                flag = true;
+                                stored = true;
                             }
                         }
                     }
@@ -891,48 +876,46 @@ namespace DortaLia
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                Exception ex2 = ex4;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreSerialForUser");
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.StoreSerialForUser");
                 ProjectData.ClearProjectError();
             }
             try
             {
-                if (flag)
+                if (stored)
                 {
-                    string text2 = TokenSerialManager.ReadSerialForUser(samAccountName);
-                    if (text2 == null)
+                    string current = TokenSerialManager.ReadSerialForUser(samAccountName);
+                    if (current == null)
                     {
-                        text2 = "";
-                        flag = false;
+                        current = "";
+                        stored = false;
                     }
-                    if (string.Compare(text2.Trim(), "", false) == 0)
+                    if (string.Compare(current.Trim(), "", false) == 0)
                     {
-                        flag = false;
+                        stored = false;
                     }
-                    if (flag)
+                    if (stored)
                     {
-                        string text3 = serial;
-                        text3 = Strings.Replace(text3, "mitetia_", "", 1, -1, CompareMethod.Binary);
-                        if (text3.Contains("_"))
+                        string expected = serial;
+                        expected = Strings.Replace(expected, "mitetia_", "", 1, -1, CompareMethod.Binary);
+                        if (expected.Contains("_"))
                         {
-                            text3 = text3.Split(new char[]
+                            expected = expected.Split(new char[]
                             {
                                 '_'
                             })[0];
                         }
-                        flag = text2.Contains(text3);
+                        stored = current.Contains(expected);
                     }
                 }
             }
             catch (Exception ex5)
             {
                 ProjectData.SetProjectError(ex5);
-                Exception ex2 = ex5;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreSerialForUser");
-                flag = false;
+                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.StoreSerialForUser");
+                stored = false;
                 ProjectData.ClearProjectError();
             }
-            return flag;
+            return stored;
         }
 
         private static byte[] Utf8BytesOrEmpty(string value)
@@ -996,7 +979,6 @@ namespace DortaLia
             string key = "<USER_DATA_ENCRYPTION_KEY>";
             byte[] array = TokenSerialManager.Utf8BytesOrEmpty(Data);
             string registry = "0";
-            Exception ex;
             try
             {
                 registry = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Config\\UseDomainDPAPI", true, false);
@@ -1013,8 +995,7 @@ namespace DortaLia
             catch (Exception ex2)
             {
                 ProjectData.SetProjectError(ex2);
-                ex = ex2;
-                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.EncryptUserData");
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.EncryptUserData");
                 registry = "0";
                 ProjectData.ClearProjectError();
             }
@@ -1031,8 +1012,7 @@ namespace DortaLia
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                ex3 = ex4;
-                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.EncryptUserData");
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.EncryptUserData");
                 array2 = array;
                 ProjectData.ClearProjectError();
             }
@@ -1046,8 +1026,7 @@ namespace DortaLia
                 catch (Exception ex5)
                 {
                     ProjectData.SetProjectError(ex5);
-                    ex = ex5;
-                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.EncryptUserData");
+                    PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.EncryptUserData");
                     array3 = array2;
                     ProjectData.ClearProjectError();
                 }
@@ -1064,7 +1043,6 @@ namespace DortaLia
             string key = "<USER_DATA_ENCRYPTION_KEY>";
             byte[] array = TokenSerialManager.FromBase64OrEmpty(Data);
             byte[] array2 = new byte[0];
-            Exception ex;
             if (SkipDPAPI)
             {
                 array2 = array;
@@ -1086,8 +1064,7 @@ namespace DortaLia
                 catch (Exception ex2)
                 {
                     ProjectData.SetProjectError(ex2);
-                    ex = ex2;
-                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DecryptUserData");
+                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DecryptUserData");
                     array2 = array;
                     ProjectData.ClearProjectError();
                 }
@@ -1101,8 +1078,7 @@ namespace DortaLia
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                ex3 = ex4;
-                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.DecryptUserData");
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DecryptUserData");
                 array3 = array2;
                 ProjectData.ClearProjectError();
             }
@@ -1116,8 +1092,7 @@ namespace DortaLia
                 catch (Exception ex5)
                 {
                     ProjectData.SetProjectError(ex5);
-                    ex = ex5;
-                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DecryptUserData");
+                    PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.DecryptUserData");
                     bytes = new byte[0];
                     ProjectData.ClearProjectError();
                 }
@@ -1151,8 +1126,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreDataForUser");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreDataForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -1162,8 +1136,7 @@ namespace DortaLia
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception ex2 = ex3;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreDataForUser");
+                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.StoreDataForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -1182,8 +1155,7 @@ namespace DortaLia
                     catch (Exception ex4)
                     {
                         ProjectData.SetProjectError(ex4);
-                        Exception ex2 = ex4;
-                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreDataForUser");
+                        PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.StoreDataForUser");
                         ProjectData.ClearProjectError();
                     }
                     if (string.Compare(data.ToLower(), "clear", false) == 0 | string.Compare(data.ToLower(), "delete", false) == 0)
@@ -1216,8 +1188,7 @@ namespace DortaLia
             catch (Exception ex5)
             {
                 ProjectData.SetProjectError(ex5);
-                Exception ex2 = ex5;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreDataForUser");
+                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.StoreDataForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -1249,8 +1220,7 @@ namespace DortaLia
             catch (Exception ex6)
             {
                 ProjectData.SetProjectError(ex6);
-                Exception ex2 = ex6;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreDataForUser");
+                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.StoreDataForUser");
                 flag = false;
                 ProjectData.ClearProjectError();
             }
@@ -1280,8 +1250,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreTOTPForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -1293,8 +1262,7 @@ namespace DortaLia
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception ex2 = ex3;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.StoreTOTPForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -1304,8 +1272,7 @@ namespace DortaLia
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                Exception ex2 = ex4;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.StoreTOTPForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -1324,8 +1291,7 @@ namespace DortaLia
                     catch (Exception ex5)
                     {
                         ProjectData.SetProjectError(ex5);
-                        Exception ex2 = ex5;
-                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                        PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.StoreTOTPForUser");
                         ProjectData.ClearProjectError();
                     }
                     if (string.Compare(data.ToLower(), "clear", false) == 0 | string.Compare(data.ToLower(), "delete", false) == 0)
@@ -1358,8 +1324,7 @@ namespace DortaLia
             catch (Exception ex6)
             {
                 ProjectData.SetProjectError(ex6);
-                Exception ex2 = ex6;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.StoreTOTPForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -1391,8 +1356,7 @@ namespace DortaLia
             catch (Exception ex7)
             {
                 ProjectData.SetProjectError(ex7);
-                Exception ex2 = ex7;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.StoreTOTPForUser");
+                PelveVik.TOTPHelper.LogAdError(ex7, "TokenSerialManager.StoreTOTPForUser");
                 flag = false;
                 ProjectData.ClearProjectError();
             }
@@ -1457,8 +1421,7 @@ namespace DortaLia
                         catch (Exception ex)
                         {
                             ProjectData.SetProjectError(ex);
-                            Exception ex2 = ex;
-                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearall");
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.clearall");
                             ProjectData.ClearProjectError();
                         }
                         try
@@ -1475,8 +1438,7 @@ namespace DortaLia
                         catch (Exception ex3)
                         {
                             ProjectData.SetProjectError(ex3);
-                            Exception ex2 = ex3;
-                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearall");
+                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.clearall");
                             ProjectData.ClearProjectError();
                         }
                         userEntry.CommitChanges();
@@ -1487,8 +1449,7 @@ namespace DortaLia
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                Exception ex2 = ex4;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearall");
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.clearall");
                 ProjectData.ClearProjectError();
             }
         }
@@ -1552,8 +1513,7 @@ namespace DortaLia
                                     catch (Exception ex)
                                     {
                                         ProjectData.SetProjectError(ex);
-                                        Exception ex2 = ex;
-                                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.RemoveSerialNumber");
+                                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.RemoveSerialNumber");
                                         ProjectData.ClearProjectError();
                                     }
                                     if (string.Compare(text, "", false) != 0 && text.Trim().ToLower().StartsWith(SerialNumber.Trim().ToLower()))
@@ -1566,8 +1526,7 @@ namespace DortaLia
                         catch (Exception ex3)
                         {
                             ProjectData.SetProjectError(ex3);
-                            Exception ex2 = ex3;
-                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.RemoveSerialNumber");
+                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.RemoveSerialNumber");
                             ProjectData.ClearProjectError();
                         }
                         try
@@ -1584,8 +1543,7 @@ namespace DortaLia
                         catch (Exception ex4)
                         {
                             ProjectData.SetProjectError(ex4);
-                            Exception ex5 = ex4;
-                            PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.RemoveSerialNumber");
+                            PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.RemoveSerialNumber");
                             ProjectData.ClearProjectError();
                         }
                         userEntry.CommitChanges();
@@ -1596,8 +1554,7 @@ namespace DortaLia
             catch (Exception ex6)
             {
                 ProjectData.SetProjectError(ex6);
-                Exception ex5 = ex6;
-                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.RemoveSerialNumber");
+                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.RemoveSerialNumber");
                 ProjectData.ClearProjectError();
             }
         }
@@ -1660,8 +1617,7 @@ namespace DortaLia
                         catch (Exception ex)
                         {
                             ProjectData.SetProjectError(ex);
-                            Exception ex2 = ex;
-                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearDataall");
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.clearDataall");
                             ProjectData.ClearProjectError();
                         }
                         try
@@ -1678,8 +1634,7 @@ namespace DortaLia
                         catch (Exception ex3)
                         {
                             ProjectData.SetProjectError(ex3);
-                            Exception ex2 = ex3;
-                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearDataall");
+                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.clearDataall");
                             ProjectData.ClearProjectError();
                         }
                         userEntry.CommitChanges();
@@ -1690,8 +1645,7 @@ namespace DortaLia
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                Exception ex2 = ex4;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.clearDataall");
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.clearDataall");
                 ProjectData.ClearProjectError();
             }
         }
@@ -1706,7 +1660,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -1723,7 +1676,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -1740,7 +1692,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -1833,8 +1784,7 @@ namespace DortaLia
                         catch (Exception ex)
                         {
                             ProjectData.SetProjectError(ex);
-                            Exception ex2 = ex;
-                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_SerialForUser");
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_SerialForUser");
                             ProjectData.ClearProjectError();
                         }
                         try
@@ -1851,8 +1801,7 @@ namespace DortaLia
                         catch (Exception ex3)
                         {
                             ProjectData.SetProjectError(ex3);
-                            Exception ex2 = ex3;
-                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_SerialForUser");
+                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.Store_SerialForUser");
                             ProjectData.ClearProjectError();
                         }
                         properties.Add(TokenSerialManager.PREFIX + serial);
@@ -1867,8 +1816,7 @@ namespace DortaLia
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                Exception ex2 = ex4;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_SerialForUser");
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.Store_SerialForUser");
                 flag = false;
                 ProjectData.ClearProjectError();
             }
@@ -1905,8 +1853,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_DataForUser");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_DataForUser");
                 ProjectData.ClearProjectError();
             }
             bool flag;
@@ -1956,8 +1903,7 @@ namespace DortaLia
                         catch (Exception ex)
                         {
                             ProjectData.SetProjectError(ex);
-                            Exception ex2 = ex;
-                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_DataForUser");
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_DataForUser");
                             ProjectData.ClearProjectError();
                         }
                         try
@@ -1974,8 +1920,7 @@ namespace DortaLia
                         catch (Exception ex3)
                         {
                             ProjectData.SetProjectError(ex3);
-                            Exception ex2 = ex3;
-                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_DataForUser");
+                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.Store_DataForUser");
                             ProjectData.ClearProjectError();
                         }
                         properties.Add("selravio_" + data);
@@ -1990,8 +1935,7 @@ namespace DortaLia
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                Exception ex2 = ex4;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_DataForUser");
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.Store_DataForUser");
                 flag = false;
                 ProjectData.ClearProjectError();
             }
@@ -2028,8 +1972,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_TOTPForUser");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_TOTPForUser");
                 ProjectData.ClearProjectError();
             }
             bool flag;
@@ -2079,8 +2022,7 @@ namespace DortaLia
                         catch (Exception ex)
                         {
                             ProjectData.SetProjectError(ex);
-                            Exception ex2 = ex;
-                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_TOTPForUser");
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_TOTPForUser");
                             ProjectData.ClearProjectError();
                         }
                         try
@@ -2097,8 +2039,7 @@ namespace DortaLia
                         catch (Exception ex3)
                         {
                             ProjectData.SetProjectError(ex3);
-                            Exception ex2 = ex3;
-                            PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_TOTPForUser");
+                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.Store_TOTPForUser");
                             ProjectData.ClearProjectError();
                         }
                         properties.Add("worker_" + data);
@@ -2113,8 +2054,7 @@ namespace DortaLia
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                Exception ex2 = ex4;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.Store_TOTPForUser");
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.Store_TOTPForUser");
                 flag = false;
                 ProjectData.ClearProjectError();
             }
@@ -2156,8 +2096,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.FindBaseMatch");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.FindBaseMatch");
                 ProjectData.ClearProjectError();
             }
             actionString = "0";
@@ -2248,8 +2187,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadSerialForUser");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadSerialForUser");
                 result = "";
                 ProjectData.ClearProjectError();
             }
@@ -2352,8 +2290,7 @@ namespace DortaLia
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception ex2 = ex;
-                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadDataForUser");
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadDataForUser");
                         text = "";
                         ProjectData.ClearProjectError();
                     }
@@ -2371,8 +2308,7 @@ namespace DortaLia
                     catch (Exception ex3)
                     {
                         ProjectData.SetProjectError(ex3);
-                        Exception ex2 = ex3;
-                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadDataForUser");
+                        PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.ReadDataForUser");
                         text = "";
                         ProjectData.ClearProjectError();
                     }
@@ -2407,8 +2343,7 @@ namespace DortaLia
                     catch (Exception ex4)
                     {
                         ProjectData.SetProjectError(ex4);
-                        Exception ex2 = ex4;
-                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadDataForUser");
+                        PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.ReadDataForUser");
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -2434,8 +2369,7 @@ namespace DortaLia
                 catch (Exception ex5)
                 {
                     ProjectData.SetProjectError(ex5);
-                    Exception ex2 = ex5;
-                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadDataForUser");
+                    PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.ReadDataForUser");
                     ProjectData.ClearProjectError();
                 }
                 result = text;
@@ -2443,8 +2377,7 @@ namespace DortaLia
             catch (Exception ex6)
             {
                 ProjectData.SetProjectError(ex6);
-                Exception ex2 = ex6;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadDataForUser");
+                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.ReadDataForUser");
                 result = "";
                 ProjectData.ClearProjectError();
             }
@@ -2569,8 +2502,7 @@ namespace DortaLia
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception ex2 = ex;
-                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadTOTPForUser");
                         ProjectData.ClearProjectError();
                     }
                     try
@@ -2580,8 +2512,7 @@ namespace DortaLia
                     catch (Exception ex3)
                     {
                         ProjectData.SetProjectError(ex3);
-                        Exception ex2 = ex3;
-                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                        PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.ReadTOTPForUser");
                         text = "";
                         ProjectData.ClearProjectError();
                     }
@@ -2599,8 +2530,7 @@ namespace DortaLia
                     catch (Exception ex4)
                     {
                         ProjectData.SetProjectError(ex4);
-                        Exception ex2 = ex4;
-                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                        PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.ReadTOTPForUser");
                         text = "";
                         ProjectData.ClearProjectError();
                     }
@@ -2635,8 +2565,7 @@ namespace DortaLia
                     catch (Exception ex5)
                     {
                         ProjectData.SetProjectError(ex5);
-                        Exception ex2 = ex5;
-                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                        PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.ReadTOTPForUser");
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -2662,8 +2591,7 @@ namespace DortaLia
                 catch (Exception ex6)
                 {
                     ProjectData.SetProjectError(ex6);
-                    Exception ex2 = ex6;
-                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                    PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.ReadTOTPForUser");
                     ProjectData.ClearProjectError();
                 }
                 result = text;
@@ -2671,8 +2599,7 @@ namespace DortaLia
             catch (Exception ex7)
             {
                 ProjectData.SetProjectError(ex7);
-                Exception ex2 = ex7;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadTOTPForUser");
+                PelveVik.TOTPHelper.LogAdError(ex7, "TokenSerialManager.ReadTOTPForUser");
                 result = "";
                 ProjectData.ClearProjectError();
             }
@@ -2773,8 +2700,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.HasUserThisSerial");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.HasUserThisSerial");
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -2862,8 +2788,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadSerialForUserWithoutAction");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadSerialForUserWithoutAction");
                 result = "";
                 ProjectData.ClearProjectError();
             }
@@ -2920,8 +2845,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.FindUsersBySerial");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.FindUsersBySerial");
                 ProjectData.ClearProjectError();
             }
             return list;
@@ -2946,8 +2870,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DidAction");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DidAction");
                 ProjectData.ClearProjectError();
             }
             try
@@ -2998,16 +2921,14 @@ namespace DortaLia
                 catch (Exception ex3)
                 {
                     ProjectData.SetProjectError(ex3);
-                    Exception ex2 = ex3;
-                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DidAction");
+                    PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.DidAction");
                     ProjectData.ClearProjectError();
                 }
             }
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
-                Exception ex2 = ex4;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DidAction");
+                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DidAction");
                 ProjectData.ClearProjectError();
             }
             return result;
@@ -3027,7 +2948,6 @@ namespace DortaLia
             {
                 User = "";
             }
-            Exception ex;
             try
             {
                 if (User.Contains("\\"))
@@ -3048,8 +2968,7 @@ namespace DortaLia
             catch (Exception ex2)
             {
                 ProjectData.SetProjectError(ex2);
-                ex = ex2;
-                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DoAction");
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DoAction");
                 ProjectData.ClearProjectError();
             }
             string text = "";
@@ -3065,8 +2984,7 @@ namespace DortaLia
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception ex4 = ex3;
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DoAction");
+                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.DoAction");
                 text = "0";
                 ProjectData.ClearProjectError();
             }
@@ -3081,8 +2999,7 @@ namespace DortaLia
             catch (Exception ex5)
             {
                 ProjectData.SetProjectError(ex5);
-                Exception ex4 = ex5;
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DoAction");
+                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.DoAction");
                 text2 = "0";
                 ProjectData.ClearProjectError();
             }
@@ -3097,8 +3014,7 @@ namespace DortaLia
             catch (Exception ex6)
             {
                 ProjectData.SetProjectError(ex6);
-                Exception ex7 = ex6;
-                PelveVik.TOTPHelper.LogAdError(ex7, "TokenSerialManager.DoAction");
+                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.DoAction");
                 action = "0";
                 ProjectData.ClearProjectError();
             }
@@ -3128,16 +3044,14 @@ namespace DortaLia
                     catch (Exception ex8)
                     {
                         ProjectData.SetProjectError(ex8);
-                        Exception ex4 = ex8;
-                        PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DoAction");
+                        PelveVik.TOTPHelper.LogAdError(ex8, "TokenSerialManager.DoAction");
                         ProjectData.ClearProjectError();
                     }
                 }
                 catch (Exception ex9)
                 {
                     ProjectData.SetProjectError(ex9);
-                    Exception ex4 = ex9;
-                    PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DoAction");
+                    PelveVik.TOTPHelper.LogAdError(ex9, "TokenSerialManager.DoAction");
                     ProjectData.ClearProjectError();
                 }
             }
@@ -3209,8 +3123,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.FindUniqueUser");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.FindUniqueUser");
                 result = "";
                 ProjectData.ClearProjectError();
             }
@@ -3282,8 +3195,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.GetUserEntry");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.GetUserEntry");
                 ProjectData.ClearProjectError();
                 return null;
             }
@@ -3359,8 +3271,7 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ReadUserEntry");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadUserEntry");
                 ProjectData.ClearProjectError();
                 return null;
             }
@@ -3438,24 +3349,21 @@ namespace DortaLia
             catch (UnauthorizedAccessException ex)
             {
                 ProjectData.SetProjectError(ex);
-                UnauthorizedAccessException exception = ex;
-                PelveVik.TOTPHelper.LogAdError(exception, "TokenSerialManager.CanWriteUserAttribute");
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.CanWriteUserAttribute");
                 result = false;
                 ProjectData.ClearProjectError();
             }
             catch (COMException ex2)
             {
                 ProjectData.SetProjectError(ex2);
-                COMException exception2 = ex2;
-                PelveVik.TOTPHelper.LogAdError(exception2, "TokenSerialManager.CanWriteUserAttribute");
+                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.CanWriteUserAttribute");
                 result = false;
                 ProjectData.ClearProjectError();
             }
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
-                Exception exception3 = ex3;
-                PelveVik.TOTPHelper.LogAdError(exception3, "TokenSerialManager.CanWriteUserAttribute");
+                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.CanWriteUserAttribute");
                 result = false;
                 ProjectData.ClearProjectError();
             }
