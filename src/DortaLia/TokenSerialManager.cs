@@ -977,137 +977,135 @@ namespace DortaLia
         public static string EncryptUserData(string Data, string LogonName, string usersecret = "")
         {
             string key = "<USER_DATA_ENCRYPTION_KEY>";
-            byte[] array = TokenSerialManager.Utf8BytesOrEmpty(Data);
-            string registry = "0";
+            byte[] plain = TokenSerialManager.Utf8BytesOrEmpty(Data);
+            string useDomainDpapi = "0";
             try
             {
-                registry = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Config\\UseDomainDPAPI", true, false);
-                if (registry == null)
+                useDomainDpapi = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Config\\UseDomainDPAPI", true, false);
+                if (useDomainDpapi == null)
                 {
-                    registry = "";
+                    useDomainDpapi = "";
                 }
-                if (string.Compare(registry, "1", false) != 0 & string.Compare(registry, "0", false) != 0)
+                if (string.Compare(useDomainDpapi, "1", false) != 0 & string.Compare(useDomainDpapi, "0", false) != 0)
                 {
                     PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Config\\UseDomainDPAPI", true, true, Conversions.ToString(0));
-                    registry = "0";
+                    useDomainDpapi = "0";
                 }
             }
             catch (Exception ex2)
             {
                 ProjectData.SetProjectError(ex2);
                 PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.EncryptUserData");
-                registry = "0";
+                useDomainDpapi = "0";
                 ProjectData.ClearProjectError();
             }
             if (string.Compare(usersecret.Trim(), "", false) != 0)
             {
-                array = PlainHelper.AES_EncryptBA(array, usersecret);
+                plain = PlainHelper.AES_EncryptBA(plain, usersecret);
             }
-            byte[] array2 = new byte[0];
-            Exception ex3;
+            byte[] encrypted = new byte[0];
             try
             {
-                array2 = PlainHelper.AES_EncryptBA(array, key);
+                encrypted = PlainHelper.AES_EncryptBA(plain, key);
             }
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
                 PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.EncryptUserData");
-                array2 = array;
+                encrypted = plain;
                 ProjectData.ClearProjectError();
             }
-            byte[] array3 = new byte[0];
-            if (string.Compare(registry, "1", false) == 0)
+            byte[] result = new byte[0];
+            if (string.Compare(useDomainDpapi, "1", false) == 0)
             {
                 try
                 {
-                    array3 = DpapiNgDomain.ProtectForUserAndDomainComputers(LogonName, array2);
+                    result = DpapiNgDomain.ProtectForUserAndDomainComputers(LogonName, encrypted);
                 }
                 catch (Exception ex5)
                 {
                     ProjectData.SetProjectError(ex5);
                     PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.EncryptUserData");
-                    array3 = array2;
+                    result = encrypted;
                     ProjectData.ClearProjectError();
                 }
             }
             else
             {
-                array3 = array2;
+                result = encrypted;
             }
-            return TokenSerialManager.ToBase64OrEmpty(array3);
+            return TokenSerialManager.ToBase64OrEmpty(result);
         }
 
         public static string DecryptUserData(string Data, string usersecret = "", bool SkipDPAPI = false)
         {
             string key = "<USER_DATA_ENCRYPTION_KEY>";
-            byte[] array = TokenSerialManager.FromBase64OrEmpty(Data);
-            byte[] array2 = new byte[0];
+            byte[] raw = TokenSerialManager.FromBase64OrEmpty(Data);
+            byte[] unprotected = new byte[0];
             if (SkipDPAPI)
             {
-                array2 = array;
+                unprotected = raw;
             }
             else
             {
                 try
                 {
-                    array2 = DpapiNgDomain.Unprotect(array);
-                    if (array2 == null)
+                    unprotected = DpapiNgDomain.Unprotect(raw);
+                    if (unprotected == null)
                     {
-                        array2 = array;
+                        unprotected = raw;
                     }
-                    else if (checked((int)Enumerable.Count(array2)) < 2)
+                    else if (checked((int)Enumerable.Count(unprotected)) < 2)
                     {
-                        array2 = array;
+                        unprotected = raw;
                     }
                 }
                 catch (Exception ex2)
                 {
                     ProjectData.SetProjectError(ex2);
                     PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DecryptUserData");
-                    array2 = array;
+                    unprotected = raw;
                     ProjectData.ClearProjectError();
                 }
             }
-            byte[] array3 = new byte[0];
-            Exception ex3;
+            byte[] decrypted = new byte[0];
             try
             {
-                array3 = PlainHelper.AES_DecryptBA(array2, key);
+                decrypted = PlainHelper.AES_DecryptBA(unprotected, key);
             }
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
                 PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DecryptUserData");
-                array3 = array2;
+                decrypted = unprotected;
                 ProjectData.ClearProjectError();
             }
-            byte[] bytes = new byte[0];
+            byte[] result = new byte[0];
             if (string.Compare(usersecret.Trim(), "", false) != 0)
             {
                 try
                 {
-                    bytes = PlainHelper.AES_DecryptBA(array3, usersecret);
+                    result = PlainHelper.AES_DecryptBA(decrypted, usersecret);
                 }
                 catch (Exception ex5)
                 {
                     ProjectData.SetProjectError(ex5);
                     PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.DecryptUserData");
-                    bytes = new byte[0];
+                    result = new byte[0];
                     ProjectData.ClearProjectError();
                 }
             }
             else
             {
-                bytes = array3;
+                result = decrypted;
             }
-            return TokenSerialManager.Utf8StringOrEmpty(bytes);
+            return TokenSerialManager.Utf8StringOrEmpty(result);
         }
 
         public static bool StoreDataForUser(string samAccountName, string data, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
         {
-            bool flag = false;
-            string data2 = data;
+            bool stored = false;
+            string originalData = data;
             try
             {
                 if (RunAsUsername == null)
@@ -1165,22 +1163,22 @@ namespace DortaLia
                     else
                     {
                         data = TokenSerialManager.EncryptUserData(data, samAccountName, samAccountName.ToLower().Trim());
-                        bool flag2 = false;
+                        bool ok = false;
                         if (string.Compare(RunAspassword.Trim(), "", false) != 0 & string.Compare(RunAsUsername.Trim(), "", false) != 0 & string.Compare(RunAsDomain.Trim(), "", false) != 0)
                         {
-                            flag2 = TokenSerialManager.StoreDataForUser_AsOtherUser(samAccountName, data, RunAsUsername, RunAsDomain, RunAspassword);
-                            if (!flag2)
+                            ok = TokenSerialManager.StoreDataForUser_AsOtherUser(samAccountName, data, RunAsUsername, RunAsDomain, RunAspassword);
+                            if (!ok)
                             {
-                                flag2 = TokenSerialManager.Store_DataForUser(samAccountName, data);
+                                ok = TokenSerialManager.Store_DataForUser(samAccountName, data);
                             }
                         }
                         else
                         {
-                            flag2 = TokenSerialManager.Store_DataForUser(samAccountName, data);
+                            ok = TokenSerialManager.Store_DataForUser(samAccountName, data);
                         }
-                        if (flag2)
+                        if (ok)
                         {
-                            flag = true;
+                            stored = true;
                         }
                     }
                 }
@@ -1193,26 +1191,26 @@ namespace DortaLia
             }
             try
             {
-                if (flag)
+                if (stored)
                 {
-                    string text = TokenSerialManager.ReadDataForUser(samAccountName);
-                    if (text == null)
+                    string current = TokenSerialManager.ReadDataForUser(samAccountName);
+                    if (current == null)
                     {
-                        text = "";
-                        flag = false;
+                        current = "";
+                        stored = false;
                     }
-                    if (string.Compare(text.Trim(), "", false) == 0)
+                    if (string.Compare(current.Trim(), "", false) == 0)
                     {
-                        flag = false;
+                        stored = false;
                     }
-                    if (flag)
+                    if (stored)
                     {
-                        string text2 = data2;
-                        flag = text.Contains(text2);
-                        if (!flag)
+                        string expected = originalData;
+                        stored = current.Contains(expected);
+                        if (!stored)
                         {
-                            text2 = Strings.Replace(text2, "selravio_", "", 1, -1, CompareMethod.Binary);
-                            flag = text.Contains(text2);
+                            expected = Strings.Replace(expected, "selravio_", "", 1, -1, CompareMethod.Binary);
+                            stored = current.Contains(expected);
                         }
                     }
                 }
@@ -1221,17 +1219,17 @@ namespace DortaLia
             {
                 ProjectData.SetProjectError(ex6);
                 PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.StoreDataForUser");
-                flag = false;
+                stored = false;
                 ProjectData.ClearProjectError();
             }
-            return flag;
+            return stored;
         }
 
         public static bool StoreTOTPForUser(string samAccountName, string data, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
         {
-            bool flag = false;
-            string data2 = data;
-            string text = "";
+            bool stored = false;
+            string originalData = data;
+            string secret = "";
             try
             {
                 if (RunAsUsername == null)
@@ -1255,9 +1253,9 @@ namespace DortaLia
             }
             try
             {
-                text = TokenSerialManager.GetSHA256Hash(samAccountName.ToLower().Trim() + "<TOTP_SALT_1>");
-                text = TokenSerialManager.GetSHA256Hash(text + "<TOTP_SALT_2>");
-                text = TokenSerialManager.GetSHA256Hash(text + "<TOTP_SALT_3>");
+                secret = TokenSerialManager.GetSHA256Hash(samAccountName.ToLower().Trim() + "<TOTP_SALT_1>");
+                secret = TokenSerialManager.GetSHA256Hash(secret + "<TOTP_SALT_2>");
+                secret = TokenSerialManager.GetSHA256Hash(secret + "<TOTP_SALT_3>");
             }
             catch (Exception ex3)
             {
@@ -1300,23 +1298,23 @@ namespace DortaLia
                     }
                     else
                     {
-                        data = TokenSerialManager.EncryptUserData(data, samAccountName, text);
-                        bool flag2 = false;
+                        data = TokenSerialManager.EncryptUserData(data, samAccountName, secret);
+                        bool ok = false;
                         if (string.Compare(RunAspassword.Trim(), "", false) != 0 & string.Compare(RunAsUsername.Trim(), "", false) != 0 & string.Compare(RunAsDomain.Trim(), "", false) != 0)
                         {
-                            flag2 = TokenSerialManager.StoreTOTPForUser_AsOtherUser(samAccountName, data, RunAsUsername, RunAsDomain, RunAspassword);
-                            if (!flag2)
+                            ok = TokenSerialManager.StoreTOTPForUser_AsOtherUser(samAccountName, data, RunAsUsername, RunAsDomain, RunAspassword);
+                            if (!ok)
                             {
-                                flag2 = TokenSerialManager.Store_TOTPForUser(samAccountName, data);
+                                ok = TokenSerialManager.Store_TOTPForUser(samAccountName, data);
                             }
                         }
                         else
                         {
-                            flag2 = TokenSerialManager.Store_TOTPForUser(samAccountName, data);
+                            ok = TokenSerialManager.Store_TOTPForUser(samAccountName, data);
                         }
-                        if (flag2)
+                        if (ok)
                         {
-                            flag = true;
+                            stored = true;
                         }
                     }
                 }
@@ -1329,26 +1327,26 @@ namespace DortaLia
             }
             try
             {
-                if (flag)
+                if (stored)
                 {
-                    string text2 = TokenSerialManager.ReadTOTPForUser(samAccountName);
-                    if (text2 == null)
+                    string current = TokenSerialManager.ReadTOTPForUser(samAccountName);
+                    if (current == null)
                     {
-                        text2 = "";
-                        flag = false;
+                        current = "";
+                        stored = false;
                     }
-                    if (string.Compare(text2.Trim(), "", false) == 0)
+                    if (string.Compare(current.Trim(), "", false) == 0)
                     {
-                        flag = false;
+                        stored = false;
                     }
-                    if (flag)
+                    if (stored)
                     {
-                        string text3 = data2;
-                        flag = text2.Contains(text3);
-                        if (!flag)
+                        string expected = originalData;
+                        stored = current.Contains(expected);
+                        if (!stored)
                         {
-                            text3 = Strings.Replace(text3, "worker_", "", 1, -1, CompareMethod.Binary);
-                            flag = text2.Contains(text3);
+                            expected = Strings.Replace(expected, "worker_", "", 1, -1, CompareMethod.Binary);
+                            stored = current.Contains(expected);
                         }
                     }
                 }
@@ -1357,10 +1355,10 @@ namespace DortaLia
             {
                 ProjectData.SetProjectError(ex7);
                 PelveVik.TOTPHelper.LogAdError(ex7, "TokenSerialManager.StoreTOTPForUser");
-                flag = false;
+                stored = false;
                 ProjectData.ClearProjectError();
             }
-            return flag;
+            return stored;
         }
 
         public static void clearall(string samAccountName)
@@ -1406,15 +1404,15 @@ namespace DortaLia
                     if (userEntry != null)
                     {
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        List<object> list = new List<object>();
+                        List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object obj in properties)
+                            foreach (object item in properties)
                             {
-                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
-                                if (objectValue.ToString().StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
+                                object value = RuntimeHelpers.GetObjectValue(item);
+                                if (value.ToString().StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
                                 }
                             }
                         }
@@ -1426,12 +1424,12 @@ namespace DortaLia
                         }
                         try
                         {
-                            if (list != null && list.Count > 0)
+                            if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object obj2 in list)
+                                foreach (object item in toRemove)
                                 {
-                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                    object value = RuntimeHelpers.GetObjectValue(item);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
                                 }
                             }
                         }
@@ -1497,18 +1495,18 @@ namespace DortaLia
                     if (userEntry != null)
                     {
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        List<object> list = new List<object>();
+                        List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object obj in properties)
+                            foreach (object item in properties)
                             {
-                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
-                                if (objectValue.ToString().StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
+                                object value = RuntimeHelpers.GetObjectValue(item);
+                                if (value.ToString().StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    string text = objectValue.ToString();
+                                    string stored = value.ToString();
                                     try
                                     {
-                                        text = text.Replace(TokenSerialManager.PREFIX, "").Trim();
+                                        stored = stored.Replace(TokenSerialManager.PREFIX, "").Trim();
                                     }
                                     catch (Exception ex)
                                     {
@@ -1516,9 +1514,9 @@ namespace DortaLia
                                         PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.RemoveSerialNumber");
                                         ProjectData.ClearProjectError();
                                     }
-                                    if (string.Compare(text, "", false) != 0 && text.Trim().ToLower().StartsWith(SerialNumber.Trim().ToLower()))
+                                    if (string.Compare(stored, "", false) != 0 && stored.Trim().ToLower().StartsWith(SerialNumber.Trim().ToLower()))
                                     {
-                                        list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                        toRemove.Add(RuntimeHelpers.GetObjectValue(value));
                                     }
                                 }
                             }
@@ -1531,12 +1529,12 @@ namespace DortaLia
                         }
                         try
                         {
-                            if (list != null && list.Count > 0)
+                            if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object obj2 in list)
+                                foreach (object item in toRemove)
                                 {
-                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                    object value = RuntimeHelpers.GetObjectValue(item);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
                                 }
                             }
                         }
@@ -1602,15 +1600,15 @@ namespace DortaLia
                     if (userEntry != null)
                     {
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        List<object> list = new List<object>();
+                        List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object obj in properties)
+                            foreach (object item in properties)
                             {
-                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
-                                if (objectValue.ToString().StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                                object value = RuntimeHelpers.GetObjectValue(item);
+                                if (value.ToString().StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
                                 }
                             }
                         }
@@ -1622,12 +1620,12 @@ namespace DortaLia
                         }
                         try
                         {
-                            if (list != null && list.Count > 0)
+                            if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object obj2 in list)
+                                foreach (object item in toRemove)
                                 {
-                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                    object value = RuntimeHelpers.GetObjectValue(item);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
                                 }
                             }
                         }
@@ -1721,7 +1719,7 @@ namespace DortaLia
 
         private static bool Store_SerialForUser_Core(string samAccountName, string serial)
         {
-            bool flag;
+            bool result;
             try
             {
                 if (TokenSerialManager.IsDomainMemberOnline())
@@ -1753,31 +1751,31 @@ namespace DortaLia
                             return false;
                         }
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        List<object> list = new List<object>();
-                        string text = serial;
-                        if (text.Contains("_"))
+                        List<object> toRemove = new List<object>();
+                        string baseSerial = serial;
+                        if (baseSerial.Contains("_"))
                         {
-                            text = text.Split(new char[]
+                            baseSerial = baseSerial.Split(new char[]
                             {
                                 '_'
                             })[0];
                         }
                         try
                         {
-                            foreach (object obj in properties)
+                            foreach (object item in properties)
                             {
-                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
-                                if (objectValue.ToString().StartsWith(TokenSerialManager.PREFIX + text, StringComparison.OrdinalIgnoreCase))
+                                object value = RuntimeHelpers.GetObjectValue(item);
+                                if (value.ToString().StartsWith(TokenSerialManager.PREFIX + baseSerial, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
                                 }
-                                else if (objectValue.ToString().StartsWith("mitetia_nocard", StringComparison.OrdinalIgnoreCase))
+                                else if (value.ToString().StartsWith("mitetia_nocard", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
                                 }
-                                else if (objectValue.ToString().StartsWith("mitetia_newuser", StringComparison.OrdinalIgnoreCase))
+                                else if (value.ToString().StartsWith("mitetia_newuser", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
                                 }
                             }
                         }
@@ -1789,12 +1787,12 @@ namespace DortaLia
                         }
                         try
                         {
-                            if (list != null && list.Count > 0)
+                            if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object obj2 in list)
+                                foreach (object item in toRemove)
                                 {
-                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                    object value = RuntimeHelpers.GetObjectValue(item);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
                                 }
                             }
                         }
@@ -1811,16 +1809,16 @@ namespace DortaLia
                     }
                     return false;
                 }
-                flag = false;
+                result = false;
             }
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
                 PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.Store_SerialForUser");
-                flag = false;
+                result = false;
                 ProjectData.ClearProjectError();
             }
-            return flag;
+            return result;
         }
 
         private static bool Store_DataForUser(string samAccountName, string data)
@@ -1856,7 +1854,7 @@ namespace DortaLia
                 PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_DataForUser");
                 ProjectData.ClearProjectError();
             }
-            bool flag;
+            bool result;
             try
             {
                 if (TokenSerialManager.IsDomainMemberOnline())
@@ -1888,15 +1886,15 @@ namespace DortaLia
                             return false;
                         }
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        List<object> list = new List<object>();
+                        List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object obj in properties)
+                            foreach (object item in properties)
                             {
-                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
-                                if (objectValue.ToString().StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
+                                object value = RuntimeHelpers.GetObjectValue(item);
+                                if (value.ToString().StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
                                 }
                             }
                         }
@@ -1908,12 +1906,12 @@ namespace DortaLia
                         }
                         try
                         {
-                            if (list != null && list.Count > 0)
+                            if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object obj2 in list)
+                                foreach (object item in toRemove)
                                 {
-                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                    object value = RuntimeHelpers.GetObjectValue(item);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
                                 }
                             }
                         }
@@ -1930,16 +1928,16 @@ namespace DortaLia
                     }
                     return false;
                 }
-                flag = false;
+                result = false;
             }
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
                 PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.Store_DataForUser");
-                flag = false;
+                result = false;
                 ProjectData.ClearProjectError();
             }
-            return flag;
+            return result;
         }
 
         private static bool Store_TOTPForUser(string samAccountName, string data)
@@ -1975,7 +1973,7 @@ namespace DortaLia
                 PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_TOTPForUser");
                 ProjectData.ClearProjectError();
             }
-            bool flag;
+            bool result;
             try
             {
                 if (TokenSerialManager.IsDomainMemberOnline())
@@ -2007,15 +2005,15 @@ namespace DortaLia
                             return false;
                         }
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        List<object> list = new List<object>();
+                        List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object obj in properties)
+                            foreach (object item in properties)
                             {
-                                object objectValue = RuntimeHelpers.GetObjectValue(obj);
-                                if (objectValue.ToString().StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
+                                object value = RuntimeHelpers.GetObjectValue(item);
+                                if (value.ToString().StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    list.Add(RuntimeHelpers.GetObjectValue(objectValue));
+                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
                                 }
                             }
                         }
@@ -2027,12 +2025,12 @@ namespace DortaLia
                         }
                         try
                         {
-                            if (list != null && list.Count > 0)
+                            if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object obj2 in list)
+                                foreach (object item in toRemove)
                                 {
-                                    object objectValue2 = RuntimeHelpers.GetObjectValue(obj2);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(objectValue2));
+                                    object value = RuntimeHelpers.GetObjectValue(item);
+                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
                                 }
                             }
                         }
@@ -2049,47 +2047,45 @@ namespace DortaLia
                     }
                     return false;
                 }
-                flag = false;
+                result = false;
             }
             catch (Exception ex4)
             {
                 ProjectData.SetProjectError(ex4);
                 PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.Store_TOTPForUser");
-                flag = false;
+                result = false;
                 ProjectData.ClearProjectError();
             }
-            return flag;
+            return result;
         }
 
         public static string FindBaseMatch(string csvList, string serial, ref string actionString)
         {
-            string[] array = csvList.Split(new char[]
+            string[] entries = csvList.Split(new char[]
             {
                 ','
             });
-            string[] array2;
             try
             {
-                array2 = array;
-                for (int i = 0; i < array2.Length; i++)
+                for (int i = 0; i < entries.Length; i++)
                 {
-                    string entry = array2[i];
-                    string text = entry;
-                    string text2 = "0";
+                    string entry = entries[i];
+                    string baseSerial = entry;
+                    string action = "0";
                     actionString = "0";
                     if (entry.Contains("_"))
                     {
-                        string[] array3 = entry.Split(new char[]
+                        string[] parts = entry.Split(new char[]
                         {
                             '_'
                         });
-                        text = array3[0];
-                        text2 = array3[1];
+                        baseSerial = parts[0];
+                        action = parts[1];
                     }
-                    if (string.Equals(text, serial, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(baseSerial, serial, StringComparison.OrdinalIgnoreCase))
                     {
-                        actionString = text2;
-                        return text;
+                        actionString = action;
+                        return baseSerial;
                     }
                 }
             }
@@ -2126,11 +2122,11 @@ namespace DortaLia
 
         private static string ReadSerialForUser_Core(string samAccountName)
         {
-            string text;
+            string serials;
             string result;
             try
             {
-                text = "";
+                serials = "";
                 if (TokenSerialManager.IsDomainMemberOnline())
                 {
                     if (samAccountName == null)
@@ -2160,29 +2156,29 @@ namespace DortaLia
                             return null;
                         }
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        foreach (object obj in properties)
+                        foreach (object item in properties)
                         {
-                            string text2 = RuntimeHelpers.GetObjectValue(obj).ToString();
-                            if (text2.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
+                            string text = RuntimeHelpers.GetObjectValue(item).ToString();
+                            if (text.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                             {
-                                if (string.Compare(text.Trim(), "", false) == 0)
+                                if (string.Compare(serials.Trim(), "", false) == 0)
                                 {
-                                    text = text2.Substring(TokenSerialManager.PREFIX.Length);
+                                    serials = text.Substring(TokenSerialManager.PREFIX.Length);
                                 }
                                 else
                                 {
-                                    text = text + "," + text2.Substring(TokenSerialManager.PREFIX.Length);
+                                    serials = serials + "," + text.Substring(TokenSerialManager.PREFIX.Length);
                                 }
                             }
                         }
                         userEntry.Close();
                     }
                 }
-                if (text == null)
+                if (serials == null)
                 {
-                    text = "";
+                    serials = "";
                 }
-                result = text;
+                result = serials;
             }
             catch (Exception ex)
             {
@@ -2217,13 +2213,13 @@ namespace DortaLia
 
         private static string ReadDataForUser_Core(string samAccountName)
         {
-            string text;
-            bool flag;
+            string data;
+            bool fromCache;
             string result;
             try
             {
-                text = "";
-                flag = false;
+                data = "";
+                fromCache = false;
                 if (TokenSerialManager.IsDomainMemberOnline())
                 {
                     if (samAccountName == null)
@@ -2253,22 +2249,22 @@ namespace DortaLia
                             return null;
                         }
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        foreach (object obj in properties)
+                        foreach (object item in properties)
                         {
-                            string text2 = RuntimeHelpers.GetObjectValue(obj).ToString();
-                            if (text2.StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
+                            string text = RuntimeHelpers.GetObjectValue(item).ToString();
+                            if (text.StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
                             {
-                                if (string.Compare(text.Trim(), "", false) == 0)
+                                if (string.Compare(data.Trim(), "", false) == 0)
                                 {
-                                    text = text2.Substring(TokenSerialManager.encPREFIX.Length);
+                                    data = text.Substring(TokenSerialManager.encPREFIX.Length);
                                 }
                                 else
                                 {
-                                    text = string.Concat(new string[]
+                                    data = string.Concat(new string[]
                                     {
-                                        text,
+                                        data,
                                         ",",
-                                        text2.Substring(TokenSerialManager.encPREFIX.Length)
+                                        text.Substring(TokenSerialManager.encPREFIX.Length)
                                     });
                                 }
                             }
@@ -2276,64 +2272,64 @@ namespace DortaLia
                         userEntry.Close();
                     }
                 }
-                if (text == null)
+                if (data == null)
                 {
-                    text = "";
+                    data = "";
                 }
-                if (string.Compare(text, "", false) != 0)
+                if (string.Compare(data, "", false) != 0)
                 {
-                    string data = text;
+                    string encrypted = data;
                     try
                     {
-                        text = TokenSerialManager.DecryptUserData(data, samAccountName.ToLower().Trim(), false);
+                        data = TokenSerialManager.DecryptUserData(encrypted, samAccountName.ToLower().Trim(), false);
                     }
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
                         PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadDataForUser");
-                        text = "";
+                        data = "";
                         ProjectData.ClearProjectError();
                     }
                     try
                     {
-                        if (text == null)
+                        if (data == null)
                         {
-                            text = "";
+                            data = "";
                         }
-                        if (string.Compare(text, "", false) == 0)
+                        if (string.Compare(data, "", false) == 0)
                         {
-                            text = TokenSerialManager.DecryptUserData(data, samAccountName.ToLower().Trim(), true);
+                            data = TokenSerialManager.DecryptUserData(encrypted, samAccountName.ToLower().Trim(), true);
                         }
                     }
                     catch (Exception ex3)
                     {
                         ProjectData.SetProjectError(ex3);
                         PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.ReadDataForUser");
-                        text = "";
+                        data = "";
                         ProjectData.ClearProjectError();
                     }
                     try
                     {
-                        if (text == null)
+                        if (data == null)
                         {
-                            text = "";
+                            data = "";
                         }
-                        if (string.Compare(text.Trim(), "", false) == 0)
+                        if (string.Compare(data.Trim(), "", false) == 0)
                         {
-                            string registry_RW_STR = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\ADCache\\" + samAccountName.ToLower().Trim(), true, false);
-                            if (registry_RW_STR != null && string.Compare(registry_RW_STR.Trim(), "", false) != 0)
+                            string cached = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\ADCache\\" + samAccountName.ToLower().Trim(), true, false);
+                            if (cached != null && string.Compare(cached.Trim(), "", false) != 0)
                             {
-                                byte[] array = TokenSerialManager.FromBase64OrEmpty(registry_RW_STR);
-                                if (array != null && checked((int)Enumerable.Count(array)) > 0)
+                                byte[] protectedBytes = TokenSerialManager.FromBase64OrEmpty(cached);
+                                if (protectedBytes != null && checked((int)Enumerable.Count(protectedBytes)) > 0)
                                 {
-                                    byte[] bytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(array);
-                                    if (bytes != null && checked((int)Enumerable.Count(bytes)) > 0)
+                                    byte[] plainBytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(protectedBytes);
+                                    if (plainBytes != null && checked((int)Enumerable.Count(plainBytes)) > 0)
                                     {
-                                        string text3 = System.Text.Encoding.UTF8.GetString(bytes);
-                                        if (text3 != null && text3.Contains("{") && text3.Contains("}"))
+                                        string cachedData = System.Text.Encoding.UTF8.GetString(plainBytes);
+                                        if (cachedData != null && cachedData.Contains("{") && cachedData.Contains("}"))
                                         {
-                                            text = text3;
-                                            flag = true;
+                                            data = cachedData;
+                                            fromCache = true;
                                         }
                                     }
                                 }
@@ -2349,18 +2345,18 @@ namespace DortaLia
                 }
                 try
                 {
-                    if (!flag && text != null && string.Compare(text.Trim(), "", false) != 0 && text.Contains("{") && text.Contains("}"))
+                    if (!fromCache && data != null && string.Compare(data.Trim(), "", false) != 0 && data.Contains("{") && data.Contains("}"))
                     {
-                        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
-                        if (bytes != null && checked((int)Enumerable.Count(bytes)) > 0)
+                        byte[] plainBytes = System.Text.Encoding.UTF8.GetBytes(data);
+                        if (plainBytes != null && checked((int)Enumerable.Count(plainBytes)) > 0)
                         {
-                            byte[] array2 = DpapiNgLocalSystemOnly.ProtectForLocalSystem(bytes);
-                            if (array2 != null && checked((int)Enumerable.Count(array2)) > 0)
+                            byte[] protectedBytes = DpapiNgLocalSystemOnly.ProtectForLocalSystem(plainBytes);
+                            if (protectedBytes != null && checked((int)Enumerable.Count(protectedBytes)) > 0)
                             {
-                                string text4 = TokenSerialManager.ToBase64OrEmpty(array2);
-                                if (text4 != null && string.Compare(text4.Trim(), "", false) != 0)
+                                string encoded = TokenSerialManager.ToBase64OrEmpty(protectedBytes);
+                                if (encoded != null && string.Compare(encoded.Trim(), "", false) != 0)
                                 {
-                                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\ADCache\\" + samAccountName.ToLower().Trim(), true, false, text4);
+                                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\ADCache\\" + samAccountName.ToLower().Trim(), true, false, encoded);
                                 }
                             }
                         }
@@ -2372,7 +2368,7 @@ namespace DortaLia
                     PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.ReadDataForUser");
                     ProjectData.ClearProjectError();
                 }
-                result = text;
+                result = data;
             }
             catch (Exception ex6)
             {
@@ -2392,14 +2388,14 @@ namespace DortaLia
                 input = "";
             }
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(input);
-            System.Security.Cryptography.SHA256CryptoServiceProvider sha256CryptoServiceProvider = new System.Security.Cryptography.SHA256CryptoServiceProvider();
-            byte[] array4 = sha256CryptoServiceProvider.ComputeHash(bytes);
-            System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
-            for (int i = 0; i < array4.Length; i = checked(i + 1))
+            System.Security.Cryptography.SHA256CryptoServiceProvider sha = new System.Security.Cryptography.SHA256CryptoServiceProvider();
+            byte[] hash = sha.ComputeHash(bytes);
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            for (int i = 0; i < hash.Length; i = checked(i + 1))
             {
-                stringBuilder.Append(array4[i].ToString("x2"));
+                sb.Append(hash[i].ToString("x2"));
             }
-            result = stringBuilder.ToString();
+            result = sb.ToString();
             return result;
         }
 
@@ -2462,9 +2458,9 @@ namespace DortaLia
                             return null;
                         }
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        foreach (object obj in properties)
+                        foreach (object item in properties)
                         {
-                            string text2 = RuntimeHelpers.GetObjectValue(obj).ToString();
+                            string text2 = RuntimeHelpers.GetObjectValue(item).ToString();
                             if (text2.StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (string.Compare(text.Trim(), "", false) == 0)
@@ -2670,9 +2666,9 @@ namespace DortaLia
                                 return false;
                             }
                             PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                            foreach (object obj in properties)
+                            foreach (object item in properties)
                             {
-                                string value = RuntimeHelpers.GetObjectValue(obj).ToString();
+                                string value = RuntimeHelpers.GetObjectValue(item).ToString();
                                 string text = serial;
                                 if (text.Contains("_"))
                                 {
@@ -2757,9 +2753,9 @@ namespace DortaLia
                         return null;
                     }
                     PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                    foreach (object obj in properties)
+                    foreach (object item in properties)
                     {
-                        string value = RuntimeHelpers.GetObjectValue(obj).ToString();
+                        string value = RuntimeHelpers.GetObjectValue(item).ToString();
                         if (value.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                         {
                             text = value.Substring(TokenSerialManager.PREFIX.Length);
@@ -2831,9 +2827,9 @@ namespace DortaLia
                     directorySearcher.PropertiesToLoad.Add("sAMAccountName");
                     using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
                     {
-                        foreach (object obj in searchResultCollection)
+                        foreach (object item in searchResultCollection)
                         {
-                            SearchResult searchResult = (SearchResult)obj;
+                            SearchResult searchResult = (SearchResult)item;
                             if (searchResult.Properties.Contains("sAMAccountName"))
                             {
                                 list.Add(searchResult.Properties["sAMAccountName"][0].ToString());
@@ -3334,10 +3330,10 @@ namespace DortaLia
                 }
                 PropertyValueCollection properties = directoryEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                 List<string> list = new List<string>();
-                foreach (object obj in properties)
+                foreach (object item in properties)
                 {
-                    object objectValue = RuntimeHelpers.GetObjectValue(obj);
-                    list.Add(objectValue.ToString());
+                    object value = RuntimeHelpers.GetObjectValue(item);
+                    list.Add(value.ToString());
                 }
                 properties.Add("mitetia_TEST_PERMISSION");
                 directoryEntry.CommitChanges();
