@@ -2382,7 +2382,6 @@ namespace DortaLia
 
         public static string GetSHA256Hash(string input)
         {
-            string result;
             if (input == null)
             {
                 input = "";
@@ -2395,8 +2394,7 @@ namespace DortaLia
             {
                 sb.Append(hash[i].ToString("x2"));
             }
-            result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
         public static string ReadTOTPForUser(string samAccountName)
@@ -2422,13 +2420,13 @@ namespace DortaLia
 
         private static string ReadTOTPForUser_Core(string samAccountName)
         {
-            string text;
-            bool flag;
+            string data;
+            bool fromCache;
             string result;
             try
             {
-                text = "";
-                flag = false;
+                data = "";
+                fromCache = false;
                 if (TokenSerialManager.IsDomainMemberOnline())
                 {
                     if (samAccountName == null)
@@ -2460,20 +2458,20 @@ namespace DortaLia
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                         foreach (object item in properties)
                         {
-                            string text2 = RuntimeHelpers.GetObjectValue(item).ToString();
-                            if (text2.StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
+                            string text = RuntimeHelpers.GetObjectValue(item).ToString();
+                            if (text.StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
                             {
-                                if (string.Compare(text.Trim(), "", false) == 0)
+                                if (string.Compare(data.Trim(), "", false) == 0)
                                 {
-                                    text = text2.Substring(TokenSerialManager.totpPREFIX.Length);
+                                    data = text.Substring(TokenSerialManager.totpPREFIX.Length);
                                 }
                                 else
                                 {
-                                    text = string.Concat(new string[]
+                                    data = string.Concat(new string[]
                                     {
-                                        text,
+                                        data,
                                         ",",
-                                        text2.Substring(TokenSerialManager.totpPREFIX.Length)
+                                        text.Substring(TokenSerialManager.totpPREFIX.Length)
                                     });
                                 }
                             }
@@ -2481,19 +2479,19 @@ namespace DortaLia
                         userEntry.Close();
                     }
                 }
-                if (text == null)
+                if (data == null)
                 {
-                    text = "";
+                    data = "";
                 }
-                if (string.Compare(text, "", false) != 0)
+                if (string.Compare(data, "", false) != 0)
                 {
-                    string data = text;
-                    string text3 = "";
+                    string encrypted = data;
+                    string secret = "";
                     try
                     {
-                        text3 = TokenSerialManager.GetSHA256Hash(samAccountName.ToLower().Trim() + "<TOTP_SALT_1>");
-                        text3 = TokenSerialManager.GetSHA256Hash(text3 + "<TOTP_SALT_2>");
-                        text3 = TokenSerialManager.GetSHA256Hash(text3 + "<TOTP_SALT_3>");
+                        secret = TokenSerialManager.GetSHA256Hash(samAccountName.ToLower().Trim() + "<TOTP_SALT_1>");
+                        secret = TokenSerialManager.GetSHA256Hash(secret + "<TOTP_SALT_2>");
+                        secret = TokenSerialManager.GetSHA256Hash(secret + "<TOTP_SALT_3>");
                     }
                     catch (Exception ex)
                     {
@@ -2503,55 +2501,55 @@ namespace DortaLia
                     }
                     try
                     {
-                        text = TokenSerialManager.DecryptUserData(data, text3, false);
+                        data = TokenSerialManager.DecryptUserData(encrypted, secret, false);
                     }
                     catch (Exception ex3)
                     {
                         ProjectData.SetProjectError(ex3);
                         PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.ReadTOTPForUser");
-                        text = "";
+                        data = "";
                         ProjectData.ClearProjectError();
                     }
                     try
                     {
-                        if (text == null)
+                        if (data == null)
                         {
-                            text = "";
+                            data = "";
                         }
-                        if (string.Compare(text, "", false) == 0)
+                        if (string.Compare(data, "", false) == 0)
                         {
-                            text = TokenSerialManager.DecryptUserData(data, samAccountName.ToLower().Trim(), true);
+                            data = TokenSerialManager.DecryptUserData(encrypted, samAccountName.ToLower().Trim(), true);
                         }
                     }
                     catch (Exception ex4)
                     {
                         ProjectData.SetProjectError(ex4);
                         PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.ReadTOTPForUser");
-                        text = "";
+                        data = "";
                         ProjectData.ClearProjectError();
                     }
                     try
                     {
-                        if (text == null)
+                        if (data == null)
                         {
-                            text = "";
+                            data = "";
                         }
-                        if (string.Compare(text.Trim(), "", false) == 0)
+                        if (string.Compare(data.Trim(), "", false) == 0)
                         {
-                            string registry_RW_STR = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\WorkerCache\\" + samAccountName.ToLower().Trim(), true, false);
-                            if (registry_RW_STR != null && string.Compare(registry_RW_STR.Trim(), "", false) != 0)
+                            string cached = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\WorkerCache\\" + samAccountName.ToLower().Trim(), true, false);
+                            if (cached != null && string.Compare(cached.Trim(), "", false) != 0)
                             {
-                                byte[] array = TokenSerialManager.FromBase64OrEmpty(registry_RW_STR);
-                                if (array != null && checked((int)Enumerable.Count(array)) > 0)
+                                byte[] protectedBytes = TokenSerialManager.FromBase64OrEmpty(cached);
+                                if (protectedBytes != null && checked((int)Enumerable.Count(protectedBytes)) > 0)
                                 {
-                                    byte[] bytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(array);
-                                    if (bytes != null && checked((int)Enumerable.Count(bytes)) > 0)
+                                    byte[] plainBytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(protectedBytes);
+                                    if (plainBytes != null && checked((int)Enumerable.Count(plainBytes)) > 0)
                                     {
-                                        string text4 = System.Text.Encoding.UTF8.GetString(bytes);
-                                        if (text4 != null && text4.Contains("{") && text4.Contains("}"))
+                                        string cachedData = System.Text.Encoding.UTF8.GetString(plainBytes);
+                                        if (cachedData != null && cachedData.Contains("{") && cachedData.Contains("}"))
                                         {
-                                            text = text4;
-                                            flag = true;
+                                            data = cachedData;
+                                            fromCache = true;
                                         }
                                     }
                                 }
@@ -2567,18 +2565,18 @@ namespace DortaLia
                 }
                 try
                 {
-                    if (!flag && text != null && string.Compare(text.Trim(), "", false) != 0 && text.Contains("{") && text.Contains("}"))
+                    if (!fromCache && data != null && string.Compare(data.Trim(), "", false) != 0 && data.Contains("{") && data.Contains("}"))
                     {
-                        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
-                        if (bytes != null && checked((int)Enumerable.Count(bytes)) > 0)
+                        byte[] plainBytes = System.Text.Encoding.UTF8.GetBytes(data);
+                        if (plainBytes != null && checked((int)Enumerable.Count(plainBytes)) > 0)
                         {
-                            byte[] array2 = DpapiNgLocalSystemOnly.ProtectForLocalSystem(bytes);
-                            if (array2 != null && checked((int)Enumerable.Count(array2)) > 0)
+                            byte[] protectedBytes = DpapiNgLocalSystemOnly.ProtectForLocalSystem(plainBytes);
+                            if (protectedBytes != null && checked((int)Enumerable.Count(protectedBytes)) > 0)
                             {
-                                string text5 = TokenSerialManager.ToBase64OrEmpty(array2);
-                                if (text5 != null && string.Compare(text5.Trim(), "", false) != 0)
+                                string encoded = TokenSerialManager.ToBase64OrEmpty(protectedBytes);
+                                if (encoded != null && string.Compare(encoded.Trim(), "", false) != 0)
                                 {
-                                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\WorkerCache\\" + samAccountName.ToLower().Trim(), true, false, text5);
+                                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\WorkerCache\\" + samAccountName.ToLower().Trim(), true, false, encoded);
                                 }
                             }
                         }
@@ -2590,7 +2588,7 @@ namespace DortaLia
                     PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.ReadTOTPForUser");
                     ProjectData.ClearProjectError();
                 }
-                result = text;
+                result = data;
             }
             catch (Exception ex7)
             {
@@ -2625,11 +2623,11 @@ namespace DortaLia
 
         private static bool HasUserThisSerial_Core(string samAccountName, string serial)
         {
-            bool flag;
+            bool found;
             bool result;
             try
             {
-                flag = false;
+                found = false;
                 if (TokenSerialManager.IsDomainMemberOnline())
                 {
                     if (serial == null)
@@ -2669,20 +2667,20 @@ namespace DortaLia
                             foreach (object item in properties)
                             {
                                 string value = RuntimeHelpers.GetObjectValue(item).ToString();
-                                string text = serial;
-                                if (text.Contains("_"))
+                                string baseSerial = serial;
+                                if (baseSerial.Contains("_"))
                                 {
-                                    text = text.Split(new char[]
+                                    baseSerial = baseSerial.Split(new char[]
                                     {
                                         '_'
                                     })[0];
                                 }
-                                if (value.StartsWith(TokenSerialManager.PREFIX + text, StringComparison.OrdinalIgnoreCase))
+                                if (value.StartsWith(TokenSerialManager.PREFIX + baseSerial, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    flag = true;
+                                    found = true;
                                     break;
                                 }
-                                if (flag)
+                                if (found)
                                 {
                                     break;
                                 }
@@ -2691,7 +2689,7 @@ namespace DortaLia
                         }
                     }
                 }
-                result = flag;
+                result = found;
             }
             catch (Exception ex)
             {
@@ -2726,11 +2724,11 @@ namespace DortaLia
 
         private static string ReadSerialForUserWithoutAction_Core(string samAccountName, ref string ActionString)
         {
-            string text;
+            string serial;
             string result;
             try
             {
-                text = "";
+                serial = "";
                 if (TokenSerialManager.IsDomainMemberOnline())
                 {
                     if (samAccountName.Contains("\\"))
@@ -2758,28 +2756,28 @@ namespace DortaLia
                         string value = RuntimeHelpers.GetObjectValue(item).ToString();
                         if (value.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                         {
-                            text = value.Substring(TokenSerialManager.PREFIX.Length);
+                            serial = value.Substring(TokenSerialManager.PREFIX.Length);
                         }
                     }
                     userEntry.Close();
                 }
                 ActionString = "0";
-                if (text == null)
+                if (serial == null)
                 {
-                    text = "";
+                    serial = "";
                 }
-                if (text.Contains("_"))
+                if (serial.Contains("_"))
                 {
-                    ActionString = text.Split(new char[]
+                    ActionString = serial.Split(new char[]
                     {
                         '_'
                     })[1];
-                    text = text.Split(new char[]
+                    serial = serial.Split(new char[]
                     {
                         '_'
                     })[0];
                 }
-                result = text;
+                result = serial;
             }
             catch (Exception ex)
             {
@@ -2814,25 +2812,25 @@ namespace DortaLia
 
         private static List<string> FindUsersBySerial_Core(string serial)
         {
-            List<string> list = new List<string>();
+            List<string> users = new List<string>();
             try
             {
                 if (TokenSerialManager.IsDomainMemberOnline())
                 {
-                    using DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
-                    string text = directoryEntry.Properties["defaultNamingContext"][0].ToString();
-                    using DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
-                    using DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2);
-                    directorySearcher.Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", TokenSerialManager.ATTRIBUTE_NAME, TokenSerialManager.PREFIX, AdLdapFilterEscaping.LdapEscape(serial));
-                    directorySearcher.PropertiesToLoad.Add("sAMAccountName");
-                    using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
+                    using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                    string namingContext = rootDse.Properties["defaultNamingContext"][0].ToString();
+                    using DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
+                    using DirectorySearcher searcher = new DirectorySearcher(root);
+                    searcher.Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", TokenSerialManager.ATTRIBUTE_NAME, TokenSerialManager.PREFIX, AdLdapFilterEscaping.LdapEscape(serial));
+                    searcher.PropertiesToLoad.Add("sAMAccountName");
+                    using (SearchResultCollection results = searcher.FindAll())
                     {
-                        foreach (object item in searchResultCollection)
+                        foreach (object item in results)
                         {
-                            SearchResult searchResult = (SearchResult)item;
-                            if (searchResult.Properties.Contains("sAMAccountName"))
+                            SearchResult result = (SearchResult)item;
+                            if (result.Properties.Contains("sAMAccountName"))
                             {
-                                list.Add(searchResult.Properties["sAMAccountName"][0].ToString());
+                                users.Add(result.Properties["sAMAccountName"][0].ToString());
                             }
                         }
                     }
@@ -2844,24 +2842,24 @@ namespace DortaLia
                 PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.FindUsersBySerial");
                 ProjectData.ClearProjectError();
             }
-            return list;
+            return users;
         }
 
         public static bool DidAction(string User)
         {
             bool result = false;
-            string text = "";
-            string text2 = User;
-            string text3 = "";
-            string text4 = "";
-            string s = "";
+            string userKey = "";
+            string userName = User;
+            string domain = "";
+            string serial = "";
+            string action = "";
             if (User == null)
             {
                 User = "";
             }
             try
             {
-                text3 = Environment.UserDomainName;
+                domain = Environment.UserDomainName;
             }
             catch (Exception ex)
             {
@@ -2885,30 +2883,30 @@ namespace DortaLia
                         '@'
                     })[0];
                 }
-                text2 = User;
-                if (string.Compare(text3.Trim(), "", false) == 0 | string.Compare(text3.Trim(), ".", false) == 0)
+                userName = User;
+                if (string.Compare(domain.Trim(), "", false) == 0 | string.Compare(domain.Trim(), ".", false) == 0)
                 {
-                    text = text2;
+                    userKey = userName;
                 }
                 else
                 {
-                    text = text2 + "@" + text3;
+                    userKey = userName + "@" + domain;
                 }
                 try
                 {
-                    text4 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + text + "\\serial", true, false);
-                    if (text4 == null)
+                    serial = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + userKey + "\\serial", true, false);
+                    if (serial == null)
                     {
-                        text4 = "";
+                        serial = "";
                     }
-                    if (string.Compare(text4.Trim(), "", false) != 0)
+                    if (string.Compare(serial.Trim(), "", false) != 0)
                     {
-                        s = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + text + "\\Action", true, false);
-                        if (s == null)
+                        action = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + userKey + "\\Action", true, false);
+                        if (action == null)
                         {
-                            s = "";
+                            action = "";
                         }
-                        if (string.Compare(s.Trim(), "", false) != 0)
+                        if (string.Compare(action.Trim(), "", false) != 0)
                         {
                             result = true;
                         }
@@ -2967,41 +2965,41 @@ namespace DortaLia
                 PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DoAction");
                 ProjectData.ClearProjectError();
             }
-            string text = "";
-            string text2 = "";
+            string cpAction = "";
+            string cardTokenAction = "";
             try
             {
-                text = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false);
-                if (text == null)
+                cpAction = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false);
+                if (cpAction == null)
                 {
-                    text = "0";
+                    cpAction = "0";
                 }
             }
             catch (Exception ex3)
             {
                 ProjectData.SetProjectError(ex3);
                 PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.DoAction");
-                text = "0";
+                cpAction = "0";
                 ProjectData.ClearProjectError();
             }
             try
             {
-                text2 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false);
-                if (text2 == null)
+                cardTokenAction = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false);
+                if (cardTokenAction == null)
                 {
-                    text2 = "0";
+                    cardTokenAction = "0";
                 }
             }
             catch (Exception ex5)
             {
                 ProjectData.SetProjectError(ex5);
                 PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.DoAction");
-                text2 = "0";
+                cardTokenAction = "0";
                 ProjectData.ClearProjectError();
             }
             try
             {
-                action = TokenSerialManager.GetHighestNumericString(text, text2, action);
+                action = TokenSerialManager.GetHighestNumericString(cpAction, cardTokenAction, action);
                 if (action == null)
                 {
                     action = "0";
@@ -3018,24 +3016,24 @@ namespace DortaLia
             {
                 try
                 {
-                    string text3 = "";
-                    string text4 = User;
-                    string text5 = Environment.UserDomainName;
-                    string ts_now = PlainHelper.Get_Seconds(DateAndTime.Now).ToString();
-                    if (string.Compare(text5.Trim(), "", false) == 0 | string.Compare(text5.Trim(), ".", false) == 0)
+                    string userKey = "";
+                    string userName = User;
+                    string domain = Environment.UserDomainName;
+                    string timestamp = PlainHelper.Get_Seconds(DateAndTime.Now).ToString();
+                    if (string.Compare(domain.Trim(), "", false) == 0 | string.Compare(domain.Trim(), ".", false) == 0)
                     {
-                        text3 = text4;
+                        userKey = userName;
                     }
                     else
                     {
-                        text3 = text4 + "@" + text5;
+                        userKey = userName + "@" + domain;
                     }
-                    PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + text3 + "\\serial", true, false, Serial.Trim());
-                    PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + text3 + "\\Action", true, false, action);
-                    PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + text3 + "\\ts", true, false, ts_now);
+                    PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + userKey + "\\serial", true, false, Serial.Trim());
+                    PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + userKey + "\\Action", true, false, action);
+                    PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + userKey + "\\ts", true, false, timestamp);
                     try
                     {
-                        cleaner.CleanAllExceptNFC(ref text3);
+                        cleaner.CleanAllExceptNFC(ref userKey);
                     }
                     catch (Exception ex8)
                     {
@@ -3055,16 +3053,13 @@ namespace DortaLia
 
         private static string GetHighestNumericString(string a1, string a2, string action)
         {
-            string str = a1;
-            int num = 0;
-            int a3 = int.TryParse(str, out num) ? Convert.ToInt32(a1) : 0;
-            string str2 = a2;
-            num = 0;
-            int b = int.TryParse(str2, out num) ? Convert.ToInt32(a2) : 0;
-            string str3 = action;
-            num = 0;
-            int b2 = int.TryParse(str3, out num) ? Convert.ToInt32(action) : 0;
-            return Math.Max(a3, Math.Max(b, b2)).ToString();
+            int parsed = 0;
+            int first = int.TryParse(a1, out parsed) ? Convert.ToInt32(a1) : 0;
+            parsed = 0;
+            int second = int.TryParse(a2, out parsed) ? Convert.ToInt32(a2) : 0;
+            parsed = 0;
+            int third = int.TryParse(action, out parsed) ? Convert.ToInt32(action) : 0;
+            return Math.Max(first, Math.Max(second, third)).ToString();
         }
 
         public static string FindUniqueUser(string serialNumber)
@@ -3093,28 +3088,28 @@ namespace DortaLia
             string result;
             try
             {
-                string text = "";
+                string user = "";
                 if (TokenSerialManager.IsDomainMemberOnline())
                 {
-                    using DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
-                    string text2 = directoryEntry.Properties["defaultNamingContext"][0].ToString();
-                    using DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text2);
-                    using DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2);
-                    directorySearcher.Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", TokenSerialManager.ATTRIBUTE_NAME, TokenSerialManager.PREFIX, AdLdapFilterEscaping.LdapEscape(serialNumber));
-                    directorySearcher.PropertiesToLoad.Add("sAMAccountName");
-                    using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
+                    using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                    string namingContext = rootDse.Properties["defaultNamingContext"][0].ToString();
+                    using DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
+                    using DirectorySearcher searcher = new DirectorySearcher(root);
+                    searcher.Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", TokenSerialManager.ATTRIBUTE_NAME, TokenSerialManager.PREFIX, AdLdapFilterEscaping.LdapEscape(serialNumber));
+                    searcher.PropertiesToLoad.Add("sAMAccountName");
+                    using (SearchResultCollection results = searcher.FindAll())
                     {
-                        if (searchResultCollection.Count == 1)
+                        if (results.Count == 1)
                         {
-                            SearchResult searchResult = searchResultCollection[0];
+                            SearchResult searchResult = results[0];
                             if (searchResult.Properties.Contains("sAMAccountName"))
                             {
-                                text = searchResult.Properties["sAMAccountName"][0].ToString();
+                                user = searchResult.Properties["sAMAccountName"][0].ToString();
                             }
                         }
                     }
                 }
-                result = text;
+                result = user;
             }
             catch (Exception ex)
             {
@@ -3168,10 +3163,10 @@ namespace DortaLia
                             '@'
                         })[0];
                     }
-                    using DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
-                    string text = directoryEntry.Properties["defaultNamingContext"][0].ToString();
-                    using DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
-                    using DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2)
+                    using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                    string namingContext = rootDse.Properties["defaultNamingContext"][0].ToString();
+                    using DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
+                    using DirectorySearcher searcher = new DirectorySearcher(root)
                     {
                         Filter = string.Format("(sAMAccountName={0})", AdLdapFilterEscaping.LdapEscape(samAccountName)),
                         SearchScope = SearchScope.Subtree,
@@ -3180,11 +3175,11 @@ namespace DortaLia
                         "distinguishedName"
                     }
                     };
-                    SearchResult searchResult = directorySearcher.FindOne();
+                    SearchResult searchResult = searcher.FindOne();
                     if (searchResult != null)
                     {
-                        string text2 = searchResult.Properties["distinguishedName"][0].ToString();
-                        result = new DirectoryEntry("LDAP://" + text2);
+                        string dn = searchResult.Properties["distinguishedName"][0].ToString();
+                        result = new DirectoryEntry("LDAP://" + dn);
                     }
                 }
             }
@@ -3244,10 +3239,10 @@ namespace DortaLia
                             '@'
                         })[0];
                     }
-                    using DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
-                    string text = directoryEntry.Properties["defaultNamingContext"][0].ToString();
-                    using DirectoryEntry directoryEntry2 = new DirectoryEntry("LDAP://" + text);
-                    using DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry2)
+                    using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
+                    string namingContext = rootDse.Properties["defaultNamingContext"][0].ToString();
+                    using DirectoryEntry root = new DirectoryEntry("LDAP://" + namingContext);
+                    using DirectorySearcher searcher = new DirectorySearcher(root)
                     {
                         Filter = string.Format("(sAMAccountName={0})", AdLdapFilterEscaping.LdapEscape(samAccountName)),
                         SearchScope = SearchScope.Subtree,
@@ -3256,11 +3251,11 @@ namespace DortaLia
                         "distinguishedName"
                     }
                     };
-                    SearchResult searchResult = directorySearcher.FindOne();
+                    SearchResult searchResult = searcher.FindOne();
                     if (searchResult != null)
                     {
-                        string text2 = searchResult.Properties["distinguishedName"][0].ToString();
-                        return new DirectoryEntry("LDAP://" + text2);
+                        string dn = searchResult.Properties["distinguishedName"][0].ToString();
+                        return new DirectoryEntry("LDAP://" + dn);
                     }
                 }
             }
@@ -3323,23 +3318,23 @@ namespace DortaLia
                         '@'
                     })[0];
                 }
-                DirectoryEntry directoryEntry = TokenSerialManager.ReadUserEntry(testSamAccountName);
-                if (directoryEntry == null)
+                DirectoryEntry entry = TokenSerialManager.ReadUserEntry(testSamAccountName);
+                if (entry == null)
                 {
                     return false;
                 }
-                PropertyValueCollection properties = directoryEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                List<string> list = new List<string>();
+                PropertyValueCollection properties = entry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                List<string> existing = new List<string>();
                 foreach (object item in properties)
                 {
                     object value = RuntimeHelpers.GetObjectValue(item);
-                    list.Add(value.ToString());
+                    existing.Add(value.ToString());
                 }
                 properties.Add("mitetia_TEST_PERMISSION");
-                directoryEntry.CommitChanges();
+                entry.CommitChanges();
                 properties.Remove("mitetia_TEST_PERMISSION");
-                directoryEntry.CommitChanges();
-                directoryEntry.Close();
+                entry.CommitChanges();
+                entry.Close();
                 result = true;
             }
             catch (UnauthorizedAccessException ex)
