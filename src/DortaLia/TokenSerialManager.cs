@@ -1055,7 +1055,7 @@ namespace DortaLia
                     {
                         unprotected = raw;
                     }
-                    else if (checked((int)Enumerable.Count(unprotected)) < 2)
+                    else if (Enumerable.Count(unprotected) < 2)
                     {
                         unprotected = raw;
                     }
@@ -2320,10 +2320,10 @@ namespace DortaLia
                             if (cached != null && string.Compare(cached.Trim(), "", false) != 0)
                             {
                                 byte[] protectedBytes = TokenSerialManager.FromBase64OrEmpty(cached);
-                                if (protectedBytes != null && checked((int)Enumerable.Count(protectedBytes)) > 0)
+                                if (protectedBytes != null && Enumerable.Count(protectedBytes) > 0)
                                 {
                                     byte[] plainBytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(protectedBytes);
-                                    if (plainBytes != null && checked((int)Enumerable.Count(plainBytes)) > 0)
+                                    if (plainBytes != null && Enumerable.Count(plainBytes) > 0)
                                     {
                                         string cachedData = System.Text.Encoding.UTF8.GetString(plainBytes);
                                         if (cachedData != null && cachedData.Contains("{") && cachedData.Contains("}"))
@@ -2348,10 +2348,10 @@ namespace DortaLia
                     if (!fromCache && data != null && string.Compare(data.Trim(), "", false) != 0 && data.Contains("{") && data.Contains("}"))
                     {
                         byte[] plainBytes = System.Text.Encoding.UTF8.GetBytes(data);
-                        if (plainBytes != null && checked((int)Enumerable.Count(plainBytes)) > 0)
+                        if (plainBytes != null && Enumerable.Count(plainBytes) > 0)
                         {
                             byte[] protectedBytes = DpapiNgLocalSystemOnly.ProtectForLocalSystem(plainBytes);
-                            if (protectedBytes != null && checked((int)Enumerable.Count(protectedBytes)) > 0)
+                            if (protectedBytes != null && Enumerable.Count(protectedBytes) > 0)
                             {
                                 string encoded = TokenSerialManager.ToBase64OrEmpty(protectedBytes);
                                 if (encoded != null && string.Compare(encoded.Trim(), "", false) != 0)
@@ -2540,10 +2540,10 @@ namespace DortaLia
                             if (cached != null && string.Compare(cached.Trim(), "", false) != 0)
                             {
                                 byte[] protectedBytes = TokenSerialManager.FromBase64OrEmpty(cached);
-                                if (protectedBytes != null && checked((int)Enumerable.Count(protectedBytes)) > 0)
+                                if (protectedBytes != null && Enumerable.Count(protectedBytes) > 0)
                                 {
                                     byte[] plainBytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(protectedBytes);
-                                    if (plainBytes != null && checked((int)Enumerable.Count(plainBytes)) > 0)
+                                    if (plainBytes != null && Enumerable.Count(plainBytes) > 0)
                                     {
                                         string cachedData = System.Text.Encoding.UTF8.GetString(plainBytes);
                                         if (cachedData != null && cachedData.Contains("{") && cachedData.Contains("}"))
@@ -2568,10 +2568,10 @@ namespace DortaLia
                     if (!fromCache && data != null && string.Compare(data.Trim(), "", false) != 0 && data.Contains("{") && data.Contains("}"))
                     {
                         byte[] plainBytes = System.Text.Encoding.UTF8.GetBytes(data);
-                        if (plainBytes != null && checked((int)Enumerable.Count(plainBytes)) > 0)
+                        if (plainBytes != null && Enumerable.Count(plainBytes) > 0)
                         {
                             byte[] protectedBytes = DpapiNgLocalSystemOnly.ProtectForLocalSystem(plainBytes);
-                            if (protectedBytes != null && checked((int)Enumerable.Count(protectedBytes)) > 0)
+                            if (protectedBytes != null && Enumerable.Count(protectedBytes) > 0)
                             {
                                 string encoded = TokenSerialManager.ToBase64OrEmpty(protectedBytes);
                                 if (encoded != null && string.Compare(encoded.Trim(), "", false) != 0)
