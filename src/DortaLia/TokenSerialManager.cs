@@ -153,9 +153,9 @@ namespace DortaLia
                         });
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex2);
+                    ProjectData.SetProjectError(ex);
                     ProjectData.ClearProjectError();
                 }
             }
@@ -226,10 +226,10 @@ namespace DortaLia
                         cacher.set_Second_Cacher("IsDomainMember", 60L, "0");
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex2);
-                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.IsDomainMember");
+                    ProjectData.SetProjectError(ex);
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.IsDomainMember");
                     ProjectData.ClearProjectError();
                 }
             }
@@ -284,9 +284,9 @@ namespace DortaLia
                         TokenSerialManager.NetApiBufferFree(nameBuffer);
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex2);
+                    ProjectData.SetProjectError(ex);
                     ProjectData.ClearProjectError();
                 }
             }
@@ -321,10 +321,10 @@ namespace DortaLia
                     result = false;
                     ProjectData.ClearProjectError();
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex2);
-                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.IsDomainMemberorg");
+                    ProjectData.SetProjectError(ex);
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.IsDomainMemberorg");
                     result = false;
                     ProjectData.ClearProjectError();
                 }
@@ -562,9 +562,9 @@ namespace DortaLia
                     {
                         TokenSerialManager.NetApiBufferFree(infoPtr);
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex3);
+                        ProjectData.SetProjectError(ex);
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -608,10 +608,10 @@ namespace DortaLia
                             actionSuffix = "";
                         }
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex2);
-                        PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.ImportDirectory");
+                        ProjectData.SetProjectError(ex);
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
                         actionSuffix = "";
                         ProjectData.ClearProjectError();
                     }
@@ -639,10 +639,10 @@ namespace DortaLia
                                         isNewUser = true;
                                     }
                                 }
-                                catch (Exception ex3)
+                                catch (Exception ex)
                                 {
-                                    ProjectData.SetProjectError(ex3);
-                                    PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.ImportDirectory");
+                                    ProjectData.SetProjectError(ex);
+                                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
                                     ProjectData.ClearProjectError();
                                 }
                                 if (isNewUser)
@@ -672,10 +672,10 @@ namespace DortaLia
                                                     allStored = false;
                                                 }
                                             }
-                                            catch (Exception ex4)
+                                            catch (Exception ex)
                                             {
-                                                ProjectData.SetProjectError(ex4);
-                                                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.ImportDirectory");
+                                                ProjectData.SetProjectError(ex);
+                                                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
                                                 allStored = false;
                                                 ProjectData.ClearProjectError();
                                             }
@@ -689,10 +689,10 @@ namespace DortaLia
                                                 {
                                                     File.Delete(file);
                                                 }
-                                                catch (Exception ex5)
+                                                catch (Exception ex)
                                                 {
-                                                    ProjectData.SetProjectError(ex5);
-                                                    PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.ImportDirectory");
+                                                    ProjectData.SetProjectError(ex);
+                                                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
                                                     ProjectData.ClearProjectError();
                                                 }
                                             }
@@ -701,10 +701,10 @@ namespace DortaLia
                                 }
                             }
                         }
-                        catch (Exception ex6)
+                        catch (Exception ex)
                         {
-                            ProjectData.SetProjectError(ex6);
-                            PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.ImportDirectory");
+                            ProjectData.SetProjectError(ex);
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ImportDirectory");
                             ProjectData.ClearProjectError();
                         }
                     }
@@ -756,9 +756,9 @@ namespace DortaLia
                     cpAction = "0";
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex3);
+                ProjectData.SetProjectError(ex);
                 cpAction = "0";
                 ProjectData.ClearProjectError();
             }
@@ -769,10 +769,10 @@ namespace DortaLia
                     highest = cardTokenAction;
                 }
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.getLoggoffAction");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.getLoggoffAction");
                 ProjectData.ClearProjectError();
             }
             try
@@ -782,10 +782,10 @@ namespace DortaLia
                     highest = cpAction;
                 }
             }
-            catch (Exception ex6)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex6);
-                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.getLoggoffAction");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.getLoggoffAction");
                 ProjectData.ClearProjectError();
             }
             return highest;
@@ -826,10 +826,10 @@ namespace DortaLia
                 {
                     TokenSerialManager.StartEnsureDomainComputersCanReadAltSecurityIdentities(samAccountName);
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex3);
-                    PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.StoreSerialForUser");
+                    ProjectData.SetProjectError(ex);
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreSerialForUser");
                     ProjectData.ClearProjectError();
                 }
                 if (string.Compare(serial, "", false) != 0)
@@ -873,10 +873,10 @@ namespace DortaLia
                     }
                 }
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.StoreSerialForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreSerialForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -908,10 +908,10 @@ namespace DortaLia
                     }
                 }
             }
-            catch (Exception ex5)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex5);
-                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.StoreSerialForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreSerialForUser");
                 stored = false;
                 ProjectData.ClearProjectError();
             }
@@ -992,10 +992,10 @@ namespace DortaLia
                     useDomainDpapi = "0";
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex2);
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.EncryptUserData");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.EncryptUserData");
                 useDomainDpapi = "0";
                 ProjectData.ClearProjectError();
             }
@@ -1008,10 +1008,10 @@ namespace DortaLia
             {
                 encrypted = PlainHelper.AES_EncryptBA(plain, key);
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.EncryptUserData");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.EncryptUserData");
                 encrypted = plain;
                 ProjectData.ClearProjectError();
             }
@@ -1022,10 +1022,10 @@ namespace DortaLia
                 {
                     result = DpapiNgDomain.ProtectForUserAndDomainComputers(LogonName, encrypted);
                 }
-                catch (Exception ex5)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex5);
-                    PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.EncryptUserData");
+                    ProjectData.SetProjectError(ex);
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.EncryptUserData");
                     result = encrypted;
                     ProjectData.ClearProjectError();
                 }
@@ -1060,10 +1060,10 @@ namespace DortaLia
                         unprotected = raw;
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex2);
-                    PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DecryptUserData");
+                    ProjectData.SetProjectError(ex);
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DecryptUserData");
                     unprotected = raw;
                     ProjectData.ClearProjectError();
                 }
@@ -1073,10 +1073,10 @@ namespace DortaLia
             {
                 decrypted = PlainHelper.AES_DecryptBA(unprotected, key);
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DecryptUserData");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DecryptUserData");
                 decrypted = unprotected;
                 ProjectData.ClearProjectError();
             }
@@ -1087,10 +1087,10 @@ namespace DortaLia
                 {
                     result = PlainHelper.AES_DecryptBA(decrypted, usersecret);
                 }
-                catch (Exception ex5)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex5);
-                    PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.DecryptUserData");
+                    ProjectData.SetProjectError(ex);
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DecryptUserData");
                     result = new byte[0];
                     ProjectData.ClearProjectError();
                 }
@@ -1131,10 +1131,10 @@ namespace DortaLia
             {
                 PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\ADCache\\" + samAccountName.ToLower().Trim(), true, false, "");
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex3);
-                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.StoreDataForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreDataForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -1150,10 +1150,10 @@ namespace DortaLia
                     {
                         TokenSerialManager.StartEnsureDomainComputersCanReadAltSecurityIdentities(samAccountName);
                     }
-                    catch (Exception ex4)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex4);
-                        PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.StoreDataForUser");
+                        ProjectData.SetProjectError(ex);
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreDataForUser");
                         ProjectData.ClearProjectError();
                     }
                     if (string.Compare(data.ToLower(), "clear", false) == 0 | string.Compare(data.ToLower(), "delete", false) == 0)
@@ -1183,10 +1183,10 @@ namespace DortaLia
                     }
                 }
             }
-            catch (Exception ex5)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex5);
-                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.StoreDataForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreDataForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -1215,10 +1215,10 @@ namespace DortaLia
                     }
                 }
             }
-            catch (Exception ex6)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex6);
-                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.StoreDataForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreDataForUser");
                 stored = false;
                 ProjectData.ClearProjectError();
             }
@@ -1257,20 +1257,20 @@ namespace DortaLia
                 secret = TokenSerialManager.GetSHA256Hash(secret + "<TOTP_SALT_2>");
                 secret = TokenSerialManager.GetSHA256Hash(secret + "<TOTP_SALT_3>");
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex3);
-                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.StoreTOTPForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreTOTPForUser");
                 ProjectData.ClearProjectError();
             }
             try
             {
                 PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\WorkerCache\\" + samAccountName.ToLower().Trim(), true, false, "");
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.StoreTOTPForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreTOTPForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -1286,10 +1286,10 @@ namespace DortaLia
                     {
                         TokenSerialManager.StartEnsureDomainComputersCanReadAltSecurityIdentities(samAccountName);
                     }
-                    catch (Exception ex5)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex5);
-                        PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.StoreTOTPForUser");
+                        ProjectData.SetProjectError(ex);
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreTOTPForUser");
                         ProjectData.ClearProjectError();
                     }
                     if (string.Compare(data.ToLower(), "clear", false) == 0 | string.Compare(data.ToLower(), "delete", false) == 0)
@@ -1319,10 +1319,10 @@ namespace DortaLia
                     }
                 }
             }
-            catch (Exception ex6)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex6);
-                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.StoreTOTPForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreTOTPForUser");
                 ProjectData.ClearProjectError();
             }
             try
@@ -1351,10 +1351,10 @@ namespace DortaLia
                     }
                 }
             }
-            catch (Exception ex7)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex7);
-                PelveVik.TOTPHelper.LogAdError(ex7, "TokenSerialManager.StoreTOTPForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.StoreTOTPForUser");
                 stored = false;
                 ProjectData.ClearProjectError();
             }
@@ -1433,10 +1433,10 @@ namespace DortaLia
                                 }
                             }
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
-                            ProjectData.SetProjectError(ex3);
-                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.clearall");
+                            ProjectData.SetProjectError(ex);
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.clearall");
                             ProjectData.ClearProjectError();
                         }
                         userEntry.CommitChanges();
@@ -1444,10 +1444,10 @@ namespace DortaLia
                     }
                 }
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.clearall");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.clearall");
                 ProjectData.ClearProjectError();
             }
         }
@@ -1521,10 +1521,10 @@ namespace DortaLia
                                 }
                             }
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
-                            ProjectData.SetProjectError(ex3);
-                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.RemoveSerialNumber");
+                            ProjectData.SetProjectError(ex);
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.RemoveSerialNumber");
                             ProjectData.ClearProjectError();
                         }
                         try
@@ -1538,10 +1538,10 @@ namespace DortaLia
                                 }
                             }
                         }
-                        catch (Exception ex4)
+                        catch (Exception ex)
                         {
-                            ProjectData.SetProjectError(ex4);
-                            PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.RemoveSerialNumber");
+                            ProjectData.SetProjectError(ex);
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.RemoveSerialNumber");
                             ProjectData.ClearProjectError();
                         }
                         userEntry.CommitChanges();
@@ -1549,10 +1549,10 @@ namespace DortaLia
                     }
                 }
             }
-            catch (Exception ex6)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex6);
-                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.RemoveSerialNumber");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.RemoveSerialNumber");
                 ProjectData.ClearProjectError();
             }
         }
@@ -1629,10 +1629,10 @@ namespace DortaLia
                                 }
                             }
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
-                            ProjectData.SetProjectError(ex3);
-                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.clearDataall");
+                            ProjectData.SetProjectError(ex);
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.clearDataall");
                             ProjectData.ClearProjectError();
                         }
                         userEntry.CommitChanges();
@@ -1640,10 +1640,10 @@ namespace DortaLia
                     }
                 }
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.clearDataall");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.clearDataall");
                 ProjectData.ClearProjectError();
             }
         }
@@ -1796,10 +1796,10 @@ namespace DortaLia
                                 }
                             }
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
-                            ProjectData.SetProjectError(ex3);
-                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.Store_SerialForUser");
+                            ProjectData.SetProjectError(ex);
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_SerialForUser");
                             ProjectData.ClearProjectError();
                         }
                         properties.Add(TokenSerialManager.PREFIX + serial);
@@ -1811,10 +1811,10 @@ namespace DortaLia
                 }
                 result = false;
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.Store_SerialForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_SerialForUser");
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -1915,10 +1915,10 @@ namespace DortaLia
                                 }
                             }
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
-                            ProjectData.SetProjectError(ex3);
-                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.Store_DataForUser");
+                            ProjectData.SetProjectError(ex);
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_DataForUser");
                             ProjectData.ClearProjectError();
                         }
                         properties.Add("selravio_" + data);
@@ -1930,10 +1930,10 @@ namespace DortaLia
                 }
                 result = false;
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.Store_DataForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_DataForUser");
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -2034,10 +2034,10 @@ namespace DortaLia
                                 }
                             }
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
-                            ProjectData.SetProjectError(ex3);
-                            PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.Store_TOTPForUser");
+                            ProjectData.SetProjectError(ex);
+                            PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_TOTPForUser");
                             ProjectData.ClearProjectError();
                         }
                         properties.Add("worker_" + data);
@@ -2049,10 +2049,10 @@ namespace DortaLia
                 }
                 result = false;
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.Store_TOTPForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_TOTPForUser");
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -2301,10 +2301,10 @@ namespace DortaLia
                             data = TokenSerialManager.DecryptUserData(encrypted, samAccountName.ToLower().Trim(), true);
                         }
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex3);
-                        PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.ReadDataForUser");
+                        ProjectData.SetProjectError(ex);
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadDataForUser");
                         data = "";
                         ProjectData.ClearProjectError();
                     }
@@ -2336,10 +2336,10 @@ namespace DortaLia
                             }
                         }
                     }
-                    catch (Exception ex4)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex4);
-                        PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.ReadDataForUser");
+                        ProjectData.SetProjectError(ex);
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadDataForUser");
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -2362,18 +2362,18 @@ namespace DortaLia
                         }
                     }
                 }
-                catch (Exception ex5)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex5);
-                    PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.ReadDataForUser");
+                    ProjectData.SetProjectError(ex);
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadDataForUser");
                     ProjectData.ClearProjectError();
                 }
                 result = data;
             }
-            catch (Exception ex6)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex6);
-                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.ReadDataForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadDataForUser");
                 result = "";
                 ProjectData.ClearProjectError();
             }
@@ -2503,10 +2503,10 @@ namespace DortaLia
                     {
                         data = TokenSerialManager.DecryptUserData(encrypted, secret, false);
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex3);
-                        PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.ReadTOTPForUser");
+                        ProjectData.SetProjectError(ex);
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadTOTPForUser");
                         data = "";
                         ProjectData.ClearProjectError();
                     }
@@ -2521,10 +2521,10 @@ namespace DortaLia
                             data = TokenSerialManager.DecryptUserData(encrypted, samAccountName.ToLower().Trim(), true);
                         }
                     }
-                    catch (Exception ex4)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex4);
-                        PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.ReadTOTPForUser");
+                        ProjectData.SetProjectError(ex);
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadTOTPForUser");
                         data = "";
                         ProjectData.ClearProjectError();
                     }
@@ -2556,10 +2556,10 @@ namespace DortaLia
                             }
                         }
                     }
-                    catch (Exception ex5)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex5);
-                        PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.ReadTOTPForUser");
+                        ProjectData.SetProjectError(ex);
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadTOTPForUser");
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -2582,18 +2582,18 @@ namespace DortaLia
                         }
                     }
                 }
-                catch (Exception ex6)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex6);
-                    PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.ReadTOTPForUser");
+                    ProjectData.SetProjectError(ex);
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadTOTPForUser");
                     ProjectData.ClearProjectError();
                 }
                 result = data;
             }
-            catch (Exception ex7)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex7);
-                PelveVik.TOTPHelper.LogAdError(ex7, "TokenSerialManager.ReadTOTPForUser");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.ReadTOTPForUser");
                 result = "";
                 ProjectData.ClearProjectError();
             }
@@ -2912,17 +2912,17 @@ namespace DortaLia
                         }
                     }
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex3);
-                    PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.DidAction");
+                    ProjectData.SetProjectError(ex);
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DidAction");
                     ProjectData.ClearProjectError();
                 }
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
-                PelveVik.TOTPHelper.LogAdError(ex4, "TokenSerialManager.DidAction");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DidAction");
                 ProjectData.ClearProjectError();
             }
             return result;
@@ -2959,10 +2959,10 @@ namespace DortaLia
                     })[0];
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex2);
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.DoAction");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DoAction");
                 ProjectData.ClearProjectError();
             }
             string cpAction = "";
@@ -2975,10 +2975,10 @@ namespace DortaLia
                     cpAction = "0";
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex3);
-                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.DoAction");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DoAction");
                 cpAction = "0";
                 ProjectData.ClearProjectError();
             }
@@ -2990,10 +2990,10 @@ namespace DortaLia
                     cardTokenAction = "0";
                 }
             }
-            catch (Exception ex5)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex5);
-                PelveVik.TOTPHelper.LogAdError(ex5, "TokenSerialManager.DoAction");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DoAction");
                 cardTokenAction = "0";
                 ProjectData.ClearProjectError();
             }
@@ -3005,10 +3005,10 @@ namespace DortaLia
                     action = "0";
                 }
             }
-            catch (Exception ex6)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex6);
-                PelveVik.TOTPHelper.LogAdError(ex6, "TokenSerialManager.DoAction");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DoAction");
                 action = "0";
                 ProjectData.ClearProjectError();
             }
@@ -3035,17 +3035,17 @@ namespace DortaLia
                     {
                         cleaner.CleanAllExceptNFC(ref userKey);
                     }
-                    catch (Exception ex8)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex8);
-                        PelveVik.TOTPHelper.LogAdError(ex8, "TokenSerialManager.DoAction");
+                        ProjectData.SetProjectError(ex);
+                        PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DoAction");
                         ProjectData.ClearProjectError();
                     }
                 }
-                catch (Exception ex9)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex9);
-                    PelveVik.TOTPHelper.LogAdError(ex9, "TokenSerialManager.DoAction");
+                    ProjectData.SetProjectError(ex);
+                    PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.DoAction");
                     ProjectData.ClearProjectError();
                 }
             }
@@ -3344,17 +3344,17 @@ namespace DortaLia
                 result = false;
                 ProjectData.ClearProjectError();
             }
-            catch (COMException ex2)
+            catch (COMException ex)
             {
-                ProjectData.SetProjectError(ex2);
-                PelveVik.TOTPHelper.LogAdError(ex2, "TokenSerialManager.CanWriteUserAttribute");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.CanWriteUserAttribute");
                 result = false;
                 ProjectData.ClearProjectError();
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex3);
-                PelveVik.TOTPHelper.LogAdError(ex3, "TokenSerialManager.CanWriteUserAttribute");
+                ProjectData.SetProjectError(ex);
+                PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.CanWriteUserAttribute");
                 result = false;
                 ProjectData.ClearProjectError();
             }
