@@ -133,17 +133,17 @@ namespace DortaLia
         /// <returns>Liste des sAMAccountName correspondants</returns>
         private static System.Collections.Generic.List<string> FindUserBySerial_Core(string nfcSerial)
         {
-            System.Collections.Generic.List<string> results = new System.Collections.Generic.List<string>();
+            System.Collections.Generic.List<string> users = new System.Collections.Generic.List<string>();
 
             try
             {
                 // Connexion au domaine via LDAP
                 using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
 
-                String domain = rootDse.Properties["defaultNamingContext"][0].ToString();
+                String defaultNamingContext = rootDse.Properties["defaultNamingContext"][0].ToString();
 
-                using DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
-                using DirectorySearcher searcher = new DirectorySearcher(rootEntry);
+                using DirectoryEntry searchRoot = new DirectoryEntry("LDAP://" + defaultNamingContext);
+                using DirectorySearcher searcher = new DirectorySearcher(searchRoot);
 
                 // Filtre pour rechercher uniquement les objets utilisateurs (personnes)
                 // possédant l’attribut altSecurityIdentities contenant le numéro de série cible.
@@ -152,13 +152,13 @@ namespace DortaLia
                 // On ne récupère que l’attribut sAMAccountName pour alléger la réponse
                 searcher.PropertiesToLoad.Add("sAMAccountName");
 
-                using (SearchResultCollection sresults = searcher.FindAll())
+                using (SearchResultCollection results = searcher.FindAll())
                 {
-                    foreach (SearchResult res in sresults)
+                    foreach (SearchResult result in results)
                     {
-                        if (res.Properties.Contains("sAMAccountName"))
+                        if (result.Properties.Contains("sAMAccountName"))
                         {
-                            results.Add(res.Properties["sAMAccountName"][0].ToString());
+                            users.Add(result.Properties["sAMAccountName"][0].ToString());
                         }
                     }
                 }
@@ -169,7 +169,7 @@ namespace DortaLia
                 throw;
             }
 
-            return results;
+            return users;
         }
 
         // === LOGIQUE COMMUNE ET RECHERCHE AD ===
@@ -285,10 +285,10 @@ namespace DortaLia
             try
             {
                 using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
-                String domain = rootDse.Properties["defaultNamingContext"][0].ToString();
-                using DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
+                String defaultNamingContext = rootDse.Properties["defaultNamingContext"][0].ToString();
+                using DirectoryEntry searchRoot = new DirectoryEntry("LDAP://" + defaultNamingContext);
 
-                using DirectorySearcher searcher = new DirectorySearcher(rootEntry)
+                using DirectorySearcher searcher = new DirectorySearcher(searchRoot)
                 {
                     Filter = "(sAMAccountName=" + AdLdapFilterEscaping.LdapEscape(samAccountName) + ")",
                     SearchScope = SearchScope.Subtree,
@@ -298,8 +298,8 @@ namespace DortaLia
 
                 if (result != null)
                 {
-                    string userPath = result.Properties["distinguishedName"][0].ToString();
-                    return new DirectoryEntry("LDAP://" + userPath);
+                    string distinguishedName = result.Properties["distinguishedName"][0].ToString();
+                    return new DirectoryEntry("LDAP://" + distinguishedName);
                 }
             }
             catch (Exception ex)
@@ -334,11 +334,11 @@ namespace DortaLia
             try
             {
                 using DirectoryEntry rootDse = new DirectoryEntry("LDAP://RootDSE");
-                String domain = rootDse.Properties["defaultNamingContext"][0].ToString();
+                String defaultNamingContext = rootDse.Properties["defaultNamingContext"][0].ToString();
 
-                using DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + domain);
+                using DirectoryEntry searchRoot = new DirectoryEntry("LDAP://" + defaultNamingContext);
 
-                using DirectorySearcher searcher = new DirectorySearcher(rootEntry)
+                using DirectorySearcher searcher = new DirectorySearcher(searchRoot)
                 {
                     Filter = "(&(objectClass=user)(objectGUID=" + GuidToOctetString(userGuid) + "))",
                     SearchScope = SearchScope.Subtree,
@@ -348,8 +348,8 @@ namespace DortaLia
 
                 if (result != null)
                 {
-                    string dn = result.Properties["distinguishedName"][0].ToString();
-                    return new DirectoryEntry("LDAP://" + dn);
+                    string distinguishedName = result.Properties["distinguishedName"][0].ToString();
+                    return new DirectoryEntry("LDAP://" + distinguishedName);
                 }
             }
             catch (Exception ex)
@@ -364,13 +364,13 @@ namespace DortaLia
         // Convertit un GUID en chaîne d’octets hexadécimaux pour recherche LDAP
         private static string GuidToOctetString(Guid g)
         {
-            byte[] b = g.ToByteArray();
-            System.Text.StringBuilder s = new System.Text.StringBuilder();
-            foreach (byte x in b)
+            byte[] bytes = g.ToByteArray();
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            foreach (byte b in bytes)
             {
-                s.AppendFormat(@"\{0:X2}", x);
+                sb.AppendFormat(@"\{0:X2}", b);
             }
-            return s.ToString();
+            return sb.ToString();
         }
 
         public static string GuidToString(Guid guid)
