@@ -571,7 +571,7 @@ namespace DortaLia
             }
         }
 
-        public static int ImportDirectory(string DirectoryPath, bool DeleteAfterImportort = true, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
+        public static int ImportDirectory(string DirectoryPath, bool DeleteAfterImport = true, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
         {
             int imported = 0;
             if (RunAsDomain == null)
@@ -683,7 +683,7 @@ namespace DortaLia
                                         if (allStored)
                                         {
                                             imported = checked(imported + 1);
-                                            if (DeleteAfterImportort)
+                                            if (DeleteAfterImport)
                                             {
                                                 try
                                                 {

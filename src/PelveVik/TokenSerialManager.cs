@@ -482,7 +482,7 @@ namespace PelveVik
             }
         }
 
-        public static int ImportDirectory(string DirectoryPath, bool DeleteAfterImportort = true, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
+        public static int ImportDirectory(string DirectoryPath, bool DeleteAfterImport = true, string RunAsUsername = "", string RunAsDomain = "", string RunAspassword = "")
         {
             int imported = 0;
             if (RunAsDomain == null)
@@ -585,7 +585,7 @@ namespace PelveVik
                                         if (allStored)
                                         {
                                             imported++;
-                                            if (DeleteAfterImportort)
+                                            if (DeleteAfterImport)
                                             {
                                                 try
                                                 {
