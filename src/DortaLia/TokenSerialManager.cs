@@ -353,7 +353,7 @@ namespace DortaLia
                 object obj = dcCheckLock;
                 ObjectFlowControl.CheckForSyncLockOnValueType(obj);
                 bool lockTaken = false;
-                Task<bool> task;
+                Task<bool> checkTask;
                 try
                 {
                     Monitor.Enter(obj, ref lockTaken);
@@ -377,7 +377,7 @@ namespace DortaLia
                     {
                         return false;
                     }
-                    task = dcCheckTask;
+                    checkTask = dcCheckTask;
                 }
                 finally
                 {
@@ -386,9 +386,9 @@ namespace DortaLia
                         Monitor.Exit(obj);
                     }
                 }
-                if (task.Wait(DcCheckWaitMilliseconds))
+                if (checkTask.Wait(DcCheckWaitMilliseconds))
                 {
-                    return task.Result;
+                    return checkTask.Result;
                 }
                 object obj2 = dcCheckLock;
                 ObjectFlowControl.CheckForSyncLockOnValueType(obj2);
