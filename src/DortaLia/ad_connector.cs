@@ -241,13 +241,13 @@ namespace DortaLia
                 }
 
                 PropertyValueCollection attrs = de.Properties[ATTRIBUTE_NAME];
-                foreach (object val in attrs)
+                foreach (object item in attrs)
                 {
-                    string v = val.ToString();
-                    if (v.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
+                    string value = item.ToString();
+                    if (value.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
                     {
                         de.Close();
-                        return v.Substring(PREFIX.Length);
+                        return value.Substring(PREFIX.Length);
                     }
                 }
 

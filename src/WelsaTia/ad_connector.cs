@@ -224,13 +224,13 @@ namespace PelveVik
                     return null;
 
                 PropertyValueCollection values = de.Properties[ATTRIBUTE_NAME];
-                foreach (object v in values)
+                foreach (object item in values)
                 {
-                    string str = v.ToString();
-                    if (str.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
+                    string value = item.ToString();
+                    if (value.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
                     {
                         de.Close();
-                        return str.Substring(PREFIX.Length);
+                        return value.Substring(PREFIX.Length);
                     }
                 }
                 de.Close();
