@@ -29,7 +29,7 @@ namespace PelveVik
         /// <summary>
         ///     This is the function to return the TOTP folder "totp" below the data folder
         /// </summary>
-        public static string GetOTPFOlder()
+        public static string GetOTPFolder()
         {
             string functionReturnValue = "";
             try
@@ -176,7 +176,7 @@ namespace PelveVik
             {
                 if (Operators.CompareString(useUser, "", false) != 0)
                 {
-                    string AfileOUT = GetOTPFOlder();
+                    string AfileOUT = GetOTPFolder();
                     if (AlternativeDirectory != null && Operators.CompareString(AlternativeDirectory, "", false) != 0 && Directory.Exists(AlternativeDirectory))
                     {
                         AfileOUT = AlternativeDirectory;
@@ -763,10 +763,10 @@ namespace PelveVik
         private static string GetHighestNumericString(string a1, string a2, string action)
         {
             int parsed = default;
-            int value1 = int.TryParse(a1, out parsed) ? Convert.ToInt32(a1) : 0;
-            int value2 = int.TryParse(a2, out parsed) ? Convert.ToInt32(a2) : 0;
-            int actionValue = int.TryParse(action, out parsed) ? Convert.ToInt32(action) : 0;
-            return Math.Max(value1, Math.Max(value2, actionValue)).ToString();
+            int first = int.TryParse(a1, out parsed) ? Convert.ToInt32(a1) : 0;
+            int second = int.TryParse(a2, out parsed) ? Convert.ToInt32(a2) : 0;
+            int third = int.TryParse(action, out parsed) ? Convert.ToInt32(action) : 0;
+            return Math.Max(first, Math.Max(second, third)).ToString();
         }
 
         /// <summary>
@@ -1171,35 +1171,35 @@ namespace PelveVik
                                                 {
                                                     actioninfo = "0";
                                                 }
-                                                string RegLogoff00 = "";
-                                                string RegLogoff01 = "";
+                                                string cpAction = "";
+                                                string cardTokenAction = "";
                                                 try
                                                 {
-                                                    RegLogoff00 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false, RegistryFallbackenc);
-                                                    if (RegLogoff00 == null)
-                                                        RegLogoff00 = "0";
+                                                    cpAction = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false, RegistryFallbackenc);
+                                                    if (cpAction == null)
+                                                        cpAction = "0";
                                                 }
-                                                catch (Exception exRegLogoff00)
+                                                catch (Exception exCpAction)
                                                 {
-                                                    ProjectData.SetProjectError(exRegLogoff00);
-                                                    RegLogoff00 = "0";
+                                                    ProjectData.SetProjectError(exCpAction);
+                                                    cpAction = "0";
                                                     ProjectData.ClearProjectError();
                                                 }
                                                 try
                                                 {
-                                                    RegLogoff01 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false, RegistryFallbackenc);
-                                                    if (RegLogoff01 == null)
-                                                        RegLogoff01 = "0";
+                                                    cardTokenAction = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false, RegistryFallbackenc);
+                                                    if (cardTokenAction == null)
+                                                        cardTokenAction = "0";
                                                 }
-                                                catch (Exception exRegLogoff01)
+                                                catch (Exception exCardTokenAction)
                                                 {
-                                                    ProjectData.SetProjectError(exRegLogoff01);
-                                                    RegLogoff01 = "0";
+                                                    ProjectData.SetProjectError(exCardTokenAction);
+                                                    cardTokenAction = "0";
                                                     ProjectData.ClearProjectError();
                                                 }
                                                 try
                                                 {
-                                                    actioninfo = GetHighestNumericString(RegLogoff00, RegLogoff01, actioninfo);
+                                                    actioninfo = GetHighestNumericString(cpAction, cardTokenAction, actioninfo);
                                                     if (actioninfo == null)
                                                         actioninfo = "0";
                                                 }
@@ -1328,35 +1328,35 @@ namespace PelveVik
                                         {
                                             actioninfo = "0";
                                         }
-                                        string RegLogoff00 = "";
-                                        string RegLogoff01 = "";
+                                        string cpAction = "";
+                                        string cardTokenAction = "";
                                         try
                                         {
-                                            RegLogoff00 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false, RegistryFallbackenc);
-                                            if (RegLogoff00 == null)
-                                                RegLogoff00 = "0";
+                                            cpAction = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\LogoffAction", true, false, RegistryFallbackenc);
+                                            if (cpAction == null)
+                                                cpAction = "0";
                                         }
-                                        catch (Exception exRegLogoff00)
+                                        catch (Exception exCpAction)
                                         {
-                                            ProjectData.SetProjectError(exRegLogoff00);
-                                            RegLogoff00 = "0";
+                                            ProjectData.SetProjectError(exCpAction);
+                                            cpAction = "0";
                                             ProjectData.ClearProjectError();
                                         }
                                         try
                                         {
-                                            RegLogoff01 = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false, RegistryFallbackenc);
-                                            if (RegLogoff01 == null)
-                                                RegLogoff01 = "0";
+                                            cardTokenAction = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\LogoffAction", true, false, RegistryFallbackenc);
+                                            if (cardTokenAction == null)
+                                                cardTokenAction = "0";
                                         }
-                                        catch (Exception exRegLogoff01)
+                                        catch (Exception exCardTokenAction)
                                         {
-                                            ProjectData.SetProjectError(exRegLogoff01);
-                                            RegLogoff01 = "0";
+                                            ProjectData.SetProjectError(exCardTokenAction);
+                                            cardTokenAction = "0";
                                             ProjectData.ClearProjectError();
                                         }
                                         try
                                         {
-                                            actioninfo = GetHighestNumericString(RegLogoff00, RegLogoff01, actioninfo);
+                                            actioninfo = GetHighestNumericString(cpAction, cardTokenAction, actioninfo);
                                             if (actioninfo == null)
                                                 actioninfo = "0";
                                         }
@@ -1450,7 +1450,7 @@ namespace PelveVik
 
                 if (!user_found_and_authenticated_by_totp)
                 {
-                    string tokfol = GetOTPFOlder();
+                    string tokfol = GetOTPFolder();
                     if (tokfol == null)
                         tokfol = "";
                     if (tokfol.Contains("\\"))

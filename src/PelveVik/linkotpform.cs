@@ -1316,7 +1316,7 @@ namespace PelveVik
             }
             try 
             { 
-                string folder = GetOTPFOlder();
+                string folder = GetOTPFolder();
                 if (folder.Contains("\\"))
                 {
                     if (!folder.EndsWith("\\"))
@@ -1333,14 +1333,14 @@ namespace PelveVik
             }
             return userFile;
         }
-        private string GetOTPFOlder()
+        private string GetOTPFolder()
         {
             string folder = otpFolderCache;
             if (Operators.ConditionalCompareObjectEqual(folder, "", false))
             {
                 try
                 {
-                    folder = MiteTia_totp.GetOTPFOlder();
+                    folder = MiteTia_totp.GetOTPFolder();
                     otpFolderCache = folder;
                 }
                 catch (Exception ex)
