@@ -1,7 +1,5 @@
-// Project class missing from the files: the in-memory cache of PC/SC reader names that
-// MiteTia_Mifare.Allreaders() (both copies) keeps, because listing the readers takes time. It has the
-// shape the WebSSOLib copy calls (a static property); the PelveVik copy's calls were pointed at it.
-// A list older than MaxAge (10 seconds, the age the PelveVik copy asked for) reads as null, so the
+// The in-memory cache of PC/SC reader names that MiteTia_Mifare.Allreaders() (both copies) keeps,
+// because listing the readers takes time. A list older than MaxAge (10 seconds) reads as null, so the
 // caller lists the readers again. Setting null empties it.
 using System;
 using System.Collections.Generic;

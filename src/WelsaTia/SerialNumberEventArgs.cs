@@ -1,6 +1,5 @@
-// Project class missing from the files: the argument of the NewCardSerialNumber event that both
-// MiteTia_Mifare copies raise (WebSSOLib and PelveVik), carrying the serial read from the card.
-// In the global namespace so that both copies see the one class.
+// The argument of the NewCardSerialNumber event that both MiteTia_Mifare copies raise (WebSSOLib and
+// PelveVik), carrying the serial read from the card. In the global namespace so that both copies see the one class.
 using System;
 
 public class SerialNumberEventArgs : EventArgs
