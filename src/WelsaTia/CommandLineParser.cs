@@ -17,9 +17,9 @@ namespace WelsaTia
 
         private readonly List<Option> options = new List<Option>();
 
-        public void AddOption(string name, bool boolvalue, bool mandatory, string description, params string[] aliases)
+        public void AddOption(string name, bool takesValue, bool mandatory, string description, params string[] aliases)
         {
-            options.Add(new Option { Name = name, TakesValue = boolvalue, Mandatory = mandatory, Description = description, Aliases = aliases ?? new string[0] });
+            options.Add(new Option { Name = name, TakesValue = takesValue, Mandatory = mandatory, Description = description, Aliases = aliases ?? new string[0] });
         }
 
         private Option Find(string name)

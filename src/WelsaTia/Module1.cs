@@ -24,58 +24,58 @@ namespace WelsaTia
             {
                 CommandLineParser parser;
                 parser = new CommandLineParser();
-                parser.AddOption("help", boolvalue: false, mandatory: false, "Show help", new[]
+                parser.AddOption("help", takesValue: false, mandatory: false, "Show help", new[]
                 {
                     "h",
                     "?"
                 });
-                parser.AddOption("clearad", boolvalue: false, mandatory: false, "Clears AD entries for given user", new[]
+                parser.AddOption("clearad", takesValue: false, mandatory: false, "Clears AD entries for given user", new[]
                 {
                     "cad"
                 });
-                parser.AddOption("add2fa", boolvalue: false, mandatory: false, "Adds a card serial as a second factor to AD. This is the command-line equivalent of using the LinkNFC2AD.exe tool.", new[]
+                parser.AddOption("add2fa", takesValue: false, mandatory: false, "Adds a card serial as a second factor to AD. This is the command-line equivalent of using the LinkNFC2AD.exe tool.", new[]
                 {
                     "2fa"
                 });
-                parser.AddOption("add2ad", boolvalue: false, mandatory: false, "Adds encrypted credentials to AD (with Store to AD enabled). This replaces the manual steps usually taken in LinkNFCCard.exe.", new[]
+                parser.AddOption("add2ad", takesValue: false, mandatory: false, "Adds encrypted credentials to AD (with Store to AD enabled). This replaces the manual steps usually taken in LinkNFCCard.exe.", new[]
                 {
                     "2ad"
                 });
-                parser.AddOption("add2fs", boolvalue: false, mandatory: false, "Creates encrypted softtoken. This replaces the manual steps usually taken in LinkNFCCard.exe.", new[]
+                parser.AddOption("add2fs", takesValue: false, mandatory: false, "Creates encrypted softtoken. This replaces the manual steps usually taken in LinkNFCCard.exe.", new[]
                 {
                     "softtoken"
                 });
-                parser.AddOption("deletecard", boolvalue: false, mandatory: false, "A cleanup command that removes card references from both the 2FA records and the credential tokens.");
-                parser.AddOption("list2fa", boolvalue: false, mandatory: false, "Reverses the lookup to show which user is currently assigned to a specific card serial.");
-                parser.AddOption("list2adcards", boolvalue: false, mandatory: false, "Retrieves and displays all card serial numbers which can be used to log on specific user."); ;
-                parser.AddOption("list2facards", boolvalue: false, mandatory: false, "Retrieves and displays all card serial numbers currently assigned as a second factor for a specific user.");
-                parser.AddOption("changepw", boolvalue: false, mandatory: false, "Changes password of specific AD user and updates softtoken in AD.");
-                parser.AddOption("user", boolvalue: true, mandatory: false, "The specific username you are managing.", new[]
+                parser.AddOption("deletecard", takesValue: false, mandatory: false, "A cleanup command that removes card references from both the 2FA records and the credential tokens.");
+                parser.AddOption("list2fa", takesValue: false, mandatory: false, "Reverses the lookup to show which user is currently assigned to a specific card serial.");
+                parser.AddOption("list2adcards", takesValue: false, mandatory: false, "Retrieves and displays all card serial numbers which can be used to log on specific user."); ;
+                parser.AddOption("list2facards", takesValue: false, mandatory: false, "Retrieves and displays all card serial numbers currently assigned as a second factor for a specific user.");
+                parser.AddOption("changepw", takesValue: false, mandatory: false, "Changes password of specific AD user and updates softtoken in AD.");
+                parser.AddOption("user", takesValue: true, mandatory: false, "The specific username you are managing.", new[]
                 {
                     "u"
                 });
-                parser.AddOption("domain", boolvalue: true, mandatory: false, "The Logon Domain where the user resides.", new[]
+                parser.AddOption("domain", takesValue: true, mandatory: false, "The Logon Domain where the user resides.", new[]
                 {
                     "d"
                 });
-                parser.AddOption("cardserial", boolvalue: true, mandatory: false, "The unique identifier (UID) of the NFC card.", new[]
+                parser.AddOption("cardserial", takesValue: true, mandatory: false, "The unique identifier (UID) of the NFC card.", new[]
                 {
                     "serial",
                     "s"
                 });
-                parser.AddOption("password", boolvalue: true, mandatory: false, "The user's password (required specifically when using /add2ad to store credentials).", new[]
+                parser.AddOption("password", takesValue: true, mandatory: false, "The user's password (required specifically when using /add2ad to store credentials).", new[]
                 {
                     "pass",
                     "p"
                 });
-                parser.AddOption("pin", boolvalue: true, mandatory: false, "The secure PIN to be assigned to the card for logon verification.");
-                parser.AddOption("action", boolvalue: true, mandatory: false, "Defines the card action", new[]
+                parser.AddOption("pin", takesValue: true, mandatory: false, "The secure PIN to be assigned to the card for logon verification.");
+                parser.AddOption("action", takesValue: true, mandatory: false, "Defines the card action", new[]
                 {
                     "a"
                 });
-                parser.AddOption("datafolder", boolvalue: true, mandatory: false, "Defines storage location");
-                parser.AddOption("note", boolvalue: true, mandatory: false, "Note for softtoken");
-                parser.AddOption("newpassword", boolvalue: true, mandatory: false, "The user's new password.", new[]
+                parser.AddOption("datafolder", takesValue: true, mandatory: false, "Defines storage location");
+                parser.AddOption("note", takesValue: true, mandatory: false, "Note for softtoken");
+                parser.AddOption("newpassword", takesValue: true, mandatory: false, "The user's new password.", new[]
                 {
                     "newpass",
                     "npwd" });

@@ -46,10 +46,10 @@ namespace WelsaTia.Tests
         public void ParserMapsAliasesValuesAndSwitches()
         {
             var parser = new CommandLineParser();
-            parser.AddOption("add2fs", boolvalue: false, mandatory: false, "soft token", "softtoken");
-            parser.AddOption("cardserial", boolvalue: true, mandatory: false, "serial", "serial", "s");
-            parser.AddOption("user", boolvalue: true, mandatory: false, "user", "u");
-            parser.AddOption("pin", boolvalue: true, mandatory: false, "pin");
+            parser.AddOption("add2fs", takesValue: false, mandatory: false, "soft token", "softtoken");
+            parser.AddOption("cardserial", takesValue: true, mandatory: false, "serial", "serial", "s");
+            parser.AddOption("user", takesValue: true, mandatory: false, "user", "u");
+            parser.AddOption("pin", takesValue: true, mandatory: false, "pin");
             var result = parser.Parse(new[] { "-softtoken", "/S", "04A1", "--u:CORP\\alice" });
             Assert.True(result.Success);
             Assert.Equal(3, result.Valuecount);
