@@ -273,7 +273,6 @@ namespace WelsaTia
                     }
                     catch (Exception ex9)
                     {
-                        var m = ex9.Message;
                     }
                     ;
                 }
@@ -398,7 +397,7 @@ namespace WelsaTia
 
         private static object DeleteCardFromFS(string Serial)
         {
-            bool flag = true;
+            bool result = true;
 
             try
             {
@@ -559,12 +558,12 @@ namespace WelsaTia
             catch (Exception ex)
             {
             }
-            return flag;
+            return result;
         }
 
         private static bool DeleteCardFromAD(string Serial, string User = "", string password = "", string domain = "" )
         {
-            bool flag = true;
+            bool result = true;
             List<string> UserstoCheck = new List<string>();
             try
             {
@@ -638,13 +637,13 @@ namespace WelsaTia
             {
             }
 
-            return flag;
+            return result;
         }
 
         private static bool DeleteSerialFromUser(string user, string Serial, string password = "", string domain = "")
         {
-            bool flag = true;
-            bool WeNeedToCheckAD = false;
+            bool result = true;
+            bool serialRemoved = false;
             try
             {
                 if (Serial is null)
@@ -704,11 +703,11 @@ namespace WelsaTia
                                     if (newAllowedserials.Count() != ExistingADcredentials.AllowedSerials.Count())
                                     {
                                         ExistingADcredentials.AllowedSerials = newAllowedserials;
-                                        WeNeedToCheckAD = true;
+                                        serialRemoved = true;
                                     }
                                 }
 
-                                if (WeNeedToCheckAD)
+                                if (serialRemoved)
                                 {
                                     string DataToSave = "";
                                     DataToSave = Newtonsoft.Json.JsonConvert.SerializeObject(ExistingADcredentials);
@@ -785,12 +784,12 @@ namespace WelsaTia
             {
             }
 
-            return flag;
+            return result;
         }
 
         private static bool CreateSoftToken(string User, string Serial, string pin, string password, string domain, string Action, string datafolder, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue("")] ref string note)
         {
-            bool flag = true;
+            bool result = true;
 
             string keyheader = TokenEdit.KeyHeader;
             var ExistingSoftTokens = new Dictionary<string, DortaLia.stickcredentials.StickUser>();
@@ -868,7 +867,6 @@ namespace WelsaTia
                 }
 
                 password = password.Trim();
-                var passwordbytes = System.Text.Encoding.ASCII.GetBytes(password);
 
                 var Newtoken = default(DortaLia.stickcredentials.StickUser);
                 Newtoken.Token = PlainHelper.AES_Encrypt(password + keyheader, Serial.ToUpper().Trim() + pin.Trim() + keyheader, false);
@@ -967,12 +965,12 @@ namespace WelsaTia
             {
             }
 
-            return flag;
+            return result;
         }
 
         private static bool ChangePassword(string Username, string UserPassword, string NewUserpassword, string domain = "", string CardSerial = "")
         {
-            bool flag = false;
+            bool result = false;
             try
             {
                 if (Username is null)
@@ -1091,12 +1089,12 @@ namespace WelsaTia
             {
             }
 
-            return flag;
+            return result;
         }
 
         private static bool AddSoftToken2AD(string User, string Serial = "", string pin = "0000", string password = "", string domain = "", string Action = "", string Comment = "")
         {
-            bool flag = true;
+            bool result = true;
             bool softtokenChanged = false;
             if (pin is null)
             {
@@ -1177,7 +1175,7 @@ namespace WelsaTia
 
                 if (Serial.Trim() != "")
                 {
-                    bool Needtoadd = false;
+                    bool serialListed = false;
                     if (existingCreds.AllowedSerials.Count() > 0)
                     {
                         for (int i = 0, loopTo = existingCreds.AllowedSerials.Count() - 1; i <= loopTo; i++)
@@ -1190,13 +1188,13 @@ namespace WelsaTia
                                     softtokenChanged = true;
                                 }
 
-                                Needtoadd = true;
+                                serialListed = true;
                                 break;
                             }
                         }
                     }
 
-                    if (Needtoadd == false)
+                    if (serialListed == false)
                     {
                         var newserialandpin = default(DortaLia.stickcredentials.CardSerialAndPIN);
                         newserialandpin.Serial = Serial.Trim();
@@ -1247,12 +1245,12 @@ namespace WelsaTia
                 ErrorCode = 1006;
             }
 
-            return flag;
+            return result;
         }
 
         private static bool AddSecondFactor(string User, string Serial)
         {
-            bool flag = true;
+            bool result = true;
             try
             {
                 if (User is object & Serial is object)
@@ -1273,7 +1271,7 @@ namespace WelsaTia
                             try
                             {
                                 // Second factor records are stored in Active Directory.
-                                PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\Config\Use_AD_altSecurityIdentities", true, true, Conversions.ToString(1));
+                                PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\Config\Use_AD_altSecurityIdentities", true, true, "1");
                             }
                             catch (Exception ex2)
                             {
@@ -1324,12 +1322,12 @@ namespace WelsaTia
             {
             }
 
-            return flag;
+            return result;
         }
 
         private static bool DomainControllerAvailable()
         {
-            bool flag = true;
+            bool available = true;
             try
             {
                 if (DortaLia.TokenSerialManager.IsDomainMember())
@@ -1338,16 +1336,16 @@ namespace WelsaTia
                     {
                         System.Console.WriteLine("\r\nNo domain controller reachable - the Active Directory steps were NOT done. Run the command again when this PC is connected to the domain.\r\n");
                         ErrorCode = 1002;
-                        flag = false;
+                        available = false;
                     }
                 }
             }
             catch (Exception ex)
             {
-                flag = true;
+                available = true;
             }
 
-            return flag;
+            return available;
         }
 
         private static string ConfiguredDefaultPin()
@@ -1378,7 +1376,7 @@ namespace WelsaTia
 
         private static bool ClearAD(string User)
         {
-            bool flag = true;
+            bool result = true;
             try
             {
                 if (User is object)
@@ -1425,28 +1423,28 @@ namespace WelsaTia
             {
             }
 
-            return flag;
+            return result;
         }
 
         private static bool is64()
         {
-            bool flag = false;
+            bool result = false;
             try
             {
                 if (IntPtr.Size == 4)
                 {
-                    flag = false;
+                    result = false;
                 }
                 else if (IntPtr.Size == 8)
                 {
-                    flag = true;
+                    result = true;
                 }
             }
             catch (Exception ex)
             {
             }
 
-            return flag;
+            return result;
         }
 
     }
