@@ -8,13 +8,11 @@ namespace DortaLia
 		{
 			try
 			{
-				bool flag = userdom == null;
-				if (flag)
+				if (userdom == null)
 				{
 					userdom = "";
 				}
-				bool flag2 = userdom != "";
-				if (flag2)
+				if (userdom != "")
 				{
 					cleaner.CleanNFC(ref userdom);
 					cleaner.CleanBluetooth(ref userdom);
@@ -29,13 +27,11 @@ namespace DortaLia
 		{
 			try
 			{
-				bool flag = userdom == null;
-				if (flag)
+				if (userdom == null)
 				{
 					userdom = "";
 				}
-				bool flag2 = userdom != "";
-				if (flag2)
+				if (userdom != "")
 				{
 					cleaner.CleanUSBStick(ref userdom);
 					cleaner.CleanBluetooth(ref userdom);
@@ -50,13 +46,11 @@ namespace DortaLia
 		{
 			try
 			{
-				bool flag = userdom == null;
-				if (flag)
+				if (userdom == null)
 				{
 					userdom = "";
 				}
-				bool flag2 = userdom != "";
-				if (flag2)
+				if (userdom != "")
 				{
 					cleaner.CleanUSBStick(ref userdom);
 					cleaner.CleanNFC(ref userdom);
@@ -69,24 +63,20 @@ namespace DortaLia
 
 		public static void CleanUSBStick(ref string userdom)
 		{
-			bool flag = userdom == null;
-			if (flag)
+			if (userdom == null)
 			{
 				userdom = "";
 			}
-			bool flag2 = userdom != "";
-			if (flag2)
+			if (userdom != "")
 			{
 				try
 				{
-					string registryRW_STR = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\ts", true, false);
-					bool flag3 = registryRW_STR == null;
-					if (flag3)
+					string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\ts", true, false);
+					if (value == null)
 					{
-						registryRW_STR = "";
+						value = "";
 					}
-					bool flag4 = registryRW_STR.Trim() != "";
-					if (flag4)
+					if (value.Trim() != "")
 					{
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\ts", true, false, "");
 					}
@@ -96,14 +86,12 @@ namespace DortaLia
 				}
 				try
 				{
-					string registryRW_STR2 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\Action", true, false);
-					bool flag5 = registryRW_STR2 == null;
-					if (flag5)
+					string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\Action", true, false);
+					if (value == null)
 					{
-						registryRW_STR2 = "";
+						value = "";
 					}
-					bool flag6 = registryRW_STR2.Trim() != "";
-					if (flag6)
+					if (value.Trim() != "")
 					{
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\Action", true, false, "");
 					}
@@ -113,14 +101,12 @@ namespace DortaLia
 				}
 				try
 				{
-					string registryRW_STR3 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\TokenPath", true, false);
-					bool flag7 = registryRW_STR3 == null;
-					if (flag7)
+					string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\TokenPath", true, false);
+					if (value == null)
 					{
-						registryRW_STR3 = "";
+						value = "";
 					}
-					bool flag8 = registryRW_STR3.Trim() != "";
-					if (flag8)
+					if (value.Trim() != "")
 					{
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\TokenPath", true, false, "");
 					}
@@ -133,24 +119,20 @@ namespace DortaLia
 
 		public static void CleanNFC(ref string userdom)
 		{
-			bool flag = userdom == null;
-			if (flag)
+			if (userdom == null)
 			{
 				userdom = "";
 			}
-			bool flag2 = userdom != "";
-			if (flag2)
+			if (userdom != "")
 			{
 				try
 				{
-					string registryRW_STR = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\ts", true, false);
-					bool flag3 = registryRW_STR == null;
-					if (flag3)
+					string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\ts", true, false);
+					if (value == null)
 					{
-						registryRW_STR = "";
+						value = "";
 					}
-					bool flag4 = registryRW_STR.Trim() != "";
-					if (flag4)
+					if (value.Trim() != "")
 					{
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\ts", true, false, "");
 					}
@@ -160,14 +142,12 @@ namespace DortaLia
 				}
 				try
 				{
-					string registryRW_STR2 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\Action", true, false);
-					bool flag5 = registryRW_STR2 == null;
-					if (flag5)
+					string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\Action", true, false);
+					if (value == null)
 					{
-						registryRW_STR2 = "";
+						value = "";
 					}
-					bool flag6 = registryRW_STR2.Trim() != "";
-					if (flag6)
+					if (value.Trim() != "")
 					{
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\Action", true, false, "");
 					}
@@ -177,14 +157,12 @@ namespace DortaLia
 				}
 				try
 				{
-					string registryRW_STR3 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\serial", true, false);
-					bool flag7 = registryRW_STR3 == null;
-					if (flag7)
+					string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\serial", true, false);
+					if (value == null)
 					{
-						registryRW_STR3 = "";
+						value = "";
 					}
-					bool flag8 = registryRW_STR3.Trim() != "";
-					if (flag8)
+					if (value.Trim() != "")
 					{
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\serial", true, false, "");
 					}
@@ -197,24 +175,20 @@ namespace DortaLia
 
 		private static void CleanBluetooth(ref string userdom)
 		{
-			bool flag = userdom == null;
-			if (flag)
+			if (userdom == null)
 			{
 				userdom = "";
 			}
-			bool flag2 = userdom != "";
-			if (flag2)
+			if (userdom != "")
 			{
 				try
 				{
-					string registryRW_STR = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\ts", true, false);
-					bool flag3 = registryRW_STR == null;
-					if (flag3)
+					string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\ts", true, false);
+					if (value == null)
 					{
-						registryRW_STR = "";
+						value = "";
 					}
-					bool flag4 = registryRW_STR.Trim() != "";
-					if (flag4)
+					if (value.Trim() != "")
 					{
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\ts", true, false, "");
 					}
@@ -224,14 +198,12 @@ namespace DortaLia
 				}
 				try
 				{
-					string registryRW_STR2 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\Action", true, false);
-					bool flag5 = registryRW_STR2 == null;
-					if (flag5)
+					string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\Action", true, false);
+					if (value == null)
 					{
-						registryRW_STR2 = "";
+						value = "";
 					}
-					bool flag6 = registryRW_STR2.Trim() != "";
-					if (flag6)
+					if (value.Trim() != "")
 					{
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\Action", true, false, "");
 					}
@@ -241,14 +213,12 @@ namespace DortaLia
 				}
 				try
 				{
-					string registryRW_STR3 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\devicename", true, false);
-					bool flag7 = registryRW_STR3 == null;
-					if (flag7)
+					string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\devicename", true, false);
+					if (value == null)
 					{
-						registryRW_STR3 = "";
+						value = "";
 					}
-					bool flag8 = registryRW_STR3.Trim() != "";
-					if (flag8)
+					if (value.Trim() != "")
 					{
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\devicename", true, false, "");
 					}
@@ -258,14 +228,12 @@ namespace DortaLia
 				}
 				try
 				{
-					string registryRW_STR4 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\address", true, false);
-					bool flag9 = registryRW_STR4 == null;
-					if (flag9)
+					string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\address", true, false);
+					if (value == null)
 					{
-						registryRW_STR4 = "";
+						value = "";
 					}
-					bool flag10 = registryRW_STR4.Trim() != "";
-					if (flag10)
+					if (value.Trim() != "")
 					{
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\address", true, false, "");
 					}
@@ -275,14 +243,12 @@ namespace DortaLia
 				}
 				try
 				{
-					string registryRW_STR5 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\service", true, false);
-					bool flag11 = registryRW_STR5 == null;
-					if (flag11)
+					string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\service", true, false);
+					if (value == null)
 					{
-						registryRW_STR5 = "";
+						value = "";
 					}
-					bool flag12 = registryRW_STR5.Trim() != "";
-					if (flag12)
+					if (value.Trim() != "")
 					{
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\service", true, false, "");
 					}
@@ -290,26 +256,24 @@ namespace DortaLia
 				catch (Exception ex5)
 				{
 				}
-				string[] array = new string[]
+				string[] valueNames = new string[]
 				{
 					"devices",
 					"presence"
 				};
-				for (int i = 0; i < array.Length; i = checked(i + 1))
+				for (int i = 0; i < valueNames.Length; i = checked(i + 1))
 				{
-					string text = array[i];
+					string valueName = valueNames[i];
 					try
 					{
-						string registryRW_STR6 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\" + text, true, false);
-						bool flag13 = registryRW_STR6 == null;
-						if (flag13)
+						string value = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\" + valueName, true, false);
+						if (value == null)
 						{
-							registryRW_STR6 = "";
+							value = "";
 						}
-						bool flag14 = registryRW_STR6.Trim() != "";
-						if (flag14)
+						if (value.Trim() != "")
 						{
-							PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\" + text, true, false, "");
+							PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\" + valueName, true, false, "");
 						}
 					}
 					catch (Exception ex6)
