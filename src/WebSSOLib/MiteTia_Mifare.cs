@@ -977,7 +977,6 @@ namespace WebSSOLib
                 catch (Exception ex)
                 {
                     global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
-                    string eMessage = ex.Message;
                     global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
                 }
 

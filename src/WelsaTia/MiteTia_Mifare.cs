@@ -77,10 +77,10 @@ namespace PelveVik
             bool lockTaken = false;
             try
             {
-                try { lockTaken = handleCardLock.Wait(TimeSpan.FromSeconds(2)); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused5 = ex; ProjectData.ClearProjectError(); }
+                try { lockTaken = handleCardLock.Wait(TimeSpan.FromSeconds(2)); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                 if (reader is object)
                 {
-                    try { reader.CardAdded -= this.CardAdded; reader.CardRemoved -= this.CardRemoved; } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused2 = ex; ProjectData.ClearProjectError(); }
+                    try { reader.CardAdded -= this.CardAdded; reader.CardRemoved -= this.CardRemoved; } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                     reader.Dispose();
                 }
 
@@ -91,7 +91,7 @@ namespace PelveVik
 
                 if (card is object)
                 {
-                    try { card.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused3 = ex; ProjectData.ClearProjectError(); }
+                    try { card.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
 
                     card = null;
                 }
@@ -99,13 +99,12 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
             finally
             {
                 if (lockTaken)
-                    try { handleCardLock.Release(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused4 = ex; ProjectData.ClearProjectError(); }
+                    try { handleCardLock.Release(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
             }
         }
 
@@ -122,7 +121,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
 
@@ -155,14 +153,12 @@ namespace PelveVik
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    var __unused2 = ex;
                     ProjectData.ClearProjectError();
                 }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -177,7 +173,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -192,7 +187,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -220,7 +214,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -230,29 +223,28 @@ namespace PelveVik
             bool lockTaken = false;
             try
             {
-                try { lockTaken = handleCardLock.Wait(TimeSpan.FromSeconds(2)); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused3 = ex; ProjectData.ClearProjectError(); }
+                try { lockTaken = handleCardLock.Wait(TimeSpan.FromSeconds(2)); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                 if (this.reader != null)
                 {
-                    try { this.reader.CardAdded -= this.CardAdded; this.reader.CardRemoved -= this.CardRemoved; } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused4 = ex; ProjectData.ClearProjectError(); }
-                    try { this.reader.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused5 = ex; ProjectData.ClearProjectError(); }
+                    try { this.reader.CardAdded -= this.CardAdded; this.reader.CardRemoved -= this.CardRemoved; } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
+                    try { this.reader.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                     this.reader = null;
                 }
                 if (this.card != null)
                 {
-                    try { this.card.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused6 = ex; ProjectData.ClearProjectError(); }
+                    try { this.card.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                     this.card = null;
                 }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused2 = ex;
                 ProjectData.ClearProjectError();
             }
             finally
             {
                 if (lockTaken)
-                    try { handleCardLock.Release(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused7 = ex; ProjectData.ClearProjectError(); }
+                    try { handleCardLock.Release(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
             }
         }
 
@@ -278,7 +270,6 @@ namespace PelveVik
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        var __unused1 = ex;
                         ProjectData.ClearProjectError();
                     }
 
@@ -302,7 +293,7 @@ namespace PelveVik
                 if (string.IsNullOrEmpty(path))
                 {
                     string dir = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\Logs\MiteTiaProvider";
-                    try { System.IO.Directory.CreateDirectory(dir); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused1 = ex; ProjectData.ClearProjectError(); }
+                    try { System.IO.Directory.CreateDirectory(dir); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                     path = string.Format(@"{0}\aLog-{1}.txt", dir, DateTime.Now.Ticks);
                     AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", path);
                 }
@@ -316,7 +307,7 @@ namespace PelveVik
                         sid = proc.SessionId;
                     }
                 }
-                catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused2 = ex; ProjectData.ClearProjectError(); }
+                catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
 
                 string record = string.Format("{0:u} INFO P{1} S{2} T{3} [MiteTia_Mifare.MiFare] {4}",
                     DateTimeOffset.UtcNow, pid, sid, Thread.CurrentThread.ManagedThreadId, line) + Environment.NewLine;
@@ -330,7 +321,7 @@ namespace PelveVik
                     fs.Write(bytes, 0, bytes.Length);
                 }
             }
-            catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused3 = ex; ProjectData.ClearProjectError(); }
+            catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
         }
 
         public async void GetDevices(string Readername = "")
@@ -370,7 +361,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused2 = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -383,9 +373,9 @@ namespace PelveVik
                 try { 
                     var ev = e as CardRemovedEventArgs; 
                     SmartCard sc = null; 
-                    try { if (ev is object) sc = ev.SmartCard; } catch(Exception ex) { ProjectData.SetProjectError(ex); var __unused1 = ex; ProjectData.ClearProjectError(); }
+                    try { if (ev is object) sc = ev.SmartCard; } catch(Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                     RaiseCardWasRemovedSafe(sc, reader); 
-                } catch(Exception ex) { ProjectData.SetProjectError(ex); var __unused2 = ex; ProjectData.ClearProjectError(); }
+                } catch(Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
 
                 // Wait for HandleCard to finish before disposing the card
                 bool cacheLockTaken = false;
@@ -399,22 +389,20 @@ namespace PelveVik
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        var __unused1 = ex;
                         ProjectData.ClearProjectError();
                     }
-                    try { card?.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused3 = ex; ProjectData.ClearProjectError(); }
+                    try { card?.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                     card = null;
                 }
                 finally
                 {
                     if (cacheLockTaken)
-                        try { handleCardLock.Release(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused4 = ex; ProjectData.ClearProjectError(); }
+                        try { handleCardLock.Release(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                 }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -422,7 +410,7 @@ namespace PelveVik
         public static IReadOnlyList<string> Allreaders()
         {
             IReadOnlyList<string> r = null;
-            try { MiFareDiagnostics.Log = new System.Action<string>(MiFareLibraryLog); } catch(Exception __ignored1) { ProjectData.SetProjectError(__ignored1); ProjectData.ClearProjectError(); }
+            try { MiFareDiagnostics.Log = new System.Action<string>(MiFareLibraryLog); } catch(Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
             try
             {
                 r = ScardCache.ReaderCache;
@@ -433,20 +421,18 @@ namespace PelveVik
                     if (r == null)
                     {
                         r = CardReader.GetReaderNames(); 
-                        try { if (r != null && r.Count > 0) ScardCache.ReaderCache = r; } catch(Exception __ignored2) { ProjectData.SetProjectError(__ignored2); ProjectData.ClearProjectError(); }
+                        try { if (r != null && r.Count > 0) ScardCache.ReaderCache = r; } catch(Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                     }
                 }
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    var __unused1 = ex;
                     ProjectData.ClearProjectError();
                 }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused2 = ex;
                 ProjectData.ClearProjectError();
                 return null;
             }
@@ -484,21 +470,19 @@ namespace PelveVik
                         lock (NewSerialLock)
                         {
                             foreach (var invokeDeferred in deferred)
-                                try { invokeDeferred(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused6 = ex; ProjectData.ClearProjectError(); }
+                                try { invokeDeferred(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                         }
                     }
                 }
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    var __unused5 = ex;
                     ProjectData.ClearProjectError();
                 }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused4 = ex;
                 ProjectData.ClearProjectError();
             }
         }
@@ -536,7 +520,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
                 return "";
             }
@@ -563,7 +546,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
 
@@ -582,7 +564,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
 
@@ -599,7 +580,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
 
@@ -616,7 +596,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
 
@@ -632,7 +611,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
 
@@ -675,7 +653,6 @@ namespace PelveVik
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
 
@@ -712,7 +689,7 @@ namespace PelveVik
                     return;
                 }
 
-                try { card?.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused6 = ex; ProjectData.ClearProjectError(); }
+                try { card?.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
 
                 card = null;
 
@@ -720,7 +697,7 @@ namespace PelveVik
                 {
                     if (args is object && args.SmartCard is object)
                     {
-                        try { if (args.SmartCard.readerName is object && Operators.CompareString(args.SmartCard.readerName, "", false) != 0 && args.SmartCard.readerName.ToLower().Contains("yubikey")) IsYubikey = true; } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused2 = ex; ProjectData.ClearProjectError(); }
+                        try { if (args.SmartCard.readerName is object && Operators.CompareString(args.SmartCard.readerName, "", false) != 0 && args.SmartCard.readerName.ToLower().Contains("yubikey")) IsYubikey = true; } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                         // Check for a WindoWatch ATR
                         try
                         {
@@ -738,7 +715,7 @@ namespace PelveVik
                                 }
                             }
                         }
-                        catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused3 = ex; ProjectData.ClearProjectError(); }
+                        catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
 
                         card0 = MiFare.Classic.FactoryMethods.CreateMiFareCard(args.SmartCard);
 
@@ -847,8 +824,6 @@ namespace PelveVik
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    var vErr = ex;
-                    var __unused = vErr.Message;
                     ProjectData.ClearProjectError();
                 }
 
@@ -876,7 +851,6 @@ namespace PelveVik
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        var __unused3 = ex;
                         ProjectData.ClearProjectError();
                     }
 
@@ -907,7 +881,6 @@ namespace PelveVik
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        var __unused4 = ex;
                         ProjectData.ClearProjectError();
                     }
                 }
@@ -922,7 +895,6 @@ namespace PelveVik
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    var __unused5 = ex;
                     ProjectData.ClearProjectError();
                 }
 
@@ -934,12 +906,11 @@ namespace PelveVik
                 }
 
                 // Dispose card0 if it was not transferred to this.card
-                try { card0?.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); var __unused2 = ex; ProjectData.ClearProjectError(); }
+                try { card0?.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var __unused1 = ex;
                 ProjectData.ClearProjectError();
             }
         }
