@@ -466,7 +466,7 @@ namespace WebSSOLib
 
         public static System.Collections.Generic.IReadOnlyList<string> Allreaders()
         {
-            System.Collections.Generic.IReadOnlyList<string> printersReturn = null;
+            System.Collections.Generic.IReadOnlyList<string> readerNames = null;
             try
             {
                 MiFareDiagnostics.Log = new Action<string>(MiFareLibraryLog);
@@ -478,20 +478,20 @@ namespace WebSSOLib
             }
             try
             {
-                printersReturn = ScardCache.ReaderCache;
-                if ((object)printersReturn != null && printersReturn.Count == 0)
-                    printersReturn = null;
+                readerNames = ScardCache.ReaderCache;
+                if ((object)readerNames != null && readerNames.Count == 0)
+                    readerNames = null;
                 // read variables from Memory
                 try
                 {
-                    if ((object)printersReturn == null)
+                    if ((object)readerNames == null)
                     {
-                        printersReturn = CardReader.GetReaderNames(); // take time
+                        readerNames = CardReader.GetReaderNames(); // take time
                         try
                         {
-                            if ((object)printersReturn != null && printersReturn.Count > 0)
+                            if ((object)readerNames != null && readerNames.Count > 0)
                             {
-                                ScardCache.ReaderCache = printersReturn;
+                                ScardCache.ReaderCache = readerNames;
                             }
                         }
                         catch (Exception ex)
@@ -513,7 +513,7 @@ namespace WebSSOLib
                 global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
                 return null; ;
             }
-            return printersReturn; // Names
+            return readerNames; // Names
         }
 
         public async void GetDevices(string Readername = "")
@@ -656,7 +656,7 @@ namespace WebSSOLib
 
         public async Task<string> GetSerial()
         {
-            string returnString = "";
+            string serial = "";
             try
             {
                 var cardRef = card;
@@ -664,10 +664,8 @@ namespace WebSSOLib
                 {
                     byte[] bytes = await cardRef.GetUid().ConfigureAwait(false);
                     for (int i = 0, loopTo = bytes.Length - 1; i <= loopTo; i++)
-                        returnString = returnString + bytes[i].ToString("X2");
-                    string y = returnString.ToUpper().Replace(" ", "").Trim();
-                    Operators.CompareString(y, "", false);
-                    return y;
+                        serial = serial + bytes[i].ToString("X2");
+                    return serial.ToUpper().Replace(" ", "").Trim();
                 }
                 else
                 {
@@ -779,7 +777,7 @@ namespace WebSSOLib
 
         private bool IsAnswerOK(ref byte[] Answer, [global::System.Runtime.InteropServices.Optional, global::System.Runtime.InteropServices.DefaultParameterValue(null)] ref byte[] Data)
         {
-            bool returnBool = false;
+            bool answerOk = false;
             try
             {
                 byte[] b = new byte[0];
@@ -790,14 +788,14 @@ namespace WebSSOLib
                     {
                         if (Answer[0] == 0x90 & Answer[1] == 0x00)
                         {
-                            returnBool = true;
+                            answerOk = true;
                         }
                     }
                     else if (Answer.Length > 2)
                     {
                         if (Answer[Answer.Length - 2] == 0x90 & Answer[Answer.Length - 1] == 0x00)
                         {
-                            returnBool = true;
+                            answerOk = true;
                             Array.Resize(ref Data, Answer.Length - 2);
                             Array.Copy(Answer, Data, Answer.Length - 2);
                         }
@@ -809,7 +807,7 @@ namespace WebSSOLib
                 global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
                 global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
             }
-            return returnBool;
+            return answerOk;
         }
 
         private string ByteArrayToHexString(byte[] bytes)
@@ -841,16 +839,16 @@ namespace WebSSOLib
                 card = null;
 
                 IccDetection details = null;
-                MiFareCard l_card = null;
+                MiFareCard newCard = null;
                 MiFareCard cardRef = null;
-                byte[] ba = new byte[0];
+                byte[] data = new byte[0];
                 byte[] response = new byte[0];
                 string serial = "";
                 bool stop = false;
                 bool codeBSMS = false;
                 bool codeBsig = false;
-                byte[] baATR = new byte[0];
-                string strATR = "";
+                byte[] atrBytes = new byte[0];
+                string atr = "";
                 bool yubiKey = false;
                 try
                 {
@@ -868,24 +866,24 @@ namespace WebSSOLib
                         }
                         try
                         {
-                            baATR = args.SmartCard.AtrBytes;
-                            if ((object)baATR is object)
-                                if (baATR.Length > 0)
+                            atrBytes = args.SmartCard.AtrBytes;
+                            if ((object)atrBytes is object)
+                                if (atrBytes.Length > 0)
                                 {
-                                    strATR = ByteArrayToHexString(baATR).ToUpper().Trim();
-                                    if (Operators.CompareString(strATR, "", false) != 0)
+                                    atr = ByteArrayToHexString(atrBytes).ToUpper().Trim();
+                                    if (Operators.CompareString(atr, "", false) != 0)
                                     {
-                                        if (Operators.CompareString(strATR, "3B8080010100000000000000000000000000000000000000000000000000000000000000", false) == 0)
+                                        if (Operators.CompareString(atr, "3B8080010100000000000000000000000000000000000000000000000000000000000000", false) == 0)
                                         {
                                             codeBSMS = true;
                                         }
 
-                                        if (Operators.CompareString(strATR, "3B88800100000000808174007C0000000000000000000000000000000000000000000000", false) == 0)
+                                        if (Operators.CompareString(atr, "3B88800100000000808174007C0000000000000000000000000000000000000000000000", false) == 0)
                                         {
                                             codeBsig = true;
                                         }
 
-                                        LastATR = strATR;
+                                        LastATR = atr;
                                     }
                                 }
                         }
@@ -894,45 +892,45 @@ namespace WebSSOLib
                             global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
                             global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
                         }
-                        l_card = FactoryMethods.CreateMiFareCard(args.SmartCard);
-                        if ((object)l_card is object)
+                        newCard = FactoryMethods.CreateMiFareCard(args.SmartCard);
+                        if ((object)newCard is object)
                         {
                             response = new byte[0];
-                            ba = new byte[0];
+                            data = new byte[0];
                             if (yubiKey)
                             {
-                                response = await l_card.TransceiveRawAsync(SelectYubiKeyPIV());
-                                if (IsAnswerOK(ref response, ref ba))
+                                response = await newCard.TransceiveRawAsync(SelectYubiKeyPIV());
+                                if (IsAnswerOK(ref response, ref data))
                                 {
-                                    for (int i = 0, loopTo = ba.Length - 1; i <= loopTo; i++)
-                                        serial = serial + ba[i].ToString("X2");
+                                    for (int i = 0, loopTo = data.Length - 1; i <= loopTo; i++)
+                                        serial = serial + data[i].ToString("X2");
                                     if (Operators.CompareString(serial.Replace(" ", "").Replace("0", ""), "", false) != 0)
                                     {
                                         LastSerialNumber = serial;
                                         stop = true;
-                                        LastATR = strATR;
+                                        LastATR = atr;
                                         lock (NewSerialLock)
                                         {
-                                            RaiseNewSerialNumberSafe(serial, l_card, reader);
+                                            RaiseNewSerialNumberSafe(serial, newCard, reader);
                                             RaiseNewCardSerialNumber(serial);
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    response = await l_card.TransceiveRawAsync(SelectYubiKey());
-                                    if (IsAnswerOK(ref response, ref ba))
+                                    response = await newCard.TransceiveRawAsync(SelectYubiKey());
+                                    if (IsAnswerOK(ref response, ref data))
                                     {
-                                        for (int i = 0, loopTo1 = ba.Length - 1; i <= loopTo1; i++)
-                                            serial = serial + ba[i].ToString("X2");
+                                        for (int i = 0, loopTo1 = data.Length - 1; i <= loopTo1; i++)
+                                            serial = serial + data[i].ToString("X2");
                                         if (Operators.CompareString(serial.Replace(" ", "").Replace("0", ""), "", false) != 0)
                                         {
                                             LastSerialNumber = serial;
                                             stop = true;
-                                            LastATR = strATR;
+                                            LastATR = atr;
                                             lock (NewSerialLock)
                                             {
-                                                RaiseNewSerialNumberSafe(serial, l_card, reader);
+                                                RaiseNewSerialNumberSafe(serial, newCard, reader);
                                                 RaiseNewCardSerialNumber(serial);
                                             }
                                         }
@@ -942,30 +940,30 @@ namespace WebSSOLib
 
                             if (!stop)
                             {
-                                response = await l_card.TransceiveRawAsync(SelectMiteTiaAuthy());
-                                if (!IsAnswerOK(ref response, ref ba))
+                                response = await newCard.TransceiveRawAsync(SelectMiteTiaAuthy());
+                                if (!IsAnswerOK(ref response, ref data))
                                 {
-                                    response = await l_card.TransceiveRawAsync(SelectCodeBSMS());
+                                    response = await newCard.TransceiveRawAsync(SelectCodeBSMS());
                                 }
 
-                                if (!IsAnswerOK(ref response, ref ba))
+                                if (!IsAnswerOK(ref response, ref data))
                                 {
-                                    response = await l_card.TransceiveRawAsync(SelectMiteTiaSignator());
+                                    response = await newCard.TransceiveRawAsync(SelectMiteTiaSignator());
                                 }
 
-                                if (IsAnswerOK(ref response, ref ba))
+                                if (IsAnswerOK(ref response, ref data))
                                 {
                                     serial = "";
-                                    for (int i = 0, loopTo2 = ba.Length - 1; i <= loopTo2; i++)
-                                        serial = serial + ba[i].ToString("X2");
+                                    for (int i = 0, loopTo2 = data.Length - 1; i <= loopTo2; i++)
+                                        serial = serial + data[i].ToString("X2");
                                     if (Operators.CompareString(serial.Replace(" ", "").Replace("0", ""), "", false) != 0)
                                     {
                                         LastSerialNumber = serial;
                                         stop = true;
-                                        LastATR = strATR;
+                                        LastATR = atr;
                                         lock (NewSerialLock)
                                         {
-                                            RaiseNewSerialNumberSafe(serial, l_card, reader);
+                                            RaiseNewSerialNumberSafe(serial, newCard, reader);
                                             RaiseNewCardSerialNumber(serial);
                                         }
                                     }
@@ -987,8 +985,8 @@ namespace WebSSOLib
                     {
                         if (!Volatile.Read(ref disposed))
                         {
-                            card = l_card;
-                            l_card = null;
+                            card = newCard;
+                            newCard = null;
                         }
                         cardRef = card;
                         if (cardRef != null)
@@ -1006,15 +1004,15 @@ namespace WebSSOLib
                     {
                         if (cardRef != null)
                         {
-                            ba = await cardRef.GetUid();
+                            data = await cardRef.GetUid();
                         }
                         serial = "";
-                        for (int i = 0, loopTo3 = ba.Length - 1; i <= loopTo3; i++)
-                            serial = serial + ba[i].ToString("X2");
+                        for (int i = 0, loopTo3 = data.Length - 1; i <= loopTo3; i++)
+                            serial = serial + data[i].ToString("X2");
                         if (Operators.CompareString(serial.Replace(" ", "").Replace("0", ""), "", false) != 0)
                         {
                             LastSerialNumber = serial;
-                            LastATR = strATR;
+                            LastATR = atr;
                             lock (NewSerialLock)
                             {
                                 RaiseNewSerialNumberSafe(serial, cardRef, reader);
@@ -1031,9 +1029,9 @@ namespace WebSSOLib
 
                 try
                 {
-                    if ((object)strATR is object && Operators.CompareString(strATR, "", false) != 0)
+                    if ((object)atr is object && Operators.CompareString(atr, "", false) != 0)
                     {
-                        LastATR = strATR;
+                        LastATR = atr;
                     }
                 }
                 catch (Exception ex)
@@ -1047,12 +1045,12 @@ namespace WebSSOLib
                     // A card that gave its serial on the YubiKey or applet path is kept, as on the generic path
                     if (stop && !Volatile.Read(ref disposed))
                     {
-                        card = l_card;
-                        l_card = null;
+                        card = newCard;
+                        newCard = null;
                     }
-                    if (l_card is object)
+                    if (newCard is object)
                     {
-                        l_card.Dispose();
+                        newCard.Dispose();
                     }
                 }
                 catch (Exception ex)

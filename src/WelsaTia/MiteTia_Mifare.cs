@@ -378,13 +378,13 @@ namespace PelveVik
                 } catch(Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
 
                 // Wait for HandleCard to finish before disposing the card
-                bool cacheLockTaken = false;
+                bool lockTaken = false;
                 try
                 {
                     try
                     {
                         await handleCardLock.WaitAsync().ConfigureAwait(false);
-                        cacheLockTaken = true;
+                        lockTaken = true;
                     }
                     catch (Exception ex)
                     {
@@ -396,7 +396,7 @@ namespace PelveVik
                 }
                 finally
                 {
-                    if (cacheLockTaken)
+                    if (lockTaken)
                         try { handleCardLock.Release(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                 }
             }
@@ -409,19 +409,19 @@ namespace PelveVik
 
         public static IReadOnlyList<string> Allreaders()
         {
-            IReadOnlyList<string> r = null;
+            IReadOnlyList<string> readerNames = null;
             try { MiFareDiagnostics.Log = new System.Action<string>(MiFareLibraryLog); } catch(Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
             try
             {
-                r = ScardCache.ReaderCache;
-                if (r != null && r.Count == 0)
-                    r = null;
+                readerNames = ScardCache.ReaderCache;
+                if (readerNames != null && readerNames.Count == 0)
+                    readerNames = null;
                 try
                 {
-                    if (r == null)
+                    if (readerNames == null)
                     {
-                        r = CardReader.GetReaderNames(); 
-                        try { if (r != null && r.Count > 0) ScardCache.ReaderCache = r; } catch(Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
+                        readerNames = CardReader.GetReaderNames(); 
+                        try { if (readerNames != null && readerNames.Count > 0) ScardCache.ReaderCache = readerNames; } catch(Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                     }
                 }
                 catch (Exception ex)
@@ -436,7 +436,7 @@ namespace PelveVik
                 ProjectData.ClearProjectError();
                 return null;
             }
-            return r;
+            return readerNames;
         }
 
         private async void CardAdded(object sender, CardEventArgs args)
@@ -530,8 +530,7 @@ namespace PelveVik
             string CLA = "00";
             string Command = CLA + INS + P1 + P2 + LENGTH + Data;
             Command = Command.Replace(" ", "").Trim();
-            var query = Enumerable.Range(0, Command.Length).Where(x => x % 2 == 0).Select(x => Convert.ToByte(Command.Substring(x, 2), 16)).ToArray().ToArray();
-            return query;
+            return Enumerable.Range(0, Command.Length).Where(x => x % 2 == 0).Select(x => Convert.ToByte(Command.Substring(x, 2), 16)).ToArray();
         }
 
         // probe MiteTia_Authy cards with this
@@ -619,7 +618,7 @@ namespace PelveVik
 
         private bool IsAnswerOK(ref byte[] Answer, [Optional, DefaultParameterValue(null)] ref byte[] Data)
         {
-            bool IsMiteTiaBarcodeReader = false;
+            bool answerOk = false;
             // set empty data
             byte[] EmptyData = new byte[0];
 
@@ -635,14 +634,14 @@ namespace PelveVik
                     {
                         if ((Answer[0] == 0x90) && (Answer[1] == 0x00))
                         {
-                            IsMiteTiaBarcodeReader = true; // present = answer OK
+                            answerOk = true; // present = answer OK
                         }
                     }
                     else if (Answer.Length > 2) // length > 2 is "weird" answer = still success, but it contains data
                     {
                         if ((Answer[Answer.Length - 2] == 0x90) && (Answer[Answer.Length - 1] == 0x00))
                         {
-                            IsMiteTiaBarcodeReader = true; // present = answer OK
+                            answerOk = true; // present = answer OK
                             Array.Resize(ref Data, Answer.Length - 2);
                             Array.Copy(Answer, Data, Answer.Length - 2);
                         }
@@ -656,7 +655,7 @@ namespace PelveVik
                 ProjectData.ClearProjectError();
             }
 
-            return IsMiteTiaBarcodeReader;
+            return answerOk;
         }
 
         private string ByteArrayToHexString(byte[] bytes)
@@ -677,7 +676,7 @@ namespace PelveVik
                 string SerialNumber = "";
                 bool IsMiteTiaBarcodeReader = false;
                 bool IsYubikeyAllowed = false;
-                byte[] sa = new byte[0];
+                byte[] atrBytes = new byte[0];
                 string ATR = "";
                 bool IsWindoWatch = false;
                 bool IsYubikey = false;
@@ -701,10 +700,10 @@ namespace PelveVik
                         // Check for a WindoWatch ATR
                         try
                         {
-                            sa = args.SmartCard.AtrBytes;
-                            if (sa is object && sa.Length > 0)
+                            atrBytes = args.SmartCard.AtrBytes;
+                            if (atrBytes is object && atrBytes.Length > 0)
                             {
-                                ATR = ByteArrayToHexString(sa).ToUpper().Trim();
+                                ATR = ByteArrayToHexString(atrBytes).ToUpper().Trim();
                                 if (Operators.CompareString(ATR, "", false) != 0)
                                 {
                                     if (Operators.CompareString(ATR, "3B8080010100000000000000000000000000000000000000000000000000000000000000", false) == 0 || Operators.CompareString(ATR, "3B88800100000000808174007C0000000000000000000000000000000000000000000000", false) == 0)
@@ -726,8 +725,7 @@ namespace PelveVik
 
                             if (IsYubikey)
                             {
-                                byte[] ans = await card0.TransceiveRawAsync(SelectYubiKeyPIV());
-                                Answer = ans;
+                                Answer = await card0.TransceiveRawAsync(SelectYubiKeyPIV());
                                 if (IsAnswerOK(ref Answer, ref Data0))
                                 {
                                     for (int i = 0, loopTo = Data0.Length - 1; i <= loopTo; i++)
@@ -750,8 +748,7 @@ namespace PelveVik
                                 }
                                 else
                                 {
-                                    byte[] ans2 = await card0.TransceiveRawAsync(SelectYubiKey());
-                                    Answer = ans2;
+                                    Answer = await card0.TransceiveRawAsync(SelectYubiKey());
                                     if (IsAnswerOK(ref Answer, ref Data0))
                                     {
                                         for (int i = 0, loopTo1 = Data0.Length - 1; i <= loopTo1; i++)
@@ -779,20 +776,17 @@ namespace PelveVik
                             if (!IsYubikeyAllowed)
                             {
                                 // try MiteTia_Authy first
-                                byte[] ans3 = await card0.TransceiveRawAsync(SelectMiteTiaAuthy());
-                                Answer = ans3;
+                                Answer = await card0.TransceiveRawAsync(SelectMiteTiaAuthy());
                                 if (!IsAnswerOK(ref Answer, ref Data0))
                                 {
                                     // try MiteTia_SMS
-                                    byte[] ans4 = await card0.TransceiveRawAsync(SelectCodeBSMS());
-                                    Answer = ans4;
+                                    Answer = await card0.TransceiveRawAsync(SelectCodeBSMS());
                                 }
 
                                 if (!IsAnswerOK(ref Answer, ref Data0))
                                 {
                                     // try MiteTia_Signator
-                                    byte[] ans5 = await card0.TransceiveRawAsync(SelectMiteTiaSignator());
-                                    Answer = ans5;
+                                    Answer = await card0.TransceiveRawAsync(SelectMiteTiaSignator());
                                 }
 
                                 if (IsAnswerOK(ref Answer, ref Data0))
@@ -843,8 +837,7 @@ namespace PelveVik
                             currentCard = this.card;
                             if (currentCard is object)
                             {
-                                var card_CardInfo = await currentCard.GetCardInfo();
-                                CardInfoFromMiFareDLL = card_CardInfo;
+                                CardInfoFromMiFareDLL = await currentCard.GetCardInfo();
                             }
                         }
                     }
@@ -860,8 +853,7 @@ namespace PelveVik
                         {
                             if (currentCard is object)
                             {
-                                var cardUid = await currentCard.GetUid();
-                                UidBytes = cardUid;
+                                UidBytes = await currentCard.GetUid();
                             }
                             SerialNumber = "";
                             for (int i = 0, loopTo3 = UidBytes.Length - 1; i <= loopTo3; i++)
