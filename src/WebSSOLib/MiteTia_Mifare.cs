@@ -166,7 +166,7 @@ namespace WebSSOLib
 
             try
             {
-                if ((object)reader != null)
+                if (reader != null)
                 {
                     try
                     {
@@ -180,9 +180,9 @@ namespace WebSSOLib
                     }
                     reader.Dispose();
                 }
-                if ((object)reader != null)
+                if (reader != null)
                     reader = null;
-                if ((object)card != null)
+                if (card != null)
                 {
                     try { card.Dispose(); } catch (Exception ex) { global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex); global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError(); }
                     card = null;
@@ -227,7 +227,7 @@ namespace WebSSOLib
         public void RaiseNewCardSerialNumber(string serialNumber)
         {
             var eventQueue = deferredSerialEvents.Value;
-            if ((object)eventQueue != null)
+            if (eventQueue != null)
             {
                 eventQueue.Add(() => RaiseNewCardSerialNumberNow(serialNumber));
             }
@@ -245,7 +245,7 @@ namespace WebSSOLib
                 try
                 {
                     var handler = NewCardSerialNumberEvent;
-                    if ((object)handler != null)
+                    if (handler != null)
                         handler(this, e);
                 }
                 catch (Exception ex)
@@ -266,7 +266,7 @@ namespace WebSSOLib
             try
             {
                 var h = CardWasInsertedEvent;
-                if ((object)h != null)
+                if (h != null)
                     h(sc, rdr);
             }
             catch (Exception ex)
@@ -281,7 +281,7 @@ namespace WebSSOLib
             try
             {
                 var h = CardWasRemovedEvent;
-                if ((object)h != null)
+                if (h != null)
                     h(sc, rdr);
             }
             catch (Exception ex)
@@ -294,7 +294,7 @@ namespace WebSSOLib
         private void RaiseNewSerialNumberSafe(string serialNumber, MiFareCard sc, SmartCardReader rdr)
         {
             var eventQueue = deferredSerialEvents.Value;
-            if ((object)eventQueue != null)
+            if (eventQueue != null)
             {
                 eventQueue.Add(() => RaiseNewSerialNumberNow(serialNumber, sc, rdr));
             }
@@ -309,7 +309,7 @@ namespace WebSSOLib
             try
             {
                 var h = NewSerialNumberEvent;
-                if ((object)h != null)
+                if (h != null)
                     h(serialNumber, sc, rdr);
             }
             catch (Exception ex)
@@ -333,7 +333,7 @@ namespace WebSSOLib
             }
             try
             {
-                if ((object)reader != null)
+                if (reader != null)
                 {
                     try
                     {
@@ -348,7 +348,7 @@ namespace WebSSOLib
                     try { reader.Dispose(); } catch (Exception ex) { global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex); global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError(); }
                     reader = null;
                 }
-                if ((object)card != null)
+                if (card != null)
                 {
                     try { card.Dispose(); } catch (Exception ex2) { global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex2); global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError(); }
                     card = null;
@@ -479,17 +479,17 @@ namespace WebSSOLib
             try
             {
                 readerNames = ScardCache.ReaderCache;
-                if ((object)readerNames != null && readerNames.Count == 0)
+                if (readerNames != null && readerNames.Count == 0)
                     readerNames = null;
                 // read variables from Memory
                 try
                 {
-                    if ((object)readerNames == null)
+                    if (readerNames == null)
                     {
                         readerNames = CardReader.GetReaderNames(); // take time
                         try
                         {
-                            if ((object)readerNames != null && readerNames.Count > 0)
+                            if (readerNames != null && readerNames.Count > 0)
                             {
                                 ScardCache.ReaderCache = readerNames;
                             }
@@ -536,13 +536,13 @@ namespace WebSSOLib
                 }
 
                 // Disposed while the reader was looked up: release it and attach nothing
-                if (Volatile.Read(ref disposed) && (object)reader != null)
+                if (Volatile.Read(ref disposed) && reader != null)
                 {
                     reader.Dispose();
                     reader = null;
                 }
 
-                if ((object)reader != null)
+                if (reader != null)
                 {
                     reader.CardAdded += new EventHandler<CardAddedEventArgs>(CardAdded);
                     reader.CardRemoved += new EventHandler<CardRemovedEventArgs>(CardRemoved);
@@ -782,7 +782,7 @@ namespace WebSSOLib
             {
                 byte[] b = new byte[0];
                 Data = b;
-                if ((object)Answer is object)
+                if (Answer is object)
                 {
                     if (Answer.Length == 2)
                     {
@@ -852,7 +852,7 @@ namespace WebSSOLib
                 bool yubiKey = false;
                 try
                 {
-                    if ((object)args is object && (object)args.SmartCard is object)
+                    if (args is object && args.SmartCard is object)
                     {
                         try
                         {
@@ -867,7 +867,7 @@ namespace WebSSOLib
                         try
                         {
                             atrBytes = args.SmartCard.AtrBytes;
-                            if ((object)atrBytes is object)
+                            if (atrBytes is object)
                                 if (atrBytes.Length > 0)
                                 {
                                     atr = ByteArrayToHexString(atrBytes).ToUpper().Trim();
@@ -893,7 +893,7 @@ namespace WebSSOLib
                             global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
                         }
                         newCard = FactoryMethods.CreateMiFareCard(args.SmartCard);
-                        if ((object)newCard is object)
+                        if (newCard is object)
                         {
                             response = new byte[0];
                             data = new byte[0];
@@ -1029,7 +1029,7 @@ namespace WebSSOLib
 
                 try
                 {
-                    if ((object)atr is object && Operators.CompareString(atr, "", false) != 0)
+                    if (atr is object && Operators.CompareString(atr, "", false) != 0)
                     {
                         LastATR = atr;
                     }
