@@ -892,8 +892,6 @@ namespace DortaLia
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception e1 = ex;
-
                     ProjectData.ClearProjectError();
                 }
 
@@ -904,8 +902,6 @@ namespace DortaLia
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception e1 = ex;
-
                     ProjectData.ClearProjectError();
                 }
             }
@@ -917,17 +913,14 @@ namespace DortaLia
             {
                 if (!string.IsNullOrEmpty(control.Text) && control.Text is object && Operators.CompareString(control.Text, "", false) != 0)
                 {
-                    var loopTo = control;
-                    string componentText = loopTo.Text;
+                    string componentText = control.Text;
                     translate(ref componentText);
-                    loopTo.Text = componentText;
+                    control.Text = componentText;
                 }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
 
@@ -940,8 +933,6 @@ namespace DortaLia
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception e1 = ex;
-
                     ProjectData.ClearProjectError();
                 }
             }
@@ -966,8 +957,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
 
@@ -979,8 +968,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
 
@@ -991,8 +978,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
 
@@ -1040,8 +1025,6 @@ namespace DortaLia
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception e2 = ex;
-
                     ProjectData.ClearProjectError();
                 }
 
@@ -1057,16 +1040,12 @@ namespace DortaLia
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception e2 = ex;
-
                     ProjectData.ClearProjectError();
                 }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1084,8 +1063,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1108,8 +1085,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1137,8 +1112,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1170,8 +1143,6 @@ namespace DortaLia
                         catch (Exception ex)
                         {
                             ProjectData.SetProjectError(ex);
-                            Exception e2 = ex;
-
                             ProjectData.ClearProjectError();
                         }
 
@@ -1193,8 +1164,6 @@ namespace DortaLia
                         catch (Exception ex)
                         {
                             ProjectData.SetProjectError(ex);
-                            Exception e2 = ex;
-
                             ProjectData.ClearProjectError();
                         }
                     }
@@ -1203,8 +1172,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1222,7 +1189,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex0 = ex;
                 ProjectData.ClearProjectError();
             }
 
@@ -1267,8 +1233,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1314,8 +1278,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1361,8 +1323,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1381,8 +1341,6 @@ namespace DortaLia
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    Exception e1 = ex;
-
                     ProjectData.ClearProjectError();
                 }
 
@@ -1417,8 +1375,6 @@ namespace DortaLia
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception e1 = ex;
-
                         ProjectData.ClearProjectError();
                     }
 
@@ -1451,8 +1407,6 @@ namespace DortaLia
                                     catch (Exception ex)
                                     {
                                         ProjectData.SetProjectError(ex);
-                                        Exception e1 = ex;
-
                                         ProjectData.ClearProjectError();
                                     }
                                 }
@@ -1464,8 +1418,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1517,8 +1469,6 @@ namespace DortaLia
                     currentuser.Domainname = domain.Text.Trim();
                     if (!blnUsePin)
                     {
-                        var enc = System.Text.Encoding.ASCII;
-                        var pin2Bytes = enc.GetBytes(p1);
                         currentuser.Token = PlainHelper.AES_Encrypt(p1 + paddingstring, serialselected.ToUpper().Trim() + s1.Trim() + paddingstring, false);
                     }
 
@@ -1589,8 +1539,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1608,8 +1556,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1758,8 +1704,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1790,8 +1734,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1805,8 +1747,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1820,8 +1760,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1835,8 +1773,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1850,8 +1786,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1865,8 +1799,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
@@ -1886,8 +1818,6 @@ namespace DortaLia
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        Exception e1 = ex;
-
                         ProjectData.ClearProjectError();
                     }
 
@@ -1897,8 +1827,6 @@ namespace DortaLia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception e1 = ex;
-
                 ProjectData.ClearProjectError();
             }
         }
