@@ -1099,10 +1099,10 @@ namespace DortaLia
                     Tokens = new DirectoryInfo(TokenPath).GetFiles("*.b64");
                     if (Tokens is object && Tokens.Count() > 0)
                     {
-                        foreach (var loopForEachTemp in Tokens)
+                        foreach (var tokenFile in Tokens)
                         {
-                            string shortName = loopForEachTemp.Name;
-                            string extension = loopForEachTemp.Extension;
+                            string shortName = tokenFile.Name;
+                            string extension = tokenFile.Extension;
                             shortName = Strings.Left(shortName, Strings.Len(shortName) - Strings.Len(extension));
                             tokenlist.Items.Add(shortName);
                         }
@@ -1242,10 +1242,10 @@ namespace DortaLia
             try
             {
                 deleteuser.Enabled = false;
-                int intTokens = tokenlist.SelectedIndex;
-                int intUsers = userlistbox.SelectedIndex;
-                string username = Conversions.ToString(userlistbox.Items[intUsers]);
-                string serialselected = Conversions.ToString(tokenlist.Items[intTokens]);
+                int tokenIndex = tokenlist.SelectedIndex;
+                int userIndex = userlistbox.SelectedIndex;
+                string username = Conversions.ToString(userlistbox.Items[userIndex]);
+                string serialselected = Conversions.ToString(tokenlist.Items[tokenIndex]);
                 if (username is object & serialselected is object && Operators.CompareString(username, "", false) != 0 & Operators.CompareString(serialselected, "", false) != 0 && userlist.ContainsKey(username))
                 {
                     userlist.Remove(username);
@@ -1260,9 +1260,9 @@ namespace DortaLia
                                 userlistbox.Items.Add(item.Key);
                         }
 
-                        if (intUsers > 0)
+                        if (userIndex > 0)
                         {
-                            userlistbox.SelectedIndex = intUsers - 1;
+                            userlistbox.SelectedIndex = userIndex - 1;
                         }
                         else
                         {
@@ -1327,16 +1327,16 @@ namespace DortaLia
             }
         }
 
-        private void HardenFile(string TokenPath)
+        private void HardenFile(string tokenFile)
         {
-            if (TokenPath is object && TokenPath.Contains(@"\") && File.Exists(TokenPath))
+            if (tokenFile is object && tokenFile.Contains(@"\") && File.Exists(tokenFile))
             {
                 try
                 {
-                    provider.HardenFile(TokenPath);
+                    provider.HardenFile(tokenFile);
                     if (userlist is object && userlist.Count > 0)
                         foreach (var user in userlist)
-                            provider.AddUserPermission(TokenPath, user.Value.Username, user.Value.Domainname);
+                            provider.AddUserPermission(tokenFile, user.Value.Username, user.Value.Domainname);
                 }
                 catch (Exception ex)
                 {
@@ -1344,11 +1344,11 @@ namespace DortaLia
                     ProjectData.ClearProjectError();
                 }
 
-                CopyFile2Remote(TokenPath);
+                CopyFile2Remote(tokenFile);
             }
         }
 
-        private void CopyFile2Remote(string Tokenpath)
+        private void CopyFile2Remote(string tokenFile)
         {
             try
             {
@@ -1385,12 +1385,12 @@ namespace DortaLia
                             remoteDataFolder = remoteDataFolder.Trim() + @"\";
                         }
 
-                        var localtokenfile = new FileInfo(Tokenpath);
+                        var localtokenfile = new FileInfo(tokenFile);
                         string Tokenname = localtokenfile.Name;
                         string remoteTokenpath = remoteDataFolder + Tokenname;
                         if (!File.Exists(remoteTokenpath))
                         {
-                            File.Copy(Tokenpath, remoteTokenpath, true);
+                            File.Copy(tokenFile, remoteTokenpath, true);
                         }
                         else
                         {
@@ -1399,7 +1399,7 @@ namespace DortaLia
                             {
                                 if (DateTime.Compare(remotetokenfile.LastWriteTime, localtokenfile.LastWriteTime) < 0)
                                 {
-                                    File.Copy(Tokenpath, remoteTokenpath, true);
+                                    File.Copy(tokenFile, remoteTokenpath, true);
                                     try
                                     {
                                         FileAclHelper.AddReadWriteForDomainComputers(remoteTokenpath);
@@ -1426,40 +1426,40 @@ namespace DortaLia
         {
             try
             {
-                string p1 = spass1.Text.Trim();
-                string p2 = spass2.Text.Trim();
-                string s1 = spin1.Text.Trim();
-                string s2 = spin2.Text.Trim();
+                string password = spass1.Text.Trim();
+                string passwordConfirm = spass2.Text.Trim();
+                string pin = spin1.Text.Trim();
+                string pinConfirm = spin2.Text.Trim();
                 string UserName;
                 string combinedtext = "";
-                bool blnUsePin;
-                if (p1 is null)
+                bool keepStoredToken;
+                if (password is null)
                 {
-                    p1 = "";
+                    password = "";
                 }
 
-                if (p2 is null)
+                if (passwordConfirm is null)
                 {
-                    p2 = "";
+                    passwordConfirm = "";
                 }
 
-                if (s1 is null)
+                if (pin is null)
                 {
-                    s1 = "";
+                    pin = "";
                 }
 
-                if (s2 is null)
+                if (pinConfirm is null)
                 {
-                    s2 = "";
+                    pinConfirm = "";
                 }
 
-                if (Operators.CompareString(p1, "", false) != 0 & Operators.CompareString(p1, p2, false) == 0 & Operators.CompareString(s1, "", false) != 0 & Operators.CompareString(s1, s2, false) == 0)
+                if (Operators.CompareString(password, "", false) != 0 & Operators.CompareString(password, passwordConfirm, false) == 0 & Operators.CompareString(pin, "", false) != 0 & Operators.CompareString(pin, pinConfirm, false) == 0)
                 {
-                    blnUsePin = false;
+                    keepStoredToken = false;
                 }
                 else
                 {
-                    blnUsePin = true;
+                    keepStoredToken = true;
                 }
 
                 if (userlist.ContainsKey(Userselected))
@@ -1467,9 +1467,9 @@ namespace DortaLia
                     currentuser = userlist[Userselected];
                     currentuser.Username = uname.Text.Trim();
                     currentuser.Domainname = domain.Text.Trim();
-                    if (!blnUsePin)
+                    if (!keepStoredToken)
                     {
-                        currentuser.Token = PlainHelper.AES_Encrypt(p1 + paddingstring, serialselected.ToUpper().Trim() + s1.Trim() + paddingstring, false);
+                        currentuser.Token = PlainHelper.AES_Encrypt(password + paddingstring, serialselected.ToUpper().Trim() + pin.Trim() + paddingstring, false);
                     }
 
                     string strAction = Conversions.ToString(ActionBox.SelectedIndex);
@@ -1547,10 +1547,10 @@ namespace DortaLia
         {
             try
             {
-                int intTokens = tokenlist.SelectedIndex;
-                int intUsers = userlistbox.SelectedIndex;
-                string Userselected = Conversions.ToString(userlistbox.Items[intUsers]);
-                string serialselected = Conversions.ToString(tokenlist.Items[intTokens]);
+                int tokenIndex = tokenlist.SelectedIndex;
+                int userIndex = userlistbox.SelectedIndex;
+                string Userselected = Conversions.ToString(userlistbox.Items[userIndex]);
+                string serialselected = Conversions.ToString(tokenlist.Items[tokenIndex]);
                 update_token(cardserial.Text, Userselected);
             }
             catch (Exception ex)
