@@ -31,7 +31,7 @@ namespace DortaLia
             this.Load += new EventHandler(this.NFCAdmin_Load);
             TokenPath = "";
             Tokens = new FileInfo[0];
-            paddingstring = "PADDING_SECRET_PLACEHOLDER";
+            paddingstring = WelsaTia.TokenEdit.KeyHeader;
             userlist = new Dictionary<string, StickUser>();
             currentuser = default;
             trans = null;
