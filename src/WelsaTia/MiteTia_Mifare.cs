@@ -498,9 +498,9 @@ namespace PelveVik
                 {
                     bytes = await card.GetUid().ConfigureAwait(false);
 
-                    int computedDataLength = bytes.Length - 1;
-                    for (int i_ = 0; i_ <= computedDataLength; i_++)
-                        serial = serial + bytes[i_].ToString("X2");
+                    int lastIndex = bytes.Length - 1;
+                    for (int i = 0; i <= lastIndex; i++)
+                        serial = serial + bytes[i].ToString("X2");
 
                     var sSerial = serial.ToUpper().Replace(" ", "").Trim();
                     if (Operators.CompareString(sSerial, "", false) != 0)
@@ -680,7 +680,7 @@ namespace PelveVik
                 string ATR = "";
                 bool IsWindoWatch = false;
                 bool IsYubikey = false;
-                MiFareCard card0 = null;
+                MiFareCard newCard = null;
 
                 // Do not touch card while disposing it
                 if (Volatile.Read(ref disposed))
@@ -716,20 +716,20 @@ namespace PelveVik
                         }
                         catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
 
-                        card0 = MiFare.Classic.FactoryMethods.CreateMiFareCard(args.SmartCard);
+                        newCard = MiFare.Classic.FactoryMethods.CreateMiFareCard(args.SmartCard);
 
-                        if (card0 is object)
+                        if (newCard is object)
                         {
-                            byte[] Data0 = new byte[0];
+                            byte[] data = new byte[0];
                             byte[] Answer = new byte[0];
 
                             if (IsYubikey)
                             {
-                                Answer = await card0.TransceiveRawAsync(SelectYubiKeyPIV());
-                                if (IsAnswerOK(ref Answer, ref Data0))
+                                Answer = await newCard.TransceiveRawAsync(SelectYubiKeyPIV());
+                                if (IsAnswerOK(ref Answer, ref data))
                                 {
-                                    for (int i = 0, loopTo = Data0.Length - 1; i <= loopTo; i++)
-                                        SerialNumber = SerialNumber + Data0[i].ToString("X2");
+                                    for (int i = 0, loopTo = data.Length - 1; i <= loopTo; i++)
+                                        SerialNumber = SerialNumber + data[i].ToString("X2");
 
                                     if (Operators.CompareString(SerialNumber.Replace(" ", "").Replace("0", ""), "", false) != 0)
                                     {
@@ -738,7 +738,7 @@ namespace PelveVik
                                         LastATR = ATR;
                                         lock (NewSerialLock)
                                         {
-                                            RaiseNewSerialNumberSafe(SerialNumber, card0, reader);
+                                            RaiseNewSerialNumberSafe(SerialNumber, newCard, reader);
                                             RaiseNewCardSerialNumber(SerialNumber);
                                         }
                                     }
@@ -748,11 +748,11 @@ namespace PelveVik
                                 }
                                 else
                                 {
-                                    Answer = await card0.TransceiveRawAsync(SelectYubiKey());
-                                    if (IsAnswerOK(ref Answer, ref Data0))
+                                    Answer = await newCard.TransceiveRawAsync(SelectYubiKey());
+                                    if (IsAnswerOK(ref Answer, ref data))
                                     {
-                                        for (int i = 0, loopTo1 = Data0.Length - 1; i <= loopTo1; i++)
-                                            SerialNumber = SerialNumber + Data0[i].ToString("X2");
+                                        for (int i = 0, loopTo1 = data.Length - 1; i <= loopTo1; i++)
+                                            SerialNumber = SerialNumber + data[i].ToString("X2");
 
                                         if (Operators.CompareString(SerialNumber.Replace(" ", "").Replace("0", ""), "", false) != 0)
                                         {
@@ -761,7 +761,7 @@ namespace PelveVik
                                             LastATR = ATR;
                                             lock (NewSerialLock)
                                             {
-                                                RaiseNewSerialNumberSafe(SerialNumber, card0, reader);
+                                                RaiseNewSerialNumberSafe(SerialNumber, newCard, reader);
                                                 RaiseNewCardSerialNumber(SerialNumber);
                                             }
                                         }
@@ -776,24 +776,24 @@ namespace PelveVik
                             if (!IsYubikeyAllowed)
                             {
                                 // try MiteTia_Authy first
-                                Answer = await card0.TransceiveRawAsync(SelectMiteTiaAuthy());
-                                if (!IsAnswerOK(ref Answer, ref Data0))
+                                Answer = await newCard.TransceiveRawAsync(SelectMiteTiaAuthy());
+                                if (!IsAnswerOK(ref Answer, ref data))
                                 {
                                     // try MiteTia_SMS
-                                    Answer = await card0.TransceiveRawAsync(SelectCodeBSMS());
+                                    Answer = await newCard.TransceiveRawAsync(SelectCodeBSMS());
                                 }
 
-                                if (!IsAnswerOK(ref Answer, ref Data0))
+                                if (!IsAnswerOK(ref Answer, ref data))
                                 {
                                     // try MiteTia_Signator
-                                    Answer = await card0.TransceiveRawAsync(SelectMiteTiaSignator());
+                                    Answer = await newCard.TransceiveRawAsync(SelectMiteTiaSignator());
                                 }
 
-                                if (IsAnswerOK(ref Answer, ref Data0))
+                                if (IsAnswerOK(ref Answer, ref data))
                                 {
                                     SerialNumber = "";
-                                    for (int i = 0, loopTo2 = Data0.Length - 1; i <= loopTo2; i++)
-                                        SerialNumber = SerialNumber + Data0[i].ToString("X2");
+                                    for (int i = 0, loopTo2 = data.Length - 1; i <= loopTo2; i++)
+                                        SerialNumber = SerialNumber + data[i].ToString("X2");
 
                                     if (Operators.CompareString(SerialNumber.Replace(" ", "").Replace("0", ""), "", false) != 0)
                                     {
@@ -802,7 +802,7 @@ namespace PelveVik
                                         LastATR = ATR;
                                         lock (NewSerialLock)
                                         {
-                                            RaiseNewSerialNumberSafe(SerialNumber, card0, reader);
+                                            RaiseNewSerialNumberSafe(SerialNumber, newCard, reader);
                                             RaiseNewCardSerialNumber(SerialNumber);
                                         }
                                     }
@@ -831,8 +831,8 @@ namespace PelveVik
                         {
                             if (!Volatile.Read(ref disposed))
                             {
-                                this.card = card0;
-                                card0 = null;
+                                this.card = newCard;
+                                newCard = null;
                             }
                             currentCard = this.card;
                             if (currentCard is object)
@@ -893,12 +893,12 @@ namespace PelveVik
                 // A card that gave its serial on the YubiKey or applet path is kept, as on the generic path
                 if ((IsYubikeyAllowed || IsMiteTiaBarcodeReader) && !Volatile.Read(ref disposed))
                 {
-                    this.card = card0;
-                    card0 = null;
+                    this.card = newCard;
+                    newCard = null;
                 }
 
-                // Dispose card0 if it was not transferred to this.card
-                try { card0?.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
+                // Dispose newCard if it was not transferred to this.card
+                try { newCard?.Dispose(); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
             }
             catch (Exception ex)
             {
