@@ -19,7 +19,7 @@ namespace NorriZo
     internal sealed partial class MiteTiaHelper
     {
         private static string isdebug="", dpath="";
-        public  static object signal= RuntimeHelpers.GetObjectValue(new object());
+        public  static object signal= new object();
 
         // PID/SessionId captured once at type initialisation
         private static readonly int cbLogPid= CbSafeProcessValue(false);
@@ -33,16 +33,16 @@ namespace NorriZo
                 if (dpath== null) dpath= "";
                 if (Operators.CompareString(dpath, "", false)== 0)
                 {
-                    string text= AppDomain.CurrentDomain.GetData("MiteTia.aLog.path") as string;
-                    if (!string.IsNullOrEmpty(text))
+                    string sharedPath= AppDomain.CurrentDomain.GetData("MiteTia.aLog.path") as string;
+                    if (!string.IsNullOrEmpty(sharedPath))
                     {
-                        dpath= text;
+                        dpath= sharedPath;
                     }
                     else
                     {
-                        string text2= string.Format("{0}\\Logs\\MiteTiaProvider", Environment.GetFolderPath(Environment.SpecialFolder.Windows));
-                        try { if (!Directory.Exists(text2)) Directory.CreateDirectory(text2); } catch { }
-                        dpath= string.Format("{0}\\aLog-{1}.txt", text2, DateTime.Now.Ticks);
+                        string logFolder= string.Format("{0}\\Logs\\MiteTiaProvider", Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+                        try { if (!Directory.Exists(logFolder)) Directory.CreateDirectory(logFolder); } catch { }
+                        dpath= string.Format("{0}\\aLog-{1}.txt", logFolder, DateTime.Now.Ticks);
                         AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", dpath);
                     }
                 }
@@ -57,8 +57,8 @@ namespace NorriZo
         {
             try
             {
-                using (Process P= Process.GetCurrentProcess())
-                    return sessionId ? P.SessionId : P.Id;
+                using (Process process= Process.GetCurrentProcess())
+                    return sessionId ? process.SessionId : process.Id;
             }
             catch { return -1; }
         }
@@ -73,23 +73,23 @@ namespace NorriZo
                     // Aufrufer bestimmen, falls nicht explizit übergeben
                     if (string.IsNullOrWhiteSpace(caller))
                     {
-                        var mb= new System.Diagnostics.StackTrace().GetFrame(1).GetMethod();
-                        caller= string.Format("{0}.{1}", mb.DeclaringType?.Name, mb.Name);
+                        var method= new System.Diagnostics.StackTrace().GetFrame(1).GetMethod();
+                        caller= string.Format("{0}.{1}", method.DeclaringType?.Name, method.Name);
                     }
 
-                    string out0= string.Format("{0:u} INFO P{1} S{2} T{3} [{4}]",
+                    string record= string.Format("{0:u} INFO P{1} S{2} T{3} [{4}]",
                         DateTimeOffset.UtcNow, cbLogPid, cbLogSid, Thread.CurrentThread.ManagedThreadId, caller);
-                    if (!string.IsNullOrWhiteSpace(line)) out0+= " "+ line;
+                    if (!string.IsNullOrWhiteSpace(line)) record+= " "+ line;
 
                     lock (signal)
                     {
                         string path= GetFilePath();
-                        Console.WriteLine(out0);
+                        Console.WriteLine(record);
                         try
                         {
                             using (FileStream fs= new FileStream(path, FileMode.Append, FileSystemRights.AppendData, FileShare.ReadWrite|FileShare.Delete, 4096, FileOptions.None))
                             {
-                                byte[] buf= new System.Text.UTF8Encoding(false).GetBytes(out0+ Environment.NewLine);
+                                byte[] buf= new System.Text.UTF8Encoding(false).GetBytes(record+ Environment.NewLine);
                                 fs.Write(buf,0,buf.Length);
                             }
                         }
