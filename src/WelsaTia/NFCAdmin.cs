@@ -401,12 +401,12 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(tokenlist_SelectedIndexChanged);
+                EventHandler handler = new EventHandler(tokenlist_SelectedIndexChanged);
                 if (_tokenlist is object)
-                    _tokenlist.SelectedIndexChanged -= value2;
+                    _tokenlist.SelectedIndexChanged -= handler;
                 _tokenlist = value;
                 if (_tokenlist is object)
-                    _tokenlist.SelectedIndexChanged += value2;
+                    _tokenlist.SelectedIndexChanged += handler;
             }
         }
 
@@ -422,12 +422,12 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(userlistbox_SelectedIndexChanged);
+                EventHandler handler = new EventHandler(userlistbox_SelectedIndexChanged);
                 if (_userlistbox is object)
-                    _userlistbox.SelectedIndexChanged -= value2;
+                    _userlistbox.SelectedIndexChanged -= handler;
                 _userlistbox = value;
                 if (_userlistbox is object)
-                    _userlistbox.SelectedIndexChanged += value2;
+                    _userlistbox.SelectedIndexChanged += handler;
             }
         }
 
@@ -491,12 +491,12 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(uname_TextChanged);
+                EventHandler handler = new EventHandler(uname_TextChanged);
                 if (_uname is object)
-                    _uname.TextChanged -= value2;
+                    _uname.TextChanged -= handler;
                 _uname = value;
                 if (_uname is object)
-                    _uname.TextChanged += value2;
+                    _uname.TextChanged += handler;
             }
         }
 
@@ -560,12 +560,12 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(ActionBox_SelectedIndexChanged);
+                EventHandler handler = new EventHandler(ActionBox_SelectedIndexChanged);
                 if (_ActionBox is object)
-                    _ActionBox.SelectedIndexChanged -= value2;
+                    _ActionBox.SelectedIndexChanged -= handler;
                 _ActionBox = value;
                 if (_ActionBox is object)
-                    _ActionBox.SelectedIndexChanged += value2;
+                    _ActionBox.SelectedIndexChanged += handler;
             }
         }
 
@@ -613,12 +613,12 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(spin1_TextChanged);
+                EventHandler handler = new EventHandler(spin1_TextChanged);
                 if (_spin1 is object)
-                    _spin1.TextChanged -= value2;
+                    _spin1.TextChanged -= handler;
                 _spin1 = value;
                 if (_spin1 is object)
-                    _spin1.TextChanged += value2;
+                    _spin1.TextChanged += handler;
             }
         }
 
@@ -634,12 +634,12 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(spin2_TextChanged);
+                EventHandler handler = new EventHandler(spin2_TextChanged);
                 if (_spin2 is object)
-                    _spin2.TextChanged -= value2;
+                    _spin2.TextChanged -= handler;
                 _spin2 = value;
                 if (_spin2 is object)
-                    _spin2.TextChanged += value2;
+                    _spin2.TextChanged += handler;
             }
         }
 
@@ -687,12 +687,12 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(spass1_TextChanged);
+                EventHandler handler = new EventHandler(spass1_TextChanged);
                 if (_spass1 is object)
-                    _spass1.TextChanged -= value2;
+                    _spass1.TextChanged -= handler;
                 _spass1 = value;
                 if (_spass1 is object)
-                    _spass1.TextChanged += value2;
+                    _spass1.TextChanged += handler;
             }
         }
 
@@ -708,12 +708,12 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(spass2_TextChanged);
+                EventHandler handler = new EventHandler(spass2_TextChanged);
                 if (_spass2 is object)
-                    _spass2.TextChanged -= value2;
+                    _spass2.TextChanged -= handler;
                 _spass2 = value;
                 if (_spass2 is object)
-                    _spass2.TextChanged += value2;
+                    _spass2.TextChanged += handler;
             }
         }
 
@@ -729,12 +729,12 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(updatetoken_Click);
+                EventHandler handler = new EventHandler(updatetoken_Click);
                 if (_updatetoken is object)
-                    _updatetoken.Click -= value2;
+                    _updatetoken.Click -= handler;
                 _updatetoken = value;
                 if (_updatetoken is object)
-                    _updatetoken.Click += value2;
+                    _updatetoken.Click += handler;
             }
         }
 
@@ -750,12 +750,12 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(deletetoken_Click);
+                EventHandler handler = new EventHandler(deletetoken_Click);
                 if (_deletetoken is object)
-                    _deletetoken.Click -= value2;
+                    _deletetoken.Click -= handler;
                 _deletetoken = value;
                 if (_deletetoken is object)
-                    _deletetoken.Click += value2;
+                    _deletetoken.Click += handler;
             }
         }
 
@@ -771,12 +771,12 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                EventHandler value2 = new EventHandler(deleteuser_Click);
+                EventHandler handler = new EventHandler(deleteuser_Click);
                 if (_deleteuser is object)
-                    _deleteuser.Click -= value2;
+                    _deleteuser.Click -= handler;
                 _deleteuser = value;
                 if (_deleteuser is object)
-                    _deleteuser.Click += value2;
+                    _deleteuser.Click += handler;
             }
         }
 
@@ -1271,7 +1271,7 @@ namespace DortaLia
                     }
                     else
                     {
-                        deletetoken_Click(RuntimeHelpers.GetObjectValue(sender), e);
+                        deletetoken_Click(sender, e);
                     }
                 }
             }
@@ -1821,7 +1821,7 @@ namespace DortaLia
                         ProjectData.ClearProjectError();
                     }
 
-                    updatetoken_Click(RuntimeHelpers.GetObjectValue(sender), e);
+                    updatetoken_Click(sender, e);
                 }
             }
             catch (Exception ex)
