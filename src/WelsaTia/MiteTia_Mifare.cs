@@ -675,7 +675,7 @@ namespace PelveVik
                 byte[] UidBytes = new byte[0];
                 string SerialNumber = "";
                 bool IsMiteTiaBarcodeReader = false;
-                bool IsYubikeyAllowed = false;
+                bool yubiKeySerialRead = false;
                 byte[] atrBytes = new byte[0];
                 string ATR = "";
                 bool IsWindoWatch = false;
@@ -734,7 +734,7 @@ namespace PelveVik
                                     if (Operators.CompareString(SerialNumber.Replace(" ", "").Replace("0", ""), "", false) != 0)
                                     {
                                         LastSerialNumber = SerialNumber;
-                                        IsYubikeyAllowed = true;
+                                        yubiKeySerialRead = true;
                                         LastATR = ATR;
                                         lock (NewSerialLock)
                                         {
@@ -757,7 +757,7 @@ namespace PelveVik
                                         if (Operators.CompareString(SerialNumber.Replace(" ", "").Replace("0", ""), "", false) != 0)
                                         {
                                             LastSerialNumber = SerialNumber;
-                                            IsYubikeyAllowed = true;
+                                            yubiKeySerialRead = true;
                                             LastATR = ATR;
                                             lock (NewSerialLock)
                                             {
@@ -772,8 +772,8 @@ namespace PelveVik
                             {
                             }
 
-                            // if not IsYubikeyAllowed, try to detect MiteTia usb-barcode-reader
-                            if (!IsYubikeyAllowed)
+                            // if not yubiKeySerialRead, try to detect MiteTia usb-barcode-reader
+                            if (!yubiKeySerialRead)
                             {
                                 // try MiteTia_Authy first
                                 Answer = await newCard.TransceiveRawAsync(SelectMiteTiaAuthy());
@@ -821,7 +821,7 @@ namespace PelveVik
                     ProjectData.ClearProjectError();
                 }
 
-                if (IsYubikeyAllowed || IsMiteTiaBarcodeReader || IsWindoWatch)
+                if (yubiKeySerialRead || IsMiteTiaBarcodeReader || IsWindoWatch)
                 {
                 }
                 else
@@ -891,7 +891,7 @@ namespace PelveVik
                 }
 
                 // A card that gave its serial on the YubiKey or applet path is kept, as on the generic path
-                if ((IsYubikeyAllowed || IsMiteTiaBarcodeReader) && !Volatile.Read(ref disposed))
+                if ((yubiKeySerialRead || IsMiteTiaBarcodeReader) && !Volatile.Read(ref disposed))
                 {
                     this.card = newCard;
                     newCard = null;
