@@ -988,7 +988,7 @@ namespace DortaLia
                 }
                 if (string.Compare(useDomainDpapi, "1", false) != 0 & string.Compare(useDomainDpapi, "0", false) != 0)
                 {
-                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Config\\UseDomainDPAPI", true, true, Conversions.ToString(0));
+                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Config\\UseDomainDPAPI", true, true, "0");
                     useDomainDpapi = "0";
                 }
             }
@@ -1407,12 +1407,11 @@ namespace DortaLia
                         List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object item in properties)
+                            foreach (object value in properties)
                             {
-                                object value = RuntimeHelpers.GetObjectValue(item);
                                 if (value.ToString().StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
+                                    toRemove.Add(value);
                                 }
                             }
                         }
@@ -1426,10 +1425,9 @@ namespace DortaLia
                         {
                             if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object item in toRemove)
+                                foreach (object value in toRemove)
                                 {
-                                    object value = RuntimeHelpers.GetObjectValue(item);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
+                                    properties.Remove(value);
                                 }
                             }
                         }
@@ -1498,9 +1496,8 @@ namespace DortaLia
                         List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object item in properties)
+                            foreach (object value in properties)
                             {
-                                object value = RuntimeHelpers.GetObjectValue(item);
                                 if (value.ToString().StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
                                     string stored = value.ToString();
@@ -1516,7 +1513,7 @@ namespace DortaLia
                                     }
                                     if (string.Compare(stored, "", false) != 0 && stored.Trim().ToLower().StartsWith(SerialNumber.Trim().ToLower()))
                                     {
-                                        toRemove.Add(RuntimeHelpers.GetObjectValue(value));
+                                        toRemove.Add(value);
                                     }
                                 }
                             }
@@ -1531,10 +1528,9 @@ namespace DortaLia
                         {
                             if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object item in toRemove)
+                                foreach (object value in toRemove)
                                 {
-                                    object value = RuntimeHelpers.GetObjectValue(item);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
+                                    properties.Remove(value);
                                 }
                             }
                         }
@@ -1603,12 +1599,11 @@ namespace DortaLia
                         List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object item in properties)
+                            foreach (object value in properties)
                             {
-                                object value = RuntimeHelpers.GetObjectValue(item);
                                 if (value.ToString().StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
+                                    toRemove.Add(value);
                                 }
                             }
                         }
@@ -1622,10 +1617,9 @@ namespace DortaLia
                         {
                             if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object item in toRemove)
+                                foreach (object value in toRemove)
                                 {
-                                    object value = RuntimeHelpers.GetObjectValue(item);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
+                                    properties.Remove(value);
                                 }
                             }
                         }
@@ -1762,20 +1756,19 @@ namespace DortaLia
                         }
                         try
                         {
-                            foreach (object item in properties)
+                            foreach (object value in properties)
                             {
-                                object value = RuntimeHelpers.GetObjectValue(item);
                                 if (value.ToString().StartsWith(TokenSerialManager.PREFIX + baseSerial, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
+                                    toRemove.Add(value);
                                 }
                                 else if (value.ToString().StartsWith("mitetia_nocard", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
+                                    toRemove.Add(value);
                                 }
                                 else if (value.ToString().StartsWith("mitetia_newuser", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
+                                    toRemove.Add(value);
                                 }
                             }
                         }
@@ -1789,10 +1782,9 @@ namespace DortaLia
                         {
                             if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object item in toRemove)
+                                foreach (object value in toRemove)
                                 {
-                                    object value = RuntimeHelpers.GetObjectValue(item);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
+                                    properties.Remove(value);
                                 }
                             }
                         }
@@ -1889,12 +1881,11 @@ namespace DortaLia
                         List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object item in properties)
+                            foreach (object value in properties)
                             {
-                                object value = RuntimeHelpers.GetObjectValue(item);
                                 if (value.ToString().StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
+                                    toRemove.Add(value);
                                 }
                             }
                         }
@@ -1908,10 +1899,9 @@ namespace DortaLia
                         {
                             if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object item in toRemove)
+                                foreach (object value in toRemove)
                                 {
-                                    object value = RuntimeHelpers.GetObjectValue(item);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
+                                    properties.Remove(value);
                                 }
                             }
                         }
@@ -2008,12 +1998,11 @@ namespace DortaLia
                         List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object item in properties)
+                            foreach (object value in properties)
                             {
-                                object value = RuntimeHelpers.GetObjectValue(item);
                                 if (value.ToString().StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    toRemove.Add(RuntimeHelpers.GetObjectValue(value));
+                                    toRemove.Add(value);
                                 }
                             }
                         }
@@ -2027,10 +2016,9 @@ namespace DortaLia
                         {
                             if (toRemove != null && toRemove.Count > 0)
                             {
-                                foreach (object item in toRemove)
+                                foreach (object value in toRemove)
                                 {
-                                    object value = RuntimeHelpers.GetObjectValue(item);
-                                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
+                                    properties.Remove(value);
                                 }
                             }
                         }
@@ -2158,7 +2146,7 @@ namespace DortaLia
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                         foreach (object item in properties)
                         {
-                            string text = RuntimeHelpers.GetObjectValue(item).ToString();
+                            string text = item.ToString();
                             if (text.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (string.Compare(serials.Trim(), "", false) == 0)
@@ -2251,7 +2239,7 @@ namespace DortaLia
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                         foreach (object item in properties)
                         {
-                            string text = RuntimeHelpers.GetObjectValue(item).ToString();
+                            string text = item.ToString();
                             if (text.StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (string.Compare(data.Trim(), "", false) == 0)
@@ -2458,7 +2446,7 @@ namespace DortaLia
                         PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                         foreach (object item in properties)
                         {
-                            string text = RuntimeHelpers.GetObjectValue(item).ToString();
+                            string text = item.ToString();
                             if (text.StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (string.Compare(data.Trim(), "", false) == 0)
@@ -2666,7 +2654,7 @@ namespace DortaLia
                             PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                             foreach (object item in properties)
                             {
-                                string value = RuntimeHelpers.GetObjectValue(item).ToString();
+                                string value = item.ToString();
                                 string baseSerial = serial;
                                 if (baseSerial.Contains("_"))
                                 {
@@ -2753,7 +2741,7 @@ namespace DortaLia
                     PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                     foreach (object item in properties)
                     {
-                        string value = RuntimeHelpers.GetObjectValue(item).ToString();
+                        string value = item.ToString();
                         if (value.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                         {
                             serial = value.Substring(TokenSerialManager.PREFIX.Length);
@@ -3325,9 +3313,8 @@ namespace DortaLia
                 }
                 PropertyValueCollection properties = entry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                 List<string> existing = new List<string>();
-                foreach (object item in properties)
+                foreach (object value in properties)
                 {
-                    object value = RuntimeHelpers.GetObjectValue(item);
                     existing.Add(value.ToString());
                 }
                 properties.Add("mitetia_TEST_PERMISSION");
