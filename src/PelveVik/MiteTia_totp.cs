@@ -2285,7 +2285,7 @@ namespace PelveVik
                 }
                 if (MQTTPort < 1025)
                 {
-                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\MQTT_port", true, true, Conversions.ToString(1883));
+                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\MQTT_port", true, true, "1883");
                 }
             }
             catch (Exception ex2)
@@ -2312,7 +2312,7 @@ namespace PelveVik
                 }
                 if (MQTTPort < 1025)
                 {
-                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\MQTTSSL_port", true, true, Conversions.ToString(2883));
+                    PlainHelper.set_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\MQTTSSL_port", true, true, "2883");
                 }
             }
             catch (Exception ex3)
