@@ -896,7 +896,7 @@ namespace DortaLia
                     if (stored)
                     {
                         string expected = serial;
-                        expected = Strings.Replace(expected, "mitetia_", "", 1, -1, CompareMethod.Binary);
+                        expected = Strings.Replace(expected, TokenSerialManager.PREFIX, "", 1, -1, CompareMethod.Binary);
                         if (expected.Contains("_"))
                         {
                             expected = expected.Split(new char[]
@@ -1209,7 +1209,7 @@ namespace DortaLia
                         stored = current.Contains(expected);
                         if (!stored)
                         {
-                            expected = Strings.Replace(expected, "selravio_", "", 1, -1, CompareMethod.Binary);
+                            expected = Strings.Replace(expected, TokenSerialManager.encPREFIX, "", 1, -1, CompareMethod.Binary);
                             stored = current.Contains(expected);
                         }
                     }
@@ -1345,7 +1345,7 @@ namespace DortaLia
                         stored = current.Contains(expected);
                         if (!stored)
                         {
-                            expected = Strings.Replace(expected, "worker_", "", 1, -1, CompareMethod.Binary);
+                            expected = Strings.Replace(expected, TokenSerialManager.totpPREFIX, "", 1, -1, CompareMethod.Binary);
                             stored = current.Contains(expected);
                         }
                     }
@@ -1911,7 +1911,7 @@ namespace DortaLia
                             PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_DataForUser");
                             ProjectData.ClearProjectError();
                         }
-                        properties.Add("selravio_" + data);
+                        properties.Add(TokenSerialManager.encPREFIX + data);
                         userEntry.CommitChanges();
                         userEntry.Close();
                         return true;
@@ -2028,7 +2028,7 @@ namespace DortaLia
                             PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_TOTPForUser");
                             ProjectData.ClearProjectError();
                         }
-                        properties.Add("worker_" + data);
+                        properties.Add(TokenSerialManager.totpPREFIX + data);
                         userEntry.CommitChanges();
                         userEntry.Close();
                         return true;
