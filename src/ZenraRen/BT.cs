@@ -38,27 +38,27 @@ namespace ZenraRen
         {
             add
             {
-                GotDevicesEventHandler obj;
-                GotDevicesEventHandler gotDevicesEvent = GotDevicesEvent;
+                GotDevicesEventHandler previous;
+                GotDevicesEventHandler current = GotDevicesEvent;
                 do
                 {
-                    obj = gotDevicesEvent;
-                    GotDevicesEventHandler value2 = (GotDevicesEventHandler)Delegate.Combine(obj, value);
-                    gotDevicesEvent = Interlocked.CompareExchange(ref GotDevicesEvent, value2, obj);
+                    previous = current;
+                    GotDevicesEventHandler combined = (GotDevicesEventHandler)Delegate.Combine(previous, value);
+                    current = Interlocked.CompareExchange(ref GotDevicesEvent, combined, previous);
                 }
-                while (gotDevicesEvent != obj);
+                while (current != previous);
             }
             remove
             {
-                GotDevicesEventHandler obj;
-                GotDevicesEventHandler gotDevicesEvent = GotDevicesEvent;
+                GotDevicesEventHandler previous;
+                GotDevicesEventHandler current = GotDevicesEvent;
                 do
                 {
-                    obj = gotDevicesEvent;
-                    GotDevicesEventHandler value2 = (GotDevicesEventHandler)Delegate.Remove(obj, value);
-                    gotDevicesEvent = Interlocked.CompareExchange(ref GotDevicesEvent, value2, obj);
+                    previous = current;
+                    GotDevicesEventHandler remaining = (GotDevicesEventHandler)Delegate.Remove(previous, value);
+                    current = Interlocked.CompareExchange(ref GotDevicesEvent, remaining, previous);
                 }
-                while (gotDevicesEvent != obj);
+                while (current != previous);
             }
         }
 
@@ -219,12 +219,11 @@ namespace ZenraRen
                     }
                     else
                     {
-                        object obj = namesLock;
-                        ObjectFlowControl.CheckForSyncLockOnValueType(obj);
+                        ObjectFlowControl.CheckForSyncLockOnValueType(namesLock);
                         bool lockTaken = false;
                         try
                         {
-                            Monitor.Enter(obj, ref lockTaken);
+                            Monitor.Enter(namesLock, ref lockTaken);
                             if (DeviceNames.ContainsKey(btaddress))
                             {
                                 result = DeviceNames[btaddress];
@@ -238,7 +237,7 @@ namespace ZenraRen
                         {
                             if (lockTaken)
                             {
-                                Monitor.Exit(obj);
+                                Monitor.Exit(namesLock);
                             }
                         }
                     }
@@ -259,12 +258,11 @@ namespace ZenraRen
             {
                 if (device != null)
                 {
-                    object obj = namesLock;
-                    ObjectFlowControl.CheckForSyncLockOnValueType(obj);
+                    ObjectFlowControl.CheckForSyncLockOnValueType(namesLock);
                     bool lockTaken = false;
                     try
                     {
-                        Monitor.Enter(obj, ref lockTaken);
+                        Monitor.Enter(namesLock, ref lockTaken);
                         if (Operators.CompareString(device.DeviceName, "", false) != 0)
                         {
                             DeviceNames[device.Key] = device.DeviceName;
@@ -286,7 +284,7 @@ namespace ZenraRen
                     {
                         if (lockTaken)
                         {
-                            Monitor.Exit(obj);
+                            Monitor.Exit(namesLock);
                         }
                     }
                 }
@@ -332,9 +330,9 @@ namespace ZenraRen
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex2);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
         }
@@ -415,9 +413,9 @@ namespace ZenraRen
                         }
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex2);
+                    ProjectData.SetProjectError(ex);
                     ProjectData.ClearProjectError();
                 }
                 finally
@@ -446,19 +444,19 @@ namespace ZenraRen
             bool result;
             try
             {
-                BtConnection BluetoothClient = null;
-                result = Connect(BlueToothAddress, ref wanted, ref BluetoothClient);
+                BtConnection connection = null;
+                result = Connect(BlueToothAddress, ref wanted, ref connection);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex2);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
                 result = false;
             }
             return result;
         }
 
-        public bool DoConnect(string BlueToothAddress, ref string Conntected_Service, ref BtConnection BClient)
+        public bool DoConnect(string BlueToothAddress, ref string Conntected_Service, ref BtConnection connection)
         {
             Guid wanted = Guid.Empty;
             try
@@ -476,18 +474,18 @@ namespace ZenraRen
             bool result;
             try
             {
-                result = Connect(BlueToothAddress, ref wanted, ref BClient);
+                result = Connect(BlueToothAddress, ref wanted, ref connection);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex2);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
                 result = false;
             }
             return result;
         }
 
-        public bool Connect(string BlueToothAddress, [Optional] ref Guid ConntectedService, [Optional][DefaultParameterValue(null)] ref BtConnection BClient)
+        public bool Connect(string BlueToothAddress, [Optional] ref Guid ConntectedService, [Optional][DefaultParameterValue(null)] ref BtConnection connection)
         {
             bool connected = false;
             try
@@ -501,7 +499,7 @@ namespace ZenraRen
                 {
                     return false;
                 }
-                if (BClient != null && BClient.Connected)
+                if (connection != null && connection.Connected)
                 {
                     return true;
                 }
@@ -521,9 +519,9 @@ namespace ZenraRen
                     if (socket != null)
                     {
                         connected = true;
-                        if (BClient != null)
+                        if (connection != null)
                         {
-                            BClient = new BtConnection(socket);
+                            connection = new BtConnection(socket);
                             break;
                         }
                         try
@@ -541,9 +539,9 @@ namespace ZenraRen
                     ConntectedService = Guid.Empty;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex2);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
                 connected = false;
             }
@@ -873,7 +871,7 @@ namespace ZenraRen
                                 {
                                     signal.Set();
                                 }
-                                catch (Exception ex2) { ProjectData.SetProjectError(ex2); ProjectData.ClearProjectError(); }
+                                catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                             }
                         });
                     }
@@ -890,7 +888,7 @@ namespace ZenraRen
                     {
                         signal.Dispose();
                     }
-                    catch (Exception ex3) { ProjectData.SetProjectError(ex3); ProjectData.ClearProjectError(); }
+                    catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                 }
 
                 lock (foundLock)
@@ -963,8 +961,8 @@ namespace ZenraRen
                         {
                             Guid.TryParse(service, out wanted);
                         }
-                        BtConnection BClient = null;
-                        if (Connect(candidate, ref wanted, ref BClient))
+                        BtConnection connection = null;
+                        if (Connect(candidate, ref wanted, ref connection))
                         {
                             service = wanted.ToString();
                             return true;
