@@ -82,9 +82,9 @@ namespace ZenraRen
             {
                 if (!string.IsNullOrEmpty(control.Text) && control.Text != null && control.Text != "")
                 {
-                    string tmp = control.Text;
-                    translate(ref tmp);
-                    control.Text = tmp;
+                    string text = control.Text;
+                    translate(ref text);
+                    control.Text = text;
                 }
             }
             catch (Exception ex)
@@ -707,20 +707,20 @@ namespace ZenraRen
                             }
 
                             action = "0";
-                            string sel = Convert.ToString(ActionBox.SelectedIndex);
-                            if (sel == "1" | sel == "2")
-                                action = sel;
+                            string selectedAction = Convert.ToString(ActionBox.SelectedIndex);
+                            if (selectedAction == "1" | selectedAction == "2")
+                                action = selectedAction;
                             Userdata.Add("action", action);
                             string name = "";
-                            string userdata = "";
+                            string json = "";
                             Information.Err().Clear();
-                            userdata = JsonConvert.SerializeObject(Userdata);
-                            if (userdata != null)
+                            json = JsonConvert.SerializeObject(Userdata);
+                            if (json != null)
                             {
-                                if (userdata != "")
+                                if (json != "")
                                 {
                                     string encrypted = "";
-                                    encrypted = PlainHelper.AES_Encrypt(userdata, key + key, false);
+                                    encrypted = PlainHelper.AES_Encrypt(json, key + key, false);
                                     if (encrypted != null)
                                     {
                                         if (encrypted != "")
