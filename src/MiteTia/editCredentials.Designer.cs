@@ -301,17 +301,15 @@ namespace NorriZo
             set
             {
                 EventHandler handler = store_Click;
-                Button value_store = _store;
-                if (value_store is not null)
+                if (_store is not null)
                 {
-                    value_store.Click -= handler;
+                    _store.Click -= handler;
                 }
 
                 _store = value;
-                value_store = _store;
-                if (value_store is not null)
+                if (_store is not null)
                 {
-                    value_store.Click += handler;
+                    _store.Click += handler;
                 }
             }
         }
@@ -327,17 +325,15 @@ namespace NorriZo
             set
             {
                 EventHandler handler = validatecredentials_Click;
-                Button value_validatecredentials = _validatecredentials;
-                if (value_validatecredentials is not null)
+                if (_validatecredentials is not null)
                 {
-                    value_validatecredentials.Click -= handler;
+                    _validatecredentials.Click -= handler;
                 }
 
                 _validatecredentials = value;
-                value_validatecredentials = _validatecredentials;
-                if (value_validatecredentials is not null)
+                if (_validatecredentials is not null)
                 {
-                    value_validatecredentials.Click += handler;
+                    _validatecredentials.Click += handler;
                 }
             }
         }
@@ -465,17 +461,15 @@ namespace NorriZo
             set
             {
                 EventHandler handler = certlist_SelectedValueChanged;
-                ListBox value_certlist = _certlist;
-                if (value_certlist is not null)
+                if (_certlist is not null)
                 {
-                    value_certlist.SelectedValueChanged -= handler;
+                    _certlist.SelectedValueChanged -= handler;
                 }
 
                 _certlist = value;
-                value_certlist = _certlist;
-                if (value_certlist is not null)
+                if (_certlist is not null)
                 {
-                    value_certlist.SelectedValueChanged += handler;
+                    _certlist.SelectedValueChanged += handler;
                 }
             }
         }
@@ -491,17 +485,15 @@ namespace NorriZo
             set
             {
                 EventHandler handler = hardwaretoken_CheckedChanged;
-                CheckBox value_hardwaretoken = _hardwaretoken;
-                if (value_hardwaretoken is not null)
+                if (_hardwaretoken is not null)
                 {
-                    value_hardwaretoken.CheckedChanged -= handler;
+                    _hardwaretoken.CheckedChanged -= handler;
                 }
 
                 _hardwaretoken = value;
-                value_hardwaretoken = _hardwaretoken;
-                if (value_hardwaretoken is not null)
+                if (_hardwaretoken is not null)
                 {
-                    value_hardwaretoken.CheckedChanged += handler;
+                    _hardwaretoken.CheckedChanged += handler;
                 }
             }
         }
@@ -517,17 +509,15 @@ namespace NorriZo
             set
             {
                 EventHandler handler = timevalid_CheckedChanged;
-                CheckBox value_timevalid = _timevalid;
-                if (value_timevalid is not null)
+                if (_timevalid is not null)
                 {
-                    value_timevalid.CheckedChanged -= handler;
+                    _timevalid.CheckedChanged -= handler;
                 }
 
                 _timevalid = value;
-                value_timevalid = _timevalid;
-                if (value_timevalid is not null)
+                if (_timevalid is not null)
                 {
-                    value_timevalid.CheckedChanged += handler;
+                    _timevalid.CheckedChanged += handler;
                 }
             }
         }
@@ -599,17 +589,15 @@ namespace NorriZo
             set
             {
                 EventHandler handler = machinestore_CheckedChanged;
-                CheckBox value_machinestore = _machinestore;
-                if (value_machinestore is not null)
+                if (_machinestore is not null)
                 {
-                    value_machinestore.CheckedChanged -= handler;
+                    _machinestore.CheckedChanged -= handler;
                 }
 
                 _machinestore = value;
-                value_machinestore = _machinestore;
-                if (value_machinestore is not null)
+                if (_machinestore is not null)
                 {
-                    value_machinestore.CheckedChanged += handler;
+                    _machinestore.CheckedChanged += handler;
                 }
             }
         }
