@@ -623,8 +623,8 @@ namespace NorriZo
                 bool isOpen = false;
                 try
                 {
-                    string helper = PlainHelper.get_RegistryRW_STR(@"HKCU\Software\MiteTia\CertificateDialogIsOpen");
-                    if (helper is not null && StringType.StrCmp(helper.Trim(), "1", false) == 0)
+                    string registryValue = PlainHelper.get_RegistryRW_STR(@"HKCU\Software\MiteTia\CertificateDialogIsOpen");
+                    if (registryValue is not null && StringType.StrCmp(registryValue.Trim(), "1", false) == 0)
                     {
                         isOpen = true;
                     }
@@ -639,8 +639,8 @@ namespace NorriZo
                     // enforcement setting in machine registry?
                     try
                     {
-                        string helper = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\CertificateDialogIsOpen");
-                        if (helper is not null && StringType.StrCmp(helper.Trim(), "1", false) == 0)
+                        string registryValue = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\CertificateDialogIsOpen");
+                        if (registryValue is not null && StringType.StrCmp(registryValue.Trim(), "1", false) == 0)
                         {
                             isOpen = true;
                         }
@@ -736,9 +736,9 @@ namespace NorriZo
             {
                 if (!string.IsNullOrEmpty(control.Text) && control.Text is not null && StringType.StrCmp(control.Text, "", false) != 0)
                 {
-                    string inputstring = control.Text;
-                    translate(ref inputstring);
-                    control.Text = inputstring;
+                    string text = control.Text;
+                    translate(ref text);
+                    control.Text = text;
                 }
             }
             catch (Exception ex)
@@ -763,41 +763,41 @@ namespace NorriZo
 
         public void checkLocaluserdom(ref TextBox userbox, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] ref TextBox userdomain)
         {
-            string username = "";
-            string userdom = "";
+            string userName = "";
+            string domainName = "";
             try
             {
-                username = Environment.UserName;
-                if (username is null)
+                userName = Environment.UserName;
+                if (userName is null)
                 {
-                    username = "";
+                    userName = "";
                 }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                username = "";
+                userName = "";
                 ProjectData.ClearProjectError();
             }
             try
             {
-                userdom = Environment.UserDomainName;
-                if (userdom is null)
+                domainName = Environment.UserDomainName;
+                if (domainName is null)
                 {
-                    userdom = "";
+                    domainName = "";
                 }
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                userdom = "";
+                domainName = "";
                 ProjectData.ClearProjectError();
             }
             try
             {
-                if (StringType.StrCmp(username, "", false) != 0 && userbox is not null)
+                if (StringType.StrCmp(userName, "", false) != 0 && userbox is not null)
                 {
-                    userbox.Text = username;
+                    userbox.Text = userName;
                 }
             }
             catch (Exception ex)
@@ -807,9 +807,9 @@ namespace NorriZo
             }
             try
             {
-                if (StringType.StrCmp(userdom, "", false) != 0 && userdomain is not null)
+                if (StringType.StrCmp(domainName, "", false) != 0 && userdomain is not null)
                 {
-                    userdomain.Text = userdom;
+                    userdomain.Text = domainName;
                 }
             }
             catch (Exception ex)
@@ -1044,9 +1044,9 @@ namespace NorriZo
                     SelectedCert = null;
                     SelectedUniqueContainerName = "";
                 }
-                catch (Exception ex2)
+                catch (Exception innerEx)
                 {
-                    ProjectData.SetProjectError(ex2);
+                    ProjectData.SetProjectError(innerEx);
                     ProjectData.ClearProjectError();
                 }
                 ProjectData.ClearProjectError();
