@@ -837,8 +837,7 @@ namespace PelveVik
                                 userdata = new Dictionary<string, string>();
                                 int digs = 6;
                                 OtpHashMode hashMode = OtpHashMode.Sha1;
-                                string host = "";
-                                host = Environment.MachineName;
+                                string host = Environment.MachineName;
                                 if (algo.SelectedIndex == 0)
                                 {
                                     hashMode = OtpHashMode.Sha1;
