@@ -844,9 +844,9 @@ namespace NorriZo
                 {
                     string title = "Problem";
                     translate(ref title);
-                    string what = @"Something went wrong. Please call this tool once with elevated rights to create required encryption certificate";
-                    translate(ref what);
-                    Interaction.MsgBox(what, Constants.vbCritical, title);
+                    string message = @"Something went wrong. Please call this tool once with elevated rights to create required encryption certificate";
+                    translate(ref message);
+                    Interaction.MsgBox(message, Constants.vbCritical, title);
                 }
             }
             catch (Exception ex)
