@@ -711,18 +711,18 @@ namespace ZenraRen
         // previous one is still running.
         private static Task<bool> PingClassic(ulong address)
         {
-            Task<bool> previous;
+            Task<bool> ping;
             lock (runningPings)
             {
-                previous = null;
-                if (runningPings.TryGetValue(address, out previous) && !previous.IsCompleted)
+                ping = null;
+                if (runningPings.TryGetValue(address, out ping) && !ping.IsCompleted)
                 {
-                    return previous;
+                    return ping;
                 }
-                previous = Task.Run(() => BtNative.SdpPing(address));
-                runningPings[address] = previous;
+                ping = Task.Run(() => BtNative.SdpPing(address));
+                runningPings[address] = ping;
             }
-            return previous;
+            return ping;
         }
 
         // True as soon as at least one of the token's known devices is present:
