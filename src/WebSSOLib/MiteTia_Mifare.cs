@@ -153,10 +153,10 @@ namespace WebSSOLib
         {
             Volatile.Write(ref disposed, true);
 
-            bool taken = false;
+            bool lockTaken = false;
             try
             {
-                taken = handleCardLock.Wait(TimeSpan.FromSeconds(2));
+                lockTaken = handleCardLock.Wait(TimeSpan.FromSeconds(2));
             }
             catch (Exception ex)
             {
@@ -195,7 +195,7 @@ namespace WebSSOLib
             }
             finally
             {
-                if (taken)
+                if (lockTaken)
                 {
                     try
                     {
@@ -226,10 +226,10 @@ namespace WebSSOLib
 
         public void RaiseNewCardSerialNumber(string serialNumber)
         {
-            var eventQueue = deferredSerialEvents.Value;
-            if (eventQueue != null)
+            var deferred = deferredSerialEvents.Value;
+            if (deferred != null)
             {
-                eventQueue.Add(() => RaiseNewCardSerialNumberNow(serialNumber));
+                deferred.Add(() => RaiseNewCardSerialNumberNow(serialNumber));
             }
             else
             {
@@ -261,13 +261,13 @@ namespace WebSSOLib
             }
         }
 
-        private void RaiseCardWasInsertedSafe(SmartCard sc, SmartCardReader rdr)
+        private void RaiseCardWasInsertedSafe(SmartCard smartCard, SmartCardReader cardReader)
         {
             try
             {
-                var h = CardWasInsertedEvent;
-                if (h != null)
-                    h(sc, rdr);
+                var handler = CardWasInsertedEvent;
+                if (handler != null)
+                    handler(smartCard, cardReader);
             }
             catch (Exception ex)
             {
@@ -276,13 +276,13 @@ namespace WebSSOLib
             }
         }
 
-        private void RaiseCardWasRemovedSafe(SmartCard sc, SmartCardReader rdr)
+        private void RaiseCardWasRemovedSafe(SmartCard smartCard, SmartCardReader cardReader)
         {
             try
             {
-                var h = CardWasRemovedEvent;
-                if (h != null)
-                    h(sc, rdr);
+                var handler = CardWasRemovedEvent;
+                if (handler != null)
+                    handler(smartCard, cardReader);
             }
             catch (Exception ex)
             {
@@ -291,26 +291,26 @@ namespace WebSSOLib
             }
         }
 
-        private void RaiseNewSerialNumberSafe(string serialNumber, MiFareCard sc, SmartCardReader rdr)
+        private void RaiseNewSerialNumberSafe(string serialNumber, MiFareCard miFareCard, SmartCardReader cardReader)
         {
-            var eventQueue = deferredSerialEvents.Value;
-            if (eventQueue != null)
+            var deferred = deferredSerialEvents.Value;
+            if (deferred != null)
             {
-                eventQueue.Add(() => RaiseNewSerialNumberNow(serialNumber, sc, rdr));
+                deferred.Add(() => RaiseNewSerialNumberNow(serialNumber, miFareCard, cardReader));
             }
             else
             {
-                RaiseNewSerialNumberNow(serialNumber, sc, rdr);
+                RaiseNewSerialNumberNow(serialNumber, miFareCard, cardReader);
             }
         }
 
-        private void RaiseNewSerialNumberNow(string serialNumber, MiFareCard sc, SmartCardReader rdr)
+        private void RaiseNewSerialNumberNow(string serialNumber, MiFareCard miFareCard, SmartCardReader cardReader)
         {
             try
             {
-                var h = NewSerialNumberEvent;
-                if (h != null)
-                    h(serialNumber, sc, rdr);
+                var handler = NewSerialNumberEvent;
+                if (handler != null)
+                    handler(serialNumber, miFareCard, cardReader);
             }
             catch (Exception ex)
             {
@@ -321,10 +321,10 @@ namespace WebSSOLib
 
         private void DetachCurrentReader()
         {
-            bool taken = false;
+            bool lockTaken = false;
             try
             {
-                taken = handleCardLock.Wait(TimeSpan.FromSeconds(2));
+                lockTaken = handleCardLock.Wait(TimeSpan.FromSeconds(2));
             }
             catch (Exception ex)
             {
@@ -350,7 +350,7 @@ namespace WebSSOLib
                 }
                 if (card != null)
                 {
-                    try { card.Dispose(); } catch (Exception ex2) { global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex2); global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError(); }
+                    try { card.Dispose(); } catch (Exception ex) { global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex); global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError(); }
                     card = null;
                 }
             }
@@ -361,7 +361,7 @@ namespace WebSSOLib
             }
             finally
             {
-                if (taken)
+                if (lockTaken)
                 {
                     try
                     {
@@ -383,16 +383,16 @@ namespace WebSSOLib
         {
             if (mfDebug == -1)
             {
-                string v = "";
+                string debugValue = "";
                 foreach (Microsoft.Win32.RegistryView view in new[] { Microsoft.Win32.RegistryView.Registry64,
                                                                       Microsoft.Win32.RegistryView.Registry32 })
                 {
                     try
                     {
                         using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, view))
-                        using (var k = baseKey.OpenSubKey(@"Software\Selravio\pdf"))
+                        using (var key = baseKey.OpenSubKey(@"Software\Selravio\pdf"))
                         {
-                            if (k != null) v = Conversions.ToString(k.GetValue("debug") ?? "").Trim();
+                            if (key != null) debugValue = Conversions.ToString(key.GetValue("debug") ?? "").Trim();
                         }
                     }
                     catch (Exception ex)
@@ -400,10 +400,10 @@ namespace WebSSOLib
                         global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
                         global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
                     }
-                    if (Operators.CompareString(v, "0", false) == 0 || Operators.CompareString(v, "1", false) == 0)
+                    if (Operators.CompareString(debugValue, "0", false) == 0 || Operators.CompareString(debugValue, "1", false) == 0)
                         break;
                 }
-                mfDebug = (Operators.CompareString(v, "1", false) == 0) ? 1 : 0;
+                mfDebug = (Operators.CompareString(debugValue, "1", false) == 0) ? 1 : 0;
             }
             return mfDebug == 1;
         }
@@ -429,10 +429,10 @@ namespace WebSSOLib
                 int pid = -1, sid = -1;
                 try
                 {
-                    using (var p = System.Diagnostics.Process.GetCurrentProcess())
+                    using (var process = System.Diagnostics.Process.GetCurrentProcess())
                     {
-                        pid = p.Id;
-                        sid = p.SessionId;
+                        pid = process.Id;
+                        sid = process.SessionId;
                     }
                 }
                 catch (Exception ex)
@@ -441,7 +441,7 @@ namespace WebSSOLib
                     global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
                 }
 
-                var composed = string.Format(
+                var record = string.Format(
                     "{0:u} INFO P{1} S{2} T{3} [MiteTia_Mifare.MiFare] {4}",
                     DateTimeOffset.UtcNow, pid, sid, System.Threading.Thread.CurrentThread.ManagedThreadId, line
                 ) + Environment.NewLine;
@@ -451,8 +451,8 @@ namespace WebSSOLib
                     path, System.IO.FileMode.Append, System.Security.AccessControl.FileSystemRights.AppendData,
                     System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete, 4096, System.IO.FileOptions.None))
                 {
-                    var b = new System.Text.UTF8Encoding(false).GetBytes(composed);
-                    fs.Write(b, 0, b.Length);
+                    var bytes = new System.Text.UTF8Encoding(false).GetBytes(record);
+                    fs.Write(bytes, 0, bytes.Length);
                 }
             }
             catch (Exception ex)
@@ -507,9 +507,9 @@ namespace WebSSOLib
                     global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
                 }
             }
-            catch (Exception ex22)
+            catch (Exception ex)
             {
-                global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex22);
+                global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
                 global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
                 return null; ;
             }
@@ -558,16 +558,16 @@ namespace WebSSOLib
         private async void CardRemoved(object sender, EventArgs e)
         {
             var args = e as CardRemovedEventArgs;
-            SmartCard sc = null;
-            try { if (args != null) sc = args.SmartCard; } catch (Exception ex) { global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex); global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError(); }
-            RaiseCardWasRemovedSafe(sc, reader);
-            bool taken = false;
+            SmartCard removedCard = null;
+            try { if (args != null) removedCard = args.SmartCard; } catch (Exception ex) { global::Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex); global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError(); }
+            RaiseCardWasRemovedSafe(removedCard, reader);
+            bool lockTaken = false;
             try
             {
                 try
                 {
                     await handleCardLock.WaitAsync().ConfigureAwait(false);
-                    taken = true;
+                    lockTaken = true;
                 }
                 catch (Exception ex)
                 {
@@ -587,7 +587,7 @@ namespace WebSSOLib
             }
             finally
             {
-                if (taken)
+                if (lockTaken)
                 {
                     try
                     {
@@ -604,8 +604,7 @@ namespace WebSSOLib
 
         private async void CardAdded(object sender, CardEventArgs args)
         {
-            var notifsc = args.SmartCard;
-            RaiseCardWasInsertedSafe(notifsc, reader);
+            RaiseCardWasInsertedSafe(args.SmartCard, reader);
             var deferred = new List<Action>();
             try
             {
@@ -659,10 +658,10 @@ namespace WebSSOLib
             string serial = "";
             try
             {
-                var cardRef = card;
-                if (cardRef != null)
+                var currentCard = card;
+                if (currentCard != null)
                 {
-                    byte[] bytes = await cardRef.GetUid().ConfigureAwait(false);
+                    byte[] bytes = await currentCard.GetUid().ConfigureAwait(false);
                     for (int i = 0, loopTo = bytes.Length - 1; i <= loopTo; i++)
                         serial = serial + bytes[i].ToString("X2");
                     return serial.ToUpper().Replace(" ", "").Trim();
@@ -682,15 +681,15 @@ namespace WebSSOLib
 
         private byte[] ConstructAPDU(string INS, string P1, string P2, string LENGTH, string Data)
         {
-            byte[] b = new byte[0];
-            string Hdr = "00";
-            string s;
-            s = Hdr + INS + P1 + P2 + LENGTH + Data;
+            byte[] apdu = new byte[0];
+            string CLA = "00";
+            string Command;
+            Command = CLA + INS + P1 + P2 + LENGTH + Data;
             // remove any space if any
-            s = s.Replace(" ", "").Trim();
+            Command = Command.Replace(" ", "").Trim();
             // construct the byte array
-            b = Enumerable.Range(0, s.Length).Where(x => x % 2 == 0).Select(x => Convert.ToByte(s.Substring(x, 2), 16)).ToArray();
-            return b;
+            apdu = Enumerable.Range(0, Command.Length).Where(x => x % 2 == 0).Select(x => Convert.ToByte(Command.Substring(x, 2), 16)).ToArray();
+            return apdu;
         }
 
         private byte[] SelectMiteTiaAuthy()
@@ -780,8 +779,7 @@ namespace WebSSOLib
             bool answerOk = false;
             try
             {
-                byte[] b = new byte[0];
-                Data = b;
+                Data = new byte[0];
                 if (Answer is object)
                 {
                     if (Answer.Length == 2)
@@ -840,11 +838,11 @@ namespace WebSSOLib
 
                 IccDetection details = null;
                 MiFareCard newCard = null;
-                MiFareCard cardRef = null;
+                MiFareCard currentCard = null;
                 byte[] data = new byte[0];
                 byte[] response = new byte[0];
                 string serial = "";
-                bool stop = false;
+                bool serialRead = false;
                 bool codeBSMS = false;
                 bool codeBsig = false;
                 byte[] atrBytes = new byte[0];
@@ -907,7 +905,7 @@ namespace WebSSOLib
                                     if (Operators.CompareString(serial.Replace(" ", "").Replace("0", ""), "", false) != 0)
                                     {
                                         LastSerialNumber = serial;
-                                        stop = true;
+                                        serialRead = true;
                                         LastATR = atr;
                                         lock (NewSerialLock)
                                         {
@@ -926,7 +924,7 @@ namespace WebSSOLib
                                         if (Operators.CompareString(serial.Replace(" ", "").Replace("0", ""), "", false) != 0)
                                         {
                                             LastSerialNumber = serial;
-                                            stop = true;
+                                            serialRead = true;
                                             LastATR = atr;
                                             lock (NewSerialLock)
                                             {
@@ -938,7 +936,7 @@ namespace WebSSOLib
                                 }
                             }
 
-                            if (!stop)
+                            if (!serialRead)
                             {
                                 response = await newCard.TransceiveRawAsync(SelectMiteTiaAuthy());
                                 if (!IsAnswerOK(ref response, ref data))
@@ -959,7 +957,7 @@ namespace WebSSOLib
                                     if (Operators.CompareString(serial.Replace(" ", "").Replace("0", ""), "", false) != 0)
                                     {
                                         LastSerialNumber = serial;
-                                        stop = true;
+                                        serialRead = true;
                                         LastATR = atr;
                                         lock (NewSerialLock)
                                         {
@@ -978,7 +976,7 @@ namespace WebSSOLib
                     global::Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
                 }
 
-                if (!stop && !codeBsig && !codeBSMS)
+                if (!serialRead && !codeBsig && !codeBSMS)
                 {
                     // try generic approach
                     try
@@ -988,10 +986,10 @@ namespace WebSSOLib
                             card = newCard;
                             newCard = null;
                         }
-                        cardRef = card;
-                        if (cardRef != null)
+                        currentCard = card;
+                        if (currentCard != null)
                         {
-                            details = await cardRef.GetCardInfo();
+                            details = await currentCard.GetCardInfo();
                         }
                     }
                     catch (Exception ex)
@@ -1002,9 +1000,9 @@ namespace WebSSOLib
 
                     try
                     {
-                        if (cardRef != null)
+                        if (currentCard != null)
                         {
-                            data = await cardRef.GetUid();
+                            data = await currentCard.GetUid();
                         }
                         serial = "";
                         for (int i = 0, loopTo3 = data.Length - 1; i <= loopTo3; i++)
@@ -1015,7 +1013,7 @@ namespace WebSSOLib
                             LastATR = atr;
                             lock (NewSerialLock)
                             {
-                                RaiseNewSerialNumberSafe(serial, cardRef, reader);
+                                RaiseNewSerialNumberSafe(serial, currentCard, reader);
                                 RaiseNewCardSerialNumber(serial);
                             }
                         }
@@ -1043,7 +1041,7 @@ namespace WebSSOLib
                 try
                 {
                     // A card that gave its serial on the YubiKey or applet path is kept, as on the generic path
-                    if (stop && !Volatile.Read(ref disposed))
+                    if (serialRead && !Volatile.Read(ref disposed))
                     {
                         card = newCard;
                         newCard = null;

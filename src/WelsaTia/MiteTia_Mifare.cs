@@ -38,23 +38,23 @@ namespace PelveVik
 
         public event CardWasInsertedEventHandler CardWasInserted
         {
-            add { CardWasInsertedEventHandler h, u; do { h = CardWasInsertedEvent; u = (CardWasInsertedEventHandler)Delegate.Combine(h, value); } while (Interlocked.CompareExchange(ref CardWasInsertedEvent, u, h) != h); }
-            remove { CardWasInsertedEventHandler h, u; do { h = CardWasInsertedEvent; u = (CardWasInsertedEventHandler)Delegate.Remove(h, value); } while (Interlocked.CompareExchange(ref CardWasInsertedEvent, u, h) != h); }
+            add { CardWasInsertedEventHandler prevHandler, newHandler; do { prevHandler = CardWasInsertedEvent; newHandler = (CardWasInsertedEventHandler)Delegate.Combine(prevHandler, value); } while (Interlocked.CompareExchange(ref CardWasInsertedEvent, newHandler, prevHandler) != prevHandler); }
+            remove { CardWasInsertedEventHandler prevHandler, newHandler; do { prevHandler = CardWasInsertedEvent; newHandler = (CardWasInsertedEventHandler)Delegate.Remove(prevHandler, value); } while (Interlocked.CompareExchange(ref CardWasInsertedEvent, newHandler, prevHandler) != prevHandler); }
         }
         public event CardWasRemovedEventHandler CardWasRemoved
         {
-            add { CardWasRemovedEventHandler h, u; do { h = CardWasRemovedEvent; u = (CardWasRemovedEventHandler)Delegate.Combine(h, value); } while (Interlocked.CompareExchange(ref CardWasRemovedEvent, u, h) != h); }
-            remove { CardWasRemovedEventHandler h, u; do { h = CardWasRemovedEvent; u = (CardWasRemovedEventHandler)Delegate.Remove(h, value); } while (Interlocked.CompareExchange(ref CardWasRemovedEvent, u, h) != h); }
+            add { CardWasRemovedEventHandler prevHandler, newHandler; do { prevHandler = CardWasRemovedEvent; newHandler = (CardWasRemovedEventHandler)Delegate.Combine(prevHandler, value); } while (Interlocked.CompareExchange(ref CardWasRemovedEvent, newHandler, prevHandler) != prevHandler); }
+            remove { CardWasRemovedEventHandler prevHandler, newHandler; do { prevHandler = CardWasRemovedEvent; newHandler = (CardWasRemovedEventHandler)Delegate.Remove(prevHandler, value); } while (Interlocked.CompareExchange(ref CardWasRemovedEvent, newHandler, prevHandler) != prevHandler); }
         }
         public event NewSerialNumberEventHandler NewSerialNumber
         {
-            add { NewSerialNumberEventHandler h, u; do { h = NewSerialNumberEvent; u = (NewSerialNumberEventHandler)Delegate.Combine(h, value); } while (Interlocked.CompareExchange(ref NewSerialNumberEvent, u, h) != h); }
-            remove { NewSerialNumberEventHandler h, u; do { h = NewSerialNumberEvent; u = (NewSerialNumberEventHandler)Delegate.Remove(h, value); } while (Interlocked.CompareExchange(ref NewSerialNumberEvent, u, h) != h); }
+            add { NewSerialNumberEventHandler prevHandler, newHandler; do { prevHandler = NewSerialNumberEvent; newHandler = (NewSerialNumberEventHandler)Delegate.Combine(prevHandler, value); } while (Interlocked.CompareExchange(ref NewSerialNumberEvent, newHandler, prevHandler) != prevHandler); }
+            remove { NewSerialNumberEventHandler prevHandler, newHandler; do { prevHandler = NewSerialNumberEvent; newHandler = (NewSerialNumberEventHandler)Delegate.Remove(prevHandler, value); } while (Interlocked.CompareExchange(ref NewSerialNumberEvent, newHandler, prevHandler) != prevHandler); }
         }
         public event EventHandler<SerialNumberEventArgs> NewCardSerialNumber
         {
-            add { EventHandler<SerialNumberEventArgs> h, u; do { h = NewCardSerialNumberEvent; u = (EventHandler<SerialNumberEventArgs>)Delegate.Combine(h, value); } while (Interlocked.CompareExchange(ref NewCardSerialNumberEvent, u, h) != h); }
-            remove { EventHandler<SerialNumberEventArgs> h, u; do { h = NewCardSerialNumberEvent; u = (EventHandler<SerialNumberEventArgs>)Delegate.Remove(h, value); } while (Interlocked.CompareExchange(ref NewCardSerialNumberEvent, u, h) != h); }
+            add { EventHandler<SerialNumberEventArgs> prevHandler, newHandler; do { prevHandler = NewCardSerialNumberEvent; newHandler = (EventHandler<SerialNumberEventArgs>)Delegate.Combine(prevHandler, value); } while (Interlocked.CompareExchange(ref NewCardSerialNumberEvent, newHandler, prevHandler) != prevHandler); }
+            remove { EventHandler<SerialNumberEventArgs> prevHandler, newHandler; do { prevHandler = NewCardSerialNumberEvent; newHandler = (EventHandler<SerialNumberEventArgs>)Delegate.Remove(prevHandler, value); } while (Interlocked.CompareExchange(ref NewCardSerialNumberEvent, newHandler, prevHandler) != prevHandler); }
         }
 
         private SmartCardReader reader;
@@ -163,12 +163,12 @@ namespace PelveVik
             }
         }
 
-        private void RaiseCardWasInsertedSafe(SmartCard sc, SmartCardReader rdr)
+        private void RaiseCardWasInsertedSafe(SmartCard smartCard, SmartCardReader cardReader)
         {
             try
             {
-                var h = CardWasInsertedEvent;
-                if (h != null) h(sc, rdr);
+                var handler = CardWasInsertedEvent;
+                if (handler != null) handler(smartCard, cardReader);
             }
             catch (Exception ex)
             {
@@ -177,12 +177,12 @@ namespace PelveVik
             }
         }
 
-        private void RaiseCardWasRemovedSafe(SmartCard sc, SmartCardReader rdr)
+        private void RaiseCardWasRemovedSafe(SmartCard smartCard, SmartCardReader cardReader)
         {
             try
             {
-                var h = CardWasRemovedEvent;
-                if (h != null) h(sc, rdr);
+                var handler = CardWasRemovedEvent;
+                if (handler != null) handler(smartCard, cardReader);
             }
             catch (Exception ex)
             {
@@ -191,25 +191,25 @@ namespace PelveVik
             }
         }
 
-        private void RaiseNewSerialNumberSafe(string serialNumber, MiFareCard sc, SmartCardReader rdr)
+        private void RaiseNewSerialNumberSafe(string serialNumber, MiFareCard miFareCard, SmartCardReader cardReader)
         {
             var deferred = deferredSerialEvents.Value;
             if (deferred != null)
             {
-                deferred.Add(() => RaiseNewSerialNumberNow(serialNumber, sc, rdr));
+                deferred.Add(() => RaiseNewSerialNumberNow(serialNumber, miFareCard, cardReader));
             }
             else
             {
-                RaiseNewSerialNumberNow(serialNumber, sc, rdr);
+                RaiseNewSerialNumberNow(serialNumber, miFareCard, cardReader);
             }
         }
 
-        private void RaiseNewSerialNumberNow(string serialNumber, MiFareCard sc, SmartCardReader rdr)
+        private void RaiseNewSerialNumberNow(string serialNumber, MiFareCard miFareCard, SmartCardReader cardReader)
         {
             try
             {
-                var h = NewSerialNumberEvent;
-                if (h != null) h(serialNumber, sc, rdr);
+                var handler = NewSerialNumberEvent;
+                if (handler != null) handler(serialNumber, miFareCard, cardReader);
             }
             catch (Exception ex)
             {
@@ -256,15 +256,15 @@ namespace PelveVik
         {
             if (mfDebug == -1)
             {
-                string val = "";
+                string debugValue = "";
                 foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
                 {
                     try
                     {
-                        using (var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                        using (var cfg = root.OpenSubKey(@"Software\Selravio\pdf"))
+                        using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+                        using (var key = baseKey.OpenSubKey(@"Software\Selravio\pdf"))
                         {
-                            if (cfg is object) val = Conversions.ToString(cfg.GetValue("debug") ?? "").Trim();
+                            if (key is object) debugValue = Conversions.ToString(key.GetValue("debug") ?? "").Trim();
                         }
                     }
                     catch (Exception ex)
@@ -273,11 +273,11 @@ namespace PelveVik
                         ProjectData.ClearProjectError();
                     }
 
-                    if (Operators.CompareString(val, "0", false) == 0 || Operators.CompareString(val, "1", false) == 0)
+                    if (Operators.CompareString(debugValue, "0", false) == 0 || Operators.CompareString(debugValue, "1", false) == 0)
                         break;
                 }
 
-                mfDebug = Operators.CompareString(val, "1", false) == 0 ? 1 : 0;
+                mfDebug = Operators.CompareString(debugValue, "1", false) == 0 ? 1 : 0;
             }
             return mfDebug == 1;
         }
@@ -301,10 +301,10 @@ namespace PelveVik
                 int pid = -1, sid = -1;
                 try
                 {
-                    using (var proc = Process.GetCurrentProcess())
+                    using (var process = Process.GetCurrentProcess())
                     {
-                        pid = proc.Id;
-                        sid = proc.SessionId;
+                        pid = process.Id;
+                        sid = process.SessionId;
                     }
                 }
                 catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
@@ -371,10 +371,10 @@ namespace PelveVik
             {
                 // Raise event first
                 try { 
-                    var ev = e as CardRemovedEventArgs; 
-                    SmartCard sc = null; 
-                    try { if (ev is object) sc = ev.SmartCard; } catch(Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
-                    RaiseCardWasRemovedSafe(sc, reader); 
+                    var args = e as CardRemovedEventArgs; 
+                    SmartCard removedCard = null; 
+                    try { if (args is object) removedCard = args.SmartCard; } catch(Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
+                    RaiseCardWasRemovedSafe(removedCard, reader); 
                 } catch(Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
 
                 // Wait for HandleCard to finish before disposing the card
@@ -493,10 +493,10 @@ namespace PelveVik
             try
             {
                 byte[] bytes = new byte[0];
-                MiFareCard card = this.card;
-                if (card is object)
+                MiFareCard currentCard = this.card;
+                if (currentCard is object)
                 {
-                    bytes = await card.GetUid().ConfigureAwait(false);
+                    bytes = await currentCard.GetUid().ConfigureAwait(false);
 
                     int lastIndex = bytes.Length - 1;
                     for (int i = 0; i <= lastIndex; i++)
@@ -536,11 +536,11 @@ namespace PelveVik
         // probe MiteTia_Authy cards with this
         private byte[] SelectMiteTiaAuthy()
         {
-            byte[] retVal = new byte[0];
+            byte[] SelectApdu = new byte[0];
             try
             {
                 // (only 1) create APDU selecting MiteTia_Authy
-                retVal = ConstructAPDU("A4", "04", "00", "0B", "436F6465425F4175746879");
+                SelectApdu = ConstructAPDU("A4", "04", "00", "0B", "436F6465425F4175746879");
             }
             catch (Exception ex)
             {
@@ -548,17 +548,17 @@ namespace PelveVik
                 ProjectData.ClearProjectError();
             }
 
-            return retVal;
+            return SelectApdu;
         }
 
         // probe MiteTia_SMS cards with this
         private byte[] SelectCodeBSMS()
         {
-            byte[] retVal = new byte[0];
+            byte[] SelectApdu = new byte[0];
             try
             {
                 // (only 1) create APDU selecting MiteTia_SMS
-                retVal = ConstructAPDU("A4", "04", "00", "09", "436F6465425F534D53");
+                SelectApdu = ConstructAPDU("A4", "04", "00", "09", "436F6465425F534D53");
             }
             catch (Exception ex)
             {
@@ -566,15 +566,15 @@ namespace PelveVik
                 ProjectData.ClearProjectError();
             }
 
-            return retVal;
+            return SelectApdu;
         }
 
         private byte[] SelectMiteTiaSignator()
         {
-            byte[] retVal = new byte[0];
+            byte[] SelectApdu = new byte[0];
             try
             {
-                retVal = ConstructAPDU("A4", "04", "00", "0E", "436F6465425F5369676E61746F72");
+                SelectApdu = ConstructAPDU("A4", "04", "00", "0E", "436F6465425F5369676E61746F72");
             }
             catch (Exception ex)
             {
@@ -582,15 +582,15 @@ namespace PelveVik
                 ProjectData.ClearProjectError();
             }
 
-            return retVal;
+            return SelectApdu;
         }
 
         private byte[] SelectYubiKey()
         {
-            byte[] retVal = new byte[0];
+            byte[] SelectApdu = new byte[0];
             try
             {
-                retVal = ConstructAPDU("01", "10", "00", "", "");
+                SelectApdu = ConstructAPDU("01", "10", "00", "", "");
             }
             catch (Exception ex)
             {
@@ -598,14 +598,14 @@ namespace PelveVik
                 ProjectData.ClearProjectError();
             }
 
-            return retVal;
+            return SelectApdu;
         }
         private byte[] SelectYubiKeyPIV()
         {
-            byte[] retVal = new byte[0];
+            byte[] SelectApdu = new byte[0];
             try
             {
-                retVal = ConstructAPDU("F8", "00", "00", "", "");
+                SelectApdu = ConstructAPDU("F8", "00", "00", "", "");
             }
             catch (Exception ex)
             {
@@ -613,7 +613,7 @@ namespace PelveVik
                 ProjectData.ClearProjectError();
             }
 
-            return retVal;
+            return SelectApdu;
         }
 
         private bool IsAnswerOK(ref byte[] Answer, [Optional, DefaultParameterValue(null)] ref byte[] Data)
