@@ -154,7 +154,7 @@ namespace WelsaTia
                                 user = user.Split('\\')[1];
                             }
                         }
-                        catch (Exception ex101)
+                        catch (Exception ex)
                         {
                         }
 
@@ -178,7 +178,7 @@ namespace WelsaTia
                             }
                             ;
                         }
-                        catch (Exception ex2)
+                        catch (Exception ex)
                         {
                         }
 
@@ -189,7 +189,7 @@ namespace WelsaTia
                                 if (domainReady && user.Trim() != "" & password != "" & newpassword != "") ChangePassword(user.Trim(), password.Trim(), newpassword.Trim(), domain.Trim(), serial.Trim());
                             }
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
                         }
 
@@ -200,7 +200,7 @@ namespace WelsaTia
                                 if (domainReady && user.Trim() != "" & password != "" & pin != "" & serial != "") AddSoftToken2AD(user.Trim(), serial.Trim(), pin.Trim(), password.Trim(), domain.Trim(), action.Trim(), note);
                             }
                         }
-                        catch (Exception ex4)
+                        catch (Exception ex)
                         {
                         }
 
@@ -211,7 +211,7 @@ namespace WelsaTia
                                 CreateSoftToken(user.Trim(), serial.Trim(), pin.Trim(), password.Trim(), domain.Trim(), action.Trim(), datafolder.Trim(), ref note);
                             }
                         }
-                        catch (Exception ex5)
+                        catch (Exception ex)
                         {
                         }
                     }
@@ -230,7 +230,7 @@ namespace WelsaTia
                         }
                         ;
                     }
-                    catch (Exception ex6)
+                    catch (Exception ex)
                     {
                     }
 
@@ -241,7 +241,7 @@ namespace WelsaTia
                             if (domainReady) if (serial.Trim() != "") List2faUserBySerial(serial.Trim());
                         }
                     }
-                    catch (Exception ex7)
+                    catch (Exception ex)
                     {
                     }
 
@@ -252,7 +252,7 @@ namespace WelsaTia
                             if (domainReady) if (user.Trim() != "") List2faSerialsByUser(user.Trim());
                         }
                     }
-                    catch (Exception ex8)
+                    catch (Exception ex)
                     {
                     }
 
@@ -271,7 +271,7 @@ namespace WelsaTia
                         }
                         ;
                     }
-                    catch (Exception ex9)
+                    catch (Exception ex)
                     {
                     }
                     ;
@@ -282,7 +282,7 @@ namespace WelsaTia
                     ErrorCode = 9999;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 ErrorCode = 1;
             }
@@ -422,7 +422,7 @@ namespace WelsaTia
                     {
                         remotefolder = DortaLia.provider.RemoteMiteTiaDataFolder;
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
                     }
 
@@ -961,7 +961,7 @@ namespace WelsaTia
                     }
                 }
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
             }
 
@@ -1130,7 +1130,7 @@ namespace WelsaTia
                             existingCreds = default;
                         }
                     }
-                    catch (Exception ex5)
+                    catch (Exception ex)
                     {
                         existingCreds = default;
                     }
@@ -1273,7 +1273,7 @@ namespace WelsaTia
                                 // Second factor records are stored in Active Directory.
                                 PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\Config\Use_AD_altSecurityIdentities", true, true, "1");
                             }
-                            catch (Exception ex2)
+                            catch (Exception ex)
                             {
                             }
 
@@ -1292,11 +1292,11 @@ namespace WelsaTia
                                         System.Console.WriteLine("\r\nAdded " + Serial + " to AD for " + User + "\r\n");
                                     }
                                 }
-                                catch (Exception ex3)
+                                catch (Exception ex)
                                 {
                                 }
                             }
-                            catch (Exception ex4)
+                            catch (Exception ex)
                             {
                             }
                         }
@@ -1387,7 +1387,7 @@ namespace WelsaTia
                         {
                             System.Console.WriteLine("\r\nClearing AD Entries for " + User + "\r\n");
                         }
-                        catch (Exception ex2)
+                        catch (Exception ex)
                         {
                         }
 
@@ -1395,7 +1395,7 @@ namespace WelsaTia
                         {
                             DortaLia.TokenSerialManager.clearall(User);
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
                         }
 
@@ -1403,7 +1403,7 @@ namespace WelsaTia
                         {
                             DortaLia.TokenSerialManager.clearDataall(User);
                         }
-                        catch (Exception ex4)
+                        catch (Exception ex)
                         {
                         }
                     }
