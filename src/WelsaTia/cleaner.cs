@@ -96,7 +96,7 @@ namespace DortaLia
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\Action", true, false, "");
 					}
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
 				}
 				try
@@ -111,7 +111,7 @@ namespace DortaLia
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\TokenPath", true, false, "");
 					}
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
 				}
 			}
@@ -152,7 +152,7 @@ namespace DortaLia
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\Action", true, false, "");
 					}
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
 				}
 				try
@@ -167,7 +167,7 @@ namespace DortaLia
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\serial", true, false, "");
 					}
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
 				}
 			}
@@ -208,7 +208,7 @@ namespace DortaLia
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\Action", true, false, "");
 					}
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
 				}
 				try
@@ -223,7 +223,7 @@ namespace DortaLia
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\devicename", true, false, "");
 					}
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
 				}
 				try
@@ -238,7 +238,7 @@ namespace DortaLia
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\address", true, false, "");
 					}
 				}
-				catch (Exception ex4)
+				catch (Exception ex)
 				{
 				}
 				try
@@ -253,7 +253,7 @@ namespace DortaLia
 						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\service", true, false, "");
 					}
 				}
-				catch (Exception ex5)
+				catch (Exception ex)
 				{
 				}
 				string[] valueNames = new string[]
@@ -276,7 +276,7 @@ namespace DortaLia
 							PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\" + valueName, true, false, "");
 						}
 					}
-					catch (Exception ex6)
+					catch (Exception ex)
 					{
 					}
 				}
