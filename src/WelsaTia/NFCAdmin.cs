@@ -924,11 +924,11 @@ namespace DortaLia
                 ProjectData.ClearProjectError();
             }
 
-            foreach (Control control1 in control.Controls)
+            foreach (Control child in control.Controls)
             {
                 try
                 {
-                    EnumerateTranslatableComponents(control1);
+                    EnumerateTranslatableComponents(child);
                 }
                 catch (Exception ex)
                 {
