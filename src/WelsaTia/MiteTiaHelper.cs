@@ -18,7 +18,7 @@ namespace NorriZo
     [Microsoft.VisualBasic.CompilerServices.StandardModule]
     internal sealed partial class MiteTiaHelper
     {
-        private static string isdebug="", dpath="";
+        private static string isdebug="", logFilePath="";
         public  static object signal= new object();
 
         // PID/SessionId captured once at type initialisation
@@ -30,23 +30,23 @@ namespace NorriZo
             string result;
             try
             {
-                if (dpath== null) dpath= "";
-                if (Operators.CompareString(dpath, "", false)== 0)
+                if (logFilePath== null) logFilePath= "";
+                if (Operators.CompareString(logFilePath, "", false)== 0)
                 {
                     string sharedPath= AppDomain.CurrentDomain.GetData("MiteTia.aLog.path") as string;
                     if (!string.IsNullOrEmpty(sharedPath))
                     {
-                        dpath= sharedPath;
+                        logFilePath= sharedPath;
                     }
                     else
                     {
                         string logFolder= string.Format("{0}\\Logs\\MiteTiaProvider", Environment.GetFolderPath(Environment.SpecialFolder.Windows));
                         try { if (!Directory.Exists(logFolder)) Directory.CreateDirectory(logFolder); } catch { }
-                        dpath= string.Format("{0}\\aLog-{1}.txt", logFolder, DateTime.Now.Ticks);
-                        AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", dpath);
+                        logFilePath= string.Format("{0}\\aLog-{1}.txt", logFolder, DateTime.Now.Ticks);
+                        AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", logFilePath);
                     }
                 }
-                result= dpath;
+                result= logFilePath;
             }
             catch { result= string.Empty; }
             return result;
