@@ -793,7 +793,7 @@ namespace WelsaTia
 
             string keyheader = TokenEdit.KeyHeader;
             var ExistingSoftTokens = new Dictionary<string, DortaLia.stickcredentials.StickUser>();
-            string defaultpinhex = "";
+            string defaultPin = "";
             if (Serial is null)
             {
                 Serial = "";
@@ -827,32 +827,32 @@ namespace WelsaTia
             
             try
             {
-                defaultpinhex = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\Selravio\CSP\DefaultSerialPIN", true, false);
-                if (defaultpinhex is null)
+                defaultPin = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\Selravio\CSP\DefaultSerialPIN", true, false);
+                if (defaultPin is null)
                 {
-                    defaultpinhex = "0000";
+                    defaultPin = "0000";
                 }
 
-                if (defaultpinhex.Trim() == "")
+                if (defaultPin.Trim() == "")
                 {
-                    defaultpinhex = "0000";
+                    defaultPin = "0000";
                 }
             }
             catch (Exception ex)
             {
-                defaultpinhex = "0000";
+                defaultPin = "0000";
             }
 
             try
             {
                 if (pin is null)
                 {
-                    pin = defaultpinhex;
+                    pin = defaultPin;
                 }
 
                 if (pin.Trim() == "")
                 {
-                    pin = defaultpinhex;
+                    pin = defaultPin;
                 }
             }
             catch (Exception ex)
