@@ -350,13 +350,12 @@ namespace DortaLia
         {
             try
             {
-                object obj = dcCheckLock;
-                ObjectFlowControl.CheckForSyncLockOnValueType(obj);
+                ObjectFlowControl.CheckForSyncLockOnValueType(dcCheckLock);
                 bool lockTaken = false;
                 Task<bool> checkTask;
                 try
                 {
-                    Monitor.Enter(obj, ref lockTaken);
+                    Monitor.Enter(dcCheckLock, ref lockTaken);
                     if (DateTime.Compare(dcCheckedUtc, DateTime.MinValue) != 0)
                     {
                         TimeSpan age = DateTime.UtcNow - dcCheckedUtc;
@@ -383,27 +382,26 @@ namespace DortaLia
                 {
                     if (lockTaken)
                     {
-                        Monitor.Exit(obj);
+                        Monitor.Exit(dcCheckLock);
                     }
                 }
                 if (checkTask.Wait(DcCheckWaitMilliseconds))
                 {
                     return checkTask.Result;
                 }
-                object obj2 = dcCheckLock;
-                ObjectFlowControl.CheckForSyncLockOnValueType(obj2);
-                bool lockTaken2 = false;
+                ObjectFlowControl.CheckForSyncLockOnValueType(dcCheckLock);
+                bool lastAnswerLockTaken = false;
                 try
                 {
-                    Monitor.Enter(obj2, ref lockTaken2);
+                    Monitor.Enter(dcCheckLock, ref lastAnswerLockTaken);
                     PelveVik.TOTPHelper.WriteLog("DC check still running after " + Conversions.ToString(DcCheckWaitMilliseconds) + " ms - using last known answer: " + ((DateTime.Compare(dcCheckedUtc, DateTime.MinValue) == 0) ? "not reachable (never checked)" : dcReachable.ToString()), "TokenSerialManager.IsDomainControllerReachable");
                     return (DateTime.Compare(dcCheckedUtc, DateTime.MinValue) != 0 && dcReachable);
                 }
                 finally
                 {
-                    if (lockTaken2)
+                    if (lastAnswerLockTaken)
                     {
-                        Monitor.Exit(obj2);
+                        Monitor.Exit(dcCheckLock);
                     }
                 }
             }
@@ -467,12 +465,11 @@ namespace DortaLia
             }
             finally
             {
-                object obj = dcCheckLock;
-                ObjectFlowControl.CheckForSyncLockOnValueType(obj);
+                ObjectFlowControl.CheckForSyncLockOnValueType(dcCheckLock);
                 bool lockTaken = false;
                 try
                 {
-                    Monitor.Enter(obj, ref lockTaken);
+                    Monitor.Enter(dcCheckLock, ref lockTaken);
                     dcReachable = reachable;
                     dcCheckedUtc = DateTime.UtcNow;
                     dcCheckTask = null;
@@ -481,7 +478,7 @@ namespace DortaLia
                 {
                     if (lockTaken)
                     {
-                        Monitor.Exit(obj);
+                        Monitor.Exit(dcCheckLock);
                     }
                 }
             }
