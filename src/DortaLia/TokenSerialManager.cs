@@ -1400,11 +1400,11 @@ namespace DortaLia
                     DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
                     if (userEntry != null)
                     {
-                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        PropertyValueCollection values = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                         List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object value in properties)
+                            foreach (object value in values)
                             {
                                 if (value.ToString().StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
@@ -1424,7 +1424,7 @@ namespace DortaLia
                             {
                                 foreach (object value in toRemove)
                                 {
-                                    properties.Remove(value);
+                                    values.Remove(value);
                                 }
                             }
                         }
@@ -1489,11 +1489,11 @@ namespace DortaLia
                     DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
                     if (userEntry != null)
                     {
-                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        PropertyValueCollection values = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                         List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object value in properties)
+                            foreach (object value in values)
                             {
                                 if (value.ToString().StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
@@ -1527,7 +1527,7 @@ namespace DortaLia
                             {
                                 foreach (object value in toRemove)
                                 {
-                                    properties.Remove(value);
+                                    values.Remove(value);
                                 }
                             }
                         }
@@ -1592,11 +1592,11 @@ namespace DortaLia
                     DirectoryEntry userEntry = TokenSerialManager.GetUserEntry(samAccountName);
                     if (userEntry != null)
                     {
-                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        PropertyValueCollection values = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                         List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object value in properties)
+                            foreach (object value in values)
                             {
                                 if (value.ToString().StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                                 {
@@ -1616,7 +1616,7 @@ namespace DortaLia
                             {
                                 foreach (object value in toRemove)
                                 {
-                                    properties.Remove(value);
+                                    values.Remove(value);
                                 }
                             }
                         }
@@ -1741,7 +1741,7 @@ namespace DortaLia
                         {
                             return false;
                         }
-                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        PropertyValueCollection values = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                         List<object> toRemove = new List<object>();
                         string baseSerial = serial;
                         if (baseSerial.Contains("_"))
@@ -1753,7 +1753,7 @@ namespace DortaLia
                         }
                         try
                         {
-                            foreach (object value in properties)
+                            foreach (object value in values)
                             {
                                 if (value.ToString().StartsWith(TokenSerialManager.PREFIX + baseSerial, StringComparison.OrdinalIgnoreCase))
                                 {
@@ -1781,7 +1781,7 @@ namespace DortaLia
                             {
                                 foreach (object value in toRemove)
                                 {
-                                    properties.Remove(value);
+                                    values.Remove(value);
                                 }
                             }
                         }
@@ -1791,7 +1791,7 @@ namespace DortaLia
                             PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_SerialForUser");
                             ProjectData.ClearProjectError();
                         }
-                        properties.Add(TokenSerialManager.PREFIX + serial);
+                        values.Add(TokenSerialManager.PREFIX + serial);
                         userEntry.CommitChanges();
                         userEntry.Close();
                         return true;
@@ -1874,11 +1874,11 @@ namespace DortaLia
                         {
                             return false;
                         }
-                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        PropertyValueCollection values = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                         List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object value in properties)
+                            foreach (object value in values)
                             {
                                 if (value.ToString().StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
@@ -1898,7 +1898,7 @@ namespace DortaLia
                             {
                                 foreach (object value in toRemove)
                                 {
-                                    properties.Remove(value);
+                                    values.Remove(value);
                                 }
                             }
                         }
@@ -1908,7 +1908,7 @@ namespace DortaLia
                             PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_DataForUser");
                             ProjectData.ClearProjectError();
                         }
-                        properties.Add(TokenSerialManager.encPREFIX + data);
+                        values.Add(TokenSerialManager.encPREFIX + data);
                         userEntry.CommitChanges();
                         userEntry.Close();
                         return true;
@@ -1991,11 +1991,11 @@ namespace DortaLia
                         {
                             return false;
                         }
-                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        PropertyValueCollection values = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                         List<object> toRemove = new List<object>();
                         try
                         {
-                            foreach (object value in properties)
+                            foreach (object value in values)
                             {
                                 if (value.ToString().StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
                                 {
@@ -2015,7 +2015,7 @@ namespace DortaLia
                             {
                                 foreach (object value in toRemove)
                                 {
-                                    properties.Remove(value);
+                                    values.Remove(value);
                                 }
                             }
                         }
@@ -2025,7 +2025,7 @@ namespace DortaLia
                             PelveVik.TOTPHelper.LogAdError(ex, "TokenSerialManager.Store_TOTPForUser");
                             ProjectData.ClearProjectError();
                         }
-                        properties.Add(TokenSerialManager.totpPREFIX + data);
+                        values.Add(TokenSerialManager.totpPREFIX + data);
                         userEntry.CommitChanges();
                         userEntry.Close();
                         return true;
@@ -2140,19 +2140,19 @@ namespace DortaLia
                         {
                             return null;
                         }
-                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        foreach (object item in properties)
+                        PropertyValueCollection values = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        foreach (object value in values)
                         {
-                            string text = item.ToString();
-                            if (text.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
+                            string stored = value.ToString();
+                            if (stored.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (string.Compare(serials.Trim(), "", false) == 0)
                                 {
-                                    serials = text.Substring(TokenSerialManager.PREFIX.Length);
+                                    serials = stored.Substring(TokenSerialManager.PREFIX.Length);
                                 }
                                 else
                                 {
-                                    serials = serials + "," + text.Substring(TokenSerialManager.PREFIX.Length);
+                                    serials = serials + "," + stored.Substring(TokenSerialManager.PREFIX.Length);
                                 }
                             }
                         }
@@ -2233,15 +2233,15 @@ namespace DortaLia
                         {
                             return null;
                         }
-                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        foreach (object item in properties)
+                        PropertyValueCollection values = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        foreach (object value in values)
                         {
-                            string text = item.ToString();
-                            if (text.StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
+                            string stored = value.ToString();
+                            if (stored.StartsWith(TokenSerialManager.encPREFIX, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (string.Compare(data.Trim(), "", false) == 0)
                                 {
-                                    data = text.Substring(TokenSerialManager.encPREFIX.Length);
+                                    data = stored.Substring(TokenSerialManager.encPREFIX.Length);
                                 }
                                 else
                                 {
@@ -2249,7 +2249,7 @@ namespace DortaLia
                                     {
                                         data,
                                         ",",
-                                        text.Substring(TokenSerialManager.encPREFIX.Length)
+                                        stored.Substring(TokenSerialManager.encPREFIX.Length)
                                     });
                                 }
                             }
@@ -2440,15 +2440,15 @@ namespace DortaLia
                         {
                             return null;
                         }
-                        PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                        foreach (object item in properties)
+                        PropertyValueCollection values = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                        foreach (object value in values)
                         {
-                            string text = item.ToString();
-                            if (text.StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
+                            string stored = value.ToString();
+                            if (stored.StartsWith(TokenSerialManager.totpPREFIX, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (string.Compare(data.Trim(), "", false) == 0)
                                 {
-                                    data = text.Substring(TokenSerialManager.totpPREFIX.Length);
+                                    data = stored.Substring(TokenSerialManager.totpPREFIX.Length);
                                 }
                                 else
                                 {
@@ -2456,7 +2456,7 @@ namespace DortaLia
                                     {
                                         data,
                                         ",",
-                                        text.Substring(TokenSerialManager.totpPREFIX.Length)
+                                        stored.Substring(TokenSerialManager.totpPREFIX.Length)
                                     });
                                 }
                             }
@@ -2648,10 +2648,10 @@ namespace DortaLia
                             {
                                 return false;
                             }
-                            PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                            foreach (object item in properties)
+                            PropertyValueCollection values = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                            foreach (object value in values)
                             {
-                                string value = item.ToString();
+                                string stored = value.ToString();
                                 string baseSerial = serial;
                                 if (baseSerial.Contains("_"))
                                 {
@@ -2660,7 +2660,7 @@ namespace DortaLia
                                         '_'
                                     })[0];
                                 }
-                                if (value.StartsWith(TokenSerialManager.PREFIX + baseSerial, StringComparison.OrdinalIgnoreCase))
+                                if (stored.StartsWith(TokenSerialManager.PREFIX + baseSerial, StringComparison.OrdinalIgnoreCase))
                                 {
                                     found = true;
                                     break;
@@ -2735,13 +2735,13 @@ namespace DortaLia
                     {
                         return null;
                     }
-                    PropertyValueCollection properties = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                    foreach (object item in properties)
+                    PropertyValueCollection values = userEntry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                    foreach (object value in values)
                     {
-                        string value = item.ToString();
-                        if (value.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
+                        string stored = value.ToString();
+                        if (stored.StartsWith(TokenSerialManager.PREFIX, StringComparison.OrdinalIgnoreCase))
                         {
-                            serial = value.Substring(TokenSerialManager.PREFIX.Length);
+                            serial = stored.Substring(TokenSerialManager.PREFIX.Length);
                         }
                     }
                     userEntry.Close();
@@ -3308,15 +3308,15 @@ namespace DortaLia
                 {
                     return false;
                 }
-                PropertyValueCollection properties = entry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
+                PropertyValueCollection values = entry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
                 List<string> existing = new List<string>();
-                foreach (object value in properties)
+                foreach (object value in values)
                 {
                     existing.Add(value.ToString());
                 }
-                properties.Add("mitetia_TEST_PERMISSION");
+                values.Add("mitetia_TEST_PERMISSION");
                 entry.CommitChanges();
-                properties.Remove("mitetia_TEST_PERMISSION");
+                values.Remove("mitetia_TEST_PERMISSION");
                 entry.CommitChanges();
                 entry.Close();
                 result = true;

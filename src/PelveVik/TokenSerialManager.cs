@@ -1798,16 +1798,16 @@ namespace PelveVik
                         PropertyValueCollection values = entry.Properties[ATTRIBUTE_NAME];
                         foreach (object value in values)
                         {
-                            string text = value.ToString();
-                            if (text.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
+                            string stored = value.ToString();
+                            if (stored.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (serials.Trim() == "")
                                 {
-                                    serials = text.Substring(PREFIX.Length);
+                                    serials = stored.Substring(PREFIX.Length);
                                 }
                                 else
                                 {
-                                    serials = serials + "," + text.Substring(PREFIX.Length);
+                                    serials = serials + "," + stored.Substring(PREFIX.Length);
                                 }
                             }
                         }
@@ -1868,16 +1868,16 @@ namespace PelveVik
                         PropertyValueCollection values = entry.Properties[ATTRIBUTE_NAME];
                         foreach (object value in values)
                         {
-                            string text = value.ToString();
-                            if (text.StartsWith(encPREFIX, StringComparison.OrdinalIgnoreCase))
+                            string stored = value.ToString();
+                            if (stored.StartsWith(encPREFIX, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (data.Trim() == "")
                                 {
-                                    data = text.Substring(encPREFIX.Length);
+                                    data = stored.Substring(encPREFIX.Length);
                                 }
                                 else
                                 {
-                                    data = data + "," + text.Substring(encPREFIX.Length);
+                                    data = data + "," + stored.Substring(encPREFIX.Length);
                                 }
                             }
                         }
@@ -2039,16 +2039,16 @@ namespace PelveVik
                         PropertyValueCollection values = entry.Properties[ATTRIBUTE_NAME];
                         foreach (object value in values)
                         {
-                            string text = value.ToString();
-                            if (text.StartsWith(totpPREFIX, StringComparison.OrdinalIgnoreCase))
+                            string stored = value.ToString();
+                            if (stored.StartsWith(totpPREFIX, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (data.Trim() == "")
                                 {
-                                    data = text.Substring(totpPREFIX.Length);
+                                    data = stored.Substring(totpPREFIX.Length);
                                 }
                                 else
                                 {
-                                    data = data + "," + text.Substring(totpPREFIX.Length);
+                                    data = data + "," + stored.Substring(totpPREFIX.Length);
                                 }
                             }
                         }
@@ -2208,13 +2208,13 @@ namespace PelveVik
                             PropertyValueCollection values = entry.Properties[ATTRIBUTE_NAME];
                             foreach (object value in values)
                             {
-                                string text = value.ToString();
+                                string stored = value.ToString();
                                 string baseSerial = serial;
                                 if (baseSerial.Contains("_"))
                                 {
                                     baseSerial = baseSerial.Split('_')[0];
                                 }
-                                if (text.StartsWith(PREFIX + baseSerial, StringComparison.OrdinalIgnoreCase))
+                                if (stored.StartsWith(PREFIX + baseSerial, StringComparison.OrdinalIgnoreCase))
                                 {
                                     found = true;
                                     break;
@@ -2267,10 +2267,10 @@ namespace PelveVik
                     PropertyValueCollection values = entry.Properties[ATTRIBUTE_NAME];
                     foreach (object value in values)
                     {
-                        string text = value.ToString();
-                        if (text.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
+                        string stored = value.ToString();
+                        if (stored.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
                         {
-                            serial = text.Substring(PREFIX.Length);
+                            serial = stored.Substring(PREFIX.Length);
                         }
                     }
                     entry.Close();
