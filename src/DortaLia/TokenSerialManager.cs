@@ -3036,13 +3036,11 @@ namespace DortaLia
             }
         }
 
-        private static string GetHighestNumericString(string a1, string a2, string action)
+        private static string GetHighestNumericString(string cpAction, string cardTokenAction, string action)
         {
             int parsed = 0;
-            int first = int.TryParse(a1, out parsed) ? Convert.ToInt32(a1) : 0;
-            parsed = 0;
-            int second = int.TryParse(a2, out parsed) ? Convert.ToInt32(a2) : 0;
-            parsed = 0;
+            int first = int.TryParse(cpAction, out parsed) ? Convert.ToInt32(cpAction) : 0;
+            int second = int.TryParse(cardTokenAction, out parsed) ? Convert.ToInt32(cardTokenAction) : 0;
             int third = int.TryParse(action, out parsed) ? Convert.ToInt32(action) : 0;
             return Math.Max(first, Math.Max(second, third)).ToString();
         }
