@@ -2810,9 +2810,8 @@ namespace DortaLia
                     searcher.PropertiesToLoad.Add("sAMAccountName");
                     using (SearchResultCollection results = searcher.FindAll())
                     {
-                        foreach (object item in results)
+                        foreach (SearchResult result in results)
                         {
-                            SearchResult result = (SearchResult)item;
                             if (result.Properties.Contains("sAMAccountName"))
                             {
                                 users.Add(result.Properties["sAMAccountName"][0].ToString());
