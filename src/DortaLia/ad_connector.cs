@@ -32,8 +32,8 @@ namespace DortaLia
 
         private static bool SetNfcSerial_Core(string samAccountName, string nfcSerial)
         {
-            DirectoryEntry de = GetUserDirectoryEntryBySam(samAccountName);
-            return SetNfcSerial_Internal(de, nfcSerial);
+            DirectoryEntry userEntry = GetUserDirectoryEntryBySam(samAccountName);
+            return SetNfcSerial_Internal(userEntry, nfcSerial);
         }
 
         public static string GetNfcSerial(string samAccountName)
@@ -56,8 +56,8 @@ namespace DortaLia
 
         private static string GetNfcSerial_Core(string samAccountName)
         {
-            DirectoryEntry de = GetUserDirectoryEntryBySam(samAccountName);
-            return GetNfcSerial_Internal(de);
+            DirectoryEntry userEntry = GetUserDirectoryEntryBySam(samAccountName);
+            return GetNfcSerial_Internal(userEntry);
         }
 
         public static bool SetNfcSerial(Guid userGuid, string nfcSerial)
@@ -79,8 +79,8 @@ namespace DortaLia
         }
         private static bool SetNfcSerial_Core(Guid userGuid, string nfcSerial)
         {
-            DirectoryEntry de = GetUserDirectoryEntryByGuid(userGuid);
-            return SetNfcSerial_Internal(de, nfcSerial);
+            DirectoryEntry userEntry = GetUserDirectoryEntryByGuid(userGuid);
+            return SetNfcSerial_Internal(userEntry, nfcSerial);
         }
 
         public static string GetNfcSerial(Guid userGuid)
@@ -103,8 +103,8 @@ namespace DortaLia
 
         private static string GetNfcSerial_Core(Guid userGuid)
         {
-            DirectoryEntry de = GetUserDirectoryEntryByGuid(userGuid);
-            return GetNfcSerial_Internal(de);
+            DirectoryEntry userEntry = GetUserDirectoryEntryByGuid(userGuid);
+            return GetNfcSerial_Internal(userEntry);
         }
 
         /// <summary>
@@ -174,12 +174,12 @@ namespace DortaLia
 
         // === LOGIQUE COMMUNE ET RECHERCHE AD ===
 
-        private static bool SetNfcSerial_Internal(DirectoryEntry de, string nfcSerial)
+        private static bool SetNfcSerial_Internal(DirectoryEntry userEntry, string nfcSerial)
         {
             var sw = Stopwatch.StartNew();
             try
             {
-                return SetNfcSerial_Internal_Core(de, nfcSerial);
+                return SetNfcSerial_Internal_Core(userEntry, nfcSerial);
             }
             catch (Exception ex)
             {
@@ -192,66 +192,66 @@ namespace DortaLia
             }
         }
 
-        private static bool SetNfcSerial_Internal_Core(DirectoryEntry de, string nfcSerial)
+        private static bool SetNfcSerial_Internal_Core(DirectoryEntry userEntry, string nfcSerial)
         {
             try
             {
-                if (de is null)
+                if (userEntry is null)
                 {
                     return false;
                 }
 
-                PropertyValueCollection attrs = de.Properties[ATTRIBUTE_NAME];
+                PropertyValueCollection existing = userEntry.Properties[ATTRIBUTE_NAME];
                 System.Collections.Generic.List<object> toRemove = new System.Collections.Generic.List<object>();
-                foreach (object val in attrs)
+                foreach (object item in existing)
                 {
-                    if (val.ToString().StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
+                    if (item.ToString().StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
                     {
-                        toRemove.Add(val);
+                        toRemove.Add(item);
                     }
                 }
 
-                foreach (object val in toRemove)
+                foreach (object item in toRemove)
                 {
-                    attrs.Remove(val);
+                    existing.Remove(item);
                 }
 
                 // Ajout du nouveau numero de serie
-                attrs.Add(PREFIX + nfcSerial);
-                de.CommitChanges();
-                de.Close();
+                existing.Add(PREFIX + nfcSerial);
+                userEntry.CommitChanges();
+                userEntry.Close();
 
                 return true;
             }
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.SetNfcSerial_Internal");
-                de.Close();
+                userEntry.Close();
                 return false;
             }
         }
 
-        private static string GetNfcSerial_Internal(DirectoryEntry de)
+        private static string GetNfcSerial_Internal(DirectoryEntry userEntry)
         {
             try
             {
-                if (de is null)
+                if (userEntry is null)
                 {
                     return null;
                 }
 
-                PropertyValueCollection attrs = de.Properties[ATTRIBUTE_NAME];
-                foreach (object item in attrs)
+                PropertyValueCollection values = userEntry.Properties[ATTRIBUTE_NAME];
+                foreach (object item in values)
                 {
                     string value = item.ToString();
                     if (value.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
                     {
-                        de.Close();
+                        userEntry.Close();
                         return value.Substring(PREFIX.Length);
                     }
                 }
 
-                de.Close();
+                userEntry.Close();
             }
             catch (Exception ex)
             {
@@ -362,9 +362,9 @@ namespace DortaLia
         }
 
         // Convertit un GUID en chaîne d’octets hexadécimaux pour recherche LDAP
-        private static string GuidToOctetString(Guid g)
+        private static string GuidToOctetString(Guid guid)
         {
-            byte[] bytes = g.ToByteArray();
+            byte[] bytes = guid.ToByteArray();
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             foreach (byte b in bytes)
             {

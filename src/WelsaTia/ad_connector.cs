@@ -36,8 +36,8 @@ namespace PelveVik
 
         private static bool SetNfcSerial_Core(string samAccountName, string nfcSerial)
         {
-            var de = GetUserDirectoryEntryBySam(samAccountName);
-            return SetNfcSerial_Internal(de, nfcSerial);
+            var userEntry = GetUserDirectoryEntryBySam(samAccountName);
+            return SetNfcSerial_Internal(userEntry, nfcSerial);
         }
 
         public static string GetNfcSerial(string samAccountName)
@@ -60,8 +60,8 @@ namespace PelveVik
 
         private static string GetNfcSerial_Core(string samAccountName)
         {
-            var de = GetUserDirectoryEntryBySam(samAccountName);
-            return GetNfcSerial_Internal(de);
+            var userEntry = GetUserDirectoryEntryBySam(samAccountName);
+            return GetNfcSerial_Internal(userEntry);
         }
 
         // ---------- GUID based ----------
@@ -85,8 +85,8 @@ namespace PelveVik
 
         private static bool SetNfcSerial_Core(Guid userGuid, string nfcSerial)
         {
-            var de = GetUserDirectoryEntryByGuid(userGuid);
-            return SetNfcSerial_Internal(de, nfcSerial);
+            var userEntry = GetUserDirectoryEntryByGuid(userGuid);
+            return SetNfcSerial_Internal(userEntry, nfcSerial);
         }
 
         public static string GetNfcSerial(Guid userGuid)
@@ -109,8 +109,8 @@ namespace PelveVik
 
         private static string GetNfcSerial_Core(Guid userGuid)
         {
-            var de = GetUserDirectoryEntryByGuid(userGuid);
-            return GetNfcSerial_Internal(de);
+            var userEntry = GetUserDirectoryEntryByGuid(userGuid);
+            return GetNfcSerial_Internal(userEntry);
         }
 
         public static List<string> FindUserBySerial(string nfcSerial)
@@ -166,12 +166,12 @@ namespace PelveVik
 
         // ---------- Helpers ----------
 
-        private static bool SetNfcSerial_Internal(DirectoryEntry de, string nfcSerial)
+        private static bool SetNfcSerial_Internal(DirectoryEntry userEntry, string nfcSerial)
         {
             var sw = Stopwatch.StartNew();
             try
             {
-                return SetNfcSerial_Internal_Core(de, nfcSerial);
+                return SetNfcSerial_Internal_Core(userEntry, nfcSerial);
             }
             catch (Exception ex)
             {
@@ -184,14 +184,14 @@ namespace PelveVik
             }
         }
 
-        private static bool SetNfcSerial_Internal_Core(DirectoryEntry de, string nfcSerial)
+        private static bool SetNfcSerial_Internal_Core(DirectoryEntry userEntry, string nfcSerial)
         {
             try
             {
-                if (de == null)
+                if (userEntry == null)
                     return false;
 
-                PropertyValueCollection existing = de.Properties[ATTRIBUTE_NAME];
+                PropertyValueCollection existing = userEntry.Properties[ATTRIBUTE_NAME];
                 List<object> toRemove = new List<object>();
 
                 foreach (object item in existing)
@@ -204,36 +204,36 @@ namespace PelveVik
                     existing.Remove(item);
 
                 existing.Add(PREFIX + nfcSerial);
-                de.CommitChanges();
-                de.Close();
+                userEntry.CommitChanges();
+                userEntry.Close();
                 return true;
             }
             catch (Exception ex)
             {
                 TOTPHelper.LogAdError(ex, "ad_connector.SetNfcSerial_Internal");
-                de.Close();
+                userEntry.Close();
                 return false;
             }
         }
 
-        private static string GetNfcSerial_Internal(DirectoryEntry de)
+        private static string GetNfcSerial_Internal(DirectoryEntry userEntry)
         {
             try
             {
-                if (de == null)
+                if (userEntry == null)
                     return null;
 
-                PropertyValueCollection values = de.Properties[ATTRIBUTE_NAME];
+                PropertyValueCollection values = userEntry.Properties[ATTRIBUTE_NAME];
                 foreach (object item in values)
                 {
                     string value = item.ToString();
                     if (value.StartsWith(PREFIX, StringComparison.OrdinalIgnoreCase))
                     {
-                        de.Close();
+                        userEntry.Close();
                         return value.Substring(PREFIX.Length);
                     }
                 }
-                de.Close();
+                userEntry.Close();
             }
             catch (Exception ex)
             {
@@ -343,9 +343,9 @@ namespace PelveVik
             return null;
         }
 
-        private static string GuidToOctetString(Guid g)
+        private static string GuidToOctetString(Guid guid)
         {
-            byte[] bytes = g.ToByteArray();
+            byte[] bytes = guid.ToByteArray();
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             foreach (byte b in bytes)
                 sb.AppendFormat("\\{0:X2}", b);
