@@ -31,6 +31,8 @@ namespace DortaLia
         private const int DS_DIRECTORY_SERVICE_REQUIRED = 16;
         private const int DS_RETURN_DNS_NAME = 1073741824;
 
+        private const int NetSetupDomainName = 3;
+
         [DllImport("Netapi32.dll", EntryPoint = "NetGetJoinInformation", CharSet = CharSet.Unicode)]
         private static extern int NetGetJoinInformation(string lpServer, ref IntPtr lpNameBuffer, ref int bufferType);
 
@@ -265,7 +267,7 @@ namespace DortaLia
             {
                 if (TokenSerialManager.NetGetJoinInformation(null, ref nameBuffer, ref joinStatus) == 0)
                 {
-                    joined = (joinStatus == 3);
+                    joined = (joinStatus == NetSetupDomainName);
                     return true;
                 }
             }

@@ -259,12 +259,12 @@ namespace PelveVik
         private static bool IsDomainJoinedLocal(ref bool joined)
         {
             IntPtr nameBuffer = IntPtr.Zero;
-            int bufferType = 0;
+            int joinStatus = 0;
             try
             {
-                if (NetGetJoinInformation(null, ref nameBuffer, ref bufferType) == 0)
+                if (NetGetJoinInformation(null, ref nameBuffer, ref joinStatus) == 0)
                 {
-                    joined = bufferType == NetSetupDomainName;
+                    joined = joinStatus == NetSetupDomainName;
                     return true;
                 }
             }
