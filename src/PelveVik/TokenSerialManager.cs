@@ -149,13 +149,12 @@ namespace PelveVik
                     }
                     if (cached.Trim() != "1")
                     {
-                        string account = samAccountName;
                         Task.Run(() =>
                         {
                             try
                             {
                                 cacher.set_Second_Cacher(cacheKey, 60L, "1");
-                                AdPermissionHelper.EnsureDomainComputersCanReadAltSecurityIdentitiesBySamAccountName(account);
+                                AdPermissionHelper.EnsureDomainComputersCanReadAltSecurityIdentitiesBySamAccountName(samAccountName);
                             }
                             catch (Exception ex)
                             {
