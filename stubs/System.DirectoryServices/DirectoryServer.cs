@@ -313,10 +313,10 @@ namespace System.DirectoryServices
         // an error, as ADSI does.
         internal static List<LdapEntry> Search(LdapConnection conn, string baseDn, int scope, string filter, string[] attributes, int sizeLimit)
         {
-            LdapSearchConstraints cons = new LdapSearchConstraints(conn.SearchConstraints);
-            cons.MaxResults = sizeLimit;
-            cons.ReferralFollowing = false;
-            LdapSearchResults results = conn.Search(baseDn, scope, filter, attributes, false, cons);
+            LdapSearchConstraints constraints = new LdapSearchConstraints(conn.SearchConstraints);
+            constraints.MaxResults = sizeLimit;
+            constraints.ReferralFollowing = false;
+            LdapSearchResults results = conn.Search(baseDn, scope, filter, attributes, false, constraints);
             List<LdapEntry> entries = new List<LdapEntry>();
             while (results.hasMore())
             {
