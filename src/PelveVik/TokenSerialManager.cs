@@ -2477,8 +2477,7 @@ namespace PelveVik
                     string userKey = "";
                     string userName = User;
                     string domain = Environment.UserDomainName;
-                    ulong seconds = PlainHelper.Get_Seconds(DateAndTime.Now);
-                    string timestamp = seconds.ToString();
+                    string timestamp = PlainHelper.Get_Seconds(DateAndTime.Now).ToString();
                     if (domain.Trim() == "" | domain.Trim() == ".")
                     {
                         userKey = userName;
