@@ -3308,11 +3308,6 @@ namespace DortaLia
                     return false;
                 }
                 PropertyValueCollection values = entry.Properties[TokenSerialManager.ATTRIBUTE_NAME];
-                List<string> existing = new List<string>();
-                foreach (object value in values)
-                {
-                    existing.Add(value.ToString());
-                }
                 values.Add("mitetia_TEST_PERMISSION");
                 entry.CommitChanges();
                 values.Remove("mitetia_TEST_PERMISSION");
