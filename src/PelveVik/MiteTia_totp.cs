@@ -249,9 +249,9 @@ namespace PelveVik
                                     functionReturnValue = AfileOUT + ausr + ".token";
                                 }
                             }
-                            catch (Exception ex2)
+                            catch (Exception ex)
                             {
-                                ProjectData.SetProjectError(ex2);
+                                ProjectData.SetProjectError(ex);
                                 ProjectData.ClearProjectError();
                             }
                         }
@@ -262,9 +262,9 @@ namespace PelveVik
                     }
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex3);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -329,9 +329,9 @@ namespace PelveVik
                             MiteTiaCredProvider.certificates.CreateSelfSignCertificate(SubjectName, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddYears(50), true, true, ref PFXArray);
                         }
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex2);
+                        ProjectData.SetProjectError(ex);
                         ProjectData.ClearProjectError();
                     }
                     try
@@ -354,9 +354,9 @@ namespace PelveVik
                             }
                         }
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex3);
+                        ProjectData.SetProjectError(ex);
                         ProjectData.ClearProjectError();
                     }
                 } }
@@ -380,9 +380,9 @@ namespace PelveVik
                     }
                 }
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex4);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
@@ -398,9 +398,9 @@ namespace PelveVik
                     }
                 }
             }
-            catch (Exception ex5)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex5);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
@@ -423,9 +423,9 @@ namespace PelveVik
                     }
                 }
             }
-            catch (Exception ex6)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex6);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -476,9 +476,9 @@ namespace PelveVik
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex2);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
@@ -501,9 +501,9 @@ namespace PelveVik
                     }
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex3);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -557,9 +557,9 @@ namespace PelveVik
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex2);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
@@ -582,9 +582,9 @@ namespace PelveVik
                     }
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex3);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             return functionReturnValue;
@@ -691,10 +691,10 @@ namespace PelveVik
                     if (useUser == null)
                         useUser = "";
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex2);
-                    TOTPHelper.WriteLog("GetUserDomainPass Error: " + ex2.Message);
+                    ProjectData.SetProjectError(ex);
+                    TOTPHelper.WriteLog("GetUserDomainPass Error: " + ex.Message);
                     ProjectData.ClearProjectError();
                 }
                 Dictionary<string, string> aulocOUT = AuthenticatedUser(useUser, TOTP, opin, CardSerial, aduserblob);
@@ -706,9 +706,9 @@ namespace PelveVik
                         if (UsernameOUT == null)
                             UsernameOUT = "";
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex3);
+                        ProjectData.SetProjectError(ex);
                         UsernameOUT = "";
                         ProjectData.ClearProjectError();
                     }
@@ -718,9 +718,9 @@ namespace PelveVik
                         if (DomainOUT == null)
                             DomainOUT = "";
                     }
-                    catch (Exception ex4)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex4);
+                        ProjectData.SetProjectError(ex);
                         DomainOUT = "";
                         ProjectData.ClearProjectError();
                     }
@@ -730,9 +730,9 @@ namespace PelveVik
                         if (PasswdOUT == null)
                             PasswdOUT = "";
                     }
-                    catch (Exception ex5)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex5);
+                        ProjectData.SetProjectError(ex);
                         PasswdOUT = "";
                         ProjectData.ClearProjectError();
                     }
@@ -749,9 +749,9 @@ namespace PelveVik
                     }
                 }
             }
-            catch (Exception ex6)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex6);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             return result;
@@ -961,9 +961,9 @@ namespace PelveVik
                                             ProjectData.ClearProjectError();
                                         }
                                     }
-                                    catch (Exception exdigits2)
+                                    catch (Exception exdigits)
                                     {
-                                        ProjectData.SetProjectError(exdigits2);
+                                        ProjectData.SetProjectError(exdigits);
                                         digitsin_int = 6;
                                         ProjectData.ClearProjectError();
                                     }
@@ -1093,9 +1093,9 @@ namespace PelveVik
                                         ProjectData.ClearProjectError();
                                     }
                                 }
-                                catch (Exception exdigitsF2)
+                                catch (Exception exdigitsF)
                                 {
-                                    ProjectData.SetProjectError(exdigitsF2);
+                                    ProjectData.SetProjectError(exdigitsF);
                                     digitsin_int = 6;
                                     ProjectData.ClearProjectError();
                                 }
@@ -1234,9 +1234,9 @@ namespace PelveVik
                                                                 }
                                                             }
                                                         }
-                                                        catch (Exception regexu)
+                                                        catch (Exception ex)
                                                         {
-                                                            ProjectData.SetProjectError(regexu);
+                                                            ProjectData.SetProjectError(ex);
                                                             ProjectData.ClearProjectError();
                                                         }
 
@@ -1261,7 +1261,7 @@ namespace PelveVik
                                                                     new MiteTiaCredProvider.MiteTiaHelper().AlertLocalAdminsByUsername(regdomname);
                                                             }
                                                         }
-                                                        catch (Exception t_ex)
+                                                        catch (Exception)
                                                         {
                                                         }
 #endif
@@ -1274,15 +1274,15 @@ namespace PelveVik
                                                         {
                                                             cleaner.CleanAllExceptNFC(ref regvalname);
                                                         }
-                                                        catch (Exception exbcu)
+                                                        catch (Exception ex)
                                                         {
-                                                            ProjectData.SetProjectError(exbcu);
+                                                            ProjectData.SetProjectError(ex);
                                                             ProjectData.ClearProjectError();
                                                         }
                                                     }
-                                                    catch (Exception exdlv)
+                                                    catch (Exception ex)
                                                     {
-                                                        ProjectData.SetProjectError(exdlv);
+                                                        ProjectData.SetProjectError(ex);
                                                         ProjectData.ClearProjectError();
                                                     }
                                                 }
@@ -1390,9 +1390,9 @@ namespace PelveVik
                                                         }
                                                     }
                                                 }
-                                                catch (Exception regexu)
+                                                catch (Exception ex)
                                                 {
-                                                    ProjectData.SetProjectError(regexu);
+                                                    ProjectData.SetProjectError(ex);
                                                     ProjectData.ClearProjectError();
                                                 }
 
@@ -1412,15 +1412,15 @@ namespace PelveVik
                                                 {
                                                     cleaner.CleanAllExceptNFC(ref regvalname);
                                                 }
-                                                catch (Exception exbcu)
+                                                catch (Exception ex)
                                                 {
-                                                    ProjectData.SetProjectError(exbcu);
+                                                    ProjectData.SetProjectError(ex);
                                                     ProjectData.ClearProjectError();
                                                 }
                                             }
-                                            catch (Exception exdlv)
+                                            catch (Exception ex)
                                             {
-                                                ProjectData.SetProjectError(exdlv);
+                                                ProjectData.SetProjectError(ex);
                                                 ProjectData.ClearProjectError();
                                             }
                                         }
@@ -1523,9 +1523,9 @@ namespace PelveVik
                                                                 ProjectData.ClearProjectError();
                                                             }
                                                         }
-                                                        catch (Exception exdigits2)
+                                                        catch (Exception exdigits)
                                                         {
-                                                            ProjectData.SetProjectError(exdigits2);
+                                                            ProjectData.SetProjectError(exdigits);
                                                             digitsin_int = 6;
                                                             ProjectData.ClearProjectError();
                                                         }
@@ -1660,9 +1660,9 @@ namespace PelveVik
                                                 }
                                             }
                                         }
-                                        catch (Exception exlsn)
+                                        catch (Exception ex)
                                         {
-                                            ProjectData.SetProjectError(exlsn);
+                                            ProjectData.SetProjectError(ex);
                                             ProjectData.ClearProjectError();
                                         }
                                         try
@@ -1675,9 +1675,9 @@ namespace PelveVik
                                                 }
                                             }
                                         }
-                                        catch (Exception exlsn)
+                                        catch (Exception ex)
                                         {
-                                            ProjectData.SetProjectError(exlsn);
+                                            ProjectData.SetProjectError(ex);
                                             ProjectData.ClearProjectError();
                                         }
                                         try
@@ -1690,9 +1690,9 @@ namespace PelveVik
                                                 }
                                             }
                                         }
-                                        catch (Exception exlsn)
+                                        catch (Exception ex)
                                         {
-                                            ProjectData.SetProjectError(exlsn);
+                                            ProjectData.SetProjectError(ex);
                                             ProjectData.ClearProjectError();
                                         }
                                         try
@@ -1707,9 +1707,9 @@ namespace PelveVik
                                                 }
                                             }
                                         }
-                                        catch (Exception exlsn)
+                                        catch (Exception ex)
                                         {
-                                            ProjectData.SetProjectError(exlsn);
+                                            ProjectData.SetProjectError(ex);
                                             ProjectData.ClearProjectError();
                                         }
                                         byte[] bytesresultDE = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
@@ -1876,9 +1876,9 @@ namespace PelveVik
                                                     }
                                                 }
                                             }
-                                            catch (Exception exlsn)
+                                            catch (Exception ex)
                                             {
-                                                ProjectData.SetProjectError(exlsn);
+                                                ProjectData.SetProjectError(ex);
                                                 ProjectData.ClearProjectError();
                                             }
                                             try
@@ -1891,9 +1891,9 @@ namespace PelveVik
                                                     }
                                                 }
                                             }
-                                            catch (Exception exlsn)
+                                            catch (Exception ex)
                                             {
-                                                ProjectData.SetProjectError(exlsn);
+                                                ProjectData.SetProjectError(ex);
                                                 ProjectData.ClearProjectError();
                                             }
                                             try
@@ -1906,9 +1906,9 @@ namespace PelveVik
                                                     }
                                                 }
                                             }
-                                            catch (Exception exlsn)
+                                            catch (Exception ex)
                                             {
-                                                ProjectData.SetProjectError(exlsn);
+                                                ProjectData.SetProjectError(ex);
                                                 ProjectData.ClearProjectError();
                                             }
                                             try
@@ -1923,9 +1923,9 @@ namespace PelveVik
                                                     }
                                                 }
                                             }
-                                            catch (Exception exlsn)
+                                            catch (Exception ex)
                                             {
-                                                ProjectData.SetProjectError(exlsn);
+                                                ProjectData.SetProjectError(ex);
                                                 ProjectData.ClearProjectError();
                                             }
                                             byte[] bytesresultDE = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
@@ -2090,10 +2090,10 @@ namespace PelveVik
                                                                 }
                                                             }
                                                         }
-                                                        catch (Exception exlsn)
+                                                        catch (Exception ex)
                                                         {
-                                                            ProjectData.SetProjectError(exlsn);
-                                                            TOTPHelper.WriteLog("GetEncCertificateBySerial failed 1: " + exlsn.Message);
+                                                            ProjectData.SetProjectError(ex);
+                                                            TOTPHelper.WriteLog("GetEncCertificateBySerial failed 1: " + ex.Message);
                                                             ProjectData.ClearProjectError();
                                                         }
                                                         try
@@ -2106,10 +2106,10 @@ namespace PelveVik
                                                                 }
                                                             }
                                                         }
-                                                        catch (Exception exlsn)
+                                                        catch (Exception ex)
                                                         {
-                                                            ProjectData.SetProjectError(exlsn);
-                                                            TOTPHelper.WriteLog("GetEncCertificateBySerial failed 2: " + exlsn.Message);
+                                                            ProjectData.SetProjectError(ex);
+                                                            TOTPHelper.WriteLog("GetEncCertificateBySerial failed 2: " + ex.Message);
                                                             ProjectData.ClearProjectError();
                                                         }
                                                         try
@@ -2122,10 +2122,10 @@ namespace PelveVik
                                                                 }
                                                             }
                                                         }
-                                                        catch (Exception exlHASH)
+                                                        catch (Exception ex)
                                                         {
-                                                            ProjectData.SetProjectError(exlHASH);
-                                                            TOTPHelper.WriteLog("GetEncCertificateByHash failed 1: " + exlHASH.Message);
+                                                            ProjectData.SetProjectError(ex);
+                                                            TOTPHelper.WriteLog("GetEncCertificateByHash failed 1: " + ex.Message);
                                                             ProjectData.ClearProjectError();
                                                         }
                                                         try
@@ -2288,9 +2288,9 @@ namespace PelveVik
                     PlainHelper.set_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\MQTT_port", true, true, "1883");
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex2);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
 
@@ -2315,9 +2315,9 @@ namespace PelveVik
                     PlainHelper.set_RegistryRW_STR("HKLM\\Software\\Selravio\\MQTT\\MQTTSSL_port", true, true, "2883");
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex3);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
         }
