@@ -302,16 +302,16 @@ namespace PelveVik
                 {
                     try
                     {
-                        X509Certificate2Collection mycol = new MiteTiaCredProvider.certificates().EnumerateCertStore(StoreLocation.LocalMachine);
-                        if (mycol != null && mycol.Count > 0)
+                        X509Certificate2Collection certs = new MiteTiaCredProvider.certificates().EnumerateCertStore(StoreLocation.LocalMachine);
+                        if (certs != null && certs.Count > 0)
                         {
-                            var MyEnum = mycol.GetEnumerator();
-                            while (MyEnum.MoveNext())
+                            var certEnumerator = certs.GetEnumerator();
+                            while (certEnumerator.MoveNext())
                             {
-                                var c = MyEnum.Current;
-                                if (c.HasPrivateKey && Operators.CompareString(c.Subject.ToLower().Trim(), ("CN=" + SubjectName.ToLower().Trim()).ToLower(), false) == 0)
+                                var cert = certEnumerator.Current;
+                                if (cert.HasPrivateKey && Operators.CompareString(cert.Subject.ToLower().Trim(), ("CN=" + SubjectName.ToLower().Trim()).ToLower(), false) == 0)
                                 {
-                                    functionReturnValue = c;
+                                    functionReturnValue = cert;
                                     break;
                                 }
                             }
@@ -338,16 +338,16 @@ namespace PelveVik
                     {
                         if (functionReturnValue == null)
                         {
-                            X509Certificate2Collection mycol = new MiteTiaCredProvider.certificates().EnumerateCertStore(StoreLocation.LocalMachine);
-                            if (mycol != null && mycol.Count > 0)
+                            X509Certificate2Collection certs = new MiteTiaCredProvider.certificates().EnumerateCertStore(StoreLocation.LocalMachine);
+                            if (certs != null && certs.Count > 0)
                             {
-                                var MyEnum2 = mycol.GetEnumerator();
-                                while (MyEnum2.MoveNext())
+                                var certEnumerator = certs.GetEnumerator();
+                                while (certEnumerator.MoveNext())
                                 {
-                                    var c2 = MyEnum2.Current;
-                                    if (c2.HasPrivateKey && Operators.CompareString(c2.Subject.ToLower().Trim(), ("CN=" + SubjectName.ToLower().Trim()).ToLower(), false) == 0)
+                                    var cert = certEnumerator.Current;
+                                    if (cert.HasPrivateKey && Operators.CompareString(cert.Subject.ToLower().Trim(), ("CN=" + SubjectName.ToLower().Trim()).ToLower(), false) == 0)
                                     {
-                                        functionReturnValue = c2;
+                                        functionReturnValue = cert;
                                         break;
                                     }
                                 }
@@ -413,11 +413,11 @@ namespace PelveVik
                         byte[] raw_cert = Convert.FromBase64String(pfx_cert_to_get);
                         if (raw_cert != null && raw_cert.Count() > 10)
                         {
-                            X509Certificate2 t_c2 = new X509Certificate2();
-                            t_c2.Import(raw_cert);
-                            if (t_c2 != null && t_c2.Thumbprint != null && Operators.CompareString(t_c2.Thumbprint, "", false) != 0)
+                            X509Certificate2 storedCert = new X509Certificate2();
+                            storedCert.Import(raw_cert);
+                            if (storedCert != null && storedCert.Thumbprint != null && Operators.CompareString(storedCert.Thumbprint, "", false) != 0)
                             {
-                                functionReturnValue = t_c2;
+                                functionReturnValue = storedCert;
                             }
                         }
                     }
@@ -448,7 +448,6 @@ namespace PelveVik
             X509Certificate2 functionReturnValue = null;
             try
             {
-                MiteTiaCredProvider.certificates cs = new MiteTiaCredProvider.certificates();
                 functionReturnValue = MiteTiaCredProvider.certificates.CertBySerial(SerialNumber);
             }
             catch (Exception ex)
@@ -491,11 +490,11 @@ namespace PelveVik
                         byte[] raw_cert = Convert.FromBase64String(pfx_cert_to_get);
                         if (raw_cert != null && raw_cert.Count() > 10)
                         {
-                            X509Certificate2 t_c2 = new X509Certificate2();
-                            t_c2.Import(raw_cert);
-                            if (t_c2 != null && t_c2.Thumbprint != null && Operators.CompareString(t_c2.Thumbprint, "", false) != 0)
+                            X509Certificate2 storedCert = new X509Certificate2();
+                            storedCert.Import(raw_cert);
+                            if (storedCert != null && storedCert.Thumbprint != null && Operators.CompareString(storedCert.Thumbprint, "", false) != 0)
                             {
-                                functionReturnValue = t_c2;
+                                functionReturnValue = storedCert;
                             }
                         }
                     }
@@ -526,7 +525,6 @@ namespace PelveVik
             X509Certificate2 functionReturnValue = null;
             try
             {
-                MiteTiaCredProvider.certificates cs = new MiteTiaCredProvider.certificates();
                 string notbeforedatestring = "";
                 RSACryptoServiceProvider locprovider = null;
                 string decode_error = "";
@@ -572,11 +570,11 @@ namespace PelveVik
                         byte[] raw_cert = Convert.FromBase64String(pfx_cert_to_get);
                         if (raw_cert != null && raw_cert.Count() > 10)
                         {
-                            X509Certificate2 t_c2 = new X509Certificate2();
-                            t_c2.Import(raw_cert);
-                            if (t_c2 != null && t_c2.Thumbprint != null && Operators.CompareString(t_c2.Thumbprint, "", false) != 0)
+                            X509Certificate2 storedCert = new X509Certificate2();
+                            storedCert.Import(raw_cert);
+                            if (storedCert != null && storedCert.Thumbprint != null && Operators.CompareString(storedCert.Thumbprint, "", false) != 0)
                             {
-                                functionReturnValue = t_c2;
+                                functionReturnValue = storedCert;
                             }
                         }
                     }
