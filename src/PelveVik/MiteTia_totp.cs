@@ -695,12 +695,12 @@ namespace PelveVik
                     TOTPHelper.WriteLog("GetUserDomainPass Error: " + ex.Message);
                     ProjectData.ClearProjectError();
                 }
-                Dictionary<string, string> aulocOUT = AuthenticatedUser(useUser, TOTP, opin, CardSerial, aduserblob);
-                if (aulocOUT != null && aulocOUT.Count > 0)
+                Dictionary<string, string> userData = AuthenticatedUser(useUser, TOTP, opin, CardSerial, aduserblob);
+                if (userData != null && userData.Count > 0)
                 {
                     try
                     {
-                        UsernameOUT = aulocOUT["user"];
+                        UsernameOUT = userData["user"];
                         if (UsernameOUT == null)
                             UsernameOUT = "";
                     }
@@ -712,7 +712,7 @@ namespace PelveVik
                     }
                     try
                     {
-                        DomainOUT = aulocOUT["domain"];
+                        DomainOUT = userData["domain"];
                         if (DomainOUT == null)
                             DomainOUT = "";
                     }
@@ -724,7 +724,7 @@ namespace PelveVik
                     }
                     try
                     {
-                        PasswdOUT = aulocOUT["password"];
+                        PasswdOUT = userData["password"];
                         if (PasswdOUT == null)
                             PasswdOUT = "";
                     }
@@ -758,11 +758,11 @@ namespace PelveVik
         /// <summary>
         ///     This function returns the most highest value of the numeral Strings
         /// </summary>
-        private static string GetHighestNumericString(string a1, string a2, string action)
+        private static string GetHighestNumericString(string cpAction, string cardTokenAction, string action)
         {
             int parsed = default;
-            int first = int.TryParse(a1, out parsed) ? Convert.ToInt32(a1) : 0;
-            int second = int.TryParse(a2, out parsed) ? Convert.ToInt32(a2) : 0;
+            int first = int.TryParse(cpAction, out parsed) ? Convert.ToInt32(cpAction) : 0;
+            int second = int.TryParse(cardTokenAction, out parsed) ? Convert.ToInt32(cardTokenAction) : 0;
             int third = int.TryParse(action, out parsed) ? Convert.ToInt32(action) : 0;
             return Math.Max(first, Math.Max(second, third)).ToString();
         }
@@ -808,8 +808,8 @@ namespace PelveVik
 
                 const string UseRegEnc = "HKLM\\Software\\MiteTia\\HSMProv\\HSMEncryption\\RegistryFallback";
                 bool RegistryFallbackenc = false;
-                string Aregenc = PlainHelper.get_RegistryRW_STR(UseRegEnc, true, false);
-                if (Aregenc != null && Operators.CompareString(Aregenc, "", false) != 0 && Operators.CompareString(Aregenc.Trim(), "1", false) == 0) RegistryFallbackenc = true;
+                string registryFallbackValue = PlainHelper.get_RegistryRW_STR(UseRegEnc, true, false);
+                if (registryFallbackValue != null && Operators.CompareString(registryFallbackValue, "", false) != 0 && Operators.CompareString(registryFallbackValue.Trim(), "1", false) == 0) RegistryFallbackenc = true;
 
                 try
                 {
@@ -1017,7 +1017,7 @@ namespace PelveVik
                     {
                         if (yubikey_contents.Count > 0)
                         {
-                            string opinstrF = opin;
+                            string pinAsPassword = opin;
                             bool requireboth = false;
                             string actioninfo = "";
                             try
@@ -1130,9 +1130,9 @@ namespace PelveVik
                                     {
                                         // Serial number not needed
                                         yubikey_contents.Remove("password");
-                                        yubikey_contents.Add("password", opinstrF);
+                                        yubikey_contents.Add("password", pinAsPassword);
                                         functionReturnValue = yubikey_contents;
-                                        usrpass = opinstrF;
+                                        usrpass = pinAsPassword;
                                         user_found_and_authenticated_by_totp = true;
                                     }
                                     else
@@ -1142,24 +1142,24 @@ namespace PelveVik
                                             CardSerial = "";
                                         if (Operators.CompareString(CardSerial, "", false) != 0)
                                         {
-                                            string cs2 = "";
+                                            string tokenCardSerial = "";
                                             try
                                             {
                                                 if (yubikey_contents.ContainsKey("cardserial"))
-                                                    cs2 = yubikey_contents["cardserial"];
-                                                if (cs2 == null)
-                                                    cs2 = "";
+                                                    tokenCardSerial = yubikey_contents["cardserial"];
+                                                if (tokenCardSerial == null)
+                                                    tokenCardSerial = "";
                                             }
                                             catch (Exception excskeyf)
                                             {
                                                 ProjectData.SetProjectError(excskeyf);
-                                                cs2 = "";
+                                                tokenCardSerial = "";
                                                 ProjectData.ClearProjectError();
                                             }
-                                            if (Operators.CompareString(CardSerial.ToLower().Trim().Replace(" ", ""), cs2.ToLower().Trim().Replace(" ", ""), false) == 0)
+                                            if (Operators.CompareString(CardSerial.ToLower().Trim().Replace(" ", ""), tokenCardSerial.ToLower().Trim().Replace(" ", ""), false) == 0)
                                             {
                                                 yubikey_contents.Remove("password");
-                                                yubikey_contents.Add("password", opinstrF);
+                                                yubikey_contents.Add("password", pinAsPassword);
                                                 functionReturnValue = yubikey_contents;
                                                 if (actioninfo == null)
                                                     actioninfo = "";
@@ -1265,7 +1265,7 @@ namespace PelveVik
 #endif
 
 
-                                                        PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\serial", true, false, RegistryFallbackenc, cs2.Trim());
+                                                        PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\serial", true, false, RegistryFallbackenc, tokenCardSerial.Trim());
                                                         PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\Action", true, false, RegistryFallbackenc, actioninfo);
                                                         PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\ts", true, false, RegistryFallbackenc, refsecstr);
                                                         try
@@ -1284,7 +1284,7 @@ namespace PelveVik
                                                         ProjectData.ClearProjectError();
                                                     }
                                                 }
-                                                usrpass = opinstrF;
+                                                usrpass = pinAsPassword;
                                                 user_found_and_authenticated_by_totp = true;
                                             }
                                         }
@@ -1298,25 +1298,25 @@ namespace PelveVik
                                 TOTPHelper.WriteLog("Checking just for Cardserial: " + CardSerial);
                                 if (Operators.CompareString(CardSerial, "", false) != 0)
                                 {
-                                    string cs2 = "";
+                                    string tokenCardSerial = "";
                                     try
                                     {
-                                        cs2 = yubikey_contents["cardserial"];
-                                        if (cs2 == null)
-                                            cs2 = "";
+                                        tokenCardSerial = yubikey_contents["cardserial"];
+                                        if (tokenCardSerial == null)
+                                            tokenCardSerial = "";
                                     }
                                     catch (Exception excskey)
                                     {
                                         ProjectData.SetProjectError(excskey);
-                                        cs2 = "";
+                                        tokenCardSerial = "";
                                         ProjectData.ClearProjectError();
                                     }
-                                    if (Operators.CompareString(CardSerial.ToLower().Trim().Replace(" ", ""), cs2.ToLower().Trim().Replace(" ", ""), false) == 0)
+                                    if (Operators.CompareString(CardSerial.ToLower().Trim().Replace(" ", ""), tokenCardSerial.ToLower().Trim().Replace(" ", ""), false) == 0)
                                     {
                                         yubikey_contents.Remove("password");
-                                        yubikey_contents.Add("password", opinstrF);
+                                        yubikey_contents.Add("password", pinAsPassword);
                                         functionReturnValue = yubikey_contents;
-                                        usrpass = opinstrF;
+                                        usrpass = pinAsPassword;
                                         user_found_and_authenticated_by_totp = true;
                                         if (actioninfo == null)
                                             actioninfo = "";
@@ -1403,7 +1403,7 @@ namespace PelveVik
                                                     regvalname = regsername + "@" + regdomname;
                                                 }
 
-                                                PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\serial", true, false, RegistryFallbackenc, cs2.Trim());
+                                                PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\serial", true, false, RegistryFallbackenc, tokenCardSerial.Trim());
                                                 PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\Action", true, false, RegistryFallbackenc, actioninfo);
                                                 PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\ts", true, false, RegistryFallbackenc, refsecstr);
                                                 try
@@ -1448,30 +1448,30 @@ namespace PelveVik
 
                 if (!user_found_and_authenticated_by_totp)
                 {
-                    string tokfol = GetOTPFolder();
-                    if (tokfol == null)
-                        tokfol = "";
-                    if (tokfol.Contains("\\"))
+                    string tokenFolder = GetOTPFolder();
+                    if (tokenFolder == null)
+                        tokenFolder = "";
+                    if (tokenFolder.Contains("\\"))
                     {
-                        FileInfo[] tokens = new DirectoryInfo(tokfol).GetFiles();
+                        FileInfo[] tokens = new DirectoryInfo(tokenFolder).GetFiles();
                         if (tokens != null && tokens.Count() > 0)
                         {
                             foreach (var fi in tokens)
                             {
-                                string fiak = fi.Extension;
-                                if ((Operators.CompareString(fiak, ".token", false) == 0) | (Operators.CompareString(fiak, "token", false) == 0))
+                                string extension = fi.Extension;
+                                if ((Operators.CompareString(extension, ".token", false) == 0) | (Operators.CompareString(extension, "token", false) == 0))
                                 {
-                                    string fin = fi.Name;
-                                    if (fin != null && Operators.CompareString(fin, "", false) != 0)
+                                    string fileName = fi.Name;
+                                    if (fileName != null && Operators.CompareString(fileName, "", false) != 0)
                                     {
-                                        string decusr = Strings.Left(fin, Strings.Len(fin) - Strings.Len(fiak));
-                                        if (decusr.Contains("@"))
+                                        string tokenUser = Strings.Left(fileName, Strings.Len(fileName) - Strings.Len(extension));
+                                        if (tokenUser.Contains("@"))
                                         {
-                                            decusr = decusr.Replace("@", "\\");
+                                            tokenUser = tokenUser.Replace("@", "\\");
                                         }
                                         locdec_contents = new Dictionary<string, string>();
-                                        if (Operators.CompareString(decusr.Split('\\').Last().ToLower(), useUser.Split('\\').Last().ToLower(), false) == 0)
-                                            locdec_contents = LoadAndDecryptData(decusr, opin);
+                                        if (Operators.CompareString(tokenUser.Split('\\').Last().ToLower(), useUser.Split('\\').Last().ToLower(), false) == 0)
+                                            locdec_contents = LoadAndDecryptData(tokenUser, opin);
                                         if (locdec_contents != null && locdec_contents.Count > 0)
                                         {
                                             tot_key = locdec_contents["totpkey"];
