@@ -176,23 +176,23 @@ namespace PelveVik
             {
                 if (Operators.CompareString(useUser, "", false) != 0)
                 {
-                    string AfileOUT = GetOTPFolder();
+                    string tokenFolder = GetOTPFolder();
                     if (AlternativeDirectory != null && Operators.CompareString(AlternativeDirectory, "", false) != 0 && Directory.Exists(AlternativeDirectory))
                     {
-                        AfileOUT = AlternativeDirectory;
+                        tokenFolder = AlternativeDirectory;
                     }
-                    if (AfileOUT.Contains("\\"))
+                    if (tokenFolder.Contains("\\"))
                     {
-                        if (!AfileOUT.EndsWith("\\"))
+                        if (!tokenFolder.EndsWith("\\"))
                         {
-                            AfileOUT = AfileOUT + "\\";
+                            tokenFolder = tokenFolder + "\\";
                         }
-                        string ausr = useUser;
-                        if (ausr.Contains("\\"))
+                        string fileUserName = useUser;
+                        if (fileUserName.Contains("\\"))
                         {
-                            ausr = ausr.Replace("\\", "@");
+                            fileUserName = fileUserName.Replace("\\", "@");
                         }
-                        functionReturnValue = AfileOUT + ausr + ".token";
+                        functionReturnValue = tokenFolder + fileUserName + ".token";
                     }
                 }
             }
@@ -218,17 +218,17 @@ namespace PelveVik
             {
                 if (Operators.CompareString(useUser, "", false) != 0)
                 {
-                    string AfileOUT = Get2FAFolder();
-                    if (AfileOUT.Contains("\\"))
+                    string tokenFolder = Get2FAFolder();
+                    if (tokenFolder.Contains("\\"))
                     {
-                        if (!AfileOUT.EndsWith("\\"))
+                        if (!tokenFolder.EndsWith("\\"))
                         {
-                            AfileOUT = AfileOUT + "\\";
+                            tokenFolder = tokenFolder + "\\";
                         }
-                        string ausr = useUser;
-                        if (ausr.Contains("\\"))
+                        string fileUserName = useUser;
+                        if (fileUserName.Contains("\\"))
                         {
-                            ausr = ausr.Replace("\\", "@");
+                            fileUserName = fileUserName.Replace("\\", "@");
                         }
                         try
                         {
@@ -241,12 +241,12 @@ namespace PelveVik
                         }
                         if (Operators.CompareString(usedCardSerial, "", false) != 0)
                         {
-                            functionReturnValue = AfileOUT + ausr + "." + usedCardSerial;
+                            functionReturnValue = tokenFolder + fileUserName + "." + usedCardSerial;
                             try
                             {
                                 if (usedCardSerial.IndexOfAny(new[] { '\\', '/' }) >= 0 || CheckIfFileExist && !File.Exists(functionReturnValue))
                                 {
-                                    functionReturnValue = AfileOUT + ausr + ".token";
+                                    functionReturnValue = tokenFolder + fileUserName + ".token";
                                 }
                             }
                             catch (Exception ex)
@@ -257,7 +257,7 @@ namespace PelveVik
                         }
                         else
                         {
-                            functionReturnValue = AfileOUT + ausr + ".token";
+                            functionReturnValue = tokenFolder + fileUserName + ".token";
                         }
                     }
                 }
@@ -1621,12 +1621,11 @@ namespace PelveVik
                 {
                     opin = "23084711";
                 }
-                string datdata = Data;
-                if (datdata != null && Operators.CompareString(datdata, "", false) != 0)
+                if (Data != null && Operators.CompareString(Data, "", false) != 0)
                 {
-                    if (datdata.Contains("{") & datdata.Contains("}"))
+                    if (Data.Contains("{") & Data.Contains("}"))
                     {
-                        Dictionary<string, string> dataDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(datdata);
+                        Dictionary<string, string> dataDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(Data);
                         if (dataDict != null && dataDict.Count > 1)
                         {
                             string encData = "";
@@ -1710,16 +1709,16 @@ namespace PelveVik
                                             ProjectData.SetProjectError(ex);
                                             ProjectData.ClearProjectError();
                                         }
-                                        byte[] bytesresultDE = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
-                                        string resultkeyDE = Encoding.UTF8.GetString(bytesresultDE);
-                                        string reshexDE = PlainHelper.AES_Decrypt(encData, resultkeyDE);
-                                        if (reshexDE != null && Operators.CompareString(reshexDE, "", false) != 0)
+                                        byte[] aesKeyBytes = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
+                                        string aesKey = Encoding.UTF8.GetString(aesKeyBytes);
+                                        string decrypted = PlainHelper.AES_Decrypt(encData, aesKey);
+                                        if (decrypted != null && Operators.CompareString(decrypted, "", false) != 0)
                                         {
-                                            if (reshexDE.Contains("{") & reshexDE.Contains("}"))
+                                            if (decrypted.Contains("{") & decrypted.Contains("}"))
                                             {
                                                 try
                                                 {
-                                                    functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(reshexDE);
+                                                    functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(decrypted);
                                                 }
                                                 catch (Exception exresp)
                                                 {
@@ -1728,12 +1727,12 @@ namespace PelveVik
                                                     ProjectData.ClearProjectError();
                                                 }
                                             }
-                                            string optrun = PlainHelper.AES_Decrypt(reshexDE, opin.ToUpper().Trim());
-                                            if (optrun != null && Operators.CompareString(optrun, "", false) != 0 && optrun.Contains("{") & optrun.Contains("}"))
+                                            string pinDecrypted = PlainHelper.AES_Decrypt(decrypted, opin.ToUpper().Trim());
+                                            if (pinDecrypted != null && Operators.CompareString(pinDecrypted, "", false) != 0 && pinDecrypted.Contains("{") & pinDecrypted.Contains("}"))
                                             {
                                                 try
                                                 {
-                                                    functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(optrun);
+                                                    functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(pinDecrypted);
                                                 }
                                                 catch (Exception exresp)
                                                 {
@@ -1750,12 +1749,12 @@ namespace PelveVik
                     }
                     else
                     {
-                        string optrun = PlainHelper.AES_Decrypt(datdata, opin.ToUpper().Trim());
-                        if (optrun != null && Operators.CompareString(optrun, "", false) != 0 && optrun.Contains("{") & optrun.Contains("}"))
+                        string pinDecrypted = PlainHelper.AES_Decrypt(Data, opin.ToUpper().Trim());
+                        if (pinDecrypted != null && Operators.CompareString(pinDecrypted, "", false) != 0 && pinDecrypted.Contains("{") & pinDecrypted.Contains("}"))
                         {
                             try
                             {
-                                functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(optrun);
+                                functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(pinDecrypted);
                             }
                             catch (Exception exresp)
                             {
@@ -1827,22 +1826,22 @@ namespace PelveVik
                     ProjectData.SetProjectError(ex);
                     ProjectData.ClearProjectError();
                 }
-                string afile;
-                afile = GetUserFile(useUser, AlternativeDirectory);
-                if (afile != null && File.Exists(afile))
+                string tokenFile;
+                tokenFile = GetUserFile(useUser, AlternativeDirectory);
+                if (tokenFile != null && File.Exists(tokenFile))
                 {
-                    string filecont = File.ReadAllText(afile);
+                    string fileContent = File.ReadAllText(tokenFile);
                     if (opin == null)
                         opin = "23084711";
                     if (Operators.CompareString(opin, "", false) == 0)
                     {
                         opin = "23084711";
                     }
-                    if (filecont != null && Operators.CompareString(filecont, "", false) != 0)
+                    if (fileContent != null && Operators.CompareString(fileContent, "", false) != 0)
                     {
-                        if (filecont.Contains("{") & filecont.Contains("}"))
+                        if (fileContent.Contains("{") & fileContent.Contains("}"))
                         {
-                            Dictionary<string, string> dataDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(filecont);
+                            Dictionary<string, string> dataDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(fileContent);
                             if (dataDict != null && dataDict.Count > 1)
                             {
                                 string encData = "";
@@ -1926,17 +1925,17 @@ namespace PelveVik
                                                 ProjectData.SetProjectError(ex);
                                                 ProjectData.ClearProjectError();
                                             }
-                                            byte[] bytesresultDE = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
-                                            string resultkeyDE = Encoding.UTF8.GetString(bytesresultDE);
-                                            string reshexDE = PlainHelper.AES_Decrypt(encData, resultkeyDE);
-                                            if (reshexDE != null && Operators.CompareString(reshexDE, "", false) != 0)
+                                            byte[] aesKeyBytes = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
+                                            string aesKey = Encoding.UTF8.GetString(aesKeyBytes);
+                                            string decrypted = PlainHelper.AES_Decrypt(encData, aesKey);
+                                            if (decrypted != null && Operators.CompareString(decrypted, "", false) != 0)
                                             {
-                                                string optrun = PlainHelper.AES_Decrypt(reshexDE, opin.ToUpper().Trim());
-                                                if (optrun != null && Operators.CompareString(optrun, "", false) != 0 && optrun.Contains("{") & optrun.Contains("}"))
+                                                string pinDecrypted = PlainHelper.AES_Decrypt(decrypted, opin.ToUpper().Trim());
+                                                if (pinDecrypted != null && Operators.CompareString(pinDecrypted, "", false) != 0 && pinDecrypted.Contains("{") & pinDecrypted.Contains("}"))
                                                 {
                                                     try
                                                     {
-                                                        functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(optrun);
+                                                        functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(pinDecrypted);
                                                     }
                                                     catch (Exception exresp)
                                                     {
@@ -1953,12 +1952,12 @@ namespace PelveVik
                         }
                         else
                         {
-                            string optrun = PlainHelper.AES_Decrypt(filecont, opin.ToUpper().Trim());
-                            if (optrun != null && Operators.CompareString(optrun, "", false) != 0 && optrun.Contains("{") & optrun.Contains("}"))
+                            string pinDecrypted = PlainHelper.AES_Decrypt(fileContent, opin.ToUpper().Trim());
+                            if (pinDecrypted != null && Operators.CompareString(pinDecrypted, "", false) != 0 && pinDecrypted.Contains("{") & pinDecrypted.Contains("}"))
                             {
                                 try
                                 {
-                                    functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(optrun);
+                                    functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(pinDecrypted);
                                 }
                                 catch (Exception exresp)
                                 {
@@ -2032,20 +2031,20 @@ namespace PelveVik
             }
             try
             {
-                string afile = Get2FAUserFile(useUser, usedCardSerial);
-                if (afile != null)
+                string tokenFile = Get2FAUserFile(useUser, usedCardSerial);
+                if (tokenFile != null)
                 {
-                    if (File.Exists(afile))
+                    if (File.Exists(tokenFile))
                     {
-                        TOTPHelper.WriteLog("Reading: " + afile);
-                        string filecont = File.ReadAllText(afile);
-                        if (filecont != null)
+                        TOTPHelper.WriteLog("Reading: " + tokenFile);
+                        string fileContent = File.ReadAllText(tokenFile);
+                        if (fileContent != null)
                         {
-                            if (Operators.CompareString(filecont, "", false) != 0)
+                            if (Operators.CompareString(fileContent, "", false) != 0)
                             {
-                                if (filecont.Contains("{") & filecont.Contains("}"))
+                                if (fileContent.Contains("{") & fileContent.Contains("}"))
                                 {
-                                    Dictionary<string, string> dataDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(filecont);
+                                    Dictionary<string, string> dataDict = JsonConvert.DeserializeObject<Dictionary<string, string>>(fileContent);
                                     if (dataDict != null)
                                     {
                                         if (dataDict.Count > 1)
@@ -2144,10 +2143,10 @@ namespace PelveVik
                                                             TOTPHelper.WriteLog("GetEncCertificate failed: " + exget.Message);
                                                             ProjectData.ClearProjectError();
                                                         }
-                                                        byte[] bytesresultDE = new byte[0];
+                                                        byte[] aesKeyBytes = new byte[0];
                                                         try
                                                         {
-                                                            bytesresultDE = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
+                                                            aesKeyBytes = ((RSA)cert.PrivateKey).Decrypt(keyArray, RSAEncryptionPadding.Pkcs1);
                                                         }
                                                         catch (Exception exdpriv)
                                                         {
@@ -2155,20 +2154,19 @@ namespace PelveVik
                                                             TOTPHelper.WriteLog("privateKey.Decrypt failed: " + exdpriv.Message);
                                                             ProjectData.ClearProjectError();
                                                         }
-                                                        string resultkeyDE = Encoding.UTF8.GetString(bytesresultDE);
-                                                        string reshexDE = PlainHelper.AES_Decrypt(encData, resultkeyDE);
-                                                        if (reshexDE != null)
+                                                        string aesKey = Encoding.UTF8.GetString(aesKeyBytes);
+                                                        string decrypted = PlainHelper.AES_Decrypt(encData, aesKey);
+                                                        if (decrypted != null)
                                                         {
-                                                            if (Operators.CompareString(reshexDE, "", false) != 0)
+                                                            if (Operators.CompareString(decrypted, "", false) != 0)
                                                             {
-                                                                string DecString = reshexDE;
-                                                                if (DecString != null && Operators.CompareString(DecString, "", false) != 0)
+                                                                if (decrypted != null && Operators.CompareString(decrypted, "", false) != 0)
                                                                 {
-                                                                    if (DecString.Contains("{") & DecString.Contains("}"))
+                                                                    if (decrypted.Contains("{") & decrypted.Contains("}"))
                                                                     {
                                                                         try
                                                                         {
-                                                                            functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(DecString);
+                                                                            functionReturnValue = JsonConvert.DeserializeObject<Dictionary<string, string>>(decrypted);
                                                                         }
                                                                         catch (Exception exsdec)
                                                                         {
@@ -2203,32 +2201,32 @@ namespace PelveVik
                                         }
                                         else
                                         {
-                                            TOTPHelper.WriteLog(afile + " dictionary is empty");
+                                            TOTPHelper.WriteLog(tokenFile + " dictionary is empty");
                                         }
                                     }
                                     else
                                     {
-                                        TOTPHelper.WriteLog(afile + " dictionary is empty");
+                                        TOTPHelper.WriteLog(tokenFile + " dictionary is empty");
                                     }
                                 }
                                 else
                                 {
-                                    TOTPHelper.WriteLog(afile + " is not json");
+                                    TOTPHelper.WriteLog(tokenFile + " is not json");
                                 }
                             }
                             else
                             {
-                                TOTPHelper.WriteLog(afile + " is empty");
+                                TOTPHelper.WriteLog(tokenFile + " is empty");
                             }
                         }
                         else
                         {
-                            TOTPHelper.WriteLog(afile + " is empty");
+                            TOTPHelper.WriteLog(tokenFile + " is empty");
                         }
                     }
                     else
                     {
-                        TOTPHelper.WriteLog(afile + " does not exist");
+                        TOTPHelper.WriteLog(tokenFile + " does not exist");
                     }
                 }
                 else
@@ -2381,33 +2379,33 @@ namespace PelveVik
         /// <param name="useEmbeddedPNG">type "True" switch to enable logo in png</param>
         public static void ShowQrBox(ref string Base32Key, ref string user, [Optional, DefaultParameterValue(null)] ref string issuer, OtpHashMode algorithm = OtpHashMode.Sha1, int digits = 6, int period = 30, bool DoModal = true, bool useEmbeddedPNG = true)
         {
-            qrshow fmq = null;
+            qrshow qrForm = null;
             try
             {
-                string turi = GenerateURI(ref Base32Key, ref user, ref issuer, algorithm, digits, period);
-                if (turi != null && Operators.CompareString(turi, "", false) != 0)
+                string uri = GenerateURI(ref Base32Key, ref user, ref issuer, algorithm, digits, period);
+                if (uri != null && Operators.CompareString(uri, "", false) != 0)
                 {
                     try
                     {
-                        Bitmap qrbmp = null;
+                        Bitmap qrBitmap = null;
                         if (useEmbeddedPNG)
                         {
-                            qrbmp = qr.GeneratePicture(turi, Resources.mitetia, 20);
+                            qrBitmap = qr.GeneratePicture(uri, Resources.mitetia, 20);
                         }
                         else
                         {
-                            qrbmp = qr.GeneratePicture(turi, null, 20);
+                            qrBitmap = qr.GeneratePicture(uri, null, 20);
                         }
-                        if (qrbmp != null)
+                        if (qrBitmap != null)
                         {
-                            fmq = new qrshow(ref qrbmp, 320);
+                            qrForm = new qrshow(ref qrBitmap, 320);
                             if (!DoModal)
                             {
-                                fmq.Show();
+                                qrForm.Show();
                             }
                             else
                             {
-                                fmq.ShowDialog();
+                                qrForm.ShowDialog();
                             }
                         }
                     }
@@ -2440,18 +2438,18 @@ namespace PelveVik
             Bitmap functionReturnValue = null;
             try
             {
-                string turi = GenerateURI(ref Base32Key, ref user, ref issuer, algorithm, digits, period);
-                if (turi != null && Operators.CompareString(turi, "", false) != 0)
+                string uri = GenerateURI(ref Base32Key, ref user, ref issuer, algorithm, digits, period);
+                if (uri != null && Operators.CompareString(uri, "", false) != 0)
                 {
                     try
                     {
                         if (useEmbeddedPNG)
                         {
-                            functionReturnValue = qr.GeneratePicture(turi, Resources.mitetia, 20);
+                            functionReturnValue = qr.GeneratePicture(uri, Resources.mitetia, 20);
                         }
                         else
                         {
-                            functionReturnValue = qr.GeneratePicture(turi, null, 20);
+                            functionReturnValue = qr.GeneratePicture(uri, null, 20);
                         }
                     }
                     catch (Exception exqr)
@@ -2505,11 +2503,11 @@ namespace PelveVik
             bool functionReturnValue = false;
             try
             {
-                long inthere = 0L;
+                long timeStepMatched = 0L;
                 byte[] bytes = Base32Encoding.ToBytes(Secret.Trim());
                 Totp totp = new Totp(bytes, step, mode, totpSize);
-                VerificationWindow mywin = new VerificationWindow(WindowCount, WindowCount);
-                functionReturnValue = totp.VerifyTotp(TOTPToken, out inthere, mywin);
+                VerificationWindow window = new VerificationWindow(WindowCount, WindowCount);
+                functionReturnValue = totp.VerifyTotp(TOTPToken, out timeStepMatched, window);
             }
             catch (Exception ex)
             {
