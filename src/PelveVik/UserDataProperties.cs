@@ -288,20 +288,20 @@ namespace PelveVik
 						{
 							PlainHelper.set_RegistryRW_STR("HKU\\" + SID + "\\Software\\MiteTia\\User\\" + SID, true, false, upn);
 						}
-						catch (Exception ex2)
+						catch (Exception ex)
 						{
-							ProjectData.SetProjectError(ex2);
-							UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+							ProjectData.SetProjectError(ex);
+							UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 							ProjectData.ClearProjectError();
 						}
 						try
 						{
 							PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + SID, true, false, upn);
 						}
-						catch (Exception ex2)
+						catch (Exception ex)
 						{
-							ProjectData.SetProjectError(ex2);
-							UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+							ProjectData.SetProjectError(ex);
+							UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 							ProjectData.ClearProjectError();
 						}
 						string samName = PlainHelper.get_RegistryRW_STR("HKLM\\SOFTWARE\\Microsoft\\IdentityStore\\Cache\\" + SID + "\\IdentityCache\\" + SID + "\\SAMName", false, false);
@@ -314,40 +314,40 @@ namespace PelveVik
 								{
 									PlainHelper.set_RegistryRW_STR("HKU\\" + SID + "\\Software\\MiteTia\\User\\" + providerName + "\\" + samName, true, false, upn);
 								}
-								catch (Exception ex2)
+								catch (Exception ex)
 								{
-									ProjectData.SetProjectError(ex2);
-									UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+									ProjectData.SetProjectError(ex);
+									UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 								try
 								{
 									PlainHelper.set_RegistryRW_STR("HKU\\" + SID + "\\Software\\MiteTia\\User\\" + upn, true, false, providerName + "\\" + samName);
 								}
-								catch (Exception ex2)
+								catch (Exception ex)
 								{
-									ProjectData.SetProjectError(ex2);
-									UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+									ProjectData.SetProjectError(ex);
+									UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 								try
 								{
 									PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + providerName + "\\" + samName, true, false, upn);
 								}
-								catch (Exception ex2)
+								catch (Exception ex)
 								{
-									ProjectData.SetProjectError(ex2);
-									UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+									ProjectData.SetProjectError(ex);
+									UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 								try
 								{
 									PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + upn, true, false, providerName + "\\" + samName);
 								}
-								catch (Exception ex2)
+								catch (Exception ex)
 								{
-									ProjectData.SetProjectError(ex2);
-									UdLogError(ex2, "UserDataProperties.GetUPNFromSID");
+									ProjectData.SetProjectError(ex);
+									UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 									ProjectData.ClearProjectError();
 								}
 							}
@@ -396,13 +396,13 @@ namespace PelveVik
 		{
 			try
 			{
-				string Username = "";
-				string DomainName = "";
-				string UPN = "";
-				string SID = "";
+				string userName = "";
+				string domainName = "";
+				string upn = "";
+				string sid = "";
 				try
 				{
-					GetUserData(ref Username, ref DomainName, ref UPN, ref SID);
+					GetUserData(ref userName, ref domainName, ref upn, ref sid);
 				}
 				catch (Exception ex)
 				{
@@ -410,11 +410,11 @@ namespace PelveVik
 					UdLogError(ex, "UserDataProperties.EvalUserData");
 					ProjectData.ClearProjectError();
 				}
-				if (UPN != null && Username != null && DomainName != null && Operators.CompareString(UPN, "", TextCompare: false) != 0 && UPN.Contains("@") && Operators.CompareString(DomainName, "", TextCompare: false) != 0 & Operators.CompareString(Username, "", TextCompare: false) != 0)
+				if (upn != null && userName != null && domainName != null && Operators.CompareString(upn, "", TextCompare: false) != 0 && upn.Contains("@") && Operators.CompareString(domainName, "", TextCompare: false) != 0 & Operators.CompareString(userName, "", TextCompare: false) != 0)
 				{
 					try
 					{
-						PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + DomainName + "\\" + Username, true, false, UPN);
+						PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + domainName + "\\" + userName, true, false, upn);
 					}
 					catch (Exception ex)
 					{
@@ -424,7 +424,7 @@ namespace PelveVik
 					}
 					try
 					{
-						PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + UPN, true, false, DomainName + "\\" + Username);
+						PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + upn, true, false, domainName + "\\" + userName);
 					}
 					catch (Exception ex)
 					{
@@ -434,9 +434,9 @@ namespace PelveVik
 					}
 					try
 					{
-						if (SID != null && Operators.CompareString(SID, "", TextCompare: false) != 0)
+						if (sid != null && Operators.CompareString(sid, "", TextCompare: false) != 0)
 						{
-							PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + SID, true, false, UPN);
+							PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + sid, true, false, upn);
 						}
 					}
 					catch (Exception ex)
@@ -447,7 +447,7 @@ namespace PelveVik
 					}
 					try
 					{
-						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + DomainName + "\\" + Username, true, false, UPN);
+						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + domainName + "\\" + userName, true, false, upn);
 					}
 					catch (Exception ex)
 					{
@@ -457,7 +457,7 @@ namespace PelveVik
 					}
 					try
 					{
-						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + UPN, true, false, DomainName + "\\" + Username);
+						PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + upn, true, false, domainName + "\\" + userName);
 					}
 					catch (Exception ex)
 					{
@@ -467,9 +467,9 @@ namespace PelveVik
 					}
 					try
 					{
-						if (SID != null && Operators.CompareString(SID, "", TextCompare: false) != 0)
+						if (sid != null && Operators.CompareString(sid, "", TextCompare: false) != 0)
 						{
-							PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + SID, true, false, UPN);
+							PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + sid, true, false, upn);
 						}
 					}
 					catch (Exception ex)
@@ -578,16 +578,16 @@ namespace PelveVik
 				else
 				{
 					TOKEN_USER tokenUser = (TOKEN_USER)Marshal.PtrToStructure(tokenInfo, typeof(TOKEN_USER));
-					IntPtr strSID = IntPtr.Zero;
-					if (!ConvertSidToStringSid(tokenUser.User.Sid, ref strSID))
+					IntPtr sidString = IntPtr.Zero;
+					if (!ConvertSidToStringSid(tokenUser.User.Sid, ref sidString))
 					{
 						Marshal.FreeHGlobal(tokenInfo);
 						result = null;
 					}
 					else
 					{
-						string sidText = Marshal.PtrToStringAuto(strSID);
-						LocalFree(strSID);
+						string sidText = Marshal.PtrToStringAuto(sidString);
+						LocalFree(sidString);
 						Marshal.FreeHGlobal(tokenInfo);
 						result = sidText;
 					}

@@ -72,7 +72,7 @@ namespace NorriZo
         {
             if (udDebug== -1)
             {
-                string v= "";
+                string value= "";
                 RegistryView[] views= { RegistryView.Registry64, RegistryView.Registry32 };
                 for (int i= 0; i < views.Length; i++)
                 {
@@ -80,33 +80,33 @@ namespace NorriZo
                     try
                     {
                         using (RegistryKey basekey= RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                        using (RegistryKey k     = basekey.OpenSubKey(@"Software\Selravio\pdf"))
+                        using (RegistryKey subKey     = basekey.OpenSubKey(@"Software\Selravio\pdf"))
                         {
-                            if (k!= null) v= Conversions.ToString(k.GetValue("debug")??"").Trim();
+                            if (subKey!= null) value= Conversions.ToString(subKey.GetValue("debug")??"").Trim();
                         }
                     }
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex); ProjectData.ClearProjectError();
                     }
-                    if (string.Equals(v,"0",StringComparison.Ordinal) || string.Equals(v,"1",StringComparison.Ordinal)) break;
+                    if (string.Equals(value,"0",StringComparison.Ordinal) || string.Equals(value,"1",StringComparison.Ordinal)) break;
                 }
-                udDebug= string.Equals(v,"1",StringComparison.Ordinal) ? 1 : 0;
+                udDebug= string.Equals(value,"1",StringComparison.Ordinal) ? 1 : 0;
             }
             return udDebug== 1;
         }
 
         private static string UdLogPath()
         {
-            string p= AppDomain.CurrentDomain.GetData("MiteTia.aLog.path") as string;
-            if (string.IsNullOrEmpty(p))
+            string path= AppDomain.CurrentDomain.GetData("MiteTia.aLog.path") as string;
+            if (string.IsNullOrEmpty(path))
             {
                 string dir= string.Format(@"{0}\Logs\MiteTiaProvider", Environment.GetFolderPath(Environment.SpecialFolder.Windows));
                 try { Directory.CreateDirectory(dir); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
-                p= string.Format(@"{0}\aLog-{1}.txt", dir, DateTime.Now.Ticks);
-                AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", p);
+                path= string.Format(@"{0}\aLog-{1}.txt", dir, DateTime.Now.Ticks);
+                AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", path);
             }
-            return p;
+            return path;
         }
 
         private static void UdLogError(Exception ex, string @where=null)
@@ -115,12 +115,12 @@ namespace NorriZo
             {
                 if (ex== null || !UdIsDebugging()) return;
 
-                int pid= -1, sid= -1;
-                try { using (Process P= Process.GetCurrentProcess()) { pid= P.Id; sid= P.SessionId; } }
+                int pid= -1, session= -1;
+                try { using (Process process= Process.GetCurrentProcess()) { pid= process.Id; session= process.SessionId; } }
                 catch (Exception ex2) { ProjectData.SetProjectError(ex2); ProjectData.ClearProjectError(); }
 
                 string line= string.Format("{0:u} INFO P{1} S{2} T{3} [{4}] AD error {5} (HResult=0x{6:X8}): {7}",
-                    DateTimeOffset.UtcNow, pid, sid, Thread.CurrentThread.ManagedThreadId, @where,
+                    DateTimeOffset.UtcNow, pid, session, Thread.CurrentThread.ManagedThreadId, @where,
                     ex.GetType().FullName, ex.HResult, ex.Message);
                 if (ex.InnerException!= null)
                     line+= string.Format(" | Inner: {0} (0x{1:X8}) {2}", ex.InnerException.GetType().Name, ex.InnerException.HResult, ex.InnerException.Message);
@@ -139,7 +139,7 @@ namespace NorriZo
 
         public static string GetUPNFromSID([Optional, DefaultParameterValue("")] ref string SID)
         {
-            string result= "";
+            string upn= "";
             try { if (SID== null) SID= ""; if (Operators.CompareString(SID.Trim(), "", false)== 0) SID= GetCurrentUserSID(); }
             catch (Exception ex)
             {
@@ -156,13 +156,13 @@ namespace NorriZo
                     if (cachedName== null) cachedName= "";
                     if (cachedName.Contains("@"))
                     {
-                        result= cachedName;
+                        upn= cachedName;
 
-                        try   { PlainHelper.set_RegistryRW_STR("HKU\\"  + SID + "\\Software\\MiteTia\\User\\" + SID, true, false, result); }
-                        catch (Exception ex3) { ProjectData.SetProjectError(ex3); UdLogError(ex3, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                        try   { PlainHelper.set_RegistryRW_STR("HKU\\"  + SID + "\\Software\\MiteTia\\User\\" + SID, true, false, upn); }
+                        catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
 
-                        try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + SID, true, false, result); }
-                        catch (Exception ex4) { ProjectData.SetProjectError(ex4); UdLogError(ex4, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                        try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + SID, true, false, upn); }
+                        catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
 
                         string samName= PlainHelper.get_RegistryRW_STR(
                             "HKLM\\SOFTWARE\\Microsoft\\IdentityStore\\Cache\\" + SID + "\\IdentityCache\\" + SID + "\\SAMName", false, false);
@@ -172,17 +172,17 @@ namespace NorriZo
                                 "HKLM\\SOFTWARE\\Microsoft\\IdentityStore\\Cache\\" + SID + "\\IdentityCache\\" + SID + "\\ProviderName", false, false);
                             if (providerName!= null && Operators.CompareString(providerName.Trim(), "", false)!= 0)
                             {
-                                try   { PlainHelper.set_RegistryRW_STR("HKU\\"  + SID + "\\Software\\MiteTia\\User\\" + providerName + "\\" + samName, true, false, result); }
-                                catch (Exception ex5) { ProjectData.SetProjectError(ex5); UdLogError(ex5, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                                try   { PlainHelper.set_RegistryRW_STR("HKU\\"  + SID + "\\Software\\MiteTia\\User\\" + providerName + "\\" + samName, true, false, upn); }
+                                catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
 
-                                try   { PlainHelper.set_RegistryRW_STR("HKU\\"  + SID + "\\Software\\MiteTia\\User\\" + result, true, false, providerName + "\\" + samName); }
-                                catch (Exception ex6) { ProjectData.SetProjectError(ex6); UdLogError(ex6, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                                try   { PlainHelper.set_RegistryRW_STR("HKU\\"  + SID + "\\Software\\MiteTia\\User\\" + upn, true, false, providerName + "\\" + samName); }
+                                catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
 
-                                try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + providerName + "\\" + samName, true, false, result); }
-                                catch (Exception ex7) { ProjectData.SetProjectError(ex7); UdLogError(ex7, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                                try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + providerName + "\\" + samName, true, false, upn); }
+                                catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
 
-                                try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + result, true, false, providerName + "\\" + samName); }
-                                catch (Exception ex8) { ProjectData.SetProjectError(ex8); UdLogError(ex8, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
+                                try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + upn, true, false, providerName + "\\" + samName); }
+                                catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.GetUPNFromSID"); ProjectData.ClearProjectError(); }
                             }
                         }
                     }
@@ -197,18 +197,18 @@ namespace NorriZo
                             cachedName= PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + SID, true, false);
                             if (cachedName== null) cachedName= "";
                         }
-                        if (cachedName.Contains("@")) result= cachedName;
+                        if (cachedName.Contains("@")) upn= cachedName;
                     }
                 }
             }
-            catch (Exception ex9)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex9);
-                UdLogError(ex9, "UserDataProperties.GetUPNFromSID");
+                ProjectData.SetProjectError(ex);
+                UdLogError(ex, "UserDataProperties.GetUPNFromSID");
                 ProjectData.ClearProjectError();
             }
-            if (result== null) result= "";
-            return result;
+            if (upn== null) upn= "";
+            return upn;
         }
 
         public static void EvalUserData()
@@ -228,28 +228,28 @@ namespace NorriZo
                     Operators.CompareString(userName, "", false)!= 0)
                 {
                     try   { PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + domainName + "\\" + userName, true, false, upn); }
-                    catch (Exception ex2) { ProjectData.SetProjectError(ex2); UdLogError(ex2, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
 
                     try   { PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + upn, true, false, domainName + "\\" + userName); }
-                    catch (Exception ex3) { ProjectData.SetProjectError(ex3); UdLogError(ex3, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
 
                     try   { if (sid != null && Operators.CompareString(sid, "", false)!= 0) PlainHelper.set_RegistryRW_STR("HKCU\\Software\\MiteTia\\User\\" + sid, true, false, upn); }
-                    catch (Exception ex4) { ProjectData.SetProjectError(ex4); UdLogError(ex4, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
 
                     try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + domainName + "\\" + userName, true, false, upn); }
-                    catch (Exception ex5) { ProjectData.SetProjectError(ex5); UdLogError(ex5, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
 
                     try   { PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + upn, true, false, domainName + "\\" + userName); }
-                    catch (Exception ex6) { ProjectData.SetProjectError(ex6); UdLogError(ex6, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
 
                     try   { if (sid != null && Operators.CompareString(sid, "", false)!= 0) PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\User\\" + sid, true, false, upn); }
-                    catch (Exception ex7) { ProjectData.SetProjectError(ex7); UdLogError(ex7, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
+                    catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.EvalUserData"); ProjectData.ClearProjectError(); }
                 }
             }
-            catch (Exception ex8)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex8);
-                UdLogError(ex8, "UserDataProperties.EvalUserData");
+                ProjectData.SetProjectError(ex);
+                UdLogError(ex, "UserDataProperties.EvalUserData");
                 ProjectData.ClearProjectError();
             }
         }
@@ -260,16 +260,16 @@ namespace NorriZo
             int bufferSize= nameBuffer.Capacity;
 
             try { Username= Environment.UserName; if (Username== null) Username= ""; }
-            catch (Exception ex1) { ProjectData.SetProjectError(ex1); UdLogError(ex1, "UserDataProperties.GetUserData"); Username= ""; ProjectData.ClearProjectError(); }
+            catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.GetUserData"); Username= ""; ProjectData.ClearProjectError(); }
 
             try { DomainName= Environment.UserDomainName; if (DomainName== null) DomainName= ""; }
-            catch (Exception ex2) { ProjectData.SetProjectError(ex2); UdLogError(ex2, "UserDataProperties.GetUserData"); DomainName= ""; ProjectData.ClearProjectError(); }
+            catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.GetUserData"); DomainName= ""; ProjectData.ClearProjectError(); }
 
             try { SID= GetCurrentUserSID(); if (SID== null) SID= ""; }
-            catch (Exception ex3) { ProjectData.SetProjectError(ex3); UdLogError(ex3, "UserDataProperties.GetUserData"); SID= ""; ProjectData.ClearProjectError(); }
+            catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.GetUserData"); SID= ""; ProjectData.ClearProjectError(); }
 
             try   { if (GetUserNameEx((int)EXTENDED_NAME_FORMAT.NameUserPrincipal, nameBuffer, ref bufferSize)!= 0) UPN= nameBuffer.ToString(); else UPN= ""; }
-            catch (Exception ex4) { ProjectData.SetProjectError(ex4); UdLogError(ex4, "UserDataProperties.GetUserData"); UPN= ""; ProjectData.ClearProjectError(); }
+            catch (Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.GetUserData"); UPN= ""; ProjectData.ClearProjectError(); }
         }
 
         private static string GetCurrentUserSID()
@@ -317,13 +317,13 @@ namespace NorriZo
             catch(Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.checkLocaluserdom"); userName= ""; ProjectData.ClearProjectError(); }
 
             try { domainName= Environment.UserDomainName; if (domainName== null) domainName= ""; }
-            catch(Exception ex2) { ProjectData.SetProjectError(ex2); UdLogError(ex2, "UserDataProperties.checkLocaluserdom"); domainName= ""; ProjectData.ClearProjectError(); }
+            catch(Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.checkLocaluserdom"); domainName= ""; ProjectData.ClearProjectError(); }
 
             try { if (Operators.CompareString(userName, "", false)!= 0 && userbox!= null) userbox.Text= userName; }
-            catch(Exception ex3) { ProjectData.SetProjectError(ex3); UdLogError(ex3, "UserDataProperties.checkLocaluserdom"); ProjectData.ClearProjectError(); }
+            catch(Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.checkLocaluserdom"); ProjectData.ClearProjectError(); }
 
             try { if (Operators.CompareString(domainName, "", false)!= 0 && userdomain!= null) userdomain.Text= domainName; }
-            catch(Exception ex4) { ProjectData.SetProjectError(ex4); UdLogError(ex4, "UserDataProperties.checkLocaluserdom"); ProjectData.ClearProjectError(); }
+            catch(Exception ex) { ProjectData.SetProjectError(ex); UdLogError(ex, "UserDataProperties.checkLocaluserdom"); ProjectData.ClearProjectError(); }
         }
     }
 }

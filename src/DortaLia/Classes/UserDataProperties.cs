@@ -103,7 +103,7 @@ namespace DortaLia
             if (udDebug == -1)
             {
 
-                string val = "";
+                string value = "";
                 var views = new[] { Microsoft.Win32.RegistryView.Registry64, Microsoft.Win32.RegistryView.Registry32 };
                 foreach (var view in views)
                 {
@@ -114,7 +114,7 @@ namespace DortaLia
                         {
                             if (subKey != null)
                             {
-                                val = Conversions.ToString(subKey.GetValue("debug") ?? "").Trim();
+                                value = Conversions.ToString(subKey.GetValue("debug") ?? "").Trim();
                             }
                         }
                     }
@@ -123,11 +123,11 @@ namespace DortaLia
                         ProjectData.SetProjectError(ex);
                         ProjectData.ClearProjectError();
                     }
-                    if (val == "0" || val == "1")
+                    if (value == "0" || value == "1")
                         break;
                 }
                 // Unknown/missing value => treat as disabled
-                udDebug = (val == "1") ? 1 : 0;
+                udDebug = (value == "1") ? 1 : 0;
             }
             return udDebug == 1;
         }
@@ -137,15 +137,15 @@ namespace DortaLia
         private static string UdLogPath()
         {
             // Respect app-wide setting if host already computed it (AppDomain data key)
-            string p = AppDomain.CurrentDomain.GetData("MiteTia.aLog.path") as string;
-            if (string.IsNullOrEmpty(p))
+            string path = AppDomain.CurrentDomain.GetData("MiteTia.aLog.path") as string;
+            if (string.IsNullOrEmpty(path))
             {
                 string dir = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\Logs\\MiteTiaProvider";
                 try { Directory.CreateDirectory(dir); } catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
-                p = dir + "\\aLog-" + DateTime.Now.Ticks + ".txt";
-                AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", p); // cache for reuse
+                path = dir + "\\aLog-" + DateTime.Now.Ticks + ".txt";
+                AppDomain.CurrentDomain.SetData("MiteTia.aLog.path", path); // cache for reuse
             }
-            return p;
+            return path;
         }
 
 
@@ -156,11 +156,11 @@ namespace DortaLia
                 if (ex == null || !UdIsDebugging()) return;
 
                 // Capture process/session ids for correlation
-                int pid = -1, sid = -1;
+                int pid = -1, session = -1;
                 try
                 {
-                    using (var p = Process.GetCurrentProcess())
-                    { pid = p.Id; sid = p.SessionId; }
+                    using (var process = Process.GetCurrentProcess())
+                    { pid = process.Id; session = process.SessionId; }
                 }
                 catch (Exception e2)
                 {
@@ -169,7 +169,7 @@ namespace DortaLia
                 }
 
 
-                string msg = $"{DateTimeOffset.UtcNow:u} INFO P{pid} S{sid} T{Thread.CurrentThread.ManagedThreadId} " +
+                string msg = $"{DateTimeOffset.UtcNow:u} INFO P{pid} S{session} T{Thread.CurrentThread.ManagedThreadId} " +
                              $"[{where}] AD error {ex.GetType().FullName} (HResult=0x{ex.HResult:X8}): {ex.Message}";
                 if (ex.InnerException != null)
                     msg += $" | Inner: {ex.InnerException.GetType().Name} (0x{ex.InnerException.HResult:X8}) {ex.InnerException.Message}";
@@ -195,7 +195,7 @@ namespace DortaLia
 
 		public static string GetUPNFromSID([Optional, DefaultParameterValue("")] ref string SID)
 		{
-			string strUPN = "";
+			string upn = "";
 
 			try
 			{
@@ -222,10 +222,10 @@ namespace DortaLia
                         cachedName = "";
 					if (cachedName.Contains("@"))
 					{
-						strUPN = cachedName;
+						upn = cachedName;
 						try
 						{
-							PlainHelper.set_RegistryRW_STR(@"HKU\" + SID + @"\Software\MiteTia\User\" + SID, true, false, strUPN);
+							PlainHelper.set_RegistryRW_STR(@"HKU\" + SID + @"\Software\MiteTia\User\" + SID, true, false, upn);
 						}
 						catch (Exception ex)
 						{
@@ -235,7 +235,7 @@ namespace DortaLia
 						}
 						try
 						{
-							PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + SID, true, false, strUPN);
+							PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + SID, true, false, upn);
 						}
 						catch (Exception ex)
 						{
@@ -243,15 +243,15 @@ namespace DortaLia
                             UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 							ProjectData.ClearProjectError();
 						}
-						string strSAMName = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\Microsoft\IdentityStore\Cache\" + SID + @"\IdentityCache\" + SID + @"\SAMName", false, false);
-						if (strSAMName != null && strSAMName.Trim() != "")
+						string samName = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\Microsoft\IdentityStore\Cache\" + SID + @"\IdentityCache\" + SID + @"\SAMName", false, false);
+						if (samName != null && samName.Trim() != "")
 						{
-							string strProviderName = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\Microsoft\IdentityStore\Cache\" + SID + @"\IdentityCache\" + SID + @"\ProviderName", false, false);
-							if (strProviderName != null && strProviderName.Trim() != "")
+							string providerName = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\Microsoft\IdentityStore\Cache\" + SID + @"\IdentityCache\" + SID + @"\ProviderName", false, false);
+							if (providerName != null && providerName.Trim() != "")
 							{
 								try
 								{
-									PlainHelper.set_RegistryRW_STR(@"HKU\" + SID + @"\Software\MiteTia\User\" + strProviderName + @"\" + strSAMName, true, false, strUPN);
+									PlainHelper.set_RegistryRW_STR(@"HKU\" + SID + @"\Software\MiteTia\User\" + providerName + @"\" + samName, true, false, upn);
 								}
 								catch (Exception ex)
 								{
@@ -261,7 +261,7 @@ namespace DortaLia
 								}
 								try
 								{
-									PlainHelper.set_RegistryRW_STR(@"HKU\" + SID + @"\Software\MiteTia\User\" + strUPN, true, false, strProviderName + @"\" + strSAMName);
+									PlainHelper.set_RegistryRW_STR(@"HKU\" + SID + @"\Software\MiteTia\User\" + upn, true, false, providerName + @"\" + samName);
 								}
 								catch (Exception ex)
 								{
@@ -271,7 +271,7 @@ namespace DortaLia
 								}
 								try
 								{
-									PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + strProviderName + @"\" + strSAMName, true, false, strUPN);
+									PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + providerName + @"\" + samName, true, false, upn);
 								}
 								catch (Exception ex)
 								{
@@ -281,7 +281,7 @@ namespace DortaLia
 								}
 								try
 								{
-									PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + strUPN, true, false, strProviderName + @"\" + strSAMName);
+									PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + upn, true, false, providerName + @"\" + samName);
 								}
 								catch (Exception ex)
 								{
@@ -307,7 +307,7 @@ namespace DortaLia
 						}
 						if (cachedName.Contains("@"))
 						{
-							strUPN = cachedName;
+							upn = cachedName;
 						}
 					}
 				}
@@ -318,9 +318,9 @@ namespace DortaLia
                 UdLogError(ex, "UserDataProperties.GetUPNFromSID");
 				ProjectData.ClearProjectError();
 			}
-            if (strUPN == null)
-                strUPN = "";
-			return strUPN;
+            if (upn == null)
+                upn = "";
+			return upn;
 		}
 
 
@@ -328,13 +328,13 @@ namespace DortaLia
 		{
 			try
 			{
-				string strUsername = "";
-				string strDomainname = "";
-				string strUPN = "";
-				string strSID = "";
+				string userName = "";
+				string domainName = "";
+				string upn = "";
+				string sid = "";
 				try
 				{
-					GetUserData(ref strUsername, ref strDomainname, ref strUPN, ref strSID);
+					GetUserData(ref userName, ref domainName, ref upn, ref sid);
 				}
 				catch (Exception ex)
 				{
@@ -342,11 +342,11 @@ namespace DortaLia
 					UdLogError(ex, "UserDataProperties.EvalUserData");
 					ProjectData.ClearProjectError();
 				}
-				if (strUPN != null && strUsername != null && strDomainname != null && strUPN != "" && strUPN.Contains("@") && strDomainname != "" && strUsername != "")
+				if (upn != null && userName != null && domainName != null && upn != "" && upn.Contains("@") && domainName != "" && userName != "")
 				{
 					try
 					{
-						PlainHelper.set_RegistryRW_STR(@"HKCU\Software\MiteTia\User\" + strDomainname + @"\" + strUsername, true, false, strUPN);
+						PlainHelper.set_RegistryRW_STR(@"HKCU\Software\MiteTia\User\" + domainName + @"\" + userName, true, false, upn);
 					}
 					catch (Exception ex)
 					{
@@ -356,7 +356,7 @@ namespace DortaLia
 					}
 					try
 					{
-						PlainHelper.set_RegistryRW_STR(@"HKCU\Software\MiteTia\User\" + strUPN, true, false, strDomainname + @"\" + strUsername);
+						PlainHelper.set_RegistryRW_STR(@"HKCU\Software\MiteTia\User\" + upn, true, false, domainName + @"\" + userName);
 					}
 					catch (Exception ex)
 					{
@@ -366,9 +366,9 @@ namespace DortaLia
 					}
 					try
 					{
-						if (strSID != null && strSID != "")
+						if (sid != null && sid != "")
 						{
-							PlainHelper.set_RegistryRW_STR(@"HKCU\Software\MiteTia\User\" + strSID, true, false, strUPN);
+							PlainHelper.set_RegistryRW_STR(@"HKCU\Software\MiteTia\User\" + sid, true, false, upn);
 						}
 					}
 					catch (Exception ex)
@@ -379,7 +379,7 @@ namespace DortaLia
 					}
 					try
 					{
-						PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + strDomainname + @"\" + strUsername, true, false, strUPN);
+						PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + domainName + @"\" + userName, true, false, upn);
 					}
 					catch (Exception ex)
 					{
@@ -389,7 +389,7 @@ namespace DortaLia
 					}
 					try
 					{
-						PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + strUPN, true, false, strDomainname + @"\" + strUsername);
+						PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + upn, true, false, domainName + @"\" + userName);
 					}
 					catch (Exception ex)
 					{
@@ -399,9 +399,9 @@ namespace DortaLia
 					}
 					try
 					{
-						if (strSID != null && strSID != "")
+						if (sid != null && sid != "")
 						{
-							PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + strSID, true, false, strUPN);
+							PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\User\" + sid, true, false, upn);
 						}
 					}
 					catch (Exception ex)
@@ -491,32 +491,32 @@ namespace DortaLia
 
 		private static string GetCurrentUserSID()
 		{
-			IntPtr hToken = IntPtr.Zero;
-			if (!OpenProcessToken(GetCurrentProcess(), TOKEN_QUERY, ref hToken))
+			IntPtr tokenHandle = IntPtr.Zero;
+			if (!OpenProcessToken(GetCurrentProcess(), TOKEN_QUERY, ref tokenHandle))
 			{
 				return null;
 			}
 			uint tokenSize = 0;
-			GetTokenInformation(hToken, TOKEN_INFORMATION_CLASS.TokenUser, IntPtr.Zero, tokenSize, ref tokenSize);
+			GetTokenInformation(tokenHandle, TOKEN_INFORMATION_CLASS.TokenUser, IntPtr.Zero, tokenSize, ref tokenSize);
 			IntPtr tokenInfo = Marshal.AllocHGlobal(checked((int)tokenSize));
-			if (!GetTokenInformation(hToken, TOKEN_INFORMATION_CLASS.TokenUser, tokenInfo, tokenSize, ref tokenSize))
+			if (!GetTokenInformation(tokenHandle, TOKEN_INFORMATION_CLASS.TokenUser, tokenInfo, tokenSize, ref tokenSize))
 			{
 				Marshal.FreeHGlobal(tokenInfo);
-				CloseHandle(hToken);
+				CloseHandle(tokenHandle);
 				return null;
 			}
 			TOKEN_USER tokenUser = Marshal.PtrToStructure<TOKEN_USER>(tokenInfo);
-			IntPtr strSID = IntPtr.Zero;
-			if (!ConvertSidToStringSid(tokenUser.User.Sid, ref strSID))
+			IntPtr sidString = IntPtr.Zero;
+			if (!ConvertSidToStringSid(tokenUser.User.Sid, ref sidString))
 			{
 				Marshal.FreeHGlobal(tokenInfo);
-				CloseHandle(hToken);
+				CloseHandle(tokenHandle);
 				return null;
 			}
-			string result = Marshal.PtrToStringAuto(strSID);
-			LocalFree(strSID);
+			string result = Marshal.PtrToStringAuto(sidString);
+			LocalFree(sidString);
 			Marshal.FreeHGlobal(tokenInfo);
-			CloseHandle(hToken);
+			CloseHandle(tokenHandle);
 			return result;
 		}
 
