@@ -216,7 +216,7 @@ namespace DortaLia
                         {
                             // Username will be domain\user or user\domain or user@domain
                             string localBTusername = Username;
-                            string localBTdomainefault = "";
+                            string localBTdomain = "";
 
                             string localBTpin = PIN;
 
@@ -273,28 +273,28 @@ namespace DortaLia
                             if (Username.Contains("\\"))
                             {
                                 localBTusername = Username.Split('\\')[1];
-                                localBTdomainefault = Username.Split('\\')[0];
+                                localBTdomain = Username.Split('\\')[0];
                                 if (Username.Contains("@"))
                                 {
                                     localBTusername = Username.Split('@')[0];
-                                    localBTdomainefault = Username.Split('@')[1];
+                                    localBTdomain = Username.Split('@')[1];
                                 }
                             }
 
-                            if (Operators.CompareString(localBTdomainefault, ".", false) == 0)
-                                localBTdomainefault = Environment.MachineName;
+                            if (Operators.CompareString(localBTdomain, ".", false) == 0)
+                                localBTdomain = Environment.MachineName;
 
-                            if (localBTdomainefault == null)
-                                localBTdomainefault = "";
+                            if (localBTdomain == null)
+                                localBTdomain = "";
 
                             if (!BTfolder.EndsWith("\\"))
                                 BTfolder += "\\";
 
                             string BTTokenFile = "";
 
-                            if (Operators.CompareString(localBTdomainefault, "", false) != 0)
+                            if (Operators.CompareString(localBTdomain, "", false) != 0)
                             {
-                                BTTokenFile = BTfolder + (localBTusername.Trim() + "@" + localBTdomainefault.Trim()) + ".b64";
+                                BTTokenFile = BTfolder + (localBTusername.Trim() + "@" + localBTdomain.Trim()) + ".b64";
                                 if (System.IO.File.Exists(BTTokenFile) == false)
                                 {
                                     BTTokenFile = BTfolder + localBTusername.Trim() + ".b64";
@@ -311,7 +311,7 @@ namespace DortaLia
                                     if (System.IO.File.Exists(BTTokenFile) == false)
                                         BTTokenFile = "";
                                     else
-                                        localBTdomainefault = Environment.MachineName;
+                                        localBTdomain = Environment.MachineName;
                                 }
                             }
 
@@ -344,7 +344,7 @@ namespace DortaLia
                                             if (string.Equals((localBTtempusername ?? "").Trim(), (localBTusername ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
                                             {
                                                 BTTokenFile = oneBTTokenFileFolderFileInfo.FullName;
-                                                localBTdomainefault = localBTtempdomain;
+                                                localBTdomain = localBTtempdomain;
                                                 break;
                                             }
                                         }
@@ -382,7 +382,7 @@ namespace DortaLia
                                                     {
                                                         string btUserName = "";
                                                         string btDomain = "";
-                                                        string btAdd = "";
+                                                        string btAddress = "";
                                                         string btDevName = "";
                                                         string btService = "";
                                                         string btAction = "";
@@ -393,16 +393,16 @@ namespace DortaLia
                                                         try
                                                         {
                                                             if (btToken.ContainsKey("deviceaddress"))
-                                                                btAdd = btToken["deviceaddress"];
-                                                            if (btAdd == null)
-                                                                btAdd = "";
+                                                                btAddress = btToken["deviceaddress"];
+                                                            if (btAddress == null)
+                                                                btAddress = "";
                                                         }
                                                         catch (Exception ex)
                                                         {
-                                                            btAdd = "";
+                                                            btAddress = "";
                                                         }
 
-                                                        if (btAdd != "")
+                                                        if (btAddress != "")
                                                         {
                                                             try
                                                             {
@@ -429,8 +429,8 @@ namespace DortaLia
                                                             if (btDomain == "" | btDomain == ".")
                                                                 btDomain = Environment.MachineName.Trim();
 
-                                                            if (btDomain != "" && btDomain.ToLower() == localBTdomainefault.ToLower())
-                                                                btDomain = localBTdomainefault;
+                                                            if (btDomain != "" && btDomain.ToLower() == localBTdomain.ToLower())
+                                                                btDomain = localBTdomain;
 
                                                             try
                                                             {
@@ -460,7 +460,7 @@ namespace DortaLia
                                                                             localBTpin = "0000";
 
                                                                         if (localBTpin != "")
-                                                                            btPlainPass = PlainHelper.AES_Decrypt(btEncPass, localBTpin + btAdd.Trim().ToLower() + fake256key);
+                                                                            btPlainPass = PlainHelper.AES_Decrypt(btEncPass, localBTpin + btAddress.Trim().ToLower() + fake256key);
 
                                                                         if (btPlainPass == null)
                                                                             btPlainPass = "";
@@ -597,7 +597,7 @@ namespace DortaLia
                                                                                 profileName = btUserName + "@" + btDomain.Trim();
                                                                             }
 
-                                                                            PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\address", true, false, btAdd);
+                                                                            PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\address", true, false, btAddress);
                                                                             PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\devicename", true, false, btDevName);
                                                                             PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\Action", true, false, btAction);
                                                                             PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\Bluetooth\\" + profileName + "\\service", true, false, btService);
@@ -704,11 +704,11 @@ namespace DortaLia
             {
                 if (File.Exists(path))
                 {
-                    Type oForm = Assembly.LoadFrom(path).GetType(NameSpacePlusClassName);
+                    Type formType = Assembly.LoadFrom(path).GetType(NameSpacePlusClassName);
 
-                    if (oForm != null)
+                    if (formType != null)
                     {
-                        Form myForm = (Form)Activator.CreateInstance(oForm);
+                        Form myForm = (Form)Activator.CreateInstance(formType);
                         // enableing visual styles makes the screen look decent
                         try
                         {
