@@ -305,9 +305,9 @@ namespace DortaLia
 				using(var fs = new System.IO.FileStream(full, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
 				{    
 				    if(!HandlePointsTo(fs.SafeFileHandle, full)) return;
-				    var ts = fs.GetAccessControl();
-				    if(!IsTrustedOwner(ts)) return;
-				    if(!OnlyAdminsCanWrite(ts))  return;
+				    var security = fs.GetAccessControl();
+				    if(!IsTrustedOwner(security)) return;
+				    if(!OnlyAdminsCanWrite(security))  return;
 				    if(File.Exists(migratePath)) File.Delete(migratePath);
 				    using(var dst = new System.IO.FileStream(migratePath, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None))
 				    {    
@@ -472,25 +472,25 @@ namespace DortaLia
 			}
 		}
 
-		private static bool HandlePointsTo(Microsoft.Win32.SafeHandles.SafeFileHandle h, string expected)
+		private static bool HandlePointsTo(Microsoft.Win32.SafeHandles.SafeFileHandle handle, string expected)
 		{
 			bool result;
 			try
 			{
-				if (h == null || h.IsInvalid)	{ result = false; }
+				if (handle == null || handle.IsInvalid)	{ result = false; }
 				else
 				{
 					var sb = new System.Text.StringBuilder(1024);
-					uint n = TrayGetFinalPathNameByHandle(h, sb, (uint)sb.Capacity, 0);
-					if (n == 0 || n >= sb.Capacity) { result = false; }
+					uint length = TrayGetFinalPathNameByHandle(handle, sb, (uint)sb.Capacity, 0);
+					if (length == 0 || length >= sb.Capacity) { result = false; }
 					else
 					{
-						string got = sb.ToString();
-						if (got.StartsWith("\\\\?\\UNC\\", System.StringComparison.OrdinalIgnoreCase)) { result = false; }
+						string finalPath = sb.ToString();
+						if (finalPath.StartsWith("\\\\?\\UNC\\", System.StringComparison.OrdinalIgnoreCase)) { result = false; }
 						else
 						{
-							if (got.StartsWith("\\\\?\\")) { got = got.Substring(4); }
-							result = string.Equals(got, Path.GetFullPath(expected), System.StringComparison.OrdinalIgnoreCase);
+							if (finalPath.StartsWith("\\\\?\\")) { finalPath = finalPath.Substring(4); }
+							result = string.Equals(finalPath, Path.GetFullPath(expected), System.StringComparison.OrdinalIgnoreCase);
 						}
 					}
 				}
