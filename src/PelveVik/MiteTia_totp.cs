@@ -389,12 +389,12 @@ namespace PelveVik
             {
                 if (!DoNotWriteToRegistry && functionReturnValue != null && functionReturnValue.Thumbprint != null && Operators.CompareString(functionReturnValue.Thumbprint, "", false) != 0)
                 {
-                    string pfx_cert_to_write = System.Convert.ToBase64String(functionReturnValue.Export(X509ContentType.Cert));
-                    if (pfx_cert_to_write != null && Operators.CompareString(pfx_cert_to_write, "", false) != 0)
+                    string certBase64 = System.Convert.ToBase64String(functionReturnValue.Export(X509ContentType.Cert));
+                    if (certBase64 != null && Operators.CompareString(certBase64, "", false) != 0)
                     {
-                        PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + SubjectName.ToLower().Trim(), true, false, pfx_cert_to_write);
-                        PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + functionReturnValue.Thumbprint.ToLower().Trim(), true, false, pfx_cert_to_write);
-                        PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + functionReturnValue.SerialNumber.ToLower().Trim(), true, false, pfx_cert_to_write);
+                        PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + SubjectName.ToLower().Trim(), true, false, certBase64);
+                        PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + functionReturnValue.Thumbprint.ToLower().Trim(), true, false, certBase64);
+                        PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + functionReturnValue.SerialNumber.ToLower().Trim(), true, false, certBase64);
                     }
                 }
             }
@@ -407,10 +407,10 @@ namespace PelveVik
             {
                 if (!DoNotWriteToRegistry && functionReturnValue == null)
                 {
-                    string pfx_cert_to_get = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + SubjectName.ToLower().Trim(), true, false);
-                    if (pfx_cert_to_get != null && Operators.CompareString(pfx_cert_to_get, "", false) != 0)
+                    string certBase64 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + SubjectName.ToLower().Trim(), true, false);
+                    if (certBase64 != null && Operators.CompareString(certBase64, "", false) != 0)
                     {
-                        byte[] raw_cert = Convert.FromBase64String(pfx_cert_to_get);
+                        byte[] raw_cert = Convert.FromBase64String(certBase64);
                         if (raw_cert != null && raw_cert.Count() > 10)
                         {
                             X509Certificate2 storedCert = new X509Certificate2();
@@ -484,10 +484,10 @@ namespace PelveVik
             {
                 if (functionReturnValue == null)
                 {
-                    string pfx_cert_to_get = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + SerialNumber.ToLower().Trim(), true, false);
-                    if (pfx_cert_to_get != null && Operators.CompareString(pfx_cert_to_get, "", false) != 0)
+                    string certBase64 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + SerialNumber.ToLower().Trim(), true, false);
+                    if (certBase64 != null && Operators.CompareString(certBase64, "", false) != 0)
                     {
-                        byte[] raw_cert = Convert.FromBase64String(pfx_cert_to_get);
+                        byte[] raw_cert = Convert.FromBase64String(certBase64);
                         if (raw_cert != null && raw_cert.Count() > 10)
                         {
                             X509Certificate2 storedCert = new X509Certificate2();
@@ -564,10 +564,10 @@ namespace PelveVik
             {
                 if (functionReturnValue == null)
                 {
-                    string pfx_cert_to_get = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + Hash.ToLower().Trim(), true, false);
-                    if (pfx_cert_to_get != null && Operators.CompareString(pfx_cert_to_get, "", false) != 0)
+                    string certBase64 = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\Certificates\\" + Hash.ToLower().Trim(), true, false);
+                    if (certBase64 != null && Operators.CompareString(certBase64, "", false) != 0)
                     {
-                        byte[] raw_cert = Convert.FromBase64String(pfx_cert_to_get);
+                        byte[] raw_cert = Convert.FromBase64String(certBase64);
                         if (raw_cert != null && raw_cert.Count() > 10)
                         {
                             X509Certificate2 storedCert = new X509Certificate2();
@@ -1212,9 +1212,9 @@ namespace PelveVik
                                                 {
                                                     try
                                                     {
-                                                        string regvalname = "";
-                                                        string regsername = "";
-                                                        string regdomname = "";
+                                                        string profileName = "";
+                                                        string userName = "";
+                                                        string domainName = "";
                                                         ulong refsec = PlainHelper.Get_Seconds(DateAndTime.Now);
                                                         string refsecstr = Conversions.ToString(refsec);
                                                         try
@@ -1223,12 +1223,12 @@ namespace PelveVik
                                                             {
                                                                 if (useUser.Contains("\\"))
                                                                 {
-                                                                    regsername = useUser.Split('\\')[1];
-                                                                    regdomname = useUser.Split('\\')[0];
+                                                                    userName = useUser.Split('\\')[1];
+                                                                    domainName = useUser.Split('\\')[0];
                                                                 }
                                                                 else
                                                                 {
-                                                                    regsername = useUser;
+                                                                    userName = useUser;
                                                                 }
                                                             }
                                                         }
@@ -1238,25 +1238,25 @@ namespace PelveVik
                                                             ProjectData.ClearProjectError();
                                                         }
 
-                                                        if (Operators.CompareString(regdomname.Trim(), "", false) == 0 | Operators.CompareString(regdomname.Trim(), ".", false) == 0)
+                                                        if (Operators.CompareString(domainName.Trim(), "", false) == 0 | Operators.CompareString(domainName.Trim(), ".", false) == 0)
                                                         {
-                                                            regvalname = regsername;
+                                                            profileName = userName;
                                                         }
                                                         else
                                                         {
-                                                            regvalname = regsername + "@" + regdomname;
+                                                            profileName = userName + "@" + domainName;
                                                         }
 
                                                         //Alert LAPS for Status change
 #if !WINCE
                                                         try
                                                         {
-                                                            if (("1" == actioninfo) && (("" != regsername) || ("" != regdomname)))
+                                                            if (("1" == actioninfo) && (("" != userName) || ("" != domainName)))
                                                             {
-                                                                if(false == string.IsNullOrWhiteSpace(regsername))
-                                                                    new MiteTiaCredProvider.MiteTiaHelper().AlertLocalAdminsByUsername(regsername);
-                                                                else if(false == string.IsNullOrWhiteSpace(regdomname))
-                                                                    new MiteTiaCredProvider.MiteTiaHelper().AlertLocalAdminsByUsername(regdomname);
+                                                                if(false == string.IsNullOrWhiteSpace(userName))
+                                                                    new MiteTiaCredProvider.MiteTiaHelper().AlertLocalAdminsByUsername(userName);
+                                                                else if(false == string.IsNullOrWhiteSpace(domainName))
+                                                                    new MiteTiaCredProvider.MiteTiaHelper().AlertLocalAdminsByUsername(domainName);
                                                             }
                                                         }
                                                         catch (Exception)
@@ -1265,12 +1265,12 @@ namespace PelveVik
 #endif
 
 
-                                                        PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\serial", true, false, RegistryFallbackenc, tokenCardSerial.Trim());
-                                                        PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\Action", true, false, RegistryFallbackenc, actioninfo);
-                                                        PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\ts", true, false, RegistryFallbackenc, refsecstr);
+                                                        PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + profileName + "\\serial", true, false, RegistryFallbackenc, tokenCardSerial.Trim());
+                                                        PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + profileName + "\\Action", true, false, RegistryFallbackenc, actioninfo);
+                                                        PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + profileName + "\\ts", true, false, RegistryFallbackenc, refsecstr);
                                                         try
                                                         {
-                                                            cleaner.CleanAllExceptNFC(ref regvalname);
+                                                            cleaner.CleanAllExceptNFC(ref profileName);
                                                         }
                                                         catch (Exception ex)
                                                         {
@@ -1368,9 +1368,9 @@ namespace PelveVik
                                         {
                                             try
                                             {
-                                                string regvalname = "";
-                                                string regsername = "";
-                                                string regdomname = "";
+                                                string profileName = "";
+                                                string userName = "";
+                                                string domainName = "";
                                                 ulong refsec = PlainHelper.Get_Seconds(DateAndTime.Now);
                                                 string refsecstr = Conversions.ToString(refsec);
                                                 try
@@ -1379,12 +1379,12 @@ namespace PelveVik
                                                     {
                                                         if (useUser.Contains("\\"))
                                                         {
-                                                            regsername = useUser.Split('\\')[1];
-                                                            regdomname = useUser.Split('\\')[0];
+                                                            userName = useUser.Split('\\')[1];
+                                                            domainName = useUser.Split('\\')[0];
                                                         }
                                                         else
                                                         {
-                                                            regsername = useUser;
+                                                            userName = useUser;
                                                         }
                                                     }
                                                 }
@@ -1394,21 +1394,21 @@ namespace PelveVik
                                                     ProjectData.ClearProjectError();
                                                 }
 
-                                                if (Operators.CompareString(regdomname.Trim(), "", false) == 0 | Operators.CompareString(regdomname.Trim(), ".", false) == 0)
+                                                if (Operators.CompareString(domainName.Trim(), "", false) == 0 | Operators.CompareString(domainName.Trim(), ".", false) == 0)
                                                 {
-                                                    regvalname = regsername;
+                                                    profileName = userName;
                                                 }
                                                 else
                                                 {
-                                                    regvalname = regsername + "@" + regdomname;
+                                                    profileName = userName + "@" + domainName;
                                                 }
 
-                                                PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\serial", true, false, RegistryFallbackenc, tokenCardSerial.Trim());
-                                                PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\Action", true, false, RegistryFallbackenc, actioninfo);
-                                                PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + regvalname + "\\ts", true, false, RegistryFallbackenc, refsecstr);
+                                                PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + profileName + "\\serial", true, false, RegistryFallbackenc, tokenCardSerial.Trim());
+                                                PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + profileName + "\\Action", true, false, RegistryFallbackenc, actioninfo);
+                                                PlainHelper.set_RegistryRW_STR("HKLM\\SOFTWARE\\MiteTia\\CP\\CardToken\\" + profileName + "\\ts", true, false, RegistryFallbackenc, refsecstr);
                                                 try
                                                 {
-                                                    cleaner.CleanAllExceptNFC(ref regvalname);
+                                                    cleaner.CleanAllExceptNFC(ref profileName);
                                                 }
                                                 catch (Exception ex)
                                                 {
