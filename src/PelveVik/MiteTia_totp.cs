@@ -906,9 +906,9 @@ namespace PelveVik
                             if (tot_key == null)
                                 tot_key = "";
                         }
-                        catch (Exception exp)
+                        catch (Exception ex)
                         {
-                            ProjectData.SetProjectError(exp);
+                            ProjectData.SetProjectError(ex);
                             tot_key = "";
                             ProjectData.ClearProjectError();
                         }
@@ -1150,9 +1150,9 @@ namespace PelveVik
                                                 if (tokenCardSerial == null)
                                                     tokenCardSerial = "";
                                             }
-                                            catch (Exception excskeyf)
+                                            catch (Exception ex)
                                             {
-                                                ProjectData.SetProjectError(excskeyf);
+                                                ProjectData.SetProjectError(ex);
                                                 tokenCardSerial = "";
                                                 ProjectData.ClearProjectError();
                                             }
@@ -1305,9 +1305,9 @@ namespace PelveVik
                                         if (tokenCardSerial == null)
                                             tokenCardSerial = "";
                                     }
-                                    catch (Exception excskey)
+                                    catch (Exception ex)
                                     {
-                                        ProjectData.SetProjectError(excskey);
+                                        ProjectData.SetProjectError(ex);
                                         tokenCardSerial = "";
                                         ProjectData.ClearProjectError();
                                     }
