@@ -320,15 +320,15 @@ namespace DortaLia
                                 // try again, because where domain mishmash is concerned
                                 // things might go sideways here
                                 // and then we need to look for odd ones
-                                DirectoryInfo BTTokenFolderFileInfo = new DirectoryInfo(BTfolder);
-                                FileInfo[] BTTokenFileFolderFileInfo = BTTokenFolderFileInfo.GetFiles("*.b64");
-                                if (BTTokenFileFolderFileInfo != null)
+                                DirectoryInfo btTokenFolder = new DirectoryInfo(BTfolder);
+                                FileInfo[] btTokenFiles = btTokenFolder.GetFiles("*.b64");
+                                if (btTokenFiles != null)
                                 {
-                                    if (BTTokenFileFolderFileInfo.Count() > 0)
+                                    if (btTokenFiles.Count() > 0)
                                     {
-                                        foreach (FileInfo oneBTTokenFileFolderFileInfo in BTTokenFileFolderFileInfo)
+                                        foreach (FileInfo btTokenFileInfo in btTokenFiles)
                                         {
-                                            string btIDofFile = oneBTTokenFileFolderFileInfo.Name.Replace(".b64", "");
+                                            string btIDofFile = btTokenFileInfo.Name.Replace(".b64", "");
                                             string localBTtempusername = btIDofFile;
                                             string localBTtempdomain = "";
                                             if (btIDofFile.Contains("@"))
@@ -343,7 +343,7 @@ namespace DortaLia
 
                                             if (string.Equals((localBTtempusername ?? "").Trim(), (localBTusername ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
                                             {
-                                                BTTokenFile = oneBTTokenFileFolderFileInfo.FullName;
+                                                BTTokenFile = btTokenFileInfo.FullName;
                                                 localBTdomain = localBTtempdomain;
                                                 break;
                                             }
